@@ -1,0 +1,393 @@
+using System;
+using System.Linq;
+using System.Threading;
+using TPVConnector;
+using QuateLio;
+
+namespace App.Terminal
+{
+    internal partial class AtmController : IAtmEvents, ILogSink
+    {
+
+        private int InitializeTerminal(bool b_hayFirma = false)
+        {
+            if (!TerminalService.CurrentTerminal.enableEmv) return -20; // error configuration emv
+            if (!TerminalService.CurrentTerminal.HasEmv) { return -2; }
+            if (!b_hayFirma && TicketPending) return -3;
+
+            if (!b_hayFirma)
+            {
+                TicketPending = true;
+            }
+            else
+            {
+                pollTimer.Start();
+            }
+
+            if (!CashFull)
+            {
+                string[] db = { "Comando:Connect" };
+                TerminalService.WriteLog(10, db);
+            }
+
+            deviceId = PaymentHelpers.ReadRegistryEntryCopy("serial");
+            if (deviceId.Length == 0)
+            {
+                deviceId = "Saima_payDLL";
+            }
+
+            if (!CashFull)
+            {
+                string[] aux6 = { string.Concat("Comando:Register,Serial:", deviceId, StringDecoder.Decode("(ĥɍͧиԡ"), LogFile.RetryCount) };
+                TerminalService.WriteLog(7, aux6);
+            }
+
+            TPVConnector.register(transOkHandler, totalOkCallback, errorCallback, messageCallback, debugCallback, deviceId);
+
+            if (!CashFull)
+            {
+                string[] aux = { "Comando:Register" };
+                TerminalService.WriteLog(10, aux);
+            }
+
+            TerminalService.CurrentTerminal.Test = true;
+            StartDateQuery("connect");
+
+            return 0;
+        }
+
+        private void StartPayment(string bill_number, string amount, int currency)
+        {
+            TransactionState resultado;
+            BillPaymentRequest send = new BillPaymentRequest();
+            send.bill_number = bill_number;
+            send.amount = amount;
+            send.currency = currency;
+
+            resultado = new TransactionState();
+            resultado.status = "";
+            resultado.AmountCash = cashAmount;
+            resultado.AmountTotal = totalAmount;
+            TerminalService.CurrentTerminal.stat.Enqueue(resultado);
+
+            String y32K = "Operation:Send,Ticket:" + send.bill_number
+             + ",Amount:" + send.amount
+             + ",Currency:" + send.currency
+            ;
+            string[] aux = { y32K };
+            TerminalService.WriteLog(3, aux);
+
+            TerminalService.CurrentTerminal.Test = false;
+            DoorOpen = false;
+
+            transThread = new System.Threading.Thread(new System.Threading.ThreadStart(send.Pay));
+            transThread.Name = "TPV_Loop";
+            transThread.IsBackground = false;
+            transThread.Start();
+
+            while (!SessionActive && !DoorOpen)
+            {
+                System.Threading.Thread.Sleep(50);
+            }
+
+            if (SessionActive)
+            {
+                transThread.Abort();
+            }
+            if (transThread.IsAlive)
+            {
+                if (!transThread.Join(2000))
+                {
+                    transThread.Abort();
+                }
+            }
+        }
+
+        private void StartRefund(string trans_id, string str_date, string bill_number, string amount, int currency)
+        {
+            TransactionState resultado;
+            RefundRequest send = new RefundRequest();
+            send.trans_id = trans_id;
+            send.trans_date = str_date;
+            send.bill_number = bill_number;
+            send.amount = amount;
+            send.currency = currency;
+
+            resultado = new TransactionState();
+            resultado.status = "";
+            TerminalService.CurrentTerminal.stat.Enqueue(resultado);
+
+            String y32K = "Operation:Send,Operation_id:" + send.trans_id
+             + ",Operation_date:" + send.trans_date
+             + ",Ticket:" + send.bill_number
+             + ",Amount:" + send.amount
+             + ",Currency:" + send.currency
+            ;
+            string[] aux = { y32K };
+            TerminalService.WriteLog(3, aux);
+
+            int.TryParse(send.amount, out totalAmount);
+            TerminalService.CurrentTerminal.Test = false;
+            DoorOpen = false;
+
+            if (send.trans_id.Length != 0 || send.trans_date.Length != 0)
+            {
+                transThread = new System.Threading.Thread(new System.Threading.ThreadStart(send.Refund));
+                transThread.Name = "TPV_Loop";
+            }
+            else
+            {
+                transThread = new System.Threading.Thread(new System.Threading.ThreadStart(send.RefundNoOriginal));
+                transThread.Name = "TPV_Loop";
+            }
+            transThread.IsBackground = false;
+            transThread.Start();
+
+            while (!SessionActive && !DoorOpen)
+            {
+                System.Threading.Thread.Sleep(50);
+            }
+
+            if (SessionActive)
+            {
+                transThread.Abort();
+            }
+            if (transThread.IsAlive)
+            {
+                if (!transThread.Join(2000))
+                {
+                    transThread.Abort();
+                }
+            }
+        }
+
+        private void StartDateQuery(string str_date)
+        {
+            TransactionState resultado;
+            DateRequest arg = new DateRequest();
+            arg.trans_date = str_date;
+
+            if (!TerminalService.CurrentTerminal.Test)
+            {
+                resultado = new TransactionState();
+                resultado.status = "";
+                TerminalService.CurrentTerminal.stat.Enqueue(resultado);
+                if (!CashFull)
+                {
+                    string[] aux = { "Comando:TotalReq,fecha_operativa:" + arg.trans_date };
+                    TerminalService.WriteLog(3, aux);
+                }
+                TerminalService.CurrentTerminal.TotalReq = true;
+            }
+
+            DoorOpen = false;
+            transThread = new System.Threading.Thread(new System.Threading.ThreadStart(arg.ShowTotal));
+            transThread.Name = "TPV_Loop";
+            transThread.IsBackground = false;
+            transThread.Start();
+
+            while (!SessionActive && !DoorOpen)
+            {
+                System.Threading.Thread.Sleep(50);
+            }
+            TerminalService.CurrentTerminal.Test = false;
+
+            if (SessionActive)
+            {
+                transThread.Abort();
+            }
+            if (transThread.IsAlive)
+            {
+                if (!transThread.Join(2000))
+                {
+                    transThread.Abort();
+                }
+            }
+        }
+
+        private void StartTransactionQuery(string trans_id, string str_date)
+        {
+            TransactionState resultado;
+            PrintRequest arg = new PrintRequest();
+            arg.trans_id = trans_id;
+            arg.trans_date = str_date;
+
+            TerminalService.CurrentTerminal.PrintTrans = true;
+            resultado = new TransactionState();
+            resultado.status = "";
+            TerminalService.CurrentTerminal.stat.Enqueue(resultado);
+            string[] aux = { "Operation:Print,Operation_id:" + arg.trans_id + ",Operation_date:" + arg.trans_date };
+            TerminalService.WriteLog(3, aux);
+
+            DoorOpen = false;
+            transThread = new System.Threading.Thread(new System.Threading.ThreadStart(arg.PrintTransaction));
+            transThread.Name = "TPV_Loop";
+            transThread.IsBackground = false;
+            transThread.Start();
+
+            while (!SessionActive && !DoorOpen)
+            {
+                System.Threading.Thread.Sleep(50);
+            }
+
+            if (SessionActive)
+            {
+                transThread.Abort();
+            }
+            if (transThread.IsAlive)
+            {
+                if (!transThread.Join(2000))
+                {
+                    transThread.Abort();
+                }
+            }
+        }
+
+        private static void SaveTransactionLog(TPVConnector.trans_details trans_details, int result)
+        {
+            string sep = StringDecoder.Decode("$ĮȦ");
+            string sepNumber = StringDecoder.Decode("%ĭ");
+            string sepText = StringDecoder.Decode(".Ħ");
+
+            int id_res = TerminalService.CurrentTerminal.db.insert("resultados", "T,op_type,ID,amount,amount_total,amount_emv,AID,ARC,AUTH_NUM,BIN,CARD_HOLDER,COMMERCE_BCODE,COMMERCE_CITY,COMMERCE_FUC,COMMERCE_NAME,CONTACTLESS,CURR_CODE,DATE,DDF,ENTRY_MODE,HCP,OP_NUM,PAN,SET,TEXT,TRANS_ID,VERIF_MODE",
+                StringDecoder.Decode("*Ħ") + trans_details.AID + "'," + cashAmount
+                + sep + trans_details.amount
+                + sep + totalAmount
+                + sep + trans_details.app_lbl
+                + sep + trans_details.ARC
+                + sep + trans_details.auth_num
+                + sep + trans_details.BIN
+                + sep + trans_details.card_holder
+                + sep + trans_details.commerce_bcode
+                + sep + trans_details.commerce_city
+                + sep + trans_details.commerce_fuc
+                + sep + trans_details.commerce_name
+                + sep + trans_details.contactless
+                + sepNumber + trans_details.curr_code
+                + sepText + trans_details.date
+                + sep + trans_details.DDF
+                + sep + trans_details.entry_mode
+                + sep + trans_details.HCP
+                + sepNumber + trans_details.op_num
+                + sepText + trans_details.op_type
+                + sep + trans_details.PAN
+                + sepNumber + trans_details.set
+                + sepText + trans_details.text
+                + sep + trans_details.trans_id
+                + sep + trans_details.verif_mode
+                + sep + result
+                + StringDecoder.Decode("%Ĩ"));
+
+            string[] columns = { "datetime", "Pending", "amount", "Card", "Cash", "payedCash", "bill_number" };
+            string[] values = { TerminalService.CurrentTerminal.db.dateNow(), 0.ToString(), cashAmount.ToString(), trans_details.amount, totalAmount.ToString(), StringDecoder.Decode("1"), id_res.ToString() };
+            UpdateRecord(StringDecoder.Decode("hŬɥͲ"), columns, values, StringDecoder.Decode("lŠȣ̿С") + DatabaseId);
+        }
+
+        private static void SaveTotalLog(int id_commerce)
+        {
+            int id_res = TerminalService.CurrentTerminal.db.insert("resultados", "T,op_type,amount,I",
+                StringDecoder.Decode("*Ħ") + CoinTotal
+                + StringDecoder.Decode("#įȢ̦") + cashAmount
+                + "," + totalAmount
+                + StringDecoder.Decode("$ĮȦ") + id_commerce
+                + StringDecoder.Decode("%Ĩ"));
+
+            string[] columns = { "datetime", "Pending", "amount", "Card", "Cash", "payedCash", "billnumber" };
+            string[] values = { TerminalService.CurrentTerminal.db.dateNow(), 0.ToString(), cashAmount.ToString(), StringDecoder.Decode("1"), totalAmount.ToString(), CoinTotal.ToString(), id_res.ToString() };
+            UpdateRecord(StringDecoder.Decode("hŬɥͲ"), columns, values, StringDecoder.Decode("lŠȣ̿С") + DatabaseId);
+        }
+
+        private static void ProcessTransactionResult(TPVConnector.trans_details trans_details)
+        {
+            TransactionRecord2 aux;
+            TransactionState status = new TransactionState();
+            status.status = "";
+            status.AmountTotal = totalAmount;
+            status.AmountCash = cashAmount;
+
+            if (trans_details.auth_num.Length != 0 && trans_details.auth_num != StringDecoder.Decode("!"))// no test transaccion
+            {
+                if (!TerminalService.CurrentTerminal.PrintTrans)
+                {
+                    SaveTransactionLog(trans_details, 1);
+                }
+
+                debugEnabled = true;
+                aux = ToCardTransaction(trans_details);
+                aux.State = 1;
+
+                status.AmountEmv = int.Parse(trans_details.amount);
+                if (TerminalService.CurrentTerminal.OnlyEmv == true)
+                {
+                    status.status = "";
+                }
+                else
+                {
+                    status.status = "";
+                }
+
+                TerminalService.CurrentTerminal.ticket = aux;
+                MaintenanceMode = true;
+            }
+            else
+            { // si test transaccion
+                aux = ToCardTransaction(trans_details);
+                aux.AmountCash = 0;
+                aux.State = 2;
+
+                TerminalService.CurrentTerminal.ticket = aux;
+                if (TerminalService.CurrentTerminal.OnlyEmv == true)
+                {
+                    SaveTransactionLog(trans_details, 2);
+                }
+            }
+
+            if (TerminalService.CurrentTerminal.PrintTrans == true)
+            {
+                status.AmountTotal = aux.AmountTotal;
+                status.AmountCash = aux.AmountCash;
+                status.status = "";
+                TerminalService.CurrentTerminal.PrintTrans = false;
+                SaveTransactionCount(0);
+            }
+
+            TerminalService.CurrentTerminal.stat.Enqueue(status);
+            string[] db = { "" };
+            TerminalService.WriteLog(3, db);
+            DoorOpen = true;
+        }
+
+        private static void ProcessTotalResult(TPVConnector.total_details total_details)
+        {
+            TransactionState tmp;
+            if (TerminalService.CurrentTerminal.Test == true)
+            {
+                TerminalService.CurrentTerminal.HasEmv = true;
+                string[] printdb = new string[1];
+                printdb[0] = "Resultat Extracte:";
+                TerminalService.WriteLog(3, printdb);
+                tmp = new TransactionState();
+                tmp.status = "";
+                TerminalService.CurrentTerminal.stat.Enqueue(tmp);
+                CashFull = false;
+                TerminalService.CurrentTerminal.Test = false;
+            }
+            else
+            {
+                if (TerminalService.CurrentTerminal.TotalReq == true)
+                {
+                    TerminalService.CurrentTerminal.TotalReq = false;
+                    TerminalService.CurrentTerminal.total = ToTotalsRecord(total_details);
+                    tmp = new TransactionState();
+                    tmp.status = "";
+                    TerminalService.CurrentTerminal.stat.Enqueue(tmp);
+                    string[] printdb = new string[1];
+                    printdb[0] = "";
+                    TerminalService.WriteLog(3, printdb);
+                    SaveTransactionCount(0);
+                }
+            }
+            DoorOpen = true;
+        }
+    }
+}

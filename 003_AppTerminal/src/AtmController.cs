@@ -1,0 +1,231 @@
+namespace App.Terminal
+{
+    using Newtonsoft.Json;
+    using SaimaPayLibraryNS;
+    using System;
+
+    internal partial class AtmController : IAtmEvents, ILogSink
+    {
+        internal const byte StepIdle = 0;
+        internal const byte StepStart = 1;
+        internal const byte StepAwaitCard = 2;
+        internal const byte StepAuthorize = 3;
+        internal const byte StepDispense = 4;
+        internal const byte StepComplete = 5;
+        private System.Threading.Thread transThread;
+        private System.Timers.Timer pollTimer;
+        private bool isInitialized = false;
+        private int depositNoteCount = 0;
+        private int depositCoinCount = 0;
+        private bool fundsReserved;
+        private bool depositActive;
+        private bool isStopping;
+        private int recoveredEmvAmount = 0;
+        private int baseValue = 0;
+        private int retryCount;
+        private int recoveredNotes = 0;
+        private int recoveredCoins = 0;
+        private int elapsedTicks;
+        private static bool debugEnabled = false;
+        private static bool logEnabled = false;
+        private string lastMessage;
+        private string lastTerminalName = StringDecoder.Decode("");
+        private string recoveredExchangeRate = StringDecoder.Decode("");
+        private ActionRecord recoveryStep;
+        private string deviceId = StringDecoder.Decode("");
+        private TPVConnector.fnTransOk transOkHandler;
+        private TPVConnector.fnTotalOk totalOkCallback;
+        private TPVConnector.fnErr errorCallback;
+        private TPVConnector.fnMsg messageCallback;
+        private TPVConnector.fnDbg debugCallback;
+        private string lastDateTime = StringDecoder.Decode("");
+
+        internal static int DatabaseId
+        {
+            get
+            {
+                return TerminalService.CurrentTerminal.ID_DB;
+            }
+            set
+            {
+                TerminalService.CurrentTerminal.ID_DB = value;
+            }
+        }
+
+        internal AtmController()
+        {
+            this.transOkHandler = new TPVConnector.fnTransOk(this.ProcessTransactionResult);
+            this.totalOkCallback = new TPVConnector.fnTotalOk(this.ProcessTotalResult);
+            this.errorCallback = new TPVConnector.fnErr(this.ReportTransactionError);
+            this.messageCallback = new TPVConnector.fnMsg(this.NotifyStatus);
+            this.debugCallback = new TPVConnector.fnDbg(this.LogMessage);
+            CashFull = false;
+        }
+
+        internal bool AcceptServerCertificate(object sender, System.Security.Cryptography.X509Certificates.X509Certificate certificate, System.Security.Cryptography.X509Certificates.X509Chain chain, System.Net.Security.SslPolicyErrors sslPolicyErrors)
+        {
+            bool flag;
+            flag = sslPolicyErrors == System.Net.Security.SslPolicyErrors.None;
+            return flag;
+        }
+
+        internal bool SubmitPayment(string reference, int amount, int quantity, string operation, out string transactionDate)
+        {
+            TransactionState p2;
+            string PreAud;
+
+            PreAud = StringDecoder.Decode("");
+            transactionDate = StringDecoder.Decode("");
+            var HasUUID = TerminalService.CurrentTerminal != null && TerminalService.CurrentTerminal.SaimaPayUuid.Length != 0;
+            var Type = HasUUID ? TerminalService.CurrentTerminal.SaimaPayUuid : PaymentHelpers.ReadRegistryEntry(StringDecoder.Decode(""));
+            PreAud = StringDecoder.Decode("") + operation + StringDecoder.Decode("") + Type + StringDecoder.Decode("") + amount + StringDecoder.Decode("") + quantity + StringDecoder.Decode("") + reference + StringDecoder.Decode("");
+            var JsonReturn = PaymentHelpers.ParseJson(PreAud + StringDecoder.Decode("")).ToString(Formatting.None);
+            TerminalService.WriteLog(10, new [] { StringDecoder.Decode("") + JsonReturn });
+            var HexRet = PaymentHelpers.SendPaymentRequest(JsonReturn);
+            TerminalService.WriteLog(10, new[] { StringDecoder.Decode("") + HexRet });
+            if (TerminalService.IsValidResponse(HexRet))
+            {
+                try
+                {
+                    transactionDate = PaymentHelpers.GetStringValue(PaymentHelpers.GetJsonToken(PaymentHelpers.ParseJson(HexRet), StringDecoder.Decode("")), StringDecoder.Decode(""));
+                }
+                catch (Exception)
+                {
+                    transactionDate = DateTime.Now.ToString(StringDecoder.Decode(""));
+                }
+                try
+                {
+                    TerminalService.CurrentTerminal.TerminalName = PaymentHelpers.GetStringValue(PaymentHelpers.GetJsonToken(PaymentHelpers.ParseJson(HexRet), StringDecoder.Decode("")), StringDecoder.Decode(""));
+                }
+                catch (Exception ex){ }
+            }
+            else
+            {
+                if (transactionDate.Length == 0) transactionDate = DateTime.Now.ToString(StringDecoder.Decode(""));
+                PreAud = PreAud + StringDecoder.Decode("") + transactionDate + StringDecoder.Decode("");
+                TerminalService.logger.bj(PreAud);
+                TerminalService.CurrentTerminal.HasFailed = true;
+                TerminalService.WriteLog(-1, new[] { StringDecoder.Decode("") + JsonReturn });
+                p2 = new TransactionState();
+                p2.status = StringDecoder.Decode("");
+                TerminalService.CurrentTerminal.StatEntries.Enqueue(p2);
+                return false;
+            }
+            TerminalService.WriteLog(10, new [] { StringDecoder.Decode("") });
+            return true;
+        }
+
+        private static void CaptureEmvFlag(object dummyData, System.EventArgs e)
+        {
+            if (!TerminalService.CurrentTerminal.HasEmv)
+            {
+                TicketPending = false;
+            }
+        }
+
+        private void ApplyRecoveredRow(System.Data.DataRow dr, int type)
+        {
+            int.TryParse((string)dr[StringDecoder.Decode("")], out recoveredNotes);
+            int.TryParse((string)dr[StringDecoder.Decode("")], out recoveredCoins);
+            TerminalService.WriteLog(1, new[] { StringDecoder.Decode("") + baseValue + StringDecoder.Decode("") + BillTotal + StringDecoder.Decode("") + ErrorCount + StringDecoder.Decode("") + recoveredCoins + StringDecoder.Decode("") + recoveredNotes + StringDecoder.Decode("") + TerminalService.CurrentTerminal.AmountDispenseCoins + StringDecoder.Decode("") + TerminalService.CurrentTerminal.AmountDispenseNotes });
+            var flag = (TerminalService.CurrentTerminal.AmountDispenseCoins == 0) && (TerminalService.CurrentTerminal.AmountDispenseNotes == 0);
+            if (flag)
+            {
+                return;
+            }
+            int num = TerminalService.CurrentTerminal.AmountDispenseCoins + TerminalService.CurrentTerminal.AmountDispenseNotes;
+            if (TerminalService.CurrentTerminal.AmountDispenseCoins == 0)
+            {
+                num += recoveredCoins;
+            }
+            else if (TerminalService.CurrentTerminal.AmountDispenseNotes == 0)
+            {
+                num += recoveredNotes;
+            }
+            UpdateRecord(StringDecoder.Decode(""), new[] { StringDecoder.Decode(""), StringDecoder.Decode("") }, new[] { TerminalService.CurrentTerminal.Database.dateNow(), num.ToString() }, StringDecoder.Decode("") + type);
+            ErrorCount = num;
+        }
+
+        private bool RecoverPendingTransactions()
+        {
+            var dt = TerminalService.CurrentTerminal.Database.select(StringDecoder.Decode(""), StringDecoder.Decode(""), StringDecoder.Decode(""), StringDecoder.Decode(""), 50);
+            int opt = 0;
+            int bit = 0;
+            int disp = 0;
+            int id;
+            TransactionState e = new TransactionState();
+            e.status = StringDecoder.Decode("");
+
+            try
+            {
+                while ((dt != null) && (dt.Rows.Count > bit))
+                {
+                    int.TryParse((string)dt.Rows[bit][StringDecoder.Decode("")], out opt);
+                    if (opt == 103)
+                    {
+                        return false;
+                    }
+                    if (opt != 2)
+                    {
+                        bit++;
+                    }
+                    else
+                    {
+                        int.TryParse((string)dt.Rows[bit][StringDecoder.Decode("")], out disp);
+                        if (disp != 8)
+                        {
+                            return false;
+                        }
+                        int.TryParse((string)dt.Rows[bit][StringDecoder.Decode("")], out id);
+                        TerminalService.CurrentTerminal.IdRecovery = id;
+                        string log = (string)dt.Rows[bit][StringDecoder.Decode("")];
+                        string err = (string)dt.Rows[bit][StringDecoder.Decode("")];
+                        if (err.Length != 0)
+                        {
+                            log = err;
+                        }
+                        bool correct = true;
+                        switch (opt)
+                        {
+                            case 2:
+                                TerminalService.CurrentTerminal.RecoverOp.rm();
+                                int.TryParse((string)dt.Rows[bit][StringDecoder.Decode("")], out baseValue);
+                                int.TryParse((string)dt.Rows[bit][StringDecoder.Decode("")], out BillTotal);
+                                int.TryParse((string)dt.Rows[bit][StringDecoder.Decode("")], out ErrorCount);
+                                int.TryParse((string)dt.Rows[bit][StringDecoder.Decode("")], out recoveredEmvAmount);
+                                recoveredExchangeRate = (string)dt.Rows[bit][StringDecoder.Decode("")];
+                                if (recoveredExchangeRate == StringDecoder.Decode(""))
+                                {
+                                    TerminalService.CurrentTerminal.RecoverOp.AutoExchange = true;
+                                }
+                                else
+                                {
+                                    TerminalService.CurrentTerminal.RecoverOp.AutoExchange = false;
+                                }
+                                TerminalService.CurrentTerminal.RecoverOp.Currency = PaymentHelpers.GetCodeForName((string)dt.Rows[bit][StringDecoder.Decode("")]);
+                                TerminalService.CurrentTerminal.RecoverOp.BillNumber = (string)dt.Rows[bit][StringDecoder.Decode("")];
+                                TerminalService.CurrentTerminal.RecoverOp.AmountCash = BillTotal;
+                                TerminalService.CurrentTerminal.RecoverOp.AmountTotal = baseValue;
+                                TerminalService.CurrentTerminal.RecoverOp.AmountDispense = ErrorCount;
+                                TerminalService.CurrentTerminal.RecoverOp.AmountEmv = recoveredEmvAmount;
+                                TerminalService.CurrentTerminal.currentState.Action = 1;
+                                TerminalService.CurrentTerminal.currentState.ActionType = 2;
+                                break;
+                            default:
+                                correct = false;
+                                break;
+                        }
+                        return correct;
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+
+                return false;
+            }
+            return false;
+
+        }
+    }
+}

@@ -1,0 +1,416 @@
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using CyteviaPayLib;
+using SevenZipHelper;
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Data.SqlClient;
+using System.IO.Ports;
+using System.Linq;
+using System.Management;
+using System.Runtime.InteropServices;
+using System.Text;
+
+public class StringDecoder
+{
+    public static string Decode(string st)
+    {
+        int len = st.Length;
+        var stringChars = new char[len];
+        for (int i = 0; i < st.Length; ++i)
+        {
+            char c = st[i];
+            byte low = (byte)((byte)(c) ^ (byte)(len-i));
+            byte high = (byte)((byte)(c >> 8) ^ (byte)(i));
+            stringChars[i] = (char)((uint)(high <<8) | (uint)(low));
+        }
+
+        return string.Intern(new String(stringChars)); 
+    }
+}
+
+internal class LookupTables
+{
+    internal static Dictionary<string, int> ErrorCodes, StatusCodes, CurrencyCodes, TransactionCodes;
+}
+
+
+namespace App.Terminal
+{
+    interface IAtmEvents
+    {
+        void handleDepositAmount(int amount);
+        void handleDeviceStatus(int status);
+        void handleDispenseAmount(int amount);
+        void handleDispensingAmount(int cnt, int i, int total);
+        void handleInventoryList(string str);
+        void handleUrgentMessage(string str);
+        void handleInfo(string st);
+    }
+
+    internal interface ILogSink
+    {
+        void handleLog(string s);
+    }
+}
+
+namespace App.Terminal
+{
+    internal partial class AtmController : IAtmEvents, ILogSink
+    {
+        private static int cashAmount = 0;
+        private static int totalAmount = 0;
+        private static int CurrencyUnits = 0;
+        private static int CoinTotal = 0;
+        private static int BillTotal = 0;
+        private static int ErrorCount = 0;
+
+        private static bool SessionActive = false;
+        private static bool IsReady = true;
+        private static bool DoorOpen = false;
+        private static bool FaultDetected = false;
+        private static bool LogSuppressed = false;
+        private static bool CashFull = false;
+        private static bool TicketPending = false;
+        private static bool MaintenanceMode = false;
+        private static bool AllowOperation = true;
+        private static bool IsRunning = false;
+
+        private static CashUnitDriver CashCover = null;
+
+
+        internal void ReportCashStatus()
+        {
+            BitArray bits = TerminalService.CurrentTerminal.StatusCash;
+            Console.WriteLine(StringDecoder.Decode(""));
+            for (int i = 0; i < bits.Length; i++)
+            {
+                if (!bits[i])
+                    continue;
+                Console.WriteLine(StringDecoder.Decode("fŪɶ̡") + i);
+                switch (i)
+                {
+                    case 0: break;
+                    case 1: break;
+                    case 2: break;
+                    case 3: break;
+                    case 6: break;
+                    case 7: break;
+                    case 8: break;
+                    case 9: break;
+                    case 12: break;
+                    case 13: break;
+                    case 14: break;
+                    case 16:
+                        PaymentHelpers.SendEmailReport(TerminalService.CurrentTerminal.Mac, TerminalService.CurrentTerminal.ToMail, TerminalService.CurrentTerminal.CCMail, StringDecoder.Decode(""),StringDecoder.Decode(""));
+                        break;
+                    case 17:
+                        CashCover.OpenCover(1);
+                        PaymentHelpers.SendEmailReport(TerminalService.CurrentTerminal.Mac, TerminalService.CurrentTerminal.ToMail, TerminalService.CurrentTerminal.CCMail, StringDecoder.Decode(""), StringDecoder.Decode(""));
+                        break;
+                    case 18: 
+                        PaymentHelpers.SendEmailReport(TerminalService.CurrentTerminal.Mac, TerminalService.CurrentTerminal.ToMail, TerminalService.CurrentTerminal.CCMail, StringDecoder.Decode(""), StringDecoder.Decode(""));
+                        break;
+                    case 19: 
+                        PaymentHelpers.SendEmailReport(TerminalService.CurrentTerminal.Mac, TerminalService.CurrentTerminal.ToMail, TerminalService.CurrentTerminal.CCMail, StringDecoder.Decode(""), StringDecoder.Decode(""));
+                        break;
+                    case 20: 
+                        PaymentHelpers.SendEmailReport(TerminalService.CurrentTerminal.Mac, TerminalService.CurrentTerminal.ToMail, TerminalService.CurrentTerminal.CCMail, StringDecoder.Decode(""), StringDecoder.Decode(""));
+                        break;
+                    case 21:
+                        PaymentHelpers.SendEmailReport(TerminalService.CurrentTerminal.Mac, TerminalService.CurrentTerminal.ToMail, TerminalService.CurrentTerminal.CCMail, StringDecoder.Decode(""), StringDecoder.Decode(""));
+                        break;
+                    case 22: 
+                        PaymentHelpers.SendEmailReport(TerminalService.CurrentTerminal.Mac, TerminalService.CurrentTerminal.ToMail, TerminalService.CurrentTerminal.CCMail, StringDecoder.Decode(""), StringDecoder.Decode(""));
+                        break;
+                    case 23: 
+                        PaymentHelpers.SendEmailReport(TerminalService.CurrentTerminal.Mac, TerminalService.CurrentTerminal.ToMail, TerminalService.CurrentTerminal.CCMail, StringDecoder.Decode(""), StringDecoder.Decode(""));
+                        break;
+                    case 24: 
+                        PaymentHelpers.SendEmailReport(TerminalService.CurrentTerminal.Mac, TerminalService.CurrentTerminal.ToMail, TerminalService.CurrentTerminal.CCMail, StringDecoder.Decode(""), StringDecoder.Decode(""));
+                        break;
+                    case 25: 
+                        PaymentHelpers.SendEmailReport(TerminalService.CurrentTerminal.Mac, TerminalService.CurrentTerminal.ToMail, TerminalService.CurrentTerminal.CCMail, StringDecoder.Decode(""), StringDecoder.Decode(""));
+                        break;
+                    case 26: 
+                        PaymentHelpers.SendEmailReport(TerminalService.CurrentTerminal.Mac, TerminalService.CurrentTerminal.ToMail, TerminalService.CurrentTerminal.CCMail, StringDecoder.Decode(""), StringDecoder.Decode(""));
+                        break;
+                    case 27: 
+                        PaymentHelpers.SendEmailReport(TerminalService.CurrentTerminal.Mac, TerminalService.CurrentTerminal.ToMail, TerminalService.CurrentTerminal.CCMail, StringDecoder.Decode(""), StringDecoder.Decode(""));
+                        break;
+                    case 28: 
+                        PaymentHelpers.SendEmailReport(TerminalService.CurrentTerminal.Mac, TerminalService.CurrentTerminal.ToMail, TerminalService.CurrentTerminal.CCMail, StringDecoder.Decode(""), StringDecoder.Decode(""));
+                        break;
+                    case 29: 
+                        PaymentHelpers.SendEmailReport(TerminalService.CurrentTerminal.Mac, TerminalService.CurrentTerminal.ToMail, TerminalService.CurrentTerminal.CCMail, StringDecoder.Decode(""), StringDecoder.Decode(""));
+                        break;
+                    case 30:
+                        PaymentHelpers.SendEmailReport(TerminalService.CurrentTerminal.Mac, TerminalService.CurrentTerminal.ToMail, TerminalService.CurrentTerminal.CCMail, StringDecoder.Decode(""), StringDecoder.Decode(""));
+                        break;
+                    case 31: 
+                        PaymentHelpers.SendEmailReport(TerminalService.CurrentTerminal.Mac, TerminalService.CurrentTerminal.ToMail, TerminalService.CurrentTerminal.CCMail, StringDecoder.Decode(""), StringDecoder.Decode(""));
+                        break;
+
+                    case 4: break;
+                    case 5: break;
+                    case 10: break;
+                    case 11: break;
+                    case 15: break;
+                }
+            }
+        }
+
+        public void handleDispenseAmount(int amount)
+        {
+
+            depositNoteCount = amount;
+            var stat = new TransactionState();
+            stat.AmountCash = cashAmount;
+            stat.AmountCashDispense = amount;
+            stat.AmountTotal = totalAmount;
+            stat.status = StringDecoder.Decode("");
+            TerminalService.CurrentTerminal.stat.Enqueue(stat);
+
+            TerminalService.WriteLog(3, new string[] { StringDecoder.Decode("") + amount });
+            depositActive = false;
+        }
+
+        public void handleInventoryList(string str)
+        {
+            TerminalService.WriteLog(8, new string[] { StringDecoder.Decode("") + str });
+        }
+
+        public void handleUrgentMessage(string message)
+        {
+            TransactionState stat = new TransactionState();
+            stat.status = StringDecoder.Decode("");
+            stat.Msg = message;
+            TerminalService.CurrentTerminal.stat.Enqueue(stat);
+            TerminalService.WriteLog(0, new string[] { StringDecoder.Decode("") + message });
+        }
+
+        public void handleLog(string message)
+        {
+            if (!LogSuppressed)
+                TerminalService.WriteLog(10, new string[] { StringDecoder.Decode("") + message });
+        }
+
+        private static String GetTimestamp()
+        {
+            return DateTime.Now.ToString(StringDecoder.Decode(""));
+        }
+
+        internal void ClearFlags()
+        {
+            SessionActive = false;
+            IsReady = false;
+        }
+        internal void SetFlagsOn()
+        {
+            SessionActive = true;
+            TerminalService.ConnectionBroken = true;
+        }
+
+        internal void StartSession()
+        {
+            TerminalService.WriteLog(5, new string[] { StringDecoder.Decode("") });
+            SessionActive = true;
+            isInitialized = true;
+        }
+
+        static void EnqueueStatus(string jsono)
+        {
+            TransactionState stat1 = new TransactionState();
+            stat1.status = jsono;
+            TerminalService.CurrentTerminal.stat.Enqueue(stat1);
+        }
+
+        static string SerializeInventory()
+        {
+            return TerminalService.CurrentTerminal.inventory.op().ToString(Formatting.None).Replace(StringDecoder.Decode("#"), StringDecoder.Decode("_"));
+        }
+
+        static void UpdateRecord(string movement, string[] inv, string[] res, string coin_media = null)
+        {
+            if (!TerminalService.CurrentTerminal.db.update(movement, inv, res, coin_media))
+            {
+                if (coin_media == null)
+                {
+                    coin_media = StringDecoder.Decode("");
+                }
+                {
+
+                    var first = true;
+
+                    var concat = StringDecoder.Decode("");
+                    for (int i = 0; i < inv.Length; i++)
+                    {
+                        if (first)
+                        {
+                            first = false;
+                        }
+                        else
+                        {
+                            concat += StringDecoder.Decode(".ġ");
+                        }
+                        concat += inv[i];
+                    }
+
+                    first = true;
+                    var concat2 = StringDecoder.Decode("");
+                    for (int i = 0; i < res.Length; i++)
+                    {
+                        if (first)
+                        {
+                            first = false;
+                        }
+                        else
+                        {
+                            concat2 += StringDecoder.Decode(".ġ");
+                        }
+                        concat2 += res[i];
+                    }
+
+                    TerminalService.WriteLog(3, new string[] {
+                        StringDecoder.Decode("") + movement + 
+                        StringDecoder.Decode("") + concat +
+                        StringDecoder.Decode("") + concat2 + 
+                        StringDecoder.Decode("") + coin_media });
+                }
+
+            }
+        }
+
+        static void SaveCounter()
+        {
+            int type = -1;
+            if (TerminalService.CurrentTerminal.Frauded > 0)
+                type = 8;
+            else
+            {
+                if (TerminalService.CurrentTerminal.RequestReset > 0)
+                   type = 10;
+                else
+                {
+                    return;
+                }
+            }
+            var movement = StringDecoder.Decode("hŬɥͲ");
+            UpdateRecord(movement, 
+                new string[]
+                {
+                    StringDecoder.Decode("") , 
+                    StringDecoder.Decode("")
+                },
+                new string[]
+                {
+                    TerminalService.CurrentTerminal.db.dateNow(), 
+                    type.ToString()
+                }
+            , StringDecoder.Decode("lŠȣ̿С") + DatabaseId);
+        }
+
+        static void SaveTransactionCount(int type)
+        {
+            var movement = StringDecoder.Decode("hŬɥͲ");
+            UpdateRecord(movement,
+                new string[]
+                    {
+                        StringDecoder.Decode("") , 
+                        StringDecoder.Decode("")
+                    },
+                    new string[]
+                    {
+                        TerminalService.CurrentTerminal.db.dateNow(), 
+                        type.ToString()
+                    }
+                , StringDecoder.Decode("lŠȣ̿С") + DatabaseId);
+        }
+
+        private sealed class CashTally
+        {
+            public int total;
+            public bool first;
+            public StringBuilder cash_cnt;
+
+            public void AddDenomination(Denomination t)
+            {
+                if (first)
+                {
+                    first = false;
+                    cash_cnt.Append(t.Value + StringDecoder.Decode(";") + t.Num);
+                }
+                else
+                    cash_cnt.Append(StringDecoder.Decode("-") + t.Value + StringDecoder.Decode(";") + t.Num);
+                total += t.Value * t.Num;
+            }
+        }
+
+        private sealed class BillPaymentRequest
+        {
+            public string bill_number;
+            public string amount;
+            public int currency;
+
+            public void Pay()
+            {
+                TPVConnector.pay(bill_number, amount, currency);
+            }
+        }
+
+        private sealed class RefundRequest
+        {
+            public string trans_id;
+            public string trans_date;
+            public string bill_number;
+            public string amount;
+            public int currency;
+
+            public void RefundNoOriginal()
+            {
+                TPVConnector.refund_no_orig(bill_number, amount, currency);
+            }
+
+            public void Refund()
+            {
+                TPVConnector.refund(trans_id, trans_date, bill_number, amount, currency);
+            }
+        }
+
+        private sealed class DateRequest
+        {
+            public string trans_date;
+
+            public void ShowTotal()
+            {
+                TPVConnector.total(trans_date);
+            }
+        }
+
+        private sealed class PrintRequest
+        {
+            public string trans_id;
+            public string trans_date;
+
+            public void PrintTransaction()
+            {
+                TPVConnector.print_trans(trans_id, trans_date);
+            }
+        }
+
+        private sealed class BankCollector
+        {
+            public DailySummary Target;
+            public BankEntry Bank;
+
+            public void AddBank(TPVConnector.bank_total total)
+            {
+                Bank = new BankEntry(total.FUC, total.bank_code, total.pay_num, total.pay_total, total.ref_num, total.ref_total, total.@set);
+                Target.Banks.Add(Bank);
+            }
+        }
+
+    }
+
+}

@@ -1,0 +1,34 @@
+using System.Runtime.CompilerServices;
+
+using System.Printing;
+using Microsoft.Win32;
+
+using MimeVio;
+
+using static App.Dialogs.PaymentBridge;
+using System.Windows.Controls;
+
+namespace App.Dialogs
+{
+    internal class OperationTicket
+    {
+        private PaymentOperation operation;
+        private Ticket ticket;
+
+        public OperationTicket(PaymentOperation oo, Ticket t)
+        {
+            this.operation = oo;
+            this.ticket = t;
+        }
+
+        public PaymentOperation getOperation()
+        {
+            return this.operation;
+        }
+
+        public Ticket getTicket()
+        {
+            return this.ticket;
+        }
+    }
+}

@@ -1,0 +1,187 @@
+using System;
+using System.IO.Ports;
+
+namespace App.BillValidation
+{
+	partial class BillValidatorController
+	{
+		internal void RequestStatus32()
+		{				
+			byte bytesToRead = 10;
+			byte[] rda,tx;
+			ITLlib.SSP_COMMAND pool;
+			com.SydaRo.Lib.MitaTia.RaiseEvent((int)bytesToRead, new string[]{"" });
+			rda = new byte[100];
+			tx = new byte[1];
+			tx [0] = 0x20;
+			pool = SendCommand (tx, 1, null);
+			if (pool != null) {
+				if (CheckResponseStatus (pool)) {
+				Array.Copy (pool.ResponseData, 1, rda, 0, pool.ResponseDataLength - 1);
+				com.SydaRo.Lib.MitaTia.RaiseEvent ((int)bytesToRead, new string[]{ "" + System.Text.Encoding.UTF8.GetString (rda, 0, pool.ResponseDataLength - 1) });
+				} else {
+				com.SydaRo.Lib.MitaTia.RaiseEvent (-1, new string[]{ "" });
+				}
+			} else {
+				com.SydaRo.Lib.MitaTia.RaiseEvent (-1, new string[]{ "" });
+				return;
+			}
+		}
+		internal void RequestStatus33()
+		{
+			byte bytesToRead = 10;
+			byte[] rda,tx;
+			ITLlib.SSP_COMMAND pool;
+			com.SydaRo.Lib.MitaTia.RaiseEvent((int)bytesToRead, new string[]{ "" });
+			rda = new byte[100];
+			tx = new byte[1];
+			tx [0] = 0x21;
+			pool = SendCommand (tx, 1, null);
+			if (pool != null) {
+				if (CheckResponseStatus (pool)) {
+				Array.Copy (pool.ResponseData, 1, rda, 0, pool.ResponseDataLength - 1);
+				com.SydaRo.Lib.MitaTia.RaiseEvent ((int)bytesToRead, new string[]{ "" + System.Text.Encoding.UTF8.GetString (rda, 0, pool.ResponseDataLength - 1) });
+				} else {
+				com.SydaRo.Lib.MitaTia.RaiseEvent (-1, new string[]{ "" });
+				}
+			} else {
+				com.SydaRo.Lib.MitaTia.RaiseEvent (-1, new string[]{ "" });
+				return;
+			}
+		}
+		internal void ReadDataBytes()
+		{
+			byte[] tx;
+			ITLlib.SSP_COMMAND reply;
+			byte bytesToRead = 10;
+			com.SydaRo.Lib.MitaTia.RaiseEvent((int)bytesToRead, new string[]{ "" });
+			tx = new byte[1];
+			tx[0] = (Byte)'O';
+			reply = SendCommand(tx, 1,null);
+			if (reply != null)
+			{
+				Byte j;
+				int t;
+				if (CheckResponseStatus(reply))
+				{
+				 	t = sspCommand.ResponseDataLength - 1;
+					byte[] data = new byte[t];
+					Array.Copy(sspCommand.ResponseData, 1, data, 0, sspCommand.ResponseDataLength - 1);
+					com.SydaRo.Lib.MitaTia.RaiseEvent(1, new string[]{ "" });
+					for (j = 0; j < data.Length; j++)
+					{
+					com.SydaRo.Lib.MitaTia.RaiseEvent((int)bytesToRead, new string[]{ "" + ByteToStr.Format(data[j]) });
+						j++;
+					com.SydaRo.Lib.MitaTia.RaiseEvent((int)bytesToRead, new string[]{ "" + BitConverter.ToInt16(data, j).ToString() });
+						j += 1;
+					}
+					channelBuffer = data;
+				}
+				else
+				{
+					com.SydaRo.Lib.MitaTia.RaiseEvent(-1, new string[]{ "" });
+					return;
+				}
+			}
+			else
+			{
+				com.SydaRo.Lib.MitaTia.RaiseEvent(-1, new string[]{ "" });
+				return;
+			}
+		}		
+		private bool ReadFirmwareInfo()
+		{
+			byte[] tx;
+			ITLlib.SSP_COMMAND reply;
+			byte bytesToRead = 10;
+			com.SydaRo.Lib.MitaTia.RaiseEvent((int)bytesToRead, new string[]{ "" });
+			tx = new byte[1];
+			tx[0] = (Byte)'X';
+			reply = SendCommand(tx,1,null);
+			if (reply != null)
+			{
+				if (CheckResponseStatus(reply))
+				{
+					com.SydaRo.Lib.MitaTia.RaiseEvent((int)bytesToRead, new string[]{ "" + reply.ResponseData[1] });
+
+					com.SydaRo.Lib.MitaTia.RaiseEvent((int)bytesToRead, new string[]{ "" + DeviceHelpers.ToInt32(reply.ResponseData, 2) });
+					com.SydaRo.Lib.MitaTia.RaiseEvent((int)bytesToRead, new string[]{ "" + DeviceHelpers.ToInt32(reply.ResponseData, 6) });
+					com.SydaRo.Lib.MitaTia.RaiseEvent((int)bytesToRead, new string[]{ "" + DeviceHelpers.ToInt32(reply.ResponseData, 10) });
+					com.SydaRo.Lib.MitaTia.RaiseEvent((int)bytesToRead, new string[]{ "" + DeviceHelpers.ToInt32(reply.ResponseData, 14) });
+					com.SydaRo.Lib.MitaTia.RaiseEvent((int)bytesToRead, new string[]{ "" + DeviceHelpers.ToInt32(reply.ResponseData, 18) });
+					com.SydaRo.Lib.MitaTia.RaiseEvent((int)bytesToRead, new string[]{ "" });
+					return true;
+				}
+				else
+				{
+					com.SydaRo.Lib.MitaTia.RaiseEvent(-1, new string[]{ "" });
+					return false;
+				}
+			}
+			else
+			{
+				com.SydaRo.Lib.MitaTia.RaiseEvent(-1, new string[]{ "" });
+				return false;
+			}
+		}
+		private bool ReadProtocolVersion()
+		{
+			byte[] tx;
+			ITLlib.SSP_COMMAND reply;
+			byte bytesToRead = 10;
+			com.SydaRo.Lib.MitaTia.RaiseEvent((int)bytesToRead, new string[]{ "" });
+			tx = new byte[1];
+			tx[0] = (Byte)'Y';
+			reply = SendCommand(tx,1,null);
+			if (reply != null)
+			{
+				if (CheckResponseStatus(reply))
+				{
+					String[] ss = new String[] { "" };
+                    com.SydaRo.Lib.MitaTia.RaiseEvent((int)bytesToRead, ss);
+					return true;
+				}
+				else
+				{
+					com.SydaRo.Lib.MitaTia.RaiseEvent(-1, new string[]{ "" });
+					return false;
+				}
+			}
+			else
+			{
+				com.SydaRo.Lib.MitaTia.RaiseEvent(-1, new string[]{ "" });
+				return false;
+			}
+		}
+			
+			
+		private void RunSetupAfterAck()
+		{
+			byte[] tx;
+			ITLlib.SSP_COMMAND reply;
+			byte bytesToRead = 10;
+			com.SydaRo.Lib.MitaTia.RaiseEvent((int)bytesToRead, new string[]{ "" });
+			tx = new byte[1];
+			tx[0] = (Byte)'8';
+			reply = SendCommand(tx,1,null);
+			if (reply != null)
+			{
+				if (CheckResponseStatus(reply))
+				{
+					com.SydaRo.Lib.MitaTia.RaiseEvent((int)bytesToRead, new string[]{ "" });
+					enable_routing();
+				}
+				else
+				{
+					com.SydaRo.Lib.MitaTia.RaiseEvent(-1, new string[]{ "" });
+					return;
+				}
+			}
+			else
+			{
+				com.SydaRo.Lib.MitaTia.RaiseEvent(-1, new string[]{ "" });
+				return;
+			}
+		}
+	}
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace com.CyteviaPay.Lib
+{
+    public interface MitaTiaLogger
+    {
+        void handleLog(String message);
+    }
+}
