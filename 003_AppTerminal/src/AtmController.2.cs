@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using System.Threading;
-using TPVConnector;
+using static TPVConnector;
 using QuateLio;
 
 namespace App.Terminal
@@ -38,7 +38,7 @@ namespace App.Terminal
 
             if (!CashFull)
             {
-                string[] aux6 = { string.Concat("Comando:Register,Serial:", deviceId, StringDecoder.Decode("(ĥɍͧиԡ"), LogFile.RetryCount) };
+                string[] aux6 = { string.Concat("Comando:Register,Serial:", deviceId, StringDecoder.Decode("(ĥɍͧиԡ"), App.BillValidation.LogFileManager.RotationCount) };
                 TerminalService.WriteLog(7, aux6);
             }
 
@@ -68,7 +68,7 @@ namespace App.Terminal
             resultado.status = "";
             resultado.AmountCash = cashAmount;
             resultado.AmountTotal = totalAmount;
-            TerminalService.CurrentTerminal.stat.Enqueue(resultado);
+            TerminalService.CurrentTerminal.StatEntries.Enqueue(resultado);
 
             String y32K = "Operation:Send,Ticket:" + send.bill_number
              + ",Amount:" + send.amount
@@ -115,7 +115,7 @@ namespace App.Terminal
 
             resultado = new TransactionState();
             resultado.status = "";
-            TerminalService.CurrentTerminal.stat.Enqueue(resultado);
+            TerminalService.CurrentTerminal.StatEntries.Enqueue(resultado);
 
             String y32K = "Operation:Send,Operation_id:" + send.trans_id
              + ",Operation_date:" + send.trans_date
@@ -171,7 +171,7 @@ namespace App.Terminal
             {
                 resultado = new TransactionState();
                 resultado.status = "";
-                TerminalService.CurrentTerminal.stat.Enqueue(resultado);
+                TerminalService.CurrentTerminal.StatEntries.Enqueue(resultado);
                 if (!CashFull)
                 {
                     string[] aux = { "Comando:TotalReq,fecha_operativa:" + arg.trans_date };
@@ -215,7 +215,7 @@ namespace App.Terminal
             TerminalService.CurrentTerminal.PrintTrans = true;
             resultado = new TransactionState();
             resultado.status = "";
-            TerminalService.CurrentTerminal.stat.Enqueue(resultado);
+            TerminalService.CurrentTerminal.StatEntries.Enqueue(resultado);
             string[] aux = { "Operation:Print,Operation_id:" + arg.trans_id + ",Operation_date:" + arg.trans_date };
             TerminalService.WriteLog(3, aux);
 
@@ -249,7 +249,7 @@ namespace App.Terminal
             string sepNumber = StringDecoder.Decode("%ĭ");
             string sepText = StringDecoder.Decode(".Ħ");
 
-            int id_res = TerminalService.CurrentTerminal.db.insert("resultados", "T,op_type,ID,amount,amount_total,amount_emv,AID,ARC,AUTH_NUM,BIN,CARD_HOLDER,COMMERCE_BCODE,COMMERCE_CITY,COMMERCE_FUC,COMMERCE_NAME,CONTACTLESS,CURR_CODE,DATE,DDF,ENTRY_MODE,HCP,OP_NUM,PAN,SET,TEXT,TRANS_ID,VERIF_MODE",
+            int id_res = TerminalService.CurrentTerminal.Database.insert("resultados", "T,op_type,ID,amount,amount_total,amount_emv,AID,ARC,AUTH_NUM,BIN,CARD_HOLDER,COMMERCE_BCODE,COMMERCE_CITY,COMMERCE_FUC,COMMERCE_NAME,CONTACTLESS,CURR_CODE,DATE,DDF,ENTRY_MODE,HCP,OP_NUM,PAN,SET,TEXT,TRANS_ID,VERIF_MODE",
                 StringDecoder.Decode("*Ħ") + trans_details.AID + "'," + cashAmount
                 + sep + trans_details.amount
                 + sep + totalAmount
@@ -279,13 +279,13 @@ namespace App.Terminal
                 + StringDecoder.Decode("%Ĩ"));
 
             string[] columns = { "datetime", "Pending", "amount", "Card", "Cash", "payedCash", "bill_number" };
-            string[] values = { TerminalService.CurrentTerminal.db.dateNow(), 0.ToString(), cashAmount.ToString(), trans_details.amount, totalAmount.ToString(), StringDecoder.Decode("1"), id_res.ToString() };
+            string[] values = { TerminalService.CurrentTerminal.Database.dateNow(), 0.ToString(), cashAmount.ToString(), trans_details.amount, totalAmount.ToString(), StringDecoder.Decode("1"), id_res.ToString() };
             UpdateRecord(StringDecoder.Decode("hŬɥͲ"), columns, values, StringDecoder.Decode("lŠȣ̿С") + DatabaseId);
         }
 
         private static void SaveTotalLog(int id_commerce)
         {
-            int id_res = TerminalService.CurrentTerminal.db.insert("resultados", "T,op_type,amount,I",
+            int id_res = TerminalService.CurrentTerminal.Database.insert("resultados", "T,op_type,amount,I",
                 StringDecoder.Decode("*Ħ") + CoinTotal
                 + StringDecoder.Decode("#įȢ̦") + cashAmount
                 + "," + totalAmount
@@ -293,7 +293,7 @@ namespace App.Terminal
                 + StringDecoder.Decode("%Ĩ"));
 
             string[] columns = { "datetime", "Pending", "amount", "Card", "Cash", "payedCash", "billnumber" };
-            string[] values = { TerminalService.CurrentTerminal.db.dateNow(), 0.ToString(), cashAmount.ToString(), StringDecoder.Decode("1"), totalAmount.ToString(), CoinTotal.ToString(), id_res.ToString() };
+            string[] values = { TerminalService.CurrentTerminal.Database.dateNow(), 0.ToString(), cashAmount.ToString(), StringDecoder.Decode("1"), totalAmount.ToString(), CoinTotal.ToString(), id_res.ToString() };
             UpdateRecord(StringDecoder.Decode("hŬɥͲ"), columns, values, StringDecoder.Decode("lŠȣ̿С") + DatabaseId);
         }
 
@@ -351,7 +351,7 @@ namespace App.Terminal
                 SaveTransactionCount(0);
             }
 
-            TerminalService.CurrentTerminal.stat.Enqueue(status);
+            TerminalService.CurrentTerminal.StatEntries.Enqueue(status);
             string[] db = { "" };
             TerminalService.WriteLog(3, db);
             DoorOpen = true;
@@ -368,7 +368,7 @@ namespace App.Terminal
                 TerminalService.WriteLog(3, printdb);
                 tmp = new TransactionState();
                 tmp.status = "";
-                TerminalService.CurrentTerminal.stat.Enqueue(tmp);
+                TerminalService.CurrentTerminal.StatEntries.Enqueue(tmp);
                 CashFull = false;
                 TerminalService.CurrentTerminal.Test = false;
             }
@@ -380,7 +380,7 @@ namespace App.Terminal
                     TerminalService.CurrentTerminal.total = ToTotalsRecord(total_details);
                     tmp = new TransactionState();
                     tmp.status = "";
-                    TerminalService.CurrentTerminal.stat.Enqueue(tmp);
+                    TerminalService.CurrentTerminal.StatEntries.Enqueue(tmp);
                     string[] printdb = new string[1];
                     printdb[0] = "";
                     TerminalService.WriteLog(3, printdb);

@@ -1,7 +1,7 @@
 using Newtonsoft.Json.Linq;
 using System;
 using System.Text;
-using TPVConnector;
+using static TPVConnector;
 
 namespace App.Terminal
 {
@@ -17,7 +17,7 @@ namespace App.Terminal
                 {
                     TerminalService.WriteLog(0, new string[]
 					{
-						StringDecoder.Decode("") + error.code + StringDecoder.Decode("") + error.desc + StringDecoder.Decode("") + LogFile.RetryCount
+						StringDecoder.Decode("") + error.code + StringDecoder.Decode("") + error.desc + StringDecoder.Decode("") + App.BillValidation.LogFileManager.RotationCount
 					});
                     AtmController.EnqueueStatus(StringDecoder.Decode(""));
                 }

@@ -1,9 +1,7 @@
 using System;
 using System.Security.Cryptography;
-using SaimaPayLib;
 using QuateLio;
 using Newtonsoft.Json.Linq;
-using CCC;
 
 namespace App.Terminal
 {

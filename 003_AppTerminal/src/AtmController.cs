@@ -1,7 +1,6 @@
 namespace App.Terminal
 {
     using Newtonsoft.Json;
-    using SaimaPayLibraryNS;
     using System;
 
     internal partial class AtmController : IAtmEvents, ILogSink
@@ -54,11 +53,11 @@ namespace App.Terminal
 
         internal AtmController()
         {
-            this.transOkHandler = new TPVConnector.fnTransOk(this.ProcessTransactionResult);
-            this.totalOkCallback = new TPVConnector.fnTotalOk(this.ProcessTotalResult);
-            this.errorCallback = new TPVConnector.fnErr(this.ReportTransactionError);
-            this.messageCallback = new TPVConnector.fnMsg(this.NotifyStatus);
-            this.debugCallback = new TPVConnector.fnDbg(this.LogMessage);
+            this.transOkHandler = new TPVConnector.fnTransOk(ProcessTransactionResult);
+            this.totalOkCallback = new TPVConnector.fnTotalOk(ProcessTotalResult);
+            this.errorCallback = new TPVConnector.fnErr(ReportTransactionError);
+            this.messageCallback = new TPVConnector.fnMsg(NotifyStatus);
+            this.debugCallback = new TPVConnector.fnDbg(LogMessage);
             CashFull = false;
         }
 
@@ -188,7 +187,7 @@ namespace App.Terminal
                         switch (opt)
                         {
                             case 2:
-                                TerminalService.CurrentTerminal.RecoverOp.rm();
+                                TerminalService.CurrentTerminal.RecoverOp.Reset();
                                 int.TryParse((string)dt.Rows[bit][StringDecoder.Decode("")], out baseValue);
                                 int.TryParse((string)dt.Rows[bit][StringDecoder.Decode("")], out BillTotal);
                                 int.TryParse((string)dt.Rows[bit][StringDecoder.Decode("")], out ErrorCount);

@@ -1,7 +1,5 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using CyteviaPayLib;
-using SevenZipHelper;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -170,7 +168,7 @@ namespace App.Terminal
             stat.AmountCashDispense = amount;
             stat.AmountTotal = totalAmount;
             stat.status = StringDecoder.Decode("");
-            TerminalService.CurrentTerminal.stat.Enqueue(stat);
+            TerminalService.CurrentTerminal.StatEntries.Enqueue(stat);
 
             TerminalService.WriteLog(3, new string[] { StringDecoder.Decode("") + amount });
             depositActive = false;
@@ -186,7 +184,7 @@ namespace App.Terminal
             TransactionState stat = new TransactionState();
             stat.status = StringDecoder.Decode("");
             stat.Msg = message;
-            TerminalService.CurrentTerminal.stat.Enqueue(stat);
+            TerminalService.CurrentTerminal.StatEntries.Enqueue(stat);
             TerminalService.WriteLog(0, new string[] { StringDecoder.Decode("") + message });
         }
 
@@ -223,17 +221,17 @@ namespace App.Terminal
         {
             TransactionState stat1 = new TransactionState();
             stat1.status = jsono;
-            TerminalService.CurrentTerminal.stat.Enqueue(stat1);
+            TerminalService.CurrentTerminal.StatEntries.Enqueue(stat1);
         }
 
         static string SerializeInventory()
         {
-            return TerminalService.CurrentTerminal.inventory.op().ToString(Formatting.None).Replace(StringDecoder.Decode("#"), StringDecoder.Decode("_"));
+            return TerminalService.CurrentTerminal.inventory.ToJson().ToString(Formatting.None).Replace(StringDecoder.Decode("#"), StringDecoder.Decode("_"));
         }
 
         static void UpdateRecord(string movement, string[] inv, string[] res, string coin_media = null)
         {
-            if (!TerminalService.CurrentTerminal.db.update(movement, inv, res, coin_media))
+            if (!TerminalService.CurrentTerminal.Database.update(movement, inv, res, coin_media))
             {
                 if (coin_media == null)
                 {
@@ -305,7 +303,7 @@ namespace App.Terminal
                 },
                 new string[]
                 {
-                    TerminalService.CurrentTerminal.db.dateNow(), 
+                    TerminalService.CurrentTerminal.Database.dateNow(), 
                     type.ToString()
                 }
             , StringDecoder.Decode("lŠȣ̿С") + DatabaseId);
@@ -322,7 +320,7 @@ namespace App.Terminal
                     },
                     new string[]
                     {
-                        TerminalService.CurrentTerminal.db.dateNow(), 
+                        TerminalService.CurrentTerminal.Database.dateNow(), 
                         type.ToString()
                     }
                 , StringDecoder.Decode("lŠȣ̿С") + DatabaseId);

@@ -4,7 +4,6 @@ using System.Net.Sockets;
 using System.Xml.Schema;
 using System.Security.Cryptography;
 
-using CCC.NET;
 using System.Xml.Serialization;
 using System.Net.NetworkInformation;
 
@@ -159,13 +158,13 @@ namespace App.Terminal {
             events.handleDeviceStatus(status);
         }
     }
-    internal class CyteviaPayAdapter : CashUnitDriver, com.CyteviaPay.Lib.CyteviaPayLibListener, com.CyteviaPay.Lib.CyteviaPayLibLogger, ILogSink, IAtmEvents {
+    internal class CyteviaPayAdapter : CashUnitDriver, com.CyteviaPay.Lib.MitaTiaListener, com.CyteviaPay.Lib.MitaTiaLogger, ILogSink, IAtmEvents {
 
-        private com.CyteviaPay.Lib.CyteviaPayLib cyteviaPay;
+        private com.SydaRo.Lib.MitaTia cyteviaPay;
         private IAtmEvents events;
         private ILogSink logSink;
 
-        internal CyteviaPayAdapter() { cyteviaPay = new com.CyteviaPay.Lib.CyteviaPayLib(); }
+        internal CyteviaPayAdapter() { cyteviaPay = new com.SydaRo.Lib.MitaTia(); }
 
         internal override int ResetLevels(int level) {
             int result = cyteviaPay.ResetLevels(level);

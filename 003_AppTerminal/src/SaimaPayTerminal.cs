@@ -50,7 +50,7 @@ namespace App.Terminal
         private static JToken _recoveryJToken;
         private static int _idRecovery;
 
-        internal static QuateLio.SaimaPayDB SaimaPayDatabase;
+        internal static QuateLio.CyteviaPayDB SaimaPayDatabase;
 
         private static bool Idle;
 
@@ -96,7 +96,7 @@ namespace App.Terminal
                 }
                 catch (Exception ex){}
 
-                Database = new QuateLio.SaimaPayDB(System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location) + StringDecoder.Decode(""));
+                Database = new QuateLio.CyteviaPayDB(System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location) + StringDecoder.Decode(""));
                 
                 this.currentState = new ActionRecord();
                 this.requestState = new ActionRecord();
@@ -304,7 +304,7 @@ namespace App.Terminal
             }
         }
 
-        internal QuateLio.SaimaPayDB Database
+        internal QuateLio.CyteviaPayDB Database
         {
             get
             {

@@ -27,7 +27,7 @@ namespace App.Terminal
         {
             string prefix = PaymentHelpers.PrimaryConfig;
             if (level <= PaymentHelpers.CallCount) {
-                return LogFile.WriteLog(prefix + StringDecoder.Decode("") + DateTime.Now.ToString(StringDecoder.Decode("YYYY-MM-dd hh:mm:ss.fff ")) + StringDecoder.Decode("*ůɭͦ"), messages);
+                return App.BillValidation.LogFileManager.WriteLog(prefix + StringDecoder.Decode("") + DateTime.Now.ToString(StringDecoder.Decode("YYYY-MM-dd hh:mm:ss.fff ")) + StringDecoder.Decode("*ůɭͦ"), messages);
             }
             return false;
         }
@@ -190,7 +190,7 @@ namespace App.Terminal
                                         int cmd = PaymentHelpers.GetIntValue(jsonRet, StringDecoder.Decode("kť"));
                                         if (cmd == TerminalService.CurrentTerminal.IdRecovery)
                                         {
-                                            TerminalService.CurrentTerminal.db.update(StringDecoder.Decode("hŬɥͲ"), new string[] { StringDecoder.Decode(""), StringDecoder.Decode("") }, new string[] { TerminalService.CurrentTerminal.db.dateNow(), 9.ToString() }, StringDecoder.Decode("lŠȣ̿С") + TerminalService.CurrentTerminal.IdRecovery);
+                                            TerminalService.CurrentTerminal.Database.update(StringDecoder.Decode("hŬɥͲ"), new string[] { StringDecoder.Decode(""), StringDecoder.Decode("") }, new string[] { TerminalService.CurrentTerminal.Database.dateNow(), 9.ToString() }, StringDecoder.Decode("lŠȣ̿С") + TerminalService.CurrentTerminal.IdRecovery);
                                             TerminalService.CurrentTerminal.IdRecovery = 0;
                                         }
                                     }

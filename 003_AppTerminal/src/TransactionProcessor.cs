@@ -1,6 +1,5 @@
 using System;
 using System.Threading;
-using CCC.NET;
 using Newtonsoft.Json.Linq;
 using System.Globalization;
 
@@ -84,7 +83,7 @@ namespace App.Terminal
                     TerminalService.responseTokens.Enqueue(jt);
                     jt = null;
                 }
-                while (TerminalService.CurrentTerminal.info.TryDequeue(out t2))
+                while (TerminalService.CurrentTerminal.InfoEntries.TryDequeue(out t2))
                 {
                     t2.HasCash = TerminalService.CurrentTerminal.HasCash ? 1 : 0;
                     t2.HasEmv = TerminalService.CurrentTerminal.HasEmv ? 1 : 0;
@@ -110,10 +109,10 @@ namespace App.Terminal
                     }
                     TerminalService.statusTokens.Enqueue(js);
                 }
-                while (TerminalService.CurrentTerminal.ev.TryDequeue(out s2)) TerminalService.responseTokens.Enqueue(s2.ToJson());
-                while (TerminalService.CurrentTerminal.stat.TryDequeue(out t)) TerminalService.responseTokens.Enqueue(BuildResponse(t));
+                while (TerminalService.CurrentTerminal.Events.TryDequeue(out s2)) TerminalService.responseTokens.Enqueue(s2.ToJson());
+                while (TerminalService.CurrentTerminal.StatEntries.TryDequeue(out t)) TerminalService.responseTokens.Enqueue(BuildResponse(t));
                 Thread.Sleep(50);
-                if (!TerminalService.CurrentTerminal.idle)
+                if (!TerminalService.CurrentTerminal.IdleState)
                 {
                     if (TerminalService.CurrentTerminal.requestState.Id == TerminalService.CurrentTerminal.currentState.Id && TerminalService.outboundTokens.TryDequeue(out request)) jt = PaymentHelpers.CreateFallbackJson();
                     continue;
@@ -701,7 +700,7 @@ namespace App.Terminal
 
         private void ClearRequest()
         {
-            TerminalService.CurrentTerminal.ny();
+            TerminalService.CurrentTerminal.ResetRequests();
             amount = 0;
             autoExchange = false; // auto exchange
             currency = 0;
@@ -766,7 +765,7 @@ namespace App.Terminal
                     || code == StringDecoder.Decode("") || code == StringDecoder.Decode("") || code == StringDecoder.Decode("")
                     || code == StringDecoder.Decode("") || code == StringDecoder.Decode("") || code == StringDecoder.Decode(""))
                 {
-                    TerminalService.CurrentTerminal.idle = true;
+                    TerminalService.CurrentTerminal.IdleState = true;
                 }
             }
             if (t.Info != null)

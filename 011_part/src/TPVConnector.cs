@@ -16,6 +16,14 @@ public class TPVConnector
 		EXCEPTION, // Error debido a una excepción ilegal o desconocida.
 		INPUT_PARAMS, // Error debido a que algún parámetro de entrada no es correcto.
 		VERSION_NAK, // Es necesario actualizar la DLL.
+		no_error,
+		card_invalid,
+		transacction_cancelled,
+		card_sw_disabled,
+		fallback_ot,
+		card_blocked,
+		transaction_rejected,
+		fallback_inf,
 	}
 
 	public struct trans_error
