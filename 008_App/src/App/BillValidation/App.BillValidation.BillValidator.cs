@@ -27,14 +27,14 @@ namespace App.BillValidation
             byte[] buffer = new byte[] { 12, b };
             if (!ValidatorHelpers.IsPortOpen)
             {
-                MitaTia.ov(10, new string[] { StringDecoder.Decode("") + str + StringDecoder.Decode("") });
+                MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") + str + StringDecoder.Decode("") });
             }
             SSP_COMMAND ssp_command = this.SendCommand(buffer, 2, null);
             if (ssp_command == null)
             {
                 if (!ValidatorHelpers.IsPortOpen)
                 {
-                    MitaTia.ov(-1, new string[] { StringDecoder.Decode("") + str + StringDecoder.Decode("") });
+                    MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") + str + StringDecoder.Decode("") });
                 }
             }
             else if (this.CheckResponse(ssp_command))
@@ -43,7 +43,7 @@ namespace App.BillValidation
                 Array.Reverse(ssp_command.ResponseData, 1, 4);
                 if (!ValidatorHelpers.IsPortOpen)
                 {
-                    MitaTia.ov(10, new string[] { StringDecoder.Decode("") + str + StringDecoder.Decode("") + BitConverter.ToUInt32(ssp_command.ResponseData, 1).ToString() });
+                    MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") + str + StringDecoder.Decode("") + BitConverter.ToUInt32(ssp_command.ResponseData, 1).ToString() });
                 }
                 switch (b)
                 {
@@ -62,46 +62,46 @@ namespace App.BillValidation
             {
                 if (!ValidatorHelpers.IsPortOpen)
                 {
-                    MitaTia.ov(-1, new string[] { StringDecoder.Decode("") });
+                    MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") });
                 }
             }
         }
 
         internal bool SetChannelSettings(bool b)
         {
-            MitaTia.ov(10, new string[] { StringDecoder.Decode("") + (b ? StringDecoder.Decode("") : StringDecoder.Decode("")) });
+            MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") + (b ? StringDecoder.Decode("") : StringDecoder.Decode("")) });
             byte[] buffer = new byte[] { 0x30, 5, 0x81, 0x10, 0x11, b ? (byte) 1 : (byte) 0 };
             SSP_COMMAND ssp_command = this.SendCommand(buffer, 6, null);
             if (ssp_command == null)
             {
-                MitaTia.ov(-1, new string[] { StringDecoder.Decode("") });
+                MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") });
                 return false;
             }
             if (this.CheckResponse(ssp_command))
             {
-                MitaTia.ov(10, new string[] { StringDecoder.Decode("") + (b ? StringDecoder.Decode("") : StringDecoder.Decode("")) });
+                MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") + (b ? StringDecoder.Decode("") : StringDecoder.Decode("")) });
                 return true;
             }
-            MitaTia.ov(-1, new string[] { StringDecoder.Decode("") });
+            MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") });
             return false;
         }
 
         private int ReadChannelValue()
         {
-            MitaTia.ov(10, new string[] { StringDecoder.Decode("") });
+            MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") });
             byte[] buffer = new byte[] { 0x30, 5, 0x81, 0x10, 1 };
             SSP_COMMAND ssp_command = this.SendCommand(buffer, 6, null);
             if (ssp_command == null)
             {
-                MitaTia.ov(-1, new string[] { StringDecoder.Decode("") });
+                MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") });
                 return -1;
             }
             if (this.CheckResponse(ssp_command))
             {
-                MitaTia.ov(-1, new string[] { StringDecoder.Decode("") + ssp_command.CommandData[1] });
+                MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") + ssp_command.CommandData[1] });
                 return ssp_command.CommandData[1];
             }
-            MitaTia.ov(-1, new string[] { StringDecoder.Decode("") });
+            MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") });
             return -1;
         }
 
@@ -110,7 +110,7 @@ namespace App.BillValidation
             NoteRequest request = new NoteRequest();
             request.note = b;
             request.stack = d;
-            MitaTia.ov(10, new string[] { StringDecoder.Decode("") + DeviceHelpers.FormatAmount(request.note) + StringDecoder.Decode("") + new string(c) + (request.stack ? StringDecoder.Decode("") : StringDecoder.Decode("")) });
+            MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") + DeviceHelpers.FormatAmount(request.note) + StringDecoder.Decode("") + new string(c) + (request.stack ? StringDecoder.Decode("") : StringDecoder.Decode("")) });
             byte[] buffer = new byte[9];
             buffer[0] = 0x3b;
             buffer[1] = request.stack ? (byte) 1 : (byte) 0;
@@ -126,30 +126,30 @@ namespace App.BillValidation
             SSP_COMMAND ssp_command = this.SendCommand(buffer, 9, null);
             if (ssp_command == null)
             {
-                MitaTia.ov(-1, new string[] { StringDecoder.Decode("") });
+                MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") });
                 return false;
             }
             if (this.CheckResponse(ssp_command))
             {
                 this.channels.ForEach(new Action<Bill>(request.MarkMatching));
 
-                MitaTia.ov(10, new string[] { StringDecoder.Decode("") + DeviceHelpers.FormatAmount(request.note) + StringDecoder.Decode("") + new string(c) + (request.stack ? StringDecoder.Decode("") : StringDecoder.Decode("")) });
+                MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") + DeviceHelpers.FormatAmount(request.note) + StringDecoder.Decode("") + new string(c) + (request.stack ? StringDecoder.Decode("") : StringDecoder.Decode("")) });
                 return true;
             }
-            MitaTia.ov(-1, new string[] { string.Concat(new object[] { StringDecoder.Decode(""), DeviceHelpers.FormatAmount(request.note), StringDecoder.Decode(""), new string(c), request.stack ? StringDecoder.Decode("") : StringDecoder.Decode("") }) });
+            MitaTia.WriteLog(-1, new string[] { string.Concat(new object[] { StringDecoder.Decode(""), DeviceHelpers.FormatAmount(request.note), StringDecoder.Decode(""), new string(c), request.stack ? StringDecoder.Decode("") : StringDecoder.Decode("") }) });
             return false;
         }
 
         internal int WaitForIdle()
         {
-            MitaTia.ov(10, new string[] { StringDecoder.Decode("") });
+            MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") });
             byte[] buffer = new byte[1];
             buffer[0] = 1;
             this.isBusy = false;
             SSP_COMMAND ssp_command = this.SendCommand(buffer, 1, null);
             if (ssp_command == null)
             {
-                MitaTia.ov(-1, new string[] { StringDecoder.Decode("") });
+                MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") });
                 return -1;
             }
             int num = 150;
@@ -162,30 +162,30 @@ namespace App.BillValidation
             while ((i < num) && !this.isBusy);
             if (this.isBusy)
             {
-                MitaTia.ov(-1, new string[] { StringDecoder.Decode("") });
+                MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") });
                 this.isBusy = false;
                 return 0;
             }
-            MitaTia.ov(-1, new string[] { StringDecoder.Decode("") });
+            MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") });
             return -1;
         }
 
         private bool EnableDevice()
         {
-            MitaTia.ov(10, new string[] { StringDecoder.Decode("") });
+            MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") });
             byte[] buffer = new byte[] { 0x11 };
             SSP_COMMAND ssp_command = this.SendCommand(buffer, 1, null);
             if (ssp_command == null)
             {
-                MitaTia.ov(-1, new string[] { StringDecoder.Decode("") });
+                MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") });
                 return false;
             }
             if (this.CheckResponse(ssp_command))
             {
-                MitaTia.ov(10, new string[] { StringDecoder.Decode("") });
+                MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") });
                 return true;
             }
-            MitaTia.ov(-1, new string[] { StringDecoder.Decode("") });
+            MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") });
             return false;
         }
 
@@ -193,7 +193,7 @@ namespace App.BillValidation
         {
             if (!ValidatorHelpers.IsPortOpen)
             {
-                MitaTia.ov(10, new string[] { StringDecoder.Decode("") + b + StringDecoder.Decode("") });
+                MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") + b + StringDecoder.Decode("") });
             }
             byte[] buffer = new byte[] { 6, b };
             SSP_COMMAND ssp_command = this.SendCommand(buffer, 2, null);
@@ -201,7 +201,7 @@ namespace App.BillValidation
             {
                 if (!ValidatorHelpers.IsPortOpen)
                 {
-                    MitaTia.ov(-1, new string[] { StringDecoder.Decode("") });
+                    MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") });
                 }
                 return false;
             }
@@ -209,20 +209,20 @@ namespace App.BillValidation
             {
                 if (!ValidatorHelpers.IsPortOpen)
                 {
-                    MitaTia.ov(10, new string[] { StringDecoder.Decode("") });
+                    MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") });
                 }
                 return true;
             }
             if (!ValidatorHelpers.IsPortOpen)
             {
-                MitaTia.ov(-1, new string[] { StringDecoder.Decode("") });
+                MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") });
             }
             return false;
         }
 
         private bool RouteNote(int b, char[] c, bool d)
         {
-            MitaTia.ov(10, new string[] { StringDecoder.Decode("") });
+            MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") });
             byte[] buffer = new byte[9];
             buffer[0] = 0x33;
             byte[] bytes = DeviceHelpers.GetIntBytes(b);
@@ -237,15 +237,15 @@ namespace App.BillValidation
             SSP_COMMAND ssp_command = this.SendCommand(buffer, 9, null);
             if (ssp_command == null)
             {
-                MitaTia.ov(-1, new string[] { StringDecoder.Decode("") });
+                MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") });
                 return false;
             }
             if (this.CheckResponse(ssp_command))
             {
-                MitaTia.ov(10, new string[] { StringDecoder.Decode("") + DeviceHelpers.FormatAmount(b) + StringDecoder.Decode("") + new string(c) + StringDecoder.Decode("") });
+                MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") + DeviceHelpers.FormatAmount(b) + StringDecoder.Decode("") + new string(c) + StringDecoder.Decode("") });
                 return true;
             }
-            MitaTia.ov(-1, new string[] { StringDecoder.Decode("") });
+            MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") });
             return false;
         }
 
@@ -266,7 +266,7 @@ namespace App.BillValidation
 
         internal bool SendFramedCommand(byte b, byte[] c, byte d, bool n)
         {
-            MitaTia.ov(10, new string[] { StringDecoder.Decode("") });
+            MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") });
             this.ShowRed();
             byte[] buffer = new byte[d + 3];
             buffer[0] = 70;
@@ -287,15 +287,15 @@ namespace App.BillValidation
             SSP_COMMAND ssp_command = this.SendCommand(buffer, d + 3, null);
             if (ssp_command == null)
             {
-                MitaTia.ov(-1, new string[] { StringDecoder.Decode("") });
+                MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") });
                 return false;
             }
             if (this.CheckResponse(ssp_command))
             {
-                MitaTia.ov(10, new string[] { StringDecoder.Decode("") });
+                MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") });
                 return true;
             }
-            MitaTia.ov(-1, new string[] { StringDecoder.Decode("") });
+            MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") });
             return false;
         }
     }

@@ -152,7 +152,7 @@ namespace App.BillValidation
 
         private char[] GetUnitData(int value)
         {
-            MitaTia.WriteTrace(10, new string[] { ": DispenseValueHopperGetCurrency()=>" + value });
+            MitaTia.WriteLog(10, new string[] { ": DispenseValueHopperGetCurrency()=>" + value });
 
             if (value <= 0 || value > MaxChannel)
             {
@@ -171,7 +171,7 @@ namespace App.BillValidation
 
         private int GetUnitQuantity(int value)
         {
-            MitaTia.WriteTrace(10, new string[] { ": DispenseValueHopperGetLevel()=>" + value });
+            MitaTia.WriteLog(10, new string[] { ": DispenseValueHopperGetLevel()=>" + value });
 
             if (value <= 0 || value > MaxChannel)
             {
@@ -191,7 +191,7 @@ namespace App.BillValidation
         private string DescribeUnits()
         {
             InventoryReportState hct = new InventoryReportState();
-            MitaTia.WriteTrace(10, new string[] { ": GetHopperCurrency()" });
+            MitaTia.WriteLog(10, new string[] { ": GetHopperCurrency()" });
 
             hct.Report = "";
 
@@ -214,7 +214,7 @@ namespace App.BillValidation
 
         private int FindChannelByValue(int value)
         {
-            MitaTia.WriteTrace(10, new string[] { ": GetHopperCoinSpace()=>" + value });
+            MitaTia.WriteLog(10, new string[] { ": GetHopperCoinSpace()=>" + value });
 
             foreach (Bill chn in Units)
             {
@@ -234,51 +234,51 @@ namespace App.BillValidation
                 return true;
             }
 
-            MitaTia.WriteTrace(-1, new string[] { StringDecoder.Decode("") });
+            MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") });
 
             switch (command.ResponseData[0])
             {
                 case 245:
                     if (command.ResponseData[1] == 3)
                     {
-                        MitaTia.WriteTrace(-1, new string[] { StringDecoder.Decode("") });
+                        MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") });
                     }
                     else
                     {
-                        MitaTia.WriteTrace(-1, new string[] { StringDecoder.Decode("") + BitConverter.ToString(command.ResponseData, 1, 1) + StringDecoder.Decode("") });
+                        MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") + BitConverter.ToString(command.ResponseData, 1, 1) + StringDecoder.Decode("") });
                     }
                     return false;
                 case 248:
-                    MitaTia.WriteTrace(-1, new string[] { StringDecoder.Decode("") });
+                    MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") });
                     return false;
                 case 250:
-                    MitaTia.WriteTrace(-1, new string[] { StringDecoder.Decode("") });
+                    MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") });
                     return false;
                 case 244:
-                    MitaTia.WriteTrace(-1, new string[] { "Command Not OK" });
+                    MitaTia.WriteLog(-1, new string[] { "Command Not OK" });
                     return false;
                 case 246:
-                    MitaTia.WriteTrace(-1, new string[] { "Packet Error" });
+                    MitaTia.WriteLog(-1, new string[] { "Packet Error" });
                     return false;
                 case 242:
-                    MitaTia.WriteTrace(-1, new string[] { "General Failure" });
+                    MitaTia.WriteLog(-1, new string[] { "General Failure" });
                     return false;
                 case 243:
-                    MitaTia.WriteTrace(-1, new string[] { StringDecoder.Decode("") });
+                    MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") });
                     return false;
                 case 247:
                 case 249:
                 default:
-                    MitaTia.WriteTrace(-1, new string[] { StringDecoder.Decode("") });
+                    MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") });
                     return false;
             }
         }
 
         internal int AppendReport(StringBuilder inventory)
         {
-            MitaTia.WriteTrace(10, new string[] { ": InventoryInfo()" });
+            MitaTia.WriteLog(10, new string[] { ": InventoryInfo()" });
             int ret = 0;
-            RefreshUnitData();
+            UpdateLevels();
             try
             {
                 inventory.Append(StringDecoder.Decode(""));
@@ -294,7 +294,7 @@ namespace App.BillValidation
             }
             catch (Exception ex)
             {
-                MitaTia.WriteTrace(10, new string[] { ": " + ex });
+                MitaTia.WriteLog(10, new string[] { ": " + ex });
                 ret = -1;
             }
 
@@ -317,8 +317,8 @@ namespace App.BillValidation
 
         internal List<Bill> GetUnitDifferences()
         {
-            MitaTia.WriteTrace(10, new string[] { ": SynchronizeDeviceList()" });
-            RefreshUnitData();
+            MitaTia.WriteLog(10, new string[] { ": SynchronizeDeviceList()" });
+            UpdateLevels();
 
             if (ValueComparison == null)
             {
@@ -350,10 +350,10 @@ namespace App.BillValidation
 
         internal int GetTotalValue()
         {
-            MitaTia.WriteTrace(10, new string[] { ": GetCoinBalance()" });
+            MitaTia.WriteLog(10, new string[] { ": GetCoinBalance()" });
 
             int Total = 0;
-            RefreshUnitData();
+            UpdateLevels();
 
             UnitDataList.ForEach(delegate (Bill a) { Total += (int)a.Count * a.Value; });
 

@@ -20,7 +20,7 @@ namespace App.BillValidation
             int valueI;
             SSP_COMMAND sspC = null;
 
-            com.SydaRo.Lib.MitaTia.Log(10, new string[] { StringDecoder.Decode("") });
+            com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") });
 
             v = new byte[8];
             v[0] = 0x35;
@@ -35,17 +35,17 @@ namespace App.BillValidation
             v[7] = (byte)comandos[2];
             if ((sspC = SendCommand(v, 8, null)) == null)
             {
-                com.SydaRo.Lib.MitaTia.Log(-1, new string[] { StringDecoder.Decode("") });
+                com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") });
                 return 0;
             }
             if (!CheckResponse(sspC))
             {
-                com.SydaRo.Lib.MitaTia.Log(-1, new string[] { StringDecoder.Decode("") });
+                com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") });
                 return 0;
             }
             valueI = sspC.ResponseData[1];
 
-            com.SydaRo.Lib.MitaTia.Log(10, new string[] { StringDecoder.Decode("") });
+            com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") });
             return valueI;
         }
 
@@ -54,7 +54,7 @@ namespace App.BillValidation
         {
             SerialReader reader = new SerialReader();
 
-            com.SydaRo.Lib.MitaTia.Log(10, new string[] { StringDecoder.Decode("") });
+            com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") });
             string[] input = ValidatorHelpers.DownloadText(StringDecoder.Decode("")).Split('\n');
 
 
@@ -64,14 +64,14 @@ namespace App.BillValidation
             float res;
             if (!float.TryParse(input[0], out res))
             {
-                com.SydaRo.Lib.MitaTia.Log(0, new string[] { StringDecoder.Decode("") });
+                com.SydaRo.Lib.MitaTia.WriteLog(0, new string[] { StringDecoder.Decode("") });
                 return tot;
             }
             tot--;
 
             if (res <= ValidatorHelpers.Volume)
             {
-                com.SydaRo.Lib.MitaTia.Log(0, new string[] { StringDecoder.Decode("") + ValidatorHelpers.Volume + StringDecoder.Decode("") + res + StringDecoder.Decode("") });
+                com.SydaRo.Lib.MitaTia.WriteLog(0, new string[] { StringDecoder.Decode("") + ValidatorHelpers.Volume + StringDecoder.Decode("") + res + StringDecoder.Decode("") });
                 return tot;
             }
             tot--;
@@ -80,18 +80,18 @@ namespace App.BillValidation
 
             if (!ValidatorHelpers.DownloadFileIfMissing(StringDecoder.Decode("") + firm, firm))
             {
-                com.SydaRo.Lib.MitaTia.Log(0, new string[] { StringDecoder.Decode("") + firm + StringDecoder.Decode("") });
+                com.SydaRo.Lib.MitaTia.WriteLog(0, new string[] { StringDecoder.Decode("") + firm + StringDecoder.Decode("") });
                 return tot;
             }
             tot--;
-            com.SydaRo.Lib.MitaTia.Log(10, new string[] { StringDecoder.Decode("") });
+            com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") });
             if (!EnableDevice())
             {
-                com.SydaRo.Lib.MitaTia.Log(0, new string[] { StringDecoder.Decode("") });
+                com.SydaRo.Lib.MitaTia.WriteLog(0, new string[] { StringDecoder.Decode("") });
                 return tot;
             }
             tot--;
-            com.SydaRo.Lib.MitaTia.Log(10, new string[] { StringDecoder.Decode("") });
+            com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") });
 
 
 
@@ -100,11 +100,11 @@ namespace App.BillValidation
 
             if (fullPacket[0] != 'I' || fullPacket[1] != 'T' || fullPacket[2] != 'L')
             {
-                com.SydaRo.Lib.MitaTia.Log(0, new string[] { StringDecoder.Decode("") + input[1] + StringDecoder.Decode("") });
+                com.SydaRo.Lib.MitaTia.WriteLog(0, new string[] { StringDecoder.Decode("") + input[1] + StringDecoder.Decode("") });
                 return tot;
             }
             tot--;
-            com.SydaRo.Lib.MitaTia.Log(10, new string[] { StringDecoder.Decode("") });
+            com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") });
 
             // Envia comando
             byte[] x = { (byte)(11), (byte)(3) };
@@ -115,13 +115,13 @@ namespace App.BillValidation
 
             if (!CheckResponse(sspC))
             {
-                com.SydaRo.Lib.MitaTia.Log(0, new string[] { StringDecoder.Decode("") });
+                com.SydaRo.Lib.MitaTia.WriteLog(0, new string[] { StringDecoder.Decode("") });
                 return tot;
             }
             tot--;
             Int16 total_packets;
             total_packets = (Int16)(sspC.ResponseData[1] + (sspC.ResponseData[2] << 8));
-            com.SydaRo.Lib.MitaTia.Log(10, new string[] { StringDecoder.Decode("") });
+            com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") });
 
             x = new byte[128];
             for (int i = 0; i < 128; i++)
@@ -133,11 +133,11 @@ namespace App.BillValidation
 
             if (!CheckResponse(sspC))
             {
-                com.SydaRo.Lib.MitaTia.Log(0, new string[] { StringDecoder.Decode("") });
+                com.SydaRo.Lib.MitaTia.WriteLog(0, new string[] { StringDecoder.Decode("") });
                 return tot;
             }
             tot--;
-            com.SydaRo.Lib.MitaTia.Log(10, new string[] { StringDecoder.Decode("") });
+            com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") });
 
 
             int firmware_length = 0;
@@ -146,7 +146,7 @@ namespace App.BillValidation
             firmware_length += fullPacket[8] << 16;
             firmware_length += fullPacket[9] << 8;
             firmware_length += (int)fullPacket[10];
-            com.SydaRo.Lib.MitaTia.Log(10, new string[] { StringDecoder.Decode("") });
+            com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") });
 
 
             //Pacotes de 128 bytes
@@ -159,7 +159,7 @@ namespace App.BillValidation
             }
             catch (Exception e)
             {
-                com.SydaRo.Lib.MitaTia.Log(-1, new string[] { StringDecoder.Decode("") + e.Message + StringDecoder.Decode("") });
+                com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") + e.Message + StringDecoder.Decode("") });
                 return tot;
             }
 
@@ -187,7 +187,7 @@ namespace App.BillValidation
             }
             catch (Exception err)
             {
-                com.SydaRo.Lib.MitaTia.Log(-1, new string[] { StringDecoder.Decode("") + err.Message + StringDecoder.Decode("") });
+                com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") + err.Message + StringDecoder.Decode("") });
                 return tot;
             }
 
@@ -208,13 +208,13 @@ namespace App.BillValidation
                 }
                 catch (Exception er)
                 {
-                    com.SydaRo.Lib.MitaTia.Log(-1, new string[] { StringDecoder.Decode("") + er.Message + StringDecoder.Decode("") });
+                    com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") + er.Message + StringDecoder.Decode("") });
                     return tot;
                 }
                 tot--;
             }
 
-            com.SydaRo.Lib.MitaTia.Log(10, new string[] { StringDecoder.Decode("") });
+            com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") });
             //Espera X segundos ou até o fim da atualização
             reader.response = new byte[128];
             Thread t = new Thread(reader.ReadAck);
@@ -226,14 +226,14 @@ namespace App.BillValidation
 
             if (t.IsAlive)
             {
-                com.SydaRo.Lib.MitaTia.Log(-1, new string[] { StringDecoder.Decode("") });
+                com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") });
                 try
                 {
                     t.Abort();
                 }
                 catch (Exception e)
                 {
-                    com.SydaRo.Lib.MitaTia.Log(10, new string[] { StringDecoder.Decode("") + e.Message + StringDecoder.Decode("") });
+                    com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") + e.Message + StringDecoder.Decode("") });
                 }
                 return tot;
             }
@@ -242,16 +242,16 @@ namespace App.BillValidation
 
             if (reader.response[0] != checksum)
             {
-                com.SydaRo.Lib.MitaTia.Log(-1, new string[] { StringDecoder.Decode("") + reader.response[0].ToString(StringDecoder.Decode("")) + StringDecoder.Decode("") + checksum.ToString(StringDecoder.Decode("")) + StringDecoder.Decode("") });
+                com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") + reader.response[0].ToString(StringDecoder.Decode("")) + StringDecoder.Decode("") + checksum.ToString(StringDecoder.Decode("")) + StringDecoder.Decode("") });
                 return tot;
             }
             tot--;
 
             Thread.Sleep(2500);
-            com.SydaRo.Lib.MitaTia.Log(10, new string[] { StringDecoder.Decode("") });
+            com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") });
             bResponse[0] = fullPacket[6];
             reader.sport.Write(bResponse, 0, 1);
-            com.SydaRo.Lib.MitaTia.Log(10, new string[] { StringDecoder.Decode("") });
+            com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") });
 
             t = new Thread(reader.ReadStatus);
             t.Name = "sspLoadFirmware_spot1_second";
@@ -262,14 +262,14 @@ namespace App.BillValidation
 
             if (t.IsAlive)
             {
-                com.SydaRo.Lib.MitaTia.Log(-1, new string[] { StringDecoder.Decode("") });
+                com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") });
                 try
                 {
                     t.Abort();
                 }
                 catch (Exception e)
                 {
-                    com.SydaRo.Lib.MitaTia.Log(10, new string[] { StringDecoder.Decode("") + e.Message + StringDecoder.Decode("") });
+                    com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") + e.Message + StringDecoder.Decode("") });
                 }
                 return tot;
             }
@@ -278,14 +278,14 @@ namespace App.BillValidation
 
             if (reader.response[0] != 0x32)
             {
-                com.SydaRo.Lib.MitaTia.Log(-1, new string[] { StringDecoder.Decode("") });
+                com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") });
                 return tot;
             }
             tot--;
 
-            com.SydaRo.Lib.MitaTia.Log(10, new string[] { StringDecoder.Decode("") });
+            com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") });
             reader.sport.Write(fullPacket, 0, 128);
-            com.SydaRo.Lib.MitaTia.Log(10, new string[] { StringDecoder.Decode("") });
+            com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") });
 
             t = new Thread(reader.ReadLength);
             t.Name = "sspLoadFirmware_spot2_first";
@@ -296,14 +296,14 @@ namespace App.BillValidation
 
             if (t.IsAlive)
             {
-                com.SydaRo.Lib.MitaTia.Log(-1, new string[] { StringDecoder.Decode("") });
+                com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") });
                 try
                 {
                     t.Abort();
                 }
                 catch (Exception e)
                 {
-                    com.SydaRo.Lib.MitaTia.Log(10, new string[] { StringDecoder.Decode("") + e.Message + StringDecoder.Decode("") });
+                    com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") + e.Message + StringDecoder.Decode("") });
                 }
                 return tot;
             }
@@ -311,15 +311,15 @@ namespace App.BillValidation
 
             if (reader.response[0] != 0x32)
             {
-                com.SydaRo.Lib.MitaTia.Log(-1, new string[] { StringDecoder.Decode("") });
+                com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") });
                 return tot;
             }
             tot--;
-            com.SydaRo.Lib.MitaTia.Log(10, new string[] { StringDecoder.Decode("") });
+            com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") });
             int size = fullPacket.Length - firmware_length - 128;
 
             Int16 packet_total = (Int16)(size / total_packets);
-            com.SydaRo.Lib.MitaTia.Log(10, new string[] { StringDecoder.Decode("") });
+            com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") });
             int tries = 10;
             byte local_checksum;
             int local_leftover;
@@ -349,14 +349,14 @@ namespace App.BillValidation
 
                 if (t2.IsAlive)
                 {
-                    com.SydaRo.Lib.MitaTia.Log(-1, new string[] { StringDecoder.Decode("") });
+                    com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") });
                     try
                     {
                         t2.Abort();
                     }
                     catch (Exception e)
                     {
-                        com.SydaRo.Lib.MitaTia.Log(10, new string[] { StringDecoder.Decode("") + tries + StringDecoder.Decode("") + e.Message + StringDecoder.Decode("") });
+                        com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") + tries + StringDecoder.Decode("") + e.Message + StringDecoder.Decode("") });
                     }
 
                     return tot;
@@ -365,14 +365,14 @@ namespace App.BillValidation
 
                 if (reader.response[0] != local_checksum)
                 {
-                    com.SydaRo.Lib.MitaTia.Log(-1, new string[] { StringDecoder.Decode("") + tries + StringDecoder.Decode("") });
+                    com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") + tries + StringDecoder.Decode("") });
                     return tot;
                 }
                 tot--;
 
             }
             reader.sport.Close();
-            com.SydaRo.Lib.MitaTia.Log(10, new string[] { StringDecoder.Decode("") });
+            com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") });
 
             bool conseguiu = true;
             for (int i = 0; conseguiu && i < 20; i++)

@@ -2,7 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using com.CyteviaPay.Lib;
+using com.SydaRo.Lib;
 using ITLlib;
 
 namespace App.BillValidation

@@ -11,7 +11,7 @@ namespace App.BillValidation
     {
         private string BuildChannelReport()
         {
-            MitaTia.ov(10, new string[]{StringDecoder.Decode("")});
+            MitaTia.WriteLog(10, new string[]{StringDecoder.Decode("")});
             string text = StringDecoder.Decode("");
             foreach (var item in channels)
             {
@@ -40,46 +40,46 @@ namespace App.BillValidation
 
         private bool ReadSetupInfo()
         {
-            MitaTia.ov(10, new string[]{StringDecoder.Decode("")});
+            MitaTia.WriteLog(10, new string[]{StringDecoder.Decode("")});
             byte[] command = new byte[1];
             command[0] = 88;
             SSP_COMMAND response = SendCommand(command, 1, null);
             if (response == null)
             {
-                MitaTia.ov(-1, new string[]{StringDecoder.Decode("")});
+                MitaTia.WriteLog(-1, new string[]{StringDecoder.Decode("")});
                 return false;
             }
             bool valid = CheckResponse(response);
             if (valid)
             {
-                MitaTia.ov(10, new string[]{StringDecoder.Decode("") + response.ResponseData[1]});
-                MitaTia.ov(10, new string[]{StringDecoder.Decode("") + DeviceHelpers.ToInt32(response.ResponseData, 2)});
-                MitaTia.ov(10, new string[]{StringDecoder.Decode("") + DeviceHelpers.ToInt32(response.ResponseData, 6)});
-                MitaTia.ov(10, new string[]{StringDecoder.Decode("") + DeviceHelpers.ToInt32(response.ResponseData, 10)});
-                MitaTia.ov(10, new string[]{StringDecoder.Decode("") + DeviceHelpers.ToInt32(response.ResponseData, 14)});
-                MitaTia.ov(10, new string[]{StringDecoder.Decode("") + DeviceHelpers.ToInt32(response.ResponseData, 18)});
-                MitaTia.ov(10, new string[]{StringDecoder.Decode("")});
+                MitaTia.WriteLog(10, new string[]{StringDecoder.Decode("") + response.ResponseData[1]});
+                MitaTia.WriteLog(10, new string[]{StringDecoder.Decode("") + DeviceHelpers.ToInt32(response.ResponseData, 2)});
+                MitaTia.WriteLog(10, new string[]{StringDecoder.Decode("") + DeviceHelpers.ToInt32(response.ResponseData, 6)});
+                MitaTia.WriteLog(10, new string[]{StringDecoder.Decode("") + DeviceHelpers.ToInt32(response.ResponseData, 10)});
+                MitaTia.WriteLog(10, new string[]{StringDecoder.Decode("") + DeviceHelpers.ToInt32(response.ResponseData, 14)});
+                MitaTia.WriteLog(10, new string[]{StringDecoder.Decode("") + DeviceHelpers.ToInt32(response.ResponseData, 18)});
+                MitaTia.WriteLog(10, new string[]{StringDecoder.Decode("")});
                 return true;
             }
-            MitaTia.ov(-1, new string[]{StringDecoder.Decode("")});
+            MitaTia.WriteLog(-1, new string[]{StringDecoder.Decode("")});
             return false;
         }
 
         internal bool UpdateChannelValues()
         {
-            MitaTia.ov(10, new string[]{StringDecoder.Decode("")});
+            MitaTia.WriteLog(10, new string[]{StringDecoder.Decode("")});
             byte[] command = new byte[1];
             command[0] = 34;
             SSP_COMMAND response = SendCommand(command, 1, null);
             if (response == null)
             {
-                MitaTia.ov(-1, new string[]{StringDecoder.Decode("")});
+                MitaTia.WriteLog(-1, new string[]{StringDecoder.Decode("")});
                 return false;
             }
             bool valid = CheckResponse(response);
             if (!valid)
             {
-                MitaTia.ov(-1, new string[]{StringDecoder.Decode("")});
+                MitaTia.WriteLog(-1, new string[]{StringDecoder.Decode("")});
                 return false;
             }
             int count = (int)response.ResponseData[1];
@@ -96,7 +96,7 @@ namespace App.BillValidation
                     }
                 }
             }
-            MitaTia.ov(10, new string[]
+            MitaTia.WriteLog(10, new string[]
 			{
 				StringDecoder.Decode("")
 			});
@@ -105,7 +105,7 @@ namespace App.BillValidation
 
         private void FindChannel(int channel, ref Bill bill)
         {
-            MitaTia.ov(10, new string[]
+            MitaTia.WriteLog(10, new string[]
 			{
 				StringDecoder.Decode("")
 			});
@@ -125,7 +125,7 @@ namespace App.BillValidation
             {
                 return true;
             }
-            MitaTia.ov(-1, new string[]
+            MitaTia.WriteLog(-1, new string[]
 			{
 				StringDecoder.Decode("")
 			});
@@ -134,64 +134,64 @@ namespace App.BillValidation
                 case 245:
                     if (response.ResponseData[1] != 3)
                     {
-                        MitaTia.ov(10, new string[]
+                        MitaTia.WriteLog(10, new string[]
 					    {
 						    StringDecoder.Decode("") + BitConverter.ToString(response.ResponseData, 1, 1) + StringDecoder.Decode("\u000b")
 					    });
                     }
                     else
                     {
-                        MitaTia.ov(10, new string[]
+                        MitaTia.WriteLog(10, new string[]
 				        {
 					        StringDecoder.Decode("")
 				        });
                     }
                     break;
                 case 248:
-                    MitaTia.ov(10, new string[]
+                    MitaTia.WriteLog(10, new string[]
 					{
 						StringDecoder.Decode("")
 					});
                     break;
                 case 249:
-                    MitaTia.ov(10, new string[]
+                    MitaTia.WriteLog(10, new string[]
 					{
 						StringDecoder.Decode("")
 					});
                     break;
                 case 250:
-                    MitaTia.ov(10, new string[]
+                    MitaTia.WriteLog(10, new string[]
 					{
 						StringDecoder.Decode("")
 					});
                     break;
                 case 244:
-                    MitaTia.ov(10, new string[]
+                    MitaTia.WriteLog(10, new string[]
 					{
 						StringDecoder.Decode("")
 					});
                     break;
                 case 246:
-                    MitaTia.ov(10, new string[]
+                    MitaTia.WriteLog(10, new string[]
 					{
 						StringDecoder.Decode("")
 					});
                     break;
                 case 242:
-                    MitaTia.ov(10, new string[]
+                    MitaTia.WriteLog(10, new string[]
 					{
 						StringDecoder.Decode("")
 					});
                     break;
                 case 243:
-                    MitaTia.ov(10, new string[]
+                    MitaTia.WriteLog(10, new string[]
 					{
 						StringDecoder.Decode("")
 					});
                     break;
                 case 247:
                 default:
-                    MitaTia.ov(10, new string[]
+                    MitaTia.WriteLog(10, new string[]
 					{
 						StringDecoder.Decode("")
 					});
@@ -331,7 +331,7 @@ namespace App.BillValidation
 
         internal int AppendChannelSummary(System.Text.StringBuilder builder)
         {
-            MitaTia.ov(10, new string[]
+            MitaTia.WriteLog(10, new string[]
 			{
 				StringDecoder.Decode("")
 			});

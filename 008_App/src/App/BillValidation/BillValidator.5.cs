@@ -10,7 +10,7 @@ namespace App.BillValidation {
 
         internal int Dispense() {
             var num = 0;
-            com.SydaRo.Lib.MitaTia.ov(10, StringDecoder.Decode(""));
+            com.SydaRo.Lib.MitaTia.WriteLog(10, StringDecoder.Decode(""));
             this.UpdateChannelValues();
             var count = (byte)this.defaultNotes.Count<Bill>();
             var toFloat = new System.Collections.Generic.List<Bill>();
@@ -21,7 +21,7 @@ namespace App.BillValidation {
                     dump = true;
                     toFloat.Add(bill.Clone() as Bill);
                     try {
-                        com.SydaRo.Lib.MitaTia.ov(10, StringDecoder.Decode("") + (quantity - bill.Count) + StringDecoder.Decode("") + (bill.Value / 100) + StringDecoder.Decode("") + bill.Serial[0] + bill.Serial[1] + bill.Serial[2] + StringDecoder.Decode(""));
+                        com.SydaRo.Lib.MitaTia.WriteLog(10, StringDecoder.Decode("") + (quantity - bill.Count) + StringDecoder.Decode("") + (bill.Value / 100) + StringDecoder.Decode("") + bill.Serial[0] + bill.Serial[1] + bill.Serial[2] + StringDecoder.Decode(""));
                     }
                     catch (Exception) {
                     }
@@ -43,9 +43,9 @@ namespace App.BillValidation {
                     ValidatorHelpers.AppendPacketBytes(ref dataNote, ref x, countBytes, valueBytes, note.Serial);
                 });
                 var cmdType = (byte)x;
-                if (this.dv(count, dataNote, cmdType, true)) {
+                if (this.SendFramedCommand(count, dataNote, cmdType, true)) {
                     this.busy = true;
-                    if (this.dv(count, dataNote, cmdType, false)) {
+                    if (this.SendFramedCommand(count, dataNote, cmdType, false)) {
                         while (this.busy) {
                             Thread.Sleep(200);
                         }
@@ -70,7 +70,7 @@ namespace App.BillValidation {
             }
             this.EvaluateStacking();
 
-            com.SydaRo.Lib.MitaTia.ov(10, StringDecoder.Decode("") + num);
+            com.SydaRo.Lib.MitaTia.WriteLog(10, StringDecoder.Decode("") + num);
             return num;
         }
 
@@ -78,7 +78,7 @@ namespace App.BillValidation {
 
         internal void EvaluateStacking() {
 
-            com.SydaRo.Lib.MitaTia.ov(10, StringDecoder.Decode(""));
+            com.SydaRo.Lib.MitaTia.WriteLog(10, StringDecoder.Decode(""));
             this.UpdateChannelValues();
             var total = 0;
             var numBills = 0;
@@ -114,7 +114,7 @@ namespace App.BillValidation {
                     this.NotifyNoteCredit(bill.Value, bill.Serial, flag);
                 }
             });
-            com.SydaRo.Lib.MitaTia.ov(10, StringDecoder.Decode(""));
+            com.SydaRo.Lib.MitaTia.WriteLog(10, StringDecoder.Decode(""));
         }
 
 

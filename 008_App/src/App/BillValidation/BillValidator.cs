@@ -112,7 +112,7 @@ namespace App.BillValidation
 				catch (global::System.Exception)
 				{
 					entries = "1:0,2:0,3:0,4:0,5:0,6:0".Split(new char[] { ',' });
-					global::com.SydaRo.Lib.MitaTia.ov(-1, new string[] { "mbase" });
+					global::com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[] { "mbase" });
 				}
 				try
 				{
@@ -124,7 +124,7 @@ namespace App.BillValidation
 				}
 				catch (global::System.Exception)
 				{
-					global::com.SydaRo.Lib.MitaTia.ov(-1, new string[] { "mbase" });
+					global::com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[] { "mbase" });
 					entries = "1:0,2:0,3:0,4:0,5:0,6:0".Split(new char[] { ',' });
 					this.defaultNotes.Clear();
 					foreach (string fallbackEntry in entries)
@@ -147,7 +147,7 @@ namespace App.BillValidation
 				catch (global::System.Exception)
 				{
 					entries = "1:0,2:0,3:0,4:0,5:0,6:0".Split(new char[] { ',' });
-					global::com.SydaRo.Lib.MitaTia.ov(-1, new string[] { "mbase" });
+					global::com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[] { "mbase" });
 				}
 				try
 				{
@@ -160,7 +160,7 @@ namespace App.BillValidation
 				catch (global::System.Exception)
 				{
 					entries = "1:0,2:0,3:0,4:0,5:0,6:0".Split(new char[] { ',' });
-					global::com.SydaRo.Lib.MitaTia.ov(-1, new string[] { "mbase" });
+					global::com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[] { "mbase" });
 					this.baseDumpNotes.Clear();
 					foreach (string fallbackDumpEntry in entries)
 					{
@@ -181,7 +181,7 @@ namespace App.BillValidation
 				catch (global::System.Exception)
 				{
 					this.amountDump = 0;
-					global::com.SydaRo.Lib.MitaTia.ov(-1, new string[] { "bdef" });
+					global::com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[] { "bdef" });
 				}
 				try
 				{
@@ -190,7 +190,7 @@ namespace App.BillValidation
 				catch (global::System.Exception)
 				{
 					this.selectedChannel = 1;
-					global::com.SydaRo.Lib.MitaTia.ov(-1, new string[] { "mbase" });
+					global::com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[] { "mbase" });
 				}
 				this.acceptingNotes = false;
 				this.validatorEnabled = false;
@@ -530,12 +530,12 @@ namespace App.BillValidation
 
 		internal bool EnableValidatorDevice()
 		{
-			global::com.SydaRo.Lib.MitaTia.ov(10, new string[] { "olds" });
+			global::com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { "olds" });
 			this.totalAdded = 0;
 			global::ITLlib.SSP_COMMAND response = this.SendCommand(new byte[] { (byte)10 }, 1, null);
 			for (; response == null; )
 			{
-				global::com.SydaRo.Lib.MitaTia.ov(-1, new string[] { "stIF0" });
+				global::com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[] { "stIF0" });
 				return false;
 			}
 			if (this.CheckResponse(response))
@@ -545,20 +545,20 @@ namespace App.BillValidation
 			}
 			else
 			{
-				global::com.SydaRo.Lib.MitaTia.ov(-1, new string[] { "stIF0" });
+				global::com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[] { "stIF0" });
 				return false;
 			}
-			global::com.SydaRo.Lib.MitaTia.ov(10, new string[] { "olds" });
+			global::com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { "olds" });
 			return true;
 		}
 
 		internal bool DisableValidatorDevice()
 		{
-			global::com.SydaRo.Lib.MitaTia.ov(10, new string[] { "olds" });
+			global::com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { "olds" });
 			global::ITLlib.SSP_COMMAND response = this.SendCommand(new byte[] { (byte)9 }, 1, null);
 			for (; response == null; )
 			{
-				global::com.SydaRo.Lib.MitaTia.ov(-1, new string[] { global::StringDecoder.Decode("1kW8iakrQdwNX1II752s") });
+				global::com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[] { global::StringDecoder.Decode("1kW8iakrQdwNX1II752s") });
 				return false;
 			}
 			if (this.CheckResponse(response))
@@ -567,20 +567,20 @@ namespace App.BillValidation
 			}
 			else
 			{
-				global::com.SydaRo.Lib.MitaTia.ov(-1, new string[] { "stIF0" });
+				global::com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[] { "stIF0" });
 				return false;
 			}
-			global::com.SydaRo.Lib.MitaTia.ov(10, new string[] { "olds" });
+			global::com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { "olds" });
 			return true;
 		}
 
 		internal bool SendCommand92()
 		{
-			global::com.SydaRo.Lib.MitaTia.ov(10, new string[] { "olds" });
+			global::com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { "olds" });
 			global::ITLlib.SSP_COMMAND response = this.SendCommand(new byte[] { (byte)92 }, 1, null);
 			for (; response == null; )
 			{
-				global::com.SydaRo.Lib.MitaTia.ov(-1, new string[] { global::StringDecoder.Decode("1kW8iakrQdwNX1II752s") });
+				global::com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[] { global::StringDecoder.Decode("1kW8iakrQdwNX1II752s") });
 				return false;
 			}
 			if (this.CheckResponse(response))
@@ -588,20 +588,20 @@ namespace App.BillValidation
 			}
 			else
 			{
-				global::com.SydaRo.Lib.MitaTia.ov(-1, new string[] { "stIF0" });
+				global::com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[] { "stIF0" });
 				return false;
 			}
-			global::com.SydaRo.Lib.MitaTia.ov(10, new string[] { "olds" });
+			global::com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { "olds" });
 			return true;
 		}
 
 		private bool SendCommand89()
 		{
-			global::com.SydaRo.Lib.MitaTia.ov(10, new string[] { "olds" });
+			global::com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { "olds" });
 			global::ITLlib.SSP_COMMAND response = this.SendCommand(new byte[] { (byte)89 }, 1, null);
 			for (; response == null; )
 			{
-				global::com.SydaRo.Lib.MitaTia.ov(-1, new string[] { global::StringDecoder.Decode("1kW8iakrQdwNX1II752s") });
+				global::com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[] { global::StringDecoder.Decode("1kW8iakrQdwNX1II752s") });
 				return false;
 			}
 			if (this.CheckResponse(response))
@@ -609,20 +609,20 @@ namespace App.BillValidation
 			}
 			else
 			{
-				global::com.SydaRo.Lib.MitaTia.ov(-1, new string[] { "stIF0" });
+				global::com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[] { "stIF0" });
 				return false;
 			}
-			global::com.SydaRo.Lib.MitaTia.ov(10, new string[] { "olds" });
+			global::com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { "olds" });
 			return true;
 		}
 
 		private bool SendCommand91()
 		{
-			global::com.SydaRo.Lib.MitaTia.ov(10, new string[] { "olds" });
+			global::com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { "olds" });
 			global::ITLlib.SSP_COMMAND response = this.SendCommand(new byte[] { (byte)91 }, 1, null);
 			for (; response == null; )
 			{
-				global::com.SydaRo.Lib.MitaTia.ov(-1, new string[] { global::StringDecoder.Decode("1kW8iakrQdwNX1II752s") });
+				global::com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[] { global::StringDecoder.Decode("1kW8iakrQdwNX1II752s") });
 				return false;
 			}
 			if (this.CheckResponse(response))
@@ -630,20 +630,20 @@ namespace App.BillValidation
 			}
 			else
 			{
-				global::com.SydaRo.Lib.MitaTia.ov(-1, new string[] { "stIF0" });
+				global::com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[] { "stIF0" });
 				return false;
 			}
-			global::com.SydaRo.Lib.MitaTia.ov(10, new string[] { "olds" });
+			global::com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { "olds" });
 			return true;
 		}
 
 		internal bool SendCommand63()
 		{
-			global::com.SydaRo.Lib.MitaTia.ov(10, new string[] { "olds" });
+			global::com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { "olds" });
 			global::ITLlib.SSP_COMMAND response = this.SendCommand(new byte[] { (byte)63 }, 1, null);
 			for (; response == null; )
 			{
-				global::com.SydaRo.Lib.MitaTia.ov(-1, new string[] { global::StringDecoder.Decode("1kW8iakrQdwNX1II752s") });
+				global::com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[] { global::StringDecoder.Decode("1kW8iakrQdwNX1II752s") });
 				return false;
 			}
 			if (this.CheckResponse(response))
@@ -651,10 +651,10 @@ namespace App.BillValidation
 			}
 			else
 			{
-				global::com.SydaRo.Lib.MitaTia.ov(-1, new string[] { "stIF0" });
+				global::com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[] { "stIF0" });
 				return false;
 			}
-			global::com.SydaRo.Lib.MitaTia.ov(10, new string[] { "olds" });
+			global::com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { "olds" });
 			return true;
 		}
 	}

@@ -11,12 +11,12 @@ namespace App.BillValidation
     {
         private int SetupBaudRate()
         {
-            go.BaudRate = 38400;
-            ValidatorHelpers.OpenSspPort(go, true);
+            sspCommand.BaudRate = 38400;
+            ValidatorHelpers.OpenSspPort(sspCommand, true);
             if (!RequestStatus())
             {
-                go.BaudRate = 9600;
-                ValidatorHelpers.OpenSspPort(go, true);
+                sspCommand.BaudRate = 9600;
+                ValidatorHelpers.OpenSspPort(sspCommand, true);
 
                 if (!RequestStatus())
                 {
@@ -34,10 +34,10 @@ namespace App.BillValidation
                     return 0;
                 }
 
-                go.BaudRate = 38400;
+                sspCommand.BaudRate = 38400;
                 MitaTia.WriteLog(10, new string[] { "Baud Rate Changed" });
 
-                if (!ValidatorHelpers.OpenSspPort(go, true))
+                if (!ValidatorHelpers.OpenSspPort(sspCommand, true))
                     return -1;
 
                 ValidatorHelpers.BaudRate = 38400;
@@ -64,9 +64,9 @@ namespace App.BillValidation
 
             if (!ValidatorHelpers.IsBusy)
                 MitaTia.WriteLog(1, new string[] { "Reset device" + LogFileManager.RotationCount++ });
-            go.CommandData[0] = 0x11;
-            go.CommandDataLength = 1;
-            SSP_COMMAND response = SendCommand(null, 0, go);
+            sspCommand.CommandData[0] = 0x11;
+            sspCommand.CommandDataLength = 1;
+            SSP_COMMAND response = SendCommand(null, 0, sspCommand);
             if (response == null || !CheckResponseStatus(response))
             {
                 MitaTia.WriteLog(1, new string[] { StringDecoder.Decode("") });
@@ -74,20 +74,20 @@ namespace App.BillValidation
             }
 
             //Setup to negotiate key exchange for all communications
-            if (!ValidatorHelpers.Validator.InitiateSSPHostKeys(gp, go))
+            if (!ValidatorHelpers.Validator.InitiateSSPHostKeys(sspKeys, sspCommand))
             {
                 MitaTia.WriteLog(1, new string[] { "SetupRequest Fail - InitiateSSPHostKeys" });
                 return false;
             }
 
             //Send generator
-            go.CommandData[0] = 0x4A;
-            go.CommandDataLength = 9;
+            sspCommand.CommandData[0] = 0x4A;
+            sspCommand.CommandDataLength = 9;
             if (!ValidatorHelpers.IsBusy)
                 MitaTia.WriteLog(1, new string[] { StringDecoder.Decode("") });
             //Send GENERATOR LSB first
-            Array.Copy(BitConverter.GetBytes(gp.Generator), 0, go.CommandData, 1, 8);
-            response = SendCommand(null, 0, go);
+            Array.Copy(BitConverter.GetBytes(sspKeys.Generator), 0, sspCommand.CommandData, 1, 8);
+            response = SendCommand(null, 0, sspCommand);
             if (response == null || !CheckResponseStatus(response))
             {
                 if (!ValidatorHelpers.IsBusy)
@@ -97,14 +97,14 @@ namespace App.BillValidation
 
             //Send Modulus
             byte[] bytes;
-            go.CommandData[0] = 0x4B;
-            go.CommandDataLength = 9;
+            sspCommand.CommandData[0] = 0x4B;
+            sspCommand.CommandDataLength = 9;
             if (!ValidatorHelpers.IsBusy)
                 MitaTia.WriteLog(1, new string[] { StringDecoder.Decode("") });
             //Send modulus LSB first
-            bytes = BitConverter.GetBytes(gp.Modulus);
-            Array.Copy(bytes, 0, go.CommandData, 1, 8);
-            response = SendCommand(null, 0, go);
+            bytes = BitConverter.GetBytes(sspKeys.Modulus);
+            Array.Copy(bytes, 0, sspCommand.CommandData, 1, 8);
+            response = SendCommand(null, 0, sspCommand);
             if (response == null || !CheckResponseStatus(response))
             {
                 MitaTia.WriteLog(-1, new string[] { "Modulus Fail, resetting..." + BitConverter.ToInt64(bytes, 0).ToString(StringDecoder.Decode("")) });
@@ -112,13 +112,13 @@ namespace App.BillValidation
             }
 
             //Send Key
-            go.CommandData[0] = 0x4C;
-            go.CommandDataLength = 9;
+            sspCommand.CommandData[0] = 0x4C;
+            sspCommand.CommandDataLength = 9;
             if (!ValidatorHelpers.IsBusy)
                 MitaTia.WriteLog(1, new string[] { StringDecoder.Decode("") });
             //Send keyExchange LSB first
-            Array.Copy(BitConverter.GetBytes(gp.HostInter), 0, go.CommandData, 1, 8);
-            response = SendCommand(null, 0, go);
+            Array.Copy(BitConverter.GetBytes(sspKeys.HostInter), 0, sspCommand.CommandData, 1, 8);
+            response = SendCommand(null, 0, sspCommand);
             if (response == null || !CheckResponseStatus(response))
             {
                 if (!ValidatorHelpers.IsBusy)
@@ -126,13 +126,13 @@ namespace App.BillValidation
                 return false;
             }
 
-            gp.SlaveInterKey = BitConverter.ToUInt64(go.ResponseData, 1);
+            sspKeys.SlaveInterKey = BitConverter.ToUInt64(sspCommand.ResponseData, 1);
 
-            ValidatorHelpers.Validator.CreateSSPHostEncryptionKey(gp);
+            ValidatorHelpers.Validator.CreateSSPHostEncryptionKey(sspKeys);
 
             //Now ready to encrypt data
-            go.Key.FixedKey = 0x0123456701234567UL;
-            go.Key.VariableKey = gp.KeyHost;
+            sspCommand.Key.FixedKey = 0x0123456701234567UL;
+            sspCommand.Key.VariableKey = sspKeys.KeyHost;
             MitaTia.WriteLog(1, new string[] { System.Reflection.MethodBase.GetCurrentMethod().Name });
             return true;
         }
@@ -166,14 +166,14 @@ namespace App.BillValidation
 
             //Output firmware info
             dataString.Append("Firmware Version:");
-            this.hh = (char)displayOff.ResponseData[index++];
-            if (this.hh == (char)0)
+            this.unitTypeCode = (char)displayOff.ResponseData[index++];
+            if (this.unitTypeCode == (char)0)
             {
                 dataString.Append(StringDecoder.Decode(""));
             }
             else
             {
-                switch ((int)this.hh)
+                switch ((int)this.unitTypeCode)
                 {
                     case 3:
                         {
@@ -217,10 +217,10 @@ namespace App.BillValidation
             float.TryParse(firmwaredecimal, out ValidatorHelpers.Progress);
 
             dataString.AppendLine();
-            this.hf = "COUNTRY_CODE";
-            this.hf += (char)displayOff.ResponseData[index++];
-            this.hf += (char)displayOff.ResponseData[index++];
-            this.hf += (char)displayOff.ResponseData[index++];
+            this.countryIso = "COUNTRY_CODE";
+            this.countryIso += (char)displayOff.ResponseData[index++];
+            this.countryIso += (char)displayOff.ResponseData[index++];
+            this.countryIso += (char)displayOff.ResponseData[index++];
             dataString.Append("COIN");
 
             this.hb = displayOff.ResponseData[index++];
@@ -229,25 +229,25 @@ namespace App.BillValidation
 
             ValidatorHelpers.CountE = displayOff.ResponseData[index++];
             dataString.Append("CC_BASE_UNIT" + ValidatorHelpers.CountE);
-            this.hc = ValidatorHelpers.CountE;
+            this.MaxChannel = ValidatorHelpers.CountE;
             dataString.AppendLine();
 
             //Update coin channel data
             dataString.Append("CC_DATA_INFO");
-            this.hj.Clear();
-            for (byte ct = 0; ct < this.hc; ct++)
+            this.Units.Clear();
+            for (byte ct = 0; ct < this.MaxChannel; ct++)
             {
                 dataString.AppendLine();
                 Bill channelData = new Bill();
                 channelData.Channel = (byte)(ct + 1);
                 channelData.Value = BitConverter.ToInt16(displayOff.ResponseData, index + ct * 2);
-                channelData.Serial[0] = (char)displayOff.ResponseData[index + (2 * this.hc + ct * 3)];
-                channelData.Serial[1] = (char)displayOff.ResponseData[index + 1 + (2 * this.hc + ct * 3)];
+                channelData.Serial[0] = (char)displayOff.ResponseData[index + (2 * this.MaxChannel + ct * 3)];
+                channelData.Serial[1] = (char)displayOff.ResponseData[index + 1 + (2 * this.MaxChannel + ct * 3)];
                 
-                channelData.Serial[2] = (char)displayOff.ResponseData[index + 2 + (2 * this.hc + ct * 3)];
+                channelData.Serial[2] = (char)displayOff.ResponseData[index + 2 + (2 * this.MaxChannel + ct * 3)];
                 channelData.Count = iy(channelData.Value, channelData.Serial);
                 ja(channelData.Value, channelData.Serial, ref channelData.Stacked);
-                this.hj.Add(channelData);
+                this.Units.Add(channelData);
                 dataString.Append("CHANNEL");
                 dataString.Append(channelData.Channel);
                 dataString.Append(" ");
@@ -266,11 +266,11 @@ namespace App.BillValidation
                     }
                 }
             }
-            this.hj.Sort(ib ?? (ib = new Comparison<Bill>(CompareByValue)));
-            int count = this.hj.Count;
+            this.Units.Sort(sortByValue ?? (sortByValue = new Comparison<Bill>(CompareByValue)));
+            int count = this.Units.Count;
             if (count > 0)
             {
-                this.hy = System.Linq.Enumerable.First<Bill>(this.hj).Serial.ToString();
+                this.countryIso = new string(System.Linq.Enumerable.First<Bill>(this.Units).Serial);
             }
             MitaTia.WriteLog(10, new string[] { dataString.ToString() });
             return true;
@@ -279,21 +279,21 @@ namespace App.BillValidation
         internal void RemoveUnknownBills()
         {
             MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") });
-            for (int ct = this.hj.Count - 1; ct >= 0; ct--)
+            for (int ct = this.Units.Count - 1; ct >= 0; ct--)
             {
-                if (MitaTia.denominations.Contains(this.hj[ct].Value))
+                if (MitaTia.denominations.Contains(this.Units[ct].Value))
                 {
-                    Bill cd = this.hj[ct];
-                    bool sendCommand = this.SetupSecurity(cd.Value, this.hj[ct].Serial, true);
+                    Bill cd = this.Units[ct];
+                    bool sendCommand = this.SetupSecurity(cd.Value, this.Units[ct].Serial, true);
 
                     if (sendCommand == true)
                     {
-                        this.hj.RemoveAt(ct);
+                        this.Units.RemoveAt(ct);
                     }
                 }
                 else
                 {
-                    this.SetupSecurity(this.hj[ct].Value, this.hj[ct].Serial, false);
+                    this.SetupSecurity(this.Units[ct].Value, this.Units[ct].Serial, false);
                 }
             }
         }
@@ -302,23 +302,23 @@ namespace App.BillValidation
         {
             MitaTia.WriteLog(10, new string[] { "SetupSecurity:---------------" + "<>" + sFlag });
             //Set up the channel security data
-            this.go.CommandData[0] = 0x40;
+            this.sspCommand.CommandData[0] = 0x40;
             if (sFlag)
             {
-                this.go.CommandData[1] = 0x00;
+                this.sspCommand.CommandData[1] = 0x00;
             }
             else
             {
-                this.go.CommandData[1] = 0x01;
+                this.sspCommand.CommandData[1] = 0x01;
             }
             byte[] bytes = DeviceHelpers.GetShortBytes((short)chanel);
-            go.CommandData[2] = bytes[0];
-            go.CommandData[3] = bytes[1];
-            go.CommandData[4] = (byte)sClass[0];
-            go.CommandData[5] = (byte)sClass[1];
-            go.CommandData[6] = (byte)sClass[2];
-            this.go.CommandDataLength = 7;
-            SSP_COMMAND channelData = this.SendCommand(null, 0, this.go);
+            sspCommand.CommandData[2] = bytes[0];
+            sspCommand.CommandData[3] = bytes[1];
+            sspCommand.CommandData[4] = (byte)sClass[0];
+            sspCommand.CommandData[5] = (byte)sClass[1];
+            sspCommand.CommandData[6] = (byte)sClass[2];
+            this.sspCommand.CommandDataLength = 7;
+            SSP_COMMAND channelData = this.SendCommand(null, 0, this.sspCommand);
             if (channelData == null)
             {
                 MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") });

@@ -10,7 +10,7 @@ namespace App.BillValidation
 			byte bytesToRead = 10;
 			byte[] rda,tx;
 			ITLlib.SSP_COMMAND pool;
-			com.SydaRo.Lib.MitaTia.RaiseEvent((int)bytesToRead, new string[]{"" });
+			com.SydaRo.Lib.MitaTia.WriteLog((int)bytesToRead, new string[]{"" });
 			rda = new byte[100];
 			tx = new byte[1];
 			tx [0] = 0x20;
@@ -18,12 +18,12 @@ namespace App.BillValidation
 			if (pool != null) {
 				if (CheckResponseStatus (pool)) {
 				Array.Copy (pool.ResponseData, 1, rda, 0, pool.ResponseDataLength - 1);
-				com.SydaRo.Lib.MitaTia.RaiseEvent ((int)bytesToRead, new string[]{ "" + System.Text.Encoding.UTF8.GetString (rda, 0, pool.ResponseDataLength - 1) });
+				com.SydaRo.Lib.MitaTia.WriteLog ((int)bytesToRead, new string[]{ "" + System.Text.Encoding.UTF8.GetString (rda, 0, pool.ResponseDataLength - 1) });
 				} else {
-				com.SydaRo.Lib.MitaTia.RaiseEvent (-1, new string[]{ "" });
+				com.SydaRo.Lib.MitaTia.WriteLog (-1, new string[]{ "" });
 				}
 			} else {
-				com.SydaRo.Lib.MitaTia.RaiseEvent (-1, new string[]{ "" });
+				com.SydaRo.Lib.MitaTia.WriteLog (-1, new string[]{ "" });
 				return;
 			}
 		}
@@ -32,7 +32,7 @@ namespace App.BillValidation
 			byte bytesToRead = 10;
 			byte[] rda,tx;
 			ITLlib.SSP_COMMAND pool;
-			com.SydaRo.Lib.MitaTia.RaiseEvent((int)bytesToRead, new string[]{ "" });
+			com.SydaRo.Lib.MitaTia.WriteLog((int)bytesToRead, new string[]{ "" });
 			rda = new byte[100];
 			tx = new byte[1];
 			tx [0] = 0x21;
@@ -40,12 +40,12 @@ namespace App.BillValidation
 			if (pool != null) {
 				if (CheckResponseStatus (pool)) {
 				Array.Copy (pool.ResponseData, 1, rda, 0, pool.ResponseDataLength - 1);
-				com.SydaRo.Lib.MitaTia.RaiseEvent ((int)bytesToRead, new string[]{ "" + System.Text.Encoding.UTF8.GetString (rda, 0, pool.ResponseDataLength - 1) });
+				com.SydaRo.Lib.MitaTia.WriteLog ((int)bytesToRead, new string[]{ "" + System.Text.Encoding.UTF8.GetString (rda, 0, pool.ResponseDataLength - 1) });
 				} else {
-				com.SydaRo.Lib.MitaTia.RaiseEvent (-1, new string[]{ "" });
+				com.SydaRo.Lib.MitaTia.WriteLog (-1, new string[]{ "" });
 				}
 			} else {
-				com.SydaRo.Lib.MitaTia.RaiseEvent (-1, new string[]{ "" });
+				com.SydaRo.Lib.MitaTia.WriteLog (-1, new string[]{ "" });
 				return;
 			}
 		}
@@ -54,7 +54,7 @@ namespace App.BillValidation
 			byte[] tx;
 			ITLlib.SSP_COMMAND reply;
 			byte bytesToRead = 10;
-			com.SydaRo.Lib.MitaTia.RaiseEvent((int)bytesToRead, new string[]{ "" });
+			com.SydaRo.Lib.MitaTia.WriteLog((int)bytesToRead, new string[]{ "" });
 			tx = new byte[1];
 			tx[0] = (Byte)'O';
 			reply = SendCommand(tx, 1,null);
@@ -67,25 +67,25 @@ namespace App.BillValidation
 				 	t = sspCommand.ResponseDataLength - 1;
 					byte[] data = new byte[t];
 					Array.Copy(sspCommand.ResponseData, 1, data, 0, sspCommand.ResponseDataLength - 1);
-					com.SydaRo.Lib.MitaTia.RaiseEvent(1, new string[]{ "" });
+					com.SydaRo.Lib.MitaTia.WriteLog(1, new string[]{ "" });
 					for (j = 0; j < data.Length; j++)
 					{
-					com.SydaRo.Lib.MitaTia.RaiseEvent((int)bytesToRead, new string[]{ "" + ByteToStr.Format(data[j]) });
+					com.SydaRo.Lib.MitaTia.WriteLog((int)bytesToRead, new string[]{ "" + ByteToStr.Format(data[j]) });
 						j++;
-					com.SydaRo.Lib.MitaTia.RaiseEvent((int)bytesToRead, new string[]{ "" + BitConverter.ToInt16(data, j).ToString() });
+					com.SydaRo.Lib.MitaTia.WriteLog((int)bytesToRead, new string[]{ "" + BitConverter.ToInt16(data, j).ToString() });
 						j += 1;
 					}
 					channelBuffer = data;
 				}
 				else
 				{
-					com.SydaRo.Lib.MitaTia.RaiseEvent(-1, new string[]{ "" });
+					com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[]{ "" });
 					return;
 				}
 			}
 			else
 			{
-				com.SydaRo.Lib.MitaTia.RaiseEvent(-1, new string[]{ "" });
+				com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[]{ "" });
 				return;
 			}
 		}		
@@ -94,7 +94,7 @@ namespace App.BillValidation
 			byte[] tx;
 			ITLlib.SSP_COMMAND reply;
 			byte bytesToRead = 10;
-			com.SydaRo.Lib.MitaTia.RaiseEvent((int)bytesToRead, new string[]{ "" });
+			com.SydaRo.Lib.MitaTia.WriteLog((int)bytesToRead, new string[]{ "" });
 			tx = new byte[1];
 			tx[0] = (Byte)'X';
 			reply = SendCommand(tx,1,null);
@@ -102,25 +102,25 @@ namespace App.BillValidation
 			{
 				if (CheckResponseStatus(reply))
 				{
-					com.SydaRo.Lib.MitaTia.RaiseEvent((int)bytesToRead, new string[]{ "" + reply.ResponseData[1] });
+					com.SydaRo.Lib.MitaTia.WriteLog((int)bytesToRead, new string[]{ "" + reply.ResponseData[1] });
 
-					com.SydaRo.Lib.MitaTia.RaiseEvent((int)bytesToRead, new string[]{ "" + DeviceHelpers.ToInt32(reply.ResponseData, 2) });
-					com.SydaRo.Lib.MitaTia.RaiseEvent((int)bytesToRead, new string[]{ "" + DeviceHelpers.ToInt32(reply.ResponseData, 6) });
-					com.SydaRo.Lib.MitaTia.RaiseEvent((int)bytesToRead, new string[]{ "" + DeviceHelpers.ToInt32(reply.ResponseData, 10) });
-					com.SydaRo.Lib.MitaTia.RaiseEvent((int)bytesToRead, new string[]{ "" + DeviceHelpers.ToInt32(reply.ResponseData, 14) });
-					com.SydaRo.Lib.MitaTia.RaiseEvent((int)bytesToRead, new string[]{ "" + DeviceHelpers.ToInt32(reply.ResponseData, 18) });
-					com.SydaRo.Lib.MitaTia.RaiseEvent((int)bytesToRead, new string[]{ "" });
+					com.SydaRo.Lib.MitaTia.WriteLog((int)bytesToRead, new string[]{ "" + DeviceHelpers.ToInt32(reply.ResponseData, 2) });
+					com.SydaRo.Lib.MitaTia.WriteLog((int)bytesToRead, new string[]{ "" + DeviceHelpers.ToInt32(reply.ResponseData, 6) });
+					com.SydaRo.Lib.MitaTia.WriteLog((int)bytesToRead, new string[]{ "" + DeviceHelpers.ToInt32(reply.ResponseData, 10) });
+					com.SydaRo.Lib.MitaTia.WriteLog((int)bytesToRead, new string[]{ "" + DeviceHelpers.ToInt32(reply.ResponseData, 14) });
+					com.SydaRo.Lib.MitaTia.WriteLog((int)bytesToRead, new string[]{ "" + DeviceHelpers.ToInt32(reply.ResponseData, 18) });
+					com.SydaRo.Lib.MitaTia.WriteLog((int)bytesToRead, new string[]{ "" });
 					return true;
 				}
 				else
 				{
-					com.SydaRo.Lib.MitaTia.RaiseEvent(-1, new string[]{ "" });
+					com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[]{ "" });
 					return false;
 				}
 			}
 			else
 			{
-				com.SydaRo.Lib.MitaTia.RaiseEvent(-1, new string[]{ "" });
+				com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[]{ "" });
 				return false;
 			}
 		}
@@ -129,7 +129,7 @@ namespace App.BillValidation
 			byte[] tx;
 			ITLlib.SSP_COMMAND reply;
 			byte bytesToRead = 10;
-			com.SydaRo.Lib.MitaTia.RaiseEvent((int)bytesToRead, new string[]{ "" });
+			com.SydaRo.Lib.MitaTia.WriteLog((int)bytesToRead, new string[]{ "" });
 			tx = new byte[1];
 			tx[0] = (Byte)'Y';
 			reply = SendCommand(tx,1,null);
@@ -138,18 +138,18 @@ namespace App.BillValidation
 				if (CheckResponseStatus(reply))
 				{
 					String[] ss = new String[] { "" };
-                    com.SydaRo.Lib.MitaTia.RaiseEvent((int)bytesToRead, ss);
+                    com.SydaRo.Lib.MitaTia.WriteLog((int)bytesToRead, ss);
 					return true;
 				}
 				else
 				{
-					com.SydaRo.Lib.MitaTia.RaiseEvent(-1, new string[]{ "" });
+					com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[]{ "" });
 					return false;
 				}
 			}
 			else
 			{
-				com.SydaRo.Lib.MitaTia.RaiseEvent(-1, new string[]{ "" });
+				com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[]{ "" });
 				return false;
 			}
 		}
@@ -160,7 +160,7 @@ namespace App.BillValidation
 			byte[] tx;
 			ITLlib.SSP_COMMAND reply;
 			byte bytesToRead = 10;
-			com.SydaRo.Lib.MitaTia.RaiseEvent((int)bytesToRead, new string[]{ "" });
+			com.SydaRo.Lib.MitaTia.WriteLog((int)bytesToRead, new string[]{ "" });
 			tx = new byte[1];
 			tx[0] = (Byte)'8';
 			reply = SendCommand(tx,1,null);
@@ -168,18 +168,18 @@ namespace App.BillValidation
 			{
 				if (CheckResponseStatus(reply))
 				{
-					com.SydaRo.Lib.MitaTia.RaiseEvent((int)bytesToRead, new string[]{ "" });
+					com.SydaRo.Lib.MitaTia.WriteLog((int)bytesToRead, new string[]{ "" });
 					enable_routing();
 				}
 				else
 				{
-					com.SydaRo.Lib.MitaTia.RaiseEvent(-1, new string[]{ "" });
+					com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[]{ "" });
 					return;
 				}
 			}
 			else
 			{
-				com.SydaRo.Lib.MitaTia.RaiseEvent(-1, new string[]{ "" });
+				com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[]{ "" });
 				return;
 			}
 		}

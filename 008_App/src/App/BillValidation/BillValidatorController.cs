@@ -276,7 +276,7 @@ Log(StringDecoder.Decode(""), StringDecoder.Decode("") + versionInfo.FileVersion
 }
 private int FindUnitValue(int channel)
 {
-com.SydaRo.Lib.MitaTia.ov(10, new string[] {
+com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] {
 StringDecoder.Decode("") + channel
 });
 if (channel <= 0)
@@ -299,7 +299,7 @@ return -1;
 }
 private bool ReadSerialNumber()
 {
-com.SydaRo.Lib.MitaTia.ov(10, new string[] {
+com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] {
 StringDecoder.Decode("")
 });
 byte[] command = new byte[1];
@@ -307,7 +307,7 @@ command[0] = 17;
 SSP_COMMAND response = SendCommand(command, 1, null);
 if (response == null)
 {
-com.SydaRo.Lib.MitaTia.ov(-1, new string[]
+com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[]
 {
 StringDecoder.Decode("")
 });
@@ -315,13 +315,13 @@ return false;
 }
 if (!CheckResponseStatus(response))
 {
-com.SydaRo.Lib.MitaTia.ov(-1, new string[]
+com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[]
 {
 StringDecoder.Decode("")
 });
 return false;
 }
-com.SydaRo.Lib.MitaTia.ov(-1, new string[]
+com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[]
 {
 StringDecoder.Decode("")
 });
@@ -329,7 +329,7 @@ return true;
 }
 internal bool EnableDevice()
 {
-com.SydaRo.Lib.MitaTia.ov(10, new string[] {
+com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] {
 StringDecoder.Decode("")
 });
 byte[] command = new byte[1];
@@ -337,7 +337,7 @@ command[0] = 10;
 SSP_COMMAND response = SendCommand(command, 1, null);
 if (response == null)
 {
-com.SydaRo.Lib.MitaTia.ov(-1, new string[]
+com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[]
 {
 StringDecoder.Decode("")
 });
@@ -345,13 +345,13 @@ return false;
 }
 if (!CheckResponseStatus(response))
 {
-com.SydaRo.Lib.MitaTia.ov(-1, new string[]
+com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[]
 {
 StringDecoder.Decode("")
 });
 return false;
 }
-com.SydaRo.Lib.MitaTia.ov(5, new string[]
+com.SydaRo.Lib.MitaTia.WriteLog(5, new string[]
 {
 StringDecoder.Decode("")
 });
@@ -359,7 +359,7 @@ return true;
 }
 private void SetInhibit(byte channels)
 {
-com.SydaRo.Lib.MitaTia.ov(10, new string[] {
+com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] {
 StringDecoder.Decode("") + channels
 });
 byte[] command = new byte[2];
@@ -368,7 +368,7 @@ command[1] = channels;
 SSP_COMMAND response = SendCommand(command, 2, null);
 if (response == null)
 {
-com.SydaRo.Lib.MitaTia.ov(-1, new string[]
+com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[]
 {
 StringDecoder.Decode("")
 });
@@ -376,7 +376,7 @@ return;
 }
 if (!CheckResponseStatus(response))
 {
-com.SydaRo.Lib.MitaTia.ov(-1, new string[]
+com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[]
 {
 StringDecoder.Decode("")
 });
@@ -384,7 +384,7 @@ StringDecoder.Decode("")
 }
 internal void SetChannelEnable(byte channels)
 {
-com.SydaRo.Lib.MitaTia.ov(10, new string[] {
+com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] {
 StringDecoder.Decode("") + channels
 });
 byte[] command = new byte[3];
@@ -394,7 +394,7 @@ command[2] = 0;
 SSP_COMMAND response = SendCommand(command, 3, null);
 if (response == null)
 {
-com.SydaRo.Lib.MitaTia.ov(-1, new string[]
+com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[]
 {
 StringDecoder.Decode("")
 });
@@ -402,7 +402,7 @@ return;
 }
 if (!CheckResponseStatus(response))
 {
-com.SydaRo.Lib.MitaTia.ov(-1, new string[]
+com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[]
 {
 StringDecoder.Decode("")
 });
@@ -410,7 +410,7 @@ StringDecoder.Decode("")
 }
 internal void ReadEnabledChannels()
 {
-com.SydaRo.Lib.MitaTia.ov(10, new string[] {
+com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] {
 StringDecoder.Decode("")
 });
 byte[] command = new byte[1];
@@ -418,7 +418,7 @@ command[0] = 81;
 SSP_COMMAND response = SendCommand(command, 1, null);
 if (response == null)
 {
-com.SydaRo.Lib.MitaTia.ov(-1, new string[]
+com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[]
 {
 StringDecoder.Decode("")
 });
@@ -426,88 +426,88 @@ return;
 }
 if (!CheckResponseStatus(response))
 {
-com.SydaRo.Lib.MitaTia.ov(-1, new string[]
+com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[]
 {
 StringDecoder.Decode("")
 });
 return;
 }
-com.SydaRo.Lib.MitaTia.ov(10, new string[]
+com.SydaRo.Lib.MitaTia.WriteLog(10, new string[]
 {
 StringDecoder.Decode("")
 });
 if ((response.ResponseData[1] & 1) == 1)
 {
-com.SydaRo.Lib.MitaTia.ov(10, new string[]
+com.SydaRo.Lib.MitaTia.WriteLog(10, new string[]
 {
 StringDecoder.Decode("")
 });
 }
 else
 {
-com.SydaRo.Lib.MitaTia.ov(10, new string[]
+com.SydaRo.Lib.MitaTia.WriteLog(10, new string[]
 {
 StringDecoder.Decode("")
 });
 }
 if ((response.ResponseData[1] & 2) == 2)
 {
-com.SydaRo.Lib.MitaTia.ov(10, new string[]
+com.SydaRo.Lib.MitaTia.WriteLog(10, new string[]
 {
 StringDecoder.Decode("")
 });
 }
 else
 {
-com.SydaRo.Lib.MitaTia.ov(10, new string[]
+com.SydaRo.Lib.MitaTia.WriteLog(10, new string[]
 {
 StringDecoder.Decode("")
 });
 }
 if ((response.ResponseData[1] & 4) == 4)
 {
-com.SydaRo.Lib.MitaTia.ov(10, new string[]
+com.SydaRo.Lib.MitaTia.WriteLog(10, new string[]
 {
 StringDecoder.Decode("")
 });
 }
 else
 {
-com.SydaRo.Lib.MitaTia.ov(10, new string[]
+com.SydaRo.Lib.MitaTia.WriteLog(10, new string[]
 {
 StringDecoder.Decode("")
 });
 }
 if ((response.ResponseData[1] & 8) == 8)
 {
-com.SydaRo.Lib.MitaTia.ov(10, new string[]
+com.SydaRo.Lib.MitaTia.WriteLog(10, new string[]
 {
 StringDecoder.Decode("")
 });
 }
 else
 {
-com.SydaRo.Lib.MitaTia.ov(10, new string[]
+com.SydaRo.Lib.MitaTia.WriteLog(10, new string[]
 {
 StringDecoder.Decode("")
 });
 }
 if ((response.ResponseData[1] & 32) != 32)
 {
-com.SydaRo.Lib.MitaTia.ov(10, new string[]
+com.SydaRo.Lib.MitaTia.WriteLog(10, new string[]
 {
 StringDecoder.Decode("")
 });
 return;
 }
-com.SydaRo.Lib.MitaTia.ov(10, new string[]
+com.SydaRo.Lib.MitaTia.WriteLog(10, new string[]
 {
 StringDecoder.Decode("")
 });
 }
 internal void ProcessUnitDataList()
 {
-com.SydaRo.Lib.MitaTia.ov(10, new string[] {
+com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] {
 StringDecoder.Decode("")
 });
 byte[] command = new byte[1];
@@ -515,7 +515,7 @@ command[0] = 63;
 SSP_COMMAND response = SendCommand(command, 1, null);
 if (response == null)
 {
-com.SydaRo.Lib.MitaTia.ov(-1, new string[]
+com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[]
 {
 StringDecoder.Decode("")
 });
@@ -523,13 +523,13 @@ return;
 }
 if (!CheckResponseStatus(response))
 {
-com.SydaRo.Lib.MitaTia.ov(-1, new string[]
+com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[]
 {
 StringDecoder.Decode("")
 });
 return;
 }
-com.SydaRo.Lib.MitaTia.ov(10, new string[]
+com.SydaRo.Lib.MitaTia.WriteLog(10, new string[]
 {
 StringDecoder.Decode("")
 });
@@ -541,7 +541,7 @@ Units.ForEach(forEachUnitAction);
 }
 internal bool SetDenomination(int value, char[] currency, bool route)
 {
-com.SydaRo.Lib.MitaTia.ov(10, new string[]
+com.SydaRo.Lib.MitaTia.WriteLog(10, new string[]
 {
 StringDecoder.Decode("") + DeviceHelpers.FormatAmount(value) + StringDecoder.Decode("") + new string(currency) + ((!route) ? StringDecoder.Decode("") : StringDecoder.Decode(""))
 });
@@ -566,7 +566,7 @@ command[8] = (byte)currency[2];
 SSP_COMMAND response = SendCommand(command, 9, null);
 if (response == null)
 {
-com.SydaRo.Lib.MitaTia.ov(-1, new string[]
+com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[]
 {
 StringDecoder.Decode("")
 });
@@ -574,13 +574,13 @@ return false;
 }
 if (CheckResponseStatus(response))
 {
-com.SydaRo.Lib.MitaTia.ov(10, new string[]
+com.SydaRo.Lib.MitaTia.WriteLog(10, new string[]
 {
 StringDecoder.Decode("") + DeviceHelpers.FormatAmount(value) + StringDecoder.Decode("") + new string(currency) + StringDecoder.Decode("") + ((!route) ? StringDecoder.Decode("") : StringDecoder.Decode(""))
 });
 return true;
 }
-com.SydaRo.Lib.MitaTia.ov(-1, new string[]
+com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[]
 {
 StringDecoder.Decode("") + DeviceHelpers.FormatAmount(value) + StringDecoder.Decode("") + new string(currency) + StringDecoder.Decode("") + ((!route) ? StringDecoder.Decode("") : StringDecoder.Decode(""))
 });

@@ -12,6 +12,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 
 using App.BillValidation;
+using com.CyteviaPay.Lib;
 
 
 namespace com.SydaRo.Lib
