@@ -252,8 +252,12 @@ namespace ITLlib
                 return;
             }
             int value;
-            bool accepting = unit.Enabled && (unit.UnitType != 9 || unit.CoinMechEnabled);
-            if (!accepting || !unit.Inserted.TryDequeue(out value)) return;
+            if (!unit.Enabled)
+            {
+                r.Add(0xE8);
+                return;
+            }
+            if ((unit.UnitType == 9 && !unit.CoinMechEnabled) || !unit.Inserted.TryDequeue(out value)) return;
             int i = Array.IndexOf(unit.Values, value);
             if (unit.UnitType == 9)
             {

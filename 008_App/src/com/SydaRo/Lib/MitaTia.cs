@@ -971,6 +971,8 @@ namespace com.SydaRo.Lib
                 WriteLog(-1, StringDecoder.Decode(""));
                 return -2;
             }
+            resetTotalAdded();
+            ClearInsertedList();
             cmd.SetChannelSettings(acceptsCash);
             if (cmdPayout.EnableAcceptance() && cmd.EnableValidatorDevice())
             {
