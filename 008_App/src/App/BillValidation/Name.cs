@@ -2,7 +2,7 @@ namespace App.BillValidation
 {
     internal static class Name
     {
-        internal static readonly string Amount_1 = "Amount_1: ";
+        internal static readonly string Amount_1 = "Amount: ";
 
         internal static readonly string BeginDeposit = "BeginDeposit=";
 
@@ -76,7 +76,7 @@ namespace App.BillValidation
 
         internal static readonly string getCurrencyUnitInfo = "getCurrencyUnitInfo=";
 
-        internal static readonly string getDepositStr = "getDepositStr=";
+        internal static readonly string getDepositStr = "getDeposit=";
 
         internal static readonly string logCallback = "logCallback=";
 
@@ -96,7 +96,7 @@ namespace App.BillValidation
 
         internal static readonly string releaseCassette = "releaseCassette=";
 
-        internal static readonly string simulateDispens = "simulateDispens=";
+        internal static readonly string simulateDispens = "simulateDispense=";
 
         internal static readonly string stat = " time=";
 

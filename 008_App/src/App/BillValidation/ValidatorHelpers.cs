@@ -75,7 +75,6 @@ namespace App.BillValidation
                 {
                     Validator.CloseComPort();
                 }
-                command.BaudRate = command.BaudRate == 0 ? 9600 : command.BaudRate;
                 IsPortReady = Validator.OpenSSPComPort(command);
                 return IsPortReady;
             }
