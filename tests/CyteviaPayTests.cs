@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Text;
 using System.Threading;
+using com.CyteviaPay.Lib;
 using com.SydaRo.Lib;
 using ITLlib;
 using Microsoft.Win32;
@@ -9,6 +10,19 @@ using Xunit;
 
 public class CyteviaPayTests
 {
+    private class Listener : MitaTiaListener
+    {
+        internal int Deposited = -1;
+        public void handleDepositAmount(int depositedAmount) { Deposited = depositedAmount; }
+        public void handleDeviceStatus(int value) { }
+        public void handleDispenseAmount(int pDispensedAmount) { }
+        public void handleDispensingAmount(int DispensedAmount, int DispensedNoteTypes, int DispenseType) { }
+        public void handleInventoryList(string cashStatus) { }
+        public void handleUrgentMessage(string urgentMessage) { }
+        public void handleInfo(string message) { }
+    }
+
+    private static readonly Listener Events = new Listener();
     private static readonly SSPUnit Notes = SSPComms.Units[0], Coins = SSPComms.Units[16];
     private static readonly MitaTia Cash = Start();
 
@@ -23,6 +37,7 @@ public class CyteviaPayTests
         }
         MitaTia cash = new MitaTia();
         Assert.Equal(1, cash.ProtocolStart());
+        Assert.Equal(0, cash.RegisterEventHandler(Events, 1 << 2));
         return cash;
     }
 
@@ -58,6 +73,7 @@ public class CyteviaPayTests
         Notes.Inserted.Enqueue(700);
         Coins.Inserted.Enqueue(200);
         Assert.Equal(700, Collect(700));
+        Assert.Equal(700, Events.Deposited);
         Assert.Equal(1, Notes.Level(500));
         Assert.Equal(1, Coins.Level(200));
 
