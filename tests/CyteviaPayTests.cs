@@ -29,11 +29,9 @@ public class CyteviaPayTests
     private static MitaTia Start()
     {
         string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName(), "run");
-        Directory.CreateDirectory(dir);
-        Directory.SetCurrentDirectory(dir);
         using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Cytevia\CyteviaPay"))
         {
-            key.SetValue("", "COM7");
+            key.SetValue("", dir);
         }
         MitaTia cash = new MitaTia();
         Assert.Equal(1, cash.ProtocolStart());
