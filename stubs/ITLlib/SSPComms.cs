@@ -9,7 +9,7 @@ using System.Linq;
 
 namespace ITLlib
 {
-    public enum PORT_STATUS { PORT_CLOSED, PORT_OPEN, SSP_REPLY_OK, SSP_CMD_TIMEOUT }
+    public enum PORT_STATUS { SSP_REPLY_OK, SSP_CMD_TIMEOUT }
 
     public class SSP_FULL_KEY
     {
@@ -51,7 +51,6 @@ namespace ITLlib
         public bool Enabled, CoinMechEnabled;
         public readonly ConcurrentQueue<int> Inserted = new ConcurrentQueue<int>();
         internal readonly Queue<byte[]> events = new Queue<byte[]>();
-        internal ulong slaveRandom;
 
         public SSPUnit(byte unitType, params int[] values)
         {
@@ -81,7 +80,6 @@ namespace ITLlib
         public bool OpenSSPComPort(SSP_COMMAND cmd)
         {
             open = true;
-            cmd.ResponseStatus = PORT_STATUS.PORT_OPEN;
             return true;
         }
 
@@ -178,8 +176,7 @@ namespace ITLlib
                     r.AddRange(new byte[] { 0, 0, 0x30, 0x39 });
                     break;
                 case 0x4C: // key exchange: the unit's intermediate key
-                    unit.slaveRandom = (ulong)new Random().Next(2, int.MaxValue);
-                    r.AddRange(BitConverter.GetBytes(ModPow(5, unit.slaveRandom, 2147483647)));
+                    r.AddRange(BitConverter.GetBytes(ModPow(5, (ulong)new Random().Next(2, int.MaxValue), 2147483647)));
                     break;
                 case 0x22: // all levels
                     r.Add((byte)n);
@@ -207,16 +204,6 @@ namespace ITLlib
                     return Payout(unit, c);
                 case 0x07: // poll
                     Poll(unit, r);
-                    break;
-                case 0x20: // firmware and dataset versions
-                case 0x21:
-                    r.AddRange(new byte[] { (byte)'0', (byte)'1', (byte)'0', (byte)'0' });
-                    break;
-                case 0x4F: // calibration data
-                    r.AddRange(new byte[] { 1, 0, 0 });
-                    break;
-                case 0x51: // enabled options
-                    r.Add(7);
                     break;
             }
             return r;
