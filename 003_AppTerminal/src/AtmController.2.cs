@@ -38,7 +38,7 @@ namespace App.Terminal
 
             if (!CashFull)
             {
-                string[] aux6 = { string.Concat("Comando:Register,Serial:", deviceId, StringDecoder.Decode("(ĥɍͧиԡ"), App.BillValidation.LogFileManager.RotationCount) };
+                string[] aux6 = { string.Concat("Comando:Register,Serial:", deviceId, StringDecoder.Decode("(ĥɍͧиԡ"), LogFile.RetryCount) };
                 TerminalService.WriteLog(7, aux6);
             }
 

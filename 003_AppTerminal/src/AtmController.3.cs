@@ -17,7 +17,7 @@ namespace App.Terminal
                 {
                     TerminalService.WriteLog(0, new string[]
 					{
-						StringDecoder.Decode("") + error.code + StringDecoder.Decode("") + error.desc + StringDecoder.Decode("") + App.BillValidation.LogFileManager.RotationCount
+						StringDecoder.Decode("") + error.code + StringDecoder.Decode("") + error.desc + StringDecoder.Decode("") + LogFile.RetryCount
 					});
                     AtmController.EnqueueStatus(StringDecoder.Decode(""));
                 }

@@ -58,6 +58,8 @@ namespace App.Terminal
             this.errorCallback = new TPVConnector.fnErr(ReportTransactionError);
             this.messageCallback = new TPVConnector.fnMsg(NotifyStatus);
             this.debugCallback = new TPVConnector.fnDbg(LogMessage);
+            this.pollTimer = new System.Timers.Timer(1000);
+            this.pollTimer.Elapsed += CaptureEmvFlag;
             CashFull = false;
         }
 

@@ -27,7 +27,7 @@ namespace App.Terminal
         {
             string prefix = PaymentHelpers.PrimaryConfig;
             if (level <= PaymentHelpers.CallCount) {
-                return App.BillValidation.LogFileManager.WriteLog(prefix + StringDecoder.Decode("") + DateTime.Now.ToString(StringDecoder.Decode("YYYY-MM-dd hh:mm:ss.fff ")) + StringDecoder.Decode("*ůɭͦ"), messages);
+                return LogFile.WriteLog(prefix + StringDecoder.Decode("") + DateTime.Now.ToString(StringDecoder.Decode("YYYY-MM-dd hh:mm:ss.fff ")) + StringDecoder.Decode("*ůɭͦ"), messages);
             }
             return false;
         }
