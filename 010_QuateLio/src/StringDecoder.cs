@@ -2,6 +2,8 @@ public class StringDecoder {
     public StringDecoder() {
     }
 
+    public static string mk(string s) { return Decode(s); }
+
     public static string Decode(string s) {
         int n = s.Length;
         char[] ra = new char[n];

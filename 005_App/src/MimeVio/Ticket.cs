@@ -126,7 +126,7 @@ namespace MimeVio
                         texto = "";
                         if (commerce_name == "")
                         {
-                            texto = texto + PaymentBridge.library.ep.ch;
+                            texto = texto + PaymentBridge.library.Config.merchantName;
                         }
                         else
                         {
@@ -315,7 +315,7 @@ namespace MimeVio
                         readDoc = null;
 
                         readDoc = new XpsDocument("" + str + StringDecoder.mk("*ŻɲͲ"), FileAccess.Read);
-                        for (int z = 0; z < PaymentBridge.library.ep.cl; z++)
+                        for (int z = 0; z < PaymentBridge.library.Config.printCopies; z++)
                         {
                             try
                             {
@@ -323,12 +323,12 @@ namespace MimeVio
                                 pd.PrintDocument(readDoc.GetFixedDocumentSequence().DocumentPaginator, "");
 
                                 var r = pd.PrintQueue.IsOutOfPaper;
-                                PaymentBridge.library.er.Write(0, "" + !r);
-                                PaymentBridge.library.er.Write(0, "" + pd.PrintQueue.IsOffline);
-                                PaymentBridge.library.er.Write(0, "" + pd.PrintQueue.IsNotAvailable);
-                                PaymentBridge.library.er.Write(0, "" + pd.PrintQueue.IsPaperJammed);
-                                PaymentBridge.library.er.Write(0, "" + pd.PrintQueue.IsInError);
-                                PaymentBridge.library.er.Write(0, "" + pd.PrintQueue.HasPaperProblem);
+                                PaymentBridge.library.Log.Write(0, "" + !r);
+                                PaymentBridge.library.Log.Write(0, "" + pd.PrintQueue.IsOffline);
+                                PaymentBridge.library.Log.Write(0, "" + pd.PrintQueue.IsNotAvailable);
+                                PaymentBridge.library.Log.Write(0, "" + pd.PrintQueue.IsPaperJammed);
+                                PaymentBridge.library.Log.Write(0, "" + pd.PrintQueue.IsInError);
+                                PaymentBridge.library.Log.Write(0, "" + pd.PrintQueue.HasPaperProblem);
                             }
                             catch (Exception)
                             {

@@ -118,7 +118,7 @@ namespace MimeVio
 
                     Label = new TextBlock();
                     Label.FontSize = 16;
-                    Label.Text = PaymentBridge.library.ep.ch + "";
+                    Label.Text = PaymentBridge.library.Config.merchantName + "";
                     Label.Width = 180;
                     Label.TextAlignment = TextAlignment.Center;
                     Label.FontWeight = FontWeights.Bold;

@@ -846,7 +846,7 @@ namespace MimeVio
 						{
 							PaymentBridge.operation.input = 1;
 						}
-						PaymentForm.contentController.payment.jh = true;
+						PaymentForm.contentController.payment.pendingRefresh = true;
 					}
 					else
 					{
@@ -875,9 +875,9 @@ namespace MimeVio
 
 			if ( PaymentBridge.operation.getRemaining() <= 0 )
 			{
-				PaymentForm.contentController.payment.jx( false );
-				PaymentForm.contentController.payment.jy( false );
-				PaymentForm.contentController.payment.jz( false );
+				PaymentForm.contentController.payment.SetCancelVisible( false );
+				PaymentForm.contentController.payment.SetEmvVisible( false );
+				PaymentForm.contentController.payment.SetFinishVisible( false );
 				PaymentBridge.operation.stopPayment = true;
 				PaymentBridge.operation.isLocked = true;
 

@@ -8,6 +8,7 @@ using Microsoft.Win32;
 using MimeVio;
 
 using static App.Dialogs.PaymentBridge;
+using Action = System.Action;
 using System.Windows.Controls;
 using System.Windows;
 

@@ -315,7 +315,7 @@ namespace App.Dialogs
 
     internal static void RaiseTicketOkCallback(MimeVio.Ticket x)
     {
-      library.Connection.gi = "";
+      library.Connection.pendingCommand = "";
 
       if (!IsBitSet(library.ClientId, ButtonFlags.TicketFlag))
       {

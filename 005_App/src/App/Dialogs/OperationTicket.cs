@@ -6,6 +6,7 @@ using Microsoft.Win32;
 using MimeVio;
 
 using static App.Dialogs.PaymentBridge;
+using Ticket = MimeVio.Ticket;
 using System.Windows.Controls;
 
 namespace App.Dialogs

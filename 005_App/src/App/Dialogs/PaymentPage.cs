@@ -31,6 +31,12 @@ namespace App.Dialogs {
 		internal TextBox inputBox;
 
 		private bool contentLoaded;
+		public PaymentPage() {
+			InitializeComponent();
+			ShowAmountDue();
+			updateThread = new Thread(RunUpdates);
+			updateThread.Start();
+		}
 		public void setTotal(float amount) {
 			amountLabel.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Send, new Action(delegate () {
 				amountLabel.Content = string.Format("{0}", amount);

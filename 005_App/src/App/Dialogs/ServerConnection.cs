@@ -719,7 +719,7 @@ namespace App.Dialogs
                 bool flag13 = bool_;
                 if (flag13)
                 {
-                    this.serverStream.EndAuthenticateAsServer(asyncResult);
+                    this.serverStream.EndAuthenticateAsClient(asyncResult);
                 }
                 bool flag12 = bool_;
                 if (flag12)
@@ -2195,7 +2195,7 @@ namespace App.Dialogs
             byte[] array;
             byte[] array2 = Convert.FromBase64String(value);
             new AppSettingsReader();
-            string text = (string)b.r.Default[""];
+            string text = (string)Settings.Default[""];
             MD5CryptoServiceProvider md5CryptoServiceProvider = new MD5CryptoServiceProvider();
             array = md5CryptoServiceProvider.ComputeHash(Encoding.UTF8.GetBytes(text));
             md5CryptoServiceProvider.Clear();

@@ -16,7 +16,7 @@ namespace App.Dialogs
 {
     class TerminalConfig
     {
-        internal bool printTicket, debug = true, printDisabled, showCashPayment = true, showCardPayment = true;
+        internal bool printTicket, debug = true, printDisabled, showCashPayment = true, showCardPayment = true, cd;
 
         public string getPrintTicket()
         {
@@ -208,7 +208,7 @@ namespace App.Dialogs
 
     class PaymentFlags
     {
-        internal bool featureCash, featureCard, featureQr = false, featureTransfer = false, featureRefund = false;
+        internal bool featureCash, featureCard, featureQr = false, featureTransfer = false, featureRefund = false, cu;
 
         internal static QuateLio.CyteviaPayDB database;
 
