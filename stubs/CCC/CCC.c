@@ -12,7 +12,9 @@
  * deposited so far.
  * Texts: cash counts are "value:count" pairs joined by ',' (e.g. "500:1,20:2"), the inventory
  * list is the store's pairs, ';', the cassette's pairs; currency and unit lists are joined by ','.
- * Results: 0 done; -1 protocol not started, device not open or no deposit open; -2 currency not
+ * A deposit fixed by SP_GetDeposit keeps its cash; SP_EndDeposit of one not fixed gives it back.
+ * Results: 0 done; -1 protocol not started, device not open, no deposit open (or one still
+ * accepting at SP_BeginDeposit); -2 currency not
  * handled; -3 the amount cannot be paid from the store (nothing is paid); 4 (invalid value) for a
  * raw index or value it does not know. CCC_ProtocolStartV answers 1 once started.
  * Status bits: 0x1 open, 0x2 dispensing, 0x4 depositing, 0x2000 a unit full, 0x4000 a unit empty;
@@ -271,7 +273,7 @@ int SP_Close(void)
 int SP_BeginDeposit(const char *cur)
 {
     enter();
-    if (!started || !opened || depositing) { leave(); return -1; }
+    if (!started || !opened || (depositing && !fixed)) { leave(); return -1; }
     if (!cur || strcmp(cur, currency) != 0) { leave(); return -2; }
     memset(inserted, 0, sizeof inserted);
     depositing = 1; fixed = 0; paused = 0; accepting = 1;
