@@ -3,7 +3,7 @@ using System.Diagnostics;
 
 namespace MimeVio.Properties
 {
-	// Application settings: the key that decrypts the terminal's stored password.
+	// Application settings: SecurityKey (from the application's config file) decrypts the terminal's stored password.
 	public sealed class Settings : ApplicationSettingsBase
 	{
 		private static Settings defaultInstance = (Settings)SettingsBase.Synchronized(new Settings());
@@ -17,7 +17,6 @@ namespace MimeVio.Properties
 		}
 
 		[ApplicationScopedSetting]
-		[DefaultSettingValue("")]
 		[DebuggerNonUserCode]
 		public string SecurityKey
 		{
