@@ -174,7 +174,7 @@ namespace SelnoLia {
 				MainWindow.form.operError = Properties.Resources.txtVaciadoNoRealizado;
 				MainWindow.form.oper = Properties.Resources.txtVaciadoCorrecto;
 				MainWindow.form.vaciando = true;
-				MainWindow.form.disableButtons();
+				MainWindow.form.disableButtons(null, false);
 				MainWindow.library.dumpNotes(param);
 			}
 		}
@@ -328,7 +328,7 @@ namespace SelnoLia {
 				MainWindow.form.operError = Properties.Resources.txtImposibleRetirar;
 				lblRellenar.Text = Properties.Resources.txtIniciandoRetiradaSelectiva;
 				MainWindow.pasoExchange = 5;
-				MainWindow.form.disableButtons();
+				MainWindow.form.disableButtons(null, false);
 			}
 		}
 		private void btnPrintTicket_Click(object sender, RoutedEventArgs e) {
@@ -429,7 +429,7 @@ namespace SelnoLia {
 					if (MainWindow.library.refund(txtIdTransRefund.Text, date.ToString("dd/MM/yyyy HH:mm:ss"), txtAlbaran.Text, (int)amount, 978, 1) == Message.ACK) {
                         
 						MainWindow.pasoExchange = -1;// Tipo: Refund
-						MainWindow.form.disableButtons();
+						MainWindow.form.disableButtons(null, false);
 					}
 				} catch(Exception ex) {
 					MainWindow.form.handleErrorCallback(Message.TIMEOUT);
@@ -462,7 +462,7 @@ namespace SelnoLia {
 				MainWindow.form.oper = Properties.Resources.txtResetearCorrecto;
 				MainWindow.form.lblRellenar.Text = Properties.Resources.txtReseteando;
 				MainWindow.form.operError = Properties.Resources.txtResetearNoRealizado; ;
-				MainWindow.form.disableButtons();
+				MainWindow.form.disableButtons(null, false);
 				MainWindow.form.vaciando = true;
 				MainWindow.library.resetCounters();
 			}
@@ -535,7 +535,7 @@ namespace SelnoLia {
 				MainWindow.form.oper = Properties.Resources.txtResetearHardwareCorrecto;
 				MainWindow.form.lblRellenar.Text = Properties.Resources.txtReseteandoHardware;
 				MainWindow.form.operError = Properties.Resources.txtResetearHardwareNoRealizado; ;
-				MainWindow.form.disableButtons();
+				MainWindow.form.disableButtons(null, false);
 				MainWindow.form.vaciando = true;
 				MainWindow.library.resetHardware();
 			}
