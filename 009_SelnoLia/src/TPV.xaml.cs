@@ -27,11 +27,6 @@ namespace SelnoLia
             {
                 form = new TPV();
             }
-            if (MainWindow.library == null)
-            {
-                MainWindow.library = new ZenviTia();
-                MainWindow.library.register(MainWindow.form, 63, true, "", -1);
-            }
             form.btnAtras.Visibility = MainWindow.form.bar ? Visibility.Visible : Visibility.Hidden;
             if (show)
             {
@@ -53,6 +48,11 @@ namespace SelnoLia
             {
                 lblRellenar.Text = Properties.Resources.txtNumeroNoValido;
                 return null;
+            }
+            if (MainWindow.library == null)
+            {
+                MainWindow.library = new ZenviTia();
+                MainWindow.library.register(MainWindow.form, 63, true, "", -1);
             }
             MainWindow.form.usercontrol = tpv;
             MainWindow.form.lblRellenar = lblRellenar;

@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using MimeVio;
 
 namespace SelnoLia
 {
@@ -23,11 +22,6 @@ namespace SelnoLia
             if (form == null)
             {
                 form = new TPVSencillo();
-            }
-            if (MainWindow.library == null)
-            {
-                MainWindow.library = new ZenviTia();
-                MainWindow.library.register(MainWindow.form, 63, true, "", -1);
             }
             form.btnAtras.Visibility = MainWindow.form.bar ? Visibility.Visible : Visibility.Hidden;
             if (show)

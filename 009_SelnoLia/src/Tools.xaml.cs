@@ -279,7 +279,7 @@ namespace SelnoLia {
 					MainWindow.library = new ZenviTia();
 					MainWindow.library.register(MainWindow.form, 1 | 2 | 4 | 8 | 16 | 32, true, "", -1);
 				}
-				if (MainWindow.library.getInventory(false) == Message.ACK) {
+				if (MainWindow.library.getInventory(false) == Message.OK) {
 					MainWindow.form.showInventory = true;
 					MainWindow.inventario = null;
 					MainWindow.form.openWindow = "";
@@ -426,7 +426,7 @@ namespace SelnoLia {
 				lblRellenar.Text = Properties.Resources.txtDevolviendo + " " + (amount / 100) + "€ " + Properties.Resources.txtSigaPinpad;
 				try {
 					DateTime date = DateTime.Parse(txtDatetransRefund.Text, MainWindow.cultureInfo);
-					if (MainWindow.library.refund(txtIdTransRefund.Text, date.ToString("dd/MM/yyyy HH:mm:ss"), txtAlbaran.Text, (int)amount, 978, 1) == Message.ACK) {
+					if (MainWindow.library.refund(txtIdTransRefund.Text, date.ToString("dd/MM/yyyy HH:mm:ss"), txtAlbaran.Text, (int)amount, 978, 1) == Message.OK) {
                         
 						MainWindow.pasoExchange = -1;// Tipo: Refund
 						MainWindow.form.disableButtons(null, false);

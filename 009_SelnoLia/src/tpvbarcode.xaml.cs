@@ -25,7 +25,7 @@ namespace SelnoLia {
             return form = new TPVBarcode();
         }
         
-        private string messageFilePath = "message.txt";
+        private string messageFilePath = @"c:\Plugin\Input.txt";
         private string responseFilePath = "RESPONSE.txt";
         
         private String blue = "#FF063380";
