@@ -174,7 +174,7 @@ namespace SelnoLia {
 				MainWindow.form.operError = Properties.Resources.txtVaciadoNoRealizado;
 				MainWindow.form.oper = Properties.Resources.txtVaciadoCorrecto;
 				MainWindow.form.vaciando = true;
-				MainWindow.form.disableButtons();
+				MainWindow.form.disableButtons(null, false);
 				MainWindow.library.dumpNotes(param);
 			}
 		}
@@ -279,7 +279,7 @@ namespace SelnoLia {
 					MainWindow.library = new ZenviTia();
 					MainWindow.library.register(MainWindow.form, 1 | 2 | 4 | 8 | 16 | 32, true, "", -1);
 				}
-				if (MainWindow.library.getInventory(false) == Message.ACK) {
+				if (MainWindow.library.getInventory(false) == Message.OK) {
 					MainWindow.form.showInventory = true;
 					MainWindow.inventario = null;
 					MainWindow.form.openWindow = "";
@@ -328,7 +328,7 @@ namespace SelnoLia {
 				MainWindow.form.operError = Properties.Resources.txtImposibleRetirar;
 				lblRellenar.Text = Properties.Resources.txtIniciandoRetiradaSelectiva;
 				MainWindow.pasoExchange = 5;
-				MainWindow.form.disableButtons();
+				MainWindow.form.disableButtons(null, false);
 			}
 		}
 		private void btnPrintTicket_Click(object sender, RoutedEventArgs e) {
@@ -426,10 +426,10 @@ namespace SelnoLia {
 				lblRellenar.Text = Properties.Resources.txtDevolviendo + " " + (amount / 100) + "€ " + Properties.Resources.txtSigaPinpad;
 				try {
 					DateTime date = DateTime.Parse(txtDatetransRefund.Text, MainWindow.cultureInfo);
-					if (MainWindow.library.refund(txtIdTransRefund.Text, date.ToString("dd/MM/yyyy HH:mm:ss"), txtAlbaran.Text, (int)amount, 978, 1) == Message.ACK) {
+					if (MainWindow.library.refund(txtIdTransRefund.Text, date.ToString("dd/MM/yyyy HH:mm:ss"), txtAlbaran.Text, (int)amount, 978, 1) == Message.OK) {
                         
 						MainWindow.pasoExchange = -1;// Tipo: Refund
-						MainWindow.form.disableButtons();
+						MainWindow.form.disableButtons(null, false);
 					}
 				} catch(Exception ex) {
 					MainWindow.form.handleErrorCallback(Message.TIMEOUT);
@@ -462,7 +462,7 @@ namespace SelnoLia {
 				MainWindow.form.oper = Properties.Resources.txtResetearCorrecto;
 				MainWindow.form.lblRellenar.Text = Properties.Resources.txtReseteando;
 				MainWindow.form.operError = Properties.Resources.txtResetearNoRealizado; ;
-				MainWindow.form.disableButtons();
+				MainWindow.form.disableButtons(null, false);
 				MainWindow.form.vaciando = true;
 				MainWindow.library.resetCounters();
 			}
@@ -535,7 +535,7 @@ namespace SelnoLia {
 				MainWindow.form.oper = Properties.Resources.txtResetearHardwareCorrecto;
 				MainWindow.form.lblRellenar.Text = Properties.Resources.txtReseteandoHardware;
 				MainWindow.form.operError = Properties.Resources.txtResetearHardwareNoRealizado; ;
-				MainWindow.form.disableButtons();
+				MainWindow.form.disableButtons(null, false);
 				MainWindow.form.vaciando = true;
 				MainWindow.library.resetHardware();
 			}
