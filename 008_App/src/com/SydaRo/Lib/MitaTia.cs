@@ -12,6 +12,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 
 using App.BillValidation;
+using com.CyteviaPay.Lib;
 
 
 namespace com.SydaRo.Lib
@@ -970,6 +971,8 @@ namespace com.SydaRo.Lib
                 WriteLog(-1, StringDecoder.Decode(""));
                 return -2;
             }
+            resetTotalAdded();
+            ClearInsertedList();
             cmd.SetChannelSettings(acceptsCash);
             if (cmdPayout.EnableAcceptance() && cmd.EnableValidatorDevice())
             {
