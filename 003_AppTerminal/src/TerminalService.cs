@@ -102,7 +102,7 @@ namespace App.Terminal
             }
 
             processor = new TransactionProcessor();
-            StartThread(processor.RunLoop, "Processor Thread");
+            StartThread(RunProcessor, "Processor Thread");
             controller = new AtmController();
             StartThread(controller.RunWorker, "Worker Thread");
 
@@ -128,6 +128,24 @@ namespace App.Terminal
             }
             processor.Stop();
             controller.StopWorker();
+        }
+
+        /// <summary>
+        /// Runs the processor, and runs it again after a failure, until the service stops.
+        /// </summary>
+        private void RunProcessor()
+        {
+            while (!shutDown)
+            {
+                try
+                {
+                    processor.RunLoop();
+                }
+                catch (Exception e)
+                {
+                    WriteLog(-1, e.ToString());
+                }
+            }
         }
 
         private static Thread StartThread(ThreadStart start, string name)

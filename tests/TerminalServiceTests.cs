@@ -1,0 +1,92 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using App.Terminal;
+using Microsoft.Win32;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+public class TerminalServiceTests : IClassFixture<TerminalServiceTests.Running>
+{
+    public class Running : IDisposable
+    {
+        private const string Key = @"SOFTWARE\Cytevia\CyteviaPayCS";
+        private readonly TerminalService service = new TerminalService();
+        private readonly TcpClient client;
+        internal readonly SslStream Stream;
+
+        public Running()
+        {
+            string root = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(root, "stubs", "terminal", "seed.sh")))
+                root = Path.GetDirectoryName(root);
+            Process.Start("bash", Path.Combine(root, "stubs", "terminal", "seed.sh") + " 17140").WaitForExit();
+            service.StartService();
+            client = new TcpClient("127.0.0.1", 17140);
+            Stream = new SslStream(client.GetStream(), false, (s, c, ch, e) => true);
+            Stream.AuthenticateAsClient("SydaRoCSService");
+            Stream.ReadTimeout = 10000;
+        }
+
+        public void Dispose()
+        {
+            client.Close();
+            service.StopService();
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(Key))
+                key.SetValue("port", "1714");
+        }
+    }
+
+    private readonly SslStream stream;
+
+    public TerminalServiceTests(Running running)
+    {
+        stream = running.Stream;
+    }
+
+    private void Send(string message)
+    {
+        byte[] data = Encoding.ASCII.GetBytes(message);
+        stream.Write(data, 0, data.Length);
+        Thread.Sleep(200);
+    }
+
+    private JToken Ask(string request)
+    {
+        Send(request);
+        StringBuilder answer = new StringBuilder();
+        int depth = 0;
+        do
+        {
+            int b = stream.ReadByte();
+            depth += b == '{' ? 1 : b == '}' ? -1 : 0;
+            if (depth > 0 || b == '}')
+                answer.Append((char)b);
+        }
+        while (depth > 0 || answer.Length == 0);
+        return JToken.Parse(answer.ToString());
+    }
+
+    [Fact]
+    public void InvalidOrMissingFieldsGetTheErrorAnswer()
+    {
+        Assert.Equal("MSG102", (string)Ask("{\"requestop\":{\"type\":1}}")["status"]);
+        Assert.Equal("MSG102", (string)Ask("{\"action_name\":\"sleep\"}")["status"]);
+        Assert.Equal("MSG102", (string)Ask("{\"action_name\":\"requestop\"}")["status"]);
+        Assert.Equal("MSG102", (string)Ask("{\"action_name\":\"requestop\",\"requestop\":{\"type\":1,\"amount\":100,\"currency\":978,\"input\":1}}")["status"]);
+        Assert.Equal("MSG102", (string)Ask("{\"action_name\":\"requestop\",\"requestop\":{\"type\":3,\"date\":\"31-13-2024\"}}")["status"]);
+        Assert.Equal("MSG102", (string)Ask("{\"action_name\":\"registerop\",\"registerop\":{\"register_optype\":4,\"register_subtype\":3}}")["status"]);
+        Assert.Equal("MSG102", (string)Ask("{\"action_name\":\"registerpayment\",\"registerpayment\":{\"inout\":1}}")["status"]);
+    }
+
+    [Fact]
+    public void MalformedMessageDoesNotStopTheSession()
+    {
+        Send("this is not json");
+        Assert.Equal("MSG102", (string)Ask("{\"action_name\":\"sleep\"}")["status"]);
+    }
+}
