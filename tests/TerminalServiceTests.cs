@@ -60,8 +60,10 @@ public class TerminalServiceTests : IClassFixture<TerminalServiceTests.Running>
         Send(request);
         StringBuilder answer = new StringBuilder();
         int depth = 0;
+        Stopwatch clock = Stopwatch.StartNew();
         do
         {
+            Assert.True(clock.ElapsedMilliseconds < 10000, "no answer");
             int b = stream.ReadByte();
             depth += b == '{' ? 1 : b == '}' ? -1 : 0;
             if (depth > 0 || b == '}')
@@ -88,5 +90,21 @@ public class TerminalServiceTests : IClassFixture<TerminalServiceTests.Running>
     {
         Send("this is not json");
         Assert.Equal("MSG102", (string)Ask("{\"action_name\":\"sleep\"}")["status"]);
+    }
+
+    [Fact]
+    public void RequestHandedOnReachesTheWorker()
+    {
+        // reset levels (ActionType 74): the processor takes the next request only once the worker has taken this one
+        Send("{\"action_name\":\"registerop\",\"registerop\":{\"register_optype\":11}}");
+        Assert.Equal("MSG102", (string)Ask("{\"action_name\":\"sleep\"}")["status"]);
+    }
+
+    [Fact]
+    public void RequestsTheTerminalCannotServeAreRefused()
+    {
+        // no cash unit is configured, and no payment runs to register into (the refusals' status codes are hidden strings)
+        Assert.Equal("", (string)Ask("{\"action_name\":\"requestop\",\"requestop\":{\"type\":1,\"amount\":100,\"currency\":978,\"input\":2,\"billnumber\":\"B1\",\"haveCash\":1}}")["status"]);
+        Assert.Equal("", (string)Ask("{\"action_name\":\"registerpayment\",\"registerpayment\":{\"inout\":0}}")["status"]);
     }
 }
