@@ -190,8 +190,8 @@ namespace App.Terminal
         }
 
         /// <summary>
-        /// Reads the device's list of denominations ("value;count" entries joined by "-", the form
-        /// CashTally writes) into the terminal's inventory.
+        /// Reads the device's list of denominations (value and count entries, in the form CashTally
+        /// writes) into the terminal's inventory.
         /// </summary>
         private static void LoadDenominations(StringBuilder list, string currency)
         {
