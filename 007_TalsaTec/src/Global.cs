@@ -1,0 +1,160 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using Microsoft.Win32;
+using Newtonsoft.Json.Linq;
+
+namespace TalsaTec
+{
+    /// <summary>
+    /// Registry settings, the JSON request and reply helpers, and the calls to the web server.
+    /// </summary>
+    internal static class Global
+    {
+        private const String keyService = "SOFTWARE\\Cytevia\\CyteviaPayCS";
+        private const String keyClient = "SOFTWARE\\Cytevia\\CyteviaPayCS\\Client";
+        private const String keySydaRo = "SOFTWARE\\SydaRo";
+
+        /// <summary>
+        /// Reads a value under HKLM in the machine's own registry view; null when the key or value
+        /// is absent.
+        /// </summary>
+        private static String readRegistry(String path, String key)
+        {
+            try
+            {
+                RegistryKey registro = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32);
+                return registro.OpenSubKey(path).GetValue(key).ToString().Trim();
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
+
+        internal static String getRegistry(String key)
+        {
+            return readRegistry(keyService, key);
+        }
+
+        internal static String getRegistryClient(String key)
+        {
+            return readRegistry(keyClient, key);
+        }
+
+        internal static String getRegsitrySydaRo(String key)
+        {
+            return readRegistry(keySydaRo, key);
+        }
+
+        /// <summary>
+        /// First IPv4 address of this host that is not the loopback.
+        /// </summary>
+        internal static String getPublicIp()
+        {
+            return Dns.GetHostAddresses(Dns.GetHostName()).First(a => a.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a)).ToString();
+        }
+
+        /// <summary>
+        /// Posts the JSON text to the cash endpoint set in the registry and returns the reply, or
+        /// null when it cannot be sent.
+        /// </summary>
+        internal static String sendWebServer(String json)
+        {
+            try
+            {
+                using (WebClient client = new WebClient())
+                {
+                    client.Headers[HttpRequestHeader.ContentType] = "application/json";
+                    return client.UploadString(getRegsitrySydaRo("cash_endpoint"), json);
+                }
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// ISO name of a numeric currency code: EUR for 978, the number itself otherwise.
+        /// </summary>
+        internal static String getCurrency(int currency)
+        {
+            return currency == 978 ? "EUR" : currency.ToString();
+        }
+
+        internal static JToken newToken(String json)
+        {
+            return JToken.Parse(json);
+        }
+
+        internal static JToken getT2Token(JToken x, String y)
+        {
+            return x.Value<JToken>(y);
+        }
+
+        internal static JArray getT2Array(JToken x, String y)
+        {
+            return x.Value<JArray>(y);
+        }
+
+        internal static String getT2String(JToken x, String y)
+        {
+            try
+            {
+                return x.Value<String>(y);
+            }
+            catch (Exception)
+            {
+                return "";
+            }
+        }
+
+        internal static int getT2Int(JToken x, String y)
+        {
+            try
+            {
+                return x.Value<int>(y);
+            }
+            catch (Exception)
+            {
+                return -1;
+            }
+        }
+
+        /// <summary>
+        /// A date value as yyyy-MM-ddTHH:mm:ss text; the JSON reader turns such text into a date
+        /// token, which is written back in that form. Other values are read as text.
+        /// </summary>
+        internal static String getT2DTString(JToken x, String y)
+        {
+            JToken t = getT2Token(x, y);
+            if (t != null && t.Type == JTokenType.Date)
+            {
+                return t.Value<DateTime>().ToString("yyyy-MM-ddTHH:mm:ss");
+            }
+            return getT2String(x, y);
+        }
+
+        internal static JToken setStatusOnly(String status)
+        {
+            return new JObject { { "status", status } };
+        }
+
+        internal static JToken setStatusMsg(String status, String msg)
+        {
+            return new JObject { { "status", status }, { "msg", msg } };
+        }
+
+        internal static JToken setStatusErrorInputParam()
+        {
+            return setStatusOnly("MSG102");
+        }
+
+        internal static JToken setStatusBusy()
+        {
+            return setStatusOnly("MSG100");
+        }
+    }
+}
