@@ -10,7 +10,8 @@ namespace TalsaTec {
     internal class Main {
         private const int size_user = 0x2d;
 
-        private const string gsPrintExecutable = @"C:\CyteviaPay\Print\print.exe";
+        internal static string gsPrintExecutable = @"C:\CyteviaPay\Print\print.exe";
+        internal static string gsPrintFolder = @"C:\CyteviaPay\Print\in";
 
         private bool _shutdown;
         private int oper_amount;
@@ -45,7 +46,7 @@ namespace TalsaTec {
                     if (!done) {
                         done = true;
 
-                        string[] files = Directory.GetFiles(@"C:\CyteviaPay\Print\in", "*.OK");
+                        string[] files = Directory.GetFiles(gsPrintFolder, "*.OK");
                         string file_pdf;
 
                         foreach (string file in files) {
@@ -84,7 +85,7 @@ namespace TalsaTec {
                         done = false;
                     }
                     System.Threading.Thread.Sleep(100);
-                } while (true);
+                } while (!this._shutdown);
             } catch (Exception) {
             }
         }

@@ -1,0 +1,74 @@
+using System;
+using System.IO;
+using System.Threading;
+using Newtonsoft.Json.Linq;
+using TalsaTec;
+using Xunit;
+
+public class TalsaTecTests
+{
+    static JToken Reply(string request)
+    {
+        Service.queueJTokenIn.Enqueue(JToken.Parse(request));
+        JToken reply = null;
+        for (int i = 0; i < 100 && !Service.queueJTokenOut.TryDequeue(out reply); i++)
+            Thread.Sleep(50);
+        return reply;
+    }
+
+    [Fact]
+    public void WorkerThreadTurnsRequestsIntoTheRequestStateOrAStatus()
+    {
+        Service.log = new FileOut("TalsaTecTests.log");
+        Service.objThread = new ObjThreadSafe();
+        Main main = new Main();
+        Thread worker = new Thread(main.WorkerThread) { IsBackground = true };
+        worker.Start();
+        try
+        {
+            Assert.Equal("MSG102", (string)Reply(@"{""action"":""oper"",""oper"":{""type"":1,""amount"":500,""currency"":978,""input"":1}}")["status"]);
+
+            Service.queueJTokenIn.Enqueue(JToken.Parse(@"{""action"":""oper"",""oper"":{""type"":1,""amount"":500,""currency"":978,""input"":2,""auto"":1,""bill_num"":""B1"",""user"":""ana""}}"));
+            for (int i = 0; i < 100 && Service.objThread.requestState.Id == 0; i++)
+                Thread.Sleep(50);
+            Assert.Equal(1, Service.objThread.requestState.Id);
+            Assert.Equal(ObjThread.ACTIONS.EMV, Service.objThread.requestState.Action);
+            Assert.Equal(ObjThread.ACTIONTYPE.AUTO_PAY, Service.objThread.requestState.ActionType);
+            Assert.Equal(new object[] { 500, 978, 2, "B1", true, "ana" }, new object[] { Service.objThread.requestOp.Amount, Service.objThread.requestOp.Currency, Service.objThread.requestOp.Input, Service.objThread.requestOp.BillNumber, Service.objThread.requestOp.AutoExchange, Service.objThread.User });
+
+            Service.objThread.requestToCurrent();
+            Assert.Equal("MSG100", (string)Reply(@"{""action"":""oper"",""oper"":{""type"":3,""date"":""2024-05-01""}}")["status"]);
+        }
+        finally
+        {
+            main.shutdown();
+            Assert.True(worker.Join(5000));
+        }
+    }
+
+    [Fact]
+    public void PrinterThreadPrintsEachPairAndDropsALoneOk()
+    {
+        string print = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "Print");
+        string folderIn = print + @"\in", backup = print + @"\backup";
+        Directory.CreateDirectory(folderIn);
+        Directory.CreateDirectory(backup);
+        File.WriteAllText(Path.Combine(folderIn, "a.OK"), "");
+        File.WriteAllText(Path.Combine(folderIn, "a.pdf"), "");
+        File.WriteAllText(Path.Combine(folderIn, "b.OK"), "");
+        Main.gsPrintFolder = folderIn;
+        Main.gsPrintExecutable = "/bin/true";
+        Main main = new Main();
+        Thread printer = new Thread(main.PrinterThread) { IsBackground = true };
+        printer.Start();
+        for (int i = 0; i < 100 && Directory.GetFiles(folderIn).Length > 0; i++)
+            Thread.Sleep(50);
+        main.shutdown();
+        Assert.True(printer.Join(5000));
+
+        Assert.Empty(Directory.GetFiles(folderIn));
+        Assert.Single(Directory.GetFiles(backup, "a*.OK"));
+        Assert.Single(Directory.GetFiles(backup, "a*.pdf"));
+        Directory.Delete(Path.GetDirectoryName(print), true);
+    }
+}
