@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Threading;
+using App.Dialogs;
 using Newtonsoft.Json.Linq;
 using TalsaTec;
 using Xunit;
@@ -16,7 +17,8 @@ public class TalsaTecTests
         return reply;
     }
 
-    [Fact]
+    // Main's replies are the client library's (PaymentBridge), which needs WPF to load.
+    [WpfFact]
     public void WorkerThreadTurnsRequestsIntoTheRequestStateOrAStatus()
     {
         Service.log = new FileOut("TalsaTecTests.log");
@@ -26,7 +28,7 @@ public class TalsaTecTests
         worker.Start();
         try
         {
-            Assert.Equal("MSG102", (string)Reply(@"{""action"":""oper"",""oper"":{""type"":1,""amount"":500,""currency"":978,""input"":1}}")["status"]);
+            Assert.True(JToken.DeepEquals(PaymentBridge.setStatusErrorInputParam(), Reply(@"{""action"":""oper"",""oper"":{""type"":1,""amount"":500,""currency"":978,""input"":1}}")));
 
             Service.queueJTokenIn.Enqueue(JToken.Parse(@"{""action"":""oper"",""oper"":{""type"":1,""amount"":500,""currency"":978,""input"":2,""auto"":1,""bill_num"":""B1"",""user"":""ana""}}"));
             for (int i = 0; i < 100 && Service.objThread.requestState.Id == 0; i++)
@@ -37,7 +39,7 @@ public class TalsaTecTests
             Assert.Equal(new object[] { 500, 978, 2, "B1", true, "ana" }, new object[] { Service.objThread.requestOp.Amount, Service.objThread.requestOp.Currency, Service.objThread.requestOp.Input, Service.objThread.requestOp.BillNumber, Service.objThread.requestOp.AutoExchange, Service.objThread.User });
 
             Service.objThread.requestToCurrent();
-            Assert.Equal("MSG100", (string)Reply(@"{""action"":""oper"",""oper"":{""type"":3,""date"":""2024-05-01""}}")["status"]);
+            Assert.True(JToken.DeepEquals(PaymentBridge.setStatusBusy(), Reply(@"{""action"":""oper"",""oper"":{""type"":3,""date"":""2024-05-01""}}")));
         }
         finally
         {
@@ -58,6 +60,7 @@ public class TalsaTecTests
         File.WriteAllText(Path.Combine(folderIn, "b.OK"), "");
         Main.gsPrintFolder = folderIn;
         Main.gsPrintExecutable = "/bin/true";
+        Service.log = new FileOut("TalsaTecTests.log");
         Main main = new Main();
         Thread printer = new Thread(main.PrinterThread) { IsBackground = true };
         printer.Start();

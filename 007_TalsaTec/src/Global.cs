@@ -2,13 +2,14 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using App.Dialogs;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
 
 namespace TalsaTec
 {
     /// <summary>
-    /// Registry settings, the JSON request and reply helpers, and the calls to the web server.
+    /// Registry settings, the JSON request and reply helpers (those of the client library), and the calls to the web server.
     /// </summary>
     internal static class Global
     {
@@ -91,36 +92,22 @@ namespace TalsaTec
 
         internal static JToken getT2Token(JToken x, String y)
         {
-            return x.Value<JToken>(y);
+            return PaymentBridge.getT2Token(x, y);
         }
 
         internal static JArray getT2Array(JToken x, String y)
         {
-            return x.Value<JArray>(y);
+            return PaymentBridge.getT2StringArray(x, y);
         }
 
         internal static String getT2String(JToken x, String y)
         {
-            try
-            {
-                return x.Value<String>(y);
-            }
-            catch (Exception)
-            {
-                return "";
-            }
+            return PaymentBridge.getT2String(x, y);
         }
 
         internal static int getT2Int(JToken x, String y)
         {
-            try
-            {
-                return x.Value<int>(y);
-            }
-            catch (Exception)
-            {
-                return -1;
-            }
+            return PaymentBridge.getT2Int(x, y);
         }
 
         /// <summary>
@@ -139,22 +126,22 @@ namespace TalsaTec
 
         internal static JToken setStatusOnly(String status)
         {
-            return new JObject { { "status", status } };
+            return PaymentBridge.setStatusOnly(status);
         }
 
         internal static JToken setStatusMsg(String status, String msg)
         {
-            return new JObject { { "status", status }, { "msg", msg } };
+            return PaymentBridge.setStatusMsg(status, msg);
         }
 
         internal static JToken setStatusErrorInputParam()
         {
-            return setStatusOnly("MSG102");
+            return PaymentBridge.setStatusErrorInputParam();
         }
 
         internal static JToken setStatusBusy()
         {
-            return setStatusOnly("MSG100");
+            return PaymentBridge.setStatusBusy();
         }
     }
 }

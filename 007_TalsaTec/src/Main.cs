@@ -1,5 +1,6 @@
 namespace TalsaTec {
     using Newtonsoft.Json.Linq;
+    using Operation = global::App.Terminal.TransactionRecord;
     using MimeVio;
     using System;
     using System.Diagnostics;

@@ -4,22 +4,6 @@ using MimeVio;
 namespace TalsaTec
 {
     /// <summary>
-    /// One card operation (pay, refund, totals or reprint) as Main reads it from a request.
-    /// </summary>
-    internal class Operation
-    {
-        internal int Type { get; set; }
-        internal int Input { get; set; }
-        internal bool AutoExchange { get; set; }
-        internal int Amount { get; set; }
-        internal String Date { get; set; }
-        internal String TransNt { get; set; }
-        internal String BillNumber { get; set; }
-        internal int Print { get; set; }
-        internal int Currency { get; set; }
-    }
-
-    /// <summary>
     /// One cash-unit request: its type, input, currency, amount and the inventory it carries.
     /// </summary>
     internal class SafePay
