@@ -1,7 +1,7 @@
 using Newtonsoft.Json.Linq;
 using System;
 using System.Text;
-using TPVConnector;
+using static TPVConnector;
 
 namespace App.Terminal
 {

@@ -190,7 +190,7 @@ namespace App.Terminal
                                         int cmd = PaymentHelpers.GetIntValue(jsonRet, StringDecoder.Decode("kť"));
                                         if (cmd == TerminalService.CurrentTerminal.IdRecovery)
                                         {
-                                            TerminalService.CurrentTerminal.db.update(StringDecoder.Decode("hŬɥͲ"), new string[] { StringDecoder.Decode(""), StringDecoder.Decode("") }, new string[] { TerminalService.CurrentTerminal.db.dateNow(), 9.ToString() }, StringDecoder.Decode("lŠȣ̿С") + TerminalService.CurrentTerminal.IdRecovery);
+                                            TerminalService.CurrentTerminal.Database.update(StringDecoder.Decode("hŬɥͲ"), new string[] { StringDecoder.Decode(""), StringDecoder.Decode("") }, new string[] { TerminalService.CurrentTerminal.Database.dateNow(), 9.ToString() }, StringDecoder.Decode("lŠȣ̿С") + TerminalService.CurrentTerminal.IdRecovery);
                                             TerminalService.CurrentTerminal.IdRecovery = 0;
                                         }
                                     }
