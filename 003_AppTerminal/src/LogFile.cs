@@ -1,32 +1,17 @@
-using System;
-using System.IO;
+using App.BillValidation;
 
 namespace App.Terminal
 {
     /// <summary>
-    /// Appends the service's log lines to a file (the same work as the cash library's internal LogFileManager).
+    /// The service's log file writer: the cash library's LogFileManager.
     /// </summary>
     internal static class LogFile
     {
-        private static readonly object syncRoot = new object();
-
         internal static int RetryCount = 0;
 
         internal static bool WriteLog(string file, params string[] messages)
         {
-            lock (syncRoot)
-            {
-                try
-                {
-                    File.AppendAllLines(file, messages);
-                    return true;
-                }
-                catch (Exception)
-                {
-                    RetryCount++;
-                    return false;
-                }
-            }
+            return LogFileManager.WriteLog(file, messages);
         }
     }
 }
