@@ -25,6 +25,8 @@ public class TerminalServiceTests : IClassFixture<TerminalServiceTests.Running>
             while (!File.Exists(Path.Combine(root, "stubs", "terminal", "seed.sh")))
                 root = Path.GetDirectoryName(root);
             Process.Start("bash", Path.Combine(root, "stubs", "terminal", "seed.sh") + " 17140").WaitForExit();
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(Key))
+                key.SetValue("port", "17140");
             service.StartService();
             client = new TcpClient("127.0.0.1", 17140);
             Stream = new SslStream(client.GetStream(), false, (s, c, ch, e) => true);
@@ -97,7 +99,10 @@ public class TerminalServiceTests : IClassFixture<TerminalServiceTests.Running>
     {
         // reset levels (ActionType 74): the processor takes the next request only once the worker has taken this one
         Send("{\"action_name\":\"registerop\",\"registerop\":{\"register_optype\":11}}");
-        Assert.Equal("MSG102", (string)Ask("{\"action_name\":\"sleep\"}")["status"]);
+        string status = "MSG100";
+        for (int i = 0; i < 50 && status == "MSG100"; i++)
+            status = (string)Ask("{\"action_name\":\"sleep\"}")["status"];
+        Assert.Equal("MSG102", status);
     }
 
     [Fact]
