@@ -96,7 +96,18 @@ namespace App.Terminal
                 }
                 catch (Exception ex){}
 
-                Database = new QuateLio.CyteviaPayDB(System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location) + StringDecoder.Decode(""));
+                string storeFile = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location) + StringDecoder.Decode("");
+                bool storeMissing = !System.IO.File.Exists(storeFile);
+                Database = new QuateLio.CyteviaPayDB(storeFile);
+                if (storeMissing)
+                {
+                    try
+                    {
+                        System.Data.SQLite.SQLiteConnection.CreateFile(storeFile);
+                        Database.runSQL(System.IO.File.ReadAllText(PaymentHelpers.PrimaryConfig + "schema.sql"));
+                    }
+                    catch (Exception ex) { }
+                }
                 
                 this.currentState = new ActionRecord();
                 this.requestState = new ActionRecord();

@@ -4,8 +4,9 @@
  * It keeps the callbacks given to tpvconnector_register and answers every call through them, on
  * the caller's thread, as the PIN pad does: pay and refund approve a transaction with a new id,
  * the amount and currency asked, the stand-in's card number and an authorisation number; total
- * gives the bank totals of the transactions made on the day asked (today when the text given is
- * no date); print_trans gives back the transaction asked for. An amount that is not a positive
+ * gives the bank totals of the transactions made on the day asked (yyyy-MM-dd or, as the terminal
+ * service sends it, dd-MM-yyyy; today when the text given is no date); print_trans gives back the
+ * transaction asked for (the last one when no id is given). An amount that is not a positive
  * number, or a transaction it never made, goes to the error callback (INPUT_PARAMS).
  * Strings cross as 8-bit C strings, structs by value with the layouts TPVConnectorWrapped declares.
  */
@@ -126,7 +127,7 @@ int tpvconnector_print_trans(const char *trans_id, const char *trans_date)
     int i, found = 0;
     pthread_mutex_lock(&lock);
     for (i = 0; i < made_count && !found; i++)
-        if (strcmp(made[i].trans_id, trans_id) == 0) { d = made[i]; found = 1; }
+        if (strcmp(made[i].trans_id, trans_id) == 0 || (!*trans_id && i == made_count - 1)) { d = made[i]; found = 1; }
     pthread_mutex_unlock(&lock);
     if (!found) {
         error(INPUT_PARAMS, "transaction not found");
@@ -145,6 +146,8 @@ int tpvconnector_total(const char *trans_date)
     total_details t;
     if (strlen(trans_date) >= 10 && trans_date[4] == '-' && trans_date[7] == '-')
         snprintf(day, sizeof day, "%.10s", trans_date);
+    else if (strlen(trans_date) >= 10 && trans_date[2] == '-' && trans_date[5] == '-')
+        snprintf(day, sizeof day, "%.4s-%.2s-%.2s", trans_date + 6, trans_date + 3, trans_date);
     else {
         char now[20];
         now_text(now, sizeof now);
