@@ -72,7 +72,7 @@ namespace App.Terminal
             TransactionState t2 = new TransactionState();
             DeviceState s2 = new DeviceState();
             JToken jt = null;
-            int stateid = 0;
+            int stateid = TerminalService.CurrentTerminal.requestState.Id;
             this.stopRequested = false;
             TerminalService.CurrentTerminal.currentState.Action = 0;
             TerminalService.WriteLog(logLevel, new string[] { AuxStrings.z((int)AuxStrings.s.threadLOOP) });
