@@ -1,9 +1,10 @@
+extern alias talsatec;
 using System;
 using System.IO;
 using System.Threading;
 using App.Dialogs;
 using Newtonsoft.Json.Linq;
-using TalsaTec;
+using talsatec::TalsaTec;
 using Xunit;
 
 public class TalsaTecTests
