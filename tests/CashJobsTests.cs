@@ -1,64 +1,66 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net.Security;
-using System.Net.Sockets;
-using System.Text;
 using System.Threading;
 using App.Terminal;
 using ITLlib;
 using Microsoft.Win32;
 using Xunit;
 
-// The cash jobs of the terminal service on the CyteviaPay device (008 MitaTia over the ITLlib stand-in),
-// asked for over TLS as a client does. Each test starts the service afresh and runs one job: the
-// answers and status texts are hidden, so what a job did is read from the device's stored levels.
-[Collection("Terminal service")]
-public class CashJobsTests : IDisposable
+/// <summary>
+/// The cash jobs on the CyteviaPay device (008 MitaTia over the ITLlib stand-in), handed to the
+/// terminal's worker as the request processor hands them on (requestOp, requestCash, requestState).
+/// </summary>
+public class CashJobsTests : IClassFixture<CashJobsTests.Worker>
 {
     private const string Key = @"SOFTWARE\Cytevia\CyteviaPayCS";
-    private static readonly SSPUnit Notes = SSPComms.Units[0], Coins = SSPComms.Units[16];
-    private static int port = 17150;
-    private readonly TerminalService service = new TerminalService();
-    private readonly TcpClient client;
-    private readonly SslStream stream;
 
-    public CashJobsTests()
+    public class Worker : IDisposable
     {
-        string root = AppDomain.CurrentDomain.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "stubs", "terminal", "seed.sh")))
-            root = Path.GetDirectoryName(root);
-        Process.Start("bash", Path.Combine(root, "stubs", "terminal", "seed.sh") + " " + ++port).WaitForExit();
-        using (RegistryKey key = Registry.LocalMachine.CreateSubKey(Key))
-            key.SetValue("", "http://127.0.0.1:17180/");
-        using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Cytevia\CyteviaPay"))
-            key.SetValue("", Path.Combine(Path.GetTempPath(), Path.GetRandomFileName(), "run"));
-        service.StartService();
-        client = new TcpClient("127.0.0.1", port);
-        stream = new SslStream(client.GetStream(), false, (s, c, ch, e) => true);
-        stream.AuthenticateAsClient("SydaRoCSService");
-        Thread.Sleep(port == 17151 ? 3000 : 500);
-    }
+        private readonly AtmController controller;
 
-    public void Dispose()
-    {
-        client.Close();
-        service.StopService();
-        using (RegistryKey key = Registry.LocalMachine.CreateSubKey(Key))
+        public Worker()
         {
-            key.SetValue("port", "1714");
-            key.DeleteValue("", false);
+            if (TerminalService.CurrentTerminal != null)
+                SpinWait.SpinUntil(() => TerminalService.ConnectionBroken, 5000);
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(Key))
+                key.SetValue("", "http://127.0.0.1:17180/");
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Cytevia\CyteviaPay"))
+                key.SetValue("", Path.Combine(Path.GetTempPath(), Path.GetRandomFileName(), "run"));
+            TerminalService.CurrentTerminal = new SaimaPayTerminal();
+            controller = new AtmController();
+            controller.ClearFlags();
+            new Thread(controller.RunWorker) { IsBackground = true }.Start();
+            while (!TerminalService.CurrentTerminal.IdleState)
+                Thread.Sleep(50);
+        }
+
+        public void Dispose()
+        {
+            controller.StopWorker();
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(Key))
+                key.DeleteValue("", false);
+            Terminal.enableEmv = Terminal.enableCash = true;
+            Terminal.HasCash = false;
         }
     }
 
-    private void Register(int type, int subtype, string more)
+    private static readonly SSPUnit Notes = SSPComms.Units[0], Coins = SSPComms.Units[16];
+    private static SaimaPayTerminal Terminal => TerminalService.CurrentTerminal;
+
+    /// <summary>Runs one job (Action 1: ActionType 2 cash payment, 4 cash refund; Action 3: the register operations).</summary>
+    private static TransactionState[] Run(int action, int actionType, TransactionRecord op = null, DispenserState cash = null)
     {
-        byte[] data = Encoding.ASCII.GetBytes("{\"action_name\":\"registerop\",\"registerop\":{\"register_optype\":" + type
-            + ",\"register_subtype\":" + subtype + ",\"register_currency\":978" + more + "}}");
-        stream.Write(data, 0, data.Length);
-        for (int i = 0; i < 30 && (Notes.Stored.Sum() > 0 || Coins.Stored.Sum() > 0); i++)
-            Thread.Sleep(100);
+        TransactionState old;
+        while (Terminal.StatEntries.TryDequeue(out old)) { }
+        Terminal.requestOp = op ?? new TransactionRecord();
+        Terminal.requestCash = cash ?? new DispenserState { Currency = 978 };
+        Terminal.requestState.Action = action;
+        Terminal.requestState.ActionType = actionType;
+        Terminal.requestState.Id++;
+        for (int i = 0; i < 100 && (Terminal.currentState.Id != Terminal.requestState.Id || Terminal.currentState.Action != 0); i++)
+            Thread.Sleep(50);
+        return Terminal.StatEntries.ToArray();
     }
 
     private static void Store(int[] notes, int[] coins)
@@ -68,13 +70,55 @@ public class CashJobsTests : IDisposable
     }
 
     [Fact]
+    public void CashPaymentOfMoreThanThePriceGivesTheChange()
+    {
+        Store(new[] { 1, 0, 0, 0 }, new[] { 0, 0, 0, 0, 0, 1 });
+        Notes.Inserted.Enqueue(2000);
+        TransactionState[] answers = Run(1, 2, new TransactionRecord { Amount = 1300, Currency = 978, Input = 2, BillNumber = "7" });
+        Assert.Equal(new[] { 0, 0, 1, 0 }, Notes.Stored);
+        Assert.Equal(new[] { 0, 0, 0, 0, 0, 0 }, Coins.Stored);
+        Assert.Contains(answers, a => a.AmountCash == 2000 && a.AmountCashDispense == 700);
+    }
+
+    [Fact]
+    public void CashRefundPaysTheAmount()
+    {
+        Store(new[] { 0, 1, 0, 0 }, new[] { 0, 0, 0, 0, 0, 0 });
+        TransactionState[] answers = Run(1, 4, new TransactionRecord { Amount = 1000, Currency = 978, Input = 2, BillNumber = "7" });
+        Assert.Equal(new[] { 0, 0, 0, 0 }, Notes.Stored);
+        Assert.Equal(1000, answers.Single().AmountCashDispense);
+    }
+
+    [Fact]
+    public void StopOfACashInGivesBackWhatWasInserted()
+    {
+        Store(new[] { 0, 0, 0, 0 }, new[] { 0, 0, 0, 0, 0, 0 });
+        Run(3, 51);
+        Notes.Inserted.Enqueue(1000);
+        SpinWait.SpinUntil(() => Notes.Level(1000) == 1, 3000);
+        Assert.Equal(1, Notes.Level(1000));
+        Run(3, 52);
+        Assert.Equal(new[] { 0, 0, 0, 0 }, Notes.Stored);
+    }
+
+    [Fact]
+    public void CashCountReadsTheStoredLevels()
+    {
+        Store(new[] { 0, 0, 3, 0 }, new[] { 0, 0, 0, 0, 0, 7 });
+        Run(3, 72);
+        Assert.Equal(3, Terminal.inventory.Denom.Single(d => d.Value == 2000).Num);
+        Assert.Equal(7, Terminal.inventory.Denom.Single(d => d.Value == 200).Num);
+        Assert.Equal(0, Terminal.inventory.Denom.Single(d => d.Value == 500).Num);
+    }
+
+    [Fact]
     public void DispenseOfMoreThanIsStoredPaysNothingAndOfWhatIsStoredPaysIt()
     {
         Store(new[] { 1, 0, 0, 0 }, new[] { 0, 0, 0, 0, 0, 1 });
-        Register(5, 0, ",\"register_amount\":900");
+        Run(3, 66, null, new DispenserState { Currency = 978, Amount = 900 });
         Assert.Equal(new[] { 1, 0, 0, 0 }, Notes.Stored);
         Assert.Equal(new[] { 0, 0, 0, 0, 0, 1 }, Coins.Stored);
-        Register(5, 0, ",\"register_amount\":700");
+        Run(3, 66, null, new DispenserState { Currency = 978, Amount = 700 });
         Assert.Equal(new[] { 0, 0, 0, 0 }, Notes.Stored);
         Assert.Equal(new[] { 0, 0, 0, 0, 0, 0 }, Coins.Stored);
     }
@@ -83,7 +127,9 @@ public class CashJobsTests : IDisposable
     public void PickupPaysOutTheListedNotes()
     {
         Store(new[] { 0, 2, 0, 0 }, new[] { 0, 0, 0, 0, 0, 0 });
-        Register(10, 1, ",\"register_inventory\":{\"currency\":978,\"denominations\":[{\"denom\":1000,\"denomCount\":2}]}");
+        DenominationSet listed = new DenominationSet();
+        listed.Denom.Add(new Denomination(1000, 2, 1));
+        Run(3, 73, null, new DispenserState { Currency = 978, inventory = listed });
         Assert.Equal(new[] { 0, 0, 0, 0 }, Notes.Stored);
     }
 }

@@ -10,7 +10,6 @@ using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
-[Collection("Terminal service")]
 public class TerminalServiceTests : IClassFixture<TerminalServiceTests.Running>
 {
     public class Running : IDisposable

@@ -191,13 +191,13 @@ namespace App.Terminal
 
         /// <summary>
         /// Reads the device's list of denominations (value and count entries, in the form CashTally
-        /// writes) into the terminal's inventory.
+        /// writes; the cash count parts the notes from the coins with another mark) into the terminal's inventory.
         /// </summary>
         private static void LoadDenominations(StringBuilder list, string currency)
         {
             DenominationSet inventory = new DenominationSet();
             inventory.Currency = currency;
-            foreach (string entry in list.ToString().Split(new[] { StringDecoder.Decode("-") }, StringSplitOptions.RemoveEmptyEntries))
+            foreach (string entry in list.ToString().Split(new[] { StringDecoder.Decode("-"), StringDecoder.Decode(":") }, StringSplitOptions.RemoveEmptyEntries))
             {
                 string[] parts = entry.Split(new[] { StringDecoder.Decode(";") }, StringSplitOptions.None);
                 int value, count;

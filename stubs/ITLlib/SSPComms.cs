@@ -1,7 +1,8 @@
 // Stands in for the vendor's ITLlib eSSP library (not to be had) together with the two units on its
 // port: the note validator with its payout store (SSP address 0) and the coin hopper (SSP address 16).
 // Each unit answers the commands the cash library sends as the unit would, keeps its stored notes or
-// coins, and reports in its poll replies the notes and coins a run puts in its Inserted queue.
+// coins, and reports in its poll replies the notes and coins a run puts in its Inserted queue (to the
+// host that last commanded it, when two hosts in one process poll it).
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -50,6 +51,7 @@ namespace ITLlib
         public int Cashbox;
         public bool Enabled, CoinMechEnabled;
         public readonly ConcurrentQueue<int> Inserted = new ConcurrentQueue<int>();
+        internal SSP_COMMAND Host;
         internal readonly Queue<byte[]> events = new Queue<byte[]>();
 
         public SSPUnit(byte unitType, params int[] values)
@@ -126,7 +128,8 @@ namespace ITLlib
             List<byte> reply;
             lock (unit)
             {
-                reply = Answer(unit, cmd.CommandData.Take(cmd.CommandDataLength).ToArray());
+                if (cmd.CommandData[0] != 0x07) unit.Host = cmd;
+                reply = Answer(unit, cmd.CommandData.Take(cmd.CommandDataLength).ToArray(), unit.Host == cmd);
             }
             reply.CopyTo(cmd.ResponseData);
             cmd.ResponseDataLength = (byte)reply.Count;
@@ -134,7 +137,7 @@ namespace ITLlib
             return true;
         }
 
-        private static List<byte> Answer(SSPUnit unit, byte[] c)
+        private static List<byte> Answer(SSPUnit unit, byte[] c, bool host)
         {
             List<byte> r = new List<byte> { 0xF0 };
             int n = unit.Values.Length;
@@ -202,8 +205,8 @@ namespace ITLlib
                     break;
                 case 0x46: // payout by denomination
                     return Payout(unit, c);
-                case 0x07: // poll
-                    Poll(unit, r);
+                case 0x07: // poll: the unit reports to the host that last commanded it
+                    if (host) Poll(unit, r);
                     break;
             }
             return r;
