@@ -103,14 +103,8 @@ namespace App.BillValidation
 
         private int iy(int value, char[] currency)
         {
-            byte[] command = new byte[8];
-            command[0] = 0x35;
-            DeviceHelpers.GetIntBytes(value).CopyTo(command, 1);
-            command[5] = (byte)currency[0];
-            command[6] = (byte)currency[1];
-            command[7] = (byte)currency[2];
-            SSP_COMMAND response = SendCommand(command, 8, null);
-            if (response == null || !CheckResponseStatus(response))
+            SSP_COMMAND response = SendValueCommand(0x35, value, currency);
+            if (response == null)
             {
                 return 0;
             }
@@ -119,17 +113,24 @@ namespace App.BillValidation
 
         private void ja(int value, char[] currency, ref bool stacked)
         {
+            SSP_COMMAND response = SendValueCommand(0x3C, value, currency);
+            if (response != null)
+            {
+                stacked = response.ResponseData[1] == 1;
+            }
+        }
+
+        // Sends a command carrying a value and its currency; null unless the unit answers OK.
+        private SSP_COMMAND SendValueCommand(byte code, int value, char[] currency)
+        {
             byte[] command = new byte[8];
-            command[0] = 0x3C;
+            command[0] = code;
             DeviceHelpers.GetIntBytes(value).CopyTo(command, 1);
             command[5] = (byte)currency[0];
             command[6] = (byte)currency[1];
             command[7] = (byte)currency[2];
             SSP_COMMAND response = SendCommand(command, 8, null);
-            if (response != null && CheckResponseStatus(response))
-            {
-                stacked = response.ResponseData[1] == 1;
-            }
+            return response != null && CheckResponseStatus(response) ? response : null;
         }
     }
 }
