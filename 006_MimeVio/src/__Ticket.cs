@@ -1,5 +1,6 @@
 namespace MimeVio
 {
+	[global::net.sf.jni4net.attributes.JavaProxy(typeof(global::MimeVio.Ticket), typeof(global::MimeVio.Ticket_))]
 	internal static class __Ticket
 	{
 		internal static global::java.lang.Class staticClass;

@@ -72,7 +72,10 @@ namespace SelnoLia
             {
                 MainWindow.form.backToTPV = true;
                 lblRellenar.Text = "";
-                MainWindow.form.ContentArea.Content = Tools.getInstance();
+                Tools tools = Tools.getInstance();
+                MainWindow.form.usercontrol = tools;
+                MainWindow.form.lblRellenar = tools.lblRellenar;
+                MainWindow.form.ContentArea.Content = tools;
             }
             else
             {

@@ -1,5 +1,6 @@
 namespace MimeVio.Properties
 {
+	[global::net.sf.jni4net.attributes.JavaProxy(typeof(global::MimeVio.Properties.Resources), typeof(global::MimeVio.Properties.Resources_))]
 	internal static class __Resources
 	{
 		internal static global::java.lang.Class staticClass;

@@ -3,7 +3,7 @@ using System.Diagnostics;
 
 namespace MimeVio.Properties
 {
-	// Application settings: SecurityKey (from the application's config file) decrypts the terminal's stored password.
+	// Application settings: SecurityKey (the key 009 encrypts the PIN with, unless the application's config file sets another) decrypts the terminal's stored password.
 	public sealed class Settings : ApplicationSettingsBase
 	{
 		private static Settings defaultInstance = (Settings)SettingsBase.Synchronized(new Settings());
@@ -17,6 +17,7 @@ namespace MimeVio.Properties
 		}
 
 		[ApplicationScopedSetting]
+		[DefaultSettingValue("SecurityKey")]
 		[DebuggerNonUserCode]
 		public string SecurityKey
 		{
