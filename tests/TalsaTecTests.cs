@@ -1,6 +1,12 @@
 extern alias talsatec;
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
 using System.Threading;
 using App.Dialogs;
 using Newtonsoft.Json.Linq;
@@ -30,6 +36,7 @@ public class TalsaTecTests
         try
         {
             Assert.True(JToken.DeepEquals(PaymentBridge.setStatusErrorInputParam(), Reply(@"{""action"":""oper"",""oper"":{""type"":1,""amount"":500,""currency"":978,""input"":1}}")));
+            Assert.True(JToken.DeepEquals(PaymentBridge.setStatusErrorInputParam(), Reply(@"{""action"":""cash"",""cash"":{""type"":9,""input"":1,""inventory"":{""currency"":978}}}")));
 
             Service.queueJTokenIn.Enqueue(JToken.Parse(@"{""action"":""oper"",""oper"":{""type"":1,""amount"":500,""currency"":978,""input"":2,""auto"":1,""bill_num"":""B1"",""user"":""ana""}}"));
             for (int i = 0; i < 100 && Service.objThread.requestState.Id == 0; i++)
@@ -74,5 +81,72 @@ public class TalsaTecTests
         Assert.Single(Directory.GetFiles(backup, "a*.OK"));
         Assert.Single(Directory.GetFiles(backup, "a*.pdf"));
         Directory.Delete(Path.GetDirectoryName(print), true);
+    }
+
+    [Fact]
+    public void PrinterThreadWaitsForItsFolderAndDropsAMarkerItCannotBackUp()
+    {
+        string print = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "Print");
+        string folderIn = print + @"\in";
+        Main.gsPrintFolder = folderIn;
+        Main.gsPrintExecutable = "/bin/true";
+        Service.log = new FileOut("TalsaTecTests.log");
+        Main main = new Main();
+        Thread printer = new Thread(main.PrinterThread) { IsBackground = true };
+        printer.Start();
+        Thread.Sleep(300);
+        Directory.CreateDirectory(folderIn);
+        File.WriteAllText(Path.Combine(folderIn, "a.pdf"), "");
+        File.WriteAllText(Path.Combine(folderIn, "a.OK"), "");
+        for (int i = 0; i < 100 && Directory.GetFiles(folderIn, "*.OK").Length > 0; i++)
+            Thread.Sleep(50);
+        main.shutdown();
+        Assert.True(printer.Join(5000));
+
+        Assert.Empty(Directory.GetFiles(folderIn, "*.OK"));
+        Directory.Delete(Path.GetDirectoryName(print), true);
+    }
+
+    [Fact]
+    public void ReceiveReadsARequestSentInTwoParts()
+    {
+        string root = AppDomain.CurrentDomain.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "stubs", "terminal", "seed.sh")))
+            root = Path.GetDirectoryName(root);
+        Process.Start("bash", Path.Combine(root, "stubs", "terminal", "seed.sh")).WaitForExit();
+        X509Store store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
+        store.Open(OpenFlags.ReadOnly);
+        X509Certificate2 certificate = store.Certificates.Find(X509FindType.FindBySubjectName, "SydaRoCSService", false)[0];
+        store.Close();
+
+        TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        TcpClient client = new TcpClient("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
+        TcpClient served = listener.AcceptTcpClient();
+        listener.Stop();
+        SslStream clientStream = new SslStream(client.GetStream(), false, (s, c, ch, e) => true);
+        SslStream servedStream = new SslStream(served.GetStream());
+        var authenticated = servedStream.AuthenticateAsServerAsync(certificate);
+        clientStream.AuthenticateAsClient("SydaRoCSService");
+        authenticated.Wait();
+
+        while (Service.queueJTokenIn.TryDequeue(out _)) { }
+        SocketThread sock = new SocketThread();
+        Thread receiver = new Thread(() => sock.receive(served, servedStream)) { IsBackground = true };
+        receiver.Start();
+        foreach (string part in new[] { @"{""action"":""oper"",""oper"":{", @"""type"":3}}" })
+        {
+            byte[] data = Encoding.ASCII.GetBytes(part);
+            clientStream.Write(data, 0, data.Length);
+            Thread.Sleep(200);
+        }
+        JToken request = null;
+        for (int i = 0; i < 100 && !Service.queueJTokenIn.TryDequeue(out request); i++)
+            Thread.Sleep(50);
+        sock.shutdownSockIn();
+        client.Close();
+        served.Close();
+
+        Assert.Equal(3, (int?)request?["oper"]?["type"]);
     }
 }

@@ -54,6 +54,8 @@ namespace TalsaTec
 			    string ms = "dd/MM/yyyy HH:mm:ss.fff";
 					StreamWriter log = null;
 					log = new StreamWriter(path,true);
+					try
+					{
 					for(int x=0;x< message.Length; x++)
                     {
 						String aux = DateTime.Now.ToString(ms) + " " + message[x];
@@ -61,7 +63,11 @@ namespace TalsaTec
 						
 						Console.WriteLine(aux );
 					}
+					}
+					finally
+					{
 					log.Close();
+					}
 					return true;
 			}
 			return false;

@@ -46,6 +46,7 @@ namespace TalsaTec {
                 do {
                     if (!done) {
                         done = true;
+                        try {
 
                         string[] files = Directory.GetFiles(gsPrintFolder, "*.OK");
                         string file_pdf;
@@ -69,7 +70,12 @@ namespace TalsaTec {
                                 if (ExitCodeValue == 0) {
                                     try {
                                         System.IO.File.Move(file, file.Replace(@"\in", @"\backup").Replace(".OK", "" + System.DateTime.Now.ToString("yyMMddhhmmssffff") + ".OK"));
-                                    } catch (Exception) { }
+                                    } catch (Exception e) {
+                                        Service.log.Write(10, new string[] { "Main - PRINT: cannot move " + file + " to backup: " + e.Message });
+                                        try {
+                                            System.IO.File.Delete(file);
+                                        } catch (Exception) { }
+                                    }
                                     try {
                                         System.IO.File.Move(file_pdf, file_pdf.Replace(@"\in", @"\backup").Replace(".pdf", "" + System.DateTime.Now.ToString("yyMMddhhmmssffff") + ".pdf"));
                                     } catch (Exception) { }
@@ -83,6 +89,9 @@ namespace TalsaTec {
                             }
                         }
 
+                        } catch (Exception e) {
+                            Service.log.Write(10, new string[] { "Main - PRINT: error: " + e.Message });
+                        }
                         done = false;
                     }
                     System.Threading.Thread.Sleep(100);
@@ -685,6 +694,11 @@ namespace TalsaTec {
                                         } else {
                                             valid_inventory = false;
                                         }
+                                    }
+                                    if (!valid_inventory) {
+                                        Service.log.Write(10, new string[] { "Main - WO - Set - CASH: error getting inventory on SAFEPAY\n" });
+                                        tokenRequest = Global.setStatusErrorInputParam();
+                                        continue;
                                     }
                                     cash.reset();
                                     cash.Input = this.safepay_input;

@@ -36,6 +36,7 @@ namespace TalsaTec
         internal static bool shutDown = false;
         internal static bool stopKeepalive = false;
         internal static bool resetTimer = false;
+        internal static readonly object streamWrite = new object();
         internal static SocketThread sock;
         internal WorkerOperation WOperation;
         public static ConcurrentQueue<JToken> queueJTokenIn = new ConcurrentQueue<JToken>();
@@ -178,10 +179,10 @@ namespace TalsaTec
                     Environment.Exit(0);
                 }
 
+                TcpListenerEx server = null;
                 try
                 {
 
-                    TcpListenerEx server;
                     server = new TcpListenerEx(IPAddress.Any, port);
 
                     // Start listening for client requests.
@@ -282,7 +283,7 @@ namespace TalsaTec
                         {
                             //CONNECTION ESTABLISHED
                             stream = new SslStream(client.GetStream(), true, ValidateClientCertificate, null);
-                            var ar = stream.BeginAuthenticateAsServer(serverCertificate, true, SslProtocols.Tls,
+                            var ar = stream.BeginAuthenticateAsServer(serverCertificate, true, SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12,
                                     false, null, null);
                             bool ret = ar.AsyncWaitHandle.WaitOne(TimeSpan.FromMilliseconds(30000));
                             exit = !ret;
@@ -396,6 +397,7 @@ namespace TalsaTec
                             log.Write(-1, "Service - Main aborted FAILED\n");
                         }
                     }
+                    threadPrint.Join();
                     // close subprocess and subthreads
                     WOperation.shutdownWorkerOperation();
                     // wait for main thread
@@ -415,6 +417,16 @@ namespace TalsaTec
                 catch (Exception e)
                 {
                     log.Write(10, "Service - main: Error: " + e.ToString());
+                    // stop this round's listener and threads before the next round starts its own
+                    if (server != null)
+                        server.Stop();
+                    if (client != null)
+                        client.Close();
+                    mainService.shutdown();
+                    WOperation.shutdownWorkerOperation();
+                    threadMain.Join();
+                    threadPrint.Join();
+                    threadWO.Join();
                 }
             } while (!shutDown);
             log.Write(-1, "Service - main STOPPED");
@@ -435,7 +447,7 @@ namespace TalsaTec
             }
             catch (Exception e) { }
 
-            if (sslPolicyErrors == SslPolicyErrors.None ||
+            if (sslPolicyErrors == SslPolicyErrors.None &&
                 (certificate.Issuer == @"C=ES, S=BCN, L=BCN, O=SydaRo, OU=SydaRoCS, CN=SydaRoCSCA_" + (mac == null ? "" : mac.ToString()) + ", E=support@cashservice.example" &&
                  certificate.Subject == @"E=support@cashservice.example, CN=LorroZaent, OU=SydaRoCS, O=SydaRo, L=BCN, S=BCN, C=ES"))
             {
@@ -463,7 +475,8 @@ namespace TalsaTec
 
                 try
                 {
-                    ns.Write(data, 0, data.Length);
+                    lock (streamWrite)
+                        ns.Write(data, 0, data.Length);
 
                 }
                 catch (IOException e)
@@ -535,8 +548,6 @@ namespace TalsaTec
             {
                 while (!stopSockIn)
                 {
-                    contentReceived = "";
-
                     //BUFFER
                     Byte[] bytes = new byte[sizeSocket];
                     int NumberOfBytesRead = stream.Read(bytes, 0, sizeSocket);
@@ -544,7 +555,7 @@ namespace TalsaTec
                     Array.Resize<byte>(ref bytes, NumberOfBytesRead);
 
                     //Encoding
-                    contentReceived = System.Text.Encoding.ASCII.GetString(bytes);
+                    contentReceived += System.Text.Encoding.ASCII.GetString(bytes);
 
 
                     // FILTER EMPTY PACKAGES
@@ -586,6 +597,8 @@ namespace TalsaTec
                                 }
                             }
                         }
+                        // KEEP A JSON NOT YET WHOLE FOR THE NEXT READ
+                        contentReceived = found ? contentReceived.Substring(first) : "";
                     }
 
                     Thread.Sleep(10);
@@ -642,7 +655,8 @@ namespace TalsaTec
 
                         try
                         {
-                            stream.Write(data, 0, data.Length);
+                            lock (Service.streamWrite)
+                                stream.Write(data, 0, data.Length);
 
                             Service.restartTimer();
                         }

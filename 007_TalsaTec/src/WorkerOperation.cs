@@ -131,10 +131,10 @@ namespace TalsaTec
                             // per 50 ms tick.
                             if (Service.objThread.requestUpdOper.Stop)
                             {
-                                Main.library.finishPayment();
-                                // Stop is cleared after finishPayment so the request fires only
-                                // once.
+                                // Stop is cleared before finishPayment so the request fires only
+                                // once, even when the call throws.
                                 Service.objThread.requestUpdOper.Stop = false;
+                                Main.library.finishPayment();
                             }
                             else if (Service.objThread.requestState.Action == 4 && Service.objThread.requestState.ActionType == 1)
                             {
@@ -160,7 +160,7 @@ namespace TalsaTec
                                 Main.library.cancel(true);
                             }
                         }
-                        catch (Exception e) { }
+                        catch (Exception e) { Service.log.Write(-1, "WO - pay: " + e.Message); }
                         Thread.Sleep(50);
                     }
                     // Runs once the library's payment thread has ended. It frees pay for the next

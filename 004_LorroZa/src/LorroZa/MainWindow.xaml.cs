@@ -16,7 +16,7 @@ namespace LorroZa
         DispatcherTimer timer;
         ZenviTia payLib;
         string content, csType, transactionId;
-        int protocolVersion, amount, closeCode;
+        int protocolVersion, amount, priceValue, closeCode;
         bool InCallback;
         bool hasError;
         string inputFile = @"c:\Plugin\Input.txt";
@@ -139,7 +139,7 @@ namespace LorroZa
             {
                 return false;
             }
-            if (cmd == StringDecoder.Decode("sţɸ"))
+            if (cmd == StringDecoder.Decode("sţɸ") && param.Length > 5)
             {
                 transactionId = param[1];
                 amountText = param[2];
@@ -155,7 +155,7 @@ namespace LorroZa
                     secondFlag = param[7] != StringDecoder.Decode("1");
                 }
             }
-            else if (cmd == "REFUND")
+            else if (cmd == "REFUND" && param.Length > 6)
             {
                 referenceId = param[1];
                 sha1 = param[2];
@@ -164,11 +164,11 @@ namespace LorroZa
                 amountText = param[5];
                 price = param[6];
             }
-            else if (cmd == StringDecoder.Decode("qūɷͣѭ"))
+            else if (cmd == StringDecoder.Decode("qūɷͣѭ") && param.Length > 1)
             {
                 sha1 = param[1];
             }
-            else if (cmd == "PRINTTRANS")
+            else if (cmd == "PRINTTRANS" && param.Length > 2)
             {
                 referenceId = param[1];
                 sha1 = param[2];
@@ -203,6 +203,10 @@ namespace LorroZa
 
                 }
             }
+            if ((cmd == StringDecoder.Decode("sţɸ") || cmd == "REFUND") && !int.TryParse(price, out priceValue))
+            {
+                res = false;
+            }
             hasError = !res;
             return res;
         }
@@ -216,12 +220,12 @@ namespace LorroZa
             if (cmd == StringDecoder.Decode("sţɸ"))
             {
                 logger.Write(0, "Pay request detected.");
-                payLib.pay(transactionId, amount, protocolVersion, csType, int.Parse(price), firstFlag, secondFlag);
+                payLib.pay(transactionId, amount, protocolVersion, csType, priceValue, firstFlag, secondFlag);
             }
             else if (cmd == "REFUND")
             {
                 logger.Write(0, "Refund request detected.");
-                payLib.refund(referenceId, sha1, transactionId, protocolVersion, amount, int.Parse(price));
+                payLib.refund(referenceId, sha1, transactionId, protocolVersion, amount, priceValue);
             }
             else if (cmd == StringDecoder.Decode("qūɷͣѭ"))
             {
