@@ -17,6 +17,12 @@ public class SafePayTests
         public void handleUrgentMessage(string msg) { }
     }
 
+    class Log : SafePayLogger
+    {
+        public string Last;
+        public void handleLog(string msg) { Last = msg; }
+    }
+
     static SafePayUPOS OpenUpos()
     {
         var pos = new SafePayUPOS();
@@ -65,6 +71,25 @@ public class SafePayTests
         Assert.Equal(540, amount);
         Assert.Equal("500:1,20:2", cnt.ToString());
         Assert.Equal(0, sp.EndDeposit());
+    }
+
+    [Fact]
+    public void NullHandlersTurnEventsAndLoggingOffCleanly()
+    {
+        var sp = new SafePaySP();
+        Assert.True(sp.ProtocolStart() > 0);
+        Assert.Equal(0, sp.Open("op", ""));
+        Assert.Equal(0, sp.RegisterEventHandler(null, SafePaySP.EV_STD_MASK));
+        int amount = 50;
+        Assert.Equal(0, sp.Dispense(ref amount, 0, new StringBuilder(256), new StringBuilder(3)));
+        Assert.Equal(50, amount);
+        sp.LogCallback(1, new Log());
+        sp.LogCallback(0, null);
+        var log = new Log();
+        sp.LogCallback(1, log);
+        Assert.True(sp.ProtocolStart() > 0);
+        sp.LogCallback(0, null);
+        Assert.Equal("protocol started", log.Last);
     }
 
     [Fact]

@@ -55,9 +55,9 @@ public class SelnoLiaTests
         Assert.False("4321" == (string)Call(window, "decodePassword", stored));
     }
 
-    // Reads a scanned code on an STA thread. The screen's request file path is left unset, so a code that
+    // Reads a scanned code (or, with the pay button's handler, a typed one) on an STA thread. The screen's request file path is left unset, so a code that
     // reaches the payment stops there, before LorroZa is started.
-    static object Scan(string code)
+    static object Scan(string code, string method = "procesarBarcode", params object[] args)
     {
         object tpv = null;
         Exception error = null;
@@ -68,7 +68,7 @@ public class SelnoLiaTests
                 tpv = Screen("TPVBarcode");
                 Field(tpv, "txtImporte", Control("TextBox", "Text", code));
                 Field(tpv, "lblMessage", Control("Label", "Content", ""));
-                Call(tpv, "procesarBarcode");
+                Call(tpv, method, args);
             }
             catch (ArgumentNullException) { }
             catch (Exception e) { error = e; }
@@ -91,16 +91,28 @@ public class SelnoLiaTests
     }
 
     [WpfFact]
-    public void TooShortBarcodeIsRefused()
+    public void PayButtonPaysTheCodeTypedInTheField()
+    {
+        object tpv = Scan("2107123012509", "btnPagar_Click", null, null);
+        Assert.Equal(new object[] { "07", "123", 1250 }, new[] { Field(tpv, "terminal"), Field(tpv, "ticket"), Field(tpv, "importeCent") });
+        object field = Field(tpv, "txtImporte");
+        Assert.Equal("2107123012509", field.GetType().GetProperty("Text").GetValue(field));
+    }
+
+    [WpfFact]
+    public void TooShortOrUnknownBarcodeIsRefused()
     {
         FieldInfo form = SelnoLia.GetType("SelnoLia.MainWindow").GetField("form");
         form.SetValue(null, Screen("MainWindow"));
         try
         {
-            object tpv = Scan("21071230");
-            object label = Field(tpv, "lblMessage");
-            Assert.Equal(SelnoLia.GetType("SelnoLia.Properties.Resources").GetProperty("txtCodigoBarrasIncorrecto", Members).GetValue(null), label.GetType().GetProperty("Content").GetValue(label));
-            Assert.Equal(0, Field(tpv, "importeCent"));
+            foreach (string code in new[] { "21071230", "2307123012509" })
+            {
+                object tpv = Scan(code);
+                object label = Field(tpv, "lblMessage");
+                Assert.Equal(SelnoLia.GetType("SelnoLia.Properties.Resources").GetProperty("txtCodigoBarrasIncorrecto", Members).GetValue(null), label.GetType().GetProperty("Content").GetValue(label));
+                Assert.Equal(0, Field(tpv, "importeCent"));
+            }
         }
         finally
         {

@@ -200,6 +200,7 @@ public abstract class SafePayCommon
 		}
 		else {
 			CCC_LogCallback(level,null);
+			gchLog = new GCHandle();
 		}
 		// The old handle is freed only after the driver has been given the new callback or null,
 		// so a message arriving in between still finds a live target.
@@ -214,8 +215,8 @@ public abstract class SafePayCommon
 	private static CCC_EventHandlerFunc evh_f = null;
 	/// <summary>
 	/// Frees the previous listener handle, allocates a new one, and re-registers the same static
-	/// delegate with that handle as param. evMask is cast to byte, so only its low eight bits reach
-	/// the driver.
+	/// delegate with that handle as param; a null handler registers no delegate, so no event
+	/// arrives. evMask is cast to byte, so only its low eight bits reach the driver.
 	/// </summary>
 	public int RegisterEventHandler(SafePayListener handler, int evMask) 
 	{
@@ -228,7 +229,7 @@ public abstract class SafePayCommon
 		// Created once and kept in a static field, so the pointer handed to native code stays
 		// valid across registrations.
 		if (evh_f == null) evh_f = new CCC_EventHandlerFunc(EventHandlerFunc);
-		return CCC_RegisterEventHandler(evh_f,(byte)evMask,(IntPtr)gchEve);
+		return CCC_RegisterEventHandler(handler != null ? evh_f : null,(byte)evMask,(IntPtr)gchEve);
 	}
 
 	private static void EventHandlerFunc(UInt16 event_id, IntPtr data, IntPtr param) {

@@ -22,8 +22,15 @@ public class SafePayException : Exception
 	{
 	}
 	
-	protected SafePayException(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context):base()
+	protected SafePayException(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context):base(info, context)
 	{
+		this.exitcode = info.GetInt32("exitcode");
+	}
+
+	public override void GetObjectData(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context)
+	{
+		base.GetObjectData(info, context);
+		info.AddValue("exitcode", this.exitcode);
 	}
 	
 	/// <summary>

@@ -173,12 +173,14 @@ namespace SelnoLia
             form.disableButtons(null);
 
             //Status del cajón de monedas
+            form.timer?.Stop();
             form.timer = new DispatcherTimer();
             form.timer.Tick += new EventHandler(timer_Tick);
             form.timer.Interval = new TimeSpan(0, 0, 0, 0, System.Convert.ToInt32(50));
             form.timer.Start();
 
             form.showInventory = false;
+            form.timerExchange?.Stop();
             form.timerExchange = new DispatcherTimer();
             form.timerExchange.Tick += new EventHandler(timerExchange_Tick);
             form.timerExchange.Interval = new TimeSpan(0, 0, 0, 0, System.Convert.ToInt32(50));
@@ -265,12 +267,12 @@ namespace SelnoLia
                     {
                         Settings ajustes = Settings.getInstance();
                         reset();
+                        tpvCargar = TPV.getInstance(false);
                         if (MainWindow.registro != null)
                         {
                             registro = registro.OpenSubKey("SOFTWARE\\Cytevia\\CyteviaPayCS\\Client", false);
                             if (registro != null)
                             {
-                                tpvCargar = TPV.getInstance(false);
                                 Object value = registro.GetValue("tpv");
                                 if (value != null)
                                 {
@@ -399,7 +401,7 @@ namespace SelnoLia
         internal static String getValor(String clave)
         {
             String valor = "";
-            Object val = registro.GetValue(clave);
+            Object val = registro?.GetValue(clave);
             if (val != null)
             {
                 valor = val.ToString();

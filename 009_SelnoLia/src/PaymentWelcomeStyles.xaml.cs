@@ -62,8 +62,12 @@ namespace SelnoLia
 
             if (show)
             {
-                MainWindow.form.border.Background = (Brush)new BrushConverter().ConvertFrom(colorBackground);
-                form.Background = (Brush)new BrushConverter().ConvertFrom(colorBackground);
+                try
+                {
+                    MainWindow.form.border.Background = (Brush)new BrushConverter().ConvertFrom(colorBackground);
+                    form.Background = (Brush)new BrushConverter().ConvertFrom(colorBackground);
+                }
+                catch (Exception) { }
             }
 
             return form;
@@ -89,6 +93,7 @@ namespace SelnoLia
         private void UserControl_MouseUp(object sender, MouseButtonEventArgs e)
         {
             dispatcherTimer.Stop();
+            i = 0;
             MainWindow.form.border.Background = MainWindow.form.brushWhite;
             MainWindow.form.ContentArea.Content = MainWindow.tpvCargar;
         }
@@ -96,12 +101,14 @@ namespace SelnoLia
         private void Grid_KeyUp(object sender, KeyEventArgs e)
         {
             dispatcherTimer.Stop();
+            i = 0;
             MainWindow.form.border.Background = MainWindow.form.brushWhite;
             MainWindow.form.ContentArea.Content = MainWindow.tpvCargar;
         }
         private void UserControl_KeyUp(object sender, KeyEventArgs e)
         {
             dispatcherTimer.Stop();
+            i = 0;
             MainWindow.form.border.Background = MainWindow.form.brushWhite;
             MainWindow.form.ContentArea.Content = MainWindow.tpvCargar;
         }

@@ -83,7 +83,7 @@ namespace SelnoLia
 
             lblRellenar.Text = "";
 
-            object modoTpv = MainWindow.registro.GetValue("tpv");
+            object modoTpv = MainWindow.registro?.GetValue("tpv");
             string typeTpv = "";
             UserControl tpv;
 

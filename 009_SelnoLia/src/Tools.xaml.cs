@@ -227,7 +227,7 @@ namespace SelnoLia {
 			} catch(Exception ex) {
 				cantidadARetirar = 0;
 			}
-			cantidadARetirar = cantidadARetirar * 100;
+			cantidadARetirar = Math.Round(cantidadARetirar * 100);
 			if (limiteefectivo != 0 && limiteefectivo < cantidadARetirar) {
 				lblRellenar.Text = Properties.Resources.txtRetirando + " " + txtRetirar.Text + "€: " + Properties.Resources.txtLimiteSuperado;
 			} else if (tipoDispense == 1) {
@@ -417,7 +417,7 @@ namespace SelnoLia {
 			try {
 				amount = double.Parse(txtRefund.Text);
 			} catch(Exception ex) { }
-			amount = amount * 100;
+			amount = Math.Round(amount * 100);
 			MainWindow.form.operError = Properties.Resources.txtDevolucionNoRealizada;
 			MainWindow.form.oper = Properties.Resources.txtDevolucionRealizada;
 			if ((int)amount == 0) {

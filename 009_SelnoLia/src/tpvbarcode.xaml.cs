@@ -106,7 +106,7 @@ namespace SelnoLia {
 
         private void btnPagar_Click(object sender, System.Windows.RoutedEventArgs e)
         {
-            pagar();
+            procesarBarcode();
             btnPagar.IsEnabled = false;
         }
 
@@ -115,7 +115,7 @@ namespace SelnoLia {
             double importe = 0;
             bool valido = true;
             bool notFound = false;
-            txtImporte.Text = "" + this.importe;
+            txtImporte.Text = "" + this.barcode;
 
             try
             {
@@ -198,6 +198,7 @@ namespace SelnoLia {
                                 );
 
                                 int exitCode = p.ExitCode;
+                                p.Dispose();
 
                                 if (exitCode == 0)
                                 {
@@ -379,6 +380,8 @@ namespace SelnoLia {
                         amountStr = barcode.Substring(10, 5);
                         importeCent = int.Parse(amountStr);
                         break;
+                    default:
+                        throw new FormatException();
                 }
 
                 importeDouble = importeCent;

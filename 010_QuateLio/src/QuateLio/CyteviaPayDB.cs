@@ -89,6 +89,7 @@ namespace QuateLio
             }
             catch (Exception e)
             {
+                return null;
             }
 
             return dt;
@@ -127,6 +128,7 @@ namespace QuateLio
 
             if (!OpenConnection()) { return false; };
 
+            mySqlCommand = myConnection.CreateCommand();
             int size = fields.Length;
             try
             {
@@ -144,11 +146,13 @@ namespace QuateLio
                     int intEnt;
                     if (int.TryParse(values.ElementAt(i), out intEnt))
                     {
-                        setstr = setstr + fields.ElementAt(i) + StringDecoder.Decode("#Ŀȡ") + values.ElementAt(i);
+                        setstr = setstr + fields.ElementAt(i) + StringDecoder.Decode("#Ŀȡ") + "@p" + i;
+                        mySqlCommand.Parameters.AddWithValue("@p" + i, intEnt);
                     }
                     else
                     {
-                        setstr += fields.ElementAt(i) + StringDecoder.Decode("$ľȢ̦") + values.ElementAt(i) + StringDecoder.Decode("&");
+                        setstr += fields.ElementAt(i) + StringDecoder.Decode("#Ŀȡ") + "@p" + i;
+                        mySqlCommand.Parameters.AddWithValue("@p" + i, values.ElementAt(i));
                     }
                 }
             }
@@ -157,7 +161,6 @@ namespace QuateLio
                 return false;
             }
 
-            mySqlCommand = myConnection.CreateCommand();
             if ((where != null) && (where.Trim() != StringDecoder.Decode("")))
                 dstr = StringDecoder.Decode("") + where;
 
@@ -241,6 +244,7 @@ namespace QuateLio
             }
             catch (Exception e)
             {
+                return null;
             }
 
             return sresult;
