@@ -55,8 +55,8 @@ public class SelnoLiaTests
         Assert.False("4321" == (string)Call(window, "decodePassword", stored));
     }
 
-    // Reads a scanned code (or, with the pay button's handler, a typed one) on an STA thread. The screen's request file path is left unset, so a code that
-    // reaches the payment stops there, before LorroZa is started.
+    // Reads a scanned code (or, through the pay button's handler, a typed one) on an STA thread. The screen's
+    // request file path is left unset, so a code that reaches the payment stops there, before LorroZa is started.
     static object Scan(string code, string method = "procesarBarcode", params object[] args)
     {
         object tpv = null;
