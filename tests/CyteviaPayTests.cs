@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using com.CyteviaPay.Lib;
@@ -77,6 +79,23 @@ public class CyteviaPayTests
         Assert.Equal(0, Cash.BeginDeposit("EUR", true));
         Coins.Inserted.Enqueue(100);
         Assert.Equal(100, Collect(100));
+    }
+
+    private static void Report(SSPUnit unit, params byte[] reply)
+    {
+        lock (unit)
+        {
+            ((Queue<byte[]>)typeof(SSPUnit).GetField("events", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(unit)).Enqueue(reply);
+        }
+    }
+
+    [Fact]
+    public void AnEventAfterAFraudAttemptInOnePollReplyIsRead()
+    {
+        Assert.Equal(0, Cash.BeginDeposit("EUR", true));
+        Report(Notes, 0xE6, 1, 0, 0, 0, 0, (byte)'E', (byte)'U', (byte)'R', 0xEE, 1);
+        Report(Coins, 0xE6, 1, 0, 0, 0, 0, (byte)'E', (byte)'U', (byte)'R', 0xDF, 200, 0, 0, 0, (byte)'E', (byte)'U', (byte)'R');
+        Assert.Equal(700, Collect(700));
     }
 
     [Fact]

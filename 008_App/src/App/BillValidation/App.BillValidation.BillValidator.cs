@@ -90,7 +90,7 @@ namespace App.BillValidation
         {
             MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") });
             byte[] buffer = new byte[] { 0x30, 5, 0x81, 0x10, 1 };
-            SSP_COMMAND ssp_command = this.SendCommand(buffer, 6, null);
+            SSP_COMMAND ssp_command = this.SendCommand(buffer, 5, null);
             if (ssp_command == null)
             {
                 MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") });
@@ -98,8 +98,8 @@ namespace App.BillValidation
             }
             if (this.CheckResponse(ssp_command))
             {
-                MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") + ssp_command.CommandData[1] });
-                return ssp_command.CommandData[1];
+                MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") + ssp_command.ResponseData[1] });
+                return ssp_command.ResponseData[1];
             }
             MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") });
             return -1;

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 using System.Threading;
 using System.IO;
@@ -62,7 +63,7 @@ namespace App.BillValidation
 
             //Verifica versão nova
             float res;
-            if (!float.TryParse(input[0], out res))
+            if (!float.TryParse(input[0], NumberStyles.Float, CultureInfo.InvariantCulture, out res))
             {
                 com.SydaRo.Lib.MitaTia.WriteLog(0, new string[] { StringDecoder.Decode("") });
                 return tot;
@@ -164,214 +165,220 @@ namespace App.BillValidation
             }
 
 
-            tot--;
-
-            Int16 total = (Int16)(firmware_length / 128);
-            byte[] bResponse = new byte[128];
-            byte checksum = 0;
-
-
             try
             {
-                for (int j = 0; j < total; j++)
-                {
+                tot--;
 
-                    for (int i = 0; i < 128; i++)
-                    {
-                        bResponse[i] = fullPacket[128 + j * 128 + i];
-                        checksum ^= bResponse[i];
-                    }
-
-                    reader.sport.Write(bResponse, 0, 128);
-                }
-            }
-            catch (Exception err)
-            {
-                com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") + err.Message + StringDecoder.Decode("") });
-                return tot;
-            }
+                Int16 total = (Int16)(firmware_length / 128);
+                byte[] bResponse = new byte[128];
+                byte checksum = 0;
 
 
-            tot--;
-
-            byte leftOver = (byte)(firmware_length % 128);
-            if (leftOver > 0)
-            {
-                for (int i = 0; i < leftOver; i++)
-                {
-                    bResponse[i] = fullPacket[128 + total * 128 + i];
-                    checksum ^= bResponse[i];
-                }
                 try
                 {
-                    reader.sport.Write(bResponse, 0, (int)leftOver);
+                    for (int j = 0; j < total; j++)
+                    {
+
+                        for (int i = 0; i < 128; i++)
+                        {
+                            bResponse[i] = fullPacket[128 + j * 128 + i];
+                            checksum ^= bResponse[i];
+                        }
+
+                        reader.sport.Write(bResponse, 0, 128);
+                    }
                 }
-                catch (Exception er)
+                catch (Exception err)
                 {
-                    com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") + er.Message + StringDecoder.Decode("") });
+                    com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") + err.Message + StringDecoder.Decode("") });
                     return tot;
                 }
+
+
                 tot--;
-            }
 
-            com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") });
-            //Espera X segundos ou até o fim da atualização
-            reader.response = new byte[128];
-            Thread t = new Thread(reader.ReadAck);
-            t.Name = "sspLoadFirmware_spot1_first";
-            t.Start();
-
-            for (int i = 0; t.IsAlive && i < 20; i++)
-                Thread.Sleep(50);
-
-            if (t.IsAlive)
-            {
-                com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") });
-                try
+                byte leftOver = (byte)(firmware_length % 128);
+                if (leftOver > 0)
                 {
-                    t.Abort();
-                }
-                catch (Exception e)
-                {
-                    com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") + e.Message + StringDecoder.Decode("") });
-                }
-                return tot;
-            }
-            tot--;
-
-
-            if (reader.response[0] != checksum)
-            {
-                com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") + reader.response[0].ToString(StringDecoder.Decode("")) + StringDecoder.Decode("") + checksum.ToString(StringDecoder.Decode("")) + StringDecoder.Decode("") });
-                return tot;
-            }
-            tot--;
-
-            Thread.Sleep(2500);
-            com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") });
-            bResponse[0] = fullPacket[6];
-            reader.sport.Write(bResponse, 0, 1);
-            com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") });
-
-            t = new Thread(reader.ReadStatus);
-            t.Name = "sspLoadFirmware_spot1_second";
-            t.Start();
-
-            for (int i = 0; t.IsAlive && i < 20; i++)
-                Thread.Sleep(50);
-
-            if (t.IsAlive)
-            {
-                com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") });
-                try
-                {
-                    t.Abort();
-                }
-                catch (Exception e)
-                {
-                    com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") + e.Message + StringDecoder.Decode("") });
-                }
-                return tot;
-            }
-            tot--;
-
-
-            if (reader.response[0] != 0x32)
-            {
-                com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") });
-                return tot;
-            }
-            tot--;
-
-            com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") });
-            reader.sport.Write(fullPacket, 0, 128);
-            com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") });
-
-            t = new Thread(reader.ReadLength);
-            t.Name = "sspLoadFirmware_spot2_first";
-            t.Start();
-
-            for (int i = 0; t.IsAlive && i < 20; i++)
-                Thread.Sleep(50);
-
-            if (t.IsAlive)
-            {
-                com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") });
-                try
-                {
-                    t.Abort();
-                }
-                catch (Exception e)
-                {
-                    com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") + e.Message + StringDecoder.Decode("") });
-                }
-                return tot;
-            }
-            tot--;
-
-            if (reader.response[0] != 0x32)
-            {
-                com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") });
-                return tot;
-            }
-            tot--;
-            com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") });
-            int size = fullPacket.Length - firmware_length - 128;
-
-            Int16 packet_total = (Int16)(size / total_packets);
-            com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") });
-            int tries = 10;
-            byte local_checksum;
-            int local_leftover;
-
-            for (int packet_count = 0; packet_count < packet_total; packet_count++)
-            {
-                local_checksum = 0;
-                local_leftover = total_packets / 128;
-                for (int i = 0; i < local_leftover; i++)
-                {
-                    for (int j = 0; j < 128; j++)
+                    for (int i = 0; i < leftOver; i++)
                     {
-                        bResponse[j] = fullPacket[128 + firmware_length + packet_count * total_packets + j + i * 128];
-                        local_checksum ^= bResponse[j];
+                        bResponse[i] = fullPacket[128 + total * 128 + i];
+                        checksum ^= bResponse[i];
                     }
-                    reader.sport.Write(bResponse, 0, 128);
+                    try
+                    {
+                        reader.sport.Write(bResponse, 0, (int)leftOver);
+                    }
+                    catch (Exception er)
+                    {
+                        com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") + er.Message + StringDecoder.Decode("") });
+                        return tot;
+                    }
+                    tot--;
                 }
 
-                bResponse[0] = local_checksum;
-                reader.sport.Write(bResponse, 0, 1);
-                Thread t2 = new Thread(reader.ReadChecksum);
-                t2.Name = "sspLoadFirmware_loop" + tries;
-                t2.Start();
+                com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") });
+                //Espera X segundos ou até o fim da atualização
+                reader.response = new byte[128];
+                Thread t = new Thread(reader.ReadAck);
+                t.Name = "sspLoadFirmware_spot1_first";
+                t.Start();
 
-                for (int j = 0; t2.IsAlive && j < 20; j++)
+                for (int i = 0; t.IsAlive && i < 20; i++)
                     Thread.Sleep(50);
 
-                if (t2.IsAlive)
+                if (t.IsAlive)
                 {
                     com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") });
                     try
                     {
-                        t2.Abort();
+                        t.Abort();
                     }
                     catch (Exception e)
                     {
-                        com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") + tries + StringDecoder.Decode("") + e.Message + StringDecoder.Decode("") });
+                        com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") + e.Message + StringDecoder.Decode("") });
+                    }
+                    return tot;
+                }
+                tot--;
+
+
+                if (reader.response[0] != checksum)
+                {
+                    com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") + reader.response[0].ToString(StringDecoder.Decode("")) + StringDecoder.Decode("") + checksum.ToString(StringDecoder.Decode("")) + StringDecoder.Decode("") });
+                    return tot;
+                }
+                tot--;
+
+                Thread.Sleep(2500);
+                com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") });
+                bResponse[0] = fullPacket[6];
+                reader.sport.Write(bResponse, 0, 1);
+                com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") });
+
+                t = new Thread(reader.ReadStatus);
+                t.Name = "sspLoadFirmware_spot1_second";
+                t.Start();
+
+                for (int i = 0; t.IsAlive && i < 20; i++)
+                    Thread.Sleep(50);
+
+                if (t.IsAlive)
+                {
+                    com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") });
+                    try
+                    {
+                        t.Abort();
+                    }
+                    catch (Exception e)
+                    {
+                        com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") + e.Message + StringDecoder.Decode("") });
+                    }
+                    return tot;
+                }
+                tot--;
+
+
+                if (reader.response[0] != 0x32)
+                {
+                    com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") });
+                    return tot;
+                }
+                tot--;
+
+                com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") });
+                reader.sport.Write(fullPacket, 0, 128);
+                com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") });
+
+                t = new Thread(reader.ReadLength);
+                t.Name = "sspLoadFirmware_spot2_first";
+                t.Start();
+
+                for (int i = 0; t.IsAlive && i < 20; i++)
+                    Thread.Sleep(50);
+
+                if (t.IsAlive)
+                {
+                    com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") });
+                    try
+                    {
+                        t.Abort();
+                    }
+                    catch (Exception e)
+                    {
+                        com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") + e.Message + StringDecoder.Decode("") });
+                    }
+                    return tot;
+                }
+                tot--;
+
+                if (reader.response[0] != 0x32)
+                {
+                    com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") });
+                    return tot;
+                }
+                tot--;
+                com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") });
+                int size = fullPacket.Length - firmware_length - 128;
+
+                Int16 packet_total = (Int16)(size / total_packets);
+                com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") });
+                int tries = 10;
+                byte local_checksum;
+                int local_leftover;
+
+                for (int packet_count = 0; packet_count < packet_total; packet_count++)
+                {
+                    local_checksum = 0;
+                    local_leftover = total_packets / 128;
+                    for (int i = 0; i < local_leftover; i++)
+                    {
+                        for (int j = 0; j < 128; j++)
+                        {
+                            bResponse[j] = fullPacket[128 + firmware_length + packet_count * total_packets + j + i * 128];
+                            local_checksum ^= bResponse[j];
+                        }
+                        reader.sport.Write(bResponse, 0, 128);
                     }
 
-                    return tot;
-                }
-                tot--;
+                    bResponse[0] = local_checksum;
+                    reader.sport.Write(bResponse, 0, 1);
+                    Thread t2 = new Thread(reader.ReadChecksum);
+                    t2.Name = "sspLoadFirmware_loop" + tries;
+                    t2.Start();
 
-                if (reader.response[0] != local_checksum)
-                {
-                    com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") + tries + StringDecoder.Decode("") });
-                    return tot;
-                }
-                tot--;
+                    for (int j = 0; t2.IsAlive && j < 20; j++)
+                        Thread.Sleep(50);
 
+                    if (t2.IsAlive)
+                    {
+                        com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") });
+                        try
+                        {
+                            t2.Abort();
+                        }
+                        catch (Exception e)
+                        {
+                            com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") + tries + StringDecoder.Decode("") + e.Message + StringDecoder.Decode("") });
+                        }
+
+                        return tot;
+                    }
+                    tot--;
+
+                    if (reader.response[0] != local_checksum)
+                    {
+                        com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") + tries + StringDecoder.Decode("") });
+                        return tot;
+                    }
+                    tot--;
+
+                }
             }
-            reader.sport.Close();
+            finally
+            {
+                reader.sport.Close();
+            }
             com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") });
 
             bool conseguiu = true;

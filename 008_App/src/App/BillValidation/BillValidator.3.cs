@@ -267,7 +267,6 @@ namespace App.BillValidation
                                     stateFraud++;
                             }
                             i += (byte)(b[i + 1] * 7 + 1);
-                            i++;
                             isInserting = false;
                             isStacking = false;
                             isRejecting = false;

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO.Ports;
 using System.Threading;
 using System.IO;
@@ -28,7 +29,7 @@ namespace App.BillValidation
             string[] lines = listing.Split('\n');
             int r = -1;
             float version;
-            if (!float.TryParse(lines[0], out version))
+            if (!float.TryParse(lines[0], NumberStyles.Float, CultureInfo.InvariantCulture, out version))
             {
                 MitaTia.WriteLog(0, StringDecoder.Decode(""));
                 return r;
@@ -120,117 +121,50 @@ namespace App.BillValidation
                 MitaTia.WriteLog(-1, StringDecoder.Decode("") + ex.Message + StringDecoder.Decode(""));
                 return r;
             }
-            r--;
-
-            Thread.Sleep(20);
-            short ramBlocks = (short)(ramLength / 128);
-            short ramRemainder = (byte)(ramLength % 128);
-            byte[] buffer = new byte[128];
-            byte checksum = 0;
-            int block = 0;
+            int attempt;
             try
             {
-                MitaTia.WriteLog(10, StringDecoder.Decode(""));
-                for (block = 0; block < ramBlocks; block++)
+                r--;
+
+                Thread.Sleep(20);
+                short ramBlocks = (short)(ramLength / 128);
+                short ramRemainder = (byte)(ramLength % 128);
+                byte[] buffer = new byte[128];
+                byte checksum = 0;
+                int block = 0;
+                try
                 {
-                    for (int j = 0; j < 128; j++)
+                    MitaTia.WriteLog(10, StringDecoder.Decode(""));
+                    for (block = 0; block < ramBlocks; block++)
                     {
-                        buffer[j] = file[128 + block * 128 + j];
-                        checksum ^= buffer[j];
+                        for (int j = 0; j < 128; j++)
+                        {
+                            buffer[j] = file[128 + block * 128 + j];
+                            checksum ^= buffer[j];
+                        }
+                        MitaTia.WriteLog(10, StringDecoder.Decode("") + block + StringDecoder.Decode(".") + ramBlocks + StringDecoder.Decode(")") + (block * 100 / ramBlocks) + StringDecoder.Decode("'Ĩ"));
+                        port.Write(buffer, 0, 128);
+                        Thread.Sleep(5);
                     }
-                    MitaTia.WriteLog(10, StringDecoder.Decode("") + block + StringDecoder.Decode(".") + ramBlocks + StringDecoder.Decode(")") + (block * 100 / ramBlocks) + StringDecoder.Decode("'Ĩ"));
-                    port.Write(buffer, 0, 128);
-                    Thread.Sleep(5);
+                    if (ramRemainder != 0)
+                    {
+                        for (int j = 0; j < ramRemainder; j++)
+                        {
+                            buffer[j] = file[128 + block * 128 + j];
+                            checksum ^= buffer[j];
+                        }
+                        MitaTia.WriteLog(10, StringDecoder.Decode("") + block + StringDecoder.Decode(""));
+                        port.Write(buffer, 0, ramRemainder);
+                    }
                 }
-                if (ramRemainder != 0)
+                catch (Exception ex)
                 {
-                    for (int j = 0; j < ramRemainder; j++)
-                    {
-                        buffer[j] = file[128 + block * 128 + j];
-                        checksum ^= buffer[j];
-                    }
-                    MitaTia.WriteLog(10, StringDecoder.Decode("") + block + StringDecoder.Decode(""));
-                    port.Write(buffer, 0, ramRemainder);
+                    MitaTia.WriteLog(-1, StringDecoder.Decode("") + ex.Message + StringDecoder.Decode(""));
+                    return r;
                 }
-            }
-            catch (Exception ex)
-            {
-                MitaTia.WriteLog(-1, StringDecoder.Decode("") + ex.Message + StringDecoder.Decode(""));
-                return r;
-            }
-            r--;
+                r--;
 
-            byte[] reply = ReadResponse(port, 2, StringDecoder.Decode(""));
-            if (reply == null)
-            {
-                return r;
-            }
-            r--;
-            if (reply[0] != checksum)
-            {
-                MitaTia.WriteLog(-1, StringDecoder.Decode("") + reply[0].ToString(StringDecoder.Decode("Y")) + StringDecoder.Decode("#ļ") + checksum.ToString(StringDecoder.Decode("Y")) + StringDecoder.Decode("*Ĉȋ"));
-                return r;
-            }
-            r--;
-
-            MitaTia.WriteLog(-1, StringDecoder.Decode(""));
-            Thread.Sleep(2500);
-            reply = ReadResponse(port, 100, StringDecoder.Decode(""));
-            MitaTia.WriteLog(10, StringDecoder.Decode(""));
-            buffer[0] = file[6];
-            port.Write(buffer, 0, 1);
-            reply = ReadResponse(port, 1, StringDecoder.Decode(""));
-            if (reply == null)
-            {
-                return r;
-            }
-            r--;
-            if (reply[0] != 50)
-            {
-                MitaTia.WriteLog(-1, StringDecoder.Decode(""));
-                return r;
-            }
-            r--;
-
-            MitaTia.WriteLog(10, StringDecoder.Decode(""));
-            port.Write(file, 0, 128);
-            reply = ReadResponse(port, 1, StringDecoder.Decode(""));
-            if (reply == null)
-            {
-                return r;
-            }
-            r--;
-            if (reply[0] != 50)
-            {
-                MitaTia.WriteLog(-1, StringDecoder.Decode(""));
-                return r;
-            }
-            r--;
-
-            MitaTia.WriteLog(10, StringDecoder.Decode(""));
-            int codeLength = file.Length - ramLength - 128;
-            short blockCount = (short)(codeLength / blockSize);
-            MitaTia.WriteLog(10, StringDecoder.Decode("") + blockCount);
-            MitaTia.WriteLog(10, StringDecoder.Decode(""));
-            int attempt = 10;
-            for (int blockIndex = 0; blockIndex < blockCount; blockIndex++)
-            {
-                MitaTia.WriteLog(10, StringDecoder.Decode("") + blockIndex + StringDecoder.Decode(".") + blockCount + StringDecoder.Decode("\"ĩ") + Math.Floor(blockIndex * 100d / blockCount) + StringDecoder.Decode("'Ĩ"));
-                checksum = 0;
-                int packets = blockSize / 128;
-                for (int packet = 0; packet < packets; packet++)
-                {
-                    for (int j = 0; j < 128; j++)
-                    {
-                        buffer[j] = file[128 + ramLength + blockIndex * blockSize + j + packet * 128];
-                        checksum ^= buffer[j];
-                    }
-                    port.Write(buffer, 0, 128);
-                    Thread.Sleep(5);
-                }
-                buffer[0] = checksum;
-                port.Write(buffer, 0, 1);
-                reply = ReadResponse(port, 1, StringDecoder.Decode(""));
+                byte[] reply = ReadResponse(port, 2, StringDecoder.Decode(""));
                 if (reply == null)
                 {
                     return r;
@@ -238,12 +172,86 @@ namespace App.BillValidation
                 r--;
                 if (reply[0] != checksum)
                 {
-                    MitaTia.WriteLog(-1, StringDecoder.Decode("") + attempt + StringDecoder.Decode(""));
+                    MitaTia.WriteLog(-1, StringDecoder.Decode("") + reply[0].ToString(StringDecoder.Decode("Y")) + StringDecoder.Decode("#ļ") + checksum.ToString(StringDecoder.Decode("Y")) + StringDecoder.Decode("*Ĉȋ"));
                     return r;
                 }
                 r--;
+
+                MitaTia.WriteLog(-1, StringDecoder.Decode(""));
+                Thread.Sleep(2500);
+                reply = ReadResponse(port, 100, StringDecoder.Decode(""));
+                MitaTia.WriteLog(10, StringDecoder.Decode(""));
+                buffer[0] = file[6];
+                port.Write(buffer, 0, 1);
+                reply = ReadResponse(port, 1, StringDecoder.Decode(""));
+                if (reply == null)
+                {
+                    return r;
+                }
+                r--;
+                if (reply[0] != 50)
+                {
+                    MitaTia.WriteLog(-1, StringDecoder.Decode(""));
+                    return r;
+                }
+                r--;
+
+                MitaTia.WriteLog(10, StringDecoder.Decode(""));
+                port.Write(file, 0, 128);
+                reply = ReadResponse(port, 1, StringDecoder.Decode(""));
+                if (reply == null)
+                {
+                    return r;
+                }
+                r--;
+                if (reply[0] != 50)
+                {
+                    MitaTia.WriteLog(-1, StringDecoder.Decode(""));
+                    return r;
+                }
+                r--;
+
+                MitaTia.WriteLog(10, StringDecoder.Decode(""));
+                int codeLength = file.Length - ramLength - 128;
+                short blockCount = (short)(codeLength / blockSize);
+                MitaTia.WriteLog(10, StringDecoder.Decode("") + blockCount);
+                MitaTia.WriteLog(10, StringDecoder.Decode(""));
+                attempt = 10;
+                for (int blockIndex = 0; blockIndex < blockCount; blockIndex++)
+                {
+                    MitaTia.WriteLog(10, StringDecoder.Decode("") + blockIndex + StringDecoder.Decode(".") + blockCount + StringDecoder.Decode("\"ĩ") + Math.Floor(blockIndex * 100d / blockCount) + StringDecoder.Decode("'Ĩ"));
+                    checksum = 0;
+                    int packets = blockSize / 128;
+                    for (int packet = 0; packet < packets; packet++)
+                    {
+                        for (int j = 0; j < 128; j++)
+                        {
+                            buffer[j] = file[128 + ramLength + blockIndex * blockSize + j + packet * 128];
+                            checksum ^= buffer[j];
+                        }
+                        port.Write(buffer, 0, 128);
+                        Thread.Sleep(5);
+                    }
+                    buffer[0] = checksum;
+                    port.Write(buffer, 0, 1);
+                    reply = ReadResponse(port, 1, StringDecoder.Decode(""));
+                    if (reply == null)
+                    {
+                        return r;
+                    }
+                    r--;
+                    if (reply[0] != checksum)
+                    {
+                        MitaTia.WriteLog(-1, StringDecoder.Decode("") + attempt + StringDecoder.Decode(""));
+                        return r;
+                    }
+                    r--;
+                }
             }
-            port.Close();
+            finally
+            {
+                port.Close();
+            }
             MitaTia.WriteLog(10, "软件更新成功");
 
             //--升级结束--

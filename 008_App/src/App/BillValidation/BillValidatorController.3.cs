@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.IO.Ports;
@@ -214,7 +215,7 @@ namespace App.BillValidation
                     firmwaredecimal += ".";
             }
             dataString.Append(firmwaredecimal);
-            float.TryParse(firmwaredecimal, out ValidatorHelpers.Progress);
+            float.TryParse(firmwaredecimal, NumberStyles.Float, CultureInfo.InvariantCulture, out ValidatorHelpers.Progress);
 
             dataString.AppendLine();
             this.countryIso = "COUNTRY_CODE";

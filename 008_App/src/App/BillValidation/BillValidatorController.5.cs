@@ -91,7 +91,6 @@ namespace App.BillValidation
                             fraudState++;
                         }
                         i += (byte)(buffer[i + 1] * 7 + 1);
-                        i++;
                         break;
 
                     case 0x83:

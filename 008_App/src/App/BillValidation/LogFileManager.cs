@@ -82,7 +82,7 @@ namespace App.BillValidation
 				}
 
 				string str1 = File.ReadAllText(nextFileName);
-				byte[] bytes = Encoding.ASCII.GetBytes(str1);
+				byte[] bytes = Encoding.UTF8.GetBytes(str1);
 				byte[] inputBytes = SevenZipHelper.Compress(bytes);
 				string str = StringDecoder.Decode("");
 				if (File.Exists(fileName + StringDecoder.Decode("-ĵɻ")))
@@ -156,14 +156,15 @@ namespace App.BillValidation
 				Monitor.Enter(locker = syncRoot, ref flag);
 				try
 				{
-					StreamWriter streamWriter = new StreamWriter(file, true);
-					for (int index = 0; index < messages.Length; ++index)
+					using (StreamWriter streamWriter = new StreamWriter(file, true))
 					{
-						string str3 = DateTime.Now.ToString(format) + StringDecoder.Decode("!") + messages[index];
-						streamWriter.WriteLine(str3);
-						Console.WriteLine(str3);
+						for (int index = 0; index < messages.Length; ++index)
+						{
+							string str3 = DateTime.Now.ToString(format) + StringDecoder.Decode("!") + messages[index];
+							streamWriter.WriteLine(str3);
+							Console.WriteLine(str3);
+						}
 					}
-					streamWriter.Close();
 					return true;
 				}
 				catch (Exception)

@@ -652,7 +652,7 @@ namespace com.SydaRo.Lib
                         }
                         step = 2;
                     }
-                    ratio = payoutPlan[i - 2].Value / payoutPlan[i].Value;
+                    ratio = (float)payoutPlan[i - 2].Value / (float)payoutPlan[i].Value;
                     if (ratio * step < 5f && payoutPlan[i - 2].Count > 1)
                     {
                         multiple = 2;
@@ -711,6 +711,7 @@ namespace com.SydaRo.Lib
                 {
                     continue;
                 }
+                step = -100;
                 if (i > lastIndex && payoutPlan[i - 1].Count > 0 && payoutStock[i - 1].Count * 100 / payoutStock[i].Count < 75)
                 {
                     step = payoutPlan[i - 1].Value % payoutPlan[i].Value;
@@ -796,7 +797,7 @@ namespace com.SydaRo.Lib
                     step = -100;
                 }
                 if (Math.Ceiling((double)(ratio * multiple)) != Math.Floor((double)(ratio * multiple))
-                    || (payoutStock[i - 1].Count * 100 / payoutStock[i].Count > 40 && ratio * multiple > 5f))
+                    || (payoutStock[i - 2].Count * 100 / payoutStock[i].Count > 40 && ratio * multiple > 5f))
                 {
                     step = -100;
                 }
