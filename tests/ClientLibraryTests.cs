@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using App.Dialogs;
 using MimeVio;
 using Newtonsoft.Json.Linq;
@@ -138,5 +139,47 @@ public class ClientLibraryTests
         Assert.Equal(Message.SAIMAPAYLIB_IS_BUSY, library.pay("B1", 978, 100, "who"));
         Assert.Equal(Message.SAIMAPAYLIB_IS_BUSY, library.getTotal(""));
         Assert.Equal(Message.SAIMAPAYLIB_IS_BUSY, library.releaseCassette(1));
+    }
+
+    [WpfFact]
+    public void RefusedCallsLeaveTheBusyFlagAsItWas()
+    {
+        ZenviTia library = Library(new Recorder(), 0xFF);
+        Assert.Equal(Message.INVALID_PARAMETER, library.printTrans("T1", "not a date"));
+        Assert.False(library.IsBusy);
+
+        library.IsBusy = true;
+        Assert.Equal(Message.SAIMAPAYLIB_IS_BUSY, library.startCollect());
+        library.stopCollect();
+        Assert.True(library.IsBusy);
+    }
+
+    [Fact]
+    public void ReusedOperationOwesItsNewAmountInFull()
+    {
+        var operation = new PaymentOperation("B-17", 978, 1000, "PAY") { amount_cash = 400, amount_emv = 300 };
+        operation.ResetAll();
+        operation.amount_total = 1000;
+        Assert.Equal(10.0, operation.getRemaining());
+    }
+
+    [WpfFact]
+    public void TotalsFileWritesEachBankOnItsOwnLine()
+    {
+        ZenviTia library = Library(new Recorder(), 0);
+        library.TicketPath = Path.GetTempFileName();
+        PaymentBridge.totals = new Total(JToken.Parse(@"{""date"":""2024-03-05"",""numBanks"":2,""banks"":[
+            {""bankCode"":""B0"",""fuc"":""F1"",""numPayments"":""3"",""amountPayments"":""1250"",""numRefunds"":""1"",""amountRefunds"":""200""},
+            {""bankCode"":""B1"",""fuc"":""F9"",""numPayments"":""1"",""amountPayments"":""500"",""numRefunds"":""0"",""amountRefunds"":""0""}]}"));
+        try
+        {
+            library.createFileTicket();
+            Assert.Contains("200" + Environment.NewLine + "B1", File.ReadAllText(library.TicketPath));
+        }
+        finally
+        {
+            PaymentBridge.totals = null;
+            File.Delete(library.TicketPath);
+        }
     }
 }

@@ -51,20 +51,21 @@ namespace MimeVio
         public String status { get; set; }
         int type = 1; // venta = 1 ; devolucion =2
 
-        public void printTicket()
+        public bool printTicket()
         {
+            bool printed = true;
+            XpsDocument doc = null;
 
             try
             {
                 XpsDocumentWriter dw = null;
                 Boolean pagoEnEfectivo = false;
                 String str = StringDecoder.mk("`ŭɬ");
-                XpsDocument doc = null;
 
                 for (int x = 0; x < 2; x++)
                 {
 
-                    if (amount_emv == "1")
+                    if (amount_emv == "0")
                     {
                         pagoEnEfectivo = true;
                     }
@@ -332,6 +333,7 @@ namespace MimeVio
                             }
                             catch (Exception)
                             {
+                                printed = false;
                             }
 
                         }
@@ -346,7 +348,13 @@ namespace MimeVio
             }
             catch (Exception)
             {
+                printed = false;
+                if (doc != null)
+                {
+                    doc.Close();
+                }
             }
+            return printed;
         }
 
         internal Boolean ParseResponse(JToken result)

@@ -88,8 +88,9 @@ namespace MimeVio
                     text = text + Resources.txtValorPagos + "\t" + (float)int.Parse(item.amountPayments) / 100f + "€" + Environment.NewLine + (x ? "" : "\t");
                     text = text + Resources.txtDevoluciones + "\t" + item.numRefunds + Environment.NewLine + (x ? "" : "\t");
                     text = text + Resources.txtValorDevoluciones + "\t" + (float)int.Parse(item.amountRefunds) / 100f + "€" + Environment.NewLine;
-                    text = text + (x ? "\n" + Resources.txtMuchasGracias + "\n" + DateTime.Now.ToString("G") : "\t");
+                    text = text + (x ? "" : "\t");
                 }
+                text = text + (x ? "\n" + Resources.txtMuchasGracias + "\n" + DateTime.Now.ToString("G") : "");
             }
             else if (isEmpty)
             {

@@ -397,6 +397,7 @@ namespace MimeVio
 							PaymentBridge.RaiseErrorCallback(Message.INVALID_PARAMETER);
 							PaymentBridge.RaiseCswsCallback(StringDecoder.mk(""));
 							valid = false;
+							IsBusy = false;
 						}
 					}
 				}
@@ -427,7 +428,6 @@ namespace MimeVio
 
 			result = Message.OK;
 			PaymentBridge.library.ExchangeMode = exchange;
-			collecting = true;
 
 			if (IsBusy)
 			{
@@ -437,6 +437,7 @@ namespace MimeVio
 			else
 			{
 				IsBusy = true;
+				collecting = true;
 				if (PaymentBridge.library.Connection == null)
 					PaymentBridge.library.Connection = new ServerConnection(this);
 
@@ -1056,7 +1057,7 @@ namespace MimeVio
 					text = text + current.numPayments + separator;
 					text = text + int.Parse(current.amountPayments) + separator;
 					text = text + current.numRefunds + separator;
-					text = text + int.Parse(current.amountRefunds);
+					text = text + int.Parse(current.amountRefunds) + Environment.NewLine;
 
 				}
 			}

@@ -362,9 +362,8 @@ namespace App.Dialogs
       if (IsBitSet(library.ClientId, ButtonFlags.CswsFlag))
       {
          library.callbacks.handleCSWSCallback(x);
+         library.callbacks.handleCSWSCallback(library.IsBusy.ToString());
       }
-
-      library.callbacks.handleCSWSCallback(library.IsBusy.ToString());
     }
 
     internal static void RaiseButtonPressed(int x)
@@ -567,6 +566,8 @@ namespace App.Dialogs
       autoOK = PaymentBridge.Oper.AUTO_EXCHANGE;
       paid = false;
       amout = 0;
+      ca = 0;
+      ce = 0;
       started = false;
       updoper = false;
       cancel = false;
@@ -704,16 +705,17 @@ namespace App.Dialogs
           {
             String format = "dd/MM/yyyy HH:mm:ss";
 
-            StreamWriter file = new StreamWriter(fileName, true);
-            
-            for (int i = 0; i < ss.Length; ++i)
+            using (StreamWriter file = new StreamWriter(fileName, true))
             {
-              String w = DateTime.Now.ToString(format) + StringDecoder.mk("!") + ss[i];
-              file.WriteLine(w);
-              Console.WriteLine(w);
-            }
+              for (int i = 0; i < ss.Length; ++i)
+              {
+                String w = DateTime.Now.ToString(format) + StringDecoder.mk("!") + ss[i];
+                file.WriteLine(w);
+                Console.WriteLine(w);
+              }
 
-            file.Close();
+              file.Close();
+            }
             return true;
           }
         }

@@ -94,6 +94,7 @@ namespace App.Dialogs
         }
         private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
+            this.timer.Stop();
 
         }
         public double HalfWidth => PaymentBridge.form.ActualWidth / 2;

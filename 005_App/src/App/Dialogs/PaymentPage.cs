@@ -163,7 +163,7 @@ namespace App.Dialogs {
 			}
 		}
 		internal void CancelPayment(bool sendMessage = true) {
-			if (PaymentBridge.operation.input != 2) {
+			if (PaymentBridge.operation.input != 2 && PaymentBridge.library.Connection.isConnected && !PaymentBridge.operation.noEMV) {
 				return;
 			}
 			SetCancelVisible(false);

@@ -45,6 +45,8 @@ namespace App.Dialogs
 
         private int bufferSize = 1024;
 
+        private string readBuffer = "";
+
         private byte[] sendBuffer;
 
         private double totalsAmount = -1.0;
@@ -710,7 +712,7 @@ namespace App.Dialogs
                 x509Certificate2Collection = x509Store.Certificates.Find(X509FindType.FindBySubjectName, "", true);
                 x509Store.Close();
             }
-            SslProtocols sslProtocolType = SslProtocols.Tls;
+            SslProtocols sslProtocolType = SslProtocols.Tls12;
             bool checkCertificateRevocation = false;
             try
             {
@@ -845,7 +847,7 @@ namespace App.Dialogs
                         byte[] array = new byte[this.bufferSize];
                         int num = this.serverStream.Read(array, 0, this.bufferSize);
                         System.Array.Resize(ref array, num);
-                        text = Encoding.ASCII.GetString(array);
+                        text = this.readBuffer + Encoding.ASCII.GetString(array);
                     }
                 }
                 catch (Exception)
@@ -932,13 +934,14 @@ namespace App.Dialogs
                     flag2 = false;
                 }
             }
-            bool flag8 = PaymentBridge.operation == null;
-            if (flag8)
-            {
-                PaymentBridge.operation = new PaymentOperation("", 978, 0, "");
-            }
+            this.readBuffer = flag2 ? msg.Substring(num) : "";
             while (queueJTokenIn.Count > 0)
             {
+                bool flag8 = PaymentBridge.operation == null;
+                if (flag8)
+                {
+                    PaymentBridge.operation = new PaymentOperation("", 978, 0, "");
+                }
                 queueJTokenIn.TryDequeue(out jtoken);
                 bool flag9 = jtoken != null;
                 if (flag9)
@@ -1220,7 +1223,7 @@ namespace App.Dialogs
                                             this.owner.close();
                                         }
                                     }
-                                    bool flag97 = t2String.Substring(0, 5) == "";
+                                    bool flag97 = t2String.Length >= 5 && t2String.Substring(0, 5) == "";
                                     if (flag97)
                                     {
                                         PaymentBridge.library.Log.Write(0, new string[]
@@ -1241,7 +1244,13 @@ namespace App.Dialogs
                                 bool flag98 = (double)orderAmount == PaymentBridge.operation.amount_total && t2String != "" && flag;
                                 if (flag98)
                                 {
-                                    int.Parse(t2String.Substring(3, 3));
+                                    try
+                                    {
+                                        int.Parse(t2String.Substring(3, 3));
+                                    }
+                                    catch (Exception)
+                                    {
+                                    }
                                     bool flag99 = t2String == "";
                                     if (flag99)
                                     {
@@ -1379,7 +1388,10 @@ namespace App.Dialogs
                                 if (flag108)
                                 {
                                     PaymentBridge.library.PendingClose = false;
-                                    PaymentBridge.operation.message = "";
+                                    if (PaymentBridge.operation != null)
+                                    {
+                                        PaymentBridge.operation.message = "";
+                                    }
                                 }
                                 break;
                             }

@@ -59,7 +59,8 @@ namespace App.Dialogs
                 this.registryKey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, RegistryView.Registry32);
             }
 
-            this.registryKey = this.registryKey.OpenSubKey("");
+            using (Microsoft.Win32.RegistryKey baseKey = this.registryKey)
+                this.registryKey = baseKey.OpenSubKey("");
 
             try
             {
@@ -88,15 +89,15 @@ namespace App.Dialogs
                     this.merchantCode = ((text == "") ? "" : text);
 
                     text = database.lookup("", "", "");
-                    if (text == "0")
+                    if (text == "1")
                     {
-                        this.showCashPayment = true;
+                        this.showCashPayment = false;
                     }
 
                     text = database.lookup("", "", "");
-                    if (text == "0")
+                    if (text == "1")
                     {
-                        this.showCardPayment = true;
+                        this.showCardPayment = false;
                     }
 
                     text = database.lookup("", "", "");
@@ -228,7 +229,8 @@ namespace App.Dialogs
             }
 
 
-            this.registryKey = this.registryKey.OpenSubKey("");
+            using (Microsoft.Win32.RegistryKey baseKey = this.registryKey)
+                this.registryKey = baseKey.OpenSubKey("");
             try
             {
                 this.dbPath = this.registryKey.GetValue("").ToString();
