@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using App.Terminal;
 using ITLlib;
@@ -78,6 +79,21 @@ public class CashJobsTests : IClassFixture<CashJobsTests.Worker>
         Assert.Equal(new[] { 0, 0, 1, 0 }, Notes.Stored);
         Assert.Equal(new[] { 0, 0, 0, 0, 0, 0 }, Coins.Stored);
         Assert.Contains(answers, a => a.AmountCash == 2000 && a.AmountCashDispense == 700);
+    }
+
+    [Fact]
+    public void FailedChangeOfARecoveredPaymentGivesBackTheRestOfTheCash()
+    {
+        // 200 of the change was paid before the restart; the other 500 cannot be paid from 1000 and 200s
+        Store(new[] { 0, 1, 0, 0 }, new[] { 0, 0, 0, 0, 0, 4 });
+        Notes.Inserted.Enqueue(2000);
+        const BindingFlags all = BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
+        typeof(AtmController).GetField("cashAmount", all).SetValue(null, 0);
+        typeof(AtmController).GetField("totalAmount", all).SetValue(null, 1300);
+        object currency = typeof(AtmController).GetMethod("CurrencyName", all).Invoke(null, new object[] { 978 });
+        typeof(AtmController).GetMethod("RunDispenseCycle", all).Invoke(new AtmController(), new object[] { 1300, currency, true, 0, 200 });
+        Assert.Equal(new[] { 0, 0, 1, 0 }, Notes.Stored);
+        Assert.Equal(new[] { 0, 0, 0, 0, 0, 0 }, Coins.Stored);
     }
 
     [Fact]

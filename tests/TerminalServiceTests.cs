@@ -16,8 +16,8 @@ public class TerminalServiceTests : IClassFixture<TerminalServiceTests.Running>
     {
         private const string Key = @"SOFTWARE\Cytevia\CyteviaPayCS";
         private readonly TerminalService service = new TerminalService();
-        private readonly TcpClient client;
-        internal readonly SslStream Stream;
+        private TcpClient client;
+        internal SslStream Stream;
 
         public Running()
         {
@@ -28,10 +28,21 @@ public class TerminalServiceTests : IClassFixture<TerminalServiceTests.Running>
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey(Key))
                 key.SetValue("port", "17140");
             service.StartService();
-            client = new TcpClient("127.0.0.1", 17140);
+            Connect();
+        }
+
+        /// <summary>Connects as a new client; the service takes it once the last one has gone.</summary>
+        internal void Connect()
+        {
+            client = new TcpClient("127.0.0.1", 17140) { ReceiveTimeout = 10000 };
             Stream = new SslStream(client.GetStream(), false, (s, c, ch, e) => true);
             Stream.AuthenticateAsClient("SydaRoCSService");
-            Stream.ReadTimeout = 10000;
+        }
+
+        internal void Reconnect()
+        {
+            client.Close();
+            Connect();
         }
 
         public void Dispose()
@@ -43,11 +54,12 @@ public class TerminalServiceTests : IClassFixture<TerminalServiceTests.Running>
         }
     }
 
-    private readonly SslStream stream;
+    private readonly Running running;
+    private SslStream stream => running.Stream;
 
     public TerminalServiceTests(Running running)
     {
-        stream = running.Stream;
+        this.running = running;
     }
 
     private void Send(string message)
@@ -92,6 +104,30 @@ public class TerminalServiceTests : IClassFixture<TerminalServiceTests.Running>
     {
         Send("this is not json");
         Assert.Equal("MSG102", (string)Ask("{\"action_name\":\"sleep\"}")["status"]);
+        Send("{\"action_name\":}");
+        Assert.Equal("MSG102", (string)Ask("{\"action_name\":\"sleep\"}")["status"]);
+    }
+
+    [Fact]
+    public void MessageSplitAcrossReadsIsAnswered()
+    {
+        Send("{\"action_name\":");
+        Assert.Equal("MSG102", (string)Ask("\"sleep\"}")["status"]);
+    }
+
+    [Fact]
+    public void ClientThatLeavesMakesRoomForTheNext()
+    {
+        running.Reconnect();
+        Assert.Equal("MSG102", (string)Ask("{\"action_name\":\"sleep\"}")["status"]);
+    }
+
+    [Fact]
+    public void ResetClearsTheRecoveredCardAmount()
+    {
+        ExchangeRequest op = new ExchangeRequest { AmountEmv = 500 };
+        op.Reset();
+        Assert.Equal(0, op.AmountEmv);
     }
 
     [Fact]

@@ -292,7 +292,7 @@ namespace App.Terminal
                 + StringDecoder.Decode("$ĮȦ") + id_commerce
                 + StringDecoder.Decode("%Ĩ"));
 
-            string[] columns = { "datetime", "Pending", "amount", "Card", "Cash", "payedCash", "billnumber" };
+            string[] columns = { "datetime", "Pending", "amount", "Card", "Cash", "payedCash", "bill_number" };
             string[] values = { TerminalService.CurrentTerminal.Database.dateNow(), 0.ToString(), cashAmount.ToString(), StringDecoder.Decode("1"), totalAmount.ToString(), CoinTotal.ToString(), id_res.ToString() };
             UpdateRecord(StringDecoder.Decode("hŬɥͲ"), columns, values, StringDecoder.Decode("lŠȣ̿С") + DatabaseId);
         }

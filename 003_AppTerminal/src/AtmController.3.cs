@@ -321,6 +321,8 @@ namespace App.Terminal
                     }
                     TerminalService.CurrentTerminal.HasCash = false;
                     AtmController.LogSuppressed = true;
+                    AtmController.CashCover.Close();
+                    AtmController.CashCover.ProtocolStop();
                     return -3;
                 }
                 AtmController.LogSuppressed = false;

@@ -126,7 +126,7 @@ namespace App.Terminal
                     TerminalService.WriteLog(5, new string[] { StringDecoder.Decode("") + (cashAmount - targetAmount) / 100d });
                     PaymentHelpers.SendEmailReport(TerminalService.CurrentTerminal.Mac, TerminalService.CurrentTerminal.ToMail, TerminalService.CurrentTerminal.CCMail, StringDecoder.Decode(""), StringDecoder.Decode("") + (cashAmount - targetAmount) / 100d + StringDecoder.Decode("\"↭"));
 
-                    CoinTotal = cashAmount + reservedAmount;
+                    CoinTotal = cashAmount - reservedAmount;
                     refundResult = DispenseCash(ref CoinTotal, 0, depositBuffer);
                     UpdateRecord(StringDecoder.Decode("hŬɥͲ"), new string[] { StringDecoder.Decode(""), StringDecoder.Decode(""), StringDecoder.Decode("") }, new string[] { TerminalService.CurrentTerminal.Database.dateNow(), CoinTotal.ToString(), 2.ToString() }, StringDecoder.Decode("lŠȣ̿С") + counterIndex);
                     if (refundResult > 0)

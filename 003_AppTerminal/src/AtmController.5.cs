@@ -306,7 +306,7 @@ namespace App.Terminal
                 }
 
             }
-            catch(Exception e) { }
+            catch(Exception e) { TerminalService.WriteLog(-1, new string[] { e.ToString() }); }
 
         }
 

@@ -118,6 +118,7 @@ namespace App.Terminal
 			this.amountCash = 0;
 			this.amountDispense = 0;
 			this.amountTotal = 0;
+			this.amountEmv = 0;
 			this.transNt = StringDecoder.Decode("ࢹ");
 			this.dateValue = StringDecoder.Decode("ࢾ");
 			this.billNumber = StringDecoder.Decode("ࡿ");

@@ -94,7 +94,7 @@ namespace App.Terminal
                     _uuid = PaymentHelpers.ReadRegistryEntry(StringDecoder.Decode(""));
                     _endpoint = StringDecoder.Decode("") + PaymentHelpers.ReadRegistryEntry(StringDecoder.Decode("")) + StringDecoder.Decode("");
                 }
-                catch (Exception ex){}
+                catch (Exception ex){ TerminalService.WriteLog(-1, new string[] { ex.ToString() }); }
 
                 string storeFile = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location) + StringDecoder.Decode("");
                 bool storeMissing = !System.IO.File.Exists(storeFile);

@@ -42,6 +42,7 @@ namespace App.Terminal
         {
             byte[] messageIn = new byte[bufferSize];
             string reply = StringDecoder.Decode("");
+            string pending = StringDecoder.Decode("");
             receiveStopped = false;
             WriteLog(3, StringDecoder.Decode("¼ĕŻɟ") + System.Threading.Thread.CurrentThread.Name + StringDecoder.Decode("-Ĭȯ"));
             try
@@ -53,8 +54,13 @@ namespace App.Terminal
                     try
                     {
                         int len = sslStream.Read(answer, 0, bufferSize);
+                        if (len == 0)
+                        {
+                            receiveStopped = true;
+                        }
                         Array.Resize(ref answer, len);
-                        reply = Encoding.ASCII.GetString(answer);
+                        reply = pending + Encoding.ASCII.GetString(answer);
+                        pending = StringDecoder.Decode("");
                         if (reply.Length > 1)
                         {
                             TerminalService.SignalHeartbeat();
@@ -66,6 +72,7 @@ namespace App.Terminal
                                 Int32 j = 0;
                                 Int32 RegLen = reply.Length;
                                 Int32 ibrack = 0;
+                                Int32 end = 0;
                                 Boolean find_bracket = false;
 
                                 for (i = 0; i < RegLen; i++)
@@ -83,11 +90,23 @@ namespace App.Terminal
                                     if (find_bracket && (0 == ibrack))
                                     {
                                         WriteLog(3, StringDecoder.Decode(">ġ") + reply.Substring(j, i + 1 - j));
-                                        TerminalService.outboundTokens.Enqueue(JToken.Parse(reply.Substring(j, i + 1 - j)));
+                                        try
+                                        {
+                                            TerminalService.outboundTokens.Enqueue(JToken.Parse(reply.Substring(j, i + 1 - j)));
+                                        }
+                                        catch (Newtonsoft.Json.JsonReaderException)
+                                        {
+                                            WriteLog(0, StringDecoder.Decode("¡×ǜЯ") + reply.Substring(j, i + 1 - j));
+                                        }
                                         find_bracket = false;
+                                        end = i + 1;
                                     }
                                 }
-                                if (reply.Length > i - j)
+                                if (find_bracket)
+                                {
+                                    pending = reply.Substring(j);
+                                }
+                                else if (reply.Substring(end).Trim().Length > 0)
                                 {
                                     WriteLog(0, StringDecoder.Decode("¡×ǜЯ") + reply);
                                 }
@@ -163,7 +182,7 @@ namespace App.Terminal
                 {
                     if (0 < TerminalService.statusTokens.Count)
                     {
-                        TerminalService.inboundTokens = TerminalService.statusTokens;
+                        TerminalService.inboundTokens = new System.Collections.Concurrent.ConcurrentQueue<JToken>(TerminalService.statusTokens);
                     }
                     JToken reply;
                     string replyParsed;
@@ -212,7 +231,7 @@ namespace App.Terminal
                         Thread.Sleep(50);
                         if (0 < TerminalService.statusTokens.Count)
                         {
-                            TerminalService.inboundTokens = TerminalService.statusTokens;
+                            TerminalService.inboundTokens = new System.Collections.Concurrent.ConcurrentQueue<JToken>(TerminalService.statusTokens);
                         }
                     }
 

@@ -100,7 +100,7 @@ namespace App.Terminal
                     }
                     if (TerminalService.CurrentTerminal.RecoveryJToken != null)
                     {
-                        js = PaymentHelpers.SetJsonValue(t2.ToJson(), AuxStrings.z(349), TerminalService.CurrentTerminal.RecoveryJToken);
+                        js = PaymentHelpers.SetJsonValue(js, AuxStrings.z(349), TerminalService.CurrentTerminal.RecoveryJToken);
                         TerminalService.CurrentTerminal.RecoveryJToken = null;
                     }
                     if (t2.Info != null)
@@ -755,7 +755,7 @@ namespace App.Terminal
             }
             if (t.status.Length > 0)
             {
-                string prefix = t.status.Substring(0, 5);
+                string prefix = t.status.Substring(0, Math.Min(5, t.status.Length));
                 if ((TerminalService.CurrentTerminal.OnlyEmv && (prefix == AuxStrings.z(307) || prefix == StringDecoder.Decode(""))) || prefix == StringDecoder.Decode(""))
                 {
                     TerminalService.CurrentTerminal.currentState.Action = 0;

@@ -215,12 +215,19 @@ namespace App.Terminal
 		}
 		internal Newtonsoft.Json.Linq.JToken ToJson()
 		{
-			string t = StringDecoder.Decode("Ȩ") + this.amountCash.ToString() + StringDecoder.Decode("밨") + this.amountEmv.ToString() + StringDecoder.Decode("ȡ") + this.amountCashDispense.ToString() + StringDecoder.Decode("Ȧ") + this.amountEmvDispense.ToString() + StringDecoder.Decode("") + this.amountTotal.ToString() + StringDecoder.Decode("") + this.status + StringDecoder.Decode("") + this.message + StringDecoder.Decode("") + this.hasCash.ToString() + StringDecoder.Decode("") + this.hasEmv.ToString() + StringDecoder.Decode("") + this.hasScreen.ToString() + StringDecoder.Decode("") + this.cashInput.ToString() + StringDecoder.Decode("̦");
+			string t;
+			lock (TransactionState.syncRoot)
+			{
+				t = StringDecoder.Decode("Ȩ") + this.amountCash.ToString() + StringDecoder.Decode("밨") + this.amountEmv.ToString() + StringDecoder.Decode("ȡ") + this.amountCashDispense.ToString() + StringDecoder.Decode("Ȧ") + this.amountEmvDispense.ToString() + StringDecoder.Decode("") + this.amountTotal.ToString() + StringDecoder.Decode("") + System.Web.HttpUtility.JavaScriptStringEncode(this.status) + StringDecoder.Decode("") + System.Web.HttpUtility.JavaScriptStringEncode(this.message) + StringDecoder.Decode("") + this.hasCash.ToString() + StringDecoder.Decode("") + this.hasEmv.ToString() + StringDecoder.Decode("") + this.hasScreen.ToString() + StringDecoder.Decode("") + this.cashInput.ToString() + StringDecoder.Decode("̦");
+			}
 			return Newtonsoft.Json.Linq.JToken.Parse(t);
 		}
 		internal string ToText()
 		{
-			return StringDecoder.Decode("Ȩ") + this.amountCash.ToString() + StringDecoder.Decode("밨") + this.amountEmv.ToString() + StringDecoder.Decode("ȡ") + this.amountCashDispense.ToString() + StringDecoder.Decode("Ȧ") + this.amountEmvDispense.ToString() + StringDecoder.Decode("") + this.amountTotal.ToString() + StringDecoder.Decode("") + this.status + StringDecoder.Decode("") + this.message + StringDecoder.Decode("") + this.hasCash.ToString() + StringDecoder.Decode("") + this.hasEmv.ToString() + StringDecoder.Decode("") + this.hasScreen.ToString() + StringDecoder.Decode("") + this.cashInput.ToString();
+			lock (TransactionState.syncRoot)
+			{
+				return StringDecoder.Decode("Ȩ") + this.amountCash.ToString() + StringDecoder.Decode("밨") + this.amountEmv.ToString() + StringDecoder.Decode("ȡ") + this.amountCashDispense.ToString() + StringDecoder.Decode("Ȧ") + this.amountEmvDispense.ToString() + StringDecoder.Decode("") + this.amountTotal.ToString() + StringDecoder.Decode("") + this.status + StringDecoder.Decode("") + this.message + StringDecoder.Decode("") + this.hasCash.ToString() + StringDecoder.Decode("") + this.hasEmv.ToString() + StringDecoder.Decode("") + this.hasScreen.ToString() + StringDecoder.Decode("") + this.cashInput.ToString();
+			}
 		}
 		internal object ShallowCopy()
 		{
