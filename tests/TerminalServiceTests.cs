@@ -39,10 +39,13 @@ public class TerminalServiceTests : IClassFixture<TerminalServiceTests.Running>
             Stream.AuthenticateAsClient("SydaRoCSService");
         }
 
+        /// <summary>Ends the sending side, as a client that has gone, then connects anew.</summary>
         internal void Reconnect()
         {
-            client.Close();
+            TcpClient old = client;
+            old.Client.Shutdown(SocketShutdown.Send);
             Connect();
+            old.Close();
         }
 
         public void Dispose()
