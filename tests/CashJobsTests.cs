@@ -64,8 +64,15 @@ public class CashJobsTests : IClassFixture<CashJobsTests.Worker>
         return Terminal.StatEntries.ToArray();
     }
 
+    private static int Pending(SSPUnit unit)
+    {
+        lock (unit) return ((System.Collections.ICollection)typeof(SSPUnit).GetField("events", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(unit)).Count;
+    }
+
+    /// <summary>Sets the stored levels, once the units have reported the last job's payouts.</summary>
     private static void Store(int[] notes, int[] coins)
     {
+        SpinWait.SpinUntil(() => Pending(Notes) + Pending(Coins) == 0, 3000);
         lock (Notes) notes.CopyTo(Notes.Stored, 0);
         lock (Coins) coins.CopyTo(Coins.Stored, 0);
     }

@@ -50,6 +50,8 @@ public class TerminalServiceTests : IClassFixture<TerminalServiceTests.Running>
 
         public void Dispose()
         {
+            // a client that left before (Reconnect) has set it already; the next fixture waits for this close
+            TerminalService.ConnectionBroken = false;
             client.Close();
             service.StopService();
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey(Key))
