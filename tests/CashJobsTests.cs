@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -64,9 +65,15 @@ public class CashJobsTests : IClassFixture<CashJobsTests.Worker>
         return Terminal.StatEntries.ToArray();
     }
 
+    /// <summary>The replies a unit has still to give to its polls; read and changed under the unit's lock.</summary>
+    internal static Queue<byte[]> Replies(SSPUnit unit)
+    {
+        return (Queue<byte[]>)typeof(SSPUnit).GetField("events", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(unit);
+    }
+
     private static int Pending(SSPUnit unit)
     {
-        lock (unit) return ((System.Collections.ICollection)typeof(SSPUnit).GetField("events", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(unit)).Count;
+        lock (unit) return Replies(unit).Count;
     }
 
     /// <summary>Sets the stored levels, once the units have reported the last job's payouts.</summary>

@@ -1,6 +1,4 @@
-using System.Collections.Generic;
 using System.IO;
-using System.Reflection;
 using System.Text;
 using System.Threading;
 using com.CyteviaPay.Lib;
@@ -85,7 +83,7 @@ public class CyteviaPayTests
     {
         lock (unit)
         {
-            ((Queue<byte[]>)typeof(SSPUnit).GetField("events", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(unit)).Enqueue(reply);
+            CashJobsTests.Replies(unit).Enqueue(reply);
         }
     }
 

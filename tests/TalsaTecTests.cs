@@ -1,6 +1,5 @@
 extern alias talsatec;
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Security;
@@ -56,6 +55,18 @@ public class TalsaTecTests
         }
     }
 
+    /// <summary>Starts Main's printer thread on the folder given, with a print program that succeeds.</summary>
+    static Thread StartPrinter(string folderIn, out Main main)
+    {
+        Main.gsPrintFolder = folderIn;
+        Main.gsPrintExecutable = "/bin/true";
+        Service.log = new FileOut("TalsaTecTests.log");
+        main = new Main();
+        Thread printer = new Thread(main.PrinterThread) { IsBackground = true };
+        printer.Start();
+        return printer;
+    }
+
     [Fact]
     public void PrinterThreadPrintsEachPairAndDropsALoneOk()
     {
@@ -66,12 +77,8 @@ public class TalsaTecTests
         File.WriteAllText(Path.Combine(folderIn, "a.OK"), "");
         File.WriteAllText(Path.Combine(folderIn, "a.pdf"), "");
         File.WriteAllText(Path.Combine(folderIn, "b.OK"), "");
-        Main.gsPrintFolder = folderIn;
-        Main.gsPrintExecutable = "/bin/true";
-        Service.log = new FileOut("TalsaTecTests.log");
-        Main main = new Main();
-        Thread printer = new Thread(main.PrinterThread) { IsBackground = true };
-        printer.Start();
+        Main main;
+        Thread printer = StartPrinter(folderIn, out main);
         for (int i = 0; i < 100 && Directory.GetFiles(folderIn).Length > 0; i++)
             Thread.Sleep(50);
         main.shutdown();
@@ -88,12 +95,8 @@ public class TalsaTecTests
     {
         string print = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "Print");
         string folderIn = print + @"\in";
-        Main.gsPrintFolder = folderIn;
-        Main.gsPrintExecutable = "/bin/true";
-        Service.log = new FileOut("TalsaTecTests.log");
-        Main main = new Main();
-        Thread printer = new Thread(main.PrinterThread) { IsBackground = true };
-        printer.Start();
+        Main main;
+        Thread printer = StartPrinter(folderIn, out main);
         Thread.Sleep(300);
         Directory.CreateDirectory(folderIn);
         File.WriteAllText(Path.Combine(folderIn, "a.pdf"), "");
@@ -110,10 +113,7 @@ public class TalsaTecTests
     [Fact]
     public void ReceiveReadsARequestSentInTwoParts()
     {
-        string root = AppDomain.CurrentDomain.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "stubs", "terminal", "seed.sh")))
-            root = Path.GetDirectoryName(root);
-        Process.Start("bash", Path.Combine(root, "stubs", "terminal", "seed.sh")).WaitForExit();
+        TerminalServiceTests.Running.Seed("");
         X509Store store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
         store.Open(OpenFlags.ReadOnly);
         X509Certificate2 certificate = store.Certificates.Find(X509FindType.FindBySubjectName, "SydaRoCSService", false)[0];

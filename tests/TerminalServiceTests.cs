@@ -19,12 +19,18 @@ public class TerminalServiceTests : IClassFixture<TerminalServiceTests.Running>
         private TcpClient client;
         internal SslStream Stream;
 
-        public Running()
+        /// <summary>Runs the terminal's installer (stubs/terminal/seed.sh) with the arguments given.</summary>
+        internal static void Seed(string arguments)
         {
             string root = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(root, "stubs", "terminal", "seed.sh")))
                 root = Path.GetDirectoryName(root);
-            Process.Start("bash", Path.Combine(root, "stubs", "terminal", "seed.sh") + " 17140").WaitForExit();
+            Process.Start("bash", Path.Combine(root, "stubs", "terminal", "seed.sh") + arguments).WaitForExit();
+        }
+
+        public Running()
+        {
+            Seed(" 17140");
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey(Key))
                 key.SetValue("port", "17140");
             service.StartService();
