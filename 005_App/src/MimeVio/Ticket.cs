@@ -331,9 +331,10 @@ namespace MimeVio
                                 PaymentBridge.library.Log.Write(0, "" + pd.PrintQueue.IsInError);
                                 PaymentBridge.library.Log.Write(0, "" + pd.PrintQueue.HasPaperProblem);
                             }
-                            catch (Exception)
+                            catch (Exception ex)
                             {
                                 printed = false;
+                                PaymentBridge.library.Log.Write(0, "PRINT TICKET FAILED: " + ex.Message);
                             }
 
                         }
@@ -346,9 +347,10 @@ namespace MimeVio
                 }
 
             }
-            catch (Exception)
+            catch (Exception ex)
             {
                 printed = false;
+                PaymentBridge.library.Log.Write(0, "PRINT TICKET FAILED: " + ex.Message);
                 if (doc != null)
                 {
                     doc.Close();
