@@ -168,9 +168,9 @@ public abstract class SafePayCommon
 	/**
 	 * Set a log callback handler.
 	 */
-	private static CCC_LogHandlerFunc p_h = null;
+	private static CCC_LogHandlerFunc logh_f = null;
 	/// <summary>
-	/// The delegate is kept in the static p_h so the garbage collector does not collect it while
+	/// The delegate is kept in the static logh_f so the garbage collector does not collect it while
 	/// native code holds its pointer. It reads gchLog at call time rather than capturing the
 	/// handler.
 	/// </summary>
@@ -184,7 +184,7 @@ public abstract class SafePayCommon
 				handler.handleLog(assinfo.ToString());									// CSharp
 			}
 			gchLog = GCHandle.Alloc(handler);
-			p_h = delegate(string msg)
+			logh_f = delegate(string msg)
 				{
 					// Exceptions thrown by the logger are swallowed, so they never propagate into
 					// the native caller.
@@ -196,7 +196,7 @@ public abstract class SafePayCommon
 					{
 					}
 				};
-			CCC_LogCallback(level, p_h);
+			CCC_LogCallback(level, logh_f);
 		}
 		else {
 			CCC_LogCallback(level,null);
