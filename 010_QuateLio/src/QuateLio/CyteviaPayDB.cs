@@ -122,7 +122,7 @@ namespace QuateLio
         public bool update(string charTable, string[] fields, string[] values, string where = null)
         {
             bool res = true;
-            bool firt = true;
+            bool first = true;
             string dstr = StringDecoder.Decode("");
             string setstr = StringDecoder.Decode("");
 
@@ -134,9 +134,9 @@ namespace QuateLio
             {
                 for (int i = 0; i < size; i++)
                 {
-                    if (firt == true)
+                    if (first == true)
                     {
-                        firt = false;
+                        first = false;
                     }
                     else
                     {
