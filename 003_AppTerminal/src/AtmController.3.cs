@@ -37,7 +37,7 @@ namespace App.Terminal
             case errors.no_error:
                 state.status = StringDecoder.Decode("");
                 break;
-            case errors.transacction_cancelled:
+            case errors.transaction_cancelled:
                 state.status = StringDecoder.Decode("");
                 break;
             case errors.card_sw_disabled:

@@ -18,7 +18,7 @@ public class TPVConnector
 		VERSION_NAK, // Es necesario actualizar la DLL.
 		no_error,
 		card_invalid,
-		transacction_cancelled,
+		transaction_cancelled,
 		card_sw_disabled,
 		fallback_ot,
 		card_blocked,
