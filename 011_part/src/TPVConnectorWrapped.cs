@@ -162,7 +162,7 @@ static class TPVConnectorWrapped
     /* Función que se ejecuta en la wrapper y transforma los datos a estructuras C# y llama a la funcion del usuario*/
     internal static void fnTransOkCallbackWrapped(TPVConnectorWrapped.trans_details_wrapped details)
     {
-        TPVConnector.trans_details new_trans_details = trans_details_to_wrapped(details);
+        TPVConnector.trans_details new_trans_details = trans_details_from_wrapped(details);
         TPVConnector.fnTransOkCall(new_trans_details);
     }
 
@@ -178,13 +178,13 @@ static class TPVConnectorWrapped
                         aux.bank_totals_ptr[0].ToInt64() + i * (Marshal.SizeOf(typeof(bank_total_wrapped)))),
                 typeof(bank_total_wrapped)));
         }
-        TPVConnector.total_details new_total_details = total_details_to_wrapped(aux, bank_totals);
+        TPVConnector.total_details new_total_details = total_details_from_wrapped(aux, bank_totals);
         TPVConnector.fnTotalOkCall(new_total_details);
     }
 
     internal static void fnErrCallbackWrapped(TPVConnectorWrapped.trans_error_wrapped error)
     {
-        TPVConnector.trans_error new_trans_error = trans_error_to_wrapped(error);
+        TPVConnector.trans_error new_trans_error = trans_error_from_wrapped(error);
         TPVConnector.fnErrCall(new_trans_error);
     }
 
@@ -202,7 +202,7 @@ static class TPVConnectorWrapped
 
     internal static void fnDfOptionsCallbackWrapped(df_options_wrapped options)
     {
-        TPVConnector.df_options new_df_options = df_options_to_wrapped(options);
+        TPVConnector.df_options new_df_options = df_options_from_wrapped(options);
         if (useDfOptions)
             TPVConnector.fnDfOptCall(new_df_options);
         else
@@ -244,7 +244,7 @@ static class TPVConnectorWrapped
     }
 
     /* Conversión de struct de C a struct de C# "Usuario"*/
-    private static TPVConnector.total_details total_details_to_wrapped(TPVConnectorWrapped.total_details_wrapped total_d, List<TPVConnectorWrapped.bank_total_wrapped> bank_t)
+    private static TPVConnector.total_details total_details_from_wrapped(TPVConnectorWrapped.total_details_wrapped total_d, List<TPVConnectorWrapped.bank_total_wrapped> bank_t)
     {
         TPVConnector.total_details new_total_det = new TPVConnector.total_details()
         {
@@ -271,7 +271,7 @@ static class TPVConnectorWrapped
         return new_total_det;
     }
 
-    private static TPVConnector.trans_error trans_error_to_wrapped(TPVConnectorWrapped.trans_error_wrapped trans_err)
+    private static TPVConnector.trans_error trans_error_from_wrapped(TPVConnectorWrapped.trans_error_wrapped trans_err)
     {
         return new TPVConnector.trans_error()
         {
@@ -280,7 +280,7 @@ static class TPVConnectorWrapped
         };
     }
 
-    private static TPVConnector.trans_details trans_details_to_wrapped(TPVConnectorWrapped.trans_details_wrapped trans_det)
+    private static TPVConnector.trans_details trans_details_from_wrapped(TPVConnectorWrapped.trans_details_wrapped trans_det)
     {
         return new TPVConnector.trans_details()
         {
@@ -310,7 +310,7 @@ static class TPVConnectorWrapped
             verif_mode = trans_det.verif_mode
         };
     }
-    private static TPVConnector.df_options df_options_to_wrapped(TPVConnectorWrapped.df_options_wrapped options)
+    private static TPVConnector.df_options df_options_from_wrapped(TPVConnectorWrapped.df_options_wrapped options)
     {
         return new TPVConnector.df_options()
         {
