@@ -168,17 +168,16 @@ static class TPVConnectorWrapped
 
     internal static void fnTotalOkCallbackWrapped(TPVConnectorWrapped.total_details_wrapped details)
     {
-        TPVConnectorWrapped.total_details_wrapped aux = details;
         List<bank_total_wrapped> bank_totals = new List<bank_total_wrapped>();
-        for (var i = 0; i < aux.num; ++i)
+        for (var i = 0; i < details.num; ++i)
         {
             bank_totals.Add(
                 (bank_total_wrapped)Marshal.PtrToStructure(
                     new IntPtr(
-                        aux.bank_totals_ptr[0].ToInt64() + i * (Marshal.SizeOf(typeof(bank_total_wrapped)))),
+                        details.bank_totals_ptr[0].ToInt64() + i * (Marshal.SizeOf(typeof(bank_total_wrapped)))),
                 typeof(bank_total_wrapped)));
         }
-        TPVConnector.total_details new_total_details = total_details_from_wrapped(aux, bank_totals);
+        TPVConnector.total_details new_total_details = total_details_from_wrapped(details, bank_totals);
         TPVConnector.fnTotalOkCall(new_total_details);
     }
 
@@ -190,14 +189,12 @@ static class TPVConnectorWrapped
 
     internal static void fnMsgCallbackWrapped(string msg)
     {
-        string aux = msg;
-        TPVConnector.fnMsgCall(aux);
+        TPVConnector.fnMsgCall(msg);
     }
 
     internal static void fnDbgCallbackWrapped(string dbg)
     {
-        string aux = dbg;
-        TPVConnector.fnDbgCall(aux);
+        TPVConnector.fnDbgCall(dbg);
     }
 
     internal static void fnDfOptionsCallbackWrapped(df_options_wrapped options)
