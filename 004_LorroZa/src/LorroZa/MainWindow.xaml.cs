@@ -4,7 +4,7 @@ using System.Windows.Controls;
 using System.Windows.Threading;
 using MimeVio;
 using System.IO;
-using Logging2;
+using Logging;
 
 namespace LorroZa
 {

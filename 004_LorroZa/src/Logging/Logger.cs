@@ -2,7 +2,7 @@ using System;
 using System.Configuration;
 using System.IO;
 using System.Reflection;
-namespace Logging2
+namespace Logging
 {
     class LogWriter
     {
