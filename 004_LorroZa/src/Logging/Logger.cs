@@ -93,13 +93,13 @@ namespace Properties2
     [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Resources.Tools.StronglyTypedResourceBuilder", "4.0.0.0")]
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
     [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
-    internal class Resources2
+    internal class Resources
     {
         private static global::System.Resources.ResourceManager resourceMan;
         private static global::System.Globalization.CultureInfo resourceCulture;
         
         [global::System.Diagnostics.CodeAnalysis.SuppressMessageAttribute("Microsoft.Performance", "CA1811:AvoidUncalledPrivateCode")]
-        internal Resources2() {
+        internal Resources() {
         }
         
         /// <summary>
@@ -109,7 +109,7 @@ namespace Properties2
         internal static global::System.Resources.ResourceManager ResourceManager {
             get {
                 if (object.ReferenceEquals(resourceMan, null)) {
-                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager(StringDecoder.Decode("ĽŎŖŴũ0ūƛƗơżǾǻũŰŘſĸƍžſÑśƈŌƧţŘÜĺƕźŞÍŭźĺÔũŰÖũŸŔĸÍžſßŠƎġŶŤÒĶųũ/ĎŷŰ\u0019Ʀ\u0018űţŰŻ̄ϥϵŮũğ"), typeof(Resources2).Assembly);
+                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager(StringDecoder.Decode("ĽŎŖŴũ0ūƛƗơżǾǻũŰŘſĸƍžſÑśƈŌƧţŘÜĺƕźŞÍŭźĺÔũŰÖũŸŔĸÍžſßŠƎġŶŤÒĶųũ/ĎŷŰ\u0019Ʀ\u0018űţŰŻ̄ϥϵŮũğ"), typeof(Resources).Assembly);
                     resourceMan = temp;
                 }
                 return resourceMan;
