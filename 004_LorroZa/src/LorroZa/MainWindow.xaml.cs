@@ -15,19 +15,19 @@ namespace LorroZa
     {
         DispatcherTimer timer;
         ZenviTia payLib;
-        string content, csType, transactionId;
-        int protocolVersion, amount, priceValue, closeCode;
+        string content, who, billNum;
+        int amount, currency, type, closeCode;
         bool InCallback;
         bool hasError;
         string inputFile = @"c:\Plugin\Input.txt";
         string cmd = "";
+        string currencyText = "";
         string amountText = "";
-        string csProtocolVersion = "";
-        string price = "";
-        string referenceId = "";
-        string sha1 = "";
-        bool firstFlag = true;
-        bool secondFlag = true;
+        string typeText = "";
+        string transId = "";
+        string date = "";
+        bool showCash = true;
+        bool showCard = true;
 
         internal LogWriter logger = new LogWriter("PayCS_Trace.txt");
 
@@ -122,7 +122,7 @@ namespace LorroZa
             string[] splitChar = { StringDecoder.Decode(":") };
             string[] param;
 
-            csType = "";
+            who = "";
             content = File.ReadAllText(inputFile);
 
             param = content.Split(splitChar, StringSplitOptions.None);
@@ -141,37 +141,37 @@ namespace LorroZa
             }
             if (cmd == StringDecoder.Decode("sţɸ") && param.Length > 5)
             {
-                transactionId = param[1];
-                amountText = param[2];
-                csProtocolVersion = param[3];
-                csType = param[4];
-                price = param[5];
+                billNum = param[1];
+                currencyText = param[2];
+                amountText = param[3];
+                who = param[4];
+                typeText = param[5];
                 if (param.Length > 6)
                 {
-                    firstFlag = param[6] != StringDecoder.Decode("1");
+                    showCash = param[6] != StringDecoder.Decode("1");
                 }
                 if (param.Length > 7)
                 {
-                    secondFlag = param[7] != StringDecoder.Decode("1");
+                    showCard = param[7] != StringDecoder.Decode("1");
                 }
             }
             else if (cmd == "REFUND" && param.Length > 6)
             {
-                referenceId = param[1];
-                sha1 = param[2];
-                transactionId = param[3];
-                csProtocolVersion = param[4];
-                amountText = param[5];
-                price = param[6];
+                transId = param[1];
+                date = param[2];
+                billNum = param[3];
+                amountText = param[4];
+                currencyText = param[5];
+                typeText = param[6];
             }
             else if (cmd == StringDecoder.Decode("qūɷͣѭ") && param.Length > 1)
             {
-                sha1 = param[1];
+                date = param[1];
             }
             else if (cmd == "PRINTTRANS" && param.Length > 2)
             {
-                referenceId = param[1];
-                sha1 = param[2];
+                transId = param[1];
+                date = param[2];
             }
             else
             {
@@ -179,31 +179,31 @@ namespace LorroZa
             }
 
 
-            if (csProtocolVersion != null && csProtocolVersion != "")
+            if (amountText != null && amountText != "")
             {
                 try
                 {
-                    protocolVersion = int.Parse(csProtocolVersion);
+                    amount = int.Parse(amountText);
                 }
                 catch (Exception)
                 {
                     hasError = true;
                     res = false;
                 }
-                if (protocolVersion < 0)
+                if (amount < 0)
                 {
                     res = false;
                 }
             }
-            if (amountText != null && amountText != "")
+            if (currencyText != null && currencyText != "")
             {
-                if (!int.TryParse(amountText, out amount))
+                if (!int.TryParse(currencyText, out currency))
                 {
                     res = false;
 
                 }
             }
-            if ((cmd == StringDecoder.Decode("sţɸ") || cmd == "REFUND") && !int.TryParse(price, out priceValue))
+            if ((cmd == StringDecoder.Decode("sţɸ") || cmd == "REFUND") && !int.TryParse(typeText, out type))
             {
                 res = false;
             }
@@ -220,22 +220,22 @@ namespace LorroZa
             if (cmd == StringDecoder.Decode("sţɸ"))
             {
                 logger.Write(0, "Pay request detected.");
-                payLib.pay(transactionId, amount, protocolVersion, csType, priceValue, firstFlag, secondFlag);
+                payLib.pay(billNum, currency, amount, who, type, showCash, showCard);
             }
             else if (cmd == "REFUND")
             {
                 logger.Write(0, "Refund request detected.");
-                payLib.refund(referenceId, sha1, transactionId, protocolVersion, amount, priceValue);
+                payLib.refund(transId, date, billNum, amount, currency, type);
             }
             else if (cmd == StringDecoder.Decode("qūɷͣѭ"))
             {
                 logger.Write(0, "Collect request detected.");
-                payLib.getTotal(sha1);
+                payLib.getTotal(date);
             }
             else if (cmd == "PRINTTRANS")
             {
                 logger.Write(0, "PrintTrans request detected.");
-                payLib.printTrans(referenceId, sha1);
+                payLib.printTrans(transId, date);
             }
         }
     
