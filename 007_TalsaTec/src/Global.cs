@@ -44,7 +44,7 @@ namespace TalsaTec
             return readRegistry(keyClient, key);
         }
 
-        internal static String getRegsitrySydaRo(String key)
+        internal static String getRegistrySydaRo(String key)
         {
             return readRegistry(keySydaRo, key);
         }
@@ -68,7 +68,7 @@ namespace TalsaTec
                 using (WebClient client = new WebClient())
                 {
                     client.Headers[HttpRequestHeader.ContentType] = "application/json";
-                    return client.UploadString(getRegsitrySydaRo("cash_endpoint"), json);
+                    return client.UploadString(getRegistrySydaRo("cash_endpoint"), json);
                 }
             }
             catch (Exception)

@@ -75,12 +75,12 @@ namespace TalsaTec
         public bool sendInitLog()
         {
             
-            string terminal = Global.getRegsitrySydaRo("termuuid");
+            string terminal = Global.getRegistrySydaRo("termuuid");
             string safepay = Global.getRegistry("ip_safepay");
             string sydaro = Global.getRegistry("ip_sydaro");
             string host = "";
             string publicip = "";
-            string endpoint = Global.getRegsitrySydaRo("cash_endpoint");
+            string endpoint = Global.getRegistrySydaRo("cash_endpoint");
             string mac = "";
             int permitted = 0;
             int registryPermitted = 0;
