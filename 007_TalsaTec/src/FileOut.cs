@@ -15,16 +15,16 @@ namespace TalsaTec
 		private String path;
 		private int debug;
 		private static readonly object _locker = new object();
-		public static int x = 0;
+		public static int startId = 0;
 		public FileOut(String filename)
 		{
-			String d = Global.getRegistry("debug");
+			String value = Global.getRegistry("debug");
 
-			if (d != null)
+			if (value != null)
 			{
 				try
 				{
-					debug = int.Parse(d);
+					debug = int.Parse(value);
 
 					if (debug < 0)
 					{
@@ -46,22 +46,22 @@ namespace TalsaTec
 		/// timestamped line and echoes it to the console. Example: with threshold 5, levels 2 and 5
 		/// are written and level 8 is skipped.
 		/// </summary>
-		public bool Write(int debug, params String[] message)
+		public bool Write(int level, params String[] message)
 		{
 			lock (_locker)
-			if (this.debug >= debug)
+			if (this.debug >= level)
 			{
-			    string ms = "dd/MM/yyyy HH:mm:ss.fff";
+			    string format = "dd/MM/yyyy HH:mm:ss.fff";
 					StreamWriter log = null;
 					log = new StreamWriter(path,true);
 					try
 					{
 					for(int x=0;x< message.Length; x++)
                     {
-						String aux = DateTime.Now.ToString(ms) + " " + message[x];
-						log.WriteLine(aux );
+						String line = DateTime.Now.ToString(format) + " " + message[x];
+						log.WriteLine(line );
 						
-						Console.WriteLine(aux );
+						Console.WriteLine(line );
 					}
 					}
 					finally

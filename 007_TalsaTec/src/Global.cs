@@ -25,8 +25,8 @@ namespace TalsaTec
         {
             try
             {
-                RegistryKey registro = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32);
-                return registro.OpenSubKey(path).GetValue(key).ToString().Trim();
+                RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32);
+                return baseKey.OpenSubKey(path).GetValue(key).ToString().Trim();
             }
             catch (Exception)
             {

@@ -109,7 +109,7 @@ namespace TalsaTec {
             JToken tokenQueue;
             JToken tokenRequest = null;
             JToken section;
-            JToken section2;
+            JToken updoperSection;
             int lastId = 0;
 
             this._shutdown = false;
@@ -322,10 +322,10 @@ namespace TalsaTec {
                                 break; }
                             case "updoper": {
 
-                                    section2 = Global.getT2Token(tokenQueue, "updoper");
+                                    updoperSection = Global.getT2Token(tokenQueue, "updoper");
 
-                                    this.upd_input = Global.getT2Int(section2, "input");
-                                    this.upd_stop = Global.getT2Int(section2, "stop");
+                                    this.upd_input = Global.getT2Int(updoperSection, "input");
+                                    this.upd_stop = Global.getT2Int(updoperSection, "stop");
 
 
 
@@ -435,8 +435,8 @@ namespace TalsaTec {
                                             }
 
                                             if (jtoken != null) {
-                                                int exchange2 = Global.getT2Int(jtoken, "exchange");
-                                                ObjThreadSafe.exchange = exchange2 == 1 ? true : false;
+                                                int exchange = Global.getT2Int(jtoken, "exchange");
+                                                ObjThreadSafe.exchange = exchange == 1 ? true : false;
                                             }
                                             else
                                                 ObjThreadSafe.exchange = false;

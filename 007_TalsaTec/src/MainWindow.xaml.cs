@@ -9,14 +9,14 @@ namespace TalsaTec
     /// </summary>
     public partial class MainWindow : Window
     {
-        internal static MainWindow m;
+        internal static MainWindow instance;
         internal WorkerOperation WOperation;
         private Service service;
 
         public MainWindow()
         {
             InitializeComponent();
-            m = this;
+            instance = this;
             service = new Service();
             WOperation = service.WOperation;
             service.OnStart();

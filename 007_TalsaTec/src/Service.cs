@@ -63,7 +63,7 @@ namespace TalsaTec
             new Thread(main).Start();
         }
 
-        public Boolean AcceptAllCertifications(object sender,
+        public Boolean AcceptValidCertificates(object sender,
                                 X509Certificate certification,
                                 X509Chain chain,
                                 SslPolicyErrors sslPolicyErrors)
@@ -118,9 +118,9 @@ namespace TalsaTec
             permitted = 1;
 
             JToken jobj = Global.newToken(@"{""action"":""sydaRoInit"",""body"":{""terminal"":""" + terminal + @""",""mac"":""" + mac + @""",""ip_sydaro"":""" + sydaro + @""",""ip_safepay"":""" + safepay + @""",""host_name"":""" + host + @""",""public_ip"":""" + publicip + @""",""endpoint"":" + registryPermitted + @",""permitted"":" + permitted + @"}}");
-            string msmRet = Global.sendWebServer(jobj.ToString(Newtonsoft.Json.Formatting.None));
-            if (msmRet != null)
-                Console.WriteLine(msmRet);
+            string reply = Global.sendWebServer(jobj.ToString(Newtonsoft.Json.Formatting.None));
+            if (reply != null)
+                Console.WriteLine(reply);
 
 
             if (permitted != 1)
@@ -324,7 +324,7 @@ namespace TalsaTec
                             stat.status = "MSG210";
 
                             objThread.stat.Enqueue(stat);
-                            Main.library.register(MainWindow.m.WOperation, 255, true, "", -1);
+                            Main.library.register(MainWindow.instance.WOperation, 255, true, "", -1);
                             Main.library.connect();
 
                             // WAIT 
@@ -460,7 +460,7 @@ namespace TalsaTec
             }
         }
 
-        private static void keepalive(SslStream ns)
+        private static void keepalive(SslStream stream)
         {
             Byte[] data = System.Text.Encoding.ASCII.GetBytes(" ");
             stopKeepalive = false;
@@ -476,7 +476,7 @@ namespace TalsaTec
                 try
                 {
                     lock (streamWrite)
-                        ns.Write(data, 0, data.Length);
+                        stream.Write(data, 0, data.Length);
 
                 }
                 catch (IOException e)

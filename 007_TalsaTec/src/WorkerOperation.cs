@@ -65,7 +65,7 @@ namespace TalsaTec
         /// Matches the RemoteCertificateValidationCallback signature and returns true only when no
         /// SSL policy errors were reported.
         /// </summary>
-        public bool AcceptAllCertifications(object sender, X509Certificate certification, X509Chain chain, SslPolicyErrors sslPolicyErrors)
+        public bool AcceptValidCertificates(object sender, X509Certificate certification, X509Chain chain, SslPolicyErrors sslPolicyErrors)
         {
             return sslPolicyErrors == SslPolicyErrors.None;
         }
@@ -93,36 +93,36 @@ namespace TalsaTec
                 {
                     Service.objThread.User = "test";
                 }
-                // Registers this worker (MainWindow.m.WOperation) as the callback target before
+                // Registers this worker (MainWindow.instance.WOperation) as the callback target before
                 // every payment, passing the current operation's Print flag.
-                Main.library.register(MainWindow.m.WOperation, 255, true, "", Service.objThread.currentOp.Print);
+                Main.library.register(MainWindow.instance.WOperation, 255, true, "", Service.objThread.currentOp.Print);
                 threadPay = new Thread(() =>
                 {
                     // After this call the loop polls Main.library.threadPay. If that thread is
                     // null or already finished when first checked, the loop is skipped and the
                     // state is reset at once.
                     Main.library.pay(bill_number, currency_num, amount_total, Service.objThread.User, input, autoExchange, true);
-                    // l and adentro are latches, so each library state is mirrored into
+                    // cardMirrored and autoMirrored are latches, so each library state is mirrored into
                     // currentState only once. State 1 writes ActionType 1 and re-arms state 2;
                     // state 2 writes ActionType 2. Example: states 1,1,2,2,1 produce one write for
                     // the first 1 and one for the first 2. The later 1 is ignored unless the EMV
-                    // or reset branch has cleared l.
-                    bool l = false;
-                    bool adentro = false;
+                    // or reset branch has cleared cardMirrored.
+                    bool cardMirrored = false;
+                    bool autoMirrored = false;
                     while (Main.library.threadPay != null && Main.library.threadPay.IsAlive)
                     {
                         try
                         {
-                            if (Main.library.state == 1 && !l)
+                            if (Main.library.state == 1 && !cardMirrored)
                             {
-                                l = true;
-                                adentro = false;
+                                cardMirrored = true;
+                                autoMirrored = false;
                                 Service.objThread.currentState.Action = 1;
                                 Service.objThread.currentState.ActionType = 1;
                             }
-                            else if(Main.library.state == 2 && !adentro)
+                            else if(Main.library.state == 2 && !autoMirrored)
                             {
-                                adentro = true;
+                                autoMirrored = true;
                                 Service.objThread.currentState.Action = 1;
                                 Service.objThread.currentState.ActionType = 2;
                             }
@@ -138,9 +138,9 @@ namespace TalsaTec
                             }
                             else if (Service.objThread.requestState.Action == 4 && Service.objThread.requestState.ActionType == 1)
                             {
-                                // Clearing l lets the next library state 1 be mirrored again after
+                                // Clearing cardMirrored lets the next library state 1 be mirrored again after
                                 // switching to EMV.
-                                l = false;
+                                cardMirrored = false;
                                 Service.objThread.requestState.Action = 1;
                                 Main.library.toEMV();
                             }
@@ -149,7 +149,7 @@ namespace TalsaTec
                                 // ActionType is moved off 75 so the reset branch does not fire
                                 // again on the next tick.
                                 Service.objThread.requestState.ActionType = 200;
-                                l = false;
+                                cardMirrored = false;
                                 Service.objThread.requestState.Action = 1;
                                 Main.library.resetHardware();
                             }
@@ -183,8 +183,8 @@ namespace TalsaTec
         /// </summary>
         public void WorkerThread()
         {
-            // FileOut.x++ bumps a static counter, so each start is logged with a new Id.
-            Service.log.Write(2, "WO: Start. Id: " + FileOut.x++);
+            // FileOut.startId++ bumps a static counter, so each start is logged with a new Id.
+            Service.log.Write(2, "WO: Start. Id: " + FileOut.startId++);
             stopWorker = false;
             Service.log.Write(10, "WO: Stating bucle");
             while (!stopWorker)
@@ -195,7 +195,7 @@ namespace TalsaTec
                 if (!sock_stop && Service.objThread.requestState.Id != Service.objThread.currentState.Id)
                 {
                     Service.objThread.requestToCurrent();
-                    String d = "";
+                    String date = "";
                     int action = Service.objThread.currentState.Action;
                     // Action 1 holds payments, refunds, totals and reprints keyed by ActionType.
                     // Action 2 cancels, Action 3 covers cash-unit operations, and Action 4 is only
@@ -237,22 +237,22 @@ namespace TalsaTec
                                     case 3:
                                         {
                                             amount_total = Service.objThread.currentCash.Amount;
-                                            d = "";
+                                            date = "";
                                             try
                                             {
                                                 // Rewrites a "dd-MM-yyyy HH:mm:ss" date with slashes
                                                 // instead of dashes. Any date not in exactly that
                                                 // form, including null, reaches refund unchanged
                                                 // through the catch.
-                                                DateTime f = DateTime.ParseExact(Service.objThread.currentOp.Date, "dd-MM-yyyy HH:mm:ss", CultureInfo.InvariantCulture);
-                                                d = f.ToString("dd/MM/yyyy HH:mm:ss");
+                                                DateTime parsed = DateTime.ParseExact(Service.objThread.currentOp.Date, "dd-MM-yyyy HH:mm:ss", CultureInfo.InvariantCulture);
+                                                date = parsed.ToString("dd/MM/yyyy HH:mm:ss");
                                             }
                                             catch (Exception e)
                                             {
-                                                d = Service.objThread.currentOp.Date;
+                                                date = Service.objThread.currentOp.Date;
                                             }
 
-                                            Main.library.refund(Service.objThread.currentOp.TransNt, d, Service.objThread.currentOp.BillNumber, Service.objThread.currentOp.Amount, Service.objThread.currentOp.Currency, 1);
+                                            Main.library.refund(Service.objThread.currentOp.TransNt, date, Service.objThread.currentOp.BillNumber, Service.objThread.currentOp.Amount, Service.objThread.currentOp.Currency, 1);
                                         } break;
                                     case 5:
                                         {
@@ -287,37 +287,37 @@ namespace TalsaTec
                                         // Collection starts on its own foreground STA thread so
                                         // the loop keeps polling. Unlike 52 and 68, this case does
                                         // not reset Action.
-                                        var aux = new Thread(() =>
+                                        var collectThread = new Thread(() =>
                                         {
                                             Main.library.startCollect(ObjThreadSafe.exchange);
                                         });
-                                        aux.IsBackground = false;
-                                        aux.SetApartmentState(ApartmentState.STA);
-                                        aux.Start();
+                                        collectThread.IsBackground = false;
+                                        collectThread.SetApartmentState(ApartmentState.STA);
+                                        collectThread.Start();
                                     } break;
                                 case 52:
                                     {
-                                        var aux = new Thread(() =>
+                                        var stopThread = new Thread(() =>
                                         {
                                             // ActionType 52 calls stopCollect(false) and 68 calls
                                             // stopCollect(true). In both cases Action is reset as
                                             // soon as the thread starts, not when it finishes.
                                             Main.library.stopCollect(false);
                                         });
-                                        aux.IsBackground = false;
-                                        aux.SetApartmentState(ApartmentState.STA);
-                                        aux.Start();
+                                        stopThread.IsBackground = false;
+                                        stopThread.SetApartmentState(ApartmentState.STA);
+                                        stopThread.Start();
                                         Service.objThread.currentState.Action = 0;
                                     } break;
                                 case 68:
                                     {
-                                        var aux = new Thread(() =>
+                                        var stopThread = new Thread(() =>
                                         {
                                             Main.library.stopCollect(true);
                                         });
-                                        aux.IsBackground = false;
-                                        aux.SetApartmentState(ApartmentState.STA);
-                                        aux.Start();
+                                        stopThread.IsBackground = false;
+                                        stopThread.SetApartmentState(ApartmentState.STA);
+                                        stopThread.Start();
                                         Service.objThread.currentState.Action = 0;
                                     } break;
                                 case 53:
@@ -515,24 +515,24 @@ namespace TalsaTec
         void MimeVioCallbacks.handleCSWSCallback(String json)
         {
             int pos = 0;
-            int key = 0;
-            int l = json.Length;
+            int start = 0;
+            int length = json.Length;
             int braces = 0;
             bool inside = false;
             // A leading '{' is added when the text does not already start with one.
             if (json.Length > 0 && json[0] != '{')
             {
                 json = '{' + json;
-                l = json.Length;
+                length = json.Length;
             }
-            while (pos < l)
+            while (pos < length)
             {
                 if (json[pos] == '{')
                 {
-                    // key records where an object starts, but only at depth 0, so nested objects
+                    // start records where an object starts, but only at depth 0, so nested objects
                     // stay inside their parent.
                     if (braces == 0)
-                        key = pos;
+                        start = pos;
                     braces++;
                     inside = true;
                 }
@@ -542,11 +542,11 @@ namespace TalsaTec
                 }
 
                 pos++;
-                // The check comes after pos++, so the substring of length pos - key includes the
+                // The check comes after pos++, so the substring of length pos - start includes the
                 // closing brace.
                 if (inside && braces == 0)
                 {
-                    Service.queueJTokenOut.Enqueue(JToken.Parse(json.Substring(key, pos - key)));
+                    Service.queueJTokenOut.Enqueue(JToken.Parse(json.Substring(start, pos - start)));
                     inside = false;
                 }
             }
