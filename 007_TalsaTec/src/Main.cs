@@ -9,7 +9,7 @@ namespace TalsaTec {
     using System.Threading;
 
     internal class Main {
-        private const int size_user = 0x2d;
+        private const int size_user = 45;
 
         internal static string gsPrintExecutable = @"C:\CyteviaPay\Print\print.exe";
         internal static string gsPrintFolder = @"C:\CyteviaPay\Print\in";
@@ -610,10 +610,10 @@ namespace TalsaTec {
                         }
 
                         if (this.user != null) {
-                            if (this.user.Length <= 45) {
+                            if (this.user.Length <= size_user) {
                                 Service.objThread.User = this.user;
                             } else {
-                                Service.objThread.User = this.user.Substring(0, 45);
+                                Service.objThread.User = this.user.Substring(0, size_user);
                             }
                         } else {
                             Service.objThread.User = "";

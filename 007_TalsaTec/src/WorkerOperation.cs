@@ -79,7 +79,7 @@ namespace TalsaTec
             if (!paying)
             {                
                 paying = true;
-                Service.objThread.currentState.ActionType = 2;
+                Service.objThread.currentState.ActionType = ObjThread.ACTIONTYPE.AUTO_PAY;
                 // These three values are copied into locals that the lambda captures. amount_total
                 // is a static field and User is read when the thread runs, so those two are taken
                 // at that later moment instead.
@@ -117,14 +117,14 @@ namespace TalsaTec
                             {
                                 cardMirrored = true;
                                 autoMirrored = false;
-                                Service.objThread.currentState.Action = 1;
-                                Service.objThread.currentState.ActionType = 1;
+                                Service.objThread.currentState.Action = ObjThread.ACTIONS.EMV;
+                                Service.objThread.currentState.ActionType = ObjThread.ACTIONTYPE.ONLINE_PAY;
                             }
                             else if(Main.library.state == 2 && !autoMirrored)
                             {
                                 autoMirrored = true;
-                                Service.objThread.currentState.Action = 1;
-                                Service.objThread.currentState.ActionType = 2;
+                                Service.objThread.currentState.Action = ObjThread.ACTIONS.EMV;
+                                Service.objThread.currentState.ActionType = ObjThread.ACTIONTYPE.AUTO_PAY;
                             }
                             // Requests are checked in priority order: Stop, then Action 4 with
                             // ActionType 1, then ActionType 75, then Action 2. Only one is handled
@@ -136,27 +136,27 @@ namespace TalsaTec
                                 Service.objThread.requestUpdOper.Stop = false;
                                 Main.library.finishPayment();
                             }
-                            else if (Service.objThread.requestState.Action == 4 && Service.objThread.requestState.ActionType == 1)
+                            else if (Service.objThread.requestState.Action == ObjThread.ACTIONS.UPDOP && Service.objThread.requestState.ActionType == ObjThread.ACTIONTYPE.ONLINE_PAY)
                             {
                                 // Clearing cardMirrored lets the next library state 1 be mirrored again after
                                 // switching to EMV.
                                 cardMirrored = false;
-                                Service.objThread.requestState.Action = 1;
+                                Service.objThread.requestState.Action = ObjThread.ACTIONS.EMV;
                                 Main.library.toEMV();
                             }
-                            else if (Service.objThread.requestState.ActionType == 75)
+                            else if (Service.objThread.requestState.ActionType == ObjThread.ACTIONTYPE.CASH_CHANGEREFILL)
                             {
                                 // ActionType is moved off 75 so the reset branch does not fire
                                 // again on the next tick.
                                 Service.objThread.requestState.ActionType = 200;
                                 cardMirrored = false;
-                                Service.objThread.requestState.Action = 1;
+                                Service.objThread.requestState.Action = ObjThread.ACTIONS.EMV;
                                 Main.library.resetHardware();
                             }
-                            else if (Service.objThread.requestState.Action == 2)
+                            else if (Service.objThread.requestState.Action == ObjThread.ACTIONS.CANCEL)
                             {
                                 // Action is reset to 0 so cancel is issued once per request.
-                                Service.objThread.requestState.Action = 0;
+                                Service.objThread.requestState.Action = ObjThread.ACTIONS.NONE;
                                 Main.library.cancel(true);
                             }
                         }
@@ -166,8 +166,8 @@ namespace TalsaTec
                     // Runs once the library's payment thread has ended. It frees pay for the next
                     // payment and leaves currentState at ActionType 2, Action 0.
                     paying = false;
-                    Service.objThread.currentState.ActionType = 2;
-                    Service.objThread.currentState.Action = 0;
+                    Service.objThread.currentState.ActionType = ObjThread.ACTIONTYPE.AUTO_PAY;
+                    Service.objThread.currentState.Action = ObjThread.ACTIONS.NONE;
                 });
 
                 // A foreground thread keeps the process alive until the watcher finishes, and it
@@ -202,12 +202,12 @@ namespace TalsaTec
                     // logged.
                     switch (action)
                     {
-                        case 1:
+                        case ObjThread.ACTIONS.EMV:
                             {
                                 int type = Service.objThread.currentState.ActionType;
                                 switch (type)
                                 {
-                                    case 2:
+                                    case ObjThread.ACTIONTYPE.AUTO_PAY:
                                         {
                                             Service.objThread.OnlyEmv = false;
                                             // The currency is resolved through Global.getCurrency
@@ -217,13 +217,13 @@ namespace TalsaTec
                                             pay(2);
 
                                         } break;
-                                    case 1:
+                                    case ObjThread.ACTIONTYPE.ONLINE_PAY:
                                         {
                                             Service.objThread.OnlyEmv = true;
                                             amount_total = Service.objThread.currentOp.Amount;
                                             pay(1);
                                         } break;
-                                    case 4:
+                                    case ObjThread.ACTIONTYPE.AUTO_REFUND:
                                         {
                                             Global.getCurrency(Service.objThread.currentOp.Currency);
                                             // amount_total is taken from currentCash here, but
@@ -234,7 +234,7 @@ namespace TalsaTec
                                             Main.library.refund(Service.objThread.currentOp.TransNt, Service.objThread.currentOp.Date, Service.objThread.currentOp.BillNumber, Service.objThread.currentOp.Amount, Service.objThread.currentOp.Currency, 2);
                                         } break;
 
-                                    case 3:
+                                    case ObjThread.ACTIONTYPE.ONLINE_REFUND:
                                         {
                                             amount_total = Service.objThread.currentCash.Amount;
                                             date = "";
@@ -254,11 +254,11 @@ namespace TalsaTec
 
                                             Main.library.refund(Service.objThread.currentOp.TransNt, date, Service.objThread.currentOp.BillNumber, Service.objThread.currentOp.Amount, Service.objThread.currentOp.Currency, 1);
                                         } break;
-                                    case 5:
+                                    case ObjThread.ACTIONTYPE.TOTALS_SET:
                                         {
                                             Main.library.getTotal(Service.objThread.currentOp.Date);
                                         } break;
-                                    case 6:
+                                    case ObjThread.ACTIONTYPE.PRINT_TRANS:
                                         {
                                             Main.library.printTrans(Service.objThread.currentOp.TransNt,Service.objThread.currentOp.Date);
                                         } break;
@@ -267,22 +267,22 @@ namespace TalsaTec
                                 // Action is reset to 0 right after every Action 1 subtype. Because
                                 // pay returns immediately, this happens while the payment thread
                                 // may still write Action 1 on later state changes.
-                                Service.objThread.currentState.Action = 0;
+                                Service.objThread.currentState.Action = ObjThread.ACTIONS.NONE;
                             } break;
-                        case 4:
+                        case ObjThread.ACTIONS.UPDOP:
                             // Action 4 is only logged, at level 8. Action is not reset, and
                             // nothing else happens.
                             Service.log.Write(8, "WO UPDATE OPER: NOT FOUND!!");
                           break;
-                        case 3:
+                        case ObjThread.ACTIONS.CASH:
                             switch (Service.objThread.currentState.ActionType)
                             {
                                 // ActionTypes 70 and 71 are accepted without any library call, and
                                 // Action is left as it was.
-                                case 70:
-                                case 71:
+                                case ObjThread.ACTIONTYPE.COINS_RESTORE_INVENTORY:
+                                case ObjThread.ACTIONTYPE.COINS_GET_INVENTORY:
                                     break;
-                                case 51:
+                                case ObjThread.ACTIONTYPE.CASH_ENABLE:
                                     {
                                         // Collection starts on its own foreground STA thread so
                                         // the loop keeps polling. Unlike 52 and 68, this case does
@@ -295,7 +295,7 @@ namespace TalsaTec
                                         collectThread.SetApartmentState(ApartmentState.STA);
                                         collectThread.Start();
                                     } break;
-                                case 52:
+                                case ObjThread.ACTIONTYPE.CASH_DISABLE_FINISH:
                                     {
                                         var stopThread = new Thread(() =>
                                         {
@@ -307,9 +307,9 @@ namespace TalsaTec
                                         stopThread.IsBackground = false;
                                         stopThread.SetApartmentState(ApartmentState.STA);
                                         stopThread.Start();
-                                        Service.objThread.currentState.Action = 0;
+                                        Service.objThread.currentState.Action = ObjThread.ACTIONS.NONE;
                                     } break;
-                                case 68:
+                                case ObjThread.ACTIONTYPE.CASH_FINISH:
                                     {
                                         var stopThread = new Thread(() =>
                                         {
@@ -318,111 +318,111 @@ namespace TalsaTec
                                         stopThread.IsBackground = false;
                                         stopThread.SetApartmentState(ApartmentState.STA);
                                         stopThread.Start();
-                                        Service.objThread.currentState.Action = 0;
+                                        Service.objThread.currentState.Action = ObjThread.ACTIONS.NONE;
                                     } break;
-                                case 53:
+                                case ObjThread.ACTIONTYPE.CASH_DISABLE:
                                     {
                                         // From here on the calls run directly on the worker
                                         // thread, so the loop waits for each one to return before
                                         // its next poll.
                                         Main.library.openCover();
-                                        Service.objThread.currentState.Action = 0;
+                                        Service.objThread.currentState.Action = ObjThread.ACTIONS.NONE;
                                     } break;
-                                case 54:
+                                case ObjThread.ACTIONTYPE.CASH_COLLECT:
                                     {
                                         Main.library.releaseCassette(1);
-                                        Service.objThread.currentState.Action = 0;
+                                        Service.objThread.currentState.Action = ObjThread.ACTIONS.NONE;
                                     } break;
-                                case 55:
+                                case ObjThread.ACTIONTYPE.CASH_RETURN_COINS:
                                     {
                                         Main.library.releaseCassette(2);
-                                        Service.objThread.currentState.Action = 0;
+                                        Service.objThread.currentState.Action = ObjThread.ACTIONS.NONE;
                                     } break;
-                                case 66:
+                                case ObjThread.ACTIONTYPE.CASHBOX_CHECK:
                                     {
                                         amount_total = Service.objThread.currentCash.Amount;
                                         // Dispenses the currentCash amount, passing two empty
                                         // strings.
                                         Main.library.dispense(amount_total, "", "");
-                                        Service.objThread.currentState.Action = 0;
+                                        Service.objThread.currentState.Action = ObjThread.ACTIONS.NONE;
                                     } break;
-                                case 69:
+                                case ObjThread.ACTIONTYPE.COINS_SET_INVENTORY:
                                     {
                                         amount_total = Service.objThread.currentCash.Amount;
                                         // Exchange and pickup both pass the currentCash amount
                                         // together with the denomination array from its inventory.
                                         Main.library.exchange(amount_total, Service.objThread.currentCash.inventory.Denomination);
-                                        Service.objThread.currentState.Action = 0;
+                                        Service.objThread.currentState.Action = ObjThread.ACTIONS.NONE;
                                     } break;
-                                case 73:
+                                case ObjThread.ACTIONTYPE.BILLS_SET_INVENTORY:
                                     {
                                         amount_total = Service.objThread.currentCash.Amount;
                                         Main.library.pickup(amount_total, Service.objThread.currentCash.inventory.Denomination);
-                                        Service.objThread.currentState.Action = 0;
+                                        Service.objThread.currentState.Action = ObjThread.ACTIONS.NONE;
                                     } break;
-                                case 58:
+                                case ObjThread.ACTIONTYPE.CASH_TEST:
                                     {
                                         // ActionTypes 58 to 65 map to dumpNotes arguments 1 to 8,
                                         // always the ActionType minus 57; for example, 60 gives 3.
                                         Main.library.dumpNotes(1);
-                                        Service.objThread.currentState.Action = 0;
+                                        Service.objThread.currentState.Action = ObjThread.ACTIONS.NONE;
                                     } break;
-                                case 59:
+                                case ObjThread.ACTIONTYPE.CASH_WITHDRAW:
                                     {
                                         Main.library.dumpNotes(2);
-                                        Service.objThread.currentState.Action = 0;
+                                        Service.objThread.currentState.Action = ObjThread.ACTIONS.NONE;
                                     } break;
-                                case 60:
+                                case ObjThread.ACTIONTYPE.CASH_STORE:
                                     {
                                         Main.library.dumpNotes(3);
-                                        Service.objThread.currentState.Action = 0;
+                                        Service.objThread.currentState.Action = ObjThread.ACTIONS.NONE;
                                     } break;
-                                case 61:
+                                case ObjThread.ACTIONTYPE.CASH_RESTORE:
                                     {
                                         Main.library.dumpNotes(4);
-                                        Service.objThread.currentState.Action = 0;
+                                        Service.objThread.currentState.Action = ObjThread.ACTIONS.NONE;
                                     } break;
-                                case 62:
+                                case ObjThread.ACTIONTYPE.CASH_RETURN:
                                     {
                                         Main.library.dumpNotes(5);
-                                        Service.objThread.currentState.Action = 0;
+                                        Service.objThread.currentState.Action = ObjThread.ACTIONS.NONE;
                                     } break;
-                                case 63:
+                                case ObjThread.ACTIONTYPE.CASH_CAPS_INOUT:
                                     {
                                         Main.library.dumpNotes(6);
-                                        Service.objThread.currentState.Action = 0;
+                                        Service.objThread.currentState.Action = ObjThread.ACTIONS.NONE;
                                     } break;
-                                case 64:
+                                case ObjThread.ACTIONTYPE.CASH_SYNC:
                                     {
                                         Main.library.dumpNotes(7);
-                                        Service.objThread.currentState.Action = 0;
+                                        Service.objThread.currentState.Action = ObjThread.ACTIONS.NONE;
                                     } break;
-                                case 65:
+                                case ObjThread.ACTIONTYPE.CASH_RESET:
                                     {
                                         Main.library.dumpNotes(8);
-                                        Service.objThread.currentState.Action = 0;
+                                        Service.objThread.currentState.Action = ObjThread.ACTIONS.NONE;
                                     } break;
-                                case 67:
+                                case ObjThread.ACTIONTYPE.COIN_CONTROL:
                                     {
                                         // ActionType 67 calls getInventory(false) and 72 calls
                                         // getInventory(true).
                                         Main.library.getInventory(false);
-                                        Service.objThread.currentState.Action = 0;
+                                        Service.objThread.currentState.Action = ObjThread.ACTIONS.NONE;
                                     } break;
-                                case 72:
+                                case ObjThread.ACTIONTYPE.EXTERNAL_INVENTORY:
                                     {
                                         Main.library.getInventory(true);
-                                        Service.objThread.currentState.Action = 0;
+                                        Service.objThread.currentState.Action = ObjThread.ACTIONS.NONE;
                                     } break;
-                                case 74:
+                                case ObjThread.ACTIONTYPE.CASH_SETAMOUNT:
                                     {
                                         Main.library.resetCounters();
-                                        Service.objThread.currentState.Action = 0;
+                                        Service.objThread.currentState.Action = ObjThread.ACTIONS.NONE;
                                     } break;
-                                case 75:
+                                case ObjThread.ACTIONTYPE.CASH_CHANGEREFILL:
                                     {
                                         Main.library.resetHardware();
-                                        Service.objThread.currentState.Action = 0;
+                                        Service.objThread.currentState.Action = ObjThread.ACTIONS.NONE;
                                     } break;
                                 default:
                                     // Level -1 is at or below every threshold FileOut can hold,
@@ -433,11 +433,11 @@ namespace TalsaTec
                             }
 
                             break;
-                        case 2:
+                        case ObjThread.ACTIONS.CANCEL:
                             // cancel(true) runs on the worker thread, and then the state is marked
                             // idle.
                             Main.library.cancel(true);
-                            Service.objThread.currentState.Action = 0;
+                            Service.objThread.currentState.Action = ObjThread.ACTIONS.NONE;
                             break;
                         default:
                             break;
@@ -483,22 +483,22 @@ namespace TalsaTec
         {
             // The error, inventory, ticket and totals callbacks all mark the operation idle by
             // setting Action to 0, and ignore their payloads.
-            Service.objThread.currentState.Action = 0;
+            Service.objThread.currentState.Action = ObjThread.ACTIONS.NONE;
         }
 
         public void handleInventoryCallback(Denomination[] inventory)
         {
-            Service.objThread.currentState.Action = 0;
+            Service.objThread.currentState.Action = ObjThread.ACTIONS.NONE;
         }
 
         void MimeVioCallbacks.handleTicketOKCallback(MimeVio.Ticket ticket)
         {
-            Service.objThread.currentState.Action = 0;
+            Service.objThread.currentState.Action = ObjThread.ACTIONS.NONE;
         }
 
         void MimeVioCallbacks.handleTotalsCallback(MimeVio.Total t)
         {
-            Service.objThread.currentState.Action = 0;
+            Service.objThread.currentState.Action = ObjThread.ACTIONS.NONE;
         }
 
         void MimeVioCallbacks.handleUrgentMessage(String msg)
@@ -576,7 +576,7 @@ namespace TalsaTec
                     Service.queueJTokenOut.Enqueue(JToken.Parse("{\"action\":\"endRefill\"}"));
                     break;
                 case 6:
-                    Service.objThread.currentState.Action = 0;
+                    Service.objThread.currentState.Action = ObjThread.ACTIONS.NONE;
                     break;
                 default:
                     break;
