@@ -52,8 +52,7 @@ namespace TalsaTec
 			if (this.debug >= level)
 			{
 			    string format = "dd/MM/yyyy HH:mm:ss.fff";
-					StreamWriter log = null;
-					log = new StreamWriter(path,true);
+					StreamWriter log = new StreamWriter(path,true);
 					try
 					{
 					for(int x=0;x< message.Length; x++)

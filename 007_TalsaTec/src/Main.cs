@@ -66,8 +66,7 @@ namespace TalsaTec {
                                     continue;
                                 }
                                 p.WaitForExit();
-                                int ExitCodeValue = p.ExitCode;
-                                if (ExitCodeValue == 0) {
+                                if (p.ExitCode == 0) {
                                     try {
                                         System.IO.File.Move(file, file.Replace(@"\in", @"\backup").Replace(".OK", "" + System.DateTime.Now.ToString("yyMMddhhmmssffff") + ".OK"));
                                     } catch (Exception e) {
@@ -104,8 +103,6 @@ namespace TalsaTec {
             Service.log.Write(10, new string[] { "Main - WO: Starting..." });
 
             SafePay cash = new SafePay();
-            Status statusQueue = new Status();
-            Status status = new Status();
             JToken tokenQueue;
             JToken tokenRequest = null;
             JToken section;
@@ -425,8 +422,7 @@ namespace TalsaTec {
                                     case 1: {
                                             Service.objThread.requestState.ActionType = ObjThread.ACTIONTYPE.CASH_ENABLE;
 
-                                            JToken jtoken = null;
-                                            jtoken = Global.getT2Token(tokenQueue, "saimapay");
+                                            JToken jtoken = Global.getT2Token(tokenQueue, "saimapay");
                                             if (jtoken == null) {
                                                 jtoken = Global.getT2Token(tokenQueue, "safepay");
                                             }
@@ -436,7 +432,7 @@ namespace TalsaTec {
 
                                             if (jtoken != null) {
                                                 int exchange = Global.getT2Int(jtoken, "exchange");
-                                                ObjThreadSafe.exchange = exchange == 1 ? true : false;
+                                                ObjThreadSafe.exchange = exchange == 1;
                                             }
                                             else
                                                 ObjThreadSafe.exchange = false;

@@ -293,7 +293,7 @@ namespace TalsaTec
                         }
                         catch (Exception e)
                         {
-                            log.Write(-2, "Authentication exception: " + e.Message.ToString());
+                            log.Write(-2, "Authentication exception: " + e.Message);
                             exit = true;
                         }
 
@@ -448,7 +448,7 @@ namespace TalsaTec
             catch (Exception e) { }
 
             if (sslPolicyErrors == SslPolicyErrors.None &&
-                (certificate.Issuer == @"C=ES, S=BCN, L=BCN, O=SydaRo, OU=SydaRoCS, CN=SydaRoCSCA_" + (mac == null ? "" : mac.ToString()) + ", E=support@cashservice.example" &&
+                (certificate.Issuer == @"C=ES, S=BCN, L=BCN, O=SydaRo, OU=SydaRoCS, CN=SydaRoCSCA_" + (mac == null ? "" : mac) + ", E=support@cashservice.example" &&
                  certificate.Subject == @"E=support@cashservice.example, CN=LorroZaent, OU=SydaRoCS, O=SydaRo, L=BCN, S=BCN, C=ES"))
             {
                 return true;

@@ -57,8 +57,7 @@ namespace TalsaTec
         /// </summary>
         internal static void getInventory(Denomination[] inventory)
         {
-            String txaux = Main.library.inventoryToString(inventory);
-            MessageBox.Show(txaux, "Inventario SafePay", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+            MessageBox.Show(Main.library.inventoryToString(inventory), "Inventario SafePay", MessageBoxButton.OK, MessageBoxImage.Asterisk);
         }
         public WorkerOperation() { }
         /// <summary>
@@ -196,16 +195,14 @@ namespace TalsaTec
                 {
                     Service.objThread.requestToCurrent();
                     String date = "";
-                    int action = Service.objThread.currentState.Action;
                     // Action 1 holds payments, refunds, totals and reprints keyed by ActionType.
                     // Action 2 cancels, Action 3 covers cash-unit operations, and Action 4 is only
                     // logged.
-                    switch (action)
+                    switch (Service.objThread.currentState.Action)
                     {
                         case ObjThread.ACTIONS.EMV:
                             {
-                                int type = Service.objThread.currentState.ActionType;
-                                switch (type)
+                                switch (Service.objThread.currentState.ActionType)
                                 {
                                     case ObjThread.ACTIONTYPE.AUTO_PAY:
                                         {
