@@ -25,8 +25,8 @@ namespace TalsaTec
         {
             try
             {
-                RegistryKey registro = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32);
-                return registro.OpenSubKey(path).GetValue(key).ToString().Trim();
+                RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32);
+                return baseKey.OpenSubKey(path).GetValue(key).ToString().Trim();
             }
             catch (Exception)
             {
@@ -44,7 +44,7 @@ namespace TalsaTec
             return readRegistry(keyClient, key);
         }
 
-        internal static String getRegsitrySydaRo(String key)
+        internal static String getRegistrySydaRo(String key)
         {
             return readRegistry(keySydaRo, key);
         }
@@ -68,7 +68,7 @@ namespace TalsaTec
                 using (WebClient client = new WebClient())
                 {
                     client.Headers[HttpRequestHeader.ContentType] = "application/json";
-                    return client.UploadString(getRegsitrySydaRo("cash_endpoint"), json);
+                    return client.UploadString(getRegistrySydaRo("cash_endpoint"), json);
                 }
             }
             catch (Exception)

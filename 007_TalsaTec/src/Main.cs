@@ -9,7 +9,7 @@ namespace TalsaTec {
     using System.Threading;
 
     internal class Main {
-        private const int size_user = 0x2d;
+        private const int size_user = 45;
 
         internal static string gsPrintExecutable = @"C:\CyteviaPay\Print\print.exe";
         internal static string gsPrintFolder = @"C:\CyteviaPay\Print\in";
@@ -66,8 +66,7 @@ namespace TalsaTec {
                                     continue;
                                 }
                                 p.WaitForExit();
-                                int ExitCodeValue = p.ExitCode;
-                                if (ExitCodeValue == 0) {
+                                if (p.ExitCode == 0) {
                                     try {
                                         System.IO.File.Move(file, file.Replace(@"\in", @"\backup").Replace(".OK", "" + System.DateTime.Now.ToString("yyMMddhhmmssffff") + ".OK"));
                                     } catch (Exception e) {
@@ -104,12 +103,10 @@ namespace TalsaTec {
             Service.log.Write(10, new string[] { "Main - WO: Starting..." });
 
             SafePay cash = new SafePay();
-            Status statusQueue = new Status();
-            Status status = new Status();
             JToken tokenQueue;
             JToken tokenRequest = null;
             JToken section;
-            JToken section2;
+            JToken updoperSection;
             int lastId = 0;
 
             this._shutdown = false;
@@ -322,10 +319,10 @@ namespace TalsaTec {
                                 break; }
                             case "updoper": {
 
-                                    section2 = Global.getT2Token(tokenQueue, "updoper");
+                                    updoperSection = Global.getT2Token(tokenQueue, "updoper");
 
-                                    this.upd_input = Global.getT2Int(section2, "input");
-                                    this.upd_stop = Global.getT2Int(section2, "stop");
+                                    this.upd_input = Global.getT2Int(updoperSection, "input");
+                                    this.upd_stop = Global.getT2Int(updoperSection, "stop");
 
 
 
@@ -425,8 +422,7 @@ namespace TalsaTec {
                                     case 1: {
                                             Service.objThread.requestState.ActionType = ObjThread.ACTIONTYPE.CASH_ENABLE;
 
-                                            JToken jtoken = null;
-                                            jtoken = Global.getT2Token(tokenQueue, "saimapay");
+                                            JToken jtoken = Global.getT2Token(tokenQueue, "saimapay");
                                             if (jtoken == null) {
                                                 jtoken = Global.getT2Token(tokenQueue, "safepay");
                                             }
@@ -435,8 +431,8 @@ namespace TalsaTec {
                                             }
 
                                             if (jtoken != null) {
-                                                int exchange2 = Global.getT2Int(jtoken, "exchange");
-                                                ObjThreadSafe.exchange = exchange2 == 1 ? true : false;
+                                                int exchange = Global.getT2Int(jtoken, "exchange");
+                                                ObjThreadSafe.exchange = exchange == 1;
                                             }
                                             else
                                                 ObjThreadSafe.exchange = false;
@@ -610,10 +606,10 @@ namespace TalsaTec {
                         }
 
                         if (this.user != null) {
-                            if (this.user.Length <= 45) {
+                            if (this.user.Length <= size_user) {
                                 Service.objThread.User = this.user;
                             } else {
-                                Service.objThread.User = this.user.Substring(0, 45);
+                                Service.objThread.User = this.user.Substring(0, size_user);
                             }
                         } else {
                             Service.objThread.User = "";

@@ -63,7 +63,7 @@ namespace TalsaTec
             new Thread(main).Start();
         }
 
-        public Boolean AcceptAllCertifications(object sender,
+        public Boolean AcceptValidCertificates(object sender,
                                 X509Certificate certification,
                                 X509Chain chain,
                                 SslPolicyErrors sslPolicyErrors)
@@ -75,12 +75,12 @@ namespace TalsaTec
         public bool sendInitLog()
         {
             
-            string terminal = Global.getRegsitrySydaRo("termuuid");
+            string terminal = Global.getRegistrySydaRo("termuuid");
             string safepay = Global.getRegistry("ip_safepay");
             string sydaro = Global.getRegistry("ip_sydaro");
             string host = "";
             string publicip = "";
-            string endpoint = Global.getRegsitrySydaRo("cash_endpoint");
+            string endpoint = Global.getRegistrySydaRo("cash_endpoint");
             string mac = "";
             int permitted = 0;
             int registryPermitted = 0;
@@ -118,9 +118,9 @@ namespace TalsaTec
             permitted = 1;
 
             JToken jobj = Global.newToken(@"{""action"":""sydaRoInit"",""body"":{""terminal"":""" + terminal + @""",""mac"":""" + mac + @""",""ip_sydaro"":""" + sydaro + @""",""ip_safepay"":""" + safepay + @""",""host_name"":""" + host + @""",""public_ip"":""" + publicip + @""",""endpoint"":" + registryPermitted + @",""permitted"":" + permitted + @"}}");
-            string msmRet = Global.sendWebServer(jobj.ToString(Newtonsoft.Json.Formatting.None));
-            if (msmRet != null)
-                Console.WriteLine(msmRet);
+            string reply = Global.sendWebServer(jobj.ToString(Newtonsoft.Json.Formatting.None));
+            if (reply != null)
+                Console.WriteLine(reply);
 
 
             if (permitted != 1)
@@ -293,7 +293,7 @@ namespace TalsaTec
                         }
                         catch (Exception e)
                         {
-                            log.Write(-2, "Authentication exception: " + e.Message.ToString());
+                            log.Write(-2, "Authentication exception: " + e.Message);
                             exit = true;
                         }
 
@@ -324,7 +324,7 @@ namespace TalsaTec
                             stat.status = "MSG210";
 
                             objThread.stat.Enqueue(stat);
-                            Main.library.register(MainWindow.m.WOperation, 255, true, "", -1);
+                            Main.library.register(MainWindow.instance.WOperation, 255, true, "", -1);
                             Main.library.connect();
 
                             // WAIT 
@@ -448,7 +448,7 @@ namespace TalsaTec
             catch (Exception e) { }
 
             if (sslPolicyErrors == SslPolicyErrors.None &&
-                (certificate.Issuer == @"C=ES, S=BCN, L=BCN, O=SydaRo, OU=SydaRoCS, CN=SydaRoCSCA_" + (mac == null ? "" : mac.ToString()) + ", E=support@cashservice.example" &&
+                (certificate.Issuer == @"C=ES, S=BCN, L=BCN, O=SydaRo, OU=SydaRoCS, CN=SydaRoCSCA_" + (mac == null ? "" : mac) + ", E=support@cashservice.example" &&
                  certificate.Subject == @"E=support@cashservice.example, CN=LorroZaent, OU=SydaRoCS, O=SydaRo, L=BCN, S=BCN, C=ES"))
             {
                 return true;
@@ -460,7 +460,7 @@ namespace TalsaTec
             }
         }
 
-        private static void keepalive(SslStream ns)
+        private static void keepalive(SslStream stream)
         {
             Byte[] data = System.Text.Encoding.ASCII.GetBytes(" ");
             stopKeepalive = false;
@@ -476,7 +476,7 @@ namespace TalsaTec
                 try
                 {
                     lock (streamWrite)
-                        ns.Write(data, 0, data.Length);
+                        stream.Write(data, 0, data.Length);
 
                 }
                 catch (IOException e)
