@@ -99,12 +99,12 @@ namespace SelnoLia
             else
             {
                 MainWindow.pasoExchange = 0;
-                if (MainWindow.tpvAux.GetType() == typeof(Tools))
+                if (MainWindow.tpvOrigen.GetType() == typeof(Tools))
                 {
-                    ((Tools)MainWindow.tpvAux).reset();
+                    ((Tools)MainWindow.tpvOrigen).reset();
                 }
                 MainWindow.form.oper = SelnoLia.Properties.Resources.txtProcesoCancelado;
-                MainWindow.form.ContentArea.Content = MainWindow.tpvAux;
+                MainWindow.form.ContentArea.Content = MainWindow.tpvOrigen;
             }
 
         }

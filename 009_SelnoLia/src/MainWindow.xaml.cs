@@ -49,10 +49,10 @@ namespace SelnoLia
         internal int seconds;
         //El control usado en cada TPV
         internal static UserControl tpvCargar = null;
-        internal static UserControl tpvAux = null;
+        internal static UserControl tpvOrigen = null;
         //MainWindow de la herramienta de servicio técnico
         public static MainWindow form;
-        String str;
+        String typeTpv;
         internal Boolean bar;
 
         public static string[] openParam;
@@ -276,12 +276,12 @@ namespace SelnoLia
                                 Object value = registro.GetValue("tpv");
                                 if (value != null)
                                 {
-                                    str = value.ToString();
-                                    if (str == null)
+                                    typeTpv = value.ToString();
+                                    if (typeTpv == null)
                                     {
-                                        str = "";
+                                        typeTpv = "";
                                     }
-                                    switch (str)
+                                    switch (typeTpv)
                                     {
                                         case "1":
                                             tpvCargar = TPV.getInstance(false);

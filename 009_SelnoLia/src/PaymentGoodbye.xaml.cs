@@ -15,7 +15,7 @@ namespace SelnoLia
     {
         private static PaymentGoodbye form = null;
         private static string colorBackground = "#00000000";
-        private static int i = 0;
+        private static int seconds = 0;
         public static Grid grd2;
         public static DispatcherTimer dispatcherTimer;
 
@@ -50,7 +50,7 @@ namespace SelnoLia
             dispatcherTimer = new DispatcherTimer();
             dispatcherTimer.Tick += new EventHandler(dispatcherTimer_Tick);
             dispatcherTimer.Interval = new TimeSpan(0, 0, 0, 1);
-            i = 0;
+            seconds = 0;
         }
 
         public static PaymentGoodbye getInstance(bool show = false)
@@ -77,15 +77,15 @@ namespace SelnoLia
         {
             try
             {
-                if (i >= 4)
+                if (seconds >= 4)
                 {
-                    i = 0;
+                    seconds = 0;
                     dispatcherTimer.Stop();
 
                     MainWindow.form.ContentArea.Content = PaymentWelcome.getInstance();
                     PaymentWelcome.grd2.Focus();
                 }
-                i++;
+                seconds++;
             }
             catch (Exception) { }
         }
@@ -93,7 +93,7 @@ namespace SelnoLia
         private void UserControl_MouseUp(object sender, MouseButtonEventArgs e)
         {
             dispatcherTimer.Stop();
-            i = 0;
+            seconds = 0;
             MainWindow.form.border.Background = MainWindow.form.brushWhite;
             MainWindow.form.ContentArea.Content = MainWindow.tpvCargar;
         }
@@ -101,14 +101,14 @@ namespace SelnoLia
         private void Grid_KeyUp(object sender, KeyEventArgs e)
         {
             dispatcherTimer.Stop();
-            i = 0;
+            seconds = 0;
             MainWindow.form.border.Background = MainWindow.form.brushWhite;
             MainWindow.form.ContentArea.Content = MainWindow.tpvCargar;
         }
         private void UserControl_KeyUp(object sender, KeyEventArgs e)
         {
             dispatcherTimer.Stop();
-            i = 0;
+            seconds = 0;
             MainWindow.form.border.Background = MainWindow.form.brushWhite;
             MainWindow.form.ContentArea.Content = MainWindow.tpvCargar;
         }

@@ -118,7 +118,7 @@ namespace SelnoLia
 
         private void Button_Click_1(object sender, RoutedEventArgs e)
         {
-            MainWindow.tpvAux = this;
+            MainWindow.tpvOrigen = this;
 
             btnCobro.IsEnabled = false;
             btnSettings.IsEnabled = false;

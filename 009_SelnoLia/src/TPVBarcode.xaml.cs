@@ -89,16 +89,16 @@ namespace SelnoLia {
             }
         }
 
-        public string fractionPart(double instance)
+        public string fractionPart(double number)
         {
             string result = string.Empty;
 
             CultureInfo ci = CultureInfo.InvariantCulture;
-            string[] r = instance.ToString(ci).Split(new string[] { ci.NumberFormat.NumberDecimalSeparator }, StringSplitOptions.RemoveEmptyEntries);
+            string[] parts = number.ToString(ci).Split(new string[] { ci.NumberFormat.NumberDecimalSeparator }, StringSplitOptions.RemoveEmptyEntries);
 
-            if (r.Count() > 1)
+            if (parts.Count() > 1)
             {
-                result = r[1];
+                result = parts[1];
             }
 
             return result;

@@ -26,7 +26,7 @@ namespace SelnoLia {
 		private RegistryKey registro;
 		private ServiceSettings servicesettings;
 		internal static TextBlock txt;
-		int param = 1;
+		int paramDump = 1;
 		int paramPrintTicket = 100;
 		int tipoDispense = 1;
 		bool ButtonPreview = true;
@@ -175,13 +175,13 @@ namespace SelnoLia {
 				MainWindow.form.oper = Properties.Resources.txtVaciadoCorrecto;
 				MainWindow.form.vaciando = true;
 				MainWindow.form.disableButtons(null, false);
-				MainWindow.library.dumpNotes(param);
+				MainWindow.library.dumpNotes(paramDump);
 			}
 		}
 		private void btnExchange_Click(object sender, RoutedEventArgs e) {
 			MainWindow.form.btnExchange = btnExchange;
 			MainWindow.form.seconds = 0;
-			MainWindow.tpvAux = this;
+			MainWindow.tpvOrigen = this;
 			MainWindow.form.showInventory = false;
 			if (!MainWindow.form.loadingRellenado) {
 				if (form != null) {
@@ -294,7 +294,7 @@ namespace SelnoLia {
 		}
 		private void checkedVaciarChanged(object sender, RoutedEventArgs e) {
 			string key = ((RadioButton)sender).Tag.ToString();
-			param = int.Parse(key);
+			paramDump = int.Parse(key);
 		}
 		internal Double cantidadARetirar = 0;
 
@@ -317,7 +317,7 @@ namespace SelnoLia {
 		}
 		object selected;
 		private void btnRetiradaSelectiva_Click(object sender, RoutedEventArgs e) {
-			MainWindow.tpvAux = this;
+			MainWindow.tpvOrigen = this;
 			MainWindow.form.seconds = 0;
 			if (MainWindow.pasoExchange < 5 && MainWindow.form.canClick()) {
 				MainWindow.form.btnExchange = btnRetiradaSelectiva;
