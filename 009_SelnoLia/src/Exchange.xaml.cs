@@ -263,7 +263,7 @@ namespace SelnoLia
             {
                 if (tbox.Text != "0 / 0")
                 {
-                    string[] cant = tbox.Text.ToString().Split(' ');
+                    string[] cant = tbox.Text.Split(' ');
                     newInv[counter] = new Denomination(Convert.ToInt32(tbox.Tag.ToString()), Convert.ToInt32(cant[0]));
                     cantidad = cantidad + (Convert.ToInt32(tbox.Tag.ToString()) * Convert.ToInt32(cant[0]));
                     counter++;

@@ -162,13 +162,13 @@ namespace SelnoLia
                     library.close();
 
                     library = new ZenviTia();
-                    library.register((MimeVioCallbacks)this, 63, true, "", -1);
+                    library.register(this, 63, true, "", -1);
                 }
             }
             else
             {
                 library = new ZenviTia();
-                library.register((MimeVioCallbacks)this, 63, true, "", -1);
+                library.register(this, 63, true, "", -1);
             }
             form.disableButtons(null);
 
@@ -176,14 +176,14 @@ namespace SelnoLia
             form.timer?.Stop();
             form.timer = new DispatcherTimer();
             form.timer.Tick += new EventHandler(timer_Tick);
-            form.timer.Interval = new TimeSpan(0, 0, 0, 0, System.Convert.ToInt32(50));
+            form.timer.Interval = new TimeSpan(0, 0, 0, 0, 50);
             form.timer.Start();
 
             form.showInventory = false;
             form.timerExchange?.Stop();
             form.timerExchange = new DispatcherTimer();
             form.timerExchange.Tick += new EventHandler(timerExchange_Tick);
-            form.timerExchange.Interval = new TimeSpan(0, 0, 0, 0, System.Convert.ToInt32(50));
+            form.timerExchange.Interval = new TimeSpan(0, 0, 0, 0, 50);
             form.timerExchange.Start();
 
             form.rellenando = false;
@@ -508,7 +508,7 @@ namespace SelnoLia
             if (library == null)
             {
                 library = new ZenviTia();
-                library.register((MimeVioCallbacks)form, 63, true, "", -1);
+                library.register(form, 63, true, "", -1);
             }
            
             library.startCollect(exchange);

@@ -129,7 +129,7 @@ namespace SelnoLia {
                 if (valido)
                 {
                     string parteDecimal = fractionPart(importe);
-                    if (parteDecimal.ToString().Length > 2)
+                    if (parteDecimal.Length > 2)
                     {
                         valido = false;
                     }

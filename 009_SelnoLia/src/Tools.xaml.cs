@@ -49,7 +49,7 @@ namespace SelnoLia {
 			if (registro != null) {
 				registro = registro.OpenSubKey(@"SOFTWARE\Cytevia\CyteviaPayCS\Client", false);
 			}
-			servicesettings = (ServiceSettings)ServiceSettings.getInstance();
+			servicesettings = ServiceSettings.getInstance();
 			datetimepicker = new DateTimePicker();
 			datetimepicker.Visibility = Visibility.Visible;
 			datetimepicker.Margin = lblRellenar.Margin;
@@ -120,7 +120,7 @@ namespace SelnoLia {
 				form.btnAtras.Visibility = Visibility.Visible;
 				form.btnSalir.Visibility = Visibility.Hidden;
 			}
-			if (!((Settings)Settings.getInstance()).loadSettings()) {
+			if (!Settings.getInstance().loadSettings()) {
 				Xceed.Wpf.Toolkit.MessageBox.Show(Properties.Resources.txtPermisosInsuficientes, Properties.Resources.lblOpciones, MessageBoxButton.OK, MessageBoxImage.Error, MainWindow.form.estiloMessageBox);
 				Environment.Exit(1);
 				return null;
