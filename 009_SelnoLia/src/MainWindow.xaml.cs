@@ -986,7 +986,6 @@ namespace SelnoLia
         {
             byte[] key;
             byte[] data = Encoding.UTF8.GetBytes(password);
-            AppSettingsReader settingsReader = new AppSettingsReader();
             // Get the key from config file
             string KEY = (string)Properties.Settings.Default["SecurityKey"];
             MD5CryptoServiceProvider provider = new MD5CryptoServiceProvider();
@@ -1009,7 +1008,6 @@ namespace SelnoLia
         {
             byte[] key;
             byte[] data = Convert.FromBase64String(password);
-            AppSettingsReader settingsReader = new AppSettingsReader();
             string KEY = (string)Properties.Settings.Default["SecurityKey"];
             MD5CryptoServiceProvider provider = new MD5CryptoServiceProvider();
             key = provider.ComputeHash(Encoding.UTF8.GetBytes(KEY));
