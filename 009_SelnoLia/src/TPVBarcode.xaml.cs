@@ -1,5 +1,3 @@
-#pragma warning disable 1591
-
 using System;
 using System.Globalization;
 using System.Linq;
@@ -12,7 +10,7 @@ namespace SelnoLia {
     /// <summary>
     /// TPVBarcode
     /// </summary>
-    public partial class TPVBarcode : System.Windows.Controls.UserControl, System.Windows.Markup.IComponentConnector {
+    public partial class TPVBarcode : System.Windows.Controls.UserControl {
         
         private System.Windows.Threading.DispatcherTimer dispatcherTimer ;
         
@@ -508,5 +506,3 @@ namespace SelnoLia {
         }
     }
 }
-
-#pragma warning restore 1591
