@@ -99,12 +99,12 @@ namespace SelnoLia
             else
             {
                 MainWindow.pasoExchange = 0;
-                if (MainWindow.tpvAux.GetType() == typeof(Tools))
+                if (MainWindow.tpvOrigen.GetType() == typeof(Tools))
                 {
-                    ((Tools)MainWindow.tpvAux).reset();
+                    ((Tools)MainWindow.tpvOrigen).reset();
                 }
                 MainWindow.form.oper = SelnoLia.Properties.Resources.txtProcesoCancelado;
-                MainWindow.form.ContentArea.Content = MainWindow.tpvAux;
+                MainWindow.form.ContentArea.Content = MainWindow.tpvOrigen;
             }
 
         }
@@ -263,7 +263,7 @@ namespace SelnoLia
             {
                 if (tbox.Text != "0 / 0")
                 {
-                    string[] cant = tbox.Text.ToString().Split(' ');
+                    string[] cant = tbox.Text.Split(' ');
                     newInv[counter] = new Denomination(Convert.ToInt32(tbox.Tag.ToString()), Convert.ToInt32(cant[0]));
                     cantidad = cantidad + (Convert.ToInt32(tbox.Tag.ToString()) * Convert.ToInt32(cant[0]));
                     counter++;

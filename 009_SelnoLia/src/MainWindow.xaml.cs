@@ -49,10 +49,10 @@ namespace SelnoLia
         internal int seconds;
         //El control usado en cada TPV
         internal static UserControl tpvCargar = null;
-        internal static UserControl tpvAux = null;
+        internal static UserControl tpvOrigen = null;
         //MainWindow de la herramienta de servicio técnico
         public static MainWindow form;
-        String str;
+        String typeTpv;
         internal Boolean bar;
 
         public static string[] openParam;
@@ -162,13 +162,13 @@ namespace SelnoLia
                     library.close();
 
                     library = new ZenviTia();
-                    library.register((MimeVioCallbacks)this, 63, true, "", -1);
+                    library.register(this, 63, true, "", -1);
                 }
             }
             else
             {
                 library = new ZenviTia();
-                library.register((MimeVioCallbacks)this, 63, true, "", -1);
+                library.register(this, 63, true, "", -1);
             }
             form.disableButtons(null);
 
@@ -176,14 +176,14 @@ namespace SelnoLia
             form.timer?.Stop();
             form.timer = new DispatcherTimer();
             form.timer.Tick += new EventHandler(timer_Tick);
-            form.timer.Interval = new TimeSpan(0, 0, 0, 0, System.Convert.ToInt32(50));
+            form.timer.Interval = new TimeSpan(0, 0, 0, 0, 50);
             form.timer.Start();
 
             form.showInventory = false;
             form.timerExchange?.Stop();
             form.timerExchange = new DispatcherTimer();
             form.timerExchange.Tick += new EventHandler(timerExchange_Tick);
-            form.timerExchange.Interval = new TimeSpan(0, 0, 0, 0, System.Convert.ToInt32(50));
+            form.timerExchange.Interval = new TimeSpan(0, 0, 0, 0, 50);
             form.timerExchange.Start();
 
             form.rellenando = false;
@@ -276,12 +276,12 @@ namespace SelnoLia
                                 Object value = registro.GetValue("tpv");
                                 if (value != null)
                                 {
-                                    str = value.ToString();
-                                    if (str == null)
+                                    typeTpv = value.ToString();
+                                    if (typeTpv == null)
                                     {
-                                        str = "";
+                                        typeTpv = "";
                                     }
-                                    switch (str)
+                                    switch (typeTpv)
                                     {
                                         case "1":
                                             tpvCargar = TPV.getInstance(false);
@@ -508,7 +508,7 @@ namespace SelnoLia
             if (library == null)
             {
                 library = new ZenviTia();
-                library.register((MimeVioCallbacks)form, 63, true, "", -1);
+                library.register(form, 63, true, "", -1);
             }
            
             library.startCollect(exchange);
@@ -986,7 +986,6 @@ namespace SelnoLia
         {
             byte[] key;
             byte[] data = Encoding.UTF8.GetBytes(password);
-            AppSettingsReader settingsReader = new AppSettingsReader();
             // Get the key from config file
             string KEY = (string)Properties.Settings.Default["SecurityKey"];
             MD5CryptoServiceProvider provider = new MD5CryptoServiceProvider();
@@ -1009,7 +1008,6 @@ namespace SelnoLia
         {
             byte[] key;
             byte[] data = Convert.FromBase64String(password);
-            AppSettingsReader settingsReader = new AppSettingsReader();
             string KEY = (string)Properties.Settings.Default["SecurityKey"];
             MD5CryptoServiceProvider provider = new MD5CryptoServiceProvider();
             key = provider.ComputeHash(Encoding.UTF8.GetBytes(KEY));

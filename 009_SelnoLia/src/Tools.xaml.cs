@@ -26,7 +26,7 @@ namespace SelnoLia {
 		private RegistryKey registro;
 		private ServiceSettings servicesettings;
 		internal static TextBlock txt;
-		int param = 1;
+		int paramDump = 1;
 		int paramPrintTicket = 100;
 		int tipoDispense = 1;
 		bool ButtonPreview = true;
@@ -49,7 +49,7 @@ namespace SelnoLia {
 			if (registro != null) {
 				registro = registro.OpenSubKey(@"SOFTWARE\Cytevia\CyteviaPayCS\Client", false);
 			}
-			servicesettings = (ServiceSettings)ServiceSettings.getInstance();
+			servicesettings = ServiceSettings.getInstance();
 			datetimepicker = new DateTimePicker();
 			datetimepicker.Visibility = Visibility.Visible;
 			datetimepicker.Margin = lblRellenar.Margin;
@@ -120,7 +120,7 @@ namespace SelnoLia {
 				form.btnAtras.Visibility = Visibility.Visible;
 				form.btnSalir.Visibility = Visibility.Hidden;
 			}
-			if (!((Settings)Settings.getInstance()).loadSettings()) {
+			if (!Settings.getInstance().loadSettings()) {
 				Xceed.Wpf.Toolkit.MessageBox.Show(Properties.Resources.txtPermisosInsuficientes, Properties.Resources.lblOpciones, MessageBoxButton.OK, MessageBoxImage.Error, MainWindow.form.estiloMessageBox);
 				Environment.Exit(1);
 				return null;
@@ -175,13 +175,13 @@ namespace SelnoLia {
 				MainWindow.form.oper = Properties.Resources.txtVaciadoCorrecto;
 				MainWindow.form.vaciando = true;
 				MainWindow.form.disableButtons(null, false);
-				MainWindow.library.dumpNotes(param);
+				MainWindow.library.dumpNotes(paramDump);
 			}
 		}
 		private void btnExchange_Click(object sender, RoutedEventArgs e) {
 			MainWindow.form.btnExchange = btnExchange;
 			MainWindow.form.seconds = 0;
-			MainWindow.tpvAux = this;
+			MainWindow.tpvOrigen = this;
 			MainWindow.form.showInventory = false;
 			if (!MainWindow.form.loadingRellenado) {
 				if (form != null) {
@@ -294,7 +294,7 @@ namespace SelnoLia {
 		}
 		private void checkedVaciarChanged(object sender, RoutedEventArgs e) {
 			string key = ((RadioButton)sender).Tag.ToString();
-			param = int.Parse(key);
+			paramDump = int.Parse(key);
 		}
 		internal Double cantidadARetirar = 0;
 
@@ -317,7 +317,7 @@ namespace SelnoLia {
 		}
 		object selected;
 		private void btnRetiradaSelectiva_Click(object sender, RoutedEventArgs e) {
-			MainWindow.tpvAux = this;
+			MainWindow.tpvOrigen = this;
 			MainWindow.form.seconds = 0;
 			if (MainWindow.pasoExchange < 5 && MainWindow.form.canClick()) {
 				MainWindow.form.btnExchange = btnRetiradaSelectiva;

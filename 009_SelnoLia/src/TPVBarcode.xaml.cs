@@ -1,5 +1,3 @@
-#pragma warning disable 1591
-
 using System;
 using System.Globalization;
 using System.Linq;
@@ -12,7 +10,7 @@ namespace SelnoLia {
     /// <summary>
     /// TPVBarcode
     /// </summary>
-    public partial class TPVBarcode : System.Windows.Controls.UserControl, System.Windows.Markup.IComponentConnector {
+    public partial class TPVBarcode : System.Windows.Controls.UserControl {
         
         private System.Windows.Threading.DispatcherTimer dispatcherTimer ;
         
@@ -89,16 +87,16 @@ namespace SelnoLia {
             }
         }
 
-        public string fractionPart(double instance)
+        public string fractionPart(double number)
         {
             string result = string.Empty;
 
             CultureInfo ci = CultureInfo.InvariantCulture;
-            string[] r = instance.ToString(ci).Split(new string[] { ci.NumberFormat.NumberDecimalSeparator }, StringSplitOptions.RemoveEmptyEntries);
+            string[] parts = number.ToString(ci).Split(new string[] { ci.NumberFormat.NumberDecimalSeparator }, StringSplitOptions.RemoveEmptyEntries);
 
-            if (r.Count() > 1)
+            if (parts.Count() > 1)
             {
-                result = r[1];
+                result = parts[1];
             }
 
             return result;
@@ -129,7 +127,7 @@ namespace SelnoLia {
                 if (valido)
                 {
                     string parteDecimal = fractionPart(importe);
-                    if (parteDecimal.ToString().Length > 2)
+                    if (parteDecimal.Length > 2)
                     {
                         valido = false;
                     }
@@ -508,5 +506,3 @@ namespace SelnoLia {
         }
     }
 }
-
-#pragma warning restore 1591
