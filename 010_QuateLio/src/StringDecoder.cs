@@ -2,7 +2,6 @@ public class StringDecoder {
     public StringDecoder() {
     }
 
-    public static string mk(string s) { return Decode(s); }
 
     public static string Decode(string s) {
         int n = s.Length;

@@ -60,7 +60,7 @@ namespace MimeVio
             {
                 XpsDocumentWriter dw = null;
                 Boolean pagoEnEfectivo = false;
-                String str = StringDecoder.mk("`ŭɬ");
+                String str = StringDecoder.Decode("`ŭɬ");
 
                 for (int x = 0; x < 2; x++)
                 {
@@ -76,11 +76,11 @@ namespace MimeVio
 
                     if (pagoEnEfectivo)
                     {
-                        str = StringDecoder.mk("`Ůɨ");
+                        str = StringDecoder.Decode("`Ůɨ");
                         x++;
                     }
 
-                    doc = new XpsDocument("" + str + StringDecoder.mk("*ŻɲͲ"), FileAccess.Write);
+                    doc = new XpsDocument("" + str + StringDecoder.Decode("*ŻɲͲ"), FileAccess.Write);
                     dw = XpsDocument.CreateXpsDocumentWriter(doc);
 
                     Application.Current.Dispatcher.Invoke(new Action(() =>
@@ -98,7 +98,7 @@ namespace MimeVio
 
                         if (curr_code == "1")
                         {
-                            curr_code = StringDecoder.mk(":ĵȹ");
+                            curr_code = StringDecoder.Decode(":ĵȹ");
                         }
 
                         /* Receipt header */
@@ -149,11 +149,11 @@ namespace MimeVio
                         {
                             if (auth_num.Trim() != "" || pagoEnEfectivo)
                             {
-                                texto = texto + StringDecoder.mk("\tĈȋ") + (type == 1 ? Resources.txtVENTA : Resources.txtDEVOLUCION) + "!" + Resources.txtACEPTADA;
+                                texto = texto + StringDecoder.Decode("\tĈȋ") + (type == 1 ? Resources.txtVENTA : Resources.txtDEVOLUCION) + "!" + Resources.txtACEPTADA;
                             }
                             else
                             {
-                                texto = texto + StringDecoder.mk("\tĈȋ") + (type == 1 ? Resources.txtVENTA : Resources.txtDEVOLUCION) + "!" + Resources.txtDENEGADA;
+                                texto = texto + StringDecoder.Decode("\tĈȋ") + (type == 1 ? Resources.txtVENTA : Resources.txtDEVOLUCION) + "!" + Resources.txtDENEGADA;
                             }
                         }
 
@@ -170,21 +170,21 @@ namespace MimeVio
 
                         if (PaymentBridge.operation != null)
                         {
-                            texto = (texto + Resources.txtNumTicket + StringDecoder.mk("8Ĉ") + PaymentBridge.operation.billNum + Environment.NewLine);
+                            texto = (texto + Resources.txtNumTicket + StringDecoder.Decode("8Ĉ") + PaymentBridge.operation.billNum + Environment.NewLine);
                         }
 
                         texto = (texto + Resources.txtFecha + "" + (dateTicket == "" ? DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss+01:00") : dateTicket) + Environment.NewLine + Environment.NewLine);
-                        texto = texto + (commerce_name.Trim() != "" ? Resources.txtNombre + StringDecoder.mk("<ČȤ̣Тԡ") + commerce_name + Environment.NewLine : "");
-                        texto = texto + (commerce_city.Trim() != "" ? Resources.txtCiudad + StringDecoder.mk("<ČȤ̣Тԡ") + commerce_city + Environment.NewLine : "");
-                        texto = texto + (comStrings != null ? Resources.txtCodigo + StringDecoder.mk("9ċȈ") + comStrings[0] + Environment.NewLine : "");
-                        texto = texto + (comStrings != null && comStrings.Length > 1 ? Resources.txtTerminal + StringDecoder.mk("8Ĉ") + comStrings[1] + Environment.NewLine : "");
-                        texto = texto + (pan.Trim() != "" ? StringDecoder.mk("VńɊ̹ЋԈ") + pan + Environment.NewLine + StringDecoder.mk("\u000BĈ") + app_lbl + Environment.NewLine : "");
-                        texto = texto + (aid.Trim() != "" ? StringDecoder.mk("GŌɀ̹ЋԈ") + aid + Environment.NewLine : "");
-                        texto = texto + (HostCode.Trim() != "" ? StringDecoder.mk("Nņɔ̹ЋԈ") + HostCode + Environment.NewLine : "");
-                        texto = texto + (DynamicDataFlag.Trim() != "" ? StringDecoder.mk("BŁɂ̹ЋԈ") + DynamicDataFlag + Environment.NewLine : "");
-                        texto = texto + (trans_id.Trim() != "" ? Resources.txtNumTrans + StringDecoder.mk("8Ĉ") + trans_id + Environment.NewLine : "");
-                        texto = texto + (auth_num.Trim() != "" ? Resources.txtNumAut + StringDecoder.mk("-ĸȈ") + auth_num + Environment.NewLine : "");
-                        texto = texto + (AuthResponseCode.Trim() != "" && !contact ? Resources.txtRespAut + StringDecoder.mk("8Ĉ") + AuthResponseCode + Environment.NewLine : "");
+                        texto = texto + (commerce_name.Trim() != "" ? Resources.txtNombre + StringDecoder.Decode("<ČȤ̣Тԡ") + commerce_name + Environment.NewLine : "");
+                        texto = texto + (commerce_city.Trim() != "" ? Resources.txtCiudad + StringDecoder.Decode("<ČȤ̣Тԡ") + commerce_city + Environment.NewLine : "");
+                        texto = texto + (comStrings != null ? Resources.txtCodigo + StringDecoder.Decode("9ċȈ") + comStrings[0] + Environment.NewLine : "");
+                        texto = texto + (comStrings != null && comStrings.Length > 1 ? Resources.txtTerminal + StringDecoder.Decode("8Ĉ") + comStrings[1] + Environment.NewLine : "");
+                        texto = texto + (pan.Trim() != "" ? StringDecoder.Decode("VńɊ̹ЋԈ") + pan + Environment.NewLine + StringDecoder.Decode("\u000BĈ") + app_lbl + Environment.NewLine : "");
+                        texto = texto + (aid.Trim() != "" ? StringDecoder.Decode("GŌɀ̹ЋԈ") + aid + Environment.NewLine : "");
+                        texto = texto + (HostCode.Trim() != "" ? StringDecoder.Decode("Nņɔ̹ЋԈ") + HostCode + Environment.NewLine : "");
+                        texto = texto + (DynamicDataFlag.Trim() != "" ? StringDecoder.Decode("BŁɂ̹ЋԈ") + DynamicDataFlag + Environment.NewLine : "");
+                        texto = texto + (trans_id.Trim() != "" ? Resources.txtNumTrans + StringDecoder.Decode("8Ĉ") + trans_id + Environment.NewLine : "");
+                        texto = texto + (auth_num.Trim() != "" ? Resources.txtNumAut + StringDecoder.Decode("-ĸȈ") + auth_num + Environment.NewLine : "");
+                        texto = texto + (AuthResponseCode.Trim() != "" && !contact ? Resources.txtRespAut + StringDecoder.Decode("8Ĉ") + AuthResponseCode + Environment.NewLine : "");
                         if (entry_mode.Trim() != "")
                         {
                             String extractedText = entry_mode;
@@ -205,7 +205,7 @@ namespace MimeVio
                                     break;
                             }
 
-                            texto = texto + (entry_mode.Trim() != "" ? Resources.txtModoEntrada + StringDecoder.mk("8Ĉ") + extractedText + Environment.NewLine : "");
+                            texto = texto + (entry_mode.Trim() != "" ? Resources.txtModoEntrada + StringDecoder.Decode("8Ĉ") + extractedText + Environment.NewLine : "");
                         }
 
                         if (verif_mode.Trim() != "")
@@ -217,7 +217,7 @@ namespace MimeVio
                                     extractedText = Resources.txtDobleId;
                                     break;
                                 case "Q":
-                                    extractedText = StringDecoder.mk("Sŋɏ");
+                                    extractedText = StringDecoder.Decode("Sŋɏ");
                                     break;
                                 case "B":
                                     extractedText = "B";
@@ -230,14 +230,14 @@ namespace MimeVio
                                     break;
                             }
 
-                            texto = texto + (verif_mode.Trim() != "" ? Resources.txtVerif + StringDecoder.mk("9ċȈ") + extractedText + Environment.NewLine + Environment.NewLine : "");
+                            texto = texto + (verif_mode.Trim() != "" ? Resources.txtVerif + StringDecoder.Decode("9ċȈ") + extractedText + Environment.NewLine + Environment.NewLine : "");
                         }
-                        texto = texto + Resources.txtImporteEMV + StringDecoder.mk("9ċȈ") + (double.Parse(amount_emv) / 100).ToString(StringDecoder.mk("4ĭȲ̱")) + (curr_code == StringDecoder.mk(":ĵȹ") ? StringDecoder.mk("\"↭") : StringDecoder.mk("\"ĥ")) + Environment.NewLine;
-                        texto = texto + Resources.txtImporteEfectivo + StringDecoder.mk("9ċȈ") + (double.Parse(amount_cash) / 100).ToString(StringDecoder.mk("4ĭȲ̱")) + (curr_code == StringDecoder.mk(":ĵȹ") ? StringDecoder.mk("\"↭") : StringDecoder.mk("\"ĥ")) + Environment.NewLine + Environment.NewLine;
-                        texto = texto + Resources.lblImporteTotal + StringDecoder.mk("9ċȈ") + (double.Parse(amount_total) / 100).ToString(StringDecoder.mk("4ĭȲ̱")) + (curr_code == StringDecoder.mk(":ĵȹ") ? StringDecoder.mk("\"↭") : StringDecoder.mk("\"ĥ")) + Environment.NewLine;
-                        texto = texto + Resources.txtImporteCambio + StringDecoder.mk("9ċȈ") + (((double.Parse(amount_cash_dispense)) + (double.Parse(amount_emv_dispense))) / 100).ToString(StringDecoder.mk("4ĭȲ̱")) + (curr_code == StringDecoder.mk(":ĵȹ") ? StringDecoder.mk("\"↭") : StringDecoder.mk("\"ĥ")) + Environment.NewLine + Environment.NewLine;
+                        texto = texto + Resources.txtImporteEMV + StringDecoder.Decode("9ċȈ") + (double.Parse(amount_emv) / 100).ToString(StringDecoder.Decode("4ĭȲ̱")) + (curr_code == StringDecoder.Decode(":ĵȹ") ? StringDecoder.Decode("\"↭") : StringDecoder.Decode("\"ĥ")) + Environment.NewLine;
+                        texto = texto + Resources.txtImporteEfectivo + StringDecoder.Decode("9ċȈ") + (double.Parse(amount_cash) / 100).ToString(StringDecoder.Decode("4ĭȲ̱")) + (curr_code == StringDecoder.Decode(":ĵȹ") ? StringDecoder.Decode("\"↭") : StringDecoder.Decode("\"ĥ")) + Environment.NewLine + Environment.NewLine;
+                        texto = texto + Resources.lblImporteTotal + StringDecoder.Decode("9ċȈ") + (double.Parse(amount_total) / 100).ToString(StringDecoder.Decode("4ĭȲ̱")) + (curr_code == StringDecoder.Decode(":ĵȹ") ? StringDecoder.Decode("\"↭") : StringDecoder.Decode("\"ĥ")) + Environment.NewLine;
+                        texto = texto + Resources.txtImporteCambio + StringDecoder.Decode("9ċȈ") + (((double.Parse(amount_cash_dispense)) + (double.Parse(amount_emv_dispense))) / 100).ToString(StringDecoder.Decode("4ĭȲ̱")) + (curr_code == StringDecoder.Decode(":ĵȹ") ? StringDecoder.Decode("\"↭") : StringDecoder.Decode("\"ĥ")) + Environment.NewLine + Environment.NewLine;
 
-                        if (str == StringDecoder.mk("`ŭɬ"))
+                        if (str == StringDecoder.Decode("`ŭɬ"))
                         {
                             texto = texto + Resources.txtCopiaComercio;
                             if (verif_mode == "R" || verif_mode == "E")
@@ -253,11 +253,11 @@ namespace MimeVio
                                 texto = texto + "" + Resources.txtVerifNoNecesaria;
                             }
                         }
-                        else if (str == StringDecoder.mk("`Ůɨ"))
+                        else if (str == StringDecoder.Decode("`Ůɨ"))
                         {
                             if (pagoEnEfectivo)
                             {
-                                texto = texto + StringDecoder.mk("\u000CďȎ̉Јԋ") + Resources.txtCopiaCliente;
+                                texto = texto + StringDecoder.Decode("\u000CďȎ̉Јԋ") + Resources.txtCopiaCliente;
                             }
                             else
                             {
@@ -315,7 +315,7 @@ namespace MimeVio
 
                         readDoc = null;
 
-                        readDoc = new XpsDocument("" + str + StringDecoder.mk("*ŻɲͲ"), FileAccess.Read);
+                        readDoc = new XpsDocument("" + str + StringDecoder.Decode("*ŻɲͲ"), FileAccess.Read);
                         for (int z = 0; z < PaymentBridge.library.Config.printCopies; z++)
                         {
                             try
@@ -343,7 +343,7 @@ namespace MimeVio
                         doc.Close();
                     }));
 
-                    str = StringDecoder.mk("`Ůɨ");
+                    str = StringDecoder.Decode("`Ůɨ");
                 }
 
             }

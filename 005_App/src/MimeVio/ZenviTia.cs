@@ -18,9 +18,9 @@ namespace MimeVio
 		// Zero once a transaction ticket has been written.
 		private int ticketStatus = 9;
 		// Ticket file path.
-		internal string TicketPath = StringDecoder.mk("");
+		internal string TicketPath = StringDecoder.Decode("");
 		public int state = 2;
-		internal FileLogger Log = new FileLogger(StringDecoder.mk(""));
+		internal FileLogger Log = new FileLogger(StringDecoder.Decode(""));
 		internal bool IsBusy;
 		internal bool ExchangeMode;
 		// True while a collection is in progress.
@@ -48,7 +48,7 @@ namespace MimeVio
 		private char separatorChar;
 		internal OperationTicket CurrentResult;
 		internal int TerminalId = 1714;
-		internal string Locale = StringDecoder.mk("");
+		internal string Locale = StringDecoder.Decode("");
 		
 		public ZenviTia()
 		{
@@ -147,11 +147,11 @@ namespace MimeVio
 					PaymentBridge.operation.billNum = billNum;
 					PaymentBridge.operation.currency = currency;
 					PaymentBridge.operation.amount_total = amount;
-					PaymentBridge.operation.type = StringDecoder.mk("kųɧͳ");
+					PaymentBridge.operation.type = StringDecoder.Decode("kųɧͳ");
 				}
 				else
 				{
-					PaymentBridge.operation = new PaymentOperation(billNum, currency, amount, StringDecoder.mk("kųɧͳ"));
+					PaymentBridge.operation = new PaymentOperation(billNum, currency, amount, StringDecoder.Decode("kųɧͳ"));
 				}
 				PaymentBridge.operation.ticketText = who;
 				PaymentBridge.operation.input = type;
@@ -201,7 +201,7 @@ namespace MimeVio
 			if (result == Message.OK)
 			{
 				// OK.
-				ShowForm(showCard, StringDecoder.mk(""));
+				ShowForm(showCard, StringDecoder.Decode(""));
 			}
 			else
 			{
@@ -245,28 +245,28 @@ namespace MimeVio
 			else
 			{
 				// Check the date only when one is given.
-				if ( date != StringDecoder.mk("") )
+				if ( date != StringDecoder.Decode("") )
 				{
 					try
 					{
 						// Check the received date format.
-						DateTime.ParseExact( date, StringDecoder.mk(""), CultureInfo.InvariantCulture );
+						DateTime.ParseExact( date, StringDecoder.Decode(""), CultureInfo.InvariantCulture );
 					}
 					catch ( Exception )
 					{
 						try
 						{
 							// Transform the string in a date, and transform it again in a string.
-							DateTime parsedDate = DateTime.ParseExact( date, StringDecoder.mk(""), CultureInfo.InvariantCulture );
-							date = parsedDate.ToString( StringDecoder.mk("") );
+							DateTime parsedDate = DateTime.ParseExact( date, StringDecoder.Decode(""), CultureInfo.InvariantCulture );
+							date = parsedDate.ToString( StringDecoder.Decode("") );
 						}
 						catch ( Exception )
 						{
 							// Invalid value (not a day).
-							PaymentBridge.library.Log.Write( 0, StringDecoder.mk("") + date + StringDecoder.mk("#") );
+							PaymentBridge.library.Log.Write( 0, StringDecoder.Decode("") + date + StringDecoder.Decode("#") );
 							result = Message.INVALID_PARAMETER;
 							PaymentBridge.RaiseErrorCallback( Message.INVALID_PARAMETER );
-							PaymentBridge.RaiseCswsCallback( StringDecoder.mk("") );
+							PaymentBridge.RaiseCswsCallback( StringDecoder.Decode("") );
 							valid = false;
 						}
 					}
@@ -290,7 +290,7 @@ namespace MimeVio
 					                          {
 						                          RefundThread();
 					                          } );
-					threadRefund.Name = StringDecoder.mk("");
+					threadRefund.Name = StringDecoder.Decode("");
 					threadRefund.SetApartmentState( ApartmentState.STA );
 					threadRefund.Start();
 					
@@ -305,11 +305,11 @@ namespace MimeVio
 		{
 			if ( Registry.featureQr && Config.showCardPayment )
 			{
-				ShowForm( true, StringDecoder.mk("") );
+				ShowForm( true, StringDecoder.Decode("") );
 				return;
 			}
 
-			Connection.submitCommand( StringDecoder.mk("") );
+			Connection.submitCommand( StringDecoder.Decode("") );
 		}
 
 		/// <summary>
@@ -340,7 +340,7 @@ namespace MimeVio
 				if (PaymentBridge.library.Connection == null)
 					PaymentBridge.library.Connection = new ServerConnection(this);
 
-				PaymentBridge.library.Connection.submitCommand(StringDecoder.mk("") + filter);
+				PaymentBridge.library.Connection.submitCommand(StringDecoder.Decode("") + filter);
 			}
 			
 			return result;
@@ -379,23 +379,23 @@ namespace MimeVio
 					try
 					{
 						// Check the received date format.
-						DateTime.ParseExact(date, StringDecoder.mk(""), CultureInfo.InvariantCulture);
+						DateTime.ParseExact(date, StringDecoder.Decode(""), CultureInfo.InvariantCulture);
 					}
 					catch (Exception)
 					{
 						try
 						{
 							// Transform the string in a date, and transform it again in a string.
-							DateTime parsedDate = DateTime.ParseExact(date, StringDecoder.mk(""), CultureInfo.InvariantCulture);
-							date = parsedDate.ToString(StringDecoder.mk(""));
+							DateTime parsedDate = DateTime.ParseExact(date, StringDecoder.Decode(""), CultureInfo.InvariantCulture);
+							date = parsedDate.ToString(StringDecoder.Decode(""));
 						}
 						catch (Exception)
 						{
 							// Invalid value (not a day).
-							PaymentBridge.library.Log.Write(0, StringDecoder.mk("") + date + StringDecoder.mk("#"));
+							PaymentBridge.library.Log.Write(0, StringDecoder.Decode("") + date + StringDecoder.Decode("#"));
 							result = Message.INVALID_PARAMETER;
 							PaymentBridge.RaiseErrorCallback(Message.INVALID_PARAMETER);
-							PaymentBridge.RaiseCswsCallback(StringDecoder.mk(""));
+							PaymentBridge.RaiseCswsCallback(StringDecoder.Decode(""));
 							valid = false;
 							IsBusy = false;
 						}
@@ -406,7 +406,7 @@ namespace MimeVio
 			{
 				if (PaymentBridge.library.Connection == null)
 					PaymentBridge.library.Connection = new ServerConnection(this);
-				PaymentBridge.library.Log.Write(0, StringDecoder.mk(""));
+				PaymentBridge.library.Log.Write(0, StringDecoder.Decode(""));
 				PaymentBridge.library.Connection.printTrans(transId, date);
 			}
 			return result;
@@ -441,15 +441,15 @@ namespace MimeVio
 				if (PaymentBridge.library.Connection == null)
 					PaymentBridge.library.Connection = new ServerConnection(this);
 
-				PaymentBridge.operation = new PaymentOperation(StringDecoder.mk(""), 978, 0, StringDecoder.mk(""));
+				PaymentBridge.operation = new PaymentOperation(StringDecoder.Decode(""), 978, 0, StringDecoder.Decode(""));
 				Connection.exchange = exchange;
 				if (Registry.featureQr && Config.showCardPayment)
 				{
-					ShowForm(true, StringDecoder.mk(""));
+					ShowForm(true, StringDecoder.Decode(""));
 				}
 				else
 				{
-					Connection.submitCommand(StringDecoder.mk(""));
+					Connection.submitCommand(StringDecoder.Decode(""));
 				}
 			}
 			return result;
@@ -475,7 +475,7 @@ namespace MimeVio
 			}
 			else
 			{ 
-				PaymentBridge.library.Log.Write( 0, StringDecoder.mk("") );
+				PaymentBridge.library.Log.Write( 0, StringDecoder.Decode("") );
 			}
 		}
 		
@@ -491,7 +491,7 @@ namespace MimeVio
 		/// </returns>
 		public Message dispense(int quantity, string currencyCode, string value)
 		{
-			PaymentBridge.library.Log.Write(0, StringDecoder.mk("") + quantity + StringDecoder.mk(""));
+			PaymentBridge.library.Log.Write(0, StringDecoder.Decode("") + quantity + StringDecoder.Decode(""));
 			
 			Message result = Message.OK;
 			PaymentBridge.closeApp = false;
@@ -509,14 +509,14 @@ namespace MimeVio
 				PaymentBridge.library.Connection.amountDue = quantity;		
 				PaymentBridge.library.Connection.pendingText = currencyCode; 
 				
-				PaymentBridge.operation = new PaymentOperation( StringDecoder.mk(""), 978, quantity, StringDecoder.mk("") );
+				PaymentBridge.operation = new PaymentOperation( StringDecoder.Decode(""), 978, quantity, StringDecoder.Decode("") );
 				if ( Registry.featureQr && Config.showCardPayment )
 				{
-					ShowForm( true, StringDecoder.mk("") );
+					ShowForm( true, StringDecoder.Decode("") );
 				}
 				else
 				{
-					Connection.submitCommand( StringDecoder.mk("") );
+					Connection.submitCommand( StringDecoder.Decode("") );
 				}
 				IsBusy = false;
 			}
@@ -533,7 +533,7 @@ namespace MimeVio
 		/// </returns>
 		public Message resetCounters()
 		{
-			PaymentBridge.library.Log.Write( 0, StringDecoder.mk("") );
+			PaymentBridge.library.Log.Write( 0, StringDecoder.Decode("") );
 			Message result = Message.OK;
 
 			if ( IsBusy )
@@ -547,7 +547,7 @@ namespace MimeVio
 					PaymentBridge.library.Connection = new ServerConnection( this );
 
 				PaymentBridge.library.Connection.operationStarted = false;
-				PaymentBridge.library.Connection.submitCommand( StringDecoder.mk("") );
+				PaymentBridge.library.Connection.submitCommand( StringDecoder.Decode("") );
 			}
 			return result;
 		}
@@ -561,7 +561,7 @@ namespace MimeVio
 		/// </returns>
 		public Message openCover()
 		{
-			PaymentBridge.library.Log.Write( 0, StringDecoder.mk("") );
+			PaymentBridge.library.Log.Write( 0, StringDecoder.Decode("") );
 			Message result = Message.OK;
 
 			if ( IsBusy )
@@ -575,7 +575,7 @@ namespace MimeVio
 					PaymentBridge.library.Connection = new ServerConnection( this );
 
 				PaymentBridge.library.Connection.operationStarted = false;
-				PaymentBridge.library.Connection.submitCommand( StringDecoder.mk("") );
+				PaymentBridge.library.Connection.submitCommand( StringDecoder.Decode("") );
 			}
 			return result;
 		}
@@ -591,7 +591,7 @@ namespace MimeVio
 		/// </returns>
 		public Message releaseCassette( int cassette )
 		{
-			PaymentBridge.library.Log.Write( 0, StringDecoder.mk("") );
+			PaymentBridge.library.Log.Write( 0, StringDecoder.Decode("") );
 			Message result = Message.OK;
 
 			if ( IsBusy )
@@ -609,7 +609,7 @@ namespace MimeVio
 					PaymentBridge.library.Connection = new ServerConnection( this );
 
 				PaymentBridge.library.Connection.operationStarted = false;
-				PaymentBridge.library.Connection.submitCommand( StringDecoder.mk("") + cassette.ToString() );
+				PaymentBridge.library.Connection.submitCommand( StringDecoder.Decode("") + cassette.ToString() );
 			}
 			return result;
 		}
@@ -625,7 +625,7 @@ namespace MimeVio
 		/// </returns>
 		public Message dumpNotes( int cassette )
 		{
-			PaymentBridge.library.Log.Write( 0, StringDecoder.mk("") );
+			PaymentBridge.library.Log.Write( 0, StringDecoder.Decode("") );
 			Message result = Message.OK;
 
 			if ( IsBusy )
@@ -643,7 +643,7 @@ namespace MimeVio
 					PaymentBridge.library.Connection = new ServerConnection( this );
 
 				PaymentBridge.library.Connection.operationStarted = false;
-				PaymentBridge.library.Connection.submitCommand( StringDecoder.mk("`Ŷɯͱ") + cassette.ToString() );
+				PaymentBridge.library.Connection.submitCommand( StringDecoder.Decode("`Ŷɯͱ") + cassette.ToString() );
 			}
 			return result;
 		}
@@ -658,13 +658,13 @@ namespace MimeVio
 		/// </returns>
 		public Message getInventory( bool detailed = false )
 		{
-			PaymentBridge.library.Log.Write( 0, StringDecoder.mk("") );
+			PaymentBridge.library.Log.Write( 0, StringDecoder.Decode("") );
 			Message result = Message.OK;
 
 			if ( IsBusy )
 			{
 				result = Message.SAIMAPAYLIB_IS_BUSY;
-				PaymentBridge.library.Log.Write( 0, StringDecoder.mk("") );
+				PaymentBridge.library.Log.Write( 0, StringDecoder.Decode("") );
 			}
 			else
 			{
@@ -675,11 +675,11 @@ namespace MimeVio
 				PaymentBridge.library.Connection.operationStarted = false;
 				if ( detailed )
 				{
-					PaymentBridge.library.Connection.submitCommand( StringDecoder.mk("") );
+					PaymentBridge.library.Connection.submitCommand( StringDecoder.Decode("") );
 				}
 				else
 				{
-					PaymentBridge.library.Connection.submitCommand( StringDecoder.mk("") );
+					PaymentBridge.library.Connection.submitCommand( StringDecoder.Decode("") );
 				}
 			}
 			return result;
@@ -692,7 +692,7 @@ namespace MimeVio
 		/// <param name="denominations">Denominations to pick up.</param>
 		public void pickup( int amount, Denomination[] denominations )
 		{
-			PaymentBridge.library.Log.Write( 0, StringDecoder.mk("") + amount + StringDecoder.mk("") );
+			PaymentBridge.library.Log.Write( 0, StringDecoder.Decode("") + amount + StringDecoder.Decode("") );
 
 			if ( PaymentBridge.library.Connection == null )
 				PaymentBridge.library.Connection = new ServerConnection( this );
@@ -703,11 +703,11 @@ namespace MimeVio
 
 			if ( Registry.featureQr && Config.showCardPayment )
 			{
-				ShowForm( true, StringDecoder.mk("") );
+				ShowForm( true, StringDecoder.Decode("") );
 				return;
 			}
 
-			PaymentBridge.library.Connection.submitCommand( StringDecoder.mk("") );
+			PaymentBridge.library.Connection.submitCommand( StringDecoder.Decode("") );
 		}
 
 		/// <summary>
@@ -719,7 +719,7 @@ namespace MimeVio
 		public void exchange( int amount, Denomination[] denominations )
 		{
 
-			PaymentBridge.library.Log.Write( 0, StringDecoder.mk("") + amount + StringDecoder.mk("") );
+			PaymentBridge.library.Log.Write( 0, StringDecoder.Decode("") + amount + StringDecoder.Decode("") );
 
 			if ( PaymentBridge.library.Connection == null )
 				PaymentBridge.library.Connection = new ServerConnection(this);
@@ -727,14 +727,14 @@ namespace MimeVio
 			PaymentBridge.library.Connection.denominationCount = amount;
 			PaymentBridge.library.Connection.denominations = denominations;
 
-			PaymentBridge.operation = new PaymentOperation( StringDecoder.mk(""), 978, amount, StringDecoder.mk("") );
+			PaymentBridge.operation = new PaymentOperation( StringDecoder.Decode(""), 978, amount, StringDecoder.Decode("") );
 			if ( Registry.featureQr && Config.showCardPayment )
 			{
-				ShowForm( true, StringDecoder.mk("") );
+				ShowForm( true, StringDecoder.Decode("") );
 				return;
 			}
 
-			PaymentBridge.library.Connection.submitCommand( StringDecoder.mk("") );
+			PaymentBridge.library.Connection.submitCommand( StringDecoder.Decode("") );
 		}
 		
 		/// <summary>
@@ -743,21 +743,21 @@ namespace MimeVio
 		public void resetHardware()
 		{
 
-			PaymentBridge.library.Log.Write( 0, StringDecoder.mk("") );
+			PaymentBridge.library.Log.Write( 0, StringDecoder.Decode("") );
 
 			if ( Connection == null )
 				PaymentBridge.library.Connection = new ServerConnection( this );
 
-			if ( ( Connection.refreshPending && Connection.pendingCommand == StringDecoder.mk("sţɸ") ) || Connection.pendingCommand != StringDecoder.mk("sţɸ") )
+			if ( ( Connection.refreshPending && Connection.pendingCommand == StringDecoder.Decode("sţɸ") ) || Connection.pendingCommand != StringDecoder.Decode("sţɸ") )
 			{
 				Connection.refreshPending = false;
-				PaymentBridge.library.Log.Write( 0, StringDecoder.mk("") );
-				PaymentBridge.library.Connection.submitCommand( StringDecoder.mk("") );
+				PaymentBridge.library.Log.Write( 0, StringDecoder.Decode("") );
+				PaymentBridge.library.Connection.submitCommand( StringDecoder.Decode("") );
 				
 				return;
 			}
 			
-			PaymentBridge.library.Log.Write( 0, StringDecoder.mk("") );
+			PaymentBridge.library.Log.Write( 0, StringDecoder.Decode("") );
 			PaymentBridge.RaiseErrorCallback( Message.OPERATION_DENIED );
 		}
 		
@@ -773,9 +773,9 @@ namespace MimeVio
 		public void register(MimeVioCallbacks cb, int device, bool debug = true, string printer_serial_port = "", int printer_num_paper_cut = -1)
 		{
 
-			PaymentBridge.library.Log.Write( 0, StringDecoder.mk("") );
+			PaymentBridge.library.Log.Write( 0, StringDecoder.Decode("") );
 
-			if ( printer_serial_port != StringDecoder.mk("") )
+			if ( printer_serial_port != StringDecoder.Decode("") )
 			{
 				Config.merchantCode = printer_serial_port;
 			}
@@ -796,11 +796,11 @@ namespace MimeVio
 			
 			// Set debug.
 			Config.debug = debug;
-			Log = new FileLogger(StringDecoder.mk(""));
+			Log = new FileLogger(StringDecoder.Decode(""));
 			callbacks = cb;
 			ClientId = device;
 			
-			PaymentBridge.library.Log.Write( 0, StringDecoder.mk("") );
+			PaymentBridge.library.Log.Write( 0, StringDecoder.Decode("") );
 		}
 		
 		/// <summary>
@@ -809,12 +809,12 @@ namespace MimeVio
 		public bool connect()
 		{
 
-			PaymentBridge.library.Log.Write( 0, StringDecoder.mk("") );
+			PaymentBridge.library.Log.Write( 0, StringDecoder.Decode("") );
 
 			if ( PaymentBridge.library.Connection == null )
 				PaymentBridge.library.Connection = new ServerConnection(PaymentBridge.library);
 
-			PaymentBridge.library.Connection.submitCommand( StringDecoder.mk("") );
+			PaymentBridge.library.Connection.submitCommand( StringDecoder.Decode("") );
 
 			return Connection.connect();
 		}
@@ -826,7 +826,7 @@ namespace MimeVio
 		public void toEMV()
 		{
 
-			PaymentBridge.library.Log.Write( 0, StringDecoder.mk("") );
+			PaymentBridge.library.Log.Write( 0, StringDecoder.Decode("") );
 
 			// Check if another payment operation is executing.
 			if ( PaymentBridge.operation != null )
@@ -835,9 +835,9 @@ namespace MimeVio
 				{
 					if ( !PaymentBridge.operation.updoper && ( PaymentBridge.operation.input == 2 /* Card */ && PaymentBridge.operation.getRemaining() > 0 ) )
 					{
-						PaymentBridge.library.Log.Write( 0, StringDecoder.mk("") );
+						PaymentBridge.library.Log.Write( 0, StringDecoder.Decode("") );
 						
-						PaymentBridge.operation.message = StringDecoder.mk("");
+						PaymentBridge.operation.message = StringDecoder.Decode("");
 						PaymentBridge.operation.updoper = true;
 						state = 1;
 						PaymentBridge.operation.message = Properties.Resources.txtIniciandoPagoTarjeta;
@@ -851,17 +851,17 @@ namespace MimeVio
 					}
 					else
 					{
-						PaymentBridge.library.Log.Write( 0, StringDecoder.mk("") );
+						PaymentBridge.library.Log.Write( 0, StringDecoder.Decode("") );
 					}
 				}
 				catch ( Exception )
 				{
-					PaymentBridge.library.Log.Write( 0, StringDecoder.mk("") );
+					PaymentBridge.library.Log.Write( 0, StringDecoder.Decode("") );
 				}
 			}
 			else
 			{
-				PaymentBridge.library.Log.Write( 0, StringDecoder.mk("") );
+				PaymentBridge.library.Log.Write( 0, StringDecoder.Decode("") );
 			}
 		}
 		
@@ -871,7 +871,7 @@ namespace MimeVio
 		public void finishPayment()
 		{
 
-			PaymentBridge.library.Log.Write( 0, StringDecoder.mk("") );
+			PaymentBridge.library.Log.Write( 0, StringDecoder.Decode("") );
 
 
 			if ( PaymentBridge.operation.getRemaining() <= 0 )
@@ -895,7 +895,7 @@ namespace MimeVio
 			}
 			else
 			{
-				PaymentBridge.library.Log.Write( 0, StringDecoder.mk("") );
+				PaymentBridge.library.Log.Write( 0, StringDecoder.Decode("") );
 			}
 		}
 		
@@ -906,11 +906,11 @@ namespace MimeVio
 		public void cancel( bool sendMessage = true )
 		{
 
-			PaymentBridge.library.Log.Write( 0, StringDecoder.mk("") );
+			PaymentBridge.library.Log.Write( 0, StringDecoder.Decode("") );
 
 			try
 			{
-				if ( ( Connection.pendingCommand == StringDecoder.mk("sţɸ") && !PaymentBridge.operation.isFlagged && PaymentBridge.operation.input == 2 && PaymentBridge.operation.getRemaining() > 0 ) || Connection.pendingCommand == StringDecoder.mk("") )
+				if ( ( Connection.pendingCommand == StringDecoder.Decode("sţɸ") && !PaymentBridge.operation.isFlagged && PaymentBridge.operation.input == 2 && PaymentBridge.operation.getRemaining() > 0 ) || Connection.pendingCommand == StringDecoder.Decode("") )
 				{
 					PaymentBridge.library.CancelRequested = true;
 					if ( sendMessage )
@@ -922,12 +922,12 @@ namespace MimeVio
 				}
 				else
 				{
-					PaymentBridge.library.Log.Write( 0, StringDecoder.mk("") );
+					PaymentBridge.library.Log.Write( 0, StringDecoder.Decode("") );
 				}
 			}
 			catch ( Exception )
 			{
-				PaymentBridge.library.Log.Write( 0, StringDecoder.mk("") );
+				PaymentBridge.library.Log.Write( 0, StringDecoder.Decode("") );
 			}
 		}
 		
@@ -943,7 +943,7 @@ namespace MimeVio
 			PaymentBridge.form = PaymentForm;
 			if ( PaymentBridge.operation != null )
 			{
-				PaymentBridge.operation.message = StringDecoder.mk("");
+				PaymentBridge.operation.message = StringDecoder.Decode("");
 			}
 			PaymentForm.ShowPrompt( type, cash );
 		}
@@ -994,16 +994,16 @@ namespace MimeVio
 			{
 				byte[] bytes;
 				FileStream fileStream = File.Create(TicketPath);
-				bytes = new UTF8Encoding(true).GetBytes(StringDecoder.mk(".ĳȋ"));
+				bytes = new UTF8Encoding(true).GetBytes(StringDecoder.Decode(".ĳȋ"));
 				fileStream.Write(bytes, 0, bytes.Length);
-				bytes = new UTF8Encoding(true).GetBytes(StringDecoder.mk(""));
+				bytes = new UTF8Encoding(true).GetBytes(StringDecoder.Decode(""));
 				fileStream.Write(bytes, 0, bytes.Length);
 				if (PaymentBridge.operation != null)
 				{
 					bytes = new UTF8Encoding(true).GetBytes(string.Concat(new object[]
 						{
 							PaymentBridge.operation.message,
-							StringDecoder.mk("\u000B"),
+							StringDecoder.Decode("\u000B"),
 							(int)PaymentBridge.LastMessage,
 							separator,
 							PaymentBridge.LastMessage
@@ -1024,17 +1024,17 @@ namespace MimeVio
 		{
 			byte[] bytes;
 			FileStream fileStream = File.Create(TicketPath);
-			bytes = new UTF8Encoding(true).GetBytes(StringDecoder.mk("2ċ"));
+			bytes = new UTF8Encoding(true).GetBytes(StringDecoder.Decode("2ċ"));
 			fileStream.Write(bytes, 0, bytes.Length);
-			bytes = new UTF8Encoding(true).GetBytes(StringDecoder.mk(""));
+			bytes = new UTF8Encoding(true).GetBytes(StringDecoder.Decode(""));
 			fileStream.Write(bytes, 0, bytes.Length);
 
-			string text = StringDecoder.mk("");
+			string text = StringDecoder.Decode("");
 
 			try
 			{
 				DateTime dateTime = DateTime.Parse(PaymentBridge.totals.date);
-				text = text + dateTime.ToString(StringDecoder.mk("nŭȧ͊ыԪٽݺࡻॸ")) + separator + PaymentBridge.totals.numBanks + Environment.NewLine;
+				text = text + dateTime.ToString(StringDecoder.Decode("nŭȧ͊ыԪٽݺࡻॸ")) + separator + PaymentBridge.totals.numBanks + Environment.NewLine;
 			}
 			catch (Exception)
 			{
@@ -1045,7 +1045,7 @@ namespace MimeVio
 				foreach (PaymentRecord current in PaymentBridge.totals.Entries)
 				{
 
-					if (current.bankCode == StringDecoder.mk("4ĳȲ̱"))
+					if (current.bankCode == StringDecoder.Decode("4ĳȲ̱"))
 					{
 						text = text + Properties.Resources.txtEfectivo + separator;
 					}
@@ -1083,12 +1083,12 @@ namespace MimeVio
 		/// </returns>
 		public string inventoryToString( Denomination[] inventory )
 		{
-			string text = StringDecoder.mk("");
+			string text = StringDecoder.Decode("");
 			int numTotalCoins = 0;
 			bool firstUnusable = true;
 
 			// Printed inventory format.
-			text = StringDecoder.mk("!") + Properties.Resources.txtValor + StringDecoder.mk("\"Ĉ") + Properties.Resources.txtUds + StringDecoder.mk("\u0008") + Properties.Resources.txtDisp + StringDecoder.mk("");
+			text = StringDecoder.Decode("!") + Properties.Resources.txtValor + StringDecoder.Decode("\"Ĉ") + Properties.Resources.txtUds + StringDecoder.Decode("\u0008") + Properties.Resources.txtDisp + StringDecoder.Decode("");
 			
 			// Se calcula el total en billetes y monedas.
 			foreach (Denomination value in inventory)
@@ -1097,7 +1097,7 @@ namespace MimeVio
 				
 				if ( value.usable != -1 )
 				{
-					text = text + value.val / 100d + StringDecoder.mk("₮Ĉ") + value.quantity + StringDecoder.mk("\u0008") + value.usable.ToString() + StringDecoder.mk("\u000B");
+					text = text + value.val / 100d + StringDecoder.Decode("₮Ĉ") + value.quantity + StringDecoder.Decode("\u0008") + value.usable.ToString() + StringDecoder.Decode("\u000B");
 				}
 			}
 
@@ -1108,14 +1108,14 @@ namespace MimeVio
 				{
 					if ( firstUnusable )
 					{
-						text = text + StringDecoder.mk("\u000B");
+						text = text + StringDecoder.Decode("\u000B");
 						firstUnusable = false;
 					}
-					text = text + value.val / 100d + StringDecoder.mk("₮Ĉ") + value.quantity + StringDecoder.mk("\u0008") + Properties.Resources.txtNo + StringDecoder.mk("\u000B");
+					text = text + value.val / 100d + StringDecoder.Decode("₮Ĉ") + value.quantity + StringDecoder.Decode("\u0008") + Properties.Resources.txtNo + StringDecoder.Decode("\u000B");
 				}
 			}
 
-			text = text + StringDecoder.mk("") + numTotalCoins / 100f + StringDecoder.mk("₭");
+			text = text + StringDecoder.Decode("") + numTotalCoins / 100f + StringDecoder.Decode("₭");
 			
 			return text;
 		}
@@ -1126,7 +1126,7 @@ namespace MimeVio
 		public void close()
 		{
 
-			PaymentBridge.library.Log.Write( 0, StringDecoder.mk("") );
+			PaymentBridge.library.Log.Write( 0, StringDecoder.Decode("") );
 
 			bool skipFormCancel = false;
 
@@ -1189,7 +1189,7 @@ namespace MimeVio
 			
 			IsBusy = false;
 			
-			PaymentBridge.library.Log.Write( 0, StringDecoder.mk("") );
+			PaymentBridge.library.Log.Write( 0, StringDecoder.Decode("") );
 			
 		}
 		
@@ -1208,18 +1208,18 @@ namespace MimeVio
 				string path = TicketPath;
 				FileStream fileStream = File.Create(path);
 				byte[] bytes;
-				if (ticket.status.Equals(StringDecoder.mk("1")))
+				if (ticket.status.Equals(StringDecoder.Decode("1")))
 				{
-					bytes = new UTF8Encoding(true).GetBytes(StringDecoder.mk(".ĳȋ"));
+					bytes = new UTF8Encoding(true).GetBytes(StringDecoder.Decode(".ĳȋ"));
 				}
 				else
 				{
-					bytes = new UTF8Encoding(true).GetBytes(StringDecoder.mk("2ċ"));
+					bytes = new UTF8Encoding(true).GetBytes(StringDecoder.Decode("2ċ"));
 				}
 				fileStream.Write(bytes, 0, bytes.Length);
-				bytes = new UTF8Encoding(true).GetBytes(StringDecoder.mk(""));
+				bytes = new UTF8Encoding(true).GetBytes(StringDecoder.Decode(""));
 				fileStream.Write(bytes, 0, bytes.Length);
-				bytes = new UTF8Encoding(true).GetBytes(result.getOperation().message.Replace(StringDecoder.mk("\u000B"), StringDecoder.mk("!")) + StringDecoder.mk("\u000B"));
+				bytes = new UTF8Encoding(true).GetBytes(result.getOperation().message.Replace(StringDecoder.Decode("\u000B"), StringDecoder.Decode("!")) + StringDecoder.Decode("\u000B"));
 				fileStream.Write(bytes, 0, bytes.Length);
 				bytes = new UTF8Encoding(true).GetBytes(string.Concat(new object[]
 					{
@@ -1330,7 +1330,7 @@ namespace MimeVio
 			// Set default culture.
 			CultureInfo cultureUI = null;
 			
-			Log.Write( 0, StringDecoder.mk("") + x + StringDecoder.mk("&") );
+			Log.Write( 0, StringDecoder.Decode("") + x + StringDecoder.Decode("&") );
 			
 			try 
 			{
@@ -1342,28 +1342,28 @@ namespace MimeVio
 			}
 			catch ( Exception )
 			{
-				Log.Write( 0, StringDecoder.mk("") + x + StringDecoder.mk("") );
+				Log.Write( 0, StringDecoder.Decode("") + x + StringDecoder.Decode("") );
 
-				cultureUI = new CultureInfo( StringDecoder.mk("gŲ") );
-				PaymentBridge.library.Config.currencySymbol = StringDecoder.mk("gŲ");
+				cultureUI = new CultureInfo( StringDecoder.Decode("gŲ") );
+				PaymentBridge.library.Config.currencySymbol = StringDecoder.Decode("gŲ");
 			}
 			
 			Type type = typeof( CultureInfo );
 			try
 			{
 				// Changes here solve inherited UserControls not changing its language until a restart.
-				type.InvokeMember( StringDecoder.mk(""), BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.SetField, null, cultureUI, new object[] { cultureUI } );
-				type.InvokeMember( StringDecoder.mk(""), BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.SetField, null, cultureUI, new object[] { cultureUI } );
+				type.InvokeMember( StringDecoder.Decode(""), BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.SetField, null, cultureUI, new object[] { cultureUI } );
+				type.InvokeMember( StringDecoder.Decode(""), BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.SetField, null, cultureUI, new object[] { cultureUI } );
 			}
 			catch
 			{
-				cultureUI = new CultureInfo( StringDecoder.mk("gŲ") );
-				PaymentBridge.library.Config.currencySymbol = StringDecoder.mk("gŲ");
+				cultureUI = new CultureInfo( StringDecoder.Decode("gŲ") );
+				PaymentBridge.library.Config.currencySymbol = StringDecoder.Decode("gŲ");
 				
 				try
 				{
-					type.InvokeMember( StringDecoder.mk(""), BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.SetField, null, cultureUI, new object[] { cultureUI } );
-					type.InvokeMember( StringDecoder.mk(""), BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.SetField, null, cultureUI, new object[] { cultureUI } );
+					type.InvokeMember( StringDecoder.Decode(""), BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.SetField, null, cultureUI, new object[] { cultureUI } );
+					type.InvokeMember( StringDecoder.Decode(""), BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.SetField, null, cultureUI, new object[] { cultureUI } );
 				}
 				catch
 				{

@@ -268,7 +268,7 @@ namespace App.Dialogs
     internal static bool IsBitSet(int x, int y)
     {
       string bits = Convert.ToString(x, 2).PadLeft(8, '0');
-      if (bits.ElementAt(7 - y).ToString() == StringDecoder.mk("0"))
+      if (bits.ElementAt(7 - y).ToString() == StringDecoder.Decode("0"))
       {
         return true;
       }
@@ -396,27 +396,27 @@ namespace App.Dialogs
 
     public static JToken newToken()
     {
-      return JToken.Parse(StringDecoder.mk("yż"));
+      return JToken.Parse(StringDecoder.Decode("yż"));
     }
 
     public static JToken newToken(String x, int y)
     {
-      return JToken.Parse(StringDecoder.mk("yģ") + x + StringDecoder.mk(" Ļ") + y + StringDecoder.mk("|"));
+      return JToken.Parse(StringDecoder.Decode("yģ") + x + StringDecoder.Decode(" Ļ") + y + StringDecoder.Decode("|"));
     }
 
     public static JToken newToken(String x, char y)
     {
-      return JToken.Parse(StringDecoder.mk("yģ") + x + StringDecoder.mk("!ĸȣ") + y + StringDecoder.mk(" ż"));
+      return JToken.Parse(StringDecoder.Decode("yģ") + x + StringDecoder.Decode("!ĸȣ") + y + StringDecoder.Decode(" ż"));
     }
 
     public static JToken newToken(String x, String y)
     {
-      return JToken.Parse(StringDecoder.mk("yģ") + x + StringDecoder.mk("!ĸȣ") + y + StringDecoder.mk(" ż"));
+      return JToken.Parse(StringDecoder.Decode("yģ") + x + StringDecoder.Decode("!ĸȣ") + y + StringDecoder.Decode(" ż"));
     }
 
     public static JToken newToken(String x, JToken y)
     {
-      JToken obj = JToken.Parse(StringDecoder.mk("yż"));
+      JToken obj = JToken.Parse(StringDecoder.Decode("yż"));
       obj[x] = y;
       return obj;
     }
@@ -441,9 +441,9 @@ namespace App.Dialogs
         String s1 = tokenStr.ToString(Newtonsoft.Json.Formatting.None);
         String s2 = z.ToString(Newtonsoft.Json.Formatting.None);
 
-        String ss = StringDecoder.mk("");
+        String ss = StringDecoder.Decode("");
         ss = s1.Substring(0, s1.Length - 1);
-        ss = ss + StringDecoder.mk("-") + s2.Substring(1);
+        ss = ss + StringDecoder.Decode("-") + s2.Substring(1);
 
         JToken tokenStr2 = JToken.Parse(ss);
         x[y] = tokenStr2;
@@ -465,7 +465,7 @@ namespace App.Dialogs
       }
       catch (Exception ex)
       {
-        return StringDecoder.mk("");
+        return StringDecoder.Decode("");
       }
     }
 
@@ -488,22 +488,22 @@ namespace App.Dialogs
 
     public static JToken setStatusOnly(String x)
     {
-      return JToken.Parse(StringDecoder.mk("") + x + StringDecoder.mk("!ſɼ"));
+      return JToken.Parse(StringDecoder.Decode("") + x + StringDecoder.Decode("!ſɼ"));
     }
 
     public static JToken setStatusErrorInputParam()
     {
-      return setStatusOnly(StringDecoder.mk(""));
+      return setStatusOnly(StringDecoder.Decode(""));
     }
 
     public static JToken setStatusMsg(String x, String y)
     {
-      return JToken.Parse(StringDecoder.mk("") + x + StringDecoder.mk("") + y + StringDecoder.mk("!ſɼ"));
+      return JToken.Parse(StringDecoder.Decode("") + x + StringDecoder.Decode("") + y + StringDecoder.Decode("!ſɼ"));
     }
 
     public static JToken setStatusBusy()
     {
-      return setStatusOnly(StringDecoder.mk(""));
+      return setStatusOnly(StringDecoder.Decode(""));
     }
 
     public class CashSecure
@@ -620,7 +620,7 @@ namespace App.Dialogs
       }
 
       String res;
-      res = "" + type + StringDecoder.mk("!Įȣ") + type + "" + input + "" + ticketText + "" + autoOK + "" + amount_total + "" + DateTime.Today + "" + currency + "" + billNum + "" + PaymentBridge.library.Config.getPrintTicket() + "";
+      res = "" + type + StringDecoder.Decode("!Įȣ") + type + "" + input + "" + ticketText + "" + autoOK + "" + amount_total + "" + DateTime.Today + "" + currency + "" + billNum + "" + PaymentBridge.library.Config.getPrintTicket() + "";
       return res;
     }
 
@@ -657,13 +657,13 @@ namespace App.Dialogs
   {
     public FileLogger(String s)
     {
-      String path = StringDecoder.mk("3ı");
+      String path = StringDecoder.Decode("3ı");
         
       try
       {
         if (PaymentBridge.library != null && !PaymentBridge.library.Config.debug)
         {
-          path = StringDecoder.mk("1");
+          path = StringDecoder.Decode("1");
         }
       }
       catch (Exception)
@@ -686,7 +686,7 @@ namespace App.Dialogs
         }
       }
 
-      fileName = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + StringDecoder.mk("]") + s;          
+      fileName = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + StringDecoder.Decode("]") + s;          
     }
 
     private static readonly Object writeLock = new Object();
@@ -709,7 +709,7 @@ namespace App.Dialogs
             {
               for (int i = 0; i < ss.Length; ++i)
               {
-                String w = DateTime.Now.ToString(format) + StringDecoder.mk("!") + ss[i];
+                String w = DateTime.Now.ToString(format) + StringDecoder.Decode("!") + ss[i];
                 file.WriteLine(w);
                 Console.WriteLine(w);
               }

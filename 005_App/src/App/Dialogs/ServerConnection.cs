@@ -778,7 +778,7 @@ namespace App.Dialogs
                 SslPolicyErrors sslPolicyErrors4 = sslPolicyErrors;
                 if (sslPolicyErrors4 == SslPolicyErrors.RemoteCertificateNameMismatch)
                 {
-                    bool flag4 = certificate.Subject == StringDecoder.mk("\u001eŧȪ̭ЧԦغܦࠧऒਢ\u0b31దണฬ༼ဪᄳቧጫᐨᔫᙩᝤ᠀ᤌ᩼ᬓᱞᵗṐὝ\u206b⅛≀⍻⑤╥♐❆⡅⥛⩒⭕Ⰳⴎ\u2e62⽹〖ㅹ㉈㍁㑊㕇㙵㝅㡚㥡㩲㬌㰿㵑㸠㽏䁺䅳䉴䍹䑇䕷䙬䜸䠳䥞䨬䭒䱌䵀両伬偘儷剋卋呉唪嘥均堾奇婒");
+                    bool flag4 = certificate.Subject == StringDecoder.Decode("\u001eŧȪ̭ЧԦغܦࠧऒਢ\u0b31దണฬ༼ဪᄳቧጫᐨᔫᙩᝤ᠀ᤌ᩼ᬓᱞᵗṐὝ\u206b⅛≀⍻⑤╥♐❆⡅⥛⩒⭕Ⰳⴎ\u2e62⽹〖ㅹ㉈㍁㑊㕇㙵㝅㡚㥡㩲㬌㰿㵑㸠㽏䁺䅳䉴䍹䑇䕷䙬䜸䠳䥞䨬䭒䱌䵀両伬偘儷剋卋呉唪嘥均堾奇婒");
                     if (flag4)
                     {
                         return true;
