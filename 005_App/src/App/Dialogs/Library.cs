@@ -298,18 +298,18 @@ namespace App.Dialogs
             ++k;
         }
 
-        Denomination[] barray = new Denomination[k];
+        Denomination[] presentDenominations = new Denomination[k];
 
         foreach (Denomination den in x)
         {
           if (den != null)
           {
-            barray[j] = den;
+            presentDenominations[j] = den;
             ++j;
           }
         }
 
-        PaymentBridge.library.callbacks.handleInventoryCallback(barray);
+        PaymentBridge.library.callbacks.handleInventoryCallback(presentDenominations);
       }
     }
 
@@ -516,7 +516,7 @@ namespace App.Dialogs
 
   internal class PaymentOperation
   {
-    private double amout;
+    private double paymentAmount;
 
     public String message = "";
     internal String ticketText = "";
@@ -527,7 +527,7 @@ namespace App.Dialogs
     public int autoOK;
     public Boolean noEMV = true;
     public Boolean paid;
-    private int ca, ce;
+    private int cashAmountPaid, emvAmountPaid;
     public Boolean started;
     internal Boolean isFlagged;
     public Boolean updoper;
@@ -550,8 +550,8 @@ namespace App.Dialogs
       currency = cur;
       type = t;
       amount_total = amount;
-      ca = 0;
-      ce = 0;
+      cashAmountPaid = 0;
+      emvAmountPaid = 0;
       paid = false;
       updoper = false;
     }
@@ -565,9 +565,9 @@ namespace App.Dialogs
       message = "";
       autoOK = PaymentBridge.Oper.AUTO_EXCHANGE;
       paid = false;
-      amout = 0;
-      ca = 0;
-      ce = 0;
+      paymentAmount = 0;
+      cashAmountPaid = 0;
+      emvAmountPaid = 0;
       started = false;
       updoper = false;
       cancel = false;
@@ -587,8 +587,8 @@ namespace App.Dialogs
 
     public double amount_total
     {
-      get { return amout; }
-      set { amout = value; }
+      get { return paymentAmount; }
+      set { paymentAmount = value; }
     }
 
     public double amountDouble()
@@ -598,14 +598,14 @@ namespace App.Dialogs
 
     public int amount_cash
     {
-      get { return ca; }
-      set { ca = value; }
+      get { return cashAmountPaid; }
+      set { cashAmountPaid = value; }
     }
 
     public int amount_emv
     {
-      get { return ce; }
-      set { ce = value; }
+      get { return emvAmountPaid; }
+      set { emvAmountPaid = value; }
     }
 
     public String toString(Boolean x)
@@ -644,8 +644,8 @@ namespace App.Dialogs
 
     public void reset()
     {
-      ca = 0;
-      ce = 0;
+      cashAmountPaid = 0;
+      emvAmountPaid = 0;
       paid = false;
       started = false;
       updoper = false;

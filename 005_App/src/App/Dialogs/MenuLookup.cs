@@ -5,6 +5,6 @@ namespace App.Dialogs
     // Maps each pending command to its case in ServerConnection's reply switch (filled on first use).
     internal static class MenuLookup
     {
-        internal static Dictionary<string, int> mg;
+        internal static Dictionary<string, int> commandCases;
     }
 }

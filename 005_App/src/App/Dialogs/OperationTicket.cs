@@ -16,9 +16,9 @@ namespace App.Dialogs
         private PaymentOperation operation;
         private Ticket ticket;
 
-        public OperationTicket(PaymentOperation oo, Ticket t)
+        public OperationTicket(PaymentOperation paymentOperation, Ticket t)
         {
-            this.operation = oo;
+            this.operation = paymentOperation;
             this.ticket = t;
         }
 

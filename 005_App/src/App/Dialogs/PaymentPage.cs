@@ -139,7 +139,7 @@ namespace App.Dialogs {
 					statusLabel.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Send, new Action(delegate () {
 						statusLabel.Content = MimeVio.Properties.Resources.lblCambio;
 					}));
-					if (PaymentBridge.library.Config.cd || PaymentBridge.operation.isLocked || PaymentBridge.operation.isFlagged) {
+					if (PaymentBridge.library.Config.noFinishButton || PaymentBridge.operation.isLocked || PaymentBridge.operation.isFlagged) {
 						SetFinishVisible(false);
 					}
 					else {

@@ -613,7 +613,7 @@ namespace App.Dialogs
                             bool flag6 = this.serverStream == null;
                             if (flag6)
                             {
-                                bool flag7 = PaymentBridge.library.Registry.cu;
+                                bool flag7 = PaymentBridge.library.Registry.singleOperation;
                                 if (flag7)
                                 {
                                     bool flag8 = this.host == "";
@@ -1081,7 +1081,7 @@ namespace App.Dialogs
                         {
                             continue;
                         }
-                        Dictionary<string, int> dictionary = MenuLookup.mg;
+                        Dictionary<string, int> dictionary = MenuLookup.commandCases;
                         if (dictionary == null)
                         {
                             dictionary = new Dictionary<string, int>(17);
@@ -1102,10 +1102,10 @@ namespace App.Dialogs
                             dictionary.Add("", 14);
                             dictionary.Add("", 15);
                             dictionary.Add("", 16);
-                            MenuLookup.mg = dictionary;
+                            MenuLookup.commandCases = dictionary;
                         }
                         int num3;
-                        if (!MenuLookup.mg.TryGetValue(str, out num3))
+                        if (!MenuLookup.commandCases.TryGetValue(str, out num3))
                         {
                             continue;
                         }
@@ -1192,7 +1192,7 @@ namespace App.Dialogs
                                         PaymentBridge.operation.isLocked = false;
                                         Thread.Sleep(1000);
                                         PaymentBridge.operation.noChange = false;
-                                        bool cu = PaymentBridge.library.Registry.cu;
+                                        bool cu = PaymentBridge.library.Registry.singleOperation;
                                         if (!cu)
                                         {
                                             Thread.Sleep(1000);

@@ -16,7 +16,7 @@ namespace App.Dialogs
 {
     class TerminalConfig
     {
-        internal bool printTicket, debug = true, printDisabled, showCashPayment = true, showCardPayment = true, cd;
+        internal bool printTicket, debug = true, printDisabled, showCashPayment = true, showCardPayment = true, noFinishButton;
 
         public string getPrintTicket()
         {
@@ -209,7 +209,7 @@ namespace App.Dialogs
 
     class PaymentFlags
     {
-        internal bool featureCash, featureCard, featureQr = false, featureTransfer = false, featureRefund = false, cu;
+        internal bool featureCash, featureCard, featureQr = false, featureTransfer = false, featureRefund = false, singleOperation;
 
         internal static QuateLio.CyteviaPayDB database;
 
