@@ -347,8 +347,7 @@ namespace App.Dialogs
                         bool flag12 = this.pendingCommand == "";
                         if (flag12)
                         {
-                            bool noCash2 = PaymentBridge.operation.noCash;
-                            if (noCash2)
+                            if (PaymentBridge.operation.noCash)
                             {
                                 PaymentBridge.RaiseErrorCallback(Message.CASH_ERROR);
                             }
@@ -365,8 +364,7 @@ namespace App.Dialogs
                         bool flag13 = this.pendingCommand == "";
                         if (flag13)
                         {
-                            bool noCash3 = PaymentBridge.operation.noCash;
-                            if (noCash3)
+                            if (PaymentBridge.operation.noCash)
                             {
                                 PaymentBridge.RaiseErrorCallback(Message.CASH_ERROR);
                             }
@@ -383,8 +381,7 @@ namespace App.Dialogs
                         bool flag14 = this.pendingCommand == "";
                         if (flag14)
                         {
-                            bool noCash4 = PaymentBridge.operation.noCash;
-                            if (noCash4)
+                            if (PaymentBridge.operation.noCash)
                             {
                                 PaymentBridge.RaiseErrorCallback(Message.CASH_ERROR);
                             }
@@ -428,8 +425,7 @@ namespace App.Dialogs
                         bool flag17 = this.pendingCommand.Contains("");
                         if (flag17)
                         {
-                            bool noCash5 = PaymentBridge.operation.noCash;
-                            if (noCash5)
+                            if (PaymentBridge.operation.noCash)
                             {
                                 PaymentBridge.RaiseErrorCallback(Message.CASH_ERROR);
                             }
@@ -524,8 +520,7 @@ namespace App.Dialogs
                         bool flag23 = this.pendingCommand == "" || this.pendingCommand == "";
                         if (flag23)
                         {
-                            bool noCash6 = PaymentBridge.operation.noCash;
-                            if (noCash6)
+                            if (PaymentBridge.operation.noCash)
                             {
                                 PaymentBridge.RaiseErrorCallback(Message.CASH_ERROR);
                             }
@@ -717,14 +712,12 @@ namespace App.Dialogs
             try
             {
                 IAsyncResult asyncResult = this.serverStream.BeginAuthenticateAsClient(this.host, x509Certificate2Collection, sslProtocolType, checkCertificateRevocation, null, null);
-                bool bool_ = asyncResult.AsyncWaitHandle.WaitOne(10000);
-                bool flag13 = bool_;
-                if (flag13)
+                bool authenticated = asyncResult.AsyncWaitHandle.WaitOne(10000);
+                if (authenticated)
                 {
                     this.serverStream.EndAuthenticateAsClient(asyncResult);
                 }
-                bool flag12 = bool_;
-                if (flag12)
+                if (authenticated)
                 {
                     PaymentBridge.library.Log.Write(0, new string[]
                     {
@@ -751,16 +744,14 @@ namespace App.Dialogs
 
         public static bool ValidateServerCertificate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
         {
-            SslPolicyErrors sslPolicyErrors2 = sslPolicyErrors;
-            if (sslPolicyErrors2 == SslPolicyErrors.None)
+            if (sslPolicyErrors == SslPolicyErrors.None)
             {
                 return true;
             }
             bool useLegacy = TerminalConfig.useLegacy;
             if (useLegacy)
             {
-                SslPolicyErrors sslPolicyErrors3 = sslPolicyErrors;
-                if (sslPolicyErrors3 == SslPolicyErrors.RemoteCertificateNameMismatch)
+                if (sslPolicyErrors == SslPolicyErrors.RemoteCertificateNameMismatch)
                 {
                     bool flag2 = certificate.Issuer == "";
                     if (flag2)
@@ -775,8 +766,7 @@ namespace App.Dialogs
             }
             else
             {
-                SslPolicyErrors sslPolicyErrors4 = sslPolicyErrors;
-                if (sslPolicyErrors4 == SslPolicyErrors.RemoteCertificateNameMismatch)
+                if (sslPolicyErrors == SslPolicyErrors.RemoteCertificateNameMismatch)
                 {
                     bool flag4 = certificate.Subject == StringDecoder.Decode("\u001eŧȪ̭ЧԦغܦࠧऒਢ\u0b31దണฬ༼ဪᄳቧጫᐨᔫᙩᝤ᠀ᤌ᩼ᬓᱞᵗṐὝ\u206b⅛≀⍻⑤╥♐❆⡅⥛⩒⭕Ⰳⴎ\u2e62⽹〖ㅹ㉈㍁㑊㕇㙵㝅㡚㥡㩲㬌㰿㵑㸠㽏䁺䅳䉴䍹䑇䕷䙬䜸䠳䥞䨬䭒䱌䵀両伬偘儷剋卋呉唪嘥均堾奇婒");
                     if (flag4)
@@ -1192,8 +1182,7 @@ namespace App.Dialogs
                                         PaymentBridge.operation.isLocked = false;
                                         Thread.Sleep(1000);
                                         PaymentBridge.operation.noChange = false;
-                                        bool cu = PaymentBridge.library.Registry.singleOperation;
-                                        if (!cu)
+                                        if (!PaymentBridge.library.Registry.singleOperation)
                                         {
                                             Thread.Sleep(1000);
                                             this.sendMessage(PaymentBridge.operation.toString(this.owner.Config.showCashPayment));
@@ -1215,8 +1204,7 @@ namespace App.Dialogs
                                             "" + PaymentBridge.operation.message
                                         });
                                         PaymentBridge.RaiseErrorCallback(Message.OPERATION_DENIED);
-                                        bool isClosed2 = PaymentBridge.operation.isClosed;
-                                        if (isClosed2)
+                                        if (PaymentBridge.operation.isClosed)
                                         {
                                             PaymentBridge.closeCode = 22;
                                             PaymentBridge.closeApp = true;
@@ -1231,8 +1219,7 @@ namespace App.Dialogs
                                             "" + PaymentBridge.operation.message
                                         });
                                         PaymentBridge.RaiseErrorCallback(Message.SAIMAPAY_ERROR);
-                                        bool isClosed3 = PaymentBridge.operation.isClosed;
-                                        if (isClosed3)
+                                        if (PaymentBridge.operation.isClosed)
                                         {
                                             PaymentBridge.closeCode = 23;
                                             PaymentBridge.closeApp = true;
@@ -2243,9 +2230,7 @@ namespace App.Dialogs
                 if (printDisabled)
                 {
                     PaymentBridge.operation.message = "";
-                    bool b = this.promptPassword(ZenviTia.PaymentForm.contentController.payment.inputBox);
-                    bool flag3 = b;
-                    if (flag3)
+                    if (this.promptPassword(ZenviTia.PaymentForm.contentController.payment.inputBox))
                     {
                         PaymentBridge.operation.message = "";
                         this.sendMessage("");
