@@ -39,16 +39,16 @@ namespace MimeVio
 		public Thread threadRefund;
 		// Callback object.
 		internal MimeVioCallbacks callbacks;
-		// Local device handle.
-		internal int ClientId;
+		// Bits of the callbacks let through (register's device argument).
+		internal int CallbackFlags;
 		// True when cancellation was requested.
 		internal bool CancelRequested;
 		internal bool PendingClose;
 		// Field separator.
 		private char separatorChar;
 		internal OperationTicket CurrentResult;
-		internal int TerminalId = 1714;
-		internal string Locale = StringDecoder.Decode("");
+		internal int ServicePort = 1714;
+		internal string ServiceHost = StringDecoder.Decode("");
 		
 		public ZenviTia()
 		{
@@ -60,7 +60,7 @@ namespace MimeVio
 			if (Config == null)
 				Config = new TerminalConfig();
 
-			SetDefaultCulture(Config.currencySymbol);
+			SetDefaultCulture(Config.cultureName);
 
 			if (Registry == null)
 				Registry = new PaymentFlags();
@@ -777,7 +777,7 @@ namespace MimeVio
 
 			if ( printer_serial_port != StringDecoder.Decode("") )
 			{
-				Config.merchantCode = printer_serial_port;
+				Config.configuredHost = printer_serial_port;
 			}
 			
 			if ( printer_num_paper_cut >= 0 && printer_num_paper_cut <= 4 )
@@ -798,7 +798,7 @@ namespace MimeVio
 			Config.debug = debug;
 			Log = new FileLogger(StringDecoder.Decode(""));
 			callbacks = cb;
-			ClientId = device;
+			CallbackFlags = device;
 			
 			PaymentBridge.library.Log.Write( 0, StringDecoder.Decode("") );
 		}
@@ -1345,7 +1345,7 @@ namespace MimeVio
 				Log.Write( 0, StringDecoder.Decode("") + x + StringDecoder.Decode("") );
 
 				cultureUI = new CultureInfo( StringDecoder.Decode("gŲ") );
-				PaymentBridge.library.Config.currencySymbol = StringDecoder.Decode("gŲ");
+				PaymentBridge.library.Config.cultureName = StringDecoder.Decode("gŲ");
 			}
 			
 			Type type = typeof( CultureInfo );
@@ -1358,7 +1358,7 @@ namespace MimeVio
 			catch
 			{
 				cultureUI = new CultureInfo( StringDecoder.Decode("gŲ") );
-				PaymentBridge.library.Config.currencySymbol = StringDecoder.Decode("gŲ");
+				PaymentBridge.library.Config.cultureName = StringDecoder.Decode("gŲ");
 				
 				try
 				{

@@ -277,7 +277,7 @@ namespace App.Dialogs
 
     internal static void RaiseCollectCallback(int x)
     {
-      if (!IsBitSet(library.ClientId, ButtonFlags.CollectFlag))
+      if (!IsBitSet(library.CallbackFlags, ButtonFlags.CollectFlag))
       {
         return;
       }
@@ -287,7 +287,7 @@ namespace App.Dialogs
 
     internal static void RaiseInventoryCallback(Denomination[] x)
     {
-      if (IsBitSet(library.ClientId, ButtonFlags.InventoryFlag))
+      if (IsBitSet(library.CallbackFlags, ButtonFlags.InventoryFlag))
       {
         int k = 0;
         int j = 0;
@@ -317,7 +317,7 @@ namespace App.Dialogs
     {
       library.Connection.pendingCommand = "";
 
-      if (!IsBitSet(library.ClientId, ButtonFlags.TicketFlag))
+      if (!IsBitSet(library.CallbackFlags, ButtonFlags.TicketFlag))
       {
         return;
       }             
@@ -329,7 +329,7 @@ namespace App.Dialogs
     {
       LastMessage = x;
 
-      if (!IsBitSet(library.ClientId, ButtonFlags.ErrorFlag))
+      if (!IsBitSet(library.CallbackFlags, ButtonFlags.ErrorFlag))
       {
         return;
       }
@@ -339,7 +339,7 @@ namespace App.Dialogs
 
     internal static void RaiseUrgentMessage(String x)
     {
-      if (!IsBitSet(library.ClientId, ButtonFlags.UrgentFlag))
+      if (!IsBitSet(library.CallbackFlags, ButtonFlags.UrgentFlag))
       {
         return;
       }
@@ -349,7 +349,7 @@ namespace App.Dialogs
 
     internal static void RaiseTotalsCallback(Total x)
     {
-      if (!IsBitSet(library.ClientId, ButtonFlags.TotalsFlag))
+      if (!IsBitSet(library.CallbackFlags, ButtonFlags.TotalsFlag))
       {
         return;
       }
@@ -359,7 +359,7 @@ namespace App.Dialogs
 
     internal static void RaiseCswsCallback(String x)
     {
-      if (IsBitSet(library.ClientId, ButtonFlags.CswsFlag))
+      if (IsBitSet(library.CallbackFlags, ButtonFlags.CswsFlag))
       {
          library.callbacks.handleCSWSCallback(x);
          library.callbacks.handleCSWSCallback(library.IsBusy.ToString());
@@ -368,7 +368,7 @@ namespace App.Dialogs
 
     internal static void RaiseButtonPressed(int x)
     {
-      if (!IsBitSet(library.ClientId, ButtonFlags.ButtonFlag))
+      if (!IsBitSet(library.CallbackFlags, ButtonFlags.ButtonFlag))
       {
         return;
       }

@@ -108,14 +108,14 @@ namespace App.Dialogs
             this.owner = library;
             this.alive = true;
             this.serverStream = null;
-            bool flag = this.owner.Locale == "";
+            bool flag = this.owner.ServiceHost == "";
             if (flag)
             {
-                this.host = library.Config.merchantCode;
+                this.host = library.Config.configuredHost;
             }
             else
             {
-                this.host = this.owner.Locale;
+                this.host = this.owner.ServiceHost;
             }
             PaymentBridge.library.Connection = this;
         }
@@ -617,7 +617,7 @@ namespace App.Dialogs
                                         this.host = "";
                                     }
                                 }
-                                asyncResult = this.tcpClient.BeginConnect(this.host, this.owner.TerminalId, null, null);
+                                asyncResult = this.tcpClient.BeginConnect(this.host, this.owner.ServicePort, null, null);
                                 success = asyncResult.AsyncWaitHandle.WaitOne(TimeSpan.FromMilliseconds(30000.0));
                                 bool flag9 = !success;
                                 if (flag9)
@@ -2180,7 +2180,7 @@ namespace App.Dialogs
                     {
                         (target as TextBox).Text = passwordPad.Result;
                     }
-                    flag = (passwordPad.Result == this.decryptSetting(PaymentBridge.library.Config.terminalId));
+                    flag = (passwordPad.Result == this.decryptSetting(PaymentBridge.library.Config.storedPassword));
                 }
             }
             catch (Exception)

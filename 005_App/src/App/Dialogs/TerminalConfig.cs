@@ -23,10 +23,10 @@ namespace App.Dialogs
             return this.printCopies.ToString();
         }
 
-        internal string currencySymbol = "gŲ";
+        internal string cultureName = "gŲ";
         internal string merchantName = "";
-        internal string terminalId = "";
-        internal string merchantCode = "";
+        internal string storedPassword = "";
+        internal string configuredHost = "";
         internal string dbPath = "";
         internal int printCopies = 1;
 
@@ -86,7 +86,7 @@ namespace App.Dialogs
                 try
                 {
                     text = database.lookup("", "", "");
-                    this.merchantCode = ((text == "") ? "" : text);
+                    this.configuredHost = ((text == "") ? "" : text);
 
                     text = database.lookup("", "", "");
                     if (text == "1")
@@ -125,14 +125,14 @@ namespace App.Dialogs
 
             try
             {
-                this.merchantCode = this.registryKey.GetValue("", "").ToString();
+                this.configuredHost = this.registryKey.GetValue("", "").ToString();
             }
             catch (Exception e)
             { }
 
             try
             {
-                this.terminalId = this.registryKey.GetValue("Sŋɏ", "").ToString();
+                this.storedPassword = this.registryKey.GetValue("Sŋɏ", "").ToString();
             }
             catch (Exception e)
             { }
@@ -166,11 +166,11 @@ namespace App.Dialogs
             { }
             try
             {
-                this.currencySymbol = this.registryKey.GetValue("").ToString();
+                this.cultureName = this.registryKey.GetValue("").ToString();
             }
             catch (Exception e)
             {
-                this.currencySymbol = "gŲ";
+                this.cultureName = "gŲ";
             }
             try
             {
