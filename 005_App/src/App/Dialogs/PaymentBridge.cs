@@ -268,7 +268,7 @@ namespace App.Dialogs
     internal static bool IsBitSet(int x, int y)
     {
       string bits = Convert.ToString(x, 2).PadLeft(8, '0');
-      if (bits.ElementAt(7 - y).ToString() == StringDecoder.mk("0"))
+      if (bits.ElementAt(7 - y).ToString() == StringDecoder.Decode("0"))
       {
         return true;
       }
@@ -277,7 +277,7 @@ namespace App.Dialogs
 
     internal static void RaiseCollectCallback(int x)
     {
-      if (!IsBitSet(library.ClientId, ButtonFlags.CollectFlag))
+      if (!IsBitSet(library.CallbackFlags, ButtonFlags.CollectFlag))
       {
         return;
       }
@@ -287,7 +287,7 @@ namespace App.Dialogs
 
     internal static void RaiseInventoryCallback(Denomination[] x)
     {
-      if (IsBitSet(library.ClientId, ButtonFlags.InventoryFlag))
+      if (IsBitSet(library.CallbackFlags, ButtonFlags.InventoryFlag))
       {
         int k = 0;
         int j = 0;
@@ -298,18 +298,18 @@ namespace App.Dialogs
             ++k;
         }
 
-        Denomination[] barray = new Denomination[k];
+        Denomination[] presentDenominations = new Denomination[k];
 
         foreach (Denomination den in x)
         {
           if (den != null)
           {
-            barray[j] = den;
+            presentDenominations[j] = den;
             ++j;
           }
         }
 
-        PaymentBridge.library.callbacks.handleInventoryCallback(barray);
+        PaymentBridge.library.callbacks.handleInventoryCallback(presentDenominations);
       }
     }
 
@@ -317,7 +317,7 @@ namespace App.Dialogs
     {
       library.Connection.pendingCommand = "";
 
-      if (!IsBitSet(library.ClientId, ButtonFlags.TicketFlag))
+      if (!IsBitSet(library.CallbackFlags, ButtonFlags.TicketFlag))
       {
         return;
       }             
@@ -329,7 +329,7 @@ namespace App.Dialogs
     {
       LastMessage = x;
 
-      if (!IsBitSet(library.ClientId, ButtonFlags.ErrorFlag))
+      if (!IsBitSet(library.CallbackFlags, ButtonFlags.ErrorFlag))
       {
         return;
       }
@@ -339,7 +339,7 @@ namespace App.Dialogs
 
     internal static void RaiseUrgentMessage(String x)
     {
-      if (!IsBitSet(library.ClientId, ButtonFlags.UrgentFlag))
+      if (!IsBitSet(library.CallbackFlags, ButtonFlags.UrgentFlag))
       {
         return;
       }
@@ -349,7 +349,7 @@ namespace App.Dialogs
 
     internal static void RaiseTotalsCallback(Total x)
     {
-      if (!IsBitSet(library.ClientId, ButtonFlags.TotalsFlag))
+      if (!IsBitSet(library.CallbackFlags, ButtonFlags.TotalsFlag))
       {
         return;
       }
@@ -359,7 +359,7 @@ namespace App.Dialogs
 
     internal static void RaiseCswsCallback(String x)
     {
-      if (IsBitSet(library.ClientId, ButtonFlags.CswsFlag))
+      if (IsBitSet(library.CallbackFlags, ButtonFlags.CswsFlag))
       {
          library.callbacks.handleCSWSCallback(x);
          library.callbacks.handleCSWSCallback(library.IsBusy.ToString());
@@ -368,7 +368,7 @@ namespace App.Dialogs
 
     internal static void RaiseButtonPressed(int x)
     {
-      if (!IsBitSet(library.ClientId, ButtonFlags.ButtonFlag))
+      if (!IsBitSet(library.CallbackFlags, ButtonFlags.ButtonFlag))
       {
         return;
       }
@@ -396,27 +396,27 @@ namespace App.Dialogs
 
     public static JToken newToken()
     {
-      return JToken.Parse(StringDecoder.mk("yż"));
+      return JToken.Parse(StringDecoder.Decode("yż"));
     }
 
     public static JToken newToken(String x, int y)
     {
-      return JToken.Parse(StringDecoder.mk("yģ") + x + StringDecoder.mk(" Ļ") + y + StringDecoder.mk("|"));
+      return JToken.Parse(StringDecoder.Decode("yģ") + x + StringDecoder.Decode(" Ļ") + y + StringDecoder.Decode("|"));
     }
 
     public static JToken newToken(String x, char y)
     {
-      return JToken.Parse(StringDecoder.mk("yģ") + x + StringDecoder.mk("!ĸȣ") + y + StringDecoder.mk(" ż"));
+      return JToken.Parse(StringDecoder.Decode("yģ") + x + StringDecoder.Decode("!ĸȣ") + y + StringDecoder.Decode(" ż"));
     }
 
     public static JToken newToken(String x, String y)
     {
-      return JToken.Parse(StringDecoder.mk("yģ") + x + StringDecoder.mk("!ĸȣ") + y + StringDecoder.mk(" ż"));
+      return JToken.Parse(StringDecoder.Decode("yģ") + x + StringDecoder.Decode("!ĸȣ") + y + StringDecoder.Decode(" ż"));
     }
 
     public static JToken newToken(String x, JToken y)
     {
-      JToken obj = JToken.Parse(StringDecoder.mk("yż"));
+      JToken obj = JToken.Parse(StringDecoder.Decode("yż"));
       obj[x] = y;
       return obj;
     }
@@ -441,9 +441,9 @@ namespace App.Dialogs
         String s1 = tokenStr.ToString(Newtonsoft.Json.Formatting.None);
         String s2 = z.ToString(Newtonsoft.Json.Formatting.None);
 
-        String ss = StringDecoder.mk("");
+        String ss = StringDecoder.Decode("");
         ss = s1.Substring(0, s1.Length - 1);
-        ss = ss + StringDecoder.mk("-") + s2.Substring(1);
+        ss = ss + StringDecoder.Decode("-") + s2.Substring(1);
 
         JToken tokenStr2 = JToken.Parse(ss);
         x[y] = tokenStr2;
@@ -465,7 +465,7 @@ namespace App.Dialogs
       }
       catch (Exception ex)
       {
-        return StringDecoder.mk("");
+        return StringDecoder.Decode("");
       }
     }
 
@@ -488,22 +488,22 @@ namespace App.Dialogs
 
     public static JToken setStatusOnly(String x)
     {
-      return JToken.Parse(StringDecoder.mk("") + x + StringDecoder.mk("!ſɼ"));
+      return JToken.Parse(StringDecoder.Decode("") + x + StringDecoder.Decode("!ſɼ"));
     }
 
     public static JToken setStatusErrorInputParam()
     {
-      return setStatusOnly(StringDecoder.mk(""));
+      return setStatusOnly(StringDecoder.Decode(""));
     }
 
     public static JToken setStatusMsg(String x, String y)
     {
-      return JToken.Parse(StringDecoder.mk("") + x + StringDecoder.mk("") + y + StringDecoder.mk("!ſɼ"));
+      return JToken.Parse(StringDecoder.Decode("") + x + StringDecoder.Decode("") + y + StringDecoder.Decode("!ſɼ"));
     }
 
     public static JToken setStatusBusy()
     {
-      return setStatusOnly(StringDecoder.mk(""));
+      return setStatusOnly(StringDecoder.Decode(""));
     }
 
     public class CashSecure
@@ -516,7 +516,7 @@ namespace App.Dialogs
 
   internal class PaymentOperation
   {
-    private double amout;
+    private double paymentAmount;
 
     public String message = "";
     internal String ticketText = "";
@@ -527,7 +527,7 @@ namespace App.Dialogs
     public int autoOK;
     public Boolean noEMV = true;
     public Boolean paid;
-    private int ca, ce;
+    private int cashAmountPaid, emvAmountPaid;
     public Boolean started;
     internal Boolean isFlagged;
     public Boolean updoper;
@@ -550,8 +550,8 @@ namespace App.Dialogs
       currency = cur;
       type = t;
       amount_total = amount;
-      ca = 0;
-      ce = 0;
+      cashAmountPaid = 0;
+      emvAmountPaid = 0;
       paid = false;
       updoper = false;
     }
@@ -565,9 +565,9 @@ namespace App.Dialogs
       message = "";
       autoOK = PaymentBridge.Oper.AUTO_EXCHANGE;
       paid = false;
-      amout = 0;
-      ca = 0;
-      ce = 0;
+      paymentAmount = 0;
+      cashAmountPaid = 0;
+      emvAmountPaid = 0;
       started = false;
       updoper = false;
       cancel = false;
@@ -587,8 +587,8 @@ namespace App.Dialogs
 
     public double amount_total
     {
-      get { return amout; }
-      set { amout = value; }
+      get { return paymentAmount; }
+      set { paymentAmount = value; }
     }
 
     public double amountDouble()
@@ -598,14 +598,14 @@ namespace App.Dialogs
 
     public int amount_cash
     {
-      get { return ca; }
-      set { ca = value; }
+      get { return cashAmountPaid; }
+      set { cashAmountPaid = value; }
     }
 
     public int amount_emv
     {
-      get { return ce; }
-      set { ce = value; }
+      get { return emvAmountPaid; }
+      set { emvAmountPaid = value; }
     }
 
     public String toString(Boolean x)
@@ -620,7 +620,7 @@ namespace App.Dialogs
       }
 
       String res;
-      res = "" + type + StringDecoder.mk("!Įȣ") + type + "" + input + "" + ticketText + "" + autoOK + "" + amount_total + "" + DateTime.Today + "" + currency + "" + billNum + "" + PaymentBridge.library.Config.getPrintTicket() + "";
+      res = "" + type + StringDecoder.Decode("!Įȣ") + type + "" + input + "" + ticketText + "" + autoOK + "" + amount_total + "" + DateTime.Today + "" + currency + "" + billNum + "" + PaymentBridge.library.Config.getPrintTicket() + "";
       return res;
     }
 
@@ -644,8 +644,8 @@ namespace App.Dialogs
 
     public void reset()
     {
-      ca = 0;
-      ce = 0;
+      cashAmountPaid = 0;
+      emvAmountPaid = 0;
       paid = false;
       started = false;
       updoper = false;
@@ -657,13 +657,13 @@ namespace App.Dialogs
   {
     public FileLogger(String s)
     {
-      String path = StringDecoder.mk("3ı");
+      String path = StringDecoder.Decode("3ı");
         
       try
       {
         if (PaymentBridge.library != null && !PaymentBridge.library.Config.debug)
         {
-          path = StringDecoder.mk("1");
+          path = StringDecoder.Decode("1");
         }
       }
       catch (Exception)
@@ -686,7 +686,7 @@ namespace App.Dialogs
         }
       }
 
-      fileName = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + StringDecoder.mk("]") + s;          
+      fileName = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + StringDecoder.Decode("]") + s;          
     }
 
     private static readonly Object writeLock = new Object();
@@ -709,7 +709,7 @@ namespace App.Dialogs
             {
               for (int i = 0; i < ss.Length; ++i)
               {
-                String w = DateTime.Now.ToString(format) + StringDecoder.mk("!") + ss[i];
+                String w = DateTime.Now.ToString(format) + StringDecoder.Decode("!") + ss[i];
                 file.WriteLine(w);
                 Console.WriteLine(w);
               }

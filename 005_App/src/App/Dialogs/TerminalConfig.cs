@@ -16,17 +16,17 @@ namespace App.Dialogs
 {
     class TerminalConfig
     {
-        internal bool printTicket, debug = true, printDisabled, showCashPayment = true, showCardPayment = true, cd;
+        internal bool printTicket, debug = true, printDisabled, showCashPayment = true, showCardPayment = true, noFinishButton;
 
         public string getPrintTicket()
         {
             return this.printCopies.ToString();
         }
 
-        internal string currencySymbol = "gŲ";
+        internal string cultureName = "gŲ";
         internal string merchantName = "";
-        internal string terminalId = "";
-        internal string merchantCode = "";
+        internal string storedPassword = "";
+        internal string configuredHost = "";
         internal string dbPath = "";
         internal int printCopies = 1;
 
@@ -86,7 +86,7 @@ namespace App.Dialogs
                 try
                 {
                     text = database.lookup("", "", "");
-                    this.merchantCode = ((text == "") ? "" : text);
+                    this.configuredHost = ((text == "") ? "" : text);
 
                     text = database.lookup("", "", "");
                     if (text == "1")
@@ -125,14 +125,14 @@ namespace App.Dialogs
 
             try
             {
-                this.merchantCode = this.registryKey.GetValue("", "").ToString();
+                this.configuredHost = this.registryKey.GetValue("", "").ToString();
             }
             catch (Exception e)
             { }
 
             try
             {
-                this.terminalId = this.registryKey.GetValue("Sŋɏ", "").ToString();
+                this.storedPassword = this.registryKey.GetValue("Sŋɏ", "").ToString();
             }
             catch (Exception e)
             { }
@@ -166,11 +166,11 @@ namespace App.Dialogs
             { }
             try
             {
-                this.currencySymbol = this.registryKey.GetValue("").ToString();
+                this.cultureName = this.registryKey.GetValue("").ToString();
             }
             catch (Exception e)
             {
-                this.currencySymbol = "gŲ";
+                this.cultureName = "gŲ";
             }
             try
             {
@@ -209,7 +209,7 @@ namespace App.Dialogs
 
     class PaymentFlags
     {
-        internal bool featureCash, featureCard, featureQr = false, featureTransfer = false, featureRefund = false, cu;
+        internal bool featureCash, featureCard, featureQr = false, featureTransfer = false, featureRefund = false, singleOperation;
 
         internal static QuateLio.CyteviaPayDB database;
 
