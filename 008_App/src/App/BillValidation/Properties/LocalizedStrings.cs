@@ -1,4 +1,4 @@
-namespace App.BillValidation.g {
+namespace App.BillValidation.Properties {
     using System.CodeDom.Compiler;
     using System.ComponentModel;
     using System.Diagnostics;
