@@ -105,7 +105,7 @@ namespace App.BillValidation
             return -1;
         }
 
-        internal bool NotifyNoteCredit(int b, char[] c, bool d)
+        internal bool SetDenomination(int b, char[] c, bool d)
         {
             NoteRequest request = new NoteRequest();
             request.note = b;
@@ -251,17 +251,17 @@ namespace App.BillValidation
 
         private void ShowRed()
         {
-            this.dw(0xff, 0, 0);
+            this.SetBezelColour(0xff, 0, 0);
         }
 
         internal void ShowGreen()
         {
-            this.dw(0, 0xff, 0);
+            this.SetBezelColour(0, 0xff, 0);
         }
 
         internal void ShowBlue()
         {
-            this.dw(0, 0, 0xff);
+            this.SetBezelColour(0, 0, 0xff);
         }
 
         internal bool SendFramedCommand(byte b, byte[] c, byte d, bool n)

@@ -92,7 +92,7 @@ namespace App.BillValidation {
                 if (numBills >= ValidatorHelpers.StatusTimeout) {
                     flag = true;
                     if (bill.Stacked != flag) {
-                        this.NotifyNoteCredit(bill.Value, bill.Serial, flag);
+                        this.SetDenomination(bill.Value, bill.Serial, flag);
                     }
                     return;
                 }
@@ -111,7 +111,7 @@ namespace App.BillValidation {
                 }
                 if (bill.Stacked != flag) {
 
-                    this.NotifyNoteCredit(bill.Value, bill.Serial, flag);
+                    this.SetDenomination(bill.Value, bill.Serial, flag);
                 }
             });
             com.SydaRo.Lib.MitaTia.WriteLog(10, StringDecoder.Decode(""));

@@ -6,7 +6,7 @@ namespace App.BillValidation
 {
     internal partial class BillValidator
     {
-        internal bool NegotiateKeys()
+        internal bool NegotiateEncryptionKeys()
         {
             if (!ValidatorHelpers.IsPortReady && !ValidatorHelpers.OpenSspPort(commandStructure, true))
             {
@@ -92,7 +92,7 @@ namespace App.BillValidation
             return SendSimple(0x11);
         }
 
-        private void dw(byte r, byte g, byte b)
+        private void SetBezelColour(byte r, byte g, byte b)
         {
             SendSimple(0x54, r, g, b, 1);
         }

@@ -8,7 +8,7 @@ namespace App.BillValidation
 {
     internal partial class BillValidatorController
     {
-        private byte hb;
+        private byte protocolVersion;
 
         private bool SendSimple(params byte[] command)
         {
@@ -101,7 +101,7 @@ namespace App.BillValidation
             Units.ForEach(delegate (Bill unit) { SetDenomination(unit.Value, unit.Serial, false); });
         }
 
-        private int iy(int value, char[] currency)
+        private int SendQuery(int value, char[] currency)
         {
             SSP_COMMAND response = SendValueCommand(0x35, value, currency);
             if (response == null)
@@ -111,7 +111,7 @@ namespace App.BillValidation
             return response.ResponseData[1];
         }
 
-        private void ja(int value, char[] currency, ref bool stacked)
+        private void GetDenominationRoute(int value, char[] currency, ref bool stacked)
         {
             SSP_COMMAND response = SendValueCommand(0x3C, value, currency);
             if (response != null)

@@ -271,7 +271,7 @@ namespace App.BillValidation
         }
 
         //--检验指令--
-        internal bool SendCommandByte(byte cmd)
+        internal bool SetProtocolVersion(byte cmd)
         {
             if (!ValidatorHelpers.IsBusy)
             {

@@ -254,7 +254,7 @@ namespace App.BillValidation
                         com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") + DeviceHelpers.FormatAmount(t) + StringDecoder.Decode("") + sCop + StringDecoder.Decode("") });
                         isInitialised = true;
                         mitaTia.sendHandleDepositAmount();
-                        IncrementEventCount(t);
+                        CountInserted(t);
                         i += 7;
                         break;
 

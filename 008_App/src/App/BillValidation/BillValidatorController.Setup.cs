@@ -224,8 +224,8 @@ namespace App.BillValidation
             this.countryIso += (char)displayOff.ResponseData[index++];
             dataString.Append("COIN");
 
-            this.hb = displayOff.ResponseData[index++];
-            dataString.Append(this.hb);
+            this.protocolVersion = displayOff.ResponseData[index++];
+            dataString.Append(this.protocolVersion);
             dataString.AppendLine();
 
             ValidatorHelpers.CountE = displayOff.ResponseData[index++];
@@ -246,8 +246,8 @@ namespace App.BillValidation
                 channelData.Serial[1] = (char)displayOff.ResponseData[index + 1 + (2 * this.MaxChannel + ct * 3)];
                 
                 channelData.Serial[2] = (char)displayOff.ResponseData[index + 2 + (2 * this.MaxChannel + ct * 3)];
-                channelData.Count = iy(channelData.Value, channelData.Serial);
-                ja(channelData.Value, channelData.Serial, ref channelData.Stacked);
+                channelData.Count = SendQuery(channelData.Value, channelData.Serial);
+                GetDenominationRoute(channelData.Value, channelData.Serial, ref channelData.Stacked);
                 this.Units.Add(channelData);
                 dataString.Append("CHANNEL");
                 dataString.Append(channelData.Channel);

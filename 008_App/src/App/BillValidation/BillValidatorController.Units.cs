@@ -301,18 +301,18 @@ namespace App.BillValidation
             return ret;
         }
 
-        private void IncrementEventCount(int coinPos)
+        private void CountInserted(int coinPos)
         {
             int c = -1;
-            EventCounts.TryGetValue(coinPos, out c);
-            EventCounts[coinPos] = ++c;
+            insertedCounts.TryGetValue(coinPos, out c);
+            insertedCounts[coinPos] = ++c;
         }
 
-        private void IncrementStatusCount(int DispenseChannelNo)
+        private void CountDispensed(int DispenseChannelNo)
         {
             int c = -1;
-            StatusCounts.TryGetValue(DispenseChannelNo, out c);
-            StatusCounts[DispenseChannelNo] = ++c;
+            dispensedCounts.TryGetValue(DispenseChannelNo, out c);
+            dispensedCounts[DispenseChannelNo] = ++c;
         }
 
         internal List<Bill> GetUnitDifferences()
@@ -330,15 +330,15 @@ namespace App.BillValidation
             {
                 SortedComparison = new Comparison<Bill>(CompareByValueSecond);
             }
-            SortedUnits.Sort(SortedComparison);
+            preTransactionUnits.Sort(SortedComparison);
 
             List<Bill> updatedDevices = new List<Bill>();
 
-            int n = SortedUnits.Count;
+            int n = preTransactionUnits.Count;
             for (int i = 0; i < n; ++i)
             {
                 Bill unit = Units.ElementAt(i);
-                Bill unitAfter = SortedUnits.ElementAt(i);
+                Bill unitAfter = preTransactionUnits.ElementAt(i);
 
                 unit.Count = Math.Abs(unit.Count - unitAfter.Count);
 

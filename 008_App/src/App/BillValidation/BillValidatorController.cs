@@ -55,11 +55,11 @@ private byte[] channelBuffer;
 
 private List<Bill> Units;
 
-private List<Bill> SortedUnits;
+private List<Bill> preTransactionUnits;
 
-private Dictionary<int, int> EventCounts;
+private Dictionary<int, int> insertedCounts;
 
-private Dictionary<int, int> StatusCounts;
+private Dictionary<int, int> dispensedCounts;
 
 private bool isPolling;
 
@@ -153,22 +153,22 @@ internal Dictionary<int, int> m_Inserted
 {
 get
 {
-return EventCounts;
+return insertedCounts;
 }
 set
 {
-EventCounts = value;
+insertedCounts = value;
 }
 }
 internal Dictionary<int, int> m_Dispensed
 {
 get
 {
-return StatusCounts;
+return dispensedCounts;
 }
 set
 {
-StatusCounts = value;
+dispensedCounts = value;
 }
 }
 internal int TotalAdded
@@ -218,11 +218,11 @@ internal List<Bill> PreTransaction
 {
 get
 {
-return SortedUnits;
+return preTransactionUnits;
 }
 set
 {
-SortedUnits = value;
+preTransactionUnits = value;
 }
 }
 internal BillValidatorController(MitaTia owner)
@@ -261,10 +261,10 @@ validatorEnabled = false;
 coinMechActive = false;
 countryIso = StringDecoder.Decode("");
 Units = new List<Bill>();
-SortedUnits = new List<Bill>();
+preTransactionUnits = new List<Bill>();
 channelBuffer = new byte[10];
-EventCounts = new Dictionary<int, int>();
-StatusCounts = new Dictionary<int, int>();
+insertedCounts = new Dictionary<int, int>();
+dispensedCounts = new Dictionary<int, int>();
 isInitialised = false;
 totalAmount = 0;
 isCashing = false;

@@ -18,7 +18,7 @@ namespace com.SydaRo.Lib
                 {
                     ValidatorHelpers.IsBusy = false;
                 }
-                else if (!PayoutSSPnegotiatepectedSigmas(10, 3))
+                else if (!NegotiatePayout(10, 3))
                 {
                     Thread.Sleep(300);
                     ValidatorHelpers.IsBusy = true;
@@ -66,15 +66,15 @@ namespace com.SydaRo.Lib
                 WriteLog(-1, Name.dispense + rest);
                 return -3;
             }
-            transactionData = BuildPayout(payoutPlan, out ch, out cm);
-            transactionDataPayout = BuildPayout(validatorPlan, out rvc, out rvm);
+            transactionData = BuildPayout(payoutPlan, out payoutPlanCount, out payoutPlanLength);
+            transactionDataPayout = BuildPayout(validatorPlan, out validatorPlanCount, out validatorPlanLength);
             if (!simulate)
             {
-                if (rvc > 0 && !(cmd.SendFramedCommand(rvc, transactionDataPayout, rvm, true) && cmd.SendFramedCommand(rvc, transactionDataPayout, rvm, false)))
+                if (validatorPlanCount > 0 && !(cmd.SendFramedCommand(validatorPlanCount, transactionDataPayout, validatorPlanLength, true) && cmd.SendFramedCommand(validatorPlanCount, transactionDataPayout, validatorPlanLength, false)))
                 {
                     return -9;
                 }
-                if (ch > 0 && !(cmdPayout.SendFramedCommand(ch, transactionData, cm, true) && cmdPayout.SendFramedCommand(ch, transactionData, cm, false)))
+                if (payoutPlanCount > 0 && !(cmdPayout.SendFramedCommand(payoutPlanCount, transactionData, payoutPlanLength, true) && cmdPayout.SendFramedCommand(payoutPlanCount, transactionData, payoutPlanLength, false)))
                 {
                     return -9;
                 }

@@ -79,17 +79,17 @@ namespace com.SydaRo.Lib
 
         private int curQuantity;
 
-        private byte ch;
+        private byte payoutPlanCount;
 
-        private byte cm;
+        private byte payoutPlanLength;
 
-        private byte rvc;
+        private byte validatorPlanCount;
 
-        private byte rvm;
+        private byte validatorPlanLength;
 
-        private int thr1;
+        private int payoutThreadNumber;
 
-        private int thr2;
+        private int acceptanceThreadNumber;
 
         private void resetTotalAdded()
         {
@@ -133,7 +133,7 @@ namespace com.SydaRo.Lib
                 {
                     ValidatorHelpers.IsPortOpen = false;
                 }
-                else if (Sigmanegotiate(10, 3))
+                else if (NegotiateValidator(10, 3))
                 {
                     ScreenFull();
                 }
@@ -395,7 +395,7 @@ namespace com.SydaRo.Lib
             return mask;
         }
 
-        private bool PayoutSSPnegotiatepectedSigmas(int retries, int retryLevel)
+        private bool NegotiatePayout(int retries, int retryLevel)
         {
             for (int i = 0; i < retries; i++)
             {
@@ -414,7 +414,7 @@ namespace com.SydaRo.Lib
                     }
                     return false;
                 }
-                cmdPayout.SendCommandByte(protocolVersion);
+                cmdPayout.SetProtocolVersion(protocolVersion);
                 if (!cmdPayout.ParseBillTable())
                 {
                     continue;
@@ -436,7 +436,7 @@ namespace com.SydaRo.Lib
                 cmdPayout.RequestStatus32();
                 cmdPayout.RequestStatus33();
                 cmdPayout.ReadDataBytes();
-                cmdPayout.UnitDataList.ForEach(Updateic);
+                cmdPayout.UnitDataList.ForEach(RoutePayoutDenomination);
                 cmdPayout.UpdateLevels();
                 if (!payoutInitialized)
                 {
@@ -454,12 +454,12 @@ namespace com.SydaRo.Lib
             return false;
         }
 
-        private bool Sigmanegotiate(int retries, int retryLevel)
+        private bool NegotiateValidator(int retries, int retryLevel)
         {
             for (int i = 0; i < retries; i++)
             {
                 cmd.CommandStructure.EncryptionStatus = false;
-                if (!cmd.NegotiateKeys())
+                if (!cmd.NegotiateEncryptionKeys())
                 {
                     continue;
                 }
@@ -493,7 +493,7 @@ namespace com.SydaRo.Lib
                 }
                 cmd.EnableHigherProtocolEvents();
                 cmd.SendCommand92();
-                cmd.UnitDataList.ForEach(UpdateRV);
+                cmd.UnitDataList.ForEach(RouteValidatorDenomination);
                 cmd.EvaluateStacking();
                 cmd.UpdateChannelValues();
                 if (!validatorInitialized)
@@ -520,7 +520,7 @@ namespace com.SydaRo.Lib
             {
                 if (device == 1)
                 {
-                    if (cmdPayout.SendCommandByte(version))
+                    if (cmdPayout.SetProtocolVersion(version))
                     {
                         result = version;
                     }
@@ -546,7 +546,7 @@ namespace com.SydaRo.Lib
             return false;
         }
 
-        private bool cert()
+        private bool FraudReported()
         {
             if (cmdPayout.StateFraud > 0)
             {
@@ -1211,7 +1211,7 @@ namespace com.SydaRo.Lib
             return num;
         }
 
-        private int open2()
+        private int OpenPayout()
         {
             bProcessPayoutCommands = true;
             if (!ValidateCommPort())
@@ -1223,7 +1223,7 @@ namespace com.SydaRo.Lib
             cmdPayout.CommandStructure.SSPAddress = 16;
             cmdPayout.CommandStructure.Timeout = 1000u;
             cmdPayout.CommandStructure.RetryLevel = 3;
-            if (PayoutSSPnegotiatepectedSigmas(10, 3))
+            if (NegotiatePayout(10, 3))
             {
                 try
                 {
@@ -1234,7 +1234,7 @@ namespace com.SydaRo.Lib
                     bProcessPayoutCommands = false;
                     thrPayoutProcess = new Thread(PayoutProcessThread)
                     {
-                        Name = "P" + thr1++,
+                        Name = "P" + payoutThreadNumber++,
                         IsBackground = false
                     };
                     thrPayoutProcess.Start();
@@ -1252,7 +1252,7 @@ namespace com.SydaRo.Lib
         }
 
 
-        private int open3()
+        private int OpenValidator()
         {
             bProcessDepositing = true;
             if (!ValidateCommPort())
@@ -1265,7 +1265,7 @@ namespace com.SydaRo.Lib
             cmd.CommandStructure.SSPAddress = 0;
             cmd.CommandStructure.Timeout = 1000u;
             cmd.CommandStructure.RetryLevel = 3;
-            if (Sigmanegotiate(10, 3))
+            if (NegotiateValidator(10, 3))
             {
                 try
                 {
@@ -1277,7 +1277,7 @@ namespace com.SydaRo.Lib
                     bProcessDepositing = false;
                     thrCashAcceptanceProcess = new Thread(DepositProcessThread)
                     {
-                        Name = "CA" + thr2++,
+                        Name = "CA" + acceptanceThreadNumber++,
                         IsBackground = false
                     };
                     thrCashAcceptanceProcess.Start();
@@ -1314,7 +1314,7 @@ namespace com.SydaRo.Lib
                 {
                     WriteLog(10, StringDecoder.Decode(""));
                 }
-                int num = open2();
+                int num = OpenPayout();
                 if (num < 0)
                 {
                     ValidatorHelpers.IsBusy = true;
@@ -1329,7 +1329,7 @@ namespace com.SydaRo.Lib
                 {
                     WriteLog(10, StringDecoder.Decode(""));
                 }
-                int num2 = open3();
+                int num2 = OpenValidator();
                 if (num2 < 0)
                 {
                     ValidatorHelpers.IsPortOpen = true;
@@ -1736,7 +1736,7 @@ namespace com.SydaRo.Lib
             CreateLoginTimestamp();
         }
 
-        private void Updateic(Bill p)
+        private void RoutePayoutDenomination(Bill p)
         {
             if (!p.Stacked)
             {
@@ -1744,9 +1744,9 @@ namespace com.SydaRo.Lib
             }
         }
 
-        private void UpdateRV(Bill p)
+        private void RouteValidatorDenomination(Bill p)
         {
-            cmd.NotifyNoteCredit(p.Value, p.Serial, false);
+            cmd.SetDenomination(p.Value, p.Serial, false);
         }
     }
 }
