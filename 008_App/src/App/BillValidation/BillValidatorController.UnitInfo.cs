@@ -10,7 +10,7 @@ namespace App.BillValidation
 			byte logLevel = 10;
 			byte[] rda,tx;
 			ITLlib.SSP_COMMAND pool;
-			com.SydaRo.Lib.MitaTia.WriteLog((int)logLevel, new string[]{"" });
+			com.SydaRo.Lib.MitaTia.WriteLog(logLevel, new string[]{"" });
 			rda = new byte[100];
 			tx = new byte[1];
 			tx [0] = 0x20;
@@ -18,7 +18,7 @@ namespace App.BillValidation
 			if (pool != null) {
 				if (CheckResponseStatus (pool)) {
 				Array.Copy (pool.ResponseData, 1, rda, 0, pool.ResponseDataLength - 1);
-				com.SydaRo.Lib.MitaTia.WriteLog ((int)logLevel, new string[]{ "" + System.Text.Encoding.UTF8.GetString (rda, 0, pool.ResponseDataLength - 1) });
+				com.SydaRo.Lib.MitaTia.WriteLog (logLevel, new string[]{ "" + System.Text.Encoding.UTF8.GetString (rda, 0, pool.ResponseDataLength - 1) });
 				} else {
 				com.SydaRo.Lib.MitaTia.WriteLog (-1, new string[]{ "" });
 				}
@@ -32,7 +32,7 @@ namespace App.BillValidation
 			byte logLevel = 10;
 			byte[] rda,tx;
 			ITLlib.SSP_COMMAND pool;
-			com.SydaRo.Lib.MitaTia.WriteLog((int)logLevel, new string[]{ "" });
+			com.SydaRo.Lib.MitaTia.WriteLog(logLevel, new string[]{ "" });
 			rda = new byte[100];
 			tx = new byte[1];
 			tx [0] = 0x21;
@@ -40,7 +40,7 @@ namespace App.BillValidation
 			if (pool != null) {
 				if (CheckResponseStatus (pool)) {
 				Array.Copy (pool.ResponseData, 1, rda, 0, pool.ResponseDataLength - 1);
-				com.SydaRo.Lib.MitaTia.WriteLog ((int)logLevel, new string[]{ "" + System.Text.Encoding.UTF8.GetString (rda, 0, pool.ResponseDataLength - 1) });
+				com.SydaRo.Lib.MitaTia.WriteLog (logLevel, new string[]{ "" + System.Text.Encoding.UTF8.GetString (rda, 0, pool.ResponseDataLength - 1) });
 				} else {
 				com.SydaRo.Lib.MitaTia.WriteLog (-1, new string[]{ "" });
 				}
@@ -54,7 +54,7 @@ namespace App.BillValidation
 			byte[] tx;
 			ITLlib.SSP_COMMAND reply;
 			byte logLevel = 10;
-			com.SydaRo.Lib.MitaTia.WriteLog((int)logLevel, new string[]{ "" });
+			com.SydaRo.Lib.MitaTia.WriteLog(logLevel, new string[]{ "" });
 			tx = new byte[1];
 			tx[0] = (Byte)'O';
 			reply = SendCommand(tx, 1,null);
@@ -70,9 +70,9 @@ namespace App.BillValidation
 					com.SydaRo.Lib.MitaTia.WriteLog(1, new string[]{ "" });
 					for (j = 0; j < data.Length; j++)
 					{
-					com.SydaRo.Lib.MitaTia.WriteLog((int)logLevel, new string[]{ "" + ByteToStr.Format(data[j]) });
+					com.SydaRo.Lib.MitaTia.WriteLog(logLevel, new string[]{ "" + ByteToStr.Format(data[j]) });
 						j++;
-					com.SydaRo.Lib.MitaTia.WriteLog((int)logLevel, new string[]{ "" + BitConverter.ToInt16(data, j).ToString() });
+					com.SydaRo.Lib.MitaTia.WriteLog(logLevel, new string[]{ "" + BitConverter.ToInt16(data, j).ToString() });
 						j += 1;
 					}
 					channelBuffer = data;
@@ -94,7 +94,7 @@ namespace App.BillValidation
 			byte[] tx;
 			ITLlib.SSP_COMMAND reply;
 			byte logLevel = 10;
-			com.SydaRo.Lib.MitaTia.WriteLog((int)logLevel, new string[]{ "" });
+			com.SydaRo.Lib.MitaTia.WriteLog(logLevel, new string[]{ "" });
 			tx = new byte[1];
 			tx[0] = (Byte)'X';
 			reply = SendCommand(tx,1,null);
@@ -102,14 +102,14 @@ namespace App.BillValidation
 			{
 				if (CheckResponseStatus(reply))
 				{
-					com.SydaRo.Lib.MitaTia.WriteLog((int)logLevel, new string[]{ "" + reply.ResponseData[1] });
+					com.SydaRo.Lib.MitaTia.WriteLog(logLevel, new string[]{ "" + reply.ResponseData[1] });
 
-					com.SydaRo.Lib.MitaTia.WriteLog((int)logLevel, new string[]{ "" + DeviceHelpers.ToInt32(reply.ResponseData, 2) });
-					com.SydaRo.Lib.MitaTia.WriteLog((int)logLevel, new string[]{ "" + DeviceHelpers.ToInt32(reply.ResponseData, 6) });
-					com.SydaRo.Lib.MitaTia.WriteLog((int)logLevel, new string[]{ "" + DeviceHelpers.ToInt32(reply.ResponseData, 10) });
-					com.SydaRo.Lib.MitaTia.WriteLog((int)logLevel, new string[]{ "" + DeviceHelpers.ToInt32(reply.ResponseData, 14) });
-					com.SydaRo.Lib.MitaTia.WriteLog((int)logLevel, new string[]{ "" + DeviceHelpers.ToInt32(reply.ResponseData, 18) });
-					com.SydaRo.Lib.MitaTia.WriteLog((int)logLevel, new string[]{ "" });
+					com.SydaRo.Lib.MitaTia.WriteLog(logLevel, new string[]{ "" + DeviceHelpers.ToInt32(reply.ResponseData, 2) });
+					com.SydaRo.Lib.MitaTia.WriteLog(logLevel, new string[]{ "" + DeviceHelpers.ToInt32(reply.ResponseData, 6) });
+					com.SydaRo.Lib.MitaTia.WriteLog(logLevel, new string[]{ "" + DeviceHelpers.ToInt32(reply.ResponseData, 10) });
+					com.SydaRo.Lib.MitaTia.WriteLog(logLevel, new string[]{ "" + DeviceHelpers.ToInt32(reply.ResponseData, 14) });
+					com.SydaRo.Lib.MitaTia.WriteLog(logLevel, new string[]{ "" + DeviceHelpers.ToInt32(reply.ResponseData, 18) });
+					com.SydaRo.Lib.MitaTia.WriteLog(logLevel, new string[]{ "" });
 					return true;
 				}
 				else
@@ -129,7 +129,7 @@ namespace App.BillValidation
 			byte[] tx;
 			ITLlib.SSP_COMMAND reply;
 			byte logLevel = 10;
-			com.SydaRo.Lib.MitaTia.WriteLog((int)logLevel, new string[]{ "" });
+			com.SydaRo.Lib.MitaTia.WriteLog(logLevel, new string[]{ "" });
 			tx = new byte[1];
 			tx[0] = (Byte)'Y';
 			reply = SendCommand(tx,1,null);
@@ -138,7 +138,7 @@ namespace App.BillValidation
 				if (CheckResponseStatus(reply))
 				{
 					String[] ss = new String[] { "" };
-                    com.SydaRo.Lib.MitaTia.WriteLog((int)logLevel, ss);
+                    com.SydaRo.Lib.MitaTia.WriteLog(logLevel, ss);
 					return true;
 				}
 				else
@@ -160,7 +160,7 @@ namespace App.BillValidation
 			byte[] tx;
 			ITLlib.SSP_COMMAND reply;
 			byte logLevel = 10;
-			com.SydaRo.Lib.MitaTia.WriteLog((int)logLevel, new string[]{ "" });
+			com.SydaRo.Lib.MitaTia.WriteLog(logLevel, new string[]{ "" });
 			tx = new byte[1];
 			tx[0] = (Byte)'8';
 			reply = SendCommand(tx,1,null);
@@ -168,7 +168,7 @@ namespace App.BillValidation
 			{
 				if (CheckResponseStatus(reply))
 				{
-					com.SydaRo.Lib.MitaTia.WriteLog((int)logLevel, new string[]{ "" });
+					com.SydaRo.Lib.MitaTia.WriteLog(logLevel, new string[]{ "" });
 					enable_routing();
 				}
 				else
