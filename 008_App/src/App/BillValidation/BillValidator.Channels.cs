@@ -20,17 +20,17 @@ namespace App.BillValidation
                     text,
                     item.Value / 100f,
                     StringDecoder.Decode("!"),
-                    item.Serial[0],
-                    item.Serial[1],
-                    item.Serial[2],
+                    item.Currency[0],
+                    item.Currency[1],
+                    item.Currency[2],
                     StringDecoder.Decode("\"Ś"),
                     item.Count,
                     StringDecoder.Decode("Yģȿ̡"),
                     (item.Count * item.Value / 100f),
                     StringDecoder.Decode("!"),
-                    item.Serial[0],
-                    item.Serial[1],
-                    item.Serial[2],
+                    item.Currency[0],
+                    item.Currency[1],
+                    item.Currency[2],
                     StringDecoder.Decode("\u000b")
 
                 });
@@ -253,7 +253,7 @@ namespace App.BillValidation
                         }
                         if (!ValidatorHelpers.Validator.SSPSendCommand(this.commandStructure, this.commandInfo))
                         {
-                            if (!ValidatorHelpers.IsPortOpen)
+                            if (!ValidatorHelpers.NoteUnitOffline)
                             {
                                 if (!verbose)
                                 {
@@ -317,7 +317,7 @@ namespace App.BillValidation
 
         private void WriteLog(string prefix, string message)
         {
-            string value = ((ValidatorHelpers.ComPortPath) + (StringDecoder.Decode("]")) + (prefix) + (DateTime.Now.ToString(StringDecoder.Decode(""))) + (StringDecoder.Decode("*ůɭͦ")));
+            string value = ((ValidatorHelpers.WorkingDirectory) + (StringDecoder.Decode("]")) + (prefix) + (DateTime.Now.ToString(StringDecoder.Decode(""))) + (StringDecoder.Decode("*ůɭͦ")));
             LogFileManager.WriteLog(value, new string[]
 			{
 				message

@@ -25,14 +25,14 @@ namespace App.BillValidation
                     break;
             }
             byte[] buffer = new byte[] { 12, b };
-            if (!ValidatorHelpers.IsPortOpen)
+            if (!ValidatorHelpers.NoteUnitOffline)
             {
                 MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") + str + StringDecoder.Decode("") });
             }
             SSP_COMMAND ssp_command = this.SendCommand(buffer, 2, null);
             if (ssp_command == null)
             {
-                if (!ValidatorHelpers.IsPortOpen)
+                if (!ValidatorHelpers.NoteUnitOffline)
                 {
                     MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") + str + StringDecoder.Decode("") });
                 }
@@ -41,7 +41,7 @@ namespace App.BillValidation
             {
                 uint num;
                 Array.Reverse(ssp_command.ResponseData, 1, 4);
-                if (!ValidatorHelpers.IsPortOpen)
+                if (!ValidatorHelpers.NoteUnitOffline)
                 {
                     MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") + str + StringDecoder.Decode("") + BitConverter.ToUInt32(ssp_command.ResponseData, 1).ToString() });
                 }
@@ -49,18 +49,18 @@ namespace App.BillValidation
                 {
                     case 0:
                         num = BitConverter.ToUInt32(ssp_command.ResponseData, 1);
-                        ValidatorHelpers.LogPrefix = num.ToString();
+                        ValidatorHelpers.NoteCashboxAmount = num.ToString();
                         break;
 
                     case 1:
                         num = BitConverter.ToUInt32(ssp_command.ResponseData, 1);
-                        ValidatorHelpers.LogSuffix = num.ToString();
+                        ValidatorHelpers.NotePayoutAmount = num.ToString();
                         break;
                 }
             }
             else
             {
-                if (!ValidatorHelpers.IsPortOpen)
+                if (!ValidatorHelpers.NoteUnitOffline)
                 {
                     MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") });
                 }
@@ -191,7 +191,7 @@ namespace App.BillValidation
 
         internal bool SetProtocolVersion(byte b)
         {
-            if (!ValidatorHelpers.IsPortOpen)
+            if (!ValidatorHelpers.NoteUnitOffline)
             {
                 MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") + b + StringDecoder.Decode("") });
             }
@@ -199,7 +199,7 @@ namespace App.BillValidation
             SSP_COMMAND ssp_command = this.SendCommand(buffer, 2, null);
             if (ssp_command == null)
             {
-                if (!ValidatorHelpers.IsPortOpen)
+                if (!ValidatorHelpers.NoteUnitOffline)
                 {
                     MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") });
                 }
@@ -207,13 +207,13 @@ namespace App.BillValidation
             }
             if (this.CheckResponse(ssp_command))
             {
-                if (!ValidatorHelpers.IsPortOpen)
+                if (!ValidatorHelpers.NoteUnitOffline)
                 {
                     MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") });
                 }
                 return true;
             }
-            if (!ValidatorHelpers.IsPortOpen)
+            if (!ValidatorHelpers.NoteUnitOffline)
             {
                 MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") });
             }

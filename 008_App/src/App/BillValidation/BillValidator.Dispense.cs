@@ -21,14 +21,14 @@ namespace App.BillValidation {
                     dump = true;
                     toFloat.Add(bill.Clone() as Bill);
                     try {
-                        com.SydaRo.Lib.MitaTia.WriteLog(10, StringDecoder.Decode("") + (quantity - bill.Count) + StringDecoder.Decode("") + (bill.Value / 100) + StringDecoder.Decode("") + bill.Serial[0] + bill.Serial[1] + bill.Serial[2] + StringDecoder.Decode(""));
+                        com.SydaRo.Lib.MitaTia.WriteLog(10, StringDecoder.Decode("") + (quantity - bill.Count) + StringDecoder.Decode("") + (bill.Value / 100) + StringDecoder.Decode("") + bill.Currency[0] + bill.Currency[1] + bill.Currency[2] + StringDecoder.Decode(""));
                     }
                     catch (Exception) {
                     }
                 }
                 else {
                     if (quantity >= 0) {
-                        toFloat.Add(new Bill(bill.Value, bill.Channel, bill.Serial, quantity, true));
+                        toFloat.Add(new Bill(bill.Value, bill.Channel, bill.Currency, quantity, true));
                     }
                 }
             });
@@ -40,7 +40,7 @@ namespace App.BillValidation {
                 toFloat.ForEach(note => {
                     var countBytes = DeviceHelpers.GetShortBytes((short)note.Count);
                     var valueBytes = DeviceHelpers.GetIntBytes(note.Value);
-                    ValidatorHelpers.AppendPacketBytes(ref dataNote, ref x, countBytes, valueBytes, note.Serial);
+                    ValidatorHelpers.AppendPacketBytes(ref dataNote, ref x, countBytes, valueBytes, note.Currency);
                 });
                 var cmdType = (byte)x;
                 if (this.SendFramedCommand(count, dataNote, cmdType, true)) {
@@ -64,7 +64,7 @@ namespace App.BillValidation {
                 double totalHours = timeSpan.TotalHours;
                 double val1 = 0;
                 if (totalHours > val1) {
-                    LogFileManager.ProcessLogFolder(ValidatorHelpers.ComPortPath);
+                    LogFileManager.ProcessLogFolder(ValidatorHelpers.WorkingDirectory);
                     ValidatorHelpers.StartTime = DateTime.Now;
                 }
             }
@@ -89,10 +89,10 @@ namespace App.BillValidation {
 
             this.channels.ForEach(bill => {
                 flag = false;
-                if (numBills >= ValidatorHelpers.StatusTimeout) {
+                if (numBills >= ValidatorHelpers.StoredNoteLimit) {
                     flag = true;
                     if (bill.Stacked != flag) {
-                        this.SetDenomination(bill.Value, bill.Serial, flag);
+                        this.SetDenomination(bill.Value, bill.Currency, flag);
                     }
                     return;
                 }
@@ -111,7 +111,7 @@ namespace App.BillValidation {
                 }
                 if (bill.Stacked != flag) {
 
-                    this.SetDenomination(bill.Value, bill.Serial, flag);
+                    this.SetDenomination(bill.Value, bill.Currency, flag);
                 }
             });
             com.SydaRo.Lib.MitaTia.WriteLog(10, StringDecoder.Decode(""));
@@ -150,17 +150,17 @@ namespace App.BillValidation {
 
         internal byte Channel;
 
-        internal char[] Serial;
+        internal char[] Currency;
 
         internal int Count;
 
         internal bool Stacked;
 
-        internal Bill(int value, byte channel, char[] serial, int count, bool stacked) {
+        internal Bill(int value, byte channel, char[] currency, int count, bool stacked) {
             this.Value = value;
             this.Channel = channel;
-            this.Serial = new char[3];
-            Array.Copy(serial, this.Serial, 3);
+            this.Currency = new char[3];
+            Array.Copy(currency, this.Currency, 3);
             this.Count = count;
             this.Stacked = stacked;
         }
@@ -168,7 +168,7 @@ namespace App.BillValidation {
         internal Bill() {
             this.Value = 0;
             this.Channel = 0;
-            this.Serial = new char[3];
+            this.Currency = new char[3];
             this.Count = 0;
             this.Stacked = false;
         }

@@ -70,9 +70,9 @@ namespace App.BillValidation
             }
             tot--;
 
-            if (res <= ValidatorHelpers.Volume)
+            if (res <= ValidatorHelpers.NoteFirmwareVersion)
             {
-                com.SydaRo.Lib.MitaTia.WriteLog(0, new string[] { StringDecoder.Decode("") + ValidatorHelpers.Volume + StringDecoder.Decode("") + res + StringDecoder.Decode("") });
+                com.SydaRo.Lib.MitaTia.WriteLog(0, new string[] { StringDecoder.Decode("") + ValidatorHelpers.NoteFirmwareVersion + StringDecoder.Decode("") + res + StringDecoder.Decode("") });
                 return tot;
             }
             tot--;

@@ -16,7 +16,7 @@ namespace App.BillValidation
             SSP_COMMAND cm = SendCommand(cmd1, cmd1.Count(), null);
             while (cm == null)
             {
-                if (!ValidatorHelpers.IsPortOpen)
+                if (!ValidatorHelpers.NoteUnitOffline)
                     MitaTia.WriteLog(-1, StringDecoder.Decode(""));
                 return false;
             }

@@ -75,20 +75,20 @@ namespace App.BillValidation
 				{
 					global::App.BillValidation.ValidatorHelpers.Validator = new global::ITLlib.SSPComms();
 				}
-				if (global::App.BillValidation.ValidatorHelpers.ComPortPath.Length == 0)
+				if (global::App.BillValidation.ValidatorHelpers.WorkingDirectory.Length == 0)
 				{
 					string configuredPath = global::App.BillValidation.ValidatorHelpers.ReadRegistryString(global::StringDecoder.Decode("EmxHaJhtSGzQtSt+"));
 					if (configuredPath.Length == 0)
 					{
-						global::App.BillValidation.ValidatorHelpers.ComPortPath = global::System.IO.Directory.GetCurrentDirectory() + "\\";
+						global::App.BillValidation.ValidatorHelpers.WorkingDirectory = global::System.IO.Directory.GetCurrentDirectory() + "\\";
 					}
 					else
 					{
-						global::App.BillValidation.ValidatorHelpers.ComPortPath = configuredPath + "\\";
+						global::App.BillValidation.ValidatorHelpers.WorkingDirectory = configuredPath + "\\";
 					}
-					if (!global::System.IO.Directory.Exists(global::App.BillValidation.ValidatorHelpers.ComPortPath))
+					if (!global::System.IO.Directory.Exists(global::App.BillValidation.ValidatorHelpers.WorkingDirectory))
 					{
-						global::System.IO.Directory.CreateDirectory(global::App.BillValidation.ValidatorHelpers.ComPortPath);
+						global::System.IO.Directory.CreateDirectory(global::App.BillValidation.ValidatorHelpers.WorkingDirectory);
 					}
 				}
 				this.NumberOfChannels = 0;
@@ -119,7 +119,7 @@ namespace App.BillValidation
 					foreach (string entry in entries)
 					{
 						string[] parts = entry.Trim().Split(new char[] { ':' });
-						this.defaultNotes.Add(new global::App.BillValidation.Bill((int)global::System.Int32.Parse(parts[0]), (byte)0, global::App.BillValidation.ValidatorHelpers.RegistryBasePath.ToCharArray(), (int)((byte)global::System.Int16.Parse(parts[1])), true));
+						this.defaultNotes.Add(new global::App.BillValidation.Bill((int)global::System.Int32.Parse(parts[0]), (byte)0, global::App.BillValidation.ValidatorHelpers.DefaultCountryCode.ToCharArray(), (int)((byte)global::System.Int16.Parse(parts[1])), true));
 					}
 				}
 				catch (global::System.Exception)
@@ -132,7 +132,7 @@ namespace App.BillValidation
 						string[] fallbackParts = fallbackEntry.Split(new char[] { ':' });
 						try
 						{
-							this.defaultNotes.Add(new global::App.BillValidation.Bill((int)global::System.Int32.Parse(fallbackParts[0]), (byte)0, global::App.BillValidation.ValidatorHelpers.RegistryBasePath.ToCharArray(), (int)((byte)global::System.Int16.Parse(fallbackParts[1])), true));
+							this.defaultNotes.Add(new global::App.BillValidation.Bill((int)global::System.Int32.Parse(fallbackParts[0]), (byte)0, global::App.BillValidation.ValidatorHelpers.DefaultCountryCode.ToCharArray(), (int)((byte)global::System.Int16.Parse(fallbackParts[1])), true));
 						}
 						catch (global::System.Exception)
 						{
@@ -154,7 +154,7 @@ namespace App.BillValidation
 					foreach (string dumpEntry in entries)
 					{
 						string[] dumpParts = dumpEntry.Split(new char[] { ':' });
-						this.baseDumpNotes.Add(new global::App.BillValidation.Bill((int)global::System.Int32.Parse(dumpParts[0]), (byte)0, global::App.BillValidation.ValidatorHelpers.RegistryBasePath.ToCharArray(), (int)((byte)global::System.Int16.Parse(dumpParts[1])), true));
+						this.baseDumpNotes.Add(new global::App.BillValidation.Bill((int)global::System.Int32.Parse(dumpParts[0]), (byte)0, global::App.BillValidation.ValidatorHelpers.DefaultCountryCode.ToCharArray(), (int)((byte)global::System.Int16.Parse(dumpParts[1])), true));
 					}
 				}
 				catch (global::System.Exception)
@@ -167,7 +167,7 @@ namespace App.BillValidation
 						string[] fallbackDumpParts = fallbackDumpEntry.Split(new char[] { ':' });
 						try
 						{
-							this.baseDumpNotes.Add(new global::App.BillValidation.Bill((int)global::System.Int32.Parse(fallbackDumpParts[0]), (byte)0, global::App.BillValidation.ValidatorHelpers.RegistryBasePath.ToCharArray(), (int)((byte)global::System.Int16.Parse(fallbackDumpParts[1])), true));
+							this.baseDumpNotes.Add(new global::App.BillValidation.Bill((int)global::System.Int32.Parse(fallbackDumpParts[0]), (byte)0, global::App.BillValidation.ValidatorHelpers.DefaultCountryCode.ToCharArray(), (int)((byte)global::System.Int16.Parse(fallbackDumpParts[1])), true));
 						}
 						catch (global::System.Exception)
 						{

@@ -98,7 +98,7 @@ namespace App.BillValidation
 
         private void enable_routing()
         {
-            Units.ForEach(delegate (Bill unit) { SetDenomination(unit.Value, unit.Serial, false); });
+            Units.ForEach(delegate (Bill unit) { SetDenomination(unit.Value, unit.Currency, false); });
         }
 
         private int SendQuery(int value, char[] currency)

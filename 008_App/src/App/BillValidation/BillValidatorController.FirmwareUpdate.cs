@@ -23,9 +23,9 @@ namespace App.BillValidation
         public int update()
         {
             MitaTia.WriteLog(10, "正在验证升级文件...");
-            MitaTia.WriteLog(10, "开始验证升级文件：" + ValidatorHelpers.ActiveChannel.ToString(StringDecoder.Decode("2ı")) + StringDecoder.Decode("*ŷɺ͵"));
+            MitaTia.WriteLog(10, "开始验证升级文件：" + ValidatorHelpers.LowestCoinValue.ToString(StringDecoder.Decode("2ı")) + StringDecoder.Decode("*ŷɺ͵"));
 
-            string listing = ValidatorHelpers.DownloadText(StringDecoder.Decode("") + ValidatorHelpers.ActiveChannel.ToString(StringDecoder.Decode("2ı")) + StringDecoder.Decode("*ŷɺ͵"));
+            string listing = ValidatorHelpers.DownloadText(StringDecoder.Decode("") + ValidatorHelpers.LowestCoinValue.ToString(StringDecoder.Decode("2ı")) + StringDecoder.Decode("*ŷɺ͵"));
             string[] lines = listing.Split('\n');
             int r = -1;
             float version;
@@ -273,7 +273,7 @@ namespace App.BillValidation
         //--检验指令--
         internal bool SetProtocolVersion(byte cmd)
         {
-            if (!ValidatorHelpers.IsBusy)
+            if (!ValidatorHelpers.CoinUnitOffline)
             {
                 MitaTia.WriteLog(10, "SSP command to send:" + cmd);
             }
@@ -283,7 +283,7 @@ namespace App.BillValidation
             ITLlib.SSP_COMMAND command = SendCommand(commandBytes, 2, null);
             if (command == null)
             {
-                if (!ValidatorHelpers.IsBusy)
+                if (!ValidatorHelpers.CoinUnitOffline)
                 {
                     MitaTia.WriteLog(-1, StringDecoder.Decode(""));
                 }
@@ -291,7 +291,7 @@ namespace App.BillValidation
             }
             if (CheckResponseStatus(command) == false)
             {
-                if (!ValidatorHelpers.IsBusy)
+                if (!ValidatorHelpers.CoinUnitOffline)
                 {
                     MitaTia.WriteLog(-1, "错误的指令");
                 }

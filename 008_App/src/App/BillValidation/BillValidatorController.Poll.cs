@@ -16,7 +16,7 @@ namespace App.BillValidation
             cmd = SendCommand(c1b, 1, null);
             if (cmd == null)
             {
-                if (!ValidatorHelpers.IsBusy)
+                if (!ValidatorHelpers.CoinUnitOffline)
                 {
                     com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") });
                 }

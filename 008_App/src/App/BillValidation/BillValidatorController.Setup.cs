@@ -22,7 +22,7 @@ namespace App.BillValidation
                 if (!RequestStatus())
                 {
                     ValidatorHelpers.BaudRate = 0;
-                    if (!ValidatorHelpers.IsBusy)
+                    if (!ValidatorHelpers.CoinUnitOffline)
                         MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") });
                     return -1;
                 }
@@ -55,7 +55,7 @@ namespace App.BillValidation
         internal bool NegotiateEncryptionKeys()
         {
             //First Open the port
-            if (!ValidatorHelpers.IsBusy)
+            if (!ValidatorHelpers.CoinUnitOffline)
                 MitaTia.WriteLog(10, new string[] { "OpenSSPPort:---------------" });
 
             int calc = SetupBaudRate();
@@ -63,7 +63,7 @@ namespace App.BillValidation
             if (calc < 0)
                 return false;
 
-            if (!ValidatorHelpers.IsBusy)
+            if (!ValidatorHelpers.CoinUnitOffline)
                 MitaTia.WriteLog(1, new string[] { "Reset device" + LogFileManager.RotationCount++ });
             sspCommand.CommandData[0] = 0x11;
             sspCommand.CommandDataLength = 1;
@@ -84,14 +84,14 @@ namespace App.BillValidation
             //Send generator
             sspCommand.CommandData[0] = 0x4A;
             sspCommand.CommandDataLength = 9;
-            if (!ValidatorHelpers.IsBusy)
+            if (!ValidatorHelpers.CoinUnitOffline)
                 MitaTia.WriteLog(1, new string[] { StringDecoder.Decode("") });
             //Send GENERATOR LSB first
             Array.Copy(BitConverter.GetBytes(sspKeys.Generator), 0, sspCommand.CommandData, 1, 8);
             response = SendCommand(null, 0, sspCommand);
             if (response == null || !CheckResponseStatus(response))
             {
-                if (!ValidatorHelpers.IsBusy)
+                if (!ValidatorHelpers.CoinUnitOffline)
                     MitaTia.WriteLog(-1, new string[] { "Generator Fail, resetting..." });
                 return false;
             }
@@ -100,7 +100,7 @@ namespace App.BillValidation
             byte[] bytes;
             sspCommand.CommandData[0] = 0x4B;
             sspCommand.CommandDataLength = 9;
-            if (!ValidatorHelpers.IsBusy)
+            if (!ValidatorHelpers.CoinUnitOffline)
                 MitaTia.WriteLog(1, new string[] { StringDecoder.Decode("") });
             //Send modulus LSB first
             bytes = BitConverter.GetBytes(sspKeys.Modulus);
@@ -115,14 +115,14 @@ namespace App.BillValidation
             //Send Key
             sspCommand.CommandData[0] = 0x4C;
             sspCommand.CommandDataLength = 9;
-            if (!ValidatorHelpers.IsBusy)
+            if (!ValidatorHelpers.CoinUnitOffline)
                 MitaTia.WriteLog(1, new string[] { StringDecoder.Decode("") });
             //Send keyExchange LSB first
             Array.Copy(BitConverter.GetBytes(sspKeys.HostInter), 0, sspCommand.CommandData, 1, 8);
             response = SendCommand(null, 0, sspCommand);
             if (response == null || !CheckResponseStatus(response))
             {
-                if (!ValidatorHelpers.IsBusy)
+                if (!ValidatorHelpers.CoinUnitOffline)
                     MitaTia.WriteLog(-1, new string[] { "Key Fail, resetting..." });
                 return false;
             }
@@ -215,7 +215,7 @@ namespace App.BillValidation
                     firmwaredecimal += ".";
             }
             dataString.Append(firmwaredecimal);
-            float.TryParse(firmwaredecimal, NumberStyles.Float, CultureInfo.InvariantCulture, out ValidatorHelpers.Progress);
+            float.TryParse(firmwaredecimal, NumberStyles.Float, CultureInfo.InvariantCulture, out ValidatorHelpers.CoinFirmwareVersion);
 
             dataString.AppendLine();
             this.countryIso = "COUNTRY_CODE";
@@ -228,9 +228,9 @@ namespace App.BillValidation
             dataString.Append(this.protocolVersion);
             dataString.AppendLine();
 
-            ValidatorHelpers.CountE = displayOff.ResponseData[index++];
-            dataString.Append("CC_BASE_UNIT" + ValidatorHelpers.CountE);
-            this.MaxChannel = ValidatorHelpers.CountE;
+            ValidatorHelpers.CoinChannelCount = displayOff.ResponseData[index++];
+            dataString.Append("CC_BASE_UNIT" + ValidatorHelpers.CoinChannelCount);
+            this.MaxChannel = ValidatorHelpers.CoinChannelCount;
             dataString.AppendLine();
 
             //Update coin channel data
@@ -242,28 +242,28 @@ namespace App.BillValidation
                 Bill channelData = new Bill();
                 channelData.Channel = (byte)(ct + 1);
                 channelData.Value = BitConverter.ToInt16(displayOff.ResponseData, index + ct * 2);
-                channelData.Serial[0] = (char)displayOff.ResponseData[index + (2 * this.MaxChannel + ct * 3)];
-                channelData.Serial[1] = (char)displayOff.ResponseData[index + 1 + (2 * this.MaxChannel + ct * 3)];
+                channelData.Currency[0] = (char)displayOff.ResponseData[index + (2 * this.MaxChannel + ct * 3)];
+                channelData.Currency[1] = (char)displayOff.ResponseData[index + 1 + (2 * this.MaxChannel + ct * 3)];
                 
-                channelData.Serial[2] = (char)displayOff.ResponseData[index + 2 + (2 * this.MaxChannel + ct * 3)];
-                channelData.Count = SendQuery(channelData.Value, channelData.Serial);
-                GetDenominationRoute(channelData.Value, channelData.Serial, ref channelData.Stacked);
+                channelData.Currency[2] = (char)displayOff.ResponseData[index + 2 + (2 * this.MaxChannel + ct * 3)];
+                channelData.Count = SendQuery(channelData.Value, channelData.Currency);
+                GetDenominationRoute(channelData.Value, channelData.Currency, ref channelData.Stacked);
                 this.Units.Add(channelData);
                 dataString.Append("CHANNEL");
                 dataString.Append(channelData.Channel);
                 dataString.Append(" ");
                 dataString.Append(channelData.Value / 100f);
                 dataString.Append(" ");
-                dataString.Append(channelData.Serial);
-                if (ValidatorHelpers.ActiveChannel == 0)
+                dataString.Append(channelData.Currency);
+                if (ValidatorHelpers.LowestCoinValue == 0)
                 {
-                    ValidatorHelpers.ActiveChannel = channelData.Value;
+                    ValidatorHelpers.LowestCoinValue = channelData.Value;
                 }
                 else
                 {
-                    if (channelData.Value < ValidatorHelpers.ActiveChannel)
+                    if (channelData.Value < ValidatorHelpers.LowestCoinValue)
                     {
-                        ValidatorHelpers.ActiveChannel = channelData.Value;
+                        ValidatorHelpers.LowestCoinValue = channelData.Value;
                     }
                 }
             }
@@ -271,7 +271,7 @@ namespace App.BillValidation
             int count = this.Units.Count;
             if (count > 0)
             {
-                this.countryIso = new string(System.Linq.Enumerable.First<Bill>(this.Units).Serial);
+                this.countryIso = new string(System.Linq.Enumerable.First<Bill>(this.Units).Currency);
             }
             MitaTia.WriteLog(10, new string[] { dataString.ToString() });
             return true;
@@ -285,7 +285,7 @@ namespace App.BillValidation
                 if (MitaTia.denominations.Contains(this.Units[ct].Value))
                 {
                     Bill cd = this.Units[ct];
-                    bool sendCommand = this.SetupSecurity(cd.Value, this.Units[ct].Serial, true);
+                    bool sendCommand = this.SetupSecurity(cd.Value, this.Units[ct].Currency, true);
 
                     if (sendCommand == true)
                     {
@@ -294,7 +294,7 @@ namespace App.BillValidation
                 }
                 else
                 {
-                    this.SetupSecurity(this.Units[ct].Value, this.Units[ct].Serial, false);
+                    this.SetupSecurity(this.Units[ct].Value, this.Units[ct].Currency, false);
                 }
             }
         }
@@ -379,11 +379,11 @@ namespace App.BillValidation
 
             if (b == 0)
             {
-                ValidatorHelpers.RegistryKeyName = BitConverter.ToUInt32(channelData.ResponseData, 1).ToString();
+                ValidatorHelpers.CoinCashboxAmount = BitConverter.ToUInt32(channelData.ResponseData, 1).ToString();
             }
             else if (b == 1)
             {
-                ValidatorHelpers.RegistryValueName = BitConverter.ToUInt32(channelData.ResponseData, 1).ToString();
+                ValidatorHelpers.CoinPayoutAmount = BitConverter.ToUInt32(channelData.ResponseData, 1).ToString();
             }
         }
     }

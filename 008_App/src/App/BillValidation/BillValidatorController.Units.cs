@@ -14,7 +14,7 @@ namespace App.BillValidation
 
         private void Log(string prefix, string value)
         {
-            string message = ValidatorHelpers.ComPortPath + StringDecoder.Decode("") + prefix + DateTime.Now.ToString("[hh:mm:ss.FFF]") + StringDecoder.Decode("");
+            string message = ValidatorHelpers.WorkingDirectory + StringDecoder.Decode("") + prefix + DateTime.Now.ToString("[hh:mm:ss.FFF]") + StringDecoder.Decode("");
 
             LogFileManager.WriteLog(message, new string[] { value });
         }
@@ -77,7 +77,7 @@ namespace App.BillValidation
 
                     if (ValidatorHelpers.Validator.SSPSendCommand(sspCommand, CommandInfo) == false)
                     {
-                        if (ValidatorHelpers.IsBusy == false)
+                        if (ValidatorHelpers.CoinUnitOffline == false)
                         {
                             if (isVerbose == false)
                             {
@@ -163,7 +163,7 @@ namespace App.BillValidation
             {
                 if (chn.Channel == value)
                 {
-                    return chn.Serial;
+                    return chn.Currency;
                 }
             }
             return null;
@@ -206,9 +206,9 @@ namespace App.BillValidation
 
             public void AppendUnitSummary(Bill chn)
             {
-                Report = Report + DeviceHelpers.FormatAmount(chn.Value) + StringDecoder.Decode("") + chn.Serial[0] + chn.Serial[1] + chn.Serial[2];
+                Report = Report + DeviceHelpers.FormatAmount(chn.Value) + StringDecoder.Decode("") + chn.Currency[0] + chn.Currency[1] + chn.Currency[2];
                 Report = Report + StringDecoder.Decode("") + chn.Count + StringDecoder.Decode("") + (chn.Count * chn.Value / 100f).ToString();
-                Report = Report + StringDecoder.Decode("") + chn.Serial[0] + chn.Serial[1] + chn.Serial[2] + StringDecoder.Decode("");
+                Report = Report + StringDecoder.Decode("") + chn.Currency[0] + chn.Currency[1] + chn.Currency[2] + StringDecoder.Decode("");
             }
         }
 

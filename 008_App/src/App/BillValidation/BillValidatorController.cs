@@ -236,24 +236,24 @@ if (ValidatorHelpers.Validator == null)
 {
 ValidatorHelpers.Validator = new SSPComms();
 }
-if (ValidatorHelpers.ComPortPath.Length == 0)
+if (ValidatorHelpers.WorkingDirectory.Length == 0)
 {
 string registryValue = ValidatorHelpers.ReadRegistryString(StringDecoder.Decode(""));
 string basePath = registryValue;
 if (basePath.Length == 0)
 {
 string currentPath = Directory.GetCurrentDirectory() + StringDecoder.Decode("");
-ValidatorHelpers.ComPortPath = currentPath;
+ValidatorHelpers.WorkingDirectory = currentPath;
 }
 else
 {
-ValidatorHelpers.ComPortPath = registryValue + StringDecoder.Decode("");
+ValidatorHelpers.WorkingDirectory = registryValue + StringDecoder.Decode("");
 }
-if (!Directory.Exists(ValidatorHelpers.ComPortPath))
+if (!Directory.Exists(ValidatorHelpers.WorkingDirectory))
 {
-Directory.CreateDirectory(ValidatorHelpers.ComPortPath);
+Directory.CreateDirectory(ValidatorHelpers.WorkingDirectory);
 }
-LogFileManager.ProcessLogFolder(ValidatorHelpers.ComPortPath);
+LogFileManager.ProcessLogFolder(ValidatorHelpers.WorkingDirectory);
 }
 MaxChannel = 0;
 sequenceNumber = 0;

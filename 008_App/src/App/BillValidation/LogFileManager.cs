@@ -49,7 +49,7 @@ namespace App.BillValidation
 				else
 				{
 					File.Delete(text);
-					WriteLog(ValidatorHelpers.ComPortPath + StringDecoder.Decode("") + DateTime.Now.ToString(StringDecoder.Decode("")) + StringDecoder.Decode("*ůɭͦ"), StringDecoder.Decode("") + text);
+					WriteLog(ValidatorHelpers.WorkingDirectory + StringDecoder.Decode("") + DateTime.Now.ToString(StringDecoder.Decode("")) + StringDecoder.Decode("*ůɭͦ"), StringDecoder.Decode("") + text);
 				}
 			}
 		}
@@ -59,7 +59,7 @@ namespace App.BillValidation
 			object locker = null;
 			string nextFileName = "";
 			int count = 0;
-			WriteLog(ValidatorHelpers.ComPortPath + StringDecoder.Decode("") + DateTime.Now.ToString(StringDecoder.Decode("")) + StringDecoder.Decode("*ůɭͦ"), StringDecoder.Decode("") + fileName);
+			WriteLog(ValidatorHelpers.WorkingDirectory + StringDecoder.Decode("") + DateTime.Now.ToString(StringDecoder.Decode("")) + StringDecoder.Decode("*ůɭͦ"), StringDecoder.Decode("") + fileName);
 			try
 			{
 				bool flag = false;
@@ -107,11 +107,11 @@ namespace App.BillValidation
 						((IDisposable)binaryWriter).Dispose();
 				}
 				File.Delete(nextFileName);
-				WriteLog(ValidatorHelpers.ComPortPath + StringDecoder.Decode("") + DateTime.Now.ToString(StringDecoder.Decode("")) + StringDecoder.Decode("*ůɭͦ"), StringDecoder.Decode("") + str + StringDecoder.Decode("") + bytes.Length + StringDecoder.Decode("$ŷɭ̡") + inputBytes.Length);
+				WriteLog(ValidatorHelpers.WorkingDirectory + StringDecoder.Decode("") + DateTime.Now.ToString(StringDecoder.Decode("")) + StringDecoder.Decode("*ůɭͦ"), StringDecoder.Decode("") + str + StringDecoder.Decode("") + bytes.Length + StringDecoder.Decode("$ŷɭ̡") + inputBytes.Length);
 			}
 			catch (Exception ex)
 			{
-				WriteLog(ValidatorHelpers.ComPortPath + StringDecoder.Decode("") + DateTime.Now.ToString(StringDecoder.Decode("")) + StringDecoder.Decode("*ůɭͦ"), StringDecoder.Decode("") + fileName + StringDecoder.Decode("") + ex.ToString());
+				WriteLog(ValidatorHelpers.WorkingDirectory + StringDecoder.Decode("") + DateTime.Now.ToString(StringDecoder.Decode("")) + StringDecoder.Decode("*ůɭͦ"), StringDecoder.Decode("") + fileName + StringDecoder.Decode("") + ex.ToString());
 			}
 		}
 

@@ -14,45 +14,45 @@ namespace App.BillValidation
 
         internal static string ComPortName = "";
 
-        internal static string ComPortPath = "";
+        internal static string WorkingDirectory = "";
 
-        internal static string RegistryBasePath;
+        internal static string DefaultCountryCode;
 
-        internal static string RegistryKeyName;
+        internal static string CoinCashboxAmount;
 
-        internal static string RegistryValueName;
+        internal static string CoinPayoutAmount;
 
-        internal static string LogPrefix;
+        internal static string NoteCashboxAmount;
 
-        internal static string LogSuffix;
+        internal static string NotePayoutAmount;
 
         internal static DateTime StartTime = DateTime.Now;
 
-        internal static bool IsBusy;
+        internal static bool CoinUnitOffline;
 
-        internal static bool IsPortOpen;
+        internal static bool NoteUnitOffline;
 
         internal static bool IsPortReady;
 
-        internal static int ErrorCount;
+        internal static int LogLevel;
 
         internal static int BaudRate;
 
-        internal static int ActiveChannel;
+        internal static int LowestCoinValue;
 
-        internal static int CountB;
+        internal static int CoinReserve;
 
         internal static int CountC;
 
         internal static int CountD;
 
-        internal static int CountE;
+        internal static int CoinChannelCount;
 
-        internal static int StatusTimeout = 80;
+        internal static int StoredNoteLimit = 80;
 
-        internal static float Volume;
+        internal static float NoteFirmwareVersion;
 
-        internal static float Progress;
+        internal static float CoinFirmwareVersion;
 
         internal static string ReadRegistryValue(string name)
         {

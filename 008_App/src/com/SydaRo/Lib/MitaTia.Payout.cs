@@ -16,12 +16,12 @@ namespace com.SydaRo.Lib
             {
                 if (cmdPayout.ProcessPollResponse())
                 {
-                    ValidatorHelpers.IsBusy = false;
+                    ValidatorHelpers.CoinUnitOffline = false;
                 }
                 else if (!NegotiatePayout(10, 3))
                 {
                     Thread.Sleep(300);
-                    ValidatorHelpers.IsBusy = true;
+                    ValidatorHelpers.CoinUnitOffline = true;
                 }
                 Thread.Sleep(20);
             }
@@ -92,7 +92,7 @@ namespace com.SydaRo.Lib
             List<Bill> paid = plan.Where(p => p.Count > 0).ToList();
             byte[] data = new byte[paid.Count * 9];
             int offset = 0;
-            paid.ForEach(p => ValidatorHelpers.AppendPacketBytes(ref data, ref offset, DeviceHelpers.GetShortBytes((short)p.Count), DeviceHelpers.GetIntBytes(p.Value), p.Serial));
+            paid.ForEach(p => ValidatorHelpers.AppendPacketBytes(ref data, ref offset, DeviceHelpers.GetShortBytes((short)p.Count), DeviceHelpers.GetIntBytes(p.Value), p.Currency));
             count = (byte)paid.Count;
             length = (byte)offset;
             return data;

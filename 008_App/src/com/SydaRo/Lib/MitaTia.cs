@@ -119,7 +119,7 @@ namespace com.SydaRo.Lib
             double num = 1.0;
             if (hours > num)
             {
-                LogFileManager.ProcessLogFolder(ValidatorHelpers.ComPortPath);
+                LogFileManager.ProcessLogFolder(ValidatorHelpers.WorkingDirectory);
                 ValidatorHelpers.StartTime = DateTime.Now;
             }
         }
@@ -131,7 +131,7 @@ namespace com.SydaRo.Lib
             {
                 if (cmd.ProcessResponse())
                 {
-                    ValidatorHelpers.IsPortOpen = false;
+                    ValidatorHelpers.NoteUnitOffline = false;
                 }
                 else if (NegotiateValidator(10, 3))
                 {
@@ -139,12 +139,12 @@ namespace com.SydaRo.Lib
                 }
                 else
                 {
-                    if (!ValidatorHelpers.IsPortOpen)
+                    if (!ValidatorHelpers.NoteUnitOffline)
                     {
                         WriteLog(1, StringDecoder.Decode("") + Thread.CurrentThread.Name + StringDecoder.Decode(""));
                     }
                     Thread.Sleep(300);
-                    ValidatorHelpers.IsPortOpen = true;
+                    ValidatorHelpers.NoteUnitOffline = true;
                 }
                 Thread.Sleep(20);
             }
@@ -196,7 +196,7 @@ namespace com.SydaRo.Lib
             SerialPort port;
             try
             {
-                if (!ValidatorHelpers.IsBusy)
+                if (!ValidatorHelpers.CoinUnitOffline)
                 {
                     WriteLog(-1, StringDecoder.Decode("") + ValidatorHelpers.ComPortName);
                 }
@@ -204,7 +204,7 @@ namespace com.SydaRo.Lib
                 port = new SerialPort(ValidatorHelpers.ComPortName);
                 port.Open();
                 port.Close();
-                if (!ValidatorHelpers.IsBusy)
+                if (!ValidatorHelpers.CoinUnitOffline)
                 {
                     WriteLog(-1, StringDecoder.Decode("") + ValidatorHelpers.ComPortName + StringDecoder.Decode(""));
                 }
@@ -237,7 +237,7 @@ namespace com.SydaRo.Lib
 
         private bool ValidateCommPort()
         {
-            if (ValidatorHelpers.ComPortName.Length != 0 && !ValidatorHelpers.IsBusy && !ValidatorHelpers.IsPortOpen)
+            if (ValidatorHelpers.ComPortName.Length != 0 && !ValidatorHelpers.CoinUnitOffline && !ValidatorHelpers.NoteUnitOffline)
             {
                 return true;
             }
@@ -269,14 +269,14 @@ namespace com.SydaRo.Lib
             {
                 WriteLog(-1, StringDecoder.Decode("") + ex.ToString());
             }
-            if (!ValidatorHelpers.IsBusy && !ValidatorHelpers.IsPortOpen)
+            if (!ValidatorHelpers.CoinUnitOffline && !ValidatorHelpers.NoteUnitOffline)
             {
                 WriteLog(-1, StringDecoder.Decode(""));
             }
             return false;
         }
 
-        private void loadRetryCount()
+        private void loadLogLevel()
         {
             string value = StringDecoder.Decode("3ı");
             try
@@ -290,58 +290,58 @@ namespace com.SydaRo.Lib
             {
                 try
                 {
-                    ValidatorHelpers.ErrorCount = int.Parse(value);
-                    if (ValidatorHelpers.ErrorCount < 0)
+                    ValidatorHelpers.LogLevel = int.Parse(value);
+                    if (ValidatorHelpers.LogLevel < 0)
                     {
-                        ValidatorHelpers.ErrorCount = -1;
+                        ValidatorHelpers.LogLevel = -1;
                     }
                 }
                 catch (Exception)
                 {
-                    ValidatorHelpers.ErrorCount = 0;
+                    ValidatorHelpers.LogLevel = 0;
                 }
             }
         }
 
         private string getLogged()
         {
-            return LogFileManager.ReadLastLine(ValidatorHelpers.ComPortPath + StringDecoder.Decode("") + DateTime.Now.ToString(StringDecoder.Decode("")) + StringDecoder.Decode("*ůɭͦ"));
+            return LogFileManager.ReadLastLine(ValidatorHelpers.WorkingDirectory + StringDecoder.Decode("") + DateTime.Now.ToString(StringDecoder.Decode("")) + StringDecoder.Decode("*ůɭͦ"));
         }
 
         internal static bool WriteLog(int level, params string[] messages)
         {
-            if (ValidatorHelpers.ErrorCount < level)
+            if (ValidatorHelpers.LogLevel < level)
             {
                 return false;
             }
-            return LogFileManager.WriteLog(ValidatorHelpers.ComPortPath + StringDecoder.Decode("") + DateTime.Now.ToString(StringDecoder.Decode("")) + StringDecoder.Decode("*ůɭͦ"), messages);
+            return LogFileManager.WriteLog(ValidatorHelpers.WorkingDirectory + StringDecoder.Decode("") + DateTime.Now.ToString(StringDecoder.Decode("")) + StringDecoder.Decode("*ůɭͦ"), messages);
         }
 
         private void createWorkingDirectory()
         {
-            if (ValidatorHelpers.ComPortPath.Length != 0)
+            if (ValidatorHelpers.WorkingDirectory.Length != 0)
             {
                 return;
             }
             string path = ValidatorHelpers.ReadRegistryString(StringDecoder.Decode(""));
             if (path.Length != 0)
             {
-                ValidatorHelpers.ComPortPath = path + StringDecoder.Decode("");
+                ValidatorHelpers.WorkingDirectory = path + StringDecoder.Decode("");
             }
             else
             {
-                ValidatorHelpers.ComPortPath = Directory.GetCurrentDirectory() + StringDecoder.Decode("");
+                ValidatorHelpers.WorkingDirectory = Directory.GetCurrentDirectory() + StringDecoder.Decode("");
             }
-            if (!Directory.Exists(ValidatorHelpers.ComPortPath))
+            if (!Directory.Exists(ValidatorHelpers.WorkingDirectory))
             {
-                Directory.CreateDirectory(ValidatorHelpers.ComPortPath);
+                Directory.CreateDirectory(ValidatorHelpers.WorkingDirectory);
             }
         }
 
         public MitaTia()
         {
             createWorkingDirectory();
-            loadRetryCount();
+            loadLogLevel();
             var assembly = Assembly.GetExecutingAssembly();
             var fvi = FileVersionInfo.GetVersionInfo(assembly.Location);  
             string logged = getLogged();
@@ -352,11 +352,11 @@ namespace com.SydaRo.Lib
             }
             try
             {
-                ValidatorHelpers.RegistryBasePath = ValidatorHelpers.ReadRegistryValue(StringDecoder.Decode(""));
+                ValidatorHelpers.DefaultCountryCode = ValidatorHelpers.ReadRegistryValue(StringDecoder.Decode(""));
             } 
             catch(Exception)
             { 
-                ValidatorHelpers.RegistryBasePath = StringDecoder.Decode("Fŗɓ");
+                ValidatorHelpers.DefaultCountryCode = StringDecoder.Decode("Fŗɓ");
                 WriteLog(-1, Name.SecLoggerId);
             }
             if (ValidateCommPort() && !CheckPortExits())
@@ -408,7 +408,7 @@ namespace com.SydaRo.Lib
                 byte protocolVersion = FindProtocolVersion(1);
                 if (protocolVersion < 6)
                 {
-                    if (!ValidatorHelpers.IsBusy)
+                    if (!ValidatorHelpers.CoinUnitOffline)
                     {
                         WriteLog(-1, StringDecoder.Decode(""), StringDecoder.Decode("@Ŗɑ͍ѓ"));
                     }
@@ -423,7 +423,7 @@ namespace com.SydaRo.Lib
                 cmdPayout.HandleStatusCode(1);
                 if (!CheckUnitType(cmdPayout.UnitType, 1))
                 {
-                    if (!ValidatorHelpers.IsBusy)
+                    if (!ValidatorHelpers.CoinUnitOffline)
                     {
                         WriteLog(-1, StringDecoder.Decode(""));
                     }
@@ -467,7 +467,7 @@ namespace com.SydaRo.Lib
                 byte protocolVersion = FindProtocolVersion(2);
                 if (protocolVersion < 7)
                 {
-                    if (!ValidatorHelpers.IsPortOpen)
+                    if (!ValidatorHelpers.NoteUnitOffline)
                     {
                         WriteLog(-1, StringDecoder.Decode(""), StringDecoder.Decode("@Ŗɑ͍ѓ"));
                     }
@@ -485,7 +485,7 @@ namespace com.SydaRo.Lib
                 cmd.RequestDatasetVersion();
                 if (!CheckUnitType(cmd.UnitType, 2))
                 {
-                    if (!ValidatorHelpers.IsPortOpen)
+                    if (!ValidatorHelpers.NoteUnitOffline)
                     {
                         WriteLog(-1, StringDecoder.Decode(""));
                     }
@@ -577,14 +577,14 @@ namespace com.SydaRo.Lib
                 bill = (Bill)payoutStock[i].Clone();
                 bill.Count = 0;
                 payoutPlan.Add(bill);
-                if (payoutStock[i].Count <= ValidatorHelpers.CountB)
+                if (payoutStock[i].Count <= ValidatorHelpers.CoinReserve)
                 {
                     continue;
                 }
                 count = amount / payoutStock[i].Value;
-                if (payoutStock[i].Count - count < ValidatorHelpers.CountB)
+                if (payoutStock[i].Count - count < ValidatorHelpers.CoinReserve)
                 {
-                    count = payoutStock[i].Count - ValidatorHelpers.CountB;
+                    count = payoutStock[i].Count - ValidatorHelpers.CoinReserve;
                 }
                 amount -= count * payoutStock[i].Value;
                 payoutPlan[i].Count = count;
@@ -692,14 +692,14 @@ namespace com.SydaRo.Lib
                 bill = (Bill)payoutStock[i].Clone();
                 bill.Count = 0;
                 payoutPlan.Add(bill);
-                if (payoutStock[i].Count <= ValidatorHelpers.CountB)
+                if (payoutStock[i].Count <= ValidatorHelpers.CoinReserve)
                 {
                     continue;
                 }
                 count = amount / payoutStock[i].Value;
-                if (payoutStock[i].Count - count < ValidatorHelpers.CountB)
+                if (payoutStock[i].Count - count < ValidatorHelpers.CoinReserve)
                 {
-                    count = payoutStock[i].Count - ValidatorHelpers.CountB;
+                    count = payoutStock[i].Count - ValidatorHelpers.CoinReserve;
                 }
                 amount -= count * payoutStock[i].Value;
                 payoutPlan[i].Count = count;
@@ -1293,12 +1293,12 @@ namespace com.SydaRo.Lib
         public int ProtocolStart()
         {
             DateTime now = DateTime.Now;
-            if (!ValidatorHelpers.IsBusy && !ValidatorHelpers.IsPortOpen)
+            if (!ValidatorHelpers.CoinUnitOffline && !ValidatorHelpers.NoteUnitOffline)
             {
                 WriteLog(10, "wait protocol to stop");
             }
             int num = thread_startPayoutProcess();
-            if (!ValidatorHelpers.IsBusy && !ValidatorHelpers.IsPortOpen)
+            if (!ValidatorHelpers.CoinUnitOffline && !ValidatorHelpers.NoteUnitOffline)
             {
                 logStatement(Name.protocolStart + num + StringDecoder.Decode("z") + DateTime.Now.Subtract(now).Milliseconds + StringDecoder.Decode("$Ůɱͼ"));
             }
@@ -1310,32 +1310,32 @@ namespace com.SydaRo.Lib
             if (!portIsOpen)
             {
                 Thread.Sleep(50);
-                if (!ValidatorHelpers.IsBusy)
+                if (!ValidatorHelpers.CoinUnitOffline)
                 {
                     WriteLog(10, StringDecoder.Decode(""));
                 }
                 int num = OpenPayout();
                 if (num < 0)
                 {
-                    ValidatorHelpers.IsBusy = true;
+                    ValidatorHelpers.CoinUnitOffline = true;
                     return -1;
                 }
-                ValidatorHelpers.IsBusy = false;
+                ValidatorHelpers.CoinUnitOffline = false;
             }
             if (!running)
             {
                 Thread.Sleep(50);
-                if (!ValidatorHelpers.IsPortOpen)
+                if (!ValidatorHelpers.NoteUnitOffline)
                 {
                     WriteLog(10, StringDecoder.Decode(""));
                 }
                 int num2 = OpenValidator();
                 if (num2 < 0)
                 {
-                    ValidatorHelpers.IsPortOpen = true;
+                    ValidatorHelpers.NoteUnitOffline = true;
                     return -1;
                 }
-                ValidatorHelpers.IsPortOpen = false;
+                ValidatorHelpers.NoteUnitOffline = false;
                 Thread.Sleep(500);
             }
             if (!Running)
@@ -1349,7 +1349,7 @@ namespace com.SydaRo.Lib
         {
             DateTime now = DateTime.Now;
             int num = 0;
-            if (!ValidatorHelpers.IsBusy && !ValidatorHelpers.IsPortOpen)
+            if (!ValidatorHelpers.CoinUnitOffline && !ValidatorHelpers.NoteUnitOffline)
             {
                 logStatement(Name.protocolSelect + protocolVersion + StringDecoder.Decode("'ĭȣ̿С") + num + StringDecoder.Decode("z") + DateTime.Now.Subtract(now).Milliseconds + StringDecoder.Decode("$Ůɱͼ"));
             }
@@ -1603,10 +1603,10 @@ namespace com.SydaRo.Lib
                             }
                             if (cent)
                             {
-                                int num = bill.Count - ValidatorHelpers.CountB;
+                                int num = bill.Count - ValidatorHelpers.CoinReserve;
                                 if (num > 0)
                                 {
-                                    stored = bill.Count - ValidatorHelpers.CountB;
+                                    stored = bill.Count - ValidatorHelpers.CoinReserve;
                                 }
                                 else
                                 {
@@ -1683,7 +1683,7 @@ namespace com.SydaRo.Lib
             cmd.Transaction.Clear();
             cmd.UnitDataList.ForEach(delegate (Bill p)
             {
-                cmd.Transaction.Add(new Bill(p.Value, p.Channel, p.Serial, 0, true));
+                cmd.Transaction.Add(new Bill(p.Value, p.Channel, p.Currency, 0, true));
             });
         }
 
@@ -1699,7 +1699,7 @@ namespace com.SydaRo.Lib
             cmd.Transaction.Clear();
             cmd.UnitDataList.ForEach(delegate (Bill p)
             {
-                cmd.Transaction.Add(new Bill(p.Value, p.Channel, p.Serial, 0, true));
+                cmd.Transaction.Add(new Bill(p.Value, p.Channel, p.Currency, 0, true));
             });
         }
 
@@ -1740,13 +1740,13 @@ namespace com.SydaRo.Lib
         {
             if (!p.Stacked)
             {
-                cmdPayout.SetDenomination(p.Value, p.Serial, false);
+                cmdPayout.SetDenomination(p.Value, p.Currency, false);
             }
         }
 
         private void RouteValidatorDenomination(Bill p)
         {
-            cmd.SetDenomination(p.Value, p.Serial, false);
+            cmd.SetDenomination(p.Value, p.Currency, false);
         }
     }
 }
