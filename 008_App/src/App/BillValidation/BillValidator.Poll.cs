@@ -320,14 +320,14 @@ namespace App.BillValidation
                             {
                                 unitConnected = true;
                                 MitaTia.WriteLog(1, StringDecoder.Decode(""));
-                                payLib.sendHandleInfo(StringDecoder.Decode("") + 5 + StringDecoder.Decode("") + DeviceHelpers.NextCode + StringDecoder.Decode(""));
+                                payLib.sendHandleInfo(StringDecoder.Decode("") + 5 + StringDecoder.Decode("") + DeviceHelpers.NoteUnitId + StringDecoder.Decode(""));
                             }
                         }
                         break;
                     case 0xE4:
                         {
                             MitaTia.WriteLog(1, StringDecoder.Decode(""));
-                            payLib.sendHandleInfo(StringDecoder.Decode("") + 5 + StringDecoder.Decode("") + DeviceHelpers.NextCode + StringDecoder.Decode(""));
+                            payLib.sendHandleInfo(StringDecoder.Decode("") + 5 + StringDecoder.Decode("") + DeviceHelpers.NoteUnitId + StringDecoder.Decode(""));
                             unitConnected = false;
                         }
                         break;
@@ -557,31 +557,31 @@ namespace App.BillValidation
                         case 0:
                             if (channelEnabledBits[j] == true)
                             {
-                                payLib.sendHandleInfo(StringDecoder.Decode("") + 2 + StringDecoder.Decode("") + DeviceHelpers.NextCode + StringDecoder.Decode("") + pollInterval + StringDecoder.Decode(""));
+                                payLib.sendHandleInfo(StringDecoder.Decode("") + 2 + StringDecoder.Decode("") + DeviceHelpers.NoteUnitId + StringDecoder.Decode("") + pollInterval + StringDecoder.Decode(""));
                             }
                             else
                             {
-                                payLib.sendHandleInfo(StringDecoder.Decode("") + 2 + StringDecoder.Decode("") + DeviceHelpers.NextCode + StringDecoder.Decode("") + pollInterval + StringDecoder.Decode(""));
+                                payLib.sendHandleInfo(StringDecoder.Decode("") + 2 + StringDecoder.Decode("") + DeviceHelpers.NoteUnitId + StringDecoder.Decode("") + pollInterval + StringDecoder.Decode(""));
                                 stackerOpen = false;
                             }
                             break;
                         case 1:
                             if (channelEnabledBits[j] == true)
                             {
-                                payLib.sendHandleInfo(StringDecoder.Decode("") + 3 + StringDecoder.Decode("") + DeviceHelpers.NextCode + StringDecoder.Decode(""));
+                                payLib.sendHandleInfo(StringDecoder.Decode("") + 3 + StringDecoder.Decode("") + DeviceHelpers.NoteUnitId + StringDecoder.Decode(""));
                             }
                             else
                             {
-                                payLib.sendHandleInfo(StringDecoder.Decode("") + 3 + StringDecoder.Decode("") + DeviceHelpers.NextCode + StringDecoder.Decode(""));
+                                payLib.sendHandleInfo(StringDecoder.Decode("") + 3 + StringDecoder.Decode("") + DeviceHelpers.NoteUnitId + StringDecoder.Decode(""));
                                 readyToDispense = false;
                             }
                             break;
                         case 2:
                             if (channelEnabledBits[j] == true)
-                                payLib.sendHandleInfo(StringDecoder.Decode("") + 4 + StringDecoder.Decode("") + DeviceHelpers.NextCode + StringDecoder.Decode("") + timeoutTicks + StringDecoder.Decode(""));
+                                payLib.sendHandleInfo(StringDecoder.Decode("") + 4 + StringDecoder.Decode("") + DeviceHelpers.NoteUnitId + StringDecoder.Decode("") + timeoutTicks + StringDecoder.Decode(""));
                             else
                             {
-                                payLib.sendHandleInfo(StringDecoder.Decode("") + 4 + StringDecoder.Decode("") + DeviceHelpers.NextCode + StringDecoder.Decode("") + timeoutTicks + StringDecoder.Decode(""));
+                                payLib.sendHandleInfo(StringDecoder.Decode("") + 4 + StringDecoder.Decode("") + DeviceHelpers.NoteUnitId + StringDecoder.Decode("") + timeoutTicks + StringDecoder.Decode(""));
                                 readyToDispense = false;
                             }
                             break;
@@ -589,11 +589,11 @@ namespace App.BillValidation
                             if (channelEnabledBits[j] == true)
                             {
                                 MitaTia.WriteLog(-1, StringDecoder.Decode(""));
-                                payLib.sendHandleInfo(StringDecoder.Decode("") + 6 + StringDecoder.Decode("") + DeviceHelpers.NextCode + StringDecoder.Decode(""));
+                                payLib.sendHandleInfo(StringDecoder.Decode("") + 6 + StringDecoder.Decode("") + DeviceHelpers.NoteUnitId + StringDecoder.Decode(""));
                             }
                             else
                             {
-                                payLib.sendHandleInfo(StringDecoder.Decode("") + 6 + StringDecoder.Decode("") + DeviceHelpers.NextCode + StringDecoder.Decode(""));
+                                payLib.sendHandleInfo(StringDecoder.Decode("") + 6 + StringDecoder.Decode("") + DeviceHelpers.NoteUnitId + StringDecoder.Decode(""));
                                 readyToDispense = false;
                             }
                             break;
@@ -601,11 +601,11 @@ namespace App.BillValidation
                             if (channelEnabledBits[j] == true)
                             {
                                 MitaTia.WriteLog(-1, StringDecoder.Decode(""));
-                                payLib.sendHandleInfo(StringDecoder.Decode("") + 7 + StringDecoder.Decode("") + DeviceHelpers.NextCode + StringDecoder.Decode(""));
+                                payLib.sendHandleInfo(StringDecoder.Decode("") + 7 + StringDecoder.Decode("") + DeviceHelpers.NoteUnitId + StringDecoder.Decode(""));
                             }
                             else
                             {
-                                payLib.sendHandleInfo(StringDecoder.Decode("") + 7 + StringDecoder.Decode("") + DeviceHelpers.NextCode + StringDecoder.Decode(""));
+                                payLib.sendHandleInfo(StringDecoder.Decode("") + 7 + StringDecoder.Decode("") + DeviceHelpers.NoteUnitId + StringDecoder.Decode(""));
                                 readyToDispense = false;
                             }
                             break;
@@ -614,11 +614,11 @@ namespace App.BillValidation
                             {
                                 MitaTia.WriteLog(-1, StringDecoder.Decode(""));
 
-                                payLib.sendHandleInfo(StringDecoder.Decode("") + 8 + StringDecoder.Decode("") + DeviceHelpers.NextCode + StringDecoder.Decode(""));
+                                payLib.sendHandleInfo(StringDecoder.Decode("") + 8 + StringDecoder.Decode("") + DeviceHelpers.NoteUnitId + StringDecoder.Decode(""));
                             }
                             else
                             {
-                                payLib.sendHandleInfo(StringDecoder.Decode("") + 8 + StringDecoder.Decode("") + DeviceHelpers.NextCode + StringDecoder.Decode(""));
+                                payLib.sendHandleInfo(StringDecoder.Decode("") + 8 + StringDecoder.Decode("") + DeviceHelpers.NoteUnitId + StringDecoder.Decode(""));
                                 readyToDispense = false;
                             }
                             break;
@@ -627,14 +627,14 @@ namespace App.BillValidation
                             {
                                 MitaTia.WriteLog(-1, StringDecoder.Decode(""));
 
-                                payLib.sendHandleInfo(StringDecoder.Decode("") + 9 + StringDecoder.Decode("") + DeviceHelpers.NextCode + StringDecoder.Decode("") + errorCount + StringDecoder.Decode("") + lastStatus + StringDecoder.Decode(""));
+                                payLib.sendHandleInfo(StringDecoder.Decode("") + 9 + StringDecoder.Decode("") + DeviceHelpers.NoteUnitId + StringDecoder.Decode("") + errorCount + StringDecoder.Decode("") + lastStatus + StringDecoder.Decode(""));
                             }
                             break;
                         case 8:
                             if (channelEnabledBits[j] == true)
                             {
                                 MitaTia.WriteLog(-1, StringDecoder.Decode(""));
-                                payLib.sendHandleInfo(StringDecoder.Decode("") + 11 + StringDecoder.Decode("") + DeviceHelpers.NextCode + StringDecoder.Decode(""));
+                                payLib.sendHandleInfo(StringDecoder.Decode("") + 11 + StringDecoder.Decode("") + DeviceHelpers.NoteUnitId + StringDecoder.Decode(""));
                             }
                             break;
                     }

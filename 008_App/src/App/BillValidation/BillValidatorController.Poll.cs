@@ -54,7 +54,7 @@ namespace App.BillValidation
                         if (calibrationState > 0)
                         {
                             calibrationState = 0;
-                            mitaTia.sendHandleInfo("P" + (short)12 + "A" + DeviceHelpers.BaseCode + StringDecoder.Decode(""));
+                            mitaTia.sendHandleInfo("P" + (short)12 + "A" + DeviceHelpers.CoinUnitId + StringDecoder.Decode(""));
                         }
                         com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") });
                         if (validatorEnabled)
@@ -97,7 +97,7 @@ namespace App.BillValidation
                         if (calibrationState == 0)
                         {
                             com.SydaRo.Lib.MitaTia.WriteLog(-1, new string[] { StringDecoder.Decode("") });
-                            mitaTia.sendHandleInfo("P" + (short)12 + "A" + DeviceHelpers.BaseCode + StringDecoder.Decode(""));
+                            mitaTia.sendHandleInfo("P" + (short)12 + "A" + DeviceHelpers.CoinUnitId + StringDecoder.Decode(""));
                             calibrationState++;
                         }
                         else if (calibrationState > 9999)
@@ -353,22 +353,22 @@ namespace App.BillValidation
                 {
                     if (channelEnabledBits[ch])
                     {
-                        mitaTia.sendHandleInfo(StringDecoder.Decode("") + (short)4 + StringDecoder.Decode("") + DeviceHelpers.BaseCode + StringDecoder.Decode("") + errorCount + StringDecoder.Decode(""));
+                        mitaTia.sendHandleInfo(StringDecoder.Decode("") + (short)4 + StringDecoder.Decode("") + DeviceHelpers.CoinUnitId + StringDecoder.Decode("") + errorCount + StringDecoder.Decode(""));
                     }
                     else
                     {
-                        mitaTia.sendHandleInfo(StringDecoder.Decode("") + (short)4 + StringDecoder.Decode("") + DeviceHelpers.BaseCode + StringDecoder.Decode("") + errorCount + StringDecoder.Decode(""));
+                        mitaTia.sendHandleInfo(StringDecoder.Decode("") + (short)4 + StringDecoder.Decode("") + DeviceHelpers.CoinUnitId + StringDecoder.Decode("") + errorCount + StringDecoder.Decode(""));
                     }
                 }
                 else if (ch == 7)
                 {
                     if (channelEnabledBits[ch])
                     {
-                        mitaTia.sendHandleInfo(StringDecoder.Decode("") + (short)10 + StringDecoder.Decode("") + DeviceHelpers.BaseCode + StringDecoder.Decode(""));
+                        mitaTia.sendHandleInfo(StringDecoder.Decode("") + (short)10 + StringDecoder.Decode("") + DeviceHelpers.CoinUnitId + StringDecoder.Decode(""));
                     }
                     else
                     {
-                        mitaTia.sendHandleInfo(StringDecoder.Decode("") + (short)10 + StringDecoder.Decode("") + DeviceHelpers.BaseCode + StringDecoder.Decode(""));
+                        mitaTia.sendHandleInfo(StringDecoder.Decode("") + (short)10 + StringDecoder.Decode("") + DeviceHelpers.CoinUnitId + StringDecoder.Decode(""));
                     }
                 }
             }

@@ -47,9 +47,9 @@ namespace App.BillValidation {
 
         internal const short ShortCode12 = 12;
 
-        internal static short BaseCode = 1;
+        internal static short CoinUnitId = 1;
 
-        internal static short NextCode = 2;
+        internal static short NoteUnitId = 2;
 
 
         internal static int ToInt32(byte[] buffer, int offset) {
