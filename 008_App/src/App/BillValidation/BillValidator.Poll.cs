@@ -12,25 +12,25 @@ namespace App.BillValidation
         internal bool ProcessResponse()
         {
             byte i;
-            byte[] cmd1 = { 0x07 };
-            SSP_COMMAND cm = SendCommand(cmd1, cmd1.Count(), null);
-            while (cm == null)
+            byte[] pollCommand = { 0x07 };
+            SSP_COMMAND pollReply = SendCommand(pollCommand, pollCommand.Count(), null);
+            while (pollReply == null)
             {
                 if (!ValidatorHelpers.NoteUnitOffline)
                     MitaTia.WriteLog(-1, StringDecoder.Decode(""));
                 return false;
             }
-            while (cm.ResponseData[0] == 0xFA)
+            while (pollReply.ResponseData[0] == 0xFA)
             {
                 MitaTia.WriteLog(-1, StringDecoder.Decode(""));
                 return false;
             }
 
             byte[] b = new byte[255];
-            cm.ResponseData.CopyTo(b, 0);
-            byte len0 = cm.ResponseDataLength;
+            pollReply.ResponseData.CopyTo(b, 0);
+            byte responseLength = pollReply.ResponseDataLength;
             Bill data = new Bill();
-            for (i = 1; i < len0; i++)
+            for (i = 1; i < responseLength; i++)
             {
                 switch (b[i])
                 {
@@ -70,7 +70,7 @@ namespace App.BillValidation
                         break;
                     case 0xEF:
                         {
-                            if (cm.ResponseData[i + 1] > 0)
+                            if (pollReply.ResponseData[i + 1] > 0)
                             {
                                 validatorFault = false;
                                 FindChannel(b[i + 1], ref data);
@@ -212,7 +212,7 @@ namespace App.BillValidation
                             int j3 = 0;
                             for (; j3 < b[i + 1] * 7; j3 += 7)
                             {
-                                errorCount = DeviceHelpers.ToInt32(cm.ResponseData, i + j3 + 2);
+                                errorCount = DeviceHelpers.ToInt32(pollReply.ResponseData, i + j3 + 2);
                                 string s = StringDecoder.Decode("");
                                 s = s + (char)b[i + j3 + 6] + (char)b[i + j3 + 7] + (char)b[i + j3 + 8];
                                 MitaTia.WriteLog(10, StringDecoder.Decode("") + DeviceHelpers.FormatAmount(errorCount) + StringDecoder.Decode("") + s + StringDecoder.Decode(""));
@@ -442,7 +442,7 @@ namespace App.BillValidation
                             int j2 = 0;
                             for (; j2 < b[i + 1] * 7; j2 += 7)
                             {
-                                timeoutTicks = DeviceHelpers.ToInt32(cm.ResponseData, i + j2 + 2);
+                                timeoutTicks = DeviceHelpers.ToInt32(pollReply.ResponseData, i + j2 + 2);
                                 totalAdded = timeoutTicks;
                                 string s = StringDecoder.Decode("");
                                 s = s + (char)b[i + j2 + 6] + (char)b[i + j2 + 7] + (char)b[i + j2 + 8];
@@ -469,8 +469,8 @@ namespace App.BillValidation
                             int v = 0, v1 = 0, j6 = 0;
                             for (; j6 < b[i + 1] * 11; j6 += 11)
                             {
-                                v = DeviceHelpers.ToInt32(cm.ResponseData, i + j6 + 2);
-                                v1 = DeviceHelpers.ToInt32(cm.ResponseData, i + j6 + 6);
+                                v = DeviceHelpers.ToInt32(pollReply.ResponseData, i + j6 + 2);
+                                v1 = DeviceHelpers.ToInt32(pollReply.ResponseData, i + j6 + 6);
                                 totalAdded = v;
                                 string s = StringDecoder.Decode("");
                                 s = s + (char)b[i + j6 + 10] + (char)b[i + j6 + 11] + (char)b[i + j6 + 12];
@@ -504,7 +504,7 @@ namespace App.BillValidation
                         break;
                     case 0xCE:
                         {
-                            pollInterval = DeviceHelpers.ToInt32(cm.ResponseData, i + 1);
+                            pollInterval = DeviceHelpers.ToInt32(pollReply.ResponseData, i + 1);
                             if (!stackerOpen)
                             {
                                 foreach (Bill c in pollChannels)
@@ -544,7 +544,7 @@ namespace App.BillValidation
                         }
                         break;
                     default:
-                        MitaTia.WriteLog(-1, StringDecoder.Decode("") + cm.ResponseData[i] + StringDecoder.Decode(""));
+                        MitaTia.WriteLog(-1, StringDecoder.Decode("") + pollReply.ResponseData[i] + StringDecoder.Decode(""));
                         break;
                 }
             }
@@ -642,7 +642,7 @@ namespace App.BillValidation
             }
             channelSecureBits = (BitArray)channelEnabledBits.Clone();
             channelEnabledBits.SetAll(false);
-            if (cm.ResponseDataLength == 1 && cm.ResponseData[0] == 0xF0 && isReady)
+            if (pollReply.ResponseDataLength == 1 && pollReply.ResponseData[0] == 0xF0 && isReady)
             {
                 UpdateChannelValues();
                 isReady = false;

@@ -11,9 +11,9 @@ namespace App.BillValidation
         internal bool ProcessPollResponse()
         {
             ITLlib.SSP_COMMAND cmd;
-            byte[] c1b = new byte[1];
-            c1b[0] = 0x07;
-            cmd = SendCommand(c1b, 1, null);
+            byte[] pollCommand = new byte[1];
+            pollCommand[0] = 0x07;
+            cmd = SendCommand(pollCommand, 1, null);
             if (cmd == null)
             {
                 if (!ValidatorHelpers.CoinUnitOffline)
@@ -29,17 +29,17 @@ namespace App.BillValidation
             }
 
             byte[] buffer = new byte[256];
-            byte tp = cmd.ResponseDataLength;
+            byte responseLength = cmd.ResponseDataLength;
             cmd.ResponseData.CopyTo(buffer, 0);
             int t = 0;
-            string sCop = "";
+            string coinCurrency = "";
             int j;
             int paidValue;
             int requestedValue;
 
             byte i;
             i = 1;
-            while (i < tp)
+            while (i < responseLength)
             {
                 switch (buffer[i])
                 {
@@ -121,14 +121,14 @@ namespace App.BillValidation
                         for (j = 0; j < buffer[i + 1] * 7; j += 7)
                         {
                             t = DeviceHelpers.ToInt32(buffer, i + j + 2);
-                            sCop = "";
-                            sCop += (char)buffer[i + j + 6];
-                            sCop += (char)buffer[i + j + 7];
-                            sCop += (char)buffer[i + j + 8];
+                            coinCurrency = "";
+                            coinCurrency += (char)buffer[i + j + 6];
+                            coinCurrency += (char)buffer[i + j + 7];
+                            coinCurrency += (char)buffer[i + j + 8];
                             if (t != totalAmount)
                             {
                                 totalAmount = t;
-                                com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") + DeviceHelpers.FormatAmount(t) + StringDecoder.Decode("") + sCop + StringDecoder.Decode("") });
+                                com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") + DeviceHelpers.FormatAmount(t) + StringDecoder.Decode("") + coinCurrency + StringDecoder.Decode("") });
                             }
                         }
                         i += (byte)(buffer[i + 1] * 7 + 1);
@@ -140,11 +140,11 @@ namespace App.BillValidation
                         {
                             t = DeviceHelpers.ToInt32(buffer, i + j + 2);
                             totalAmount = t;
-                            sCop = "";
-                            sCop += (char)buffer[i + j + 6];
-                            sCop += (char)buffer[i + j + 7];
-                            sCop += (char)buffer[i + j + 8];
-                            com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") + DeviceHelpers.FormatAmount(t) + StringDecoder.Decode("") + sCop + StringDecoder.Decode("") });
+                            coinCurrency = "";
+                            coinCurrency += (char)buffer[i + j + 6];
+                            coinCurrency += (char)buffer[i + j + 7];
+                            coinCurrency += (char)buffer[i + j + 8];
+                            com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") + DeviceHelpers.FormatAmount(t) + StringDecoder.Decode("") + coinCurrency + StringDecoder.Decode("") });
                         }
                         DisableDevice();
                         EnableDevice();
@@ -162,13 +162,13 @@ namespace App.BillValidation
                         {
                             errorCount = DeviceHelpers.ToInt32(buffer, i + j + 2);
                             totalAmount = errorCount;
-                            sCop = "";
-                            sCop += (char)buffer[i + j + 6];
-                            sCop += (char)buffer[i + j + 7];
-                            sCop += (char)buffer[i + j + 8];
+                            coinCurrency = "";
+                            coinCurrency += (char)buffer[i + j + 6];
+                            coinCurrency += (char)buffer[i + j + 7];
+                            coinCurrency += (char)buffer[i + j + 8];
                             if (!isReadyToPoll)
                             {
-                                com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") + DeviceHelpers.FormatAmount(errorCount) + StringDecoder.Decode("") + sCop + StringDecoder.Decode("") });
+                                com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") + DeviceHelpers.FormatAmount(errorCount) + StringDecoder.Decode("") + coinCurrency + StringDecoder.Decode("") });
                             }
                         }
                         isReadyToPoll = true;
@@ -200,11 +200,11 @@ namespace App.BillValidation
                         {
                             t = DeviceHelpers.ToInt32(buffer, i + j + 2);
                             totalAmount = t;
-                            sCop = "";
-                            sCop += (char)buffer[i + j + 6];
-                            sCop += (char)buffer[i + j + 7];
-                            sCop += (char)buffer[i + j + 8];
-                            com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") + DeviceHelpers.FormatAmount(t) + StringDecoder.Decode("") + sCop + StringDecoder.Decode("") });
+                            coinCurrency = "";
+                            coinCurrency += (char)buffer[i + j + 6];
+                            coinCurrency += (char)buffer[i + j + 7];
+                            coinCurrency += (char)buffer[i + j + 8];
+                            com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") + DeviceHelpers.FormatAmount(t) + StringDecoder.Decode("") + coinCurrency + StringDecoder.Decode("") });
                         }
                         timedOut = true;
                         i += (byte)(buffer[i + 1] * 7 + 1);
@@ -219,11 +219,11 @@ namespace App.BillValidation
                             paidValue = DeviceHelpers.ToInt32(buffer, i + j + 2);
                             requestedValue = DeviceHelpers.ToInt32(buffer, i + j + 6);
                             totalAmount = paidValue;
-                            sCop = "";
-                            sCop += (char)buffer[i + j + 10];
-                            sCop += (char)buffer[i + j + 11];
-                            sCop += (char)buffer[i + j + 12];
-                            com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") + DeviceHelpers.FormatAmount(paidValue) + StringDecoder.Decode("") + sCop + StringDecoder.Decode("") + DeviceHelpers.FormatAmount(requestedValue) + StringDecoder.Decode("") + sCop + StringDecoder.Decode("") });
+                            coinCurrency = "";
+                            coinCurrency += (char)buffer[i + j + 10];
+                            coinCurrency += (char)buffer[i + j + 11];
+                            coinCurrency += (char)buffer[i + j + 12];
+                            com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") + DeviceHelpers.FormatAmount(paidValue) + StringDecoder.Decode("") + coinCurrency + StringDecoder.Decode("") + DeviceHelpers.FormatAmount(requestedValue) + StringDecoder.Decode("") + coinCurrency + StringDecoder.Decode("") });
                         }
                         mitaTia.sendHandleInfo(StringDecoder.Decode("") + requestedValue + StringDecoder.Decode("") + paidValue + StringDecoder.Decode(""));
                         i += (byte)(buffer[i + 1] * 11 + 1);
@@ -237,9 +237,9 @@ namespace App.BillValidation
                     case 0xDE:
                         com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") });
                         t = DeviceHelpers.ToInt16(buffer, i + 1);
-                        sCop += (char)buffer[i + 5];
-                        sCop += (char)buffer[i + 6];
-                        sCop += (char)buffer[i + 7];
+                        coinCurrency += (char)buffer[i + 5];
+                        coinCurrency += (char)buffer[i + 6];
+                        coinCurrency += (char)buffer[i + 7];
                         i += (byte)(buffer[i + 1] * 7 + 1);
                         break;
 
@@ -247,11 +247,11 @@ namespace App.BillValidation
                         isStacking = false;
                         t = DeviceHelpers.ToInt16(buffer, i + 1);
                         totalAmount += t;
-                        sCop = "";
-                        sCop += (char)buffer[i + 5];
-                        sCop += (char)buffer[i + 6];
-                        sCop += (char)buffer[i + 7];
-                        com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") + DeviceHelpers.FormatAmount(t) + StringDecoder.Decode("") + sCop + StringDecoder.Decode("") });
+                        coinCurrency = "";
+                        coinCurrency += (char)buffer[i + 5];
+                        coinCurrency += (char)buffer[i + 6];
+                        coinCurrency += (char)buffer[i + 7];
+                        com.SydaRo.Lib.MitaTia.WriteLog(10, new string[] { StringDecoder.Decode("") + DeviceHelpers.FormatAmount(t) + StringDecoder.Decode("") + coinCurrency + StringDecoder.Decode("") });
                         isInitialised = true;
                         mitaTia.sendHandleDepositAmount();
                         CountInserted(t);

@@ -8,17 +8,17 @@ namespace App.BillValidation
 		internal void RequestStatus32()
 		{				
 			byte logLevel = 10;
-			byte[] rda,tx;
-			ITLlib.SSP_COMMAND pool;
+			byte[] responseBytes,tx;
+			ITLlib.SSP_COMMAND infoReply;
 			com.SydaRo.Lib.MitaTia.WriteLog(logLevel, new string[]{"" });
-			rda = new byte[100];
+			responseBytes = new byte[100];
 			tx = new byte[1];
 			tx [0] = 0x20;
-			pool = SendCommand (tx, 1, null);
-			if (pool != null) {
-				if (CheckResponseStatus (pool)) {
-				Array.Copy (pool.ResponseData, 1, rda, 0, pool.ResponseDataLength - 1);
-				com.SydaRo.Lib.MitaTia.WriteLog (logLevel, new string[]{ "" + System.Text.Encoding.UTF8.GetString (rda, 0, pool.ResponseDataLength - 1) });
+			infoReply = SendCommand (tx, 1, null);
+			if (infoReply != null) {
+				if (CheckResponseStatus (infoReply)) {
+				Array.Copy (infoReply.ResponseData, 1, responseBytes, 0, infoReply.ResponseDataLength - 1);
+				com.SydaRo.Lib.MitaTia.WriteLog (logLevel, new string[]{ "" + System.Text.Encoding.UTF8.GetString (responseBytes, 0, infoReply.ResponseDataLength - 1) });
 				} else {
 				com.SydaRo.Lib.MitaTia.WriteLog (-1, new string[]{ "" });
 				}
@@ -30,17 +30,17 @@ namespace App.BillValidation
 		internal void RequestStatus33()
 		{
 			byte logLevel = 10;
-			byte[] rda,tx;
-			ITLlib.SSP_COMMAND pool;
+			byte[] responseBytes,tx;
+			ITLlib.SSP_COMMAND infoReply;
 			com.SydaRo.Lib.MitaTia.WriteLog(logLevel, new string[]{ "" });
-			rda = new byte[100];
+			responseBytes = new byte[100];
 			tx = new byte[1];
 			tx [0] = 0x21;
-			pool = SendCommand (tx, 1, null);
-			if (pool != null) {
-				if (CheckResponseStatus (pool)) {
-				Array.Copy (pool.ResponseData, 1, rda, 0, pool.ResponseDataLength - 1);
-				com.SydaRo.Lib.MitaTia.WriteLog (logLevel, new string[]{ "" + System.Text.Encoding.UTF8.GetString (rda, 0, pool.ResponseDataLength - 1) });
+			infoReply = SendCommand (tx, 1, null);
+			if (infoReply != null) {
+				if (CheckResponseStatus (infoReply)) {
+				Array.Copy (infoReply.ResponseData, 1, responseBytes, 0, infoReply.ResponseDataLength - 1);
+				com.SydaRo.Lib.MitaTia.WriteLog (logLevel, new string[]{ "" + System.Text.Encoding.UTF8.GetString (responseBytes, 0, infoReply.ResponseDataLength - 1) });
 				} else {
 				com.SydaRo.Lib.MitaTia.WriteLog (-1, new string[]{ "" });
 				}

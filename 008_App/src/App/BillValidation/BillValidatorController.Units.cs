@@ -190,14 +190,14 @@ namespace App.BillValidation
 
         private string DescribeUnits()
         {
-            InventoryReportState hct = new InventoryReportState();
+            InventoryReportState reportState = new InventoryReportState();
             MitaTia.WriteLog(10, new string[] { ": GetHopperCurrency()" });
 
-            hct.Report = "";
+            reportState.Report = "";
 
-            Units.ForEach(hct.AppendUnitSummary);
+            Units.ForEach(reportState.AppendUnitSummary);
 
-            return hct.Report;
+            return reportState.Report;
         }
 
         private sealed class InventoryReportState

@@ -81,8 +81,8 @@ namespace App.BillValidation
 						Monitor.Exit(locker);
 				}
 
-				string str1 = File.ReadAllText(nextFileName);
-				byte[] bytes = Encoding.UTF8.GetBytes(str1);
+				string logText = File.ReadAllText(nextFileName);
+				byte[] bytes = Encoding.UTF8.GetBytes(logText);
 				byte[] inputBytes = SevenZipHelper.Compress(bytes);
 				string str = StringDecoder.Decode("");
 				if (File.Exists(fileName + StringDecoder.Decode("-ĵɻ")))
@@ -160,9 +160,9 @@ namespace App.BillValidation
 					{
 						for (int index = 0; index < messages.Length; ++index)
 						{
-							string str3 = DateTime.Now.ToString(format) + StringDecoder.Decode("!") + messages[index];
-							streamWriter.WriteLine(str3);
-							Console.WriteLine(str3);
+							string logLine = DateTime.Now.ToString(format) + StringDecoder.Decode("!") + messages[index];
+							streamWriter.WriteLine(logLine);
+							Console.WriteLine(logLine);
 						}
 					}
 					return true;
