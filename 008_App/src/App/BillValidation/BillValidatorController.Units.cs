@@ -12,7 +12,7 @@ namespace App.BillValidation
     {
         #region LOG
 
-        private void Log(string prefix, string value)
+        private void WriteLog(string prefix, string value)
         {
             string message = ValidatorHelpers.WorkingDirectory + StringDecoder.Decode("") + prefix + DateTime.Now.ToString("[hh:mm:ss.FFF]") + StringDecoder.Decode("");
 
@@ -52,12 +52,12 @@ namespace App.BillValidation
                 {
                     if (Sequence > 0)
                     {
-                        Log(StringDecoder.Decode(""), StringDecoder.Decode("") + BitConverter.ToString(SentCommandData, 0, LastCommandLength) + StringDecoder.Decode("") + Sequence + StringDecoder.Decode(""));
-                        Log(StringDecoder.Decode(""), StringDecoder.Decode("") + BitConverter.ToString(LastResponseData, 0, ResponseLength) + StringDecoder.Decode("") + Sequence + StringDecoder.Decode(""));
+                        WriteLog(StringDecoder.Decode(""), StringDecoder.Decode("") + BitConverter.ToString(SentCommandData, 0, LastCommandLength) + StringDecoder.Decode("") + Sequence + StringDecoder.Decode(""));
+                        WriteLog(StringDecoder.Decode(""), StringDecoder.Decode("") + BitConverter.ToString(LastResponseData, 0, ResponseLength) + StringDecoder.Decode("") + Sequence + StringDecoder.Decode(""));
                         Sequence = 0;
                     }
 
-                    Log(StringDecoder.Decode(""), StringDecoder.Decode("") + BitConverter.ToString(sspCommand.CommandData, 0, sspCommand.CommandDataLength));
+                    WriteLog(StringDecoder.Decode(""), StringDecoder.Decode("") + BitConverter.ToString(sspCommand.CommandData, 0, sspCommand.CommandDataLength));
                 }
 
                 sspCommand.CommandData.CopyTo(SentCommandData, 0);
@@ -69,7 +69,7 @@ namespace App.BillValidation
 
                     if (attempts > 1)
                     {
-                        Log(StringDecoder.Decode(""), StringDecoder.Decode("") + attempts + StringDecoder.Decode("") + BitConverter.ToString(cmd, 0, cmdLenght));
+                        WriteLog(StringDecoder.Decode(""), StringDecoder.Decode("") + attempts + StringDecoder.Decode("") + BitConverter.ToString(cmd, 0, cmdLenght));
                         SentCommandData.CopyTo(sspCommand.CommandData, 0);
                         sspCommand.CommandDataLength = LastCommandLength;
                         retStruct = new SSP_COMMAND();
@@ -81,10 +81,10 @@ namespace App.BillValidation
                         {
                             if (isVerbose == false)
                             {
-                                Log(StringDecoder.Decode(""), StringDecoder.Decode("") + BitConverter.ToString(cmd, 0, cmdLenght));
+                                WriteLog(StringDecoder.Decode(""), StringDecoder.Decode("") + BitConverter.ToString(cmd, 0, cmdLenght));
                             }
 
-                            Log(StringDecoder.Decode(""), StringDecoder.Decode("") + sspCommand.ResponseStatus.ToString());
+                            WriteLog(StringDecoder.Decode(""), StringDecoder.Decode("") + sspCommand.ResponseStatus.ToString());
                         }
 
                         Monitor.Exit(ValidatorHelpers.PortLock);
@@ -103,21 +103,21 @@ namespace App.BillValidation
 
                 if (isVerbose)
                 {
-                    Log(StringDecoder.Decode(""), StringDecoder.Decode("") + BitConverter.ToString(retStruct.ResponseData, 0, retStruct.ResponseDataLength));
+                    WriteLog(StringDecoder.Decode(""), StringDecoder.Decode("") + BitConverter.ToString(retStruct.ResponseData, 0, retStruct.ResponseDataLength));
                     ResponseLength = 0;
                 }
                 else if (retStruct.ResponseData.SequenceEqual(LastResponseData) && retStruct.ResponseDataLength == ResponseLength)
                 {
                     if (Sequence > 9999)
                     {
-                        Log(StringDecoder.Decode(""), StringDecoder.Decode("") + BitConverter.ToString(cmd, 0, (byte)cmdLenght) + StringDecoder.Decode("") + Sequence + StringDecoder.Decode(""));
-                        Log(StringDecoder.Decode(""), StringDecoder.Decode("") + BitConverter.ToString(retStruct.ResponseData, 0, retStruct.ResponseDataLength) + StringDecoder.Decode("") + Sequence + StringDecoder.Decode(""));
+                        WriteLog(StringDecoder.Decode(""), StringDecoder.Decode("") + BitConverter.ToString(cmd, 0, (byte)cmdLenght) + StringDecoder.Decode("") + Sequence + StringDecoder.Decode(""));
+                        WriteLog(StringDecoder.Decode(""), StringDecoder.Decode("") + BitConverter.ToString(retStruct.ResponseData, 0, retStruct.ResponseDataLength) + StringDecoder.Decode("") + Sequence + StringDecoder.Decode(""));
                         Sequence = 0;
                     }
                     else if (Sequence > 149 && retStruct.ResponseData[0] == 240 && retStruct.ResponseDataLength != 1)
                     {
-                        Log(StringDecoder.Decode(""), StringDecoder.Decode("") + BitConverter.ToString(cmd, 0, (byte)cmdLenght) + StringDecoder.Decode("") + Sequence + StringDecoder.Decode(""));
-                        Log(StringDecoder.Decode(""), StringDecoder.Decode("") + BitConverter.ToString(retStruct.ResponseData, 0, retStruct.ResponseDataLength) + StringDecoder.Decode("") + Sequence + StringDecoder.Decode(""));
+                        WriteLog(StringDecoder.Decode(""), StringDecoder.Decode("") + BitConverter.ToString(cmd, 0, (byte)cmdLenght) + StringDecoder.Decode("") + Sequence + StringDecoder.Decode(""));
+                        WriteLog(StringDecoder.Decode(""), StringDecoder.Decode("") + BitConverter.ToString(retStruct.ResponseData, 0, retStruct.ResponseDataLength) + StringDecoder.Decode("") + Sequence + StringDecoder.Decode(""));
                         Sequence = 0;
                     }
                     else
@@ -129,8 +129,8 @@ namespace App.BillValidation
                 {
                     if (Sequence > 0)
                     {
-                        Log(StringDecoder.Decode(""), StringDecoder.Decode("") + BitConverter.ToString(SentCommandData, 0, LastCommandLength) + StringDecoder.Decode("") + Sequence + StringDecoder.Decode(""));
-                        Log(StringDecoder.Decode(""), StringDecoder.Decode("") + BitConverter.ToString(LastResponseData, 0, ResponseLength) + StringDecoder.Decode("") + Sequence + StringDecoder.Decode(""));
+                        WriteLog(StringDecoder.Decode(""), StringDecoder.Decode("") + BitConverter.ToString(SentCommandData, 0, LastCommandLength) + StringDecoder.Decode("") + Sequence + StringDecoder.Decode(""));
+                        WriteLog(StringDecoder.Decode(""), StringDecoder.Decode("") + BitConverter.ToString(LastResponseData, 0, ResponseLength) + StringDecoder.Decode("") + Sequence + StringDecoder.Decode(""));
                         Sequence = 0;
                     }
 
@@ -138,8 +138,8 @@ namespace App.BillValidation
                     Array.Copy(retStruct.ResponseData, LastResponseData, 255);
                     ResponseLength = retStruct.ResponseDataLength;
 
-                    Log(StringDecoder.Decode(""), StringDecoder.Decode("") + BitConverter.ToString(cmd, 0, (byte)cmdLenght));
-                    Log(StringDecoder.Decode(""), StringDecoder.Decode("") + BitConverter.ToString(retStruct.ResponseData, 0, retStruct.ResponseDataLength));
+                    WriteLog(StringDecoder.Decode(""), StringDecoder.Decode("") + BitConverter.ToString(cmd, 0, (byte)cmdLenght));
+                    WriteLog(StringDecoder.Decode(""), StringDecoder.Decode("") + BitConverter.ToString(retStruct.ResponseData, 0, retStruct.ResponseDataLength));
                 }
 
                 Monitor.Exit(ValidatorHelpers.PortLock);

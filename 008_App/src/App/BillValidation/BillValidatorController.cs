@@ -272,7 +272,7 @@ isStacking = false;
 isEscrowed = false;
 Assembly assembly = Assembly.GetExecutingAssembly();
 FileVersionInfo versionInfo = FileVersionInfo.GetVersionInfo(assembly.Location);
-Log(StringDecoder.Decode(""), StringDecoder.Decode("") + versionInfo.FileVersion + StringDecoder.Decode(""));
+WriteLog(StringDecoder.Decode(""), StringDecoder.Decode("") + versionInfo.FileVersion + StringDecoder.Decode(""));
 }
 private int FindUnitValue(int channel)
 {
