@@ -28,7 +28,7 @@ namespace com.SydaRo.Lib
             portIsOpen = false;
         }
 
-        private int NoteTransfer2(short action)
+        private int noteTransfer(short action)
         {
             if (!Running)
             {

@@ -113,7 +113,7 @@ namespace com.SydaRo.Lib
             }
         }
 
-        private void CreateLoginTimestamp()
+        private void RotateLogsHourly()
         {
             double hours = DateTime.Now.Subtract(ValidatorHelpers.StartTime).TotalHours;
             double num = 1.0;
@@ -919,7 +919,7 @@ namespace com.SydaRo.Lib
         public int NoteTransfer(Int16 action)
         {
             DateTime now = DateTime.Now;
-            int result = NoteTransfer2(action);
+            int result = noteTransfer(action);
             logStatement(Name.NoteTransfer + action + StringDecoder.Decode("-ģȿ̡") + result + StringDecoder.Decode("z") + DateTime.Now.Subtract(now).Milliseconds + StringDecoder.Decode("$Ůɱͼ"));
             return result;
         }
@@ -928,12 +928,12 @@ namespace com.SydaRo.Lib
         {
             DateTime now = DateTime.Now;
             WriteLog(10, "EntryPoint");
-            int num = Deposit2(out amount, strUnitsInserted, strUnitsRemainingInCashBox);
+            int num = deposit(out amount, strUnitsInserted, strUnitsRemainingInCashBox);
             logStatement(Name.deposit + amount + StringDecoder.Decode("/Ģȣ") + strUnitsInserted.ToString() + StringDecoder.Decode("!Įȣ") + strUnitsRemainingInCashBox + StringDecoder.Decode("'ĭȣ̿С") + num + StringDecoder.Decode("z") + DateTime.Now.Subtract(now).Milliseconds + StringDecoder.Decode("$Ůɱͼ"));
             return num;
         }
 
-        private int Deposit2(out int amount, StringBuilder strUnitsInserted, StringBuilder strUnitsRemainingInCashBox)
+        private int deposit(out int amount, StringBuilder strUnitsInserted, StringBuilder strUnitsRemainingInCashBox)
         {
             amount = cmdPayout.TotalAdded + cmd.TotalAdded;
             switch (concatCashBox(strUnitsInserted, true))
@@ -1122,12 +1122,12 @@ namespace com.SydaRo.Lib
         {
             DateTime now = DateTime.Now;
             WriteLog(10, "EntryPoint=>" + Country + Name.strBox + strCashBox.ToString());
-            int num = GetCashCount2(Country, strCashBox);
+            int num = getCashCount(Country, strCashBox);
             logStatement(Name.getCashCount + Country + StringDecoder.Decode("&įȢ̣") + strCashBox.ToString() + StringDecoder.Decode("'ĭȣ̿С") + num + StringDecoder.Decode("z") + DateTime.Now.Subtract(now).Milliseconds + StringDecoder.Decode("$Ůɱͼ"));
             return num;
         }
 
-        private int GetCashCount2(string CountryCode, StringBuilder strCashBox)
+        private int getCashCount(string CountryCode, StringBuilder strCashBox)
         {
             if (checkCountryCode(CountryCode))
             {
@@ -1733,7 +1733,7 @@ namespace com.SydaRo.Lib
 
         private void UpdateLogTimestamp()
         {
-            CreateLoginTimestamp();
+            RotateLogsHourly();
         }
 
         private void RoutePayoutDenomination(Bill p)
