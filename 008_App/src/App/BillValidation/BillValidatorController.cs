@@ -55,11 +55,11 @@ private byte[] channelBuffer;
 
 private List<Bill> Units;
 
-private List<Bill> SortedUnits;
+private List<Bill> preTransactionUnits;
 
-private Dictionary<int, int> EventCounts;
+private Dictionary<int, int> insertedCounts;
 
-private Dictionary<int, int> StatusCounts;
+private Dictionary<int, int> dispensedCounts;
 
 private bool isPolling;
 
@@ -153,22 +153,22 @@ internal Dictionary<int, int> m_Inserted
 {
 get
 {
-return EventCounts;
+return insertedCounts;
 }
 set
 {
-EventCounts = value;
+insertedCounts = value;
 }
 }
 internal Dictionary<int, int> m_Dispensed
 {
 get
 {
-return StatusCounts;
+return dispensedCounts;
 }
 set
 {
-StatusCounts = value;
+dispensedCounts = value;
 }
 }
 internal int TotalAdded
@@ -218,11 +218,11 @@ internal List<Bill> PreTransaction
 {
 get
 {
-return SortedUnits;
+return preTransactionUnits;
 }
 set
 {
-SortedUnits = value;
+preTransactionUnits = value;
 }
 }
 internal BillValidatorController(MitaTia owner)
@@ -236,24 +236,24 @@ if (ValidatorHelpers.Validator == null)
 {
 ValidatorHelpers.Validator = new SSPComms();
 }
-if (ValidatorHelpers.ComPortPath.Length == 0)
+if (ValidatorHelpers.WorkingDirectory.Length == 0)
 {
 string registryValue = ValidatorHelpers.ReadRegistryString(StringDecoder.Decode(""));
 string basePath = registryValue;
 if (basePath.Length == 0)
 {
 string currentPath = Directory.GetCurrentDirectory() + StringDecoder.Decode("");
-ValidatorHelpers.ComPortPath = currentPath;
+ValidatorHelpers.WorkingDirectory = currentPath;
 }
 else
 {
-ValidatorHelpers.ComPortPath = registryValue + StringDecoder.Decode("");
+ValidatorHelpers.WorkingDirectory = registryValue + StringDecoder.Decode("");
 }
-if (!Directory.Exists(ValidatorHelpers.ComPortPath))
+if (!Directory.Exists(ValidatorHelpers.WorkingDirectory))
 {
-Directory.CreateDirectory(ValidatorHelpers.ComPortPath);
+Directory.CreateDirectory(ValidatorHelpers.WorkingDirectory);
 }
-LogFileManager.ProcessLogFolder(ValidatorHelpers.ComPortPath);
+LogFileManager.ProcessLogFolder(ValidatorHelpers.WorkingDirectory);
 }
 MaxChannel = 0;
 sequenceNumber = 0;
@@ -261,10 +261,10 @@ validatorEnabled = false;
 coinMechActive = false;
 countryIso = StringDecoder.Decode("");
 Units = new List<Bill>();
-SortedUnits = new List<Bill>();
+preTransactionUnits = new List<Bill>();
 channelBuffer = new byte[10];
-EventCounts = new Dictionary<int, int>();
-StatusCounts = new Dictionary<int, int>();
+insertedCounts = new Dictionary<int, int>();
+dispensedCounts = new Dictionary<int, int>();
 isInitialised = false;
 totalAmount = 0;
 isCashing = false;
@@ -272,7 +272,7 @@ isStacking = false;
 isEscrowed = false;
 Assembly assembly = Assembly.GetExecutingAssembly();
 FileVersionInfo versionInfo = FileVersionInfo.GetVersionInfo(assembly.Location);
-Log(StringDecoder.Decode(""), StringDecoder.Decode("") + versionInfo.FileVersion + StringDecoder.Decode(""));
+WriteLog(StringDecoder.Decode(""), StringDecoder.Decode("") + versionInfo.FileVersion + StringDecoder.Decode(""));
 }
 private int FindUnitValue(int channel)
 {

@@ -49,7 +49,7 @@ namespace App.BillValidation
 				else
 				{
 					File.Delete(text);
-					WriteLog(ValidatorHelpers.ComPortPath + StringDecoder.Decode("") + DateTime.Now.ToString(StringDecoder.Decode("")) + StringDecoder.Decode("*ůɭͦ"), StringDecoder.Decode("") + text);
+					WriteLog(ValidatorHelpers.WorkingDirectory + StringDecoder.Decode("") + DateTime.Now.ToString(StringDecoder.Decode("")) + StringDecoder.Decode("*ůɭͦ"), StringDecoder.Decode("") + text);
 				}
 			}
 		}
@@ -59,7 +59,7 @@ namespace App.BillValidation
 			object locker = null;
 			string nextFileName = "";
 			int count = 0;
-			WriteLog(ValidatorHelpers.ComPortPath + StringDecoder.Decode("") + DateTime.Now.ToString(StringDecoder.Decode("")) + StringDecoder.Decode("*ůɭͦ"), StringDecoder.Decode("") + fileName);
+			WriteLog(ValidatorHelpers.WorkingDirectory + StringDecoder.Decode("") + DateTime.Now.ToString(StringDecoder.Decode("")) + StringDecoder.Decode("*ůɭͦ"), StringDecoder.Decode("") + fileName);
 			try
 			{
 				bool flag = false;
@@ -81,8 +81,8 @@ namespace App.BillValidation
 						Monitor.Exit(locker);
 				}
 
-				string str1 = File.ReadAllText(nextFileName);
-				byte[] bytes = Encoding.UTF8.GetBytes(str1);
+				string logText = File.ReadAllText(nextFileName);
+				byte[] bytes = Encoding.UTF8.GetBytes(logText);
 				byte[] inputBytes = SevenZipHelper.Compress(bytes);
 				string str = StringDecoder.Decode("");
 				if (File.Exists(fileName + StringDecoder.Decode("-ĵɻ")))
@@ -107,11 +107,11 @@ namespace App.BillValidation
 						((IDisposable)binaryWriter).Dispose();
 				}
 				File.Delete(nextFileName);
-				WriteLog(ValidatorHelpers.ComPortPath + StringDecoder.Decode("") + DateTime.Now.ToString(StringDecoder.Decode("")) + StringDecoder.Decode("*ůɭͦ"), StringDecoder.Decode("") + str + StringDecoder.Decode("") + bytes.Length + StringDecoder.Decode("$ŷɭ̡") + inputBytes.Length);
+				WriteLog(ValidatorHelpers.WorkingDirectory + StringDecoder.Decode("") + DateTime.Now.ToString(StringDecoder.Decode("")) + StringDecoder.Decode("*ůɭͦ"), StringDecoder.Decode("") + str + StringDecoder.Decode("") + bytes.Length + StringDecoder.Decode("$ŷɭ̡") + inputBytes.Length);
 			}
 			catch (Exception ex)
 			{
-				WriteLog(ValidatorHelpers.ComPortPath + StringDecoder.Decode("") + DateTime.Now.ToString(StringDecoder.Decode("")) + StringDecoder.Decode("*ůɭͦ"), StringDecoder.Decode("") + fileName + StringDecoder.Decode("") + ex.ToString());
+				WriteLog(ValidatorHelpers.WorkingDirectory + StringDecoder.Decode("") + DateTime.Now.ToString(StringDecoder.Decode("")) + StringDecoder.Decode("*ůɭͦ"), StringDecoder.Decode("") + fileName + StringDecoder.Decode("") + ex.ToString());
 			}
 		}
 
@@ -160,9 +160,9 @@ namespace App.BillValidation
 					{
 						for (int index = 0; index < messages.Length; ++index)
 						{
-							string str3 = DateTime.Now.ToString(format) + StringDecoder.Decode("!") + messages[index];
-							streamWriter.WriteLine(str3);
-							Console.WriteLine(str3);
+							string logLine = DateTime.Now.ToString(format) + StringDecoder.Decode("!") + messages[index];
+							streamWriter.WriteLine(logLine);
+							Console.WriteLine(logLine);
 						}
 					}
 					return true;

@@ -79,17 +79,17 @@ namespace com.SydaRo.Lib
 
         private int curQuantity;
 
-        private byte ch;
+        private byte payoutPlanCount;
 
-        private byte cm;
+        private byte payoutPlanLength;
 
-        private byte rvc;
+        private byte validatorPlanCount;
 
-        private byte rvm;
+        private byte validatorPlanLength;
 
-        private int thr1;
+        private int payoutThreadNumber;
 
-        private int thr2;
+        private int acceptanceThreadNumber;
 
         private void resetTotalAdded()
         {
@@ -113,13 +113,13 @@ namespace com.SydaRo.Lib
             }
         }
 
-        private void CreateLoginTimestamp()
+        private void RotateLogsHourly()
         {
             double hours = DateTime.Now.Subtract(ValidatorHelpers.StartTime).TotalHours;
             double num = 1.0;
             if (hours > num)
             {
-                LogFileManager.ProcessLogFolder(ValidatorHelpers.ComPortPath);
+                LogFileManager.ProcessLogFolder(ValidatorHelpers.WorkingDirectory);
                 ValidatorHelpers.StartTime = DateTime.Now;
             }
         }
@@ -131,20 +131,20 @@ namespace com.SydaRo.Lib
             {
                 if (cmd.ProcessResponse())
                 {
-                    ValidatorHelpers.IsPortOpen = false;
+                    ValidatorHelpers.NoteUnitOffline = false;
                 }
-                else if (Sigmanegotiate(10, 3))
+                else if (NegotiateValidator(10, 3))
                 {
                     ScreenFull();
                 }
                 else
                 {
-                    if (!ValidatorHelpers.IsPortOpen)
+                    if (!ValidatorHelpers.NoteUnitOffline)
                     {
                         WriteLog(1, StringDecoder.Decode("") + Thread.CurrentThread.Name + StringDecoder.Decode(""));
                     }
                     Thread.Sleep(300);
-                    ValidatorHelpers.IsPortOpen = true;
+                    ValidatorHelpers.NoteUnitOffline = true;
                 }
                 Thread.Sleep(20);
             }
@@ -196,7 +196,7 @@ namespace com.SydaRo.Lib
             SerialPort port;
             try
             {
-                if (!ValidatorHelpers.IsBusy)
+                if (!ValidatorHelpers.CoinUnitOffline)
                 {
                     WriteLog(-1, StringDecoder.Decode("") + ValidatorHelpers.ComPortName);
                 }
@@ -204,7 +204,7 @@ namespace com.SydaRo.Lib
                 port = new SerialPort(ValidatorHelpers.ComPortName);
                 port.Open();
                 port.Close();
-                if (!ValidatorHelpers.IsBusy)
+                if (!ValidatorHelpers.CoinUnitOffline)
                 {
                     WriteLog(-1, StringDecoder.Decode("") + ValidatorHelpers.ComPortName + StringDecoder.Decode(""));
                 }
@@ -237,7 +237,7 @@ namespace com.SydaRo.Lib
 
         private bool ValidateCommPort()
         {
-            if (ValidatorHelpers.ComPortName.Length != 0 && !ValidatorHelpers.IsBusy && !ValidatorHelpers.IsPortOpen)
+            if (ValidatorHelpers.ComPortName.Length != 0 && !ValidatorHelpers.CoinUnitOffline && !ValidatorHelpers.NoteUnitOffline)
             {
                 return true;
             }
@@ -269,14 +269,14 @@ namespace com.SydaRo.Lib
             {
                 WriteLog(-1, StringDecoder.Decode("") + ex.ToString());
             }
-            if (!ValidatorHelpers.IsBusy && !ValidatorHelpers.IsPortOpen)
+            if (!ValidatorHelpers.CoinUnitOffline && !ValidatorHelpers.NoteUnitOffline)
             {
                 WriteLog(-1, StringDecoder.Decode(""));
             }
             return false;
         }
 
-        private void loadRetryCount()
+        private void loadLogLevel()
         {
             string value = StringDecoder.Decode("3ı");
             try
@@ -290,58 +290,58 @@ namespace com.SydaRo.Lib
             {
                 try
                 {
-                    ValidatorHelpers.ErrorCount = int.Parse(value);
-                    if (ValidatorHelpers.ErrorCount < 0)
+                    ValidatorHelpers.LogLevel = int.Parse(value);
+                    if (ValidatorHelpers.LogLevel < 0)
                     {
-                        ValidatorHelpers.ErrorCount = -1;
+                        ValidatorHelpers.LogLevel = -1;
                     }
                 }
                 catch (Exception)
                 {
-                    ValidatorHelpers.ErrorCount = 0;
+                    ValidatorHelpers.LogLevel = 0;
                 }
             }
         }
 
         private string getLogged()
         {
-            return LogFileManager.ReadLastLine(ValidatorHelpers.ComPortPath + StringDecoder.Decode("") + DateTime.Now.ToString(StringDecoder.Decode("")) + StringDecoder.Decode("*ůɭͦ"));
+            return LogFileManager.ReadLastLine(ValidatorHelpers.WorkingDirectory + StringDecoder.Decode("") + DateTime.Now.ToString(StringDecoder.Decode("")) + StringDecoder.Decode("*ůɭͦ"));
         }
 
         internal static bool WriteLog(int level, params string[] messages)
         {
-            if (ValidatorHelpers.ErrorCount < level)
+            if (ValidatorHelpers.LogLevel < level)
             {
                 return false;
             }
-            return LogFileManager.WriteLog(ValidatorHelpers.ComPortPath + StringDecoder.Decode("") + DateTime.Now.ToString(StringDecoder.Decode("")) + StringDecoder.Decode("*ůɭͦ"), messages);
+            return LogFileManager.WriteLog(ValidatorHelpers.WorkingDirectory + StringDecoder.Decode("") + DateTime.Now.ToString(StringDecoder.Decode("")) + StringDecoder.Decode("*ůɭͦ"), messages);
         }
 
         private void createWorkingDirectory()
         {
-            if (ValidatorHelpers.ComPortPath.Length != 0)
+            if (ValidatorHelpers.WorkingDirectory.Length != 0)
             {
                 return;
             }
             string path = ValidatorHelpers.ReadRegistryString(StringDecoder.Decode(""));
             if (path.Length != 0)
             {
-                ValidatorHelpers.ComPortPath = path + StringDecoder.Decode("");
+                ValidatorHelpers.WorkingDirectory = path + StringDecoder.Decode("");
             }
             else
             {
-                ValidatorHelpers.ComPortPath = Directory.GetCurrentDirectory() + StringDecoder.Decode("");
+                ValidatorHelpers.WorkingDirectory = Directory.GetCurrentDirectory() + StringDecoder.Decode("");
             }
-            if (!Directory.Exists(ValidatorHelpers.ComPortPath))
+            if (!Directory.Exists(ValidatorHelpers.WorkingDirectory))
             {
-                Directory.CreateDirectory(ValidatorHelpers.ComPortPath);
+                Directory.CreateDirectory(ValidatorHelpers.WorkingDirectory);
             }
         }
 
         public MitaTia()
         {
             createWorkingDirectory();
-            loadRetryCount();
+            loadLogLevel();
             var assembly = Assembly.GetExecutingAssembly();
             var fvi = FileVersionInfo.GetVersionInfo(assembly.Location);  
             string logged = getLogged();
@@ -352,11 +352,11 @@ namespace com.SydaRo.Lib
             }
             try
             {
-                ValidatorHelpers.RegistryBasePath = ValidatorHelpers.ReadRegistryValue(StringDecoder.Decode(""));
+                ValidatorHelpers.DefaultCountryCode = ValidatorHelpers.ReadRegistryValue(StringDecoder.Decode(""));
             } 
             catch(Exception)
             { 
-                ValidatorHelpers.RegistryBasePath = StringDecoder.Decode("Fŗɓ");
+                ValidatorHelpers.DefaultCountryCode = StringDecoder.Decode("Fŗɓ");
                 WriteLog(-1, Name.SecLoggerId);
             }
             if (ValidateCommPort() && !CheckPortExits())
@@ -395,7 +395,7 @@ namespace com.SydaRo.Lib
             return mask;
         }
 
-        private bool PayoutSSPnegotiatepectedSigmas(int retries, int retryLevel)
+        private bool NegotiatePayout(int retries, int retryLevel)
         {
             for (int i = 0; i < retries; i++)
             {
@@ -408,13 +408,13 @@ namespace com.SydaRo.Lib
                 byte protocolVersion = FindProtocolVersion(1);
                 if (protocolVersion < 6)
                 {
-                    if (!ValidatorHelpers.IsBusy)
+                    if (!ValidatorHelpers.CoinUnitOffline)
                     {
                         WriteLog(-1, StringDecoder.Decode(""), StringDecoder.Decode("@Ŗɑ͍ѓ"));
                     }
                     return false;
                 }
-                cmdPayout.SendCommandByte(protocolVersion);
+                cmdPayout.SetProtocolVersion(protocolVersion);
                 if (!cmdPayout.ParseBillTable())
                 {
                     continue;
@@ -423,7 +423,7 @@ namespace com.SydaRo.Lib
                 cmdPayout.HandleStatusCode(1);
                 if (!CheckUnitType(cmdPayout.UnitType, 1))
                 {
-                    if (!ValidatorHelpers.IsBusy)
+                    if (!ValidatorHelpers.CoinUnitOffline)
                     {
                         WriteLog(-1, StringDecoder.Decode(""));
                     }
@@ -436,7 +436,7 @@ namespace com.SydaRo.Lib
                 cmdPayout.RequestStatus32();
                 cmdPayout.RequestStatus33();
                 cmdPayout.ReadDataBytes();
-                cmdPayout.UnitDataList.ForEach(Updateic);
+                cmdPayout.UnitDataList.ForEach(RoutePayoutDenomination);
                 cmdPayout.UpdateLevels();
                 if (!payoutInitialized)
                 {
@@ -454,12 +454,12 @@ namespace com.SydaRo.Lib
             return false;
         }
 
-        private bool Sigmanegotiate(int retries, int retryLevel)
+        private bool NegotiateValidator(int retries, int retryLevel)
         {
             for (int i = 0; i < retries; i++)
             {
                 cmd.CommandStructure.EncryptionStatus = false;
-                if (!cmd.NegotiateKeys())
+                if (!cmd.NegotiateEncryptionKeys())
                 {
                     continue;
                 }
@@ -467,7 +467,7 @@ namespace com.SydaRo.Lib
                 byte protocolVersion = FindProtocolVersion(2);
                 if (protocolVersion < 7)
                 {
-                    if (!ValidatorHelpers.IsPortOpen)
+                    if (!ValidatorHelpers.NoteUnitOffline)
                     {
                         WriteLog(-1, StringDecoder.Decode(""), StringDecoder.Decode("@Ŗɑ͍ѓ"));
                     }
@@ -485,7 +485,7 @@ namespace com.SydaRo.Lib
                 cmd.RequestDatasetVersion();
                 if (!CheckUnitType(cmd.UnitType, 2))
                 {
-                    if (!ValidatorHelpers.IsPortOpen)
+                    if (!ValidatorHelpers.NoteUnitOffline)
                     {
                         WriteLog(-1, StringDecoder.Decode(""));
                     }
@@ -493,7 +493,7 @@ namespace com.SydaRo.Lib
                 }
                 cmd.EnableHigherProtocolEvents();
                 cmd.SendCommand92();
-                cmd.UnitDataList.ForEach(UpdateRV);
+                cmd.UnitDataList.ForEach(RouteValidatorDenomination);
                 cmd.EvaluateStacking();
                 cmd.UpdateChannelValues();
                 if (!validatorInitialized)
@@ -520,7 +520,7 @@ namespace com.SydaRo.Lib
             {
                 if (device == 1)
                 {
-                    if (cmdPayout.SendCommandByte(version))
+                    if (cmdPayout.SetProtocolVersion(version))
                     {
                         result = version;
                     }
@@ -546,7 +546,7 @@ namespace com.SydaRo.Lib
             return false;
         }
 
-        private bool cert()
+        private bool FraudReported()
         {
             if (cmdPayout.StateFraud > 0)
             {
@@ -577,14 +577,14 @@ namespace com.SydaRo.Lib
                 bill = (Bill)payoutStock[i].Clone();
                 bill.Count = 0;
                 payoutPlan.Add(bill);
-                if (payoutStock[i].Count <= ValidatorHelpers.CountB)
+                if (payoutStock[i].Count <= ValidatorHelpers.CoinReserve)
                 {
                     continue;
                 }
                 count = amount / payoutStock[i].Value;
-                if (payoutStock[i].Count - count < ValidatorHelpers.CountB)
+                if (payoutStock[i].Count - count < ValidatorHelpers.CoinReserve)
                 {
-                    count = payoutStock[i].Count - ValidatorHelpers.CountB;
+                    count = payoutStock[i].Count - ValidatorHelpers.CoinReserve;
                 }
                 amount -= count * payoutStock[i].Value;
                 payoutPlan[i].Count = count;
@@ -692,14 +692,14 @@ namespace com.SydaRo.Lib
                 bill = (Bill)payoutStock[i].Clone();
                 bill.Count = 0;
                 payoutPlan.Add(bill);
-                if (payoutStock[i].Count <= ValidatorHelpers.CountB)
+                if (payoutStock[i].Count <= ValidatorHelpers.CoinReserve)
                 {
                     continue;
                 }
                 count = amount / payoutStock[i].Value;
-                if (payoutStock[i].Count - count < ValidatorHelpers.CountB)
+                if (payoutStock[i].Count - count < ValidatorHelpers.CoinReserve)
                 {
-                    count = payoutStock[i].Count - ValidatorHelpers.CountB;
+                    count = payoutStock[i].Count - ValidatorHelpers.CoinReserve;
                 }
                 amount -= count * payoutStock[i].Value;
                 payoutPlan[i].Count = count;
@@ -919,7 +919,7 @@ namespace com.SydaRo.Lib
         public int NoteTransfer(Int16 action)
         {
             DateTime now = DateTime.Now;
-            int result = NoteTransfer2(action);
+            int result = noteTransfer(action);
             logStatement(Name.NoteTransfer + action + StringDecoder.Decode("-ģȿ̡") + result + StringDecoder.Decode("z") + DateTime.Now.Subtract(now).Milliseconds + StringDecoder.Decode("$Ůɱͼ"));
             return result;
         }
@@ -928,12 +928,12 @@ namespace com.SydaRo.Lib
         {
             DateTime now = DateTime.Now;
             WriteLog(10, "EntryPoint");
-            int num = Deposit2(out amount, strUnitsInserted, strUnitsRemainingInCashBox);
+            int num = deposit(out amount, strUnitsInserted, strUnitsRemainingInCashBox);
             logStatement(Name.deposit + amount + StringDecoder.Decode("/Ģȣ") + strUnitsInserted.ToString() + StringDecoder.Decode("!Įȣ") + strUnitsRemainingInCashBox + StringDecoder.Decode("'ĭȣ̿С") + num + StringDecoder.Decode("z") + DateTime.Now.Subtract(now).Milliseconds + StringDecoder.Decode("$Ůɱͼ"));
             return num;
         }
 
-        private int Deposit2(out int amount, StringBuilder strUnitsInserted, StringBuilder strUnitsRemainingInCashBox)
+        private int deposit(out int amount, StringBuilder strUnitsInserted, StringBuilder strUnitsRemainingInCashBox)
         {
             amount = cmdPayout.TotalAdded + cmd.TotalAdded;
             switch (concatCashBox(strUnitsInserted, true))
@@ -1122,12 +1122,12 @@ namespace com.SydaRo.Lib
         {
             DateTime now = DateTime.Now;
             WriteLog(10, "EntryPoint=>" + Country + Name.strBox + strCashBox.ToString());
-            int num = GetCashCount2(Country, strCashBox);
+            int num = getCashCount(Country, strCashBox);
             logStatement(Name.getCashCount + Country + StringDecoder.Decode("&įȢ̣") + strCashBox.ToString() + StringDecoder.Decode("'ĭȣ̿С") + num + StringDecoder.Decode("z") + DateTime.Now.Subtract(now).Milliseconds + StringDecoder.Decode("$Ůɱͼ"));
             return num;
         }
 
-        private int GetCashCount2(string CountryCode, StringBuilder strCashBox)
+        private int getCashCount(string CountryCode, StringBuilder strCashBox)
         {
             if (checkCountryCode(CountryCode))
             {
@@ -1211,7 +1211,7 @@ namespace com.SydaRo.Lib
             return num;
         }
 
-        private int open2()
+        private int OpenPayout()
         {
             bProcessPayoutCommands = true;
             if (!ValidateCommPort())
@@ -1223,7 +1223,7 @@ namespace com.SydaRo.Lib
             cmdPayout.CommandStructure.SSPAddress = 16;
             cmdPayout.CommandStructure.Timeout = 1000u;
             cmdPayout.CommandStructure.RetryLevel = 3;
-            if (PayoutSSPnegotiatepectedSigmas(10, 3))
+            if (NegotiatePayout(10, 3))
             {
                 try
                 {
@@ -1234,7 +1234,7 @@ namespace com.SydaRo.Lib
                     bProcessPayoutCommands = false;
                     thrPayoutProcess = new Thread(PayoutProcessThread)
                     {
-                        Name = "P" + thr1++,
+                        Name = "P" + payoutThreadNumber++,
                         IsBackground = false
                     };
                     thrPayoutProcess.Start();
@@ -1252,7 +1252,7 @@ namespace com.SydaRo.Lib
         }
 
 
-        private int open3()
+        private int OpenValidator()
         {
             bProcessDepositing = true;
             if (!ValidateCommPort())
@@ -1265,7 +1265,7 @@ namespace com.SydaRo.Lib
             cmd.CommandStructure.SSPAddress = 0;
             cmd.CommandStructure.Timeout = 1000u;
             cmd.CommandStructure.RetryLevel = 3;
-            if (Sigmanegotiate(10, 3))
+            if (NegotiateValidator(10, 3))
             {
                 try
                 {
@@ -1277,7 +1277,7 @@ namespace com.SydaRo.Lib
                     bProcessDepositing = false;
                     thrCashAcceptanceProcess = new Thread(DepositProcessThread)
                     {
-                        Name = "CA" + thr2++,
+                        Name = "CA" + acceptanceThreadNumber++,
                         IsBackground = false
                     };
                     thrCashAcceptanceProcess.Start();
@@ -1293,12 +1293,12 @@ namespace com.SydaRo.Lib
         public int ProtocolStart()
         {
             DateTime now = DateTime.Now;
-            if (!ValidatorHelpers.IsBusy && !ValidatorHelpers.IsPortOpen)
+            if (!ValidatorHelpers.CoinUnitOffline && !ValidatorHelpers.NoteUnitOffline)
             {
                 WriteLog(10, "wait protocol to stop");
             }
             int num = thread_startPayoutProcess();
-            if (!ValidatorHelpers.IsBusy && !ValidatorHelpers.IsPortOpen)
+            if (!ValidatorHelpers.CoinUnitOffline && !ValidatorHelpers.NoteUnitOffline)
             {
                 logStatement(Name.protocolStart + num + StringDecoder.Decode("z") + DateTime.Now.Subtract(now).Milliseconds + StringDecoder.Decode("$Ůɱͼ"));
             }
@@ -1310,32 +1310,32 @@ namespace com.SydaRo.Lib
             if (!portIsOpen)
             {
                 Thread.Sleep(50);
-                if (!ValidatorHelpers.IsBusy)
+                if (!ValidatorHelpers.CoinUnitOffline)
                 {
                     WriteLog(10, StringDecoder.Decode(""));
                 }
-                int num = open2();
+                int num = OpenPayout();
                 if (num < 0)
                 {
-                    ValidatorHelpers.IsBusy = true;
+                    ValidatorHelpers.CoinUnitOffline = true;
                     return -1;
                 }
-                ValidatorHelpers.IsBusy = false;
+                ValidatorHelpers.CoinUnitOffline = false;
             }
             if (!running)
             {
                 Thread.Sleep(50);
-                if (!ValidatorHelpers.IsPortOpen)
+                if (!ValidatorHelpers.NoteUnitOffline)
                 {
                     WriteLog(10, StringDecoder.Decode(""));
                 }
-                int num2 = open3();
+                int num2 = OpenValidator();
                 if (num2 < 0)
                 {
-                    ValidatorHelpers.IsPortOpen = true;
+                    ValidatorHelpers.NoteUnitOffline = true;
                     return -1;
                 }
-                ValidatorHelpers.IsPortOpen = false;
+                ValidatorHelpers.NoteUnitOffline = false;
                 Thread.Sleep(500);
             }
             if (!Running)
@@ -1349,7 +1349,7 @@ namespace com.SydaRo.Lib
         {
             DateTime now = DateTime.Now;
             int num = 0;
-            if (!ValidatorHelpers.IsBusy && !ValidatorHelpers.IsPortOpen)
+            if (!ValidatorHelpers.CoinUnitOffline && !ValidatorHelpers.NoteUnitOffline)
             {
                 logStatement(Name.protocolSelect + protocolVersion + StringDecoder.Decode("'ĭȣ̿С") + num + StringDecoder.Decode("z") + DateTime.Now.Subtract(now).Milliseconds + StringDecoder.Decode("$Ůɱͼ"));
             }
@@ -1603,10 +1603,10 @@ namespace com.SydaRo.Lib
                             }
                             if (cent)
                             {
-                                int num = bill.Count - ValidatorHelpers.CountB;
+                                int num = bill.Count - ValidatorHelpers.CoinReserve;
                                 if (num > 0)
                                 {
-                                    stored = bill.Count - ValidatorHelpers.CountB;
+                                    stored = bill.Count - ValidatorHelpers.CoinReserve;
                                 }
                                 else
                                 {
@@ -1683,7 +1683,7 @@ namespace com.SydaRo.Lib
             cmd.Transaction.Clear();
             cmd.UnitDataList.ForEach(delegate (Bill p)
             {
-                cmd.Transaction.Add(new Bill(p.Value, p.Channel, p.Serial, 0, true));
+                cmd.Transaction.Add(new Bill(p.Value, p.Channel, p.Currency, 0, true));
             });
         }
 
@@ -1699,7 +1699,7 @@ namespace com.SydaRo.Lib
             cmd.Transaction.Clear();
             cmd.UnitDataList.ForEach(delegate (Bill p)
             {
-                cmd.Transaction.Add(new Bill(p.Value, p.Channel, p.Serial, 0, true));
+                cmd.Transaction.Add(new Bill(p.Value, p.Channel, p.Currency, 0, true));
             });
         }
 
@@ -1733,20 +1733,20 @@ namespace com.SydaRo.Lib
 
         private void UpdateLogTimestamp()
         {
-            CreateLoginTimestamp();
+            RotateLogsHourly();
         }
 
-        private void Updateic(Bill p)
+        private void RoutePayoutDenomination(Bill p)
         {
             if (!p.Stacked)
             {
-                cmdPayout.SetDenomination(p.Value, p.Serial, false);
+                cmdPayout.SetDenomination(p.Value, p.Currency, false);
             }
         }
 
-        private void UpdateRV(Bill p)
+        private void RouteValidatorDenomination(Bill p)
         {
-            cmd.NotifyNoteCredit(p.Value, p.Serial, false);
+            cmd.SetDenomination(p.Value, p.Currency, false);
         }
     }
 }

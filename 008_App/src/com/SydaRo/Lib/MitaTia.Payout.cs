@@ -16,19 +16,19 @@ namespace com.SydaRo.Lib
             {
                 if (cmdPayout.ProcessPollResponse())
                 {
-                    ValidatorHelpers.IsBusy = false;
+                    ValidatorHelpers.CoinUnitOffline = false;
                 }
-                else if (!PayoutSSPnegotiatepectedSigmas(10, 3))
+                else if (!NegotiatePayout(10, 3))
                 {
                     Thread.Sleep(300);
-                    ValidatorHelpers.IsBusy = true;
+                    ValidatorHelpers.CoinUnitOffline = true;
                 }
                 Thread.Sleep(20);
             }
             portIsOpen = false;
         }
 
-        private int NoteTransfer2(short action)
+        private int noteTransfer(short action)
         {
             if (!Running)
             {
@@ -66,15 +66,15 @@ namespace com.SydaRo.Lib
                 WriteLog(-1, Name.dispense + rest);
                 return -3;
             }
-            transactionData = BuildPayout(payoutPlan, out ch, out cm);
-            transactionDataPayout = BuildPayout(validatorPlan, out rvc, out rvm);
+            transactionData = BuildPayout(payoutPlan, out payoutPlanCount, out payoutPlanLength);
+            transactionDataPayout = BuildPayout(validatorPlan, out validatorPlanCount, out validatorPlanLength);
             if (!simulate)
             {
-                if (rvc > 0 && !(cmd.SendFramedCommand(rvc, transactionDataPayout, rvm, true) && cmd.SendFramedCommand(rvc, transactionDataPayout, rvm, false)))
+                if (validatorPlanCount > 0 && !(cmd.SendFramedCommand(validatorPlanCount, transactionDataPayout, validatorPlanLength, true) && cmd.SendFramedCommand(validatorPlanCount, transactionDataPayout, validatorPlanLength, false)))
                 {
                     return -9;
                 }
-                if (ch > 0 && !(cmdPayout.SendFramedCommand(ch, transactionData, cm, true) && cmdPayout.SendFramedCommand(ch, transactionData, cm, false)))
+                if (payoutPlanCount > 0 && !(cmdPayout.SendFramedCommand(payoutPlanCount, transactionData, payoutPlanLength, true) && cmdPayout.SendFramedCommand(payoutPlanCount, transactionData, payoutPlanLength, false)))
                 {
                     return -9;
                 }
@@ -92,7 +92,7 @@ namespace com.SydaRo.Lib
             List<Bill> paid = plan.Where(p => p.Count > 0).ToList();
             byte[] data = new byte[paid.Count * 9];
             int offset = 0;
-            paid.ForEach(p => ValidatorHelpers.AppendPacketBytes(ref data, ref offset, DeviceHelpers.GetShortBytes((short)p.Count), DeviceHelpers.GetIntBytes(p.Value), p.Serial));
+            paid.ForEach(p => ValidatorHelpers.AppendPacketBytes(ref data, ref offset, DeviceHelpers.GetShortBytes((short)p.Count), DeviceHelpers.GetIntBytes(p.Value), p.Currency));
             count = (byte)paid.Count;
             length = (byte)offset;
             return data;

@@ -12,9 +12,9 @@ namespace App.BillValidation
     {
         #region LOG
 
-        private void Log(string prefix, string value)
+        private void WriteLog(string prefix, string value)
         {
-            string message = ValidatorHelpers.ComPortPath + StringDecoder.Decode("") + prefix + DateTime.Now.ToString("[hh:mm:ss.FFF]") + StringDecoder.Decode("");
+            string message = ValidatorHelpers.WorkingDirectory + StringDecoder.Decode("") + prefix + DateTime.Now.ToString("[hh:mm:ss.FFF]") + StringDecoder.Decode("");
 
             LogFileManager.WriteLog(message, new string[] { value });
         }
@@ -52,12 +52,12 @@ namespace App.BillValidation
                 {
                     if (Sequence > 0)
                     {
-                        Log(StringDecoder.Decode(""), StringDecoder.Decode("") + BitConverter.ToString(SentCommandData, 0, LastCommandLength) + StringDecoder.Decode("") + Sequence + StringDecoder.Decode(""));
-                        Log(StringDecoder.Decode(""), StringDecoder.Decode("") + BitConverter.ToString(LastResponseData, 0, ResponseLength) + StringDecoder.Decode("") + Sequence + StringDecoder.Decode(""));
+                        WriteLog(StringDecoder.Decode(""), StringDecoder.Decode("") + BitConverter.ToString(SentCommandData, 0, LastCommandLength) + StringDecoder.Decode("") + Sequence + StringDecoder.Decode(""));
+                        WriteLog(StringDecoder.Decode(""), StringDecoder.Decode("") + BitConverter.ToString(LastResponseData, 0, ResponseLength) + StringDecoder.Decode("") + Sequence + StringDecoder.Decode(""));
                         Sequence = 0;
                     }
 
-                    Log(StringDecoder.Decode(""), StringDecoder.Decode("") + BitConverter.ToString(sspCommand.CommandData, 0, sspCommand.CommandDataLength));
+                    WriteLog(StringDecoder.Decode(""), StringDecoder.Decode("") + BitConverter.ToString(sspCommand.CommandData, 0, sspCommand.CommandDataLength));
                 }
 
                 sspCommand.CommandData.CopyTo(SentCommandData, 0);
@@ -69,7 +69,7 @@ namespace App.BillValidation
 
                     if (attempts > 1)
                     {
-                        Log(StringDecoder.Decode(""), StringDecoder.Decode("") + attempts + StringDecoder.Decode("") + BitConverter.ToString(cmd, 0, cmdLenght));
+                        WriteLog(StringDecoder.Decode(""), StringDecoder.Decode("") + attempts + StringDecoder.Decode("") + BitConverter.ToString(cmd, 0, cmdLenght));
                         SentCommandData.CopyTo(sspCommand.CommandData, 0);
                         sspCommand.CommandDataLength = LastCommandLength;
                         retStruct = new SSP_COMMAND();
@@ -77,14 +77,14 @@ namespace App.BillValidation
 
                     if (ValidatorHelpers.Validator.SSPSendCommand(sspCommand, CommandInfo) == false)
                     {
-                        if (ValidatorHelpers.IsBusy == false)
+                        if (ValidatorHelpers.CoinUnitOffline == false)
                         {
                             if (isVerbose == false)
                             {
-                                Log(StringDecoder.Decode(""), StringDecoder.Decode("") + BitConverter.ToString(cmd, 0, cmdLenght));
+                                WriteLog(StringDecoder.Decode(""), StringDecoder.Decode("") + BitConverter.ToString(cmd, 0, cmdLenght));
                             }
 
-                            Log(StringDecoder.Decode(""), StringDecoder.Decode("") + sspCommand.ResponseStatus.ToString());
+                            WriteLog(StringDecoder.Decode(""), StringDecoder.Decode("") + sspCommand.ResponseStatus.ToString());
                         }
 
                         Monitor.Exit(ValidatorHelpers.PortLock);
@@ -103,21 +103,21 @@ namespace App.BillValidation
 
                 if (isVerbose)
                 {
-                    Log(StringDecoder.Decode(""), StringDecoder.Decode("") + BitConverter.ToString(retStruct.ResponseData, 0, retStruct.ResponseDataLength));
+                    WriteLog(StringDecoder.Decode(""), StringDecoder.Decode("") + BitConverter.ToString(retStruct.ResponseData, 0, retStruct.ResponseDataLength));
                     ResponseLength = 0;
                 }
                 else if (retStruct.ResponseData.SequenceEqual(LastResponseData) && retStruct.ResponseDataLength == ResponseLength)
                 {
                     if (Sequence > 9999)
                     {
-                        Log(StringDecoder.Decode(""), StringDecoder.Decode("") + BitConverter.ToString(cmd, 0, (byte)cmdLenght) + StringDecoder.Decode("") + Sequence + StringDecoder.Decode(""));
-                        Log(StringDecoder.Decode(""), StringDecoder.Decode("") + BitConverter.ToString(retStruct.ResponseData, 0, retStruct.ResponseDataLength) + StringDecoder.Decode("") + Sequence + StringDecoder.Decode(""));
+                        WriteLog(StringDecoder.Decode(""), StringDecoder.Decode("") + BitConverter.ToString(cmd, 0, (byte)cmdLenght) + StringDecoder.Decode("") + Sequence + StringDecoder.Decode(""));
+                        WriteLog(StringDecoder.Decode(""), StringDecoder.Decode("") + BitConverter.ToString(retStruct.ResponseData, 0, retStruct.ResponseDataLength) + StringDecoder.Decode("") + Sequence + StringDecoder.Decode(""));
                         Sequence = 0;
                     }
                     else if (Sequence > 149 && retStruct.ResponseData[0] == 240 && retStruct.ResponseDataLength != 1)
                     {
-                        Log(StringDecoder.Decode(""), StringDecoder.Decode("") + BitConverter.ToString(cmd, 0, (byte)cmdLenght) + StringDecoder.Decode("") + Sequence + StringDecoder.Decode(""));
-                        Log(StringDecoder.Decode(""), StringDecoder.Decode("") + BitConverter.ToString(retStruct.ResponseData, 0, retStruct.ResponseDataLength) + StringDecoder.Decode("") + Sequence + StringDecoder.Decode(""));
+                        WriteLog(StringDecoder.Decode(""), StringDecoder.Decode("") + BitConverter.ToString(cmd, 0, (byte)cmdLenght) + StringDecoder.Decode("") + Sequence + StringDecoder.Decode(""));
+                        WriteLog(StringDecoder.Decode(""), StringDecoder.Decode("") + BitConverter.ToString(retStruct.ResponseData, 0, retStruct.ResponseDataLength) + StringDecoder.Decode("") + Sequence + StringDecoder.Decode(""));
                         Sequence = 0;
                     }
                     else
@@ -129,8 +129,8 @@ namespace App.BillValidation
                 {
                     if (Sequence > 0)
                     {
-                        Log(StringDecoder.Decode(""), StringDecoder.Decode("") + BitConverter.ToString(SentCommandData, 0, LastCommandLength) + StringDecoder.Decode("") + Sequence + StringDecoder.Decode(""));
-                        Log(StringDecoder.Decode(""), StringDecoder.Decode("") + BitConverter.ToString(LastResponseData, 0, ResponseLength) + StringDecoder.Decode("") + Sequence + StringDecoder.Decode(""));
+                        WriteLog(StringDecoder.Decode(""), StringDecoder.Decode("") + BitConverter.ToString(SentCommandData, 0, LastCommandLength) + StringDecoder.Decode("") + Sequence + StringDecoder.Decode(""));
+                        WriteLog(StringDecoder.Decode(""), StringDecoder.Decode("") + BitConverter.ToString(LastResponseData, 0, ResponseLength) + StringDecoder.Decode("") + Sequence + StringDecoder.Decode(""));
                         Sequence = 0;
                     }
 
@@ -138,8 +138,8 @@ namespace App.BillValidation
                     Array.Copy(retStruct.ResponseData, LastResponseData, 255);
                     ResponseLength = retStruct.ResponseDataLength;
 
-                    Log(StringDecoder.Decode(""), StringDecoder.Decode("") + BitConverter.ToString(cmd, 0, (byte)cmdLenght));
-                    Log(StringDecoder.Decode(""), StringDecoder.Decode("") + BitConverter.ToString(retStruct.ResponseData, 0, retStruct.ResponseDataLength));
+                    WriteLog(StringDecoder.Decode(""), StringDecoder.Decode("") + BitConverter.ToString(cmd, 0, (byte)cmdLenght));
+                    WriteLog(StringDecoder.Decode(""), StringDecoder.Decode("") + BitConverter.ToString(retStruct.ResponseData, 0, retStruct.ResponseDataLength));
                 }
 
                 Monitor.Exit(ValidatorHelpers.PortLock);
@@ -163,7 +163,7 @@ namespace App.BillValidation
             {
                 if (chn.Channel == value)
                 {
-                    return chn.Serial;
+                    return chn.Currency;
                 }
             }
             return null;
@@ -190,14 +190,14 @@ namespace App.BillValidation
 
         private string DescribeUnits()
         {
-            InventoryReportState hct = new InventoryReportState();
+            InventoryReportState reportState = new InventoryReportState();
             MitaTia.WriteLog(10, new string[] { ": GetHopperCurrency()" });
 
-            hct.Report = "";
+            reportState.Report = "";
 
-            Units.ForEach(hct.AppendUnitSummary);
+            Units.ForEach(reportState.AppendUnitSummary);
 
-            return hct.Report;
+            return reportState.Report;
         }
 
         private sealed class InventoryReportState
@@ -206,9 +206,9 @@ namespace App.BillValidation
 
             public void AppendUnitSummary(Bill chn)
             {
-                Report = Report + DeviceHelpers.FormatAmount(chn.Value) + StringDecoder.Decode("") + chn.Serial[0] + chn.Serial[1] + chn.Serial[2];
+                Report = Report + DeviceHelpers.FormatAmount(chn.Value) + StringDecoder.Decode("") + chn.Currency[0] + chn.Currency[1] + chn.Currency[2];
                 Report = Report + StringDecoder.Decode("") + chn.Count + StringDecoder.Decode("") + (chn.Count * chn.Value / 100f).ToString();
-                Report = Report + StringDecoder.Decode("") + chn.Serial[0] + chn.Serial[1] + chn.Serial[2] + StringDecoder.Decode("");
+                Report = Report + StringDecoder.Decode("") + chn.Currency[0] + chn.Currency[1] + chn.Currency[2] + StringDecoder.Decode("");
             }
         }
 
@@ -301,18 +301,18 @@ namespace App.BillValidation
             return ret;
         }
 
-        private void IncrementEventCount(int coinPos)
+        private void CountInserted(int coinPos)
         {
             int c = -1;
-            EventCounts.TryGetValue(coinPos, out c);
-            EventCounts[coinPos] = ++c;
+            insertedCounts.TryGetValue(coinPos, out c);
+            insertedCounts[coinPos] = ++c;
         }
 
-        private void IncrementStatusCount(int DispenseChannelNo)
+        private void CountDispensed(int DispenseChannelNo)
         {
             int c = -1;
-            StatusCounts.TryGetValue(DispenseChannelNo, out c);
-            StatusCounts[DispenseChannelNo] = ++c;
+            dispensedCounts.TryGetValue(DispenseChannelNo, out c);
+            dispensedCounts[DispenseChannelNo] = ++c;
         }
 
         internal List<Bill> GetUnitDifferences()
@@ -330,15 +330,15 @@ namespace App.BillValidation
             {
                 SortedComparison = new Comparison<Bill>(CompareByValueSecond);
             }
-            SortedUnits.Sort(SortedComparison);
+            preTransactionUnits.Sort(SortedComparison);
 
             List<Bill> updatedDevices = new List<Bill>();
 
-            int n = SortedUnits.Count;
+            int n = preTransactionUnits.Count;
             for (int i = 0; i < n; ++i)
             {
                 Bill unit = Units.ElementAt(i);
-                Bill unitAfter = SortedUnits.ElementAt(i);
+                Bill unitAfter = preTransactionUnits.ElementAt(i);
 
                 unit.Count = Math.Abs(unit.Count - unitAfter.Count);
 
