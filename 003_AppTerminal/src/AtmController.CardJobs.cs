@@ -26,8 +26,7 @@ namespace App.Terminal
 
             if (!CashFull)
             {
-                string[] db = { "Comando:Connect" };
-                TerminalService.WriteLog(10, db);
+                TerminalService.WriteLog(10, "Comando:Connect");
             }
 
             deviceId = PaymentHelpers.ReadRegistryEntryCopy("serial");
@@ -38,16 +37,14 @@ namespace App.Terminal
 
             if (!CashFull)
             {
-                string[] aux6 = { string.Concat("Comando:Register,Serial:", deviceId, StringDecoder.Decode("(ĥɍͧиԡ"), LogFile.RetryCount) };
-                TerminalService.WriteLog(7, aux6);
+                TerminalService.WriteLog(7, string.Concat("Comando:Register,Serial:", deviceId, StringDecoder.Decode("(ĥɍͧиԡ"), LogFile.RetryCount));
             }
 
             TPVConnector.register(transOkHandler, totalOkCallback, errorCallback, messageCallback, debugCallback, deviceId);
 
             if (!CashFull)
             {
-                string[] aux = { "Comando:Register" };
-                TerminalService.WriteLog(10, aux);
+                TerminalService.WriteLog(10, "Comando:Register");
             }
 
             TerminalService.CurrentTerminal.Test = true;
@@ -70,12 +67,11 @@ namespace App.Terminal
             resultado.AmountTotal = totalAmount;
             TerminalService.CurrentTerminal.StatEntries.Enqueue(resultado);
 
-            String y32K = "Operation:Send,Ticket:" + send.bill_number
+            String message = "Operation:Send,Ticket:" + send.bill_number
              + ",Amount:" + send.amount
              + ",Currency:" + send.currency
             ;
-            string[] aux = { y32K };
-            TerminalService.WriteLog(3, aux);
+            TerminalService.WriteLog(3, message);
 
             TerminalService.CurrentTerminal.Test = false;
             DoorOpen = false;
@@ -117,14 +113,13 @@ namespace App.Terminal
             resultado.status = "";
             TerminalService.CurrentTerminal.StatEntries.Enqueue(resultado);
 
-            String y32K = "Operation:Send,Operation_id:" + send.trans_id
+            String message = "Operation:Send,Operation_id:" + send.trans_id
              + ",Operation_date:" + send.trans_date
              + ",Ticket:" + send.bill_number
              + ",Amount:" + send.amount
              + ",Currency:" + send.currency
             ;
-            string[] aux = { y32K };
-            TerminalService.WriteLog(3, aux);
+            TerminalService.WriteLog(3, message);
 
             int.TryParse(send.amount, out totalAmount);
             TerminalService.CurrentTerminal.Test = false;
@@ -174,8 +169,7 @@ namespace App.Terminal
                 TerminalService.CurrentTerminal.StatEntries.Enqueue(resultado);
                 if (!CashFull)
                 {
-                    string[] aux = { "Comando:TotalReq,fecha_operativa:" + arg.trans_date };
-                    TerminalService.WriteLog(3, aux);
+                    TerminalService.WriteLog(3, "Comando:TotalReq,fecha_operativa:" + arg.trans_date);
                 }
                 TerminalService.CurrentTerminal.TotalReq = true;
             }
@@ -216,8 +210,7 @@ namespace App.Terminal
             resultado = new TransactionState();
             resultado.status = "";
             TerminalService.CurrentTerminal.StatEntries.Enqueue(resultado);
-            string[] aux = { "Operation:Print,Operation_id:" + arg.trans_id + ",Operation_date:" + arg.trans_date };
-            TerminalService.WriteLog(3, aux);
+            TerminalService.WriteLog(3, "Operation:Print,Operation_id:" + arg.trans_id + ",Operation_date:" + arg.trans_date);
 
             DoorOpen = false;
             transThread = new System.Threading.Thread(new System.Threading.ThreadStart(arg.PrintTransaction));
@@ -352,8 +345,7 @@ namespace App.Terminal
             }
 
             TerminalService.CurrentTerminal.StatEntries.Enqueue(status);
-            string[] db = { "" };
-            TerminalService.WriteLog(3, db);
+            TerminalService.WriteLog(3, "");
             DoorOpen = true;
         }
 
@@ -363,9 +355,7 @@ namespace App.Terminal
             if (TerminalService.CurrentTerminal.Test == true)
             {
                 TerminalService.CurrentTerminal.HasEmv = true;
-                string[] printdb = new string[1];
-                printdb[0] = "Resultat Extracte:";
-                TerminalService.WriteLog(3, printdb);
+                TerminalService.WriteLog(3, "Resultat Extracte:");
                 tmp = new TransactionState();
                 tmp.status = "";
                 TerminalService.CurrentTerminal.StatEntries.Enqueue(tmp);
@@ -381,9 +371,7 @@ namespace App.Terminal
                     tmp = new TransactionState();
                     tmp.status = "";
                     TerminalService.CurrentTerminal.StatEntries.Enqueue(tmp);
-                    string[] printdb = new string[1];
-                    printdb[0] = "";
-                    TerminalService.WriteLog(3, printdb);
+                    TerminalService.WriteLog(3, "");
                     SaveTransactionCount(0);
                 }
             }
