@@ -22,7 +22,7 @@ public class CardJobsTests : IClassFixture<CardJobsTests.Worker>
             // the worker registers with the PIN pad again.
             if (TerminalService.CurrentTerminal != null)
                 SpinWait.SpinUntil(() => TerminalService.ConnectionBroken, 5000);
-            typeof(AtmController).GetField("TicketPending", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+            typeof(AtmController).GetField("PinPadRegistered", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
             TerminalService.CurrentTerminal = new SaimaPayTerminal();
             controller = new AtmController();
             controller.ClearFlags(); // a client is connected

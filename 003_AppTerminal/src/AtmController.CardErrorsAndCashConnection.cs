@@ -13,7 +13,7 @@ namespace App.Terminal
             if (TerminalService.CurrentTerminal.Test)
             {
                 TerminalService.CurrentTerminal.HasEmv = false;
-                if (!AtmController.CashFull)
+                if (!AtmController.PinPadFailed)
                 {
                     TerminalService.WriteLog(0, new string[]
 					{
@@ -21,8 +21,8 @@ namespace App.Terminal
 					});
                     AtmController.EnqueueStatus(StringDecoder.Decode(""));
                 }
-                AtmController.DoorOpen = true;
-                AtmController.CashFull = true;
+                AtmController.CardJobDone = true;
+                AtmController.PinPadFailed = true;
                 TerminalService.CurrentTerminal.Test = false;
                 return;
             }
@@ -97,7 +97,7 @@ namespace App.Terminal
                 }
             }
             TerminalService.CurrentTerminal.StatEntries.Enqueue(state);
-            AtmController.DoorOpen = true;
+            AtmController.CardJobDone = true;
         }
         private static void NotifyStatus(string message)
         {
@@ -177,7 +177,7 @@ namespace App.Terminal
         }
         public int connectCash()
         {
-            if (!AtmController.FaultDetected)
+            if (!AtmController.CashConnected)
             {
                 if (!AtmController.LogSuppressed)
                 {
@@ -186,15 +186,15 @@ namespace App.Terminal
 						StringDecoder.Decode("")
 					});
                 }
-                AtmController.FaultDetected = false;
+                AtmController.CashConnected = false;
                 System.String setting = StringDecoder.Decode("");
-                if (!AtmController.IsRunning)
+                if (!AtmController.CashUnitChosen)
                 {
                     setting = PaymentHelpers.ReadRegistryEntryCopy(StringDecoder.Decode(""));
                 }
                 else
                 {
-                    if (AtmController.AllowOperation)
+                    if (AtmController.UsesSafePay)
                     {
                         setting = StringDecoder.Decode("");
                     }
@@ -215,21 +215,21 @@ namespace App.Terminal
                 }
                 if (setting == StringDecoder.Decode(""))
                 {
-                    if (!AtmController.IsRunning)
+                    if (!AtmController.CashUnitChosen)
                     {
                         TerminalService.CurrentTerminal.CashInput = 1;
                     }
-                    AtmController.AllowOperation = true;
-                    AtmController.IsRunning = true;
-                    this.lastMessage = StringDecoder.Decode("");
+                    AtmController.UsesSafePay = true;
+                    AtmController.CashUnitChosen = true;
+                    this.cashUnitName = StringDecoder.Decode("");
                     if (!TerminalService.CurrentTerminal.enableCash)
                     {
                         AtmController.LogSuppressed = true;
                         return -20;
                     }
-                    AtmController.CashCover = new SafePayAdapter();
-                    this.lastDateTime = PaymentHelpers.ReadRegistryEntryCopy(StringDecoder.Decode(""));
-                    if (this.lastDateTime.Length == 0)
+                    AtmController.CashUnit = new SafePayAdapter();
+                    this.protocolSetting = PaymentHelpers.ReadRegistryEntryCopy(StringDecoder.Decode(""));
+                    if (this.protocolSetting.Length == 0)
                     {
                         if (!AtmController.LogSuppressed)
                         {
@@ -246,17 +246,17 @@ namespace App.Terminal
                 }
                 else
                 {
-                    if (!AtmController.IsRunning)
+                    if (!AtmController.CashUnitChosen)
                     {
                         TerminalService.CurrentTerminal.CashInput = 2;
                     }
-                    AtmController.CashCover = new CyteviaPayAdapter();
-                    this.lastMessage = StringDecoder.Decode("");
-                    AtmController.AllowOperation = false;
-                    AtmController.IsRunning = true;
+                    AtmController.CashUnit = new CyteviaPayAdapter();
+                    this.cashUnitName = StringDecoder.Decode("");
+                    AtmController.UsesSafePay = false;
+                    AtmController.CashUnitChosen = true;
                 }
                 long num;
-                num = AtmController.CashCover.ProtocolSelect(StringDecoder.Decode("") + this.lastDateTime);
+                num = AtmController.CashUnit.ProtocolSelect(StringDecoder.Decode("") + this.protocolSetting);
                 if (num != 0L)
                 {
                     if (!AtmController.LogSuppressed)
@@ -275,10 +275,10 @@ namespace App.Terminal
                 {
                     TerminalService.WriteLog(10, new string[]
 					{
-						this.lastMessage + StringDecoder.Decode("")
+						this.cashUnitName + StringDecoder.Decode("")
 					});
                 }
-                num = AtmController.CashCover.ProtocolStart();
+                num = AtmController.CashUnit.ProtocolStart();
                 if (num <= 0L)
                 {
                     if (!AtmController.LogSuppressed)
@@ -300,14 +300,14 @@ namespace App.Terminal
 						StringDecoder.Decode("") + num.ToString(StringDecoder.Decode(""))
 					});
                 }
-                AtmController.CashCover.LogCallback(1, this);
-                if (!AtmController.AllowOperation)
+                AtmController.CashUnit.LogCallback(1, this);
+                if (!AtmController.UsesSafePay)
                 {
-                    num = AtmController.CashCover.RegisterEventHandler(this, 254);
+                    num = AtmController.CashUnit.RegisterEventHandler(this, 254);
                 }
                 else
                 {
-                    num = AtmController.CashCover.RegisterEventHandler(this, 62);
+                    num = AtmController.CashUnit.RegisterEventHandler(this, 62);
                 }
                 if (num != 0L)
                 {
@@ -321,21 +321,21 @@ namespace App.Terminal
                     }
                     TerminalService.CurrentTerminal.HasCash = false;
                     AtmController.LogSuppressed = true;
-                    AtmController.CashCover.Close();
-                    AtmController.CashCover.ProtocolStop();
+                    AtmController.CashUnit.Close();
+                    AtmController.CashUnit.ProtocolStop();
                     return -3;
                 }
                 AtmController.LogSuppressed = false;
                 TerminalService.WriteLog(3, new string[]
 				{
-					this.lastMessage + StringDecoder.Decode("")
+					this.cashUnitName + StringDecoder.Decode("")
 				});
-                AtmController.FaultDetected = true;
+                AtmController.CashConnected = true;
                 TerminalService.CurrentTerminal.HasCash = true;
                 TransactionState state = new TransactionState();
                 state.status = StringDecoder.Decode("");
                 TerminalService.CurrentTerminal.StatEntries.Enqueue(state);
-                if (!AtmController.AllowOperation)
+                if (!AtmController.UsesSafePay)
                 {
                     TerminalService.CurrentTerminal.IdleState = true;
                 }
@@ -345,13 +345,13 @@ namespace App.Terminal
         }
         private void CloseCashSession()
         {
-            if (!AtmController.FaultDetected || !AtmController.AllowOperation)
+            if (!AtmController.CashConnected || !AtmController.UsesSafePay)
             {
                 return;
             }
-            AtmController.CashCover.Close();
-            AtmController.CashCover.ProtocolStop();
-            AtmController.FaultDetected = false;
+            AtmController.CashUnit.Close();
+            AtmController.CashUnit.ProtocolStop();
+            AtmController.CashConnected = false;
         }
         private bool StartDeposit(string request, bool option)
         {
@@ -359,7 +359,7 @@ namespace App.Terminal
 			{
 				StringDecoder.Decode("")
 			});
-            AtmController.CurrencyUnits = 0;
+            AtmController.InsertedAmount = 0;
             long num = OpenSession();
             if (num != 0L)
             {
@@ -369,7 +369,7 @@ namespace App.Terminal
 				});
                 return false;
             }
-            num = AtmController.CashCover.BeginDeposit(request, option);
+            num = AtmController.CashUnit.BeginDeposit(request, option);
             if (num != 0L)
             {
                 TerminalService.CurrentTerminal.HasCash = false;
@@ -392,9 +392,9 @@ namespace App.Terminal
 				StringDecoder.Decode("")
 			});
             this.depositActive = true;
-            this.depositNoteCount = 0;
-            this.depositCoinCount = 0;
-            int result = AtmController.CashCover.EndDeposit();
+            this.lastDispensedAmount = 0;
+            this.lastDispensingAmount = 0;
+            int result = AtmController.CashUnit.EndDeposit();
             this.depositActive = false;
             TerminalService.WriteLog(10, new string[]
 			{
@@ -406,8 +406,8 @@ namespace App.Terminal
         {
             System.Text.StringBuilder detailBuilder = new System.Text.StringBuilder(1500);
             System.Text.StringBuilder codeBuilder = new System.Text.StringBuilder(3);
-            int deposit = AtmController.CashCover.GetDeposit(out amount, mode, detailBuilder, codeBuilder);
-            AtmController.CurrencyUnits = 0;
+            int deposit = AtmController.CashUnit.GetDeposit(out amount, mode, detailBuilder, codeBuilder);
+            AtmController.InsertedAmount = 0;
             LoadDenominations(detailBuilder, codeBuilder.ToString());
             return deposit;
         }

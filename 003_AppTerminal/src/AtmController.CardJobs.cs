@@ -13,18 +13,18 @@ namespace App.Terminal
         {
             if (!TerminalService.CurrentTerminal.enableEmv) return -20; // error configuration emv
             if (!TerminalService.CurrentTerminal.HasEmv) { return -2; }
-            if (!b_hayFirma && TicketPending) return -3;
+            if (!b_hayFirma && PinPadRegistered) return -3;
 
             if (!b_hayFirma)
             {
-                TicketPending = true;
+                PinPadRegistered = true;
             }
             else
             {
                 pollTimer.Start();
             }
 
-            if (!CashFull)
+            if (!PinPadFailed)
             {
                 TerminalService.WriteLog(10, "Comando:Connect");
             }
@@ -35,14 +35,14 @@ namespace App.Terminal
                 deviceId = "Saima_payDLL";
             }
 
-            if (!CashFull)
+            if (!PinPadFailed)
             {
                 TerminalService.WriteLog(7, string.Concat("Comando:Register,Serial:", deviceId, StringDecoder.Decode("(ĥɍͧиԡ"), LogFile.RetryCount));
             }
 
             TPVConnector.register(transOkHandler, totalOkCallback, errorCallback, messageCallback, debugCallback, deviceId);
 
-            if (!CashFull)
+            if (!PinPadFailed)
             {
                 TerminalService.WriteLog(10, "Comando:Register");
             }
@@ -74,19 +74,19 @@ namespace App.Terminal
             TerminalService.WriteLog(3, message);
 
             TerminalService.CurrentTerminal.Test = false;
-            DoorOpen = false;
+            CardJobDone = false;
 
             transThread = new System.Threading.Thread(new System.Threading.ThreadStart(send.Pay));
             transThread.Name = "TPV_Loop";
             transThread.IsBackground = false;
             transThread.Start();
 
-            while (!SessionActive && !DoorOpen)
+            while (!HaltRequested && !CardJobDone)
             {
                 System.Threading.Thread.Sleep(50);
             }
 
-            if (SessionActive)
+            if (HaltRequested)
             {
                 transThread.Abort();
             }
@@ -123,7 +123,7 @@ namespace App.Terminal
 
             int.TryParse(send.amount, out totalAmount);
             TerminalService.CurrentTerminal.Test = false;
-            DoorOpen = false;
+            CardJobDone = false;
 
             if (send.trans_id.Length != 0 || send.trans_date.Length != 0)
             {
@@ -138,12 +138,12 @@ namespace App.Terminal
             transThread.IsBackground = false;
             transThread.Start();
 
-            while (!SessionActive && !DoorOpen)
+            while (!HaltRequested && !CardJobDone)
             {
                 System.Threading.Thread.Sleep(50);
             }
 
-            if (SessionActive)
+            if (HaltRequested)
             {
                 transThread.Abort();
             }
@@ -167,26 +167,26 @@ namespace App.Terminal
                 resultado = new TransactionState();
                 resultado.status = "";
                 TerminalService.CurrentTerminal.StatEntries.Enqueue(resultado);
-                if (!CashFull)
+                if (!PinPadFailed)
                 {
                     TerminalService.WriteLog(3, "Comando:TotalReq,fecha_operativa:" + arg.trans_date);
                 }
                 TerminalService.CurrentTerminal.TotalReq = true;
             }
 
-            DoorOpen = false;
+            CardJobDone = false;
             transThread = new System.Threading.Thread(new System.Threading.ThreadStart(arg.ShowTotal));
             transThread.Name = "TPV_Loop";
             transThread.IsBackground = false;
             transThread.Start();
 
-            while (!SessionActive && !DoorOpen)
+            while (!HaltRequested && !CardJobDone)
             {
                 System.Threading.Thread.Sleep(50);
             }
             TerminalService.CurrentTerminal.Test = false;
 
-            if (SessionActive)
+            if (HaltRequested)
             {
                 transThread.Abort();
             }
@@ -212,18 +212,18 @@ namespace App.Terminal
             TerminalService.CurrentTerminal.StatEntries.Enqueue(resultado);
             TerminalService.WriteLog(3, "Operation:Print,Operation_id:" + arg.trans_id + ",Operation_date:" + arg.trans_date);
 
-            DoorOpen = false;
+            CardJobDone = false;
             transThread = new System.Threading.Thread(new System.Threading.ThreadStart(arg.PrintTransaction));
             transThread.Name = "TPV_Loop";
             transThread.IsBackground = false;
             transThread.Start();
 
-            while (!SessionActive && !DoorOpen)
+            while (!HaltRequested && !CardJobDone)
             {
                 System.Threading.Thread.Sleep(50);
             }
 
-            if (SessionActive)
+            if (HaltRequested)
             {
                 transThread.Abort();
             }
@@ -279,14 +279,14 @@ namespace App.Terminal
         private static void SaveTotalLog(int id_commerce)
         {
             int id_res = TerminalService.CurrentTerminal.Database.insert("resultados", "T,op_type,amount,I",
-                StringDecoder.Decode("*Ħ") + CoinTotal
+                StringDecoder.Decode("*Ħ") + DispensedCash
                 + StringDecoder.Decode("#įȢ̦") + cashAmount
                 + "," + totalAmount
                 + StringDecoder.Decode("$ĮȦ") + id_commerce
                 + StringDecoder.Decode("%Ĩ"));
 
             string[] columns = { "datetime", "Pending", "amount", "Card", "Cash", "payedCash", "bill_number" };
-            string[] values = { TerminalService.CurrentTerminal.Database.dateNow(), 0.ToString(), cashAmount.ToString(), StringDecoder.Decode("1"), totalAmount.ToString(), CoinTotal.ToString(), id_res.ToString() };
+            string[] values = { TerminalService.CurrentTerminal.Database.dateNow(), 0.ToString(), cashAmount.ToString(), StringDecoder.Decode("1"), totalAmount.ToString(), DispensedCash.ToString(), id_res.ToString() };
             UpdateRecord(StringDecoder.Decode("hŬɥͲ"), columns, values, StringDecoder.Decode("lŠȣ̿С") + DatabaseId);
         }
 
@@ -305,7 +305,7 @@ namespace App.Terminal
                     SaveTransactionLog(trans_details, 1);
                 }
 
-                debugEnabled = true;
+                paymentDone = true;
                 aux = ToCardTransaction(trans_details);
                 aux.State = 1;
 
@@ -320,7 +320,7 @@ namespace App.Terminal
                 }
 
                 TerminalService.CurrentTerminal.ticket = aux;
-                MaintenanceMode = true;
+                CardPaymentApproved = true;
             }
             else
             { // si test transaccion
@@ -346,7 +346,7 @@ namespace App.Terminal
 
             TerminalService.CurrentTerminal.StatEntries.Enqueue(status);
             TerminalService.WriteLog(3, "");
-            DoorOpen = true;
+            CardJobDone = true;
         }
 
         private static void ProcessTotalResult(TPVConnector.total_details total_details)
@@ -359,7 +359,7 @@ namespace App.Terminal
                 tmp = new TransactionState();
                 tmp.status = "";
                 TerminalService.CurrentTerminal.StatEntries.Enqueue(tmp);
-                CashFull = false;
+                PinPadFailed = false;
                 TerminalService.CurrentTerminal.Test = false;
             }
             else
@@ -375,7 +375,7 @@ namespace App.Terminal
                     SaveTransactionCount(0);
                 }
             }
-            DoorOpen = true;
+            CardJobDone = true;
         }
     }
 }

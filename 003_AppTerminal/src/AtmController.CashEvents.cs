@@ -116,7 +116,7 @@ namespace App.Terminal
                         error.status = "";
                         error.AmountTotal = totalAmount;
                         error.AmountCash = cashAmount;
-                        error.AmountCashDispense = depositCoinCount;
+                        error.AmountCashDispense = lastDispensingAmount;
 
                         TerminalService.CurrentTerminal.StatEntries.Enqueue(error);
 
@@ -132,7 +132,7 @@ namespace App.Terminal
                         error.status = "";
                         error.AmountTotal = totalAmount;
                         error.AmountCash = cashAmount;
-                        error.AmountCashDispense = depositCoinCount;
+                        error.AmountCashDispense = lastDispensingAmount;
 
                         TerminalService.CurrentTerminal.InfoEntries.Enqueue(error);
 
@@ -149,7 +149,7 @@ namespace App.Terminal
                         error.status = "";
                         error.AmountTotal = totalAmount;
                         error.AmountCash = cashAmount;
-                        error.AmountCashDispense = depositCoinCount;
+                        error.AmountCashDispense = lastDispensingAmount;
 
                         TerminalService.CurrentTerminal.InfoEntries.Enqueue(error);
                     
@@ -165,7 +165,7 @@ namespace App.Terminal
                         error.status = "";
                         error.AmountTotal = totalAmount;
                         error.AmountCash = cashAmount;
-                        error.AmountCashDispense = depositCoinCount;
+                        error.AmountCashDispense = lastDispensingAmount;
 
                         TerminalService.CurrentTerminal.InfoEntries.Enqueue(error);
 
@@ -181,7 +181,7 @@ namespace App.Terminal
                         error.status = "";
                         error.AmountTotal = totalAmount;
                         error.AmountCash = cashAmount;
-                        error.AmountCashDispense = depositCoinCount;
+                        error.AmountCashDispense = lastDispensingAmount;
 
                         TerminalService.CurrentTerminal.InfoEntries.Enqueue(error);
 
@@ -197,7 +197,7 @@ namespace App.Terminal
                         error.status = "";
                         error.AmountTotal = totalAmount;
                         error.AmountCash = cashAmount;
-                        error.AmountCashDispense = depositCoinCount;
+                        error.AmountCashDispense = lastDispensingAmount;
 
                         TerminalService.CurrentTerminal.InfoEntries.Enqueue(error);
 
@@ -213,7 +213,7 @@ namespace App.Terminal
                         error.status = "";
                         error.AmountTotal = totalAmount;
                         error.AmountCash = cashAmount;
-                        error.AmountCashDispense = depositCoinCount;
+                        error.AmountCashDispense = lastDispensingAmount;
 
                         TerminalService.CurrentTerminal.InfoEntries.Enqueue(error);
 
@@ -241,7 +241,7 @@ namespace App.Terminal
                         error.status = "";
                         error.AmountTotal = totalAmount;
                         error.AmountCash = cashAmount;
-                        error.AmountCashDispense = depositCoinCount;
+                        error.AmountCashDispense = lastDispensingAmount;
 
                         TerminalService.CurrentTerminal.StatEntries.Enqueue(error);
 
@@ -257,7 +257,7 @@ namespace App.Terminal
                         error.status = "";
                         error.AmountTotal = totalAmount;
                         error.AmountCash = cashAmount;
-                        error.AmountCashDispense = depositCoinCount;
+                        error.AmountCashDispense = lastDispensingAmount;
 
                         TerminalService.CurrentTerminal.InfoEntries.Enqueue(error);
 
@@ -273,7 +273,7 @@ namespace App.Terminal
                         error.status = "";
                         error.AmountTotal = totalAmount;
                         error.AmountCash = cashAmount;
-                        error.AmountCashDispense = depositCoinCount;
+                        error.AmountCashDispense = lastDispensingAmount;
 
                         TerminalService.CurrentTerminal.InfoEntries.Enqueue(error);
 
@@ -293,7 +293,7 @@ namespace App.Terminal
                         error.status = "";
                         error.AmountTotal = totalAmount;
                         error.AmountCash = cashAmount;
-                        error.AmountCashDispense = depositCoinCount;
+                        error.AmountCashDispense = lastDispensingAmount;
 
                         TerminalService.CurrentTerminal.InfoEntries.Enqueue(error);
 
@@ -334,7 +334,7 @@ namespace App.Terminal
 
             TerminalService.CurrentTerminal.StatEntries.Enqueue(data);
 
-            depositCoinCount = amount;
+            lastDispensingAmount = amount;
 
             TerminalService.WriteLog(4, new string[] { "" + amount });
            
@@ -357,7 +357,7 @@ namespace App.Terminal
                 );
             }
 
-            CurrencyUnits = amount;
+            InsertedAmount = amount;
 
             TransactionState data = new TransactionState();
             data.AmountCash = (amount + cashAmount);

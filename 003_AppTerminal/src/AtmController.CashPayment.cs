@@ -44,7 +44,7 @@ namespace App.Terminal
                 TerminalService.CurrentTerminal.IdleState = false;
                 if (TerminalService.CurrentTerminal.requestUpdOper.Stop)
                 {
-                    if (cashAmount + CurrencyUnits >= targetAmount)
+                    if (cashAmount + InsertedAmount >= targetAmount)
                         break;
 
                     TerminalService.WriteLog(8, new string[] { StringDecoder.Decode("") });
@@ -55,18 +55,18 @@ namespace App.Terminal
                     waitState.status = StringDecoder.Decode("");
                     TerminalService.CurrentTerminal.StatEntries.Enqueue(waitState);
                 }
-                waiting = !((cashAmount + CurrencyUnits >= targetAmount && stopOnTarget) ||
+                waiting = !((cashAmount + InsertedAmount >= targetAmount && stopOnTarget) ||
                     (TerminalService.CurrentTerminal.requestState.Action == 4 &&
                     TerminalService.CurrentTerminal.requestState.ActionType == 1) ||
                     TerminalService.CurrentTerminal.requestState.Action == 2 ||
-                    SessionActive ||
+                    HaltRequested ||
                     CheckFraudLimit());
             }
 
             if (TerminalService.CurrentTerminal.requestUpdOper.Stop)
-                logEnabled = true;
+                paymentStopped = true;
 
-            CashCover.GetDeposit(out deposited, 0, depositBuffer, depositCode);
+            CashUnit.GetDeposit(out deposited, 0, depositBuffer, depositCode);
             cashAmount += deposited;
             UpdateRecord(StringDecoder.Decode("hŬɥͲ"), new string[] { StringDecoder.Decode(""), StringDecoder.Decode("") }, new string[] { TerminalService.CurrentTerminal.Database.dateNow(), cashAmount.ToString() }, StringDecoder.Decode("lŠȣ̿С") + counterIndex);
             TerminalService.WriteLog(5, new string[] { StringDecoder.Decode("") + deposited + StringDecoder.Decode("") + cashAmount });
@@ -98,20 +98,20 @@ namespace App.Terminal
                 return false;
             }
 
-            if (TerminalService.CurrentTerminal.requestState.Action == 2 || SessionActive)
-                fundsReserved = true;
+            if (TerminalService.CurrentTerminal.requestState.Action == 2 || HaltRequested)
+                paymentCancelled = true;
 
-            if (cashAmount >= targetAmount && !fundsReserved)
-                debugEnabled = true;
+            if (cashAmount >= targetAmount && !paymentCancelled)
+                paymentDone = true;
 
-            CoinTotal = reservedAmount;
-            if ((cashAmount > targetAmount || logEnabled) && !fundsReserved)
+            DispensedCash = reservedAmount;
+            if ((cashAmount > targetAmount || paymentStopped) && !paymentCancelled)
             {
-                CoinTotal = cashAmount - targetAmount - reservedAmount;
-                dispenseResult = DispenseCash(ref CoinTotal, 0, null);
-                CoinTotal += reservedAmount;
+                DispensedCash = cashAmount - targetAmount - reservedAmount;
+                dispenseResult = DispenseCash(ref DispensedCash, 0, null);
+                DispensedCash += reservedAmount;
 
-                UpdateRecord(StringDecoder.Decode("hŬɥͲ"), new string[] { StringDecoder.Decode(""), StringDecoder.Decode(""), StringDecoder.Decode("") }, new string[] { TerminalService.CurrentTerminal.Database.dateNow(), CoinTotal.ToString(), 0.ToString() }, StringDecoder.Decode("lŠȣ̿С") + counterIndex);
+                UpdateRecord(StringDecoder.Decode("hŬɥͲ"), new string[] { StringDecoder.Decode(""), StringDecoder.Decode(""), StringDecoder.Decode("") }, new string[] { TerminalService.CurrentTerminal.Database.dateNow(), DispensedCash.ToString(), 0.ToString() }, StringDecoder.Decode("lŠȣ̿С") + counterIndex);
                 if (dispenseResult > 0)
                 {
                     TerminalService.WriteLog(5, new string[] { StringDecoder.Decode("") + dispenseResult / 100d });
@@ -126,9 +126,9 @@ namespace App.Terminal
                     TerminalService.WriteLog(5, new string[] { StringDecoder.Decode("") + (cashAmount - targetAmount) / 100d });
                     PaymentHelpers.SendEmailReport(TerminalService.CurrentTerminal.Mac, TerminalService.CurrentTerminal.ToMail, TerminalService.CurrentTerminal.CCMail, StringDecoder.Decode(""), StringDecoder.Decode("") + (cashAmount - targetAmount) / 100d + StringDecoder.Decode("\"↭"));
 
-                    CoinTotal = cashAmount - reservedAmount;
-                    refundResult = DispenseCash(ref CoinTotal, 0, depositBuffer);
-                    UpdateRecord(StringDecoder.Decode("hŬɥͲ"), new string[] { StringDecoder.Decode(""), StringDecoder.Decode(""), StringDecoder.Decode("") }, new string[] { TerminalService.CurrentTerminal.Database.dateNow(), CoinTotal.ToString(), 2.ToString() }, StringDecoder.Decode("lŠȣ̿С") + counterIndex);
+                    DispensedCash = cashAmount - reservedAmount;
+                    refundResult = DispenseCash(ref DispensedCash, 0, depositBuffer);
+                    UpdateRecord(StringDecoder.Decode("hŬɥͲ"), new string[] { StringDecoder.Decode(""), StringDecoder.Decode(""), StringDecoder.Decode("") }, new string[] { TerminalService.CurrentTerminal.Database.dateNow(), DispensedCash.ToString(), 2.ToString() }, StringDecoder.Decode("lŠȣ̿С") + counterIndex);
                     if (refundResult > 0)
                     {
                         TerminalService.WriteLog(5, new string[] { StringDecoder.Decode("") + refundResult / 100d });
@@ -143,18 +143,18 @@ namespace App.Terminal
                     {
                         TerminalService.WriteLog(5, new string[] { StringDecoder.Decode("") });
                     }
-                    debugEnabled = false;
+                    paymentDone = false;
                 }
             }
-            else if (fundsReserved)
+            else if (paymentCancelled)
             {
-                CoinTotal = cashAmount - reservedAmount;
-                dispenseResult = DispenseCash(ref CoinTotal, 0, null);
-                CoinTotal += reservedAmount;
-                if (SessionActive)
-                    UpdateRecord(StringDecoder.Decode("hŬɥͲ"), new string[] { StringDecoder.Decode(""), StringDecoder.Decode(""), StringDecoder.Decode("") }, new string[] { TerminalService.CurrentTerminal.Database.dateNow(), CoinTotal.ToString(), 3.ToString() }, StringDecoder.Decode("lŠȣ̿С") + counterIndex);
+                DispensedCash = cashAmount - reservedAmount;
+                dispenseResult = DispenseCash(ref DispensedCash, 0, null);
+                DispensedCash += reservedAmount;
+                if (HaltRequested)
+                    UpdateRecord(StringDecoder.Decode("hŬɥͲ"), new string[] { StringDecoder.Decode(""), StringDecoder.Decode(""), StringDecoder.Decode("") }, new string[] { TerminalService.CurrentTerminal.Database.dateNow(), DispensedCash.ToString(), 3.ToString() }, StringDecoder.Decode("lŠȣ̿С") + counterIndex);
                 else
-                    UpdateRecord(StringDecoder.Decode("hŬɥͲ"), new string[] { StringDecoder.Decode(""), StringDecoder.Decode(""), StringDecoder.Decode("") }, new string[] { TerminalService.CurrentTerminal.Database.dateNow(), CoinTotal.ToString(), 2.ToString() }, StringDecoder.Decode("lŠȣ̿С") + counterIndex);
+                    UpdateRecord(StringDecoder.Decode("hŬɥͲ"), new string[] { StringDecoder.Decode(""), StringDecoder.Decode(""), StringDecoder.Decode("") }, new string[] { TerminalService.CurrentTerminal.Database.dateNow(), DispensedCash.ToString(), 2.ToString() }, StringDecoder.Decode("lŠȣ̿С") + counterIndex);
 
                 if (dispenseResult > 0)
                 {
@@ -175,22 +175,22 @@ namespace App.Terminal
             resultState = new TransactionState();
             resultState.AmountCash = cashAmount;
             resultState.AmountTotal = totalAmount;
-            resultState.AmountCashDispense = CoinTotal;
+            resultState.AmountCashDispense = DispensedCash;
             TransactionRecord2 ticket;
-            if (debugEnabled)
+            if (paymentDone)
             {
                 SaveTotalLog(1);
                 TerminalService.WriteLog(10, new string[] { StringDecoder.Decode("") });
                 ticket = new TransactionRecord2();
                 ticket.AmountCash = cashAmount;
                 ticket.AmountTotal = totalAmount;
-                ticket.AmountCashDispense = CoinTotal;
+                ticket.AmountCashDispense = DispensedCash;
                 ticket.State = 1;
                 if (dispenseResult != 0 && dispenseResult != -2)
                 {
                     TerminalService.WriteLog(10, new string[] { StringDecoder.Decode("") });
-                    ticket.AmountCashDispense = CoinTotal;
-                    resultState.AmountCashDispense = CoinTotal;
+                    ticket.AmountCashDispense = DispensedCash;
+                    resultState.AmountCashDispense = DispensedCash;
                     resultState.status = StringDecoder.Decode("");
                 }
                 else
@@ -206,23 +206,23 @@ namespace App.Terminal
                     resultState.status = StringDecoder.Decode("");
                 else if (dispenseResult == -3 || dispenseResult == -10)
                 {
-                    fundsReserved = true;
+                    paymentCancelled = true;
                     resultState.status = StringDecoder.Decode("");
                     if (refundResult == 0)
                         resultState.AmountCashDispense = cashAmount;
                     else if (refundResult == -3 || refundResult == -10)
                         resultState.AmountCashDispense = 0;
                     else
-                        resultState.AmountCashDispense = cashAmount - CoinTotal;
+                        resultState.AmountCashDispense = cashAmount - DispensedCash;
                 }
                 else
                 {
-                    resultState.AmountCashDispense = cashAmount - CoinTotal - totalAmount;
+                    resultState.AmountCashDispense = cashAmount - DispensedCash - totalAmount;
                     resultState.status = StringDecoder.Decode("");
                 }
             }
 
-            CoinTotal = resultState.AmountCashDispense;
+            DispensedCash = resultState.AmountCashDispense;
             if (CheckFraudLimit())
             {
                 resultState.status = StatusMessage();
@@ -235,7 +235,7 @@ namespace App.Terminal
                 ticket = new TransactionRecord2();
                 ticket.BillNumber = TerminalService.CurrentTerminal.currentOp.BillNumber;
                 ticket.AmountCash = cashAmount;
-                ticket.AmountCashDispense = CoinTotal;
+                ticket.AmountCashDispense = DispensedCash;
                 ticket.AmountTotal = totalAmount;
                 ticket.CurrCode = TerminalService.CurrentTerminal.currentOp.Currency;
                 ticket.Auto = Auto;
@@ -244,7 +244,7 @@ namespace App.Terminal
                 return true;
             }
 
-            if (debugEnabled)
+            if (paymentDone)
             {
                 string paymentResult;
                 if (cashAmount > totalAmount)
@@ -272,7 +272,7 @@ namespace App.Terminal
            }
            else
            {
-               CashCover.Close();
+               CashUnit.Close();
                error = 0;
            }
            return error;

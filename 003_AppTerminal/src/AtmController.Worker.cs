@@ -115,16 +115,16 @@ namespace App.Terminal
                             FinishDeposit();
                             break;
                         case 53:
-                            CashCover.OpenCover(1);
+                            CashUnit.OpenCover(1);
                             break;
                         case 54:
-                            CashCover.ReleaseCassette(1);
+                            CashUnit.ReleaseCassette(1);
                             break;
                         case 55:
-                            CashCover.ReleaseCassette(2);
+                            CashUnit.ReleaseCassette(2);
                             break;
                         case 58: case 59: case 60: case 61: case 62: case 63: case 64: case 65:
-                            CashCover.NoteTransfer((short)(terminal.currentState.ActionType - 57));
+                            CashUnit.NoteTransfer((short)(terminal.currentState.ActionType - 57));
                             break;
                         case 66:
                             amount = cash.Amount;
@@ -134,9 +134,9 @@ namespace App.Terminal
                         case 72:
                             StringBuilder list = new StringBuilder(1500);
                             if (terminal.currentState.ActionType == 67)
-                                CashCover.GetInventoryList(list);
+                                CashUnit.GetInventoryList(list);
                             else
-                                CashCover.GetCashCount(CurrencyName(cash.Currency), list);
+                                CashUnit.GetCashCount(CurrencyName(cash.Currency), list);
                             LoadDenominations(list, CurrencyName(cash.Currency));
                             EnqueueStatus(AuxStrings.z(AuxStrings.p7));
                             break;
@@ -150,10 +150,10 @@ namespace App.Terminal
                             DispenseCash(ref amount, 0, tally.cash_cnt);
                             break;
                         case 74:
-                            CashCover.ResetLevels(cash.Input);
+                            CashUnit.ResetLevels(cash.Input);
                             break;
                         case 75:
-                            CashCover.Reset();
+                            CashUnit.Reset();
                             break;
                     }
                     break;
@@ -168,7 +168,7 @@ namespace App.Terminal
 
         private int OpenSession()
         {
-            return CashCover.Open(TerminalService.CurrentTerminal.User, GetTimestamp());
+            return CashUnit.Open(TerminalService.CurrentTerminal.User, GetTimestamp());
         }
 
         private static bool CheckFraudLimit()
@@ -186,7 +186,7 @@ namespace App.Terminal
         private static int DispenseCash(ref int amount, int mode, StringBuilder denominations)
         {
             StringBuilder remaining = new StringBuilder(1500);
-            return CashCover.Dispense(ref amount, (byte)mode, denominations ?? new StringBuilder(1500), remaining);
+            return CashUnit.Dispense(ref amount, (byte)mode, denominations ?? new StringBuilder(1500), remaining);
         }
 
         /// <summary>

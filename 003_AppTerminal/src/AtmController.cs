@@ -14,20 +14,20 @@ namespace App.Terminal
         private System.Threading.Thread transThread;
         private System.Timers.Timer pollTimer;
         private bool isInitialized = false;
-        private int depositNoteCount = 0;
-        private int depositCoinCount = 0;
-        private bool fundsReserved;
+        private int lastDispensedAmount = 0;
+        private int lastDispensingAmount = 0;
+        private bool paymentCancelled;
         private bool depositActive;
         private bool isStopping;
         private int recoveredEmvAmount = 0;
-        private int baseValue = 0;
+        private int recoveredTotal = 0;
         private int retryCount;
         private int recoveredNotes = 0;
         private int recoveredCoins = 0;
         private int elapsedTicks;
-        private static bool debugEnabled = false;
-        private static bool logEnabled = false;
-        private string lastMessage;
+        private static bool paymentDone = false;
+        private static bool paymentStopped = false;
+        private string cashUnitName;
         private string lastTerminalName = StringDecoder.Decode("");
         private string recoveredExchangeRate = StringDecoder.Decode("");
         private ActionRecord recoveryStep;
@@ -37,7 +37,7 @@ namespace App.Terminal
         private TPVConnector.fnErr errorCallback;
         private TPVConnector.fnMsg messageCallback;
         private TPVConnector.fnDbg debugCallback;
-        private string lastDateTime = StringDecoder.Decode("");
+        private string protocolSetting = StringDecoder.Decode("");
 
         internal static int DatabaseId
         {
@@ -60,7 +60,7 @@ namespace App.Terminal
             this.debugCallback = new TPVConnector.fnDbg(LogMessage);
             this.pollTimer = new System.Timers.Timer(1000);
             this.pollTimer.Elapsed += CaptureEmvFlag;
-            CashFull = false;
+            PinPadFailed = false;
         }
 
         internal bool AcceptServerCertificate(object sender, System.Security.Cryptography.X509Certificates.X509Certificate certificate, System.Security.Cryptography.X509Certificates.X509Chain chain, System.Net.Security.SslPolicyErrors sslPolicyErrors)
@@ -120,7 +120,7 @@ namespace App.Terminal
         {
             if (!TerminalService.CurrentTerminal.HasEmv)
             {
-                TicketPending = false;
+                PinPadRegistered = false;
             }
         }
 
@@ -128,7 +128,7 @@ namespace App.Terminal
         {
             int.TryParse((string)dr[StringDecoder.Decode("")], out recoveredNotes);
             int.TryParse((string)dr[StringDecoder.Decode("")], out recoveredCoins);
-            TerminalService.WriteLog(1, new[] { StringDecoder.Decode("") + baseValue + StringDecoder.Decode("") + BillTotal + StringDecoder.Decode("") + ErrorCount + StringDecoder.Decode("") + recoveredCoins + StringDecoder.Decode("") + recoveredNotes + StringDecoder.Decode("") + TerminalService.CurrentTerminal.AmountDispenseCoins + StringDecoder.Decode("") + TerminalService.CurrentTerminal.AmountDispenseNotes });
+            TerminalService.WriteLog(1, new[] { StringDecoder.Decode("") + recoveredTotal + StringDecoder.Decode("") + RecoveredCash + StringDecoder.Decode("") + RecoveredDispense + StringDecoder.Decode("") + recoveredCoins + StringDecoder.Decode("") + recoveredNotes + StringDecoder.Decode("") + TerminalService.CurrentTerminal.AmountDispenseCoins + StringDecoder.Decode("") + TerminalService.CurrentTerminal.AmountDispenseNotes });
             var flag = (TerminalService.CurrentTerminal.AmountDispenseCoins == 0) && (TerminalService.CurrentTerminal.AmountDispenseNotes == 0);
             if (flag)
             {
@@ -144,7 +144,7 @@ namespace App.Terminal
                 num += recoveredNotes;
             }
             UpdateRecord(StringDecoder.Decode(""), new[] { StringDecoder.Decode(""), StringDecoder.Decode("") }, new[] { TerminalService.CurrentTerminal.Database.dateNow(), num.ToString() }, StringDecoder.Decode("") + type);
-            ErrorCount = num;
+            RecoveredDispense = num;
         }
 
         private bool RecoverPendingTransactions()
@@ -190,9 +190,9 @@ namespace App.Terminal
                         {
                             case 2:
                                 TerminalService.CurrentTerminal.RecoverOp.Reset();
-                                int.TryParse((string)dt.Rows[bit][StringDecoder.Decode("")], out baseValue);
-                                int.TryParse((string)dt.Rows[bit][StringDecoder.Decode("")], out BillTotal);
-                                int.TryParse((string)dt.Rows[bit][StringDecoder.Decode("")], out ErrorCount);
+                                int.TryParse((string)dt.Rows[bit][StringDecoder.Decode("")], out recoveredTotal);
+                                int.TryParse((string)dt.Rows[bit][StringDecoder.Decode("")], out RecoveredCash);
+                                int.TryParse((string)dt.Rows[bit][StringDecoder.Decode("")], out RecoveredDispense);
                                 int.TryParse((string)dt.Rows[bit][StringDecoder.Decode("")], out recoveredEmvAmount);
                                 recoveredExchangeRate = (string)dt.Rows[bit][StringDecoder.Decode("")];
                                 if (recoveredExchangeRate == StringDecoder.Decode(""))
@@ -205,9 +205,9 @@ namespace App.Terminal
                                 }
                                 TerminalService.CurrentTerminal.RecoverOp.Currency = PaymentHelpers.GetCodeForName((string)dt.Rows[bit][StringDecoder.Decode("")]);
                                 TerminalService.CurrentTerminal.RecoverOp.BillNumber = (string)dt.Rows[bit][StringDecoder.Decode("")];
-                                TerminalService.CurrentTerminal.RecoverOp.AmountCash = BillTotal;
-                                TerminalService.CurrentTerminal.RecoverOp.AmountTotal = baseValue;
-                                TerminalService.CurrentTerminal.RecoverOp.AmountDispense = ErrorCount;
+                                TerminalService.CurrentTerminal.RecoverOp.AmountCash = RecoveredCash;
+                                TerminalService.CurrentTerminal.RecoverOp.AmountTotal = recoveredTotal;
+                                TerminalService.CurrentTerminal.RecoverOp.AmountDispense = RecoveredDispense;
                                 TerminalService.CurrentTerminal.RecoverOp.AmountEmv = recoveredEmvAmount;
                                 TerminalService.CurrentTerminal.currentState.Action = 1;
                                 TerminalService.CurrentTerminal.currentState.ActionType = 2;

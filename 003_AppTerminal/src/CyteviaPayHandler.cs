@@ -59,23 +59,23 @@ namespace App.Terminal
     {
         private static int cashAmount = 0;
         private static int totalAmount = 0;
-        private static int CurrencyUnits = 0;
-        private static int CoinTotal = 0;
-        private static int BillTotal = 0;
-        private static int ErrorCount = 0;
+        private static int InsertedAmount = 0;
+        private static int DispensedCash = 0;
+        private static int RecoveredCash = 0;
+        private static int RecoveredDispense = 0;
 
-        private static bool SessionActive = false;
+        private static bool HaltRequested = false;
         private static bool IsReady = true;
-        private static bool DoorOpen = false;
-        private static bool FaultDetected = false;
+        private static bool CardJobDone = false;
+        private static bool CashConnected = false;
         private static bool LogSuppressed = false;
-        private static bool CashFull = false;
-        private static bool TicketPending = false;
-        private static bool MaintenanceMode = false;
-        private static bool AllowOperation = true;
-        private static bool IsRunning = false;
+        private static bool PinPadFailed = false;
+        private static bool PinPadRegistered = false;
+        private static bool CardPaymentApproved = false;
+        private static bool UsesSafePay = true;
+        private static bool CashUnitChosen = false;
 
-        private static CashUnitDriver CashCover = null;
+        private static CashUnitDriver CashUnit = null;
 
 
         internal void ReportCashStatus()
@@ -104,7 +104,7 @@ namespace App.Terminal
                         PaymentHelpers.SendEmailReport(TerminalService.CurrentTerminal.Mac, TerminalService.CurrentTerminal.ToMail, TerminalService.CurrentTerminal.CCMail, StringDecoder.Decode(""),StringDecoder.Decode(""));
                         break;
                     case 17:
-                        CashCover.OpenCover(1);
+                        CashUnit.OpenCover(1);
                         PaymentHelpers.SendEmailReport(TerminalService.CurrentTerminal.Mac, TerminalService.CurrentTerminal.ToMail, TerminalService.CurrentTerminal.CCMail, StringDecoder.Decode(""), StringDecoder.Decode(""));
                         break;
                     case 18: 
@@ -162,7 +162,7 @@ namespace App.Terminal
         public void handleDispenseAmount(int amount)
         {
 
-            depositNoteCount = amount;
+            lastDispensedAmount = amount;
             var stat = new TransactionState();
             stat.AmountCash = cashAmount;
             stat.AmountCashDispense = amount;
@@ -201,19 +201,19 @@ namespace App.Terminal
 
         internal void ClearFlags()
         {
-            SessionActive = false;
+            HaltRequested = false;
             IsReady = false;
         }
         internal void SetFlagsOn()
         {
-            SessionActive = true;
+            HaltRequested = true;
             TerminalService.ConnectionBroken = true;
         }
 
         internal void StartSession()
         {
             TerminalService.WriteLog(5, new string[] { StringDecoder.Decode("") });
-            SessionActive = true;
+            HaltRequested = true;
             isInitialized = true;
         }
 
