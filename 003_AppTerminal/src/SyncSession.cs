@@ -92,7 +92,7 @@ namespace App.Terminal
                                         WriteLog(3, StringDecoder.Decode(">ġ") + reply.Substring(j, i + 1 - j));
                                         try
                                         {
-                                            TerminalService.outboundTokens.Enqueue(JToken.Parse(reply.Substring(j, i + 1 - j)));
+                                            TerminalService.requestTokens.Enqueue(JToken.Parse(reply.Substring(j, i + 1 - j)));
                                         }
                                         catch (Newtonsoft.Json.JsonReaderException)
                                         {
@@ -182,7 +182,7 @@ namespace App.Terminal
                 {
                     if (0 < TerminalService.statusTokens.Count)
                     {
-                        TerminalService.inboundTokens = new System.Collections.Concurrent.ConcurrentQueue<JToken>(TerminalService.statusTokens);
+                        TerminalService.statusBackup = new System.Collections.Concurrent.ConcurrentQueue<JToken>(TerminalService.statusTokens);
                     }
                     JToken reply;
                     string replyParsed;
@@ -224,14 +224,14 @@ namespace App.Terminal
                         catch (System.IO.IOException)
                         {
                             WriteLog(0, StringDecoder.Decode("¡×ƝϰͧϚ"));
-                            TerminalService.statusTokens = TerminalService.inboundTokens;
+                            TerminalService.statusTokens = TerminalService.statusBackup;
                             Monitor.Exit(PaymentHelpers.SyncRoot);
                             break;
                         }
                         Thread.Sleep(50);
                         if (0 < TerminalService.statusTokens.Count)
                         {
-                            TerminalService.inboundTokens = new System.Collections.Concurrent.ConcurrentQueue<JToken>(TerminalService.statusTokens);
+                            TerminalService.statusBackup = new System.Collections.Concurrent.ConcurrentQueue<JToken>(TerminalService.statusTokens);
                         }
                     }
 

@@ -22,10 +22,10 @@ namespace App.Terminal
         internal const int DefaultPort = 1714;
 
         internal static SaimaPayTerminal CurrentTerminal;
-        internal static ConcurrentQueue<JToken> outboundTokens = new ConcurrentQueue<JToken>();
+        internal static ConcurrentQueue<JToken> requestTokens = new ConcurrentQueue<JToken>();
         internal static ConcurrentQueue<JToken> statusTokens = new ConcurrentQueue<JToken>();
         internal static ConcurrentQueue<JToken> responseTokens = new ConcurrentQueue<JToken>();
-        internal static ConcurrentQueue<JToken> inboundTokens = new ConcurrentQueue<JToken>();
+        internal static ConcurrentQueue<JToken> statusBackup = new ConcurrentQueue<JToken>();
         internal static bool ConnectionBroken = false;
         internal static PaymentLog logger = new PaymentLog();
 
@@ -171,7 +171,7 @@ namespace App.Terminal
                 }
                 WriteLog(0, "Client connected " + ((IPEndPoint)client.Client.RemoteEndPoint).Address);
                 JToken token;
-                while (outboundTokens.TryDequeue(out token)) { }
+                while (requestTokens.TryDequeue(out token)) { }
                 while (responseTokens.TryDequeue(out token)) { }
                 SslStream stream = new SslStream(client.GetStream(), false);
                 try

@@ -114,10 +114,10 @@ namespace App.Terminal
                 Thread.Sleep(50);
                 if (!TerminalService.CurrentTerminal.IdleState)
                 {
-                    if (TerminalService.CurrentTerminal.requestState.Id == TerminalService.CurrentTerminal.currentState.Id && TerminalService.outboundTokens.TryDequeue(out request)) jt = PaymentHelpers.CreateFallbackJson();
+                    if (TerminalService.CurrentTerminal.requestState.Id == TerminalService.CurrentTerminal.currentState.Id && TerminalService.requestTokens.TryDequeue(out request)) jt = PaymentHelpers.CreateFallbackJson();
                     continue;
                 }
-                if (TerminalService.CurrentTerminal.requestState.Id == TerminalService.CurrentTerminal.currentState.Id && TerminalService.outboundTokens.TryDequeue(out request))
+                if (TerminalService.CurrentTerminal.requestState.Id == TerminalService.CurrentTerminal.currentState.Id && TerminalService.requestTokens.TryDequeue(out request))
                 {
                     ClearRequest();
                     string c = PaymentHelpers.GetStringValue(request, AuxStrings.z((int)AuxStrings.s.action_name));
