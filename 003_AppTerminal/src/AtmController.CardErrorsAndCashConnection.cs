@@ -190,7 +190,7 @@ namespace App.Terminal
                 System.String setting = StringDecoder.Decode("");
                 if (!AtmController.CashUnitChosen)
                 {
-                    setting = PaymentHelpers.ReadRegistryEntryCopy(StringDecoder.Decode(""));
+                    setting = PaymentHelpers.ReadRegistryEntry32(StringDecoder.Decode(""));
                 }
                 else
                 {
@@ -228,7 +228,7 @@ namespace App.Terminal
                         return -20;
                     }
                     AtmController.CashUnit = new SafePayAdapter();
-                    this.protocolSetting = PaymentHelpers.ReadRegistryEntryCopy(StringDecoder.Decode(""));
+                    this.protocolSetting = PaymentHelpers.ReadRegistryEntry32(StringDecoder.Decode(""));
                     if (this.protocolSetting.Length == 0)
                     {
                         if (!AtmController.LogSuppressed)

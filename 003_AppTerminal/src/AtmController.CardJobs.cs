@@ -29,7 +29,7 @@ namespace App.Terminal
                 TerminalService.WriteLog(10, "Comando:Connect");
             }
 
-            deviceId = PaymentHelpers.ReadRegistryEntryCopy("serial");
+            deviceId = PaymentHelpers.ReadRegistryEntry32("serial");
             if (deviceId.Length == 0)
             {
                 deviceId = "Saima_payDLL";

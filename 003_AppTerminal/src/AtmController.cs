@@ -104,7 +104,7 @@ namespace App.Terminal
             {
                 if (transactionDate.Length == 0) transactionDate = DateTime.Now.ToString(StringDecoder.Decode(""));
                 PreAud = PreAud + StringDecoder.Decode("") + transactionDate + StringDecoder.Decode("");
-                TerminalService.logger.bj(PreAud);
+                TerminalService.logger.WritePending(PreAud);
                 TerminalService.CurrentTerminal.HasFailed = true;
                 TerminalService.WriteLog(-1, new[] { StringDecoder.Decode("") + JsonReturn });
                 p2 = new TransactionState();

@@ -16,9 +16,9 @@ namespace App.Terminal
 
         internal static readonly object SyncRoot = new object();
 
-        internal static string PrimaryConfig = AppDomain.CurrentDomain.BaseDirectory;
+        internal static string ServiceDirectory = AppDomain.CurrentDomain.BaseDirectory;
 
-        internal static int CallCount = 10;
+        internal static int LogLevel = 10;
 
         static PaymentHelpers()
         {
@@ -30,7 +30,7 @@ namespace App.Terminal
             return ReadRegistry(RegistryView.Registry64, name);
         }
 
-        internal static string ReadRegistryEntryCopy(string name)
+        internal static string ReadRegistryEntry32(string name)
         {
             return ReadRegistry(RegistryView.Registry32, name);
         }

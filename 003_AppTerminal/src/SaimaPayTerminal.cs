@@ -104,7 +104,7 @@ namespace App.Terminal
                     try
                     {
                         System.Data.SQLite.SQLiteConnection.CreateFile(storeFile);
-                        Database.runSQL(System.IO.File.ReadAllText(PaymentHelpers.PrimaryConfig + "schema.sql"));
+                        Database.runSQL(System.IO.File.ReadAllText(PaymentHelpers.ServiceDirectory + "schema.sql"));
                     }
                     catch (Exception ex) { }
                 }
@@ -134,7 +134,7 @@ namespace App.Terminal
 
                 try
                 {
-                    var str = PaymentHelpers.ReadRegistryEntryCopy(StringDecoder.Decode(""));
+                    var str = PaymentHelpers.ReadRegistryEntry32(StringDecoder.Decode(""));
                     if (str.Length > 0)
                         CCMail = str.Split(';');
                     else
@@ -145,7 +145,7 @@ namespace App.Terminal
                     CCMail = new string[0];
                 }
 
-                ToMail = PaymentHelpers.ReadRegistryEntryCopy(StringDecoder.Decode(""));
+                ToMail = PaymentHelpers.ReadRegistryEntry32(StringDecoder.Decode(""));
                 if (ToMail.Length <= 0)
                     ToMail = StringDecoder.Decode("");
 
@@ -154,10 +154,10 @@ namespace App.Terminal
 
                 try 
                 {
-                    if (PaymentHelpers.ReadRegistryEntryCopy(StringDecoder.Decode("")) != StringDecoder.Decode(""))
+                    if (PaymentHelpers.ReadRegistryEntry32(StringDecoder.Decode("")) != StringDecoder.Decode(""))
                         enableEmv = false;
 
-                    if (PaymentHelpers.ReadRegistryEntryCopy(StringDecoder.Decode("")) != StringDecoder.Decode(""))
+                    if (PaymentHelpers.ReadRegistryEntry32(StringDecoder.Decode("")) != StringDecoder.Decode(""))
                         enableCash = false;
                 }
                 catch (Exception ex){}

@@ -25,8 +25,8 @@ namespace App.Terminal
 
         internal static Boolean WriteLog(int level, params string[] messages)
         {
-            string prefix = PaymentHelpers.PrimaryConfig;
-            if (level <= PaymentHelpers.CallCount) {
+            string prefix = PaymentHelpers.ServiceDirectory;
+            if (level <= PaymentHelpers.LogLevel) {
                 return LogFile.WriteLog(prefix + StringDecoder.Decode("") + DateTime.Now.ToString(StringDecoder.Decode("YYYY-MM-dd hh:mm:ss.fff ")) + StringDecoder.Decode("*ůɭͦ"), messages);
             }
             return false;

@@ -85,7 +85,7 @@ namespace App.Terminal
                 port = DefaultPort;
             int level;
             if (int.TryParse(PaymentHelpers.ReadRegistryEntry("loglevel"), out level))
-                PaymentHelpers.CallCount = level;
+                PaymentHelpers.LogLevel = level;
             shutDown = false;
             CurrentTerminal = new SaimaPayTerminal();
             try
@@ -224,9 +224,9 @@ namespace App.Terminal
         /// </summary>
         internal sealed class PaymentLog
         {
-            internal void bj(string request)
+            internal void WritePending(string request)
             {
-                LogFile.WriteLog(PaymentHelpers.PrimaryConfig + "pending.log", request);
+                LogFile.WriteLog(PaymentHelpers.ServiceDirectory + "pending.log", request);
             }
         }
     }
