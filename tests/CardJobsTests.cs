@@ -53,7 +53,7 @@ public class CardJobsTests : IClassFixture<CardJobsTests.Worker>
         return Terminal.StatEntries.ToList();
     }
 
-    private static TransactionRecord2 Pay(int amount)
+    private static TicketRecord Pay(int amount)
     {
         Assert.Equal(amount, Run(1, new TransactionRecord { Amount = amount, Currency = 978, Input = 1, BillNumber = "B1" }).Last().AmountEmv);
         return Terminal.ticket;
@@ -62,7 +62,7 @@ public class CardJobsTests : IClassFixture<CardJobsTests.Worker>
     [Fact]
     public void PaymentGivesTheTicket()
     {
-        TransactionRecord2 ticket = Pay(1250);
+        TicketRecord ticket = Pay(1250);
         Assert.Equal(1250, ticket.AmountEmv);
         Assert.Equal(978, ticket.CurrCode);
         Assert.NotEmpty(ticket.TransId);
@@ -99,7 +99,7 @@ public class CardJobsTests : IClassFixture<CardJobsTests.Worker>
     [Fact]
     public void ReprintGivesBackTheTransaction()
     {
-        TransactionRecord2 paid = Pay(300);
+        TicketRecord paid = Pay(300);
         string id = paid.TransId, auth = paid.AuthNum;
         Pay(200);
         Assert.Equal(300, Run(6, new TransactionRecord { TransNt = id, Date = DateTime.Now.ToString("dd-MM-yyyy HH:mm:ss") }).Last().AmountEmv);

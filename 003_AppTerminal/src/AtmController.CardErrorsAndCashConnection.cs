@@ -127,9 +127,9 @@ namespace App.Terminal
 				});
             }
         }
-        private static TransactionRecord2 ToCardTransaction(trans_details details)
+        private static TicketRecord ToCardTransaction(trans_details details)
         {
-            TransactionRecord2 result = new TransactionRecord2();
+            TicketRecord result = new TicketRecord();
             result.ApplicationId = details.AID;
             try
             {

@@ -292,7 +292,7 @@ namespace App.Terminal
 
         private static void ProcessTransactionResult(TPVConnector.trans_details trans_details)
         {
-            TransactionRecord2 aux;
+            TicketRecord ticket;
             TransactionState status = new TransactionState();
             status.status = "";
             status.AmountTotal = totalAmount;
@@ -306,8 +306,8 @@ namespace App.Terminal
                 }
 
                 paymentDone = true;
-                aux = ToCardTransaction(trans_details);
-                aux.State = 1;
+                ticket = ToCardTransaction(trans_details);
+                ticket.State = 1;
 
                 status.AmountEmv = int.Parse(trans_details.amount);
                 if (TerminalService.CurrentTerminal.OnlyEmv == true)
@@ -319,16 +319,16 @@ namespace App.Terminal
                     status.status = "";
                 }
 
-                TerminalService.CurrentTerminal.ticket = aux;
+                TerminalService.CurrentTerminal.ticket = ticket;
                 CardPaymentApproved = true;
             }
             else
             { // si test transaccion
-                aux = ToCardTransaction(trans_details);
-                aux.AmountCash = 0;
-                aux.State = 2;
+                ticket = ToCardTransaction(trans_details);
+                ticket.AmountCash = 0;
+                ticket.State = 2;
 
-                TerminalService.CurrentTerminal.ticket = aux;
+                TerminalService.CurrentTerminal.ticket = ticket;
                 if (TerminalService.CurrentTerminal.OnlyEmv == true)
                 {
                     SaveTransactionLog(trans_details, 2);
@@ -337,8 +337,8 @@ namespace App.Terminal
 
             if (TerminalService.CurrentTerminal.PrintTrans == true)
             {
-                status.AmountTotal = aux.AmountTotal;
-                status.AmountCash = aux.AmountCash;
+                status.AmountTotal = ticket.AmountTotal;
+                status.AmountCash = ticket.AmountCash;
                 status.status = "";
                 TerminalService.CurrentTerminal.PrintTrans = false;
                 SaveTransactionCount(0);

@@ -84,7 +84,7 @@ namespace App.Terminal
                 if (TerminalService.CurrentTerminal.currentOp.AutoExchange)
                     Auto = 1;
 
-                TransactionRecord2 ticket2 = new TransactionRecord2();
+                TicketRecord ticket2 = new TicketRecord();
                 ticket2.BillNumber = TerminalService.CurrentTerminal.currentOp.BillNumber;
                 ticket2.AmountCash = cashAmount;
                 ticket2.AmountTotal = totalAmount;
@@ -176,12 +176,12 @@ namespace App.Terminal
             resultState.AmountCash = cashAmount;
             resultState.AmountTotal = totalAmount;
             resultState.AmountCashDispense = DispensedCash;
-            TransactionRecord2 ticket;
+            TicketRecord ticket;
             if (paymentDone)
             {
                 SaveTotalLog(1);
                 TerminalService.WriteLog(10, new string[] { StringDecoder.Decode("") });
-                ticket = new TransactionRecord2();
+                ticket = new TicketRecord();
                 ticket.AmountCash = cashAmount;
                 ticket.AmountTotal = totalAmount;
                 ticket.AmountCashDispense = DispensedCash;
@@ -232,7 +232,7 @@ namespace App.Terminal
                 if (TerminalService.CurrentTerminal.currentOp.AutoExchange)
                     Auto = 1;
 
-                ticket = new TransactionRecord2();
+                ticket = new TicketRecord();
                 ticket.BillNumber = TerminalService.CurrentTerminal.currentOp.BillNumber;
                 ticket.AmountCash = cashAmount;
                 ticket.AmountCashDispense = DispensedCash;

@@ -194,7 +194,7 @@ namespace App.Terminal
             return parsedJson;
         }
     }
-    class TransactionRecord2
+    class TicketRecord
     {
         private String _Aid;
         private int _AmountCashDispense;
@@ -327,7 +327,7 @@ namespace App.Terminal
             return parsedJson;
         }
 
-        internal TransactionRecord2()
+        internal TicketRecord()
         {
             _Aid = StringDecoder.Decode("");
             _AmountEmv = 0;

@@ -33,8 +33,8 @@ namespace App.Terminal
 
         private static BitArray _statusCash;
 
-        private static TransactionRecord2 _ticket;
-        private static TransactionRecord2 _ticket2;
+        private static TicketRecord _ticket;
+        private static TicketRecord _ticket2;
 
         private static CancelState _cancel;
 
@@ -119,7 +119,7 @@ namespace App.Terminal
                 InfoEntries       = new ConcurrentQueue<TransactionState>();
                 Events            = new ConcurrentQueue<DeviceState>();
 
-                ticket            = new TransactionRecord2();
+                ticket            = new TicketRecord();
                 ticket2           = null;
 
                 RecoveryJToken    = null;
@@ -1008,7 +1008,7 @@ namespace App.Terminal
             }
         }
 
-        internal TransactionRecord2 ticket2
+        internal TicketRecord ticket2
         {
             get
             {
@@ -1027,7 +1027,7 @@ namespace App.Terminal
             }
         }
 
-        internal TransactionRecord2 ticket
+        internal TicketRecord ticket
         {
             get
             {

@@ -792,7 +792,7 @@ namespace App.Terminal
         }
         internal JToken GetTicketJson()
         {
-            TransactionRecord2 disp = TerminalService.CurrentTerminal.ticket;
+            TicketRecord disp = TerminalService.CurrentTerminal.ticket;
             JToken st = disp.ToJson();
             TerminalService.CurrentTerminal.ticket.Reset();
             JToken s = st;
