@@ -52,7 +52,7 @@ namespace App.Terminal
 
         internal static QuateLio.CyteviaPayDB SaimaPayDatabase;
 
-        private static bool Idle;
+        private static bool _idle;
 
         private static bool _auto = false;
         private static bool _onlyEmv = false;
@@ -150,7 +150,7 @@ namespace App.Terminal
                     ToMail = StringDecoder.Decode("");
 
                 inventory = new DenominationSet();
-                Idle = false;
+                _idle = false;
 
                 try 
                 {
@@ -383,7 +383,7 @@ namespace App.Terminal
             {
                 lock (syncRoot)
                 {
-                    return Idle;
+                    return _idle;
                 }
             }
 
@@ -391,7 +391,7 @@ namespace App.Terminal
             {
                 lock (syncRoot)
                 {
-                    Idle = value;
+                    _idle = value;
                 }
             }
         }
@@ -744,7 +744,7 @@ namespace App.Terminal
                 }
             }
         }
-        internal ActionRecord beforeeReset
+        internal ActionRecord beforeReset
         {
             get
             {

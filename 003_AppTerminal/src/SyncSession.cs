@@ -149,7 +149,7 @@ namespace App.Terminal
 
         void SendData(byte[] data, SslStream sslStream)
         {
-            bool do_each = false;
+            bool sent = false;
             do
             {
                 if (!Monitor.TryEnter(PaymentHelpers.SyncRoot))
@@ -160,10 +160,10 @@ namespace App.Terminal
                 {
                     sslStream.Write(data, 0, data.Length);
                     Monitor.Exit(PaymentHelpers.SyncRoot);
-                    do_each = true;
+                    sent = true;
                 }
             }
-            while (!do_each);
+            while (!sent);
         }
 
         /*
@@ -270,9 +270,9 @@ namespace App.Terminal
                     }
                 }
             }
-            catch (Exception sex)
+            catch (Exception ex)
             {
-                WriteLog(-1, StringDecoder.Decode("") + sex.ToString());
+                WriteLog(-1, StringDecoder.Decode("") + ex.ToString());
                 try {
                     Monitor.Exit(PaymentHelpers.SyncRoot);
                 }
