@@ -138,7 +138,7 @@ namespace App.Terminal
                             else
                                 CashUnit.GetCashCount(CurrencyName(cash.Currency), list);
                             LoadDenominations(list, CurrencyName(cash.Currency));
-                            EnqueueStatus(AuxStrings.z(AuxStrings.p7));
+                            EnqueueStatus(AuxStrings.z((int)AuxStrings.s.inventory));
                             break;
                         case 69:
                         case 73:

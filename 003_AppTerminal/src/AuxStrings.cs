@@ -7,8 +7,6 @@ namespace App.Terminal
     /// </summary>
     internal static class AuxStrings
     {
-        internal const int p7 = (int)s.inventory;
-
         internal enum s
         {
             status_ticket = 28,

@@ -39,7 +39,7 @@ namespace App.Terminal
         {
             if (TerminalService.CurrentTerminal.RequestReset > 0)
             {
-                string s = AuxStrings.z(313);
+                string s = AuxStrings.z((int)AuxStrings.s.msg_reset);
                 t = PaymentHelpers.BuildJsonText(AuxStrings.z((int)AuxStrings.s.soapdPOSBusy), s);
                 TerminalService.WriteLog(10, new string[] { AuxStrings.z((int)AuxStrings.s.restdetectado) });
                 return true;
@@ -51,8 +51,8 @@ namespace App.Terminal
         {
             if (TerminalService.CurrentTerminal.Frauded > 0)
             {
-                string s = AuxStrings.z(310);
-                if (TerminalService.CurrentTerminal.Frauded == 1) s = AuxStrings.z(348);
+                string s = AuxStrings.z((int)AuxStrings.s.msg_frauded);
+                if (TerminalService.CurrentTerminal.Frauded == 1) s = AuxStrings.z((int)AuxStrings.s.msg_frauded_first);
                 else if (TerminalService.CurrentTerminal.Frauded == 2) s = AuxStrings.z((int)AuxStrings.s.some_failed);
 
                 t = PaymentHelpers.BuildJsonText(AuxStrings.z((int)AuxStrings.s.soapdPOSFrauded), s);
@@ -92,7 +92,7 @@ namespace App.Terminal
                     {
                         JToken k = TerminalService.CurrentTerminal.ticket2.ToJsonSummary();
                         TerminalService.CurrentTerminal.ticket2 = null;
-                        js = PaymentHelpers.SetJsonValue(t2.ToJson(), AuxStrings.z(311), k);
+                        js = PaymentHelpers.SetJsonValue(t2.ToJson(), AuxStrings.z((int)AuxStrings.s.ticket), k);
                     }
                     else
                     {
@@ -100,12 +100,12 @@ namespace App.Terminal
                     }
                     if (TerminalService.CurrentTerminal.RecoveryJToken != null)
                     {
-                        js = PaymentHelpers.SetJsonValue(js, AuxStrings.z(349), TerminalService.CurrentTerminal.RecoveryJToken);
+                        js = PaymentHelpers.SetJsonValue(js, AuxStrings.z((int)AuxStrings.s.recovery), TerminalService.CurrentTerminal.RecoveryJToken);
                         TerminalService.CurrentTerminal.RecoveryJToken = null;
                     }
                     if (t2.Info != null)
                     {
-                        PaymentHelpers.SetJsonValue(js, AuxStrings.z(350), t2.Info);
+                        PaymentHelpers.SetJsonValue(js, AuxStrings.z((int)AuxStrings.s.info), t2.Info);
                     }
                     TerminalService.statusTokens.Enqueue(js);
                 }
@@ -127,7 +127,7 @@ namespace App.Terminal
                         TerminalService.WriteLog(logLevel, new string[] { AuxStrings.z((int)AuxStrings.s.strFaultMade) });
                         continue;
                     }
-                    if (c == AuxStrings.z(30))
+                    if (c == AuxStrings.z((int)AuxStrings.s.requestop))
                     {
                         JToken f = PaymentHelpers.GetJsonToken(request, AuxStrings.z((int)AuxStrings.s.requestop));
                         if (f == null)
@@ -343,7 +343,7 @@ namespace App.Terminal
                         continue;
                     }
 
-                    if (c == AuxStrings.z(30))
+                    if (c == AuxStrings.z((int)AuxStrings.s.requestop))
                     {
                         if (TerminalService.CurrentTerminal.currentState.Action != 0)
                         {
@@ -727,7 +727,7 @@ namespace App.Terminal
                 switch (TerminalService.CurrentTerminal.Frauded)
                 {
                     case 1:
-                        st.Msg = AuxStrings.z(304);
+                        st.Msg = AuxStrings.z((int)AuxStrings.s.msg_frauded_collect);
                         break;
                     case 2:
                         st.Msg = StringDecoder.Decode("");
@@ -736,27 +736,27 @@ namespace App.Terminal
                         st.Msg = StringDecoder.Decode("");
                         break;
                     default:
-                        st.Msg = AuxStrings.z(305);
+                        st.Msg = AuxStrings.z((int)AuxStrings.s.msg_blocked);
                         break;
                 }
             }
             JToken s = st.ToJson();
-            if (t.status == "0" || t.status == "" || t.status == AuxStrings.z(28) || t.status == StringDecoder.Decode(""))
+            if (t.status == "0" || t.status == "" || t.status == AuxStrings.z((int)AuxStrings.s.status_ticket) || t.status == StringDecoder.Decode(""))
             {
-                s = PaymentHelpers.SetJsonValue(s, AuxStrings.z(311), GetTicketJson());
+                s = PaymentHelpers.SetJsonValue(s, AuxStrings.z((int)AuxStrings.s.ticket), GetTicketJson());
             }
             if (t.status == StringDecoder.Decode(""))
             {
-                s = PaymentHelpers.SetJsonValue(s, AuxStrings.z(306), GetTotalJson());
+                s = PaymentHelpers.SetJsonValue(s, AuxStrings.z((int)AuxStrings.s.total), GetTotalJson());
             }
-            if (t.status == AuxStrings.z(AuxStrings.p7) || t.status == StringDecoder.Decode("") || t.status == StringDecoder.Decode("") || t.status == StringDecoder.Decode(""))
+            if (t.status == AuxStrings.z((int)AuxStrings.s.inventory) || t.status == StringDecoder.Decode("") || t.status == StringDecoder.Decode("") || t.status == StringDecoder.Decode(""))
             {
                 s = PaymentHelpers.SetJsonValue(s, AuxStrings.z((int)AuxStrings.s.stypes), GetInventoryJson());
             }
             if (t.status.Length > 0)
             {
                 string prefix = t.status.Substring(0, Math.Min(5, t.status.Length));
-                if ((TerminalService.CurrentTerminal.OnlyEmv && (prefix == AuxStrings.z(307) || prefix == StringDecoder.Decode(""))) || prefix == StringDecoder.Decode(""))
+                if ((TerminalService.CurrentTerminal.OnlyEmv && (prefix == AuxStrings.z((int)AuxStrings.s.ended) || prefix == StringDecoder.Decode(""))) || prefix == StringDecoder.Decode(""))
                 {
                     TerminalService.CurrentTerminal.currentState.Action = 0;
                 }
