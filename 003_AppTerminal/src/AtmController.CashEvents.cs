@@ -72,7 +72,7 @@ namespace App.Terminal
                         break;
                     }
 
-                    if (data.status != "" && TerminalService.CurrentTerminal.currentState.ActionType != 2) {
+                    if (data.status != "" && TerminalService.CurrentTerminal.currentState.ActionType != Constants.Operations.pay) {
                         TerminalService.CurrentTerminal.InfoEntries.Enqueue(data);
                     }
                 
@@ -342,7 +342,7 @@ namespace App.Terminal
         
         public void handleDepositAmount(int amount)
         {
-            if(TerminalService.CurrentTerminal.currentState.ActionType != 51){
+            if(TerminalService.CurrentTerminal.currentState.ActionType != Constants.Operations.start_collect){
                 UpdateRecord(StringDecoder.Decode("hŬɥͲ"),
                     new String[] { "", "", "" }, 
                     new String[] { 

@@ -2,6 +2,7 @@ using System;
 using System.Text;
 using System.Timers;
 using System.Threading;
+using QuateLio;
 
 namespace App.Terminal
 {
@@ -48,8 +49,8 @@ namespace App.Terminal
                         break;
 
                     TerminalService.WriteLog(8, new string[] { StringDecoder.Decode("") });
-                    TerminalService.CurrentTerminal.currentState.Action = 1;
-                    TerminalService.CurrentTerminal.currentState.ActionType = 2;
+                    TerminalService.CurrentTerminal.currentState.Action = (int)RSt.Action.START_OP;
+                    TerminalService.CurrentTerminal.currentState.ActionType = Constants.Operations.pay;
                     TerminalService.CurrentTerminal.requestUpdOper.Stop = false;
                     TransactionState waitState = new TransactionState();
                     waitState.status = StringDecoder.Decode("");

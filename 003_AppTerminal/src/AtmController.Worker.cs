@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using QuateLio;
 
 namespace App.Terminal
 {
@@ -70,78 +71,78 @@ namespace App.Terminal
             int amount;
             switch (terminal.currentState.Action)
             {
-                case 1:
+                case (int)RSt.Action.START_OP:
                     switch (terminal.currentState.ActionType)
                     {
-                        case 1:
+                        case Constants.Operations.pay_emv:
                             terminal.OnlyEmv = true;
                             totalAmount = op.Amount;
                             cashAmount = 0;
                             StartPayment(op.BillNumber, op.Amount.ToString(), op.Currency);
                             break;
-                        case 2:
+                        case Constants.Operations.pay:
                             terminal.OnlyEmv = false;
                             totalAmount = op.Amount;
                             cashAmount = 0;
                             RunDispenseCycle(op.Amount, CurrencyName(op.Currency), true, DatabaseId, 0);
                             break;
-                        case 3:
+                        case Constants.Operations.refund_emv:
                             StartRefund(op.TransNt, op.Date, op.BillNumber, op.Amount.ToString(), op.Currency);
                             break;
-                        case 4:
+                        case Constants.Operations.refund:
                             totalAmount = op.Amount;
                             cashAmount = 0;
                             amount = op.Amount;
                             DispenseCash(ref amount, 0, null);
                             break;
-                        case 5:
+                        case Constants.Operations.total:
                             StartDateQuery(op.Date);
                             break;
-                        case 6:
+                        case Constants.Operations.print_trans:
                             StartTransactionQuery(op.TransNt, op.Date);
                             break;
                     }
                     break;
-                case 3:
+                case (int)RSt.Action.START_REGISTER:
                     switch (terminal.currentState.ActionType)
                     {
-                        case 51:
+                        case Constants.Operations.start_collect:
                             StartDeposit(CurrencyName(cash.Currency), false);
                             return;
-                        case 52:
-                        case 68:
+                        case Constants.Operations.stop_collect:
+                        case Constants.Operations.stop_collect_exchange:
                             ReadDeposit(out amount, 0);
                             cashAmount += amount;
                             FinishDeposit();
                             break;
-                        case 53:
+                        case Constants.Operations.open_nr:
                             CashUnit.OpenCover(1);
                             break;
-                        case 54:
+                        case Constants.Operations.release_cassette_a:
                             CashUnit.ReleaseCassette(1);
                             break;
-                        case 55:
+                        case Constants.Operations.release_cassette_b:
                             CashUnit.ReleaseCassette(2);
                             break;
-                        case 58: case 59: case 60: case 61: case 62: case 63: case 64: case 65:
+                        case Constants.Operations.dump_all_a: case Constants.Operations.dump_all_b: case Constants.Operations.dump_base_a: case Constants.Operations.dump_base_b: case Constants.Operations.dump_work_a: case Constants.Operations.dump_work_b: case Constants.Operations.dump_amount_a: case Constants.Operations.dump_amount_b:
                             CashUnit.NoteTransfer((short)(terminal.currentState.ActionType - 57));
                             break;
-                        case 66:
+                        case Constants.Operations.dispense:
                             amount = cash.Amount;
                             DispenseCash(ref amount, 0, null);
                             break;
-                        case 67:
-                        case 72:
+                        case Constants.Operations.inventory:
+                        case Constants.Operations.inventory_dispensable:
                             StringBuilder list = new StringBuilder(1500);
-                            if (terminal.currentState.ActionType == 67)
+                            if (terminal.currentState.ActionType == Constants.Operations.inventory)
                                 CashUnit.GetInventoryList(list);
                             else
                                 CashUnit.GetCashCount(CurrencyName(cash.Currency), list);
                             LoadDenominations(list, CurrencyName(cash.Currency));
                             EnqueueStatus(AuxStrings.z((int)AuxStrings.s.inventory));
                             break;
-                        case 69:
-                        case 73:
+                        case Constants.Operations.dispense_exchange:
+                        case Constants.Operations.dispense_pickup:
                             CashTally tally = new CashTally();
                             tally.first = true;
                             tally.cash_cnt = new StringBuilder();
@@ -149,10 +150,10 @@ namespace App.Terminal
                             amount = tally.total;
                             DispenseCash(ref amount, 0, tally.cash_cnt);
                             break;
-                        case 74:
+                        case Constants.Operations.reset_levels:
                             CashUnit.ResetLevels(cash.Input);
                             break;
-                        case 75:
+                        case Constants.Operations.reset:
                             CashUnit.Reset();
                             break;
                     }

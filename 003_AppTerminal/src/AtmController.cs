@@ -1,6 +1,7 @@
 namespace App.Terminal
 {
     using Newtonsoft.Json;
+    using QuateLio;
     using System;
 
     internal partial class AtmController : IAtmEvents, ILogSink
@@ -162,11 +163,11 @@ namespace App.Terminal
                 while ((dt != null) && (dt.Rows.Count > bit))
                 {
                     int.TryParse((string)dt.Rows[bit][StringDecoder.Decode("")], out opt);
-                    if (opt == 103)
+                    if (opt == Constants.Operations.start_up)
                     {
                         return false;
                     }
-                    if (opt != 2)
+                    if (opt != Constants.Operations.pay)
                     {
                         bit++;
                     }
@@ -188,7 +189,7 @@ namespace App.Terminal
                         bool correct = true;
                         switch (opt)
                         {
-                            case 2:
+                            case Constants.Operations.pay:
                                 TerminalService.CurrentTerminal.RecoverOp.Reset();
                                 int.TryParse((string)dt.Rows[bit][StringDecoder.Decode("")], out recoveredTotal);
                                 int.TryParse((string)dt.Rows[bit][StringDecoder.Decode("")], out RecoveredCash);
@@ -209,8 +210,8 @@ namespace App.Terminal
                                 TerminalService.CurrentTerminal.RecoverOp.AmountTotal = recoveredTotal;
                                 TerminalService.CurrentTerminal.RecoverOp.AmountDispense = RecoveredDispense;
                                 TerminalService.CurrentTerminal.RecoverOp.AmountEmv = recoveredEmvAmount;
-                                TerminalService.CurrentTerminal.currentState.Action = 1;
-                                TerminalService.CurrentTerminal.currentState.ActionType = 2;
+                                TerminalService.CurrentTerminal.currentState.Action = (int)RSt.Action.START_OP;
+                                TerminalService.CurrentTerminal.currentState.ActionType = Constants.Operations.pay;
                                 break;
                             default:
                                 correct = false;

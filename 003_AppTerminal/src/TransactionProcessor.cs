@@ -2,6 +2,7 @@ using System;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using System.Globalization;
+using QuateLio;
 
 namespace App.Terminal
 {
@@ -361,7 +362,7 @@ namespace App.Terminal
                                     if (TerminalService.CurrentTerminal.HasCash)
                                     {
                                         TerminalService.CurrentTerminal.Auto = autoExchange;
-                                        TerminalService.CurrentTerminal.requestState.ActionType = 2;
+                                        TerminalService.CurrentTerminal.requestState.ActionType = Constants.Operations.pay;
                                     }
                                     else
                                     {
@@ -374,7 +375,7 @@ namespace App.Terminal
                                 {
                                     if (TerminalService.CurrentTerminal.enableEmv)
                                     {
-                                        TerminalService.CurrentTerminal.requestState.ActionType = 1;
+                                        TerminalService.CurrentTerminal.requestState.ActionType = Constants.Operations.pay_emv;
                                     }
                                     else
                                     {
@@ -391,7 +392,7 @@ namespace App.Terminal
                                     if (TerminalService.CurrentTerminal.HasCash)
                                     {
                                         TerminalService.CurrentTerminal.Auto = autoExchange;
-                                        TerminalService.CurrentTerminal.requestState.ActionType = 4;
+                                        TerminalService.CurrentTerminal.requestState.ActionType = Constants.Operations.refund;
                                     }
                                     else
                                     {
@@ -404,7 +405,7 @@ namespace App.Terminal
                                 {
                                     if (TerminalService.CurrentTerminal.enableEmv)
                                     {
-                                        TerminalService.CurrentTerminal.requestState.ActionType = 3;
+                                        TerminalService.CurrentTerminal.requestState.ActionType = Constants.Operations.refund_emv;
                                     }
                                     else
                                     {
@@ -417,7 +418,7 @@ namespace App.Terminal
                             case 3:
                                 if (TerminalService.CurrentTerminal.enableEmv)
                                 {
-                                    TerminalService.CurrentTerminal.requestState.ActionType = 5;
+                                    TerminalService.CurrentTerminal.requestState.ActionType = Constants.Operations.total;
                                 }
                                 else
                                 {
@@ -429,7 +430,7 @@ namespace App.Terminal
                             case 4:
                                 if (TerminalService.CurrentTerminal.enableEmv)
                                 {
-                                    TerminalService.CurrentTerminal.requestState.ActionType = 6;
+                                    TerminalService.CurrentTerminal.requestState.ActionType = Constants.Operations.print_trans;
                                 }
                                 else
                                 {
@@ -454,18 +455,18 @@ namespace App.Terminal
                             {
                                 case 1:
                                     if (CheckBlocked(ref jt)) continue;
-                                    TerminalService.CurrentTerminal.requestState.ActionType = 51;
+                                    TerminalService.CurrentTerminal.requestState.ActionType = Constants.Operations.start_collect;
                                     break;
                                 case 3:
-                                    TerminalService.CurrentTerminal.requestState.ActionType = 53;
+                                    TerminalService.CurrentTerminal.requestState.ActionType = Constants.Operations.open_nr;
                                     break;
                                 case 4:
-                                    if (cashSubType == 1) TerminalService.CurrentTerminal.requestState.ActionType = 54;
-                                    else TerminalService.CurrentTerminal.requestState.ActionType = 55;
+                                    if (cashSubType == 1) TerminalService.CurrentTerminal.requestState.ActionType = Constants.Operations.release_cassette_a;
+                                    else TerminalService.CurrentTerminal.requestState.ActionType = Constants.Operations.release_cassette_b;
                                     break;
                                 case 5:
                                     if (CheckBlocked(ref jt)) continue;
-                                    TerminalService.CurrentTerminal.requestState.ActionType = 66;
+                                    TerminalService.CurrentTerminal.requestState.ActionType = Constants.Operations.dispense;
                                     break;
                                 case 9:
                                     if (CheckBlocked(ref jt)) continue;
@@ -473,31 +474,31 @@ namespace App.Terminal
                                     break;
                                 case 10:
                                     if (CheckBlocked(ref jt)) continue;
-                                    TerminalService.CurrentTerminal.requestState.ActionType = 73;
+                                    TerminalService.CurrentTerminal.requestState.ActionType = Constants.Operations.dispense_pickup;
                                     break;
                                 case 6:
                                     if (CheckBlocked(ref jt)) continue;
                                     if (cashSubType >= 1 && cashSubType <= 8) TerminalService.CurrentTerminal.requestState.ActionType = 57 + cashSubType;
                                     break;
                                 case 7:
-                                    if (cashSubType == 2) TerminalService.CurrentTerminal.requestState.ActionType = 72;
-                                    else TerminalService.CurrentTerminal.requestState.ActionType = 67;
+                                    if (cashSubType == 2) TerminalService.CurrentTerminal.requestState.ActionType = Constants.Operations.inventory_dispensable;
+                                    else TerminalService.CurrentTerminal.requestState.ActionType = Constants.Operations.inventory;
                                     break;
                                 case 11:
-                                    TerminalService.CurrentTerminal.requestState.ActionType = 74;
+                                    TerminalService.CurrentTerminal.requestState.ActionType = Constants.Operations.reset_levels;
                                     break;
                                 case 12:
-                                    TerminalService.CurrentTerminal.requestState.ActionType = 75;
+                                    TerminalService.CurrentTerminal.requestState.ActionType = Constants.Operations.reset;
                                     break;
                             }
                             TerminalService.CurrentTerminal.requestState.Action = (int)RSt.Action.START_REGISTER;
                         }
-                        else if (TerminalService.CurrentTerminal.currentState.Action == 3)
+                        else if (TerminalService.CurrentTerminal.currentState.Action == (int)RSt.Action.START_REGISTER)
                         {
                             if (cashOpType == 2 || cashOpType == 8)
                             {
-                                if (cashOpType == 2) TerminalService.CurrentTerminal.requestState.ActionType = 52;
-                                else TerminalService.CurrentTerminal.requestState.ActionType = 68;
+                                if (cashOpType == 2) TerminalService.CurrentTerminal.requestState.ActionType = Constants.Operations.stop_collect;
+                                else TerminalService.CurrentTerminal.requestState.ActionType = Constants.Operations.stop_collect_exchange;
                             }
                             else
                             {
@@ -521,9 +522,9 @@ namespace App.Terminal
                             jt = PaymentHelpers.ParseJsonText(StringDecoder.Decode(""));
                             continue;
                         }
-                        if (TerminalService.CurrentTerminal.currentState.Action == 1)
+                        if (TerminalService.CurrentTerminal.currentState.Action == (int)RSt.Action.START_OP)
                         {
-                            if (TerminalService.CurrentTerminal.currentState.ActionType == 1)
+                            if (TerminalService.CurrentTerminal.currentState.ActionType == Constants.Operations.pay_emv)
                             {
                                 TerminalService.WriteLog(logLevel, new string[] { StringDecoder.Decode("") });
                                 jt = PaymentHelpers.BuildJsonText(StringDecoder.Decode(""), StringDecoder.Decode(""));
@@ -531,9 +532,9 @@ namespace App.Terminal
                             }
                             TerminalService.CurrentTerminal.requestState.Action = 2;
                         }
-                        else if (TerminalService.CurrentTerminal.currentState.Action == 3)
+                        else if (TerminalService.CurrentTerminal.currentState.Action == (int)RSt.Action.START_REGISTER)
                         {
-                            if (TerminalService.CurrentTerminal.currentState.ActionType != 51)
+                            if (TerminalService.CurrentTerminal.currentState.ActionType != Constants.Operations.start_collect)
                             {
                                 TerminalService.WriteLog(logLevel, new string[] { string.Concat(StringDecoder.Decode(""), TerminalService.CurrentTerminal.currentState.Action, StringDecoder.Decode("")) });
                                 jt = PaymentHelpers.CreateDefaultJson();
@@ -556,13 +557,13 @@ namespace App.Terminal
                             jt = PaymentHelpers.ParseJsonText(StringDecoder.Decode(""));
                             continue;
                         }
-                        if (TerminalService.CurrentTerminal.currentState.Action != 1)
+                        if (TerminalService.CurrentTerminal.currentState.Action != (int)RSt.Action.START_OP)
                         {
                             TerminalService.WriteLog(logLevel, new string[] { StringDecoder.Decode("") });
                             jt = PaymentHelpers.CreateFallbackJson();
                             continue;
                         }
-                        if (TerminalService.CurrentTerminal.currentState.ActionType == 1)
+                        if (TerminalService.CurrentTerminal.currentState.ActionType == Constants.Operations.pay_emv)
                         {
                             TerminalService.WriteLog(logLevel, new string[] { StringDecoder.Decode("") });
                             jt = PaymentHelpers.BuildJsonText(StringDecoder.Decode(""), StringDecoder.Decode(""));
