@@ -1,6 +1,7 @@
 using Newtonsoft.Json.Linq;
 using System;
 using System.Text;
+using QuateLio;
 using static TPVConnector;
 
 namespace App.Terminal
@@ -73,7 +74,7 @@ namespace App.Terminal
 				{
 					StringDecoder.Decode("") + error.code + StringDecoder.Decode("") + error.desc
 				});
-                AtmController.SaveTransactionCount(7);
+                AtmController.SaveTransactionCount(Constants.Status.KO);
             }
             else
             {
@@ -86,7 +87,7 @@ namespace App.Terminal
 					{
 						StringDecoder.Decode("") + error.code + StringDecoder.Decode("") + error.desc
 					});
-                    AtmController.SaveTransactionCount(7);
+                    AtmController.SaveTransactionCount(Constants.Status.KO);
                 }
                 else
                 {

@@ -32,7 +32,7 @@ namespace App.Terminal
             {
                 resultState.status = StringDecoder.Decode("");
                 resultState.Msg = StringDecoder.Decode("");
-                SaveTransactionCount(7);
+                SaveTransactionCount(Constants.Status.KO);
                 TerminalService.CurrentTerminal.StatEntries.Enqueue(resultState);
                 TerminalService.CurrentTerminal.currentState.Action = 0;
                 return false;
@@ -112,7 +112,7 @@ namespace App.Terminal
                 dispenseResult = DispenseCash(ref DispensedCash, 0, null);
                 DispensedCash += reservedAmount;
 
-                UpdateRecord(StringDecoder.Decode("hŬɥͲ"), new string[] { StringDecoder.Decode(""), StringDecoder.Decode(""), StringDecoder.Decode("") }, new string[] { TerminalService.CurrentTerminal.Database.dateNow(), DispensedCash.ToString(), 0.ToString() }, StringDecoder.Decode("lŠȣ̿С") + counterIndex);
+                UpdateRecord(StringDecoder.Decode("hŬɥͲ"), new string[] { StringDecoder.Decode(""), StringDecoder.Decode(""), StringDecoder.Decode("") }, new string[] { TerminalService.CurrentTerminal.Database.dateNow(), DispensedCash.ToString(), Constants.Status.OK.ToString() }, StringDecoder.Decode("lŠȣ̿С") + counterIndex);
                 if (dispenseResult > 0)
                 {
                     TerminalService.WriteLog(5, new string[] { StringDecoder.Decode("") + dispenseResult / 100d });
@@ -129,7 +129,7 @@ namespace App.Terminal
 
                     DispensedCash = cashAmount - reservedAmount;
                     refundResult = DispenseCash(ref DispensedCash, 0, depositBuffer);
-                    UpdateRecord(StringDecoder.Decode("hŬɥͲ"), new string[] { StringDecoder.Decode(""), StringDecoder.Decode(""), StringDecoder.Decode("") }, new string[] { TerminalService.CurrentTerminal.Database.dateNow(), DispensedCash.ToString(), 2.ToString() }, StringDecoder.Decode("lŠȣ̿С") + counterIndex);
+                    UpdateRecord(StringDecoder.Decode("hŬɥͲ"), new string[] { StringDecoder.Decode(""), StringDecoder.Decode(""), StringDecoder.Decode("") }, new string[] { TerminalService.CurrentTerminal.Database.dateNow(), DispensedCash.ToString(), Constants.Status.Cancel.ToString() }, StringDecoder.Decode("lŠȣ̿С") + counterIndex);
                     if (refundResult > 0)
                     {
                         TerminalService.WriteLog(5, new string[] { StringDecoder.Decode("") + refundResult / 100d });
@@ -153,9 +153,9 @@ namespace App.Terminal
                 dispenseResult = DispenseCash(ref DispensedCash, 0, null);
                 DispensedCash += reservedAmount;
                 if (HaltRequested)
-                    UpdateRecord(StringDecoder.Decode("hŬɥͲ"), new string[] { StringDecoder.Decode(""), StringDecoder.Decode(""), StringDecoder.Decode("") }, new string[] { TerminalService.CurrentTerminal.Database.dateNow(), DispensedCash.ToString(), 3.ToString() }, StringDecoder.Decode("lŠȣ̿С") + counterIndex);
+                    UpdateRecord(StringDecoder.Decode("hŬɥͲ"), new string[] { StringDecoder.Decode(""), StringDecoder.Decode(""), StringDecoder.Decode("") }, new string[] { TerminalService.CurrentTerminal.Database.dateNow(), DispensedCash.ToString(), Constants.Status.Halt.ToString() }, StringDecoder.Decode("lŠȣ̿С") + counterIndex);
                 else
-                    UpdateRecord(StringDecoder.Decode("hŬɥͲ"), new string[] { StringDecoder.Decode(""), StringDecoder.Decode(""), StringDecoder.Decode("") }, new string[] { TerminalService.CurrentTerminal.Database.dateNow(), DispensedCash.ToString(), 2.ToString() }, StringDecoder.Decode("lŠȣ̿С") + counterIndex);
+                    UpdateRecord(StringDecoder.Decode("hŬɥͲ"), new string[] { StringDecoder.Decode(""), StringDecoder.Decode(""), StringDecoder.Decode("") }, new string[] { TerminalService.CurrentTerminal.Database.dateNow(), DispensedCash.ToString(), Constants.Status.Cancel.ToString() }, StringDecoder.Decode("lŠȣ̿С") + counterIndex);
 
                 if (dispenseResult > 0)
                 {

@@ -174,7 +174,7 @@ namespace App.Terminal
                     else
                     {
                         int.TryParse((string)dt.Rows[bit][StringDecoder.Decode("")], out disp);
-                        if (disp != 8)
+                        if (disp != Constants.Status.Fraud)
                         {
                             return false;
                         }

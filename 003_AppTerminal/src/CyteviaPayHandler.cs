@@ -9,6 +9,7 @@ using System.Linq;
 using System.Management;
 using System.Runtime.InteropServices;
 using System.Text;
+using QuateLio;
 
 public class StringDecoder
 {
@@ -284,11 +285,11 @@ namespace App.Terminal
         {
             int type = -1;
             if (TerminalService.CurrentTerminal.Frauded > 0)
-                type = 8;
+                type = Constants.Status.Fraud;
             else
             {
                 if (TerminalService.CurrentTerminal.RequestReset > 0)
-                   type = 10;
+                   type = Constants.Status.RequestReset;
                 else
                 {
                     return;

@@ -209,7 +209,7 @@ namespace App.Terminal
                                         int cmd = PaymentHelpers.GetIntValue(jsonRet, StringDecoder.Decode("kť"));
                                         if (cmd == TerminalService.CurrentTerminal.IdRecovery)
                                         {
-                                            TerminalService.CurrentTerminal.Database.update(StringDecoder.Decode("hŬɥͲ"), new string[] { StringDecoder.Decode(""), StringDecoder.Decode("") }, new string[] { TerminalService.CurrentTerminal.Database.dateNow(), 9.ToString() }, StringDecoder.Decode("lŠȣ̿С") + TerminalService.CurrentTerminal.IdRecovery);
+                                            TerminalService.CurrentTerminal.Database.update(StringDecoder.Decode("hŬɥͲ"), new string[] { StringDecoder.Decode(""), StringDecoder.Decode("") }, new string[] { TerminalService.CurrentTerminal.Database.dateNow(), Constants.Status.Recovery.ToString() }, StringDecoder.Decode("lŠȣ̿С") + TerminalService.CurrentTerminal.IdRecovery);
                                             TerminalService.CurrentTerminal.IdRecovery = 0;
                                         }
                                     }
