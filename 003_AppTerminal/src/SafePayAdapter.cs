@@ -109,15 +109,15 @@ namespace App.Terminal {
             return result;
         }
         internal override int ProtocolStart() {
-            int result = ((com.renvetia.safepay.pos.SafePayCommon)safePay).ProtocolStart();
+            int result = safePay.ProtocolStart();
             return result;
         }
         internal override int ProtocolSelect(string protocol) {
-            int result = ((com.renvetia.safepay.pos.SafePayCommon)safePay).ProtocolSelect(protocol);
+            int result = safePay.ProtocolSelect(protocol);
             return result;
         }
         internal override int ProtocolStop() {
-            int result = ((com.renvetia.safepay.pos.SafePayCommon)safePay).ProtocolStop();
+            int result = safePay.ProtocolStop();
             return result;
         }
         internal override int Idle() {
@@ -126,11 +126,11 @@ namespace App.Terminal {
         }
         internal override void LogCallback(byte level, ILogSink sink) {
             logSink = sink;
-            ((com.renvetia.safepay.pos.SafePayCommon)safePay).LogCallback(level, this);
+            safePay.LogCallback(level, this);
         }
         internal override int RegisterEventHandler(IAtmEvents handler, int mask) {
             events = handler;
-            int result = ((com.renvetia.safepay.pos.SafePayCommon)safePay).RegisterEventHandler(this, mask);
+            int result = safePay.RegisterEventHandler(this, mask);
             return result;
         }
         public void handleDepositAmount(int amount) {
