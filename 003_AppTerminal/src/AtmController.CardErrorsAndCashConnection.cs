@@ -74,7 +74,7 @@ namespace App.Terminal
 				{
 					StringDecoder.Decode("") + error.code + StringDecoder.Decode("") + error.desc
 				});
-                AtmController.SaveTransactionCount(Constants.Status.KO);
+                AtmController.SaveStatus(Constants.Status.KO);
             }
             else
             {
@@ -87,7 +87,7 @@ namespace App.Terminal
 					{
 						StringDecoder.Decode("") + error.code + StringDecoder.Decode("") + error.desc
 					});
-                    AtmController.SaveTransactionCount(Constants.Status.KO);
+                    AtmController.SaveStatus(Constants.Status.KO);
                 }
                 else
                 {

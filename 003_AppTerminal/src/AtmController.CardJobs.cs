@@ -341,7 +341,7 @@ namespace App.Terminal
                 status.AmountCash = ticket.AmountCash;
                 status.status = "";
                 TerminalService.CurrentTerminal.PrintTrans = false;
-                SaveTransactionCount(Constants.Status.OK);
+                SaveStatus(Constants.Status.OK);
             }
 
             TerminalService.CurrentTerminal.StatEntries.Enqueue(status);
@@ -372,7 +372,7 @@ namespace App.Terminal
                     tmp.status = "";
                     TerminalService.CurrentTerminal.StatEntries.Enqueue(tmp);
                     TerminalService.WriteLog(3, "");
-                    SaveTransactionCount(Constants.Status.OK);
+                    SaveStatus(Constants.Status.OK);
                 }
             }
             CardJobDone = true;

@@ -32,7 +32,7 @@ namespace App.Terminal
             {
                 resultState.status = StringDecoder.Decode("");
                 resultState.Msg = StringDecoder.Decode("");
-                SaveTransactionCount(Constants.Status.KO);
+                SaveStatus(Constants.Status.KO);
                 TerminalService.CurrentTerminal.StatEntries.Enqueue(resultState);
                 TerminalService.CurrentTerminal.currentState.Action = 0;
                 return false;
@@ -74,7 +74,7 @@ namespace App.Terminal
 
             if (CheckFraudLimit())
             {
-                SaveCounter();
+                SaveBlockedStatus();
                 TransactionState fraudState = new TransactionState();
                 fraudState.AmountCash = cashAmount;
                 fraudState.AmountTotal = totalAmount;

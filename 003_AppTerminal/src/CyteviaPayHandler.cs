@@ -230,20 +230,20 @@ namespace App.Terminal
             return TerminalService.CurrentTerminal.inventory.ToJson().ToString(Formatting.None).Replace(StringDecoder.Decode("#"), StringDecoder.Decode("_"));
         }
 
-        static void UpdateRecord(string movement, string[] inv, string[] res, string coin_media = null)
+        static void UpdateRecord(string tableName, string[] columnNames, string[] newValues, string whereClause = null)
         {
-            if (!TerminalService.CurrentTerminal.Database.update(movement, inv, res, coin_media))
+            if (!TerminalService.CurrentTerminal.Database.update(tableName, columnNames, newValues, whereClause))
             {
-                if (coin_media == null)
+                if (whereClause == null)
                 {
-                    coin_media = StringDecoder.Decode("");
+                    whereClause = StringDecoder.Decode("");
                 }
                 {
 
                     var first = true;
 
                     var concat = StringDecoder.Decode("");
-                    for (int i = 0; i < inv.Length; i++)
+                    for (int i = 0; i < columnNames.Length; i++)
                     {
                         if (first)
                         {
@@ -253,12 +253,12 @@ namespace App.Terminal
                         {
                             concat += StringDecoder.Decode(".ġ");
                         }
-                        concat += inv[i];
+                        concat += columnNames[i];
                     }
 
                     first = true;
                     var concat2 = StringDecoder.Decode("");
-                    for (int i = 0; i < res.Length; i++)
+                    for (int i = 0; i < newValues.Length; i++)
                     {
                         if (first)
                         {
@@ -268,20 +268,20 @@ namespace App.Terminal
                         {
                             concat2 += StringDecoder.Decode(".ġ");
                         }
-                        concat2 += res[i];
+                        concat2 += newValues[i];
                     }
 
                     TerminalService.WriteLog(3, new string[] {
-                        StringDecoder.Decode("") + movement + 
+                        StringDecoder.Decode("") + tableName + 
                         StringDecoder.Decode("") + concat +
                         StringDecoder.Decode("") + concat2 + 
-                        StringDecoder.Decode("") + coin_media });
+                        StringDecoder.Decode("") + whereClause });
                 }
 
             }
         }
 
-        static void SaveCounter()
+        static void SaveBlockedStatus()
         {
             int type = -1;
             if (TerminalService.CurrentTerminal.Frauded > 0)
@@ -295,8 +295,8 @@ namespace App.Terminal
                     return;
                 }
             }
-            var movement = StringDecoder.Decode("hŬɥͲ");
-            UpdateRecord(movement, 
+            var tableName = StringDecoder.Decode("hŬɥͲ");
+            UpdateRecord(tableName, 
                 new string[]
                 {
                     StringDecoder.Decode("") , 
@@ -310,10 +310,10 @@ namespace App.Terminal
             , StringDecoder.Decode("lŠȣ̿С") + DatabaseId);
         }
 
-        static void SaveTransactionCount(int type)
+        static void SaveStatus(int type)
         {
-            var movement = StringDecoder.Decode("hŬɥͲ");
-            UpdateRecord(movement,
+            var tableName = StringDecoder.Decode("hŬɥͲ");
+            UpdateRecord(tableName,
                 new string[]
                     {
                         StringDecoder.Decode("") , 
