@@ -73,23 +73,23 @@ namespace App.Terminal
 
         internal bool SubmitPayment(string reference, int amount, int quantity, string operation, out string transactionDate)
         {
-            TransactionState p2;
-            string PreAud;
+            TransactionState errorState;
+            string requestText;
 
-            PreAud = StringDecoder.Decode("");
+            requestText = StringDecoder.Decode("");
             transactionDate = StringDecoder.Decode("");
-            var HasUUID = TerminalService.CurrentTerminal != null && TerminalService.CurrentTerminal.SaimaPayUuid.Length != 0;
-            var Type = HasUUID ? TerminalService.CurrentTerminal.SaimaPayUuid : PaymentHelpers.ReadRegistryEntry(StringDecoder.Decode(""));
-            PreAud = StringDecoder.Decode("") + operation + StringDecoder.Decode("") + Type + StringDecoder.Decode("") + amount + StringDecoder.Decode("") + quantity + StringDecoder.Decode("") + reference + StringDecoder.Decode("");
-            var JsonReturn = PaymentHelpers.ParseJson(PreAud + StringDecoder.Decode("")).ToString(Formatting.None);
-            TerminalService.WriteLog(10, new [] { StringDecoder.Decode("") + JsonReturn });
-            var HexRet = PaymentHelpers.SendPaymentRequest(JsonReturn);
-            TerminalService.WriteLog(10, new[] { StringDecoder.Decode("") + HexRet });
-            if (TerminalService.IsValidResponse(HexRet))
+            var hasUuid = TerminalService.CurrentTerminal != null && TerminalService.CurrentTerminal.SaimaPayUuid.Length != 0;
+            var uuid = hasUuid ? TerminalService.CurrentTerminal.SaimaPayUuid : PaymentHelpers.ReadRegistryEntry(StringDecoder.Decode(""));
+            requestText = StringDecoder.Decode("") + operation + StringDecoder.Decode("") + uuid + StringDecoder.Decode("") + amount + StringDecoder.Decode("") + quantity + StringDecoder.Decode("") + reference + StringDecoder.Decode("");
+            var requestJson = PaymentHelpers.ParseJson(requestText + StringDecoder.Decode("")).ToString(Formatting.None);
+            TerminalService.WriteLog(10, new [] { StringDecoder.Decode("") + requestJson });
+            var replyText = PaymentHelpers.SendPaymentRequest(requestJson);
+            TerminalService.WriteLog(10, new[] { StringDecoder.Decode("") + replyText });
+            if (TerminalService.IsValidResponse(replyText))
             {
                 try
                 {
-                    transactionDate = PaymentHelpers.GetStringValue(PaymentHelpers.GetJsonToken(PaymentHelpers.ParseJson(HexRet), StringDecoder.Decode("")), StringDecoder.Decode(""));
+                    transactionDate = PaymentHelpers.GetStringValue(PaymentHelpers.GetJsonToken(PaymentHelpers.ParseJson(replyText), StringDecoder.Decode("")), StringDecoder.Decode(""));
                 }
                 catch (Exception)
                 {
@@ -97,20 +97,20 @@ namespace App.Terminal
                 }
                 try
                 {
-                    TerminalService.CurrentTerminal.TerminalName = PaymentHelpers.GetStringValue(PaymentHelpers.GetJsonToken(PaymentHelpers.ParseJson(HexRet), StringDecoder.Decode("")), StringDecoder.Decode(""));
+                    TerminalService.CurrentTerminal.TerminalName = PaymentHelpers.GetStringValue(PaymentHelpers.GetJsonToken(PaymentHelpers.ParseJson(replyText), StringDecoder.Decode("")), StringDecoder.Decode(""));
                 }
                 catch (Exception ex){ }
             }
             else
             {
                 if (transactionDate.Length == 0) transactionDate = DateTime.Now.ToString(StringDecoder.Decode(""));
-                PreAud = PreAud + StringDecoder.Decode("") + transactionDate + StringDecoder.Decode("");
-                TerminalService.logger.WritePending(PreAud);
+                requestText = requestText + StringDecoder.Decode("") + transactionDate + StringDecoder.Decode("");
+                TerminalService.logger.WritePending(requestText);
                 TerminalService.CurrentTerminal.HasFailed = true;
-                TerminalService.WriteLog(-1, new[] { StringDecoder.Decode("") + JsonReturn });
-                p2 = new TransactionState();
-                p2.status = StringDecoder.Decode("");
-                TerminalService.CurrentTerminal.StatEntries.Enqueue(p2);
+                TerminalService.WriteLog(-1, new[] { StringDecoder.Decode("") + requestJson });
+                errorState = new TransactionState();
+                errorState.status = StringDecoder.Decode("");
+                TerminalService.CurrentTerminal.StatEntries.Enqueue(errorState);
                 return false;
             }
             TerminalService.WriteLog(10, new [] { StringDecoder.Decode("") });
@@ -152,36 +152,36 @@ namespace App.Terminal
         {
             var dt = TerminalService.CurrentTerminal.Database.select(StringDecoder.Decode(""), StringDecoder.Decode(""), StringDecoder.Decode(""), StringDecoder.Decode(""), 50);
             int opt = 0;
-            int bit = 0;
-            int disp = 0;
+            int rowIndex = 0;
+            int rowStatus = 0;
             int id;
             TransactionState e = new TransactionState();
             e.status = StringDecoder.Decode("");
 
             try
             {
-                while ((dt != null) && (dt.Rows.Count > bit))
+                while ((dt != null) && (dt.Rows.Count > rowIndex))
                 {
-                    int.TryParse((string)dt.Rows[bit][StringDecoder.Decode("")], out opt);
+                    int.TryParse((string)dt.Rows[rowIndex][StringDecoder.Decode("")], out opt);
                     if (opt == Constants.Operations.start_up)
                     {
                         return false;
                     }
                     if (opt != Constants.Operations.pay)
                     {
-                        bit++;
+                        rowIndex++;
                     }
                     else
                     {
-                        int.TryParse((string)dt.Rows[bit][StringDecoder.Decode("")], out disp);
-                        if (disp != Constants.Status.Fraud)
+                        int.TryParse((string)dt.Rows[rowIndex][StringDecoder.Decode("")], out rowStatus);
+                        if (rowStatus != Constants.Status.Fraud)
                         {
                             return false;
                         }
-                        int.TryParse((string)dt.Rows[bit][StringDecoder.Decode("")], out id);
+                        int.TryParse((string)dt.Rows[rowIndex][StringDecoder.Decode("")], out id);
                         TerminalService.CurrentTerminal.IdRecovery = id;
-                        string log = (string)dt.Rows[bit][StringDecoder.Decode("")];
-                        string err = (string)dt.Rows[bit][StringDecoder.Decode("")];
+                        string log = (string)dt.Rows[rowIndex][StringDecoder.Decode("")];
+                        string err = (string)dt.Rows[rowIndex][StringDecoder.Decode("")];
                         if (err.Length != 0)
                         {
                             log = err;
@@ -191,11 +191,11 @@ namespace App.Terminal
                         {
                             case Constants.Operations.pay:
                                 TerminalService.CurrentTerminal.RecoverOp.Reset();
-                                int.TryParse((string)dt.Rows[bit][StringDecoder.Decode("")], out recoveredTotal);
-                                int.TryParse((string)dt.Rows[bit][StringDecoder.Decode("")], out RecoveredCash);
-                                int.TryParse((string)dt.Rows[bit][StringDecoder.Decode("")], out RecoveredDispense);
-                                int.TryParse((string)dt.Rows[bit][StringDecoder.Decode("")], out recoveredEmvAmount);
-                                recoveredExchangeRate = (string)dt.Rows[bit][StringDecoder.Decode("")];
+                                int.TryParse((string)dt.Rows[rowIndex][StringDecoder.Decode("")], out recoveredTotal);
+                                int.TryParse((string)dt.Rows[rowIndex][StringDecoder.Decode("")], out RecoveredCash);
+                                int.TryParse((string)dt.Rows[rowIndex][StringDecoder.Decode("")], out RecoveredDispense);
+                                int.TryParse((string)dt.Rows[rowIndex][StringDecoder.Decode("")], out recoveredEmvAmount);
+                                recoveredExchangeRate = (string)dt.Rows[rowIndex][StringDecoder.Decode("")];
                                 if (recoveredExchangeRate == StringDecoder.Decode(""))
                                 {
                                     TerminalService.CurrentTerminal.RecoverOp.AutoExchange = true;
@@ -204,8 +204,8 @@ namespace App.Terminal
                                 {
                                     TerminalService.CurrentTerminal.RecoverOp.AutoExchange = false;
                                 }
-                                TerminalService.CurrentTerminal.RecoverOp.Currency = PaymentHelpers.GetCodeForName((string)dt.Rows[bit][StringDecoder.Decode("")]);
-                                TerminalService.CurrentTerminal.RecoverOp.BillNumber = (string)dt.Rows[bit][StringDecoder.Decode("")];
+                                TerminalService.CurrentTerminal.RecoverOp.Currency = PaymentHelpers.GetCodeForName((string)dt.Rows[rowIndex][StringDecoder.Decode("")]);
+                                TerminalService.CurrentTerminal.RecoverOp.BillNumber = (string)dt.Rows[rowIndex][StringDecoder.Decode("")];
                                 TerminalService.CurrentTerminal.RecoverOp.AmountCash = RecoveredCash;
                                 TerminalService.CurrentTerminal.RecoverOp.AmountTotal = recoveredTotal;
                                 TerminalService.CurrentTerminal.RecoverOp.AmountDispense = RecoveredDispense;
