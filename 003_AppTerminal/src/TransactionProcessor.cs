@@ -718,8 +718,7 @@ namespace App.Terminal
 
         internal JToken BuildResponse(TransactionState t)
         {
-            TransactionState st = new TransactionState();
-            st = (TransactionState)t.ShallowCopy();
+            TransactionState st = (TransactionState)t.ShallowCopy();
             st.HasCash = TerminalService.CurrentTerminal.HasCash ? 1 : 0;
             st.HasEmv = TerminalService.CurrentTerminal.HasEmv ? 1 : 0;
             st.CashInput = TerminalService.CurrentTerminal.CashInput;
@@ -778,26 +777,22 @@ namespace App.Terminal
 
         internal JToken GetInventoryJson()
         {
-            DenominationSet disp = TerminalService.CurrentTerminal.inventory;
-            JToken st = disp.ToJson();
-            JToken s = st;
-            return s;
+            DenominationSet inventory = TerminalService.CurrentTerminal.inventory;
+            return inventory.ToJson();
         }
         internal JToken GetTotalJson()
         {
-            DailySummary disp = TerminalService.CurrentTerminal.total;
-            JToken st = disp.ToJson();
+            DailySummary total = TerminalService.CurrentTerminal.total;
+            JToken st = total.ToJson();
             TerminalService.CurrentTerminal.total.Reset();
-            JToken s = st;
-            return s;
+            return st;
         }
         internal JToken GetTicketJson()
         {
-            TicketRecord disp = TerminalService.CurrentTerminal.ticket;
-            JToken st = disp.ToJson();
+            TicketRecord ticket = TerminalService.CurrentTerminal.ticket;
+            JToken st = ticket.ToJson();
             TerminalService.CurrentTerminal.ticket.Reset();
-            JToken s = st;
-            return s;
+            return st;
         }
         internal void Stop()
         {
