@@ -25,7 +25,7 @@ public class CardJobsTests : IClassFixture<CardJobsTests.Worker>
             typeof(AtmController).GetField("PinPadRegistered", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
             TerminalService.CurrentTerminal = new SaimaPayTerminal();
             controller = new AtmController();
-            controller.ClearFlags(); // a client is connected
+            controller.ClearHalt(); // a client is connected
             new Thread(controller.RunWorker) { IsBackground = true }.Start();
             while (!TerminalService.CurrentTerminal.IdleState)
                 Thread.Sleep(50);

@@ -31,7 +31,7 @@ public class CashJobsTests : IClassFixture<CashJobsTests.Worker>
                 key.SetValue("", Path.Combine(Path.GetTempPath(), Path.GetRandomFileName(), "run"));
             TerminalService.CurrentTerminal = new SaimaPayTerminal();
             controller = new AtmController();
-            controller.ClearFlags();
+            controller.ClearHalt();
             new Thread(controller.RunWorker) { IsBackground = true }.Start();
             while (!TerminalService.CurrentTerminal.IdleState)
                 Thread.Sleep(50);

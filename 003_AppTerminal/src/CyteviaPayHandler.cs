@@ -200,29 +200,29 @@ namespace App.Terminal
             return DateTime.Now.ToString(StringDecoder.Decode(""));
         }
 
-        internal void ClearFlags()
+        internal void ClearHalt()
         {
             HaltRequested = false;
             IsReady = false;
         }
-        internal void SetFlagsOn()
+        internal void RequestHalt()
         {
             HaltRequested = true;
             TerminalService.ConnectionBroken = true;
         }
 
-        internal void StartSession()
+        internal void HaltSession()
         {
             TerminalService.WriteLog(5, new string[] { StringDecoder.Decode("") });
             HaltRequested = true;
             isInitialized = true;
         }
 
-        static void EnqueueStatus(string jsono)
+        static void EnqueueStatus(string statusText)
         {
-            TransactionState stat1 = new TransactionState();
-            stat1.status = jsono;
-            TerminalService.CurrentTerminal.StatEntries.Enqueue(stat1);
+            TransactionState statusEntry = new TransactionState();
+            statusEntry.status = statusText;
+            TerminalService.CurrentTerminal.StatEntries.Enqueue(statusEntry);
         }
 
         static string SerializeInventory()

@@ -184,7 +184,7 @@ namespace App.Terminal
                     client.Close();
                     continue;
                 }
-                controller.ClearFlags();
+                controller.ClearHalt();
                 session = new SyncSession();
                 TcpClient current = client;
                 Thread receive = StartThread(() => session.ReceiveLoop(current, stream), "Receive Thread");
@@ -201,7 +201,7 @@ namespace App.Terminal
                 current.Close();
                 receive.Join(1000);
                 send.Join(1000);
-                controller.SetFlagsOn();
+                controller.RequestHalt();
                 WriteLog(10, "Connection closed");
             }
         }
