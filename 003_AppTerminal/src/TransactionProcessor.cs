@@ -70,8 +70,8 @@ namespace App.Terminal
             TerminalService.WriteLog(logLevel, new string[] { string.Concat(AuxStrings.z((int)AuxStrings.s.threadIs), Thread.CurrentThread.Name, AuxStrings.z((int)AuxStrings.s.threadStarting)) });
             DispenserState s = new DispenserState();
             TransactionState t = new TransactionState();
-            TransactionState t2 = new TransactionState();
-            DeviceState s2 = new DeviceState();
+            TransactionState infoState = new TransactionState();
+            DeviceState deviceState = new DeviceState();
             JToken jt = null;
             int stateid = TerminalService.CurrentTerminal.requestState.Id;
             this.stopRequested = false;
@@ -84,33 +84,33 @@ namespace App.Terminal
                     TerminalService.responseTokens.Enqueue(jt);
                     jt = null;
                 }
-                while (TerminalService.CurrentTerminal.InfoEntries.TryDequeue(out t2))
+                while (TerminalService.CurrentTerminal.InfoEntries.TryDequeue(out infoState))
                 {
-                    t2.HasCash = TerminalService.CurrentTerminal.HasCash ? 1 : 0;
-                    t2.HasEmv = TerminalService.CurrentTerminal.HasEmv ? 1 : 0;
+                    infoState.HasCash = TerminalService.CurrentTerminal.HasCash ? 1 : 0;
+                    infoState.HasEmv = TerminalService.CurrentTerminal.HasEmv ? 1 : 0;
                     JToken js;
                     if (TerminalService.CurrentTerminal.ticket2 != null)
                     {
                         JToken k = TerminalService.CurrentTerminal.ticket2.ToJsonSummary();
                         TerminalService.CurrentTerminal.ticket2 = null;
-                        js = PaymentHelpers.SetJsonValue(t2.ToJson(), AuxStrings.z((int)AuxStrings.s.ticket), k);
+                        js = PaymentHelpers.SetJsonValue(infoState.ToJson(), AuxStrings.z((int)AuxStrings.s.ticket), k);
                     }
                     else
                     {
-                        js = t2.ToJson();
+                        js = infoState.ToJson();
                     }
                     if (TerminalService.CurrentTerminal.RecoveryJToken != null)
                     {
                         js = PaymentHelpers.SetJsonValue(js, AuxStrings.z((int)AuxStrings.s.recovery), TerminalService.CurrentTerminal.RecoveryJToken);
                         TerminalService.CurrentTerminal.RecoveryJToken = null;
                     }
-                    if (t2.Info != null)
+                    if (infoState.Info != null)
                     {
-                        PaymentHelpers.SetJsonValue(js, AuxStrings.z((int)AuxStrings.s.info), t2.Info);
+                        PaymentHelpers.SetJsonValue(js, AuxStrings.z((int)AuxStrings.s.info), infoState.Info);
                     }
                     TerminalService.statusTokens.Enqueue(js);
                 }
-                while (TerminalService.CurrentTerminal.Events.TryDequeue(out s2)) TerminalService.responseTokens.Enqueue(s2.ToJson());
+                while (TerminalService.CurrentTerminal.Events.TryDequeue(out deviceState)) TerminalService.responseTokens.Enqueue(deviceState.ToJson());
                 while (TerminalService.CurrentTerminal.StatEntries.TryDequeue(out t)) TerminalService.responseTokens.Enqueue(BuildResponse(t));
                 Thread.Sleep(50);
                 if (!TerminalService.CurrentTerminal.IdleState)
@@ -121,32 +121,32 @@ namespace App.Terminal
                 if (TerminalService.CurrentTerminal.requestState.Id == TerminalService.CurrentTerminal.currentState.Id && TerminalService.requestTokens.TryDequeue(out request))
                 {
                     ClearRequest();
-                    string c = PaymentHelpers.GetStringValue(request, AuxStrings.z((int)AuxStrings.s.action_name));
-                    if (c == null)
+                    string actionName = PaymentHelpers.GetStringValue(request, AuxStrings.z((int)AuxStrings.s.action_name));
+                    if (actionName == null)
                     {
                         jt = PaymentHelpers.CreateDefaultJson();
                         TerminalService.WriteLog(logLevel, new string[] { AuxStrings.z((int)AuxStrings.s.strFaultMade) });
                         continue;
                     }
-                    if (c == AuxStrings.z((int)AuxStrings.s.requestop))
+                    if (actionName == AuxStrings.z((int)AuxStrings.s.requestop))
                     {
-                        JToken f = PaymentHelpers.GetJsonToken(request, AuxStrings.z((int)AuxStrings.s.requestop));
-                        if (f == null)
+                        JToken requestBody = PaymentHelpers.GetJsonToken(request, AuxStrings.z((int)AuxStrings.s.requestop));
+                        if (requestBody == null)
                         {
                             jt = PaymentHelpers.CreateDefaultJson();
                             TerminalService.WriteLog(logLevel, new string[] { AuxStrings.z((int)AuxStrings.s.requestop_error) });
                             continue;
                         }
-                        opType = PaymentHelpers.GetIntValue(f, AuxStrings.z((int)AuxStrings.s.type));
-                        print = PaymentHelpers.GetIntValue(f, AuxStrings.z((int)AuxStrings.s.print));
-                        user = PaymentHelpers.GetStringValue(f, AuxStrings.z((int)AuxStrings.s.user));
+                        opType = PaymentHelpers.GetIntValue(requestBody, AuxStrings.z((int)AuxStrings.s.type));
+                        print = PaymentHelpers.GetIntValue(requestBody, AuxStrings.z((int)AuxStrings.s.print));
+                        user = PaymentHelpers.GetStringValue(requestBody, AuxStrings.z((int)AuxStrings.s.user));
                         switch (opType)
                         {
                             case 1:
-                                amount = PaymentHelpers.GetIntValue(f, AuxStrings.z((int)AuxStrings.s.amount));
-                                currency = PaymentHelpers.GetIntValue(f, AuxStrings.z((int)AuxStrings.s.currency));
-                                input = PaymentHelpers.GetIntValue(f, AuxStrings.z((int)AuxStrings.s.input));
-                                billNumber = PaymentHelpers.GetStringValue(f, AuxStrings.z((int)AuxStrings.s.billnumber));
+                                amount = PaymentHelpers.GetIntValue(requestBody, AuxStrings.z((int)AuxStrings.s.amount));
+                                currency = PaymentHelpers.GetIntValue(requestBody, AuxStrings.z((int)AuxStrings.s.currency));
+                                input = PaymentHelpers.GetIntValue(requestBody, AuxStrings.z((int)AuxStrings.s.input));
+                                billNumber = PaymentHelpers.GetStringValue(requestBody, AuxStrings.z((int)AuxStrings.s.billnumber));
                                 if (amount < 0 || currency == 0 || input <= 0 || input > 2 || billNumber == null || billNumber.Length == 0)
                                 {
                                     TerminalService.WriteLog(logLevel, new string[] { AuxStrings.z((int)AuxStrings.s.invalid_op_params) });
@@ -155,7 +155,7 @@ namespace App.Terminal
                                 }
                                 if (input == 2)
                                 {
-                                    switch (PaymentHelpers.GetIntValue(f, "haveCash"))
+                                    switch (PaymentHelpers.GetIntValue(requestBody, "haveCash"))
                                     {
                                         case 1:
                                             autoExchange = true;
@@ -171,12 +171,12 @@ namespace App.Terminal
                                 }
                                 break;
                             case 2:
-                                amount = PaymentHelpers.GetIntValue(f, AuxStrings.z((int)AuxStrings.s.amount));
-                                currency = PaymentHelpers.GetIntValue(f, AuxStrings.z((int)AuxStrings.s.currency));
-                                input = PaymentHelpers.GetIntValue(f, AuxStrings.z((int)AuxStrings.s.input));
-                                billNumber = PaymentHelpers.GetStringValue(f, AuxStrings.z((int)AuxStrings.s.billnumber));
-                                date = PaymentHelpers.GetStringProperty(f, AuxStrings.z((int)AuxStrings.s.date));
-                                transNt = PaymentHelpers.GetStringValue(f, AuxStrings.z((int)AuxStrings.s.transnt));
+                                amount = PaymentHelpers.GetIntValue(requestBody, AuxStrings.z((int)AuxStrings.s.amount));
+                                currency = PaymentHelpers.GetIntValue(requestBody, AuxStrings.z((int)AuxStrings.s.currency));
+                                input = PaymentHelpers.GetIntValue(requestBody, AuxStrings.z((int)AuxStrings.s.input));
+                                billNumber = PaymentHelpers.GetStringValue(requestBody, AuxStrings.z((int)AuxStrings.s.billnumber));
+                                date = PaymentHelpers.GetStringProperty(requestBody, AuxStrings.z((int)AuxStrings.s.date));
+                                transNt = PaymentHelpers.GetStringValue(requestBody, AuxStrings.z((int)AuxStrings.s.transnt));
                                 if (billNumber == null || billNumber.Length == 0 || amount <= 0 || currency == 0)
                                 {
                                     TerminalService.WriteLog(logLevel, new string[] { AuxStrings.z((int)AuxStrings.s.invalid_op_params) });
@@ -230,7 +230,7 @@ namespace App.Terminal
                                 break;
                             case 3:
                                 Thread.CurrentThread.CurrentCulture = new CultureInfo("en-IN");
-                                date = PaymentHelpers.GetStringValue(f, AuxStrings.z((int)AuxStrings.s.date));
+                                date = PaymentHelpers.GetStringValue(requestBody, AuxStrings.z((int)AuxStrings.s.date));
                                 if (date == null || date.Length != 10)
                                 {
                                     jt = PaymentHelpers.CreateDefaultJson();
@@ -250,8 +250,8 @@ namespace App.Terminal
                                 }
                                 break;
                             case 4:
-                                transNt = PaymentHelpers.GetStringValue(f, AuxStrings.z((int)AuxStrings.s.transnt));
-                                date = PaymentHelpers.GetStringProperty(f, AuxStrings.z((int)AuxStrings.s.date));
+                                transNt = PaymentHelpers.GetStringValue(requestBody, AuxStrings.z((int)AuxStrings.s.transnt));
+                                date = PaymentHelpers.GetStringProperty(requestBody, AuxStrings.z((int)AuxStrings.s.date));
                                 try
                                 {
                                     if (date.Length > 0)
@@ -289,23 +289,23 @@ namespace App.Terminal
                                 continue;
                         }
                     }
-                    else if (c == AuxStrings.z((int)AuxStrings.s.registerop) || c == StringDecoder.Decode("") || c == StringDecoder.Decode(""))
+                    else if (actionName == AuxStrings.z((int)AuxStrings.s.registerop) || actionName == StringDecoder.Decode("") || actionName == StringDecoder.Decode(""))
                     {
-                        JToken f = PaymentHelpers.GetJsonToken(request, AuxStrings.z((int)AuxStrings.s.registerop));
-                        if (f == null) f = PaymentHelpers.GetJsonToken(request, AuxStrings.z((int)AuxStrings.s.registerop2));
-                        if (f == null) f = PaymentHelpers.GetJsonToken(request, AuxStrings.z((int)AuxStrings.s.registerop3));
-                        if (f == null)
+                        JToken requestBody = PaymentHelpers.GetJsonToken(request, AuxStrings.z((int)AuxStrings.s.registerop));
+                        if (requestBody == null) requestBody = PaymentHelpers.GetJsonToken(request, AuxStrings.z((int)AuxStrings.s.registerop2));
+                        if (requestBody == null) requestBody = PaymentHelpers.GetJsonToken(request, AuxStrings.z((int)AuxStrings.s.registerop3));
+                        if (requestBody == null)
                         {
                             TerminalService.WriteLog(logLevel, new string[] { AuxStrings.z((int)AuxStrings.s.registerop_error) });
                             jt = PaymentHelpers.CreateDefaultJson();
                             continue;
                         }
-                        user = PaymentHelpers.GetStringValue(f, AuxStrings.z((int)AuxStrings.s.user));
-                        cashOpType = PaymentHelpers.GetIntValue(f, AuxStrings.z((int)AuxStrings.s.register_optype));
-                        cashSubType = PaymentHelpers.GetIntValue(f, AuxStrings.z((int)AuxStrings.s.register_subtype));
-                        cashCurrency = PaymentHelpers.GetIntValue(f, AuxStrings.z((int)AuxStrings.s.register_currency));
-                        cashAmount = PaymentHelpers.GetIntValue(f, AuxStrings.z((int)AuxStrings.s.register_amount));
-                        cashInventory = PaymentHelpers.GetJsonToken(f, AuxStrings.z((int)AuxStrings.s.register_inventory));
+                        user = PaymentHelpers.GetStringValue(requestBody, AuxStrings.z((int)AuxStrings.s.user));
+                        cashOpType = PaymentHelpers.GetIntValue(requestBody, AuxStrings.z((int)AuxStrings.s.register_optype));
+                        cashSubType = PaymentHelpers.GetIntValue(requestBody, AuxStrings.z((int)AuxStrings.s.register_subtype));
+                        cashCurrency = PaymentHelpers.GetIntValue(requestBody, AuxStrings.z((int)AuxStrings.s.register_currency));
+                        cashAmount = PaymentHelpers.GetIntValue(requestBody, AuxStrings.z((int)AuxStrings.s.register_amount));
+                        cashInventory = PaymentHelpers.GetJsonToken(requestBody, AuxStrings.z((int)AuxStrings.s.register_inventory));
                         bool valid = cashOpType > 0 && cashOpType <= 12;
                         if (valid && (cashOpType == 1 || cashOpType == 2 || cashOpType == 8) && cashCurrency == 0) valid = false;
                         if (valid && cashOpType == 4 && (cashSubType < 1 || cashSubType > 2)) valid = false;
@@ -319,17 +319,17 @@ namespace App.Terminal
                             continue;
                         }
                     }
-                    else if (c == AuxStrings.z((int)AuxStrings.s.registerpayment))
+                    else if (actionName == AuxStrings.z((int)AuxStrings.s.registerpayment))
                     {
-                        JToken f = PaymentHelpers.GetJsonToken(request, AuxStrings.z((int)AuxStrings.s.registerpayment));
-                        if (f == null)
+                        JToken requestBody = PaymentHelpers.GetJsonToken(request, AuxStrings.z((int)AuxStrings.s.registerpayment));
+                        if (requestBody == null)
                         {
                             TerminalService.WriteLog(logLevel, new string[] { AuxStrings.z((int)AuxStrings.s.registerpayment_error) });
                             jt = PaymentHelpers.CreateDefaultJson();
                             continue;
                         }
-                        paymentInOut = PaymentHelpers.GetIntValue(f, "inout");
-                        paymentActionType = PaymentHelpers.GetIntValue(f, "actiontype");
+                        paymentInOut = PaymentHelpers.GetIntValue(requestBody, "inout");
+                        paymentActionType = PaymentHelpers.GetIntValue(requestBody, "actiontype");
                         if (paymentInOut != 0 || paymentActionType != 0)
                         {
                             TerminalService.WriteLog(logLevel, new string[] { AuxStrings.z((int)AuxStrings.s.invalid_op_params) });
@@ -337,14 +337,14 @@ namespace App.Terminal
                             continue;
                         }
                     }
-                    else if (c != StringDecoder.Decode(""))
+                    else if (actionName != StringDecoder.Decode(""))
                     {
-                        TerminalService.WriteLog(logLevel, new string[] { string.Concat(AuxStrings.z((int)AuxStrings.s.action_error), c, StringDecoder.Decode("")) });
+                        TerminalService.WriteLog(logLevel, new string[] { string.Concat(AuxStrings.z((int)AuxStrings.s.action_error), actionName, StringDecoder.Decode("")) });
                         jt = PaymentHelpers.CreateDefaultJson();
                         continue;
                     }
 
-                    if (c == AuxStrings.z((int)AuxStrings.s.requestop))
+                    if (actionName == AuxStrings.z((int)AuxStrings.s.requestop))
                     {
                         if (TerminalService.CurrentTerminal.currentState.Action != 0)
                         {
@@ -441,7 +441,7 @@ namespace App.Terminal
                                 break;
                         }
                     }
-                    else if (c == AuxStrings.z((int)AuxStrings.s.registerop) || c == StringDecoder.Decode("") || c == StringDecoder.Decode(""))
+                    else if (actionName == AuxStrings.z((int)AuxStrings.s.registerop) || actionName == StringDecoder.Decode("") || actionName == StringDecoder.Decode(""))
                     {
                         if (TerminalService.CurrentTerminal.currentState.Action == 0)
                         {
@@ -514,7 +514,7 @@ namespace App.Terminal
                             continue;
                         }
                     }
-                    else if (c == StringDecoder.Decode(""))
+                    else if (actionName == StringDecoder.Decode(""))
                     {
                         if (TerminalService.CurrentTerminal.currentState.Action == 0)
                         {
@@ -549,7 +549,7 @@ namespace App.Terminal
                             continue;
                         }
                     }
-                    else if (c == AuxStrings.z((int)AuxStrings.s.registerpayment))
+                    else if (actionName == AuxStrings.z((int)AuxStrings.s.registerpayment))
                     {
                         if (TerminalService.CurrentTerminal.currentState.Action == 0)
                         {
@@ -587,7 +587,7 @@ namespace App.Terminal
                     }
                     else
                     {
-                        TerminalService.WriteLog(logLevel, new string[] { string.Concat(StringDecoder.Decode(""), c, StringDecoder.Decode("")) });
+                        TerminalService.WriteLog(logLevel, new string[] { string.Concat(StringDecoder.Decode(""), actionName, StringDecoder.Decode("")) });
                         jt = PaymentHelpers.CreateDefaultJson();
                         continue;
                     }
@@ -649,18 +649,18 @@ namespace App.Terminal
                             break;
                         case (int)RSt.Action.START_REGISTER: // = 3
                             bool good = true;
-                            DenominationSet t3 = new DenominationSet();
+                            DenominationSet requestedInventory = new DenominationSet();
                             if ((cashOpType == 9 && cashSubType == 1) || cashOpType == 10)
                             {
                                 if (cashInventory != null)
                                 {
                                     try
                                     {
-                                        t3.Currency = PaymentHelpers.GetIntValue(cashInventory, AuxStrings.z((int)AuxStrings.s.currency)).ToString();
+                                        requestedInventory.Currency = PaymentHelpers.GetIntValue(cashInventory, AuxStrings.z((int)AuxStrings.s.currency)).ToString();
                                         JArray l = PaymentHelpers.GetJsonArray(cashInventory, AuxStrings.z((int)AuxStrings.s.denominations));
                                         foreach (JToken j in l)
                                         {
-                                            t3.Denom.Add(new Denomination(PaymentHelpers.GetIntValue(j, AuxStrings.z((int)AuxStrings.s.denom)), PaymentHelpers.GetIntValue(j, AuxStrings.z((int)AuxStrings.s.denomCount)), 1));
+                                            requestedInventory.Denom.Add(new Denomination(PaymentHelpers.GetIntValue(j, AuxStrings.z((int)AuxStrings.s.denom)), PaymentHelpers.GetIntValue(j, AuxStrings.z((int)AuxStrings.s.denomCount)), 1));
                                         }
                                     }
                                     catch (Exception) { good = false; }
@@ -678,7 +678,7 @@ namespace App.Terminal
                             s.Type = cashOpType;
                             s.Currency = cashCurrency;
                             s.Amount = cashAmount;
-                            s.inventory = t3;
+                            s.inventory = requestedInventory;
                             stateid++;
                             TerminalService.CurrentTerminal.requestCash = s;
                             TerminalService.CurrentTerminal.requestState.Id = stateid;
