@@ -60,7 +60,7 @@ namespace App.Terminal
             this.messageCallback = new TPVConnector.fnMsg(NotifyStatus);
             this.debugCallback = new TPVConnector.fnDbg(LogMessage);
             this.pollTimer = new System.Timers.Timer(1000);
-            this.pollTimer.Elapsed += CaptureEmvFlag;
+            this.pollTimer.Elapsed += CheckPinPadRegistration;
             PinPadFailed = false;
         }
 
@@ -117,7 +117,7 @@ namespace App.Terminal
             return true;
         }
 
-        private static void CaptureEmvFlag(object dummyData, System.EventArgs e)
+        private static void CheckPinPadRegistration(object dummyData, System.EventArgs e)
         {
             if (!TerminalService.CurrentTerminal.HasEmv)
             {
