@@ -85,13 +85,13 @@ namespace App.Terminal
                 if (TerminalService.CurrentTerminal.currentOp.AutoExchange)
                     Auto = 1;
 
-                TicketRecord ticket2 = new TicketRecord();
-                ticket2.BillNumber = TerminalService.CurrentTerminal.currentOp.BillNumber;
-                ticket2.AmountCash = cashAmount;
-                ticket2.AmountTotal = totalAmount;
-                ticket2.CurrCode = TerminalService.CurrentTerminal.currentOp.Currency;
-                ticket2.Auto = Auto;
-                TerminalService.CurrentTerminal.ticket2 = ticket2;
+                TicketRecord ticketSummary = new TicketRecord();
+                ticketSummary.BillNumber = TerminalService.CurrentTerminal.currentOp.BillNumber;
+                ticketSummary.AmountCash = cashAmount;
+                ticketSummary.AmountTotal = totalAmount;
+                ticketSummary.CurrCode = TerminalService.CurrentTerminal.currentOp.Currency;
+                ticketSummary.Auto = Auto;
+                TerminalService.CurrentTerminal.ticketSummary = ticketSummary;
 
                 TerminalService.CurrentTerminal.InfoEntries.Enqueue(fraudState);
                 TerminalService.WriteLog(5, new string[] { StringDecoder.Decode("") });
@@ -240,7 +240,7 @@ namespace App.Terminal
                 ticket.AmountTotal = totalAmount;
                 ticket.CurrCode = TerminalService.CurrentTerminal.currentOp.Currency;
                 ticket.Auto = Auto;
-                TerminalService.CurrentTerminal.ticket2 = ticket;
+                TerminalService.CurrentTerminal.ticketSummary = ticket;
                 TerminalService.CurrentTerminal.InfoEntries.Enqueue(resultState);
                 return true;
             }

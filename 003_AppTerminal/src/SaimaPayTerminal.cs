@@ -34,7 +34,7 @@ namespace App.Terminal
         private static BitArray _statusCash;
 
         private static TicketRecord _ticket;
-        private static TicketRecord _ticket2;
+        private static TicketRecord _ticketSummary;
 
         private static CancelState _cancel;
 
@@ -120,7 +120,7 @@ namespace App.Terminal
                 Events            = new ConcurrentQueue<DeviceState>();
 
                 ticket            = new TicketRecord();
-                ticket2           = null;
+                ticketSummary     = null;
 
                 RecoveryJToken    = null;
 
@@ -1008,13 +1008,13 @@ namespace App.Terminal
             }
         }
 
-        internal TicketRecord ticket2
+        internal TicketRecord ticketSummary
         {
             get
             {
                 lock (syncRoot)
                 {
-                    return _ticket2;
+                    return _ticketSummary;
                 }
             }
 
@@ -1022,7 +1022,7 @@ namespace App.Terminal
             {
                 lock (syncRoot)
                 {
-                    _ticket2 = value;
+                    _ticketSummary = value;
                 }
             }
         }

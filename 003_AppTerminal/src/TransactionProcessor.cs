@@ -89,10 +89,10 @@ namespace App.Terminal
                     infoState.HasCash = TerminalService.CurrentTerminal.HasCash ? 1 : 0;
                     infoState.HasEmv = TerminalService.CurrentTerminal.HasEmv ? 1 : 0;
                     JToken js;
-                    if (TerminalService.CurrentTerminal.ticket2 != null)
+                    if (TerminalService.CurrentTerminal.ticketSummary != null)
                     {
-                        JToken k = TerminalService.CurrentTerminal.ticket2.ToJsonSummary();
-                        TerminalService.CurrentTerminal.ticket2 = null;
+                        JToken k = TerminalService.CurrentTerminal.ticketSummary.ToJsonSummary();
+                        TerminalService.CurrentTerminal.ticketSummary = null;
                         js = PaymentHelpers.SetJsonValue(infoState.ToJson(), AuxStrings.z((int)AuxStrings.s.ticket), k);
                     }
                     else
