@@ -1,6 +1,7 @@
 namespace App.Terminal
 {
     using Newtonsoft.Json;
+    using QuateLio;
     using System;
 
     internal partial class AtmController : IAtmEvents, ILogSink
@@ -14,20 +15,20 @@ namespace App.Terminal
         private System.Threading.Thread transThread;
         private System.Timers.Timer pollTimer;
         private bool isInitialized = false;
-        private int depositNoteCount = 0;
-        private int depositCoinCount = 0;
-        private bool fundsReserved;
+        private int lastDispensedAmount = 0;
+        private int lastDispensingAmount = 0;
+        private bool paymentCancelled;
         private bool depositActive;
         private bool isStopping;
         private int recoveredEmvAmount = 0;
-        private int baseValue = 0;
+        private int recoveredTotal = 0;
         private int retryCount;
         private int recoveredNotes = 0;
         private int recoveredCoins = 0;
         private int elapsedTicks;
-        private static bool debugEnabled = false;
-        private static bool logEnabled = false;
-        private string lastMessage;
+        private static bool paymentDone = false;
+        private static bool paymentStopped = false;
+        private string cashUnitName;
         private string lastTerminalName = StringDecoder.Decode("");
         private string recoveredExchangeRate = StringDecoder.Decode("");
         private ActionRecord recoveryStep;
@@ -37,7 +38,7 @@ namespace App.Terminal
         private TPVConnector.fnErr errorCallback;
         private TPVConnector.fnMsg messageCallback;
         private TPVConnector.fnDbg debugCallback;
-        private string lastDateTime = StringDecoder.Decode("");
+        private string protocolSetting = StringDecoder.Decode("");
 
         internal static int DatabaseId
         {
@@ -59,8 +60,8 @@ namespace App.Terminal
             this.messageCallback = new TPVConnector.fnMsg(NotifyStatus);
             this.debugCallback = new TPVConnector.fnDbg(LogMessage);
             this.pollTimer = new System.Timers.Timer(1000);
-            this.pollTimer.Elapsed += CaptureEmvFlag;
-            CashFull = false;
+            this.pollTimer.Elapsed += CheckPinPadRegistration;
+            PinPadFailed = false;
         }
 
         internal bool AcceptServerCertificate(object sender, System.Security.Cryptography.X509Certificates.X509Certificate certificate, System.Security.Cryptography.X509Certificates.X509Chain chain, System.Net.Security.SslPolicyErrors sslPolicyErrors)
@@ -72,23 +73,23 @@ namespace App.Terminal
 
         internal bool SubmitPayment(string reference, int amount, int quantity, string operation, out string transactionDate)
         {
-            TransactionState p2;
-            string PreAud;
+            TransactionState errorState;
+            string requestText;
 
-            PreAud = StringDecoder.Decode("");
+            requestText = StringDecoder.Decode("");
             transactionDate = StringDecoder.Decode("");
-            var HasUUID = TerminalService.CurrentTerminal != null && TerminalService.CurrentTerminal.SaimaPayUuid.Length != 0;
-            var Type = HasUUID ? TerminalService.CurrentTerminal.SaimaPayUuid : PaymentHelpers.ReadRegistryEntry(StringDecoder.Decode(""));
-            PreAud = StringDecoder.Decode("") + operation + StringDecoder.Decode("") + Type + StringDecoder.Decode("") + amount + StringDecoder.Decode("") + quantity + StringDecoder.Decode("") + reference + StringDecoder.Decode("");
-            var JsonReturn = PaymentHelpers.ParseJson(PreAud + StringDecoder.Decode("")).ToString(Formatting.None);
-            TerminalService.WriteLog(10, new [] { StringDecoder.Decode("") + JsonReturn });
-            var HexRet = PaymentHelpers.SendPaymentRequest(JsonReturn);
-            TerminalService.WriteLog(10, new[] { StringDecoder.Decode("") + HexRet });
-            if (TerminalService.IsValidResponse(HexRet))
+            var hasUuid = TerminalService.CurrentTerminal != null && TerminalService.CurrentTerminal.SaimaPayUuid.Length != 0;
+            var uuid = hasUuid ? TerminalService.CurrentTerminal.SaimaPayUuid : PaymentHelpers.ReadRegistryEntry(StringDecoder.Decode(""));
+            requestText = StringDecoder.Decode("") + operation + StringDecoder.Decode("") + uuid + StringDecoder.Decode("") + amount + StringDecoder.Decode("") + quantity + StringDecoder.Decode("") + reference + StringDecoder.Decode("");
+            var requestJson = PaymentHelpers.ParseJson(requestText + StringDecoder.Decode("")).ToString(Formatting.None);
+            TerminalService.WriteLog(10, new [] { StringDecoder.Decode("") + requestJson });
+            var replyText = PaymentHelpers.SendPaymentRequest(requestJson);
+            TerminalService.WriteLog(10, new[] { StringDecoder.Decode("") + replyText });
+            if (TerminalService.IsValidResponse(replyText))
             {
                 try
                 {
-                    transactionDate = PaymentHelpers.GetStringValue(PaymentHelpers.GetJsonToken(PaymentHelpers.ParseJson(HexRet), StringDecoder.Decode("")), StringDecoder.Decode(""));
+                    transactionDate = PaymentHelpers.GetStringValue(PaymentHelpers.GetJsonToken(PaymentHelpers.ParseJson(replyText), StringDecoder.Decode("")), StringDecoder.Decode(""));
                 }
                 catch (Exception)
                 {
@@ -96,31 +97,31 @@ namespace App.Terminal
                 }
                 try
                 {
-                    TerminalService.CurrentTerminal.TerminalName = PaymentHelpers.GetStringValue(PaymentHelpers.GetJsonToken(PaymentHelpers.ParseJson(HexRet), StringDecoder.Decode("")), StringDecoder.Decode(""));
+                    TerminalService.CurrentTerminal.TerminalName = PaymentHelpers.GetStringValue(PaymentHelpers.GetJsonToken(PaymentHelpers.ParseJson(replyText), StringDecoder.Decode("")), StringDecoder.Decode(""));
                 }
                 catch (Exception ex){ }
             }
             else
             {
                 if (transactionDate.Length == 0) transactionDate = DateTime.Now.ToString(StringDecoder.Decode(""));
-                PreAud = PreAud + StringDecoder.Decode("") + transactionDate + StringDecoder.Decode("");
-                TerminalService.logger.bj(PreAud);
+                requestText = requestText + StringDecoder.Decode("") + transactionDate + StringDecoder.Decode("");
+                TerminalService.logger.WritePending(requestText);
                 TerminalService.CurrentTerminal.HasFailed = true;
-                TerminalService.WriteLog(-1, new[] { StringDecoder.Decode("") + JsonReturn });
-                p2 = new TransactionState();
-                p2.status = StringDecoder.Decode("");
-                TerminalService.CurrentTerminal.StatEntries.Enqueue(p2);
+                TerminalService.WriteLog(-1, new[] { StringDecoder.Decode("") + requestJson });
+                errorState = new TransactionState();
+                errorState.status = StringDecoder.Decode("");
+                TerminalService.CurrentTerminal.StatEntries.Enqueue(errorState);
                 return false;
             }
             TerminalService.WriteLog(10, new [] { StringDecoder.Decode("") });
             return true;
         }
 
-        private static void CaptureEmvFlag(object dummyData, System.EventArgs e)
+        private static void CheckPinPadRegistration(object dummyData, System.EventArgs e)
         {
             if (!TerminalService.CurrentTerminal.HasEmv)
             {
-                TicketPending = false;
+                PinPadRegistered = false;
             }
         }
 
@@ -128,7 +129,7 @@ namespace App.Terminal
         {
             int.TryParse((string)dr[StringDecoder.Decode("")], out recoveredNotes);
             int.TryParse((string)dr[StringDecoder.Decode("")], out recoveredCoins);
-            TerminalService.WriteLog(1, new[] { StringDecoder.Decode("") + baseValue + StringDecoder.Decode("") + BillTotal + StringDecoder.Decode("") + ErrorCount + StringDecoder.Decode("") + recoveredCoins + StringDecoder.Decode("") + recoveredNotes + StringDecoder.Decode("") + TerminalService.CurrentTerminal.AmountDispenseCoins + StringDecoder.Decode("") + TerminalService.CurrentTerminal.AmountDispenseNotes });
+            TerminalService.WriteLog(1, new[] { StringDecoder.Decode("") + recoveredTotal + StringDecoder.Decode("") + RecoveredCash + StringDecoder.Decode("") + RecoveredDispense + StringDecoder.Decode("") + recoveredCoins + StringDecoder.Decode("") + recoveredNotes + StringDecoder.Decode("") + TerminalService.CurrentTerminal.AmountDispenseCoins + StringDecoder.Decode("") + TerminalService.CurrentTerminal.AmountDispenseNotes });
             var flag = (TerminalService.CurrentTerminal.AmountDispenseCoins == 0) && (TerminalService.CurrentTerminal.AmountDispenseNotes == 0);
             if (flag)
             {
@@ -144,43 +145,43 @@ namespace App.Terminal
                 num += recoveredNotes;
             }
             UpdateRecord(StringDecoder.Decode(""), new[] { StringDecoder.Decode(""), StringDecoder.Decode("") }, new[] { TerminalService.CurrentTerminal.Database.dateNow(), num.ToString() }, StringDecoder.Decode("") + type);
-            ErrorCount = num;
+            RecoveredDispense = num;
         }
 
         private bool RecoverPendingTransactions()
         {
             var dt = TerminalService.CurrentTerminal.Database.select(StringDecoder.Decode(""), StringDecoder.Decode(""), StringDecoder.Decode(""), StringDecoder.Decode(""), 50);
             int opt = 0;
-            int bit = 0;
-            int disp = 0;
+            int rowIndex = 0;
+            int rowStatus = 0;
             int id;
             TransactionState e = new TransactionState();
             e.status = StringDecoder.Decode("");
 
             try
             {
-                while ((dt != null) && (dt.Rows.Count > bit))
+                while ((dt != null) && (dt.Rows.Count > rowIndex))
                 {
-                    int.TryParse((string)dt.Rows[bit][StringDecoder.Decode("")], out opt);
-                    if (opt == 103)
+                    int.TryParse((string)dt.Rows[rowIndex][StringDecoder.Decode("")], out opt);
+                    if (opt == Constants.Operations.start_up)
                     {
                         return false;
                     }
-                    if (opt != 2)
+                    if (opt != Constants.Operations.pay)
                     {
-                        bit++;
+                        rowIndex++;
                     }
                     else
                     {
-                        int.TryParse((string)dt.Rows[bit][StringDecoder.Decode("")], out disp);
-                        if (disp != 8)
+                        int.TryParse((string)dt.Rows[rowIndex][StringDecoder.Decode("")], out rowStatus);
+                        if (rowStatus != Constants.Status.Fraud)
                         {
                             return false;
                         }
-                        int.TryParse((string)dt.Rows[bit][StringDecoder.Decode("")], out id);
+                        int.TryParse((string)dt.Rows[rowIndex][StringDecoder.Decode("")], out id);
                         TerminalService.CurrentTerminal.IdRecovery = id;
-                        string log = (string)dt.Rows[bit][StringDecoder.Decode("")];
-                        string err = (string)dt.Rows[bit][StringDecoder.Decode("")];
+                        string log = (string)dt.Rows[rowIndex][StringDecoder.Decode("")];
+                        string err = (string)dt.Rows[rowIndex][StringDecoder.Decode("")];
                         if (err.Length != 0)
                         {
                             log = err;
@@ -188,13 +189,13 @@ namespace App.Terminal
                         bool correct = true;
                         switch (opt)
                         {
-                            case 2:
+                            case Constants.Operations.pay:
                                 TerminalService.CurrentTerminal.RecoverOp.Reset();
-                                int.TryParse((string)dt.Rows[bit][StringDecoder.Decode("")], out baseValue);
-                                int.TryParse((string)dt.Rows[bit][StringDecoder.Decode("")], out BillTotal);
-                                int.TryParse((string)dt.Rows[bit][StringDecoder.Decode("")], out ErrorCount);
-                                int.TryParse((string)dt.Rows[bit][StringDecoder.Decode("")], out recoveredEmvAmount);
-                                recoveredExchangeRate = (string)dt.Rows[bit][StringDecoder.Decode("")];
+                                int.TryParse((string)dt.Rows[rowIndex][StringDecoder.Decode("")], out recoveredTotal);
+                                int.TryParse((string)dt.Rows[rowIndex][StringDecoder.Decode("")], out RecoveredCash);
+                                int.TryParse((string)dt.Rows[rowIndex][StringDecoder.Decode("")], out RecoveredDispense);
+                                int.TryParse((string)dt.Rows[rowIndex][StringDecoder.Decode("")], out recoveredEmvAmount);
+                                recoveredExchangeRate = (string)dt.Rows[rowIndex][StringDecoder.Decode("")];
                                 if (recoveredExchangeRate == StringDecoder.Decode(""))
                                 {
                                     TerminalService.CurrentTerminal.RecoverOp.AutoExchange = true;
@@ -203,14 +204,14 @@ namespace App.Terminal
                                 {
                                     TerminalService.CurrentTerminal.RecoverOp.AutoExchange = false;
                                 }
-                                TerminalService.CurrentTerminal.RecoverOp.Currency = PaymentHelpers.GetCodeForName((string)dt.Rows[bit][StringDecoder.Decode("")]);
-                                TerminalService.CurrentTerminal.RecoverOp.BillNumber = (string)dt.Rows[bit][StringDecoder.Decode("")];
-                                TerminalService.CurrentTerminal.RecoverOp.AmountCash = BillTotal;
-                                TerminalService.CurrentTerminal.RecoverOp.AmountTotal = baseValue;
-                                TerminalService.CurrentTerminal.RecoverOp.AmountDispense = ErrorCount;
+                                TerminalService.CurrentTerminal.RecoverOp.Currency = PaymentHelpers.GetCodeForName((string)dt.Rows[rowIndex][StringDecoder.Decode("")]);
+                                TerminalService.CurrentTerminal.RecoverOp.BillNumber = (string)dt.Rows[rowIndex][StringDecoder.Decode("")];
+                                TerminalService.CurrentTerminal.RecoverOp.AmountCash = RecoveredCash;
+                                TerminalService.CurrentTerminal.RecoverOp.AmountTotal = recoveredTotal;
+                                TerminalService.CurrentTerminal.RecoverOp.AmountDispense = RecoveredDispense;
                                 TerminalService.CurrentTerminal.RecoverOp.AmountEmv = recoveredEmvAmount;
-                                TerminalService.CurrentTerminal.currentState.Action = 1;
-                                TerminalService.CurrentTerminal.currentState.ActionType = 2;
+                                TerminalService.CurrentTerminal.currentState.Action = (int)RSt.Action.START_OP;
+                                TerminalService.CurrentTerminal.currentState.ActionType = Constants.Operations.pay;
                                 break;
                             default:
                                 correct = false;

@@ -9,6 +9,7 @@ using System.Linq;
 using System.Management;
 using System.Runtime.InteropServices;
 using System.Text;
+using QuateLio;
 
 public class StringDecoder
 {
@@ -59,23 +60,23 @@ namespace App.Terminal
     {
         private static int cashAmount = 0;
         private static int totalAmount = 0;
-        private static int CurrencyUnits = 0;
-        private static int CoinTotal = 0;
-        private static int BillTotal = 0;
-        private static int ErrorCount = 0;
+        private static int InsertedAmount = 0;
+        private static int DispensedCash = 0;
+        private static int RecoveredCash = 0;
+        private static int RecoveredDispense = 0;
 
-        private static bool SessionActive = false;
+        private static bool HaltRequested = false;
         private static bool IsReady = true;
-        private static bool DoorOpen = false;
-        private static bool FaultDetected = false;
+        private static bool CardJobDone = false;
+        private static bool CashConnected = false;
         private static bool LogSuppressed = false;
-        private static bool CashFull = false;
-        private static bool TicketPending = false;
-        private static bool MaintenanceMode = false;
-        private static bool AllowOperation = true;
-        private static bool IsRunning = false;
+        private static bool PinPadFailed = false;
+        private static bool PinPadRegistered = false;
+        private static bool CardPaymentApproved = false;
+        private static bool UsesSafePay = true;
+        private static bool CashUnitChosen = false;
 
-        private static CashUnitDriver CashCover = null;
+        private static CashUnitDriver CashUnit = null;
 
 
         internal void ReportCashStatus()
@@ -104,7 +105,7 @@ namespace App.Terminal
                         PaymentHelpers.SendEmailReport(TerminalService.CurrentTerminal.Mac, TerminalService.CurrentTerminal.ToMail, TerminalService.CurrentTerminal.CCMail, StringDecoder.Decode(""),StringDecoder.Decode(""));
                         break;
                     case 17:
-                        CashCover.OpenCover(1);
+                        CashUnit.OpenCover(1);
                         PaymentHelpers.SendEmailReport(TerminalService.CurrentTerminal.Mac, TerminalService.CurrentTerminal.ToMail, TerminalService.CurrentTerminal.CCMail, StringDecoder.Decode(""), StringDecoder.Decode(""));
                         break;
                     case 18: 
@@ -162,7 +163,7 @@ namespace App.Terminal
         public void handleDispenseAmount(int amount)
         {
 
-            depositNoteCount = amount;
+            lastDispensedAmount = amount;
             var stat = new TransactionState();
             stat.AmountCash = cashAmount;
             stat.AmountCashDispense = amount;
@@ -199,29 +200,29 @@ namespace App.Terminal
             return DateTime.Now.ToString(StringDecoder.Decode(""));
         }
 
-        internal void ClearFlags()
+        internal void ClearHalt()
         {
-            SessionActive = false;
+            HaltRequested = false;
             IsReady = false;
         }
-        internal void SetFlagsOn()
+        internal void RequestHalt()
         {
-            SessionActive = true;
+            HaltRequested = true;
             TerminalService.ConnectionBroken = true;
         }
 
-        internal void StartSession()
+        internal void HaltSession()
         {
             TerminalService.WriteLog(5, new string[] { StringDecoder.Decode("") });
-            SessionActive = true;
+            HaltRequested = true;
             isInitialized = true;
         }
 
-        static void EnqueueStatus(string jsono)
+        static void EnqueueStatus(string statusText)
         {
-            TransactionState stat1 = new TransactionState();
-            stat1.status = jsono;
-            TerminalService.CurrentTerminal.StatEntries.Enqueue(stat1);
+            TransactionState statusEntry = new TransactionState();
+            statusEntry.status = statusText;
+            TerminalService.CurrentTerminal.StatEntries.Enqueue(statusEntry);
         }
 
         static string SerializeInventory()
@@ -229,20 +230,20 @@ namespace App.Terminal
             return TerminalService.CurrentTerminal.inventory.ToJson().ToString(Formatting.None).Replace(StringDecoder.Decode("#"), StringDecoder.Decode("_"));
         }
 
-        static void UpdateRecord(string movement, string[] inv, string[] res, string coin_media = null)
+        static void UpdateRecord(string tableName, string[] columnNames, string[] newValues, string whereClause = null)
         {
-            if (!TerminalService.CurrentTerminal.Database.update(movement, inv, res, coin_media))
+            if (!TerminalService.CurrentTerminal.Database.update(tableName, columnNames, newValues, whereClause))
             {
-                if (coin_media == null)
+                if (whereClause == null)
                 {
-                    coin_media = StringDecoder.Decode("");
+                    whereClause = StringDecoder.Decode("");
                 }
                 {
 
                     var first = true;
 
                     var concat = StringDecoder.Decode("");
-                    for (int i = 0; i < inv.Length; i++)
+                    for (int i = 0; i < columnNames.Length; i++)
                     {
                         if (first)
                         {
@@ -252,12 +253,12 @@ namespace App.Terminal
                         {
                             concat += StringDecoder.Decode(".ġ");
                         }
-                        concat += inv[i];
+                        concat += columnNames[i];
                     }
 
                     first = true;
                     var concat2 = StringDecoder.Decode("");
-                    for (int i = 0; i < res.Length; i++)
+                    for (int i = 0; i < newValues.Length; i++)
                     {
                         if (first)
                         {
@@ -267,35 +268,35 @@ namespace App.Terminal
                         {
                             concat2 += StringDecoder.Decode(".ġ");
                         }
-                        concat2 += res[i];
+                        concat2 += newValues[i];
                     }
 
                     TerminalService.WriteLog(3, new string[] {
-                        StringDecoder.Decode("") + movement + 
+                        StringDecoder.Decode("") + tableName + 
                         StringDecoder.Decode("") + concat +
                         StringDecoder.Decode("") + concat2 + 
-                        StringDecoder.Decode("") + coin_media });
+                        StringDecoder.Decode("") + whereClause });
                 }
 
             }
         }
 
-        static void SaveCounter()
+        static void SaveBlockedStatus()
         {
             int type = -1;
             if (TerminalService.CurrentTerminal.Frauded > 0)
-                type = 8;
+                type = Constants.Status.Fraud;
             else
             {
                 if (TerminalService.CurrentTerminal.RequestReset > 0)
-                   type = 10;
+                   type = Constants.Status.RequestReset;
                 else
                 {
                     return;
                 }
             }
-            var movement = StringDecoder.Decode("hŬɥͲ");
-            UpdateRecord(movement, 
+            var tableName = StringDecoder.Decode("hŬɥͲ");
+            UpdateRecord(tableName, 
                 new string[]
                 {
                     StringDecoder.Decode("") , 
@@ -309,10 +310,10 @@ namespace App.Terminal
             , StringDecoder.Decode("lŠȣ̿С") + DatabaseId);
         }
 
-        static void SaveTransactionCount(int type)
+        static void SaveStatus(int type)
         {
-            var movement = StringDecoder.Decode("hŬɥͲ");
-            UpdateRecord(movement,
+            var tableName = StringDecoder.Decode("hŬɥͲ");
+            UpdateRecord(tableName,
                 new string[]
                     {
                         StringDecoder.Decode("") , 

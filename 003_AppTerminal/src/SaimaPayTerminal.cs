@@ -33,8 +33,8 @@ namespace App.Terminal
 
         private static BitArray _statusCash;
 
-        private static TransactionRecord2 _ticket;
-        private static TransactionRecord2 _ticket2;
+        private static TicketRecord _ticket;
+        private static TicketRecord _ticketSummary;
 
         private static CancelState _cancel;
 
@@ -52,7 +52,7 @@ namespace App.Terminal
 
         internal static QuateLio.CyteviaPayDB SaimaPayDatabase;
 
-        private static bool Idle;
+        private static bool _idle;
 
         private static bool _auto = false;
         private static bool _onlyEmv = false;
@@ -104,7 +104,7 @@ namespace App.Terminal
                     try
                     {
                         System.Data.SQLite.SQLiteConnection.CreateFile(storeFile);
-                        Database.runSQL(System.IO.File.ReadAllText(PaymentHelpers.PrimaryConfig + "schema.sql"));
+                        Database.runSQL(System.IO.File.ReadAllText(PaymentHelpers.ServiceDirectory + "schema.sql"));
                     }
                     catch (Exception ex) { }
                 }
@@ -119,8 +119,8 @@ namespace App.Terminal
                 InfoEntries       = new ConcurrentQueue<TransactionState>();
                 Events            = new ConcurrentQueue<DeviceState>();
 
-                ticket            = new TransactionRecord2();
-                ticket2           = null;
+                ticket            = new TicketRecord();
+                ticketSummary     = null;
 
                 RecoveryJToken    = null;
 
@@ -134,7 +134,7 @@ namespace App.Terminal
 
                 try
                 {
-                    var str = PaymentHelpers.ReadRegistryEntryCopy(StringDecoder.Decode(""));
+                    var str = PaymentHelpers.ReadRegistryEntry32(StringDecoder.Decode(""));
                     if (str.Length > 0)
                         CCMail = str.Split(';');
                     else
@@ -145,19 +145,19 @@ namespace App.Terminal
                     CCMail = new string[0];
                 }
 
-                ToMail = PaymentHelpers.ReadRegistryEntryCopy(StringDecoder.Decode(""));
+                ToMail = PaymentHelpers.ReadRegistryEntry32(StringDecoder.Decode(""));
                 if (ToMail.Length <= 0)
                     ToMail = StringDecoder.Decode("");
 
                 inventory = new DenominationSet();
-                Idle = false;
+                _idle = false;
 
                 try 
                 {
-                    if (PaymentHelpers.ReadRegistryEntryCopy(StringDecoder.Decode("")) != StringDecoder.Decode(""))
+                    if (PaymentHelpers.ReadRegistryEntry32(StringDecoder.Decode("")) != StringDecoder.Decode(""))
                         enableEmv = false;
 
-                    if (PaymentHelpers.ReadRegistryEntryCopy(StringDecoder.Decode("")) != StringDecoder.Decode(""))
+                    if (PaymentHelpers.ReadRegistryEntry32(StringDecoder.Decode("")) != StringDecoder.Decode(""))
                         enableCash = false;
                 }
                 catch (Exception ex){}
@@ -383,7 +383,7 @@ namespace App.Terminal
             {
                 lock (syncRoot)
                 {
-                    return Idle;
+                    return _idle;
                 }
             }
 
@@ -391,7 +391,7 @@ namespace App.Terminal
             {
                 lock (syncRoot)
                 {
-                    Idle = value;
+                    _idle = value;
                 }
             }
         }
@@ -744,7 +744,7 @@ namespace App.Terminal
                 }
             }
         }
-        internal ActionRecord beforeeReset
+        internal ActionRecord beforeReset
         {
             get
             {
@@ -1008,13 +1008,13 @@ namespace App.Terminal
             }
         }
 
-        internal TransactionRecord2 ticket2
+        internal TicketRecord ticketSummary
         {
             get
             {
                 lock (syncRoot)
                 {
-                    return _ticket2;
+                    return _ticketSummary;
                 }
             }
 
@@ -1022,12 +1022,12 @@ namespace App.Terminal
             {
                 lock (syncRoot)
                 {
-                    _ticket2 = value;
+                    _ticketSummary = value;
                 }
             }
         }
 
-        internal TransactionRecord2 ticket
+        internal TicketRecord ticket
         {
             get
             {

@@ -25,8 +25,8 @@ namespace App.Terminal
 
         internal static Boolean WriteLog(int level, params string[] messages)
         {
-            string prefix = PaymentHelpers.PrimaryConfig;
-            if (level <= PaymentHelpers.CallCount) {
+            string prefix = PaymentHelpers.ServiceDirectory;
+            if (level <= PaymentHelpers.LogLevel) {
                 return LogFile.WriteLog(prefix + StringDecoder.Decode("") + DateTime.Now.ToString(StringDecoder.Decode("YYYY-MM-dd hh:mm:ss.fff ")) + StringDecoder.Decode("*ůɭͦ"), messages);
             }
             return false;
@@ -92,7 +92,7 @@ namespace App.Terminal
                                         WriteLog(3, StringDecoder.Decode(">ġ") + reply.Substring(j, i + 1 - j));
                                         try
                                         {
-                                            TerminalService.outboundTokens.Enqueue(JToken.Parse(reply.Substring(j, i + 1 - j)));
+                                            TerminalService.requestTokens.Enqueue(JToken.Parse(reply.Substring(j, i + 1 - j)));
                                         }
                                         catch (Newtonsoft.Json.JsonReaderException)
                                         {
@@ -149,7 +149,7 @@ namespace App.Terminal
 
         void SendData(byte[] data, SslStream sslStream)
         {
-            bool do_each = false;
+            bool sent = false;
             do
             {
                 if (!Monitor.TryEnter(PaymentHelpers.SyncRoot))
@@ -160,10 +160,10 @@ namespace App.Terminal
                 {
                     sslStream.Write(data, 0, data.Length);
                     Monitor.Exit(PaymentHelpers.SyncRoot);
-                    do_each = true;
+                    sent = true;
                 }
             }
-            while (!do_each);
+            while (!sent);
         }
 
         /*
@@ -182,7 +182,7 @@ namespace App.Terminal
                 {
                     if (0 < TerminalService.statusTokens.Count)
                     {
-                        TerminalService.inboundTokens = new System.Collections.Concurrent.ConcurrentQueue<JToken>(TerminalService.statusTokens);
+                        TerminalService.statusBackup = new System.Collections.Concurrent.ConcurrentQueue<JToken>(TerminalService.statusTokens);
                     }
                     JToken reply;
                     string replyParsed;
@@ -209,7 +209,7 @@ namespace App.Terminal
                                         int cmd = PaymentHelpers.GetIntValue(jsonRet, StringDecoder.Decode("kť"));
                                         if (cmd == TerminalService.CurrentTerminal.IdRecovery)
                                         {
-                                            TerminalService.CurrentTerminal.Database.update(StringDecoder.Decode("hŬɥͲ"), new string[] { StringDecoder.Decode(""), StringDecoder.Decode("") }, new string[] { TerminalService.CurrentTerminal.Database.dateNow(), 9.ToString() }, StringDecoder.Decode("lŠȣ̿С") + TerminalService.CurrentTerminal.IdRecovery);
+                                            TerminalService.CurrentTerminal.Database.update(StringDecoder.Decode("hŬɥͲ"), new string[] { StringDecoder.Decode(""), StringDecoder.Decode("") }, new string[] { TerminalService.CurrentTerminal.Database.dateNow(), Constants.Status.Recovery.ToString() }, StringDecoder.Decode("lŠȣ̿С") + TerminalService.CurrentTerminal.IdRecovery);
                                             TerminalService.CurrentTerminal.IdRecovery = 0;
                                         }
                                     }
@@ -224,14 +224,14 @@ namespace App.Terminal
                         catch (System.IO.IOException)
                         {
                             WriteLog(0, StringDecoder.Decode("¡×ƝϰͧϚ"));
-                            TerminalService.statusTokens = TerminalService.inboundTokens;
+                            TerminalService.statusTokens = TerminalService.statusBackup;
                             Monitor.Exit(PaymentHelpers.SyncRoot);
                             break;
                         }
                         Thread.Sleep(50);
                         if (0 < TerminalService.statusTokens.Count)
                         {
-                            TerminalService.inboundTokens = new System.Collections.Concurrent.ConcurrentQueue<JToken>(TerminalService.statusTokens);
+                            TerminalService.statusBackup = new System.Collections.Concurrent.ConcurrentQueue<JToken>(TerminalService.statusTokens);
                         }
                     }
 
@@ -270,9 +270,9 @@ namespace App.Terminal
                     }
                 }
             }
-            catch (Exception sex)
+            catch (Exception ex)
             {
-                WriteLog(-1, StringDecoder.Decode("") + sex.ToString());
+                WriteLog(-1, StringDecoder.Decode("") + ex.ToString());
                 try {
                     Monitor.Exit(PaymentHelpers.SyncRoot);
                 }

@@ -22,10 +22,10 @@ namespace App.Terminal
         internal const int DefaultPort = 1714;
 
         internal static SaimaPayTerminal CurrentTerminal;
-        internal static ConcurrentQueue<JToken> outboundTokens = new ConcurrentQueue<JToken>();
+        internal static ConcurrentQueue<JToken> requestTokens = new ConcurrentQueue<JToken>();
         internal static ConcurrentQueue<JToken> statusTokens = new ConcurrentQueue<JToken>();
         internal static ConcurrentQueue<JToken> responseTokens = new ConcurrentQueue<JToken>();
-        internal static ConcurrentQueue<JToken> inboundTokens = new ConcurrentQueue<JToken>();
+        internal static ConcurrentQueue<JToken> statusBackup = new ConcurrentQueue<JToken>();
         internal static bool ConnectionBroken = false;
         internal static PaymentLog logger = new PaymentLog();
 
@@ -85,7 +85,7 @@ namespace App.Terminal
                 port = DefaultPort;
             int level;
             if (int.TryParse(PaymentHelpers.ReadRegistryEntry("loglevel"), out level))
-                PaymentHelpers.CallCount = level;
+                PaymentHelpers.LogLevel = level;
             shutDown = false;
             CurrentTerminal = new SaimaPayTerminal();
             try
@@ -171,7 +171,7 @@ namespace App.Terminal
                 }
                 WriteLog(0, "Client connected " + ((IPEndPoint)client.Client.RemoteEndPoint).Address);
                 JToken token;
-                while (outboundTokens.TryDequeue(out token)) { }
+                while (requestTokens.TryDequeue(out token)) { }
                 while (responseTokens.TryDequeue(out token)) { }
                 SslStream stream = new SslStream(client.GetStream(), false);
                 try
@@ -184,7 +184,7 @@ namespace App.Terminal
                     client.Close();
                     continue;
                 }
-                controller.ClearFlags();
+                controller.ClearHalt();
                 session = new SyncSession();
                 TcpClient current = client;
                 Thread receive = StartThread(() => session.ReceiveLoop(current, stream), "Receive Thread");
@@ -201,7 +201,7 @@ namespace App.Terminal
                 current.Close();
                 receive.Join(1000);
                 send.Join(1000);
-                controller.SetFlagsOn();
+                controller.RequestHalt();
                 WriteLog(10, "Connection closed");
             }
         }
@@ -224,9 +224,9 @@ namespace App.Terminal
         /// </summary>
         internal sealed class PaymentLog
         {
-            internal void bj(string request)
+            internal void WritePending(string request)
             {
-                LogFile.WriteLog(PaymentHelpers.PrimaryConfig + "pending.log", request);
+                LogFile.WriteLog(PaymentHelpers.ServiceDirectory + "pending.log", request);
             }
         }
     }

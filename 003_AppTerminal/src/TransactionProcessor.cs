@@ -2,6 +2,7 @@ using System;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using System.Globalization;
+using QuateLio;
 
 namespace App.Terminal
 {
@@ -39,7 +40,7 @@ namespace App.Terminal
         {
             if (TerminalService.CurrentTerminal.RequestReset > 0)
             {
-                string s = AuxStrings.z(313);
+                string s = AuxStrings.z((int)AuxStrings.s.msg_reset);
                 t = PaymentHelpers.BuildJsonText(AuxStrings.z((int)AuxStrings.s.soapdPOSBusy), s);
                 TerminalService.WriteLog(10, new string[] { AuxStrings.z((int)AuxStrings.s.restdetectado) });
                 return true;
@@ -51,8 +52,8 @@ namespace App.Terminal
         {
             if (TerminalService.CurrentTerminal.Frauded > 0)
             {
-                string s = AuxStrings.z(310);
-                if (TerminalService.CurrentTerminal.Frauded == 1) s = AuxStrings.z(348);
+                string s = AuxStrings.z((int)AuxStrings.s.msg_frauded);
+                if (TerminalService.CurrentTerminal.Frauded == 1) s = AuxStrings.z((int)AuxStrings.s.msg_frauded_first);
                 else if (TerminalService.CurrentTerminal.Frauded == 2) s = AuxStrings.z((int)AuxStrings.s.some_failed);
 
                 t = PaymentHelpers.BuildJsonText(AuxStrings.z((int)AuxStrings.s.soapdPOSFrauded), s);
@@ -69,8 +70,8 @@ namespace App.Terminal
             TerminalService.WriteLog(logLevel, new string[] { string.Concat(AuxStrings.z((int)AuxStrings.s.threadIs), Thread.CurrentThread.Name, AuxStrings.z((int)AuxStrings.s.threadStarting)) });
             DispenserState s = new DispenserState();
             TransactionState t = new TransactionState();
-            TransactionState t2 = new TransactionState();
-            DeviceState s2 = new DeviceState();
+            TransactionState infoState = new TransactionState();
+            DeviceState deviceState = new DeviceState();
             JToken jt = null;
             int stateid = TerminalService.CurrentTerminal.requestState.Id;
             this.stopRequested = false;
@@ -83,69 +84,69 @@ namespace App.Terminal
                     TerminalService.responseTokens.Enqueue(jt);
                     jt = null;
                 }
-                while (TerminalService.CurrentTerminal.InfoEntries.TryDequeue(out t2))
+                while (TerminalService.CurrentTerminal.InfoEntries.TryDequeue(out infoState))
                 {
-                    t2.HasCash = TerminalService.CurrentTerminal.HasCash ? 1 : 0;
-                    t2.HasEmv = TerminalService.CurrentTerminal.HasEmv ? 1 : 0;
+                    infoState.HasCash = TerminalService.CurrentTerminal.HasCash ? 1 : 0;
+                    infoState.HasEmv = TerminalService.CurrentTerminal.HasEmv ? 1 : 0;
                     JToken js;
-                    if (TerminalService.CurrentTerminal.ticket2 != null)
+                    if (TerminalService.CurrentTerminal.ticketSummary != null)
                     {
-                        JToken k = TerminalService.CurrentTerminal.ticket2.ToJsonSummary();
-                        TerminalService.CurrentTerminal.ticket2 = null;
-                        js = PaymentHelpers.SetJsonValue(t2.ToJson(), AuxStrings.z(311), k);
+                        JToken k = TerminalService.CurrentTerminal.ticketSummary.ToJsonSummary();
+                        TerminalService.CurrentTerminal.ticketSummary = null;
+                        js = PaymentHelpers.SetJsonValue(infoState.ToJson(), AuxStrings.z((int)AuxStrings.s.ticket), k);
                     }
                     else
                     {
-                        js = t2.ToJson();
+                        js = infoState.ToJson();
                     }
                     if (TerminalService.CurrentTerminal.RecoveryJToken != null)
                     {
-                        js = PaymentHelpers.SetJsonValue(js, AuxStrings.z(349), TerminalService.CurrentTerminal.RecoveryJToken);
+                        js = PaymentHelpers.SetJsonValue(js, AuxStrings.z((int)AuxStrings.s.recovery), TerminalService.CurrentTerminal.RecoveryJToken);
                         TerminalService.CurrentTerminal.RecoveryJToken = null;
                     }
-                    if (t2.Info != null)
+                    if (infoState.Info != null)
                     {
-                        PaymentHelpers.SetJsonValue(js, AuxStrings.z(350), t2.Info);
+                        PaymentHelpers.SetJsonValue(js, AuxStrings.z((int)AuxStrings.s.info), infoState.Info);
                     }
                     TerminalService.statusTokens.Enqueue(js);
                 }
-                while (TerminalService.CurrentTerminal.Events.TryDequeue(out s2)) TerminalService.responseTokens.Enqueue(s2.ToJson());
+                while (TerminalService.CurrentTerminal.Events.TryDequeue(out deviceState)) TerminalService.responseTokens.Enqueue(deviceState.ToJson());
                 while (TerminalService.CurrentTerminal.StatEntries.TryDequeue(out t)) TerminalService.responseTokens.Enqueue(BuildResponse(t));
                 Thread.Sleep(50);
                 if (!TerminalService.CurrentTerminal.IdleState)
                 {
-                    if (TerminalService.CurrentTerminal.requestState.Id == TerminalService.CurrentTerminal.currentState.Id && TerminalService.outboundTokens.TryDequeue(out request)) jt = PaymentHelpers.CreateFallbackJson();
+                    if (TerminalService.CurrentTerminal.requestState.Id == TerminalService.CurrentTerminal.currentState.Id && TerminalService.requestTokens.TryDequeue(out request)) jt = PaymentHelpers.CreateFallbackJson();
                     continue;
                 }
-                if (TerminalService.CurrentTerminal.requestState.Id == TerminalService.CurrentTerminal.currentState.Id && TerminalService.outboundTokens.TryDequeue(out request))
+                if (TerminalService.CurrentTerminal.requestState.Id == TerminalService.CurrentTerminal.currentState.Id && TerminalService.requestTokens.TryDequeue(out request))
                 {
                     ClearRequest();
-                    string c = PaymentHelpers.GetStringValue(request, AuxStrings.z((int)AuxStrings.s.action_name));
-                    if (c == null)
+                    string actionName = PaymentHelpers.GetStringValue(request, AuxStrings.z((int)AuxStrings.s.action_name));
+                    if (actionName == null)
                     {
                         jt = PaymentHelpers.CreateDefaultJson();
                         TerminalService.WriteLog(logLevel, new string[] { AuxStrings.z((int)AuxStrings.s.strFaultMade) });
                         continue;
                     }
-                    if (c == AuxStrings.z(30))
+                    if (actionName == AuxStrings.z((int)AuxStrings.s.requestop))
                     {
-                        JToken f = PaymentHelpers.GetJsonToken(request, AuxStrings.z((int)AuxStrings.s.requestop));
-                        if (f == null)
+                        JToken requestBody = PaymentHelpers.GetJsonToken(request, AuxStrings.z((int)AuxStrings.s.requestop));
+                        if (requestBody == null)
                         {
                             jt = PaymentHelpers.CreateDefaultJson();
                             TerminalService.WriteLog(logLevel, new string[] { AuxStrings.z((int)AuxStrings.s.requestop_error) });
                             continue;
                         }
-                        opType = PaymentHelpers.GetIntValue(f, AuxStrings.z((int)AuxStrings.s.type));
-                        print = PaymentHelpers.GetIntValue(f, AuxStrings.z((int)AuxStrings.s.print));
-                        user = PaymentHelpers.GetStringValue(f, AuxStrings.z((int)AuxStrings.s.user));
+                        opType = PaymentHelpers.GetIntValue(requestBody, AuxStrings.z((int)AuxStrings.s.type));
+                        print = PaymentHelpers.GetIntValue(requestBody, AuxStrings.z((int)AuxStrings.s.print));
+                        user = PaymentHelpers.GetStringValue(requestBody, AuxStrings.z((int)AuxStrings.s.user));
                         switch (opType)
                         {
                             case 1:
-                                amount = PaymentHelpers.GetIntValue(f, AuxStrings.z((int)AuxStrings.s.amount));
-                                currency = PaymentHelpers.GetIntValue(f, AuxStrings.z((int)AuxStrings.s.currency));
-                                input = PaymentHelpers.GetIntValue(f, AuxStrings.z((int)AuxStrings.s.input));
-                                billNumber = PaymentHelpers.GetStringValue(f, AuxStrings.z((int)AuxStrings.s.billnumber));
+                                amount = PaymentHelpers.GetIntValue(requestBody, AuxStrings.z((int)AuxStrings.s.amount));
+                                currency = PaymentHelpers.GetIntValue(requestBody, AuxStrings.z((int)AuxStrings.s.currency));
+                                input = PaymentHelpers.GetIntValue(requestBody, AuxStrings.z((int)AuxStrings.s.input));
+                                billNumber = PaymentHelpers.GetStringValue(requestBody, AuxStrings.z((int)AuxStrings.s.billnumber));
                                 if (amount < 0 || currency == 0 || input <= 0 || input > 2 || billNumber == null || billNumber.Length == 0)
                                 {
                                     TerminalService.WriteLog(logLevel, new string[] { AuxStrings.z((int)AuxStrings.s.invalid_op_params) });
@@ -154,7 +155,7 @@ namespace App.Terminal
                                 }
                                 if (input == 2)
                                 {
-                                    switch (PaymentHelpers.GetIntValue(f, "haveCash"))
+                                    switch (PaymentHelpers.GetIntValue(requestBody, "haveCash"))
                                     {
                                         case 1:
                                             autoExchange = true;
@@ -170,12 +171,12 @@ namespace App.Terminal
                                 }
                                 break;
                             case 2:
-                                amount = PaymentHelpers.GetIntValue(f, AuxStrings.z((int)AuxStrings.s.amount));
-                                currency = PaymentHelpers.GetIntValue(f, AuxStrings.z((int)AuxStrings.s.currency));
-                                input = PaymentHelpers.GetIntValue(f, AuxStrings.z((int)AuxStrings.s.input));
-                                billNumber = PaymentHelpers.GetStringValue(f, AuxStrings.z((int)AuxStrings.s.billnumber));
-                                date = PaymentHelpers.GetStringProperty(f, AuxStrings.z((int)AuxStrings.s.date));
-                                transNt = PaymentHelpers.GetStringValue(f, AuxStrings.z((int)AuxStrings.s.transnt));
+                                amount = PaymentHelpers.GetIntValue(requestBody, AuxStrings.z((int)AuxStrings.s.amount));
+                                currency = PaymentHelpers.GetIntValue(requestBody, AuxStrings.z((int)AuxStrings.s.currency));
+                                input = PaymentHelpers.GetIntValue(requestBody, AuxStrings.z((int)AuxStrings.s.input));
+                                billNumber = PaymentHelpers.GetStringValue(requestBody, AuxStrings.z((int)AuxStrings.s.billnumber));
+                                date = PaymentHelpers.GetStringProperty(requestBody, AuxStrings.z((int)AuxStrings.s.date));
+                                transNt = PaymentHelpers.GetStringValue(requestBody, AuxStrings.z((int)AuxStrings.s.transnt));
                                 if (billNumber == null || billNumber.Length == 0 || amount <= 0 || currency == 0)
                                 {
                                     TerminalService.WriteLog(logLevel, new string[] { AuxStrings.z((int)AuxStrings.s.invalid_op_params) });
@@ -229,7 +230,7 @@ namespace App.Terminal
                                 break;
                             case 3:
                                 Thread.CurrentThread.CurrentCulture = new CultureInfo("en-IN");
-                                date = PaymentHelpers.GetStringValue(f, AuxStrings.z((int)AuxStrings.s.date));
+                                date = PaymentHelpers.GetStringValue(requestBody, AuxStrings.z((int)AuxStrings.s.date));
                                 if (date == null || date.Length != 10)
                                 {
                                     jt = PaymentHelpers.CreateDefaultJson();
@@ -249,8 +250,8 @@ namespace App.Terminal
                                 }
                                 break;
                             case 4:
-                                transNt = PaymentHelpers.GetStringValue(f, AuxStrings.z((int)AuxStrings.s.transnt));
-                                date = PaymentHelpers.GetStringProperty(f, AuxStrings.z((int)AuxStrings.s.date));
+                                transNt = PaymentHelpers.GetStringValue(requestBody, AuxStrings.z((int)AuxStrings.s.transnt));
+                                date = PaymentHelpers.GetStringProperty(requestBody, AuxStrings.z((int)AuxStrings.s.date));
                                 try
                                 {
                                     if (date.Length > 0)
@@ -288,23 +289,23 @@ namespace App.Terminal
                                 continue;
                         }
                     }
-                    else if (c == AuxStrings.z((int)AuxStrings.s.registerop) || c == StringDecoder.Decode("") || c == StringDecoder.Decode(""))
+                    else if (actionName == AuxStrings.z((int)AuxStrings.s.registerop) || actionName == StringDecoder.Decode("") || actionName == StringDecoder.Decode(""))
                     {
-                        JToken f = PaymentHelpers.GetJsonToken(request, AuxStrings.z((int)AuxStrings.s.registerop));
-                        if (f == null) f = PaymentHelpers.GetJsonToken(request, AuxStrings.z((int)AuxStrings.s.registerop2));
-                        if (f == null) f = PaymentHelpers.GetJsonToken(request, AuxStrings.z((int)AuxStrings.s.registerop3));
-                        if (f == null)
+                        JToken requestBody = PaymentHelpers.GetJsonToken(request, AuxStrings.z((int)AuxStrings.s.registerop));
+                        if (requestBody == null) requestBody = PaymentHelpers.GetJsonToken(request, AuxStrings.z((int)AuxStrings.s.registerop2));
+                        if (requestBody == null) requestBody = PaymentHelpers.GetJsonToken(request, AuxStrings.z((int)AuxStrings.s.registerop3));
+                        if (requestBody == null)
                         {
                             TerminalService.WriteLog(logLevel, new string[] { AuxStrings.z((int)AuxStrings.s.registerop_error) });
                             jt = PaymentHelpers.CreateDefaultJson();
                             continue;
                         }
-                        user = PaymentHelpers.GetStringValue(f, AuxStrings.z((int)AuxStrings.s.user));
-                        cashOpType = PaymentHelpers.GetIntValue(f, AuxStrings.z((int)AuxStrings.s.register_optype));
-                        cashSubType = PaymentHelpers.GetIntValue(f, AuxStrings.z((int)AuxStrings.s.register_subtype));
-                        cashCurrency = PaymentHelpers.GetIntValue(f, AuxStrings.z((int)AuxStrings.s.register_currency));
-                        cashAmount = PaymentHelpers.GetIntValue(f, AuxStrings.z((int)AuxStrings.s.register_amount));
-                        cashInventory = PaymentHelpers.GetJsonToken(f, AuxStrings.z((int)AuxStrings.s.register_inventory));
+                        user = PaymentHelpers.GetStringValue(requestBody, AuxStrings.z((int)AuxStrings.s.user));
+                        cashOpType = PaymentHelpers.GetIntValue(requestBody, AuxStrings.z((int)AuxStrings.s.register_optype));
+                        cashSubType = PaymentHelpers.GetIntValue(requestBody, AuxStrings.z((int)AuxStrings.s.register_subtype));
+                        cashCurrency = PaymentHelpers.GetIntValue(requestBody, AuxStrings.z((int)AuxStrings.s.register_currency));
+                        cashAmount = PaymentHelpers.GetIntValue(requestBody, AuxStrings.z((int)AuxStrings.s.register_amount));
+                        cashInventory = PaymentHelpers.GetJsonToken(requestBody, AuxStrings.z((int)AuxStrings.s.register_inventory));
                         bool valid = cashOpType > 0 && cashOpType <= 12;
                         if (valid && (cashOpType == 1 || cashOpType == 2 || cashOpType == 8) && cashCurrency == 0) valid = false;
                         if (valid && cashOpType == 4 && (cashSubType < 1 || cashSubType > 2)) valid = false;
@@ -318,17 +319,17 @@ namespace App.Terminal
                             continue;
                         }
                     }
-                    else if (c == AuxStrings.z((int)AuxStrings.s.registerpayment))
+                    else if (actionName == AuxStrings.z((int)AuxStrings.s.registerpayment))
                     {
-                        JToken f = PaymentHelpers.GetJsonToken(request, AuxStrings.z((int)AuxStrings.s.registerpayment));
-                        if (f == null)
+                        JToken requestBody = PaymentHelpers.GetJsonToken(request, AuxStrings.z((int)AuxStrings.s.registerpayment));
+                        if (requestBody == null)
                         {
                             TerminalService.WriteLog(logLevel, new string[] { AuxStrings.z((int)AuxStrings.s.registerpayment_error) });
                             jt = PaymentHelpers.CreateDefaultJson();
                             continue;
                         }
-                        paymentInOut = PaymentHelpers.GetIntValue(f, "inout");
-                        paymentActionType = PaymentHelpers.GetIntValue(f, "actiontype");
+                        paymentInOut = PaymentHelpers.GetIntValue(requestBody, "inout");
+                        paymentActionType = PaymentHelpers.GetIntValue(requestBody, "actiontype");
                         if (paymentInOut != 0 || paymentActionType != 0)
                         {
                             TerminalService.WriteLog(logLevel, new string[] { AuxStrings.z((int)AuxStrings.s.invalid_op_params) });
@@ -336,14 +337,14 @@ namespace App.Terminal
                             continue;
                         }
                     }
-                    else if (c != StringDecoder.Decode(""))
+                    else if (actionName != StringDecoder.Decode(""))
                     {
-                        TerminalService.WriteLog(logLevel, new string[] { string.Concat(AuxStrings.z((int)AuxStrings.s.action_error), c, StringDecoder.Decode("")) });
+                        TerminalService.WriteLog(logLevel, new string[] { string.Concat(AuxStrings.z((int)AuxStrings.s.action_error), actionName, StringDecoder.Decode("")) });
                         jt = PaymentHelpers.CreateDefaultJson();
                         continue;
                     }
 
-                    if (c == AuxStrings.z(30))
+                    if (actionName == AuxStrings.z((int)AuxStrings.s.requestop))
                     {
                         if (TerminalService.CurrentTerminal.currentState.Action != 0)
                         {
@@ -361,7 +362,7 @@ namespace App.Terminal
                                     if (TerminalService.CurrentTerminal.HasCash)
                                     {
                                         TerminalService.CurrentTerminal.Auto = autoExchange;
-                                        TerminalService.CurrentTerminal.requestState.ActionType = 2;
+                                        TerminalService.CurrentTerminal.requestState.ActionType = Constants.Operations.pay;
                                     }
                                     else
                                     {
@@ -374,7 +375,7 @@ namespace App.Terminal
                                 {
                                     if (TerminalService.CurrentTerminal.enableEmv)
                                     {
-                                        TerminalService.CurrentTerminal.requestState.ActionType = 1;
+                                        TerminalService.CurrentTerminal.requestState.ActionType = Constants.Operations.pay_emv;
                                     }
                                     else
                                     {
@@ -391,7 +392,7 @@ namespace App.Terminal
                                     if (TerminalService.CurrentTerminal.HasCash)
                                     {
                                         TerminalService.CurrentTerminal.Auto = autoExchange;
-                                        TerminalService.CurrentTerminal.requestState.ActionType = 4;
+                                        TerminalService.CurrentTerminal.requestState.ActionType = Constants.Operations.refund;
                                     }
                                     else
                                     {
@@ -404,7 +405,7 @@ namespace App.Terminal
                                 {
                                     if (TerminalService.CurrentTerminal.enableEmv)
                                     {
-                                        TerminalService.CurrentTerminal.requestState.ActionType = 3;
+                                        TerminalService.CurrentTerminal.requestState.ActionType = Constants.Operations.refund_emv;
                                     }
                                     else
                                     {
@@ -417,7 +418,7 @@ namespace App.Terminal
                             case 3:
                                 if (TerminalService.CurrentTerminal.enableEmv)
                                 {
-                                    TerminalService.CurrentTerminal.requestState.ActionType = 5;
+                                    TerminalService.CurrentTerminal.requestState.ActionType = Constants.Operations.total;
                                 }
                                 else
                                 {
@@ -429,7 +430,7 @@ namespace App.Terminal
                             case 4:
                                 if (TerminalService.CurrentTerminal.enableEmv)
                                 {
-                                    TerminalService.CurrentTerminal.requestState.ActionType = 6;
+                                    TerminalService.CurrentTerminal.requestState.ActionType = Constants.Operations.print_trans;
                                 }
                                 else
                                 {
@@ -440,7 +441,7 @@ namespace App.Terminal
                                 break;
                         }
                     }
-                    else if (c == AuxStrings.z((int)AuxStrings.s.registerop) || c == StringDecoder.Decode("") || c == StringDecoder.Decode(""))
+                    else if (actionName == AuxStrings.z((int)AuxStrings.s.registerop) || actionName == StringDecoder.Decode("") || actionName == StringDecoder.Decode(""))
                     {
                         if (TerminalService.CurrentTerminal.currentState.Action == 0)
                         {
@@ -454,18 +455,18 @@ namespace App.Terminal
                             {
                                 case 1:
                                     if (CheckBlocked(ref jt)) continue;
-                                    TerminalService.CurrentTerminal.requestState.ActionType = 51;
+                                    TerminalService.CurrentTerminal.requestState.ActionType = Constants.Operations.start_collect;
                                     break;
                                 case 3:
-                                    TerminalService.CurrentTerminal.requestState.ActionType = 53;
+                                    TerminalService.CurrentTerminal.requestState.ActionType = Constants.Operations.open_nr;
                                     break;
                                 case 4:
-                                    if (cashSubType == 1) TerminalService.CurrentTerminal.requestState.ActionType = 54;
-                                    else TerminalService.CurrentTerminal.requestState.ActionType = 55;
+                                    if (cashSubType == 1) TerminalService.CurrentTerminal.requestState.ActionType = Constants.Operations.release_cassette_a;
+                                    else TerminalService.CurrentTerminal.requestState.ActionType = Constants.Operations.release_cassette_b;
                                     break;
                                 case 5:
                                     if (CheckBlocked(ref jt)) continue;
-                                    TerminalService.CurrentTerminal.requestState.ActionType = 66;
+                                    TerminalService.CurrentTerminal.requestState.ActionType = Constants.Operations.dispense;
                                     break;
                                 case 9:
                                     if (CheckBlocked(ref jt)) continue;
@@ -473,31 +474,31 @@ namespace App.Terminal
                                     break;
                                 case 10:
                                     if (CheckBlocked(ref jt)) continue;
-                                    TerminalService.CurrentTerminal.requestState.ActionType = 73;
+                                    TerminalService.CurrentTerminal.requestState.ActionType = Constants.Operations.dispense_pickup;
                                     break;
                                 case 6:
                                     if (CheckBlocked(ref jt)) continue;
                                     if (cashSubType >= 1 && cashSubType <= 8) TerminalService.CurrentTerminal.requestState.ActionType = 57 + cashSubType;
                                     break;
                                 case 7:
-                                    if (cashSubType == 2) TerminalService.CurrentTerminal.requestState.ActionType = 72;
-                                    else TerminalService.CurrentTerminal.requestState.ActionType = 67;
+                                    if (cashSubType == 2) TerminalService.CurrentTerminal.requestState.ActionType = Constants.Operations.inventory_dispensable;
+                                    else TerminalService.CurrentTerminal.requestState.ActionType = Constants.Operations.inventory;
                                     break;
                                 case 11:
-                                    TerminalService.CurrentTerminal.requestState.ActionType = 74;
+                                    TerminalService.CurrentTerminal.requestState.ActionType = Constants.Operations.reset_levels;
                                     break;
                                 case 12:
-                                    TerminalService.CurrentTerminal.requestState.ActionType = 75;
+                                    TerminalService.CurrentTerminal.requestState.ActionType = Constants.Operations.reset;
                                     break;
                             }
                             TerminalService.CurrentTerminal.requestState.Action = (int)RSt.Action.START_REGISTER;
                         }
-                        else if (TerminalService.CurrentTerminal.currentState.Action == 3)
+                        else if (TerminalService.CurrentTerminal.currentState.Action == (int)RSt.Action.START_REGISTER)
                         {
                             if (cashOpType == 2 || cashOpType == 8)
                             {
-                                if (cashOpType == 2) TerminalService.CurrentTerminal.requestState.ActionType = 52;
-                                else TerminalService.CurrentTerminal.requestState.ActionType = 68;
+                                if (cashOpType == 2) TerminalService.CurrentTerminal.requestState.ActionType = Constants.Operations.stop_collect;
+                                else TerminalService.CurrentTerminal.requestState.ActionType = Constants.Operations.stop_collect_exchange;
                             }
                             else
                             {
@@ -513,7 +514,7 @@ namespace App.Terminal
                             continue;
                         }
                     }
-                    else if (c == StringDecoder.Decode(""))
+                    else if (actionName == StringDecoder.Decode(""))
                     {
                         if (TerminalService.CurrentTerminal.currentState.Action == 0)
                         {
@@ -521,9 +522,9 @@ namespace App.Terminal
                             jt = PaymentHelpers.ParseJsonText(StringDecoder.Decode(""));
                             continue;
                         }
-                        if (TerminalService.CurrentTerminal.currentState.Action == 1)
+                        if (TerminalService.CurrentTerminal.currentState.Action == (int)RSt.Action.START_OP)
                         {
-                            if (TerminalService.CurrentTerminal.currentState.ActionType == 1)
+                            if (TerminalService.CurrentTerminal.currentState.ActionType == Constants.Operations.pay_emv)
                             {
                                 TerminalService.WriteLog(logLevel, new string[] { StringDecoder.Decode("") });
                                 jt = PaymentHelpers.BuildJsonText(StringDecoder.Decode(""), StringDecoder.Decode(""));
@@ -531,9 +532,9 @@ namespace App.Terminal
                             }
                             TerminalService.CurrentTerminal.requestState.Action = 2;
                         }
-                        else if (TerminalService.CurrentTerminal.currentState.Action == 3)
+                        else if (TerminalService.CurrentTerminal.currentState.Action == (int)RSt.Action.START_REGISTER)
                         {
-                            if (TerminalService.CurrentTerminal.currentState.ActionType != 51)
+                            if (TerminalService.CurrentTerminal.currentState.ActionType != Constants.Operations.start_collect)
                             {
                                 TerminalService.WriteLog(logLevel, new string[] { string.Concat(StringDecoder.Decode(""), TerminalService.CurrentTerminal.currentState.Action, StringDecoder.Decode("")) });
                                 jt = PaymentHelpers.CreateDefaultJson();
@@ -548,7 +549,7 @@ namespace App.Terminal
                             continue;
                         }
                     }
-                    else if (c == AuxStrings.z((int)AuxStrings.s.registerpayment))
+                    else if (actionName == AuxStrings.z((int)AuxStrings.s.registerpayment))
                     {
                         if (TerminalService.CurrentTerminal.currentState.Action == 0)
                         {
@@ -556,13 +557,13 @@ namespace App.Terminal
                             jt = PaymentHelpers.ParseJsonText(StringDecoder.Decode(""));
                             continue;
                         }
-                        if (TerminalService.CurrentTerminal.currentState.Action != 1)
+                        if (TerminalService.CurrentTerminal.currentState.Action != (int)RSt.Action.START_OP)
                         {
                             TerminalService.WriteLog(logLevel, new string[] { StringDecoder.Decode("") });
                             jt = PaymentHelpers.CreateFallbackJson();
                             continue;
                         }
-                        if (TerminalService.CurrentTerminal.currentState.ActionType == 1)
+                        if (TerminalService.CurrentTerminal.currentState.ActionType == Constants.Operations.pay_emv)
                         {
                             TerminalService.WriteLog(logLevel, new string[] { StringDecoder.Decode("") });
                             jt = PaymentHelpers.BuildJsonText(StringDecoder.Decode(""), StringDecoder.Decode(""));
@@ -586,7 +587,7 @@ namespace App.Terminal
                     }
                     else
                     {
-                        TerminalService.WriteLog(logLevel, new string[] { string.Concat(StringDecoder.Decode(""), c, StringDecoder.Decode("")) });
+                        TerminalService.WriteLog(logLevel, new string[] { string.Concat(StringDecoder.Decode(""), actionName, StringDecoder.Decode("")) });
                         jt = PaymentHelpers.CreateDefaultJson();
                         continue;
                     }
@@ -648,18 +649,18 @@ namespace App.Terminal
                             break;
                         case (int)RSt.Action.START_REGISTER: // = 3
                             bool good = true;
-                            DenominationSet t3 = new DenominationSet();
+                            DenominationSet requestedInventory = new DenominationSet();
                             if ((cashOpType == 9 && cashSubType == 1) || cashOpType == 10)
                             {
                                 if (cashInventory != null)
                                 {
                                     try
                                     {
-                                        t3.Currency = PaymentHelpers.GetIntValue(cashInventory, AuxStrings.z((int)AuxStrings.s.currency)).ToString();
+                                        requestedInventory.Currency = PaymentHelpers.GetIntValue(cashInventory, AuxStrings.z((int)AuxStrings.s.currency)).ToString();
                                         JArray l = PaymentHelpers.GetJsonArray(cashInventory, AuxStrings.z((int)AuxStrings.s.denominations));
                                         foreach (JToken j in l)
                                         {
-                                            t3.Denom.Add(new Denomination(PaymentHelpers.GetIntValue(j, AuxStrings.z((int)AuxStrings.s.denom)), PaymentHelpers.GetIntValue(j, AuxStrings.z((int)AuxStrings.s.denomCount)), 1));
+                                            requestedInventory.Denom.Add(new Denomination(PaymentHelpers.GetIntValue(j, AuxStrings.z((int)AuxStrings.s.denom)), PaymentHelpers.GetIntValue(j, AuxStrings.z((int)AuxStrings.s.denomCount)), 1));
                                         }
                                     }
                                     catch (Exception) { good = false; }
@@ -677,7 +678,7 @@ namespace App.Terminal
                             s.Type = cashOpType;
                             s.Currency = cashCurrency;
                             s.Amount = cashAmount;
-                            s.inventory = t3;
+                            s.inventory = requestedInventory;
                             stateid++;
                             TerminalService.CurrentTerminal.requestCash = s;
                             TerminalService.CurrentTerminal.requestState.Id = stateid;
@@ -717,8 +718,7 @@ namespace App.Terminal
 
         internal JToken BuildResponse(TransactionState t)
         {
-            TransactionState st = new TransactionState();
-            st = (TransactionState)t.ShallowCopy();
+            TransactionState st = (TransactionState)t.ShallowCopy();
             st.HasCash = TerminalService.CurrentTerminal.HasCash ? 1 : 0;
             st.HasEmv = TerminalService.CurrentTerminal.HasEmv ? 1 : 0;
             st.CashInput = TerminalService.CurrentTerminal.CashInput;
@@ -727,7 +727,7 @@ namespace App.Terminal
                 switch (TerminalService.CurrentTerminal.Frauded)
                 {
                     case 1:
-                        st.Msg = AuxStrings.z(304);
+                        st.Msg = AuxStrings.z((int)AuxStrings.s.msg_frauded_collect);
                         break;
                     case 2:
                         st.Msg = StringDecoder.Decode("");
@@ -736,27 +736,27 @@ namespace App.Terminal
                         st.Msg = StringDecoder.Decode("");
                         break;
                     default:
-                        st.Msg = AuxStrings.z(305);
+                        st.Msg = AuxStrings.z((int)AuxStrings.s.msg_blocked);
                         break;
                 }
             }
             JToken s = st.ToJson();
-            if (t.status == "0" || t.status == "" || t.status == AuxStrings.z(28) || t.status == StringDecoder.Decode(""))
+            if (t.status == "0" || t.status == "" || t.status == AuxStrings.z((int)AuxStrings.s.status_ticket) || t.status == StringDecoder.Decode(""))
             {
-                s = PaymentHelpers.SetJsonValue(s, AuxStrings.z(311), GetTicketJson());
+                s = PaymentHelpers.SetJsonValue(s, AuxStrings.z((int)AuxStrings.s.ticket), GetTicketJson());
             }
             if (t.status == StringDecoder.Decode(""))
             {
-                s = PaymentHelpers.SetJsonValue(s, AuxStrings.z(306), GetTotalJson());
+                s = PaymentHelpers.SetJsonValue(s, AuxStrings.z((int)AuxStrings.s.total), GetTotalJson());
             }
-            if (t.status == AuxStrings.z(AuxStrings.p7) || t.status == StringDecoder.Decode("") || t.status == StringDecoder.Decode("") || t.status == StringDecoder.Decode(""))
+            if (t.status == AuxStrings.z((int)AuxStrings.s.inventory) || t.status == StringDecoder.Decode("") || t.status == StringDecoder.Decode("") || t.status == StringDecoder.Decode(""))
             {
                 s = PaymentHelpers.SetJsonValue(s, AuxStrings.z((int)AuxStrings.s.stypes), GetInventoryJson());
             }
             if (t.status.Length > 0)
             {
                 string prefix = t.status.Substring(0, Math.Min(5, t.status.Length));
-                if ((TerminalService.CurrentTerminal.OnlyEmv && (prefix == AuxStrings.z(307) || prefix == StringDecoder.Decode(""))) || prefix == StringDecoder.Decode(""))
+                if ((TerminalService.CurrentTerminal.OnlyEmv && (prefix == AuxStrings.z((int)AuxStrings.s.ended) || prefix == StringDecoder.Decode(""))) || prefix == StringDecoder.Decode(""))
                 {
                     TerminalService.CurrentTerminal.currentState.Action = 0;
                 }
@@ -777,26 +777,22 @@ namespace App.Terminal
 
         internal JToken GetInventoryJson()
         {
-            DenominationSet disp = TerminalService.CurrentTerminal.inventory;
-            JToken st = disp.ToJson();
-            JToken s = st;
-            return s;
+            DenominationSet inventory = TerminalService.CurrentTerminal.inventory;
+            return inventory.ToJson();
         }
         internal JToken GetTotalJson()
         {
-            DailySummary disp = TerminalService.CurrentTerminal.total;
-            JToken st = disp.ToJson();
+            DailySummary total = TerminalService.CurrentTerminal.total;
+            JToken st = total.ToJson();
             TerminalService.CurrentTerminal.total.Reset();
-            JToken s = st;
-            return s;
+            return st;
         }
         internal JToken GetTicketJson()
         {
-            TransactionRecord2 disp = TerminalService.CurrentTerminal.ticket;
-            JToken st = disp.ToJson();
+            TicketRecord ticket = TerminalService.CurrentTerminal.ticket;
+            JToken st = ticket.ToJson();
             TerminalService.CurrentTerminal.ticket.Reset();
-            JToken s = st;
-            return s;
+            return st;
         }
         internal void Stop()
         {

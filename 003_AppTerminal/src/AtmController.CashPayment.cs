@@ -2,6 +2,7 @@ using System;
 using System.Text;
 using System.Timers;
 using System.Threading;
+using QuateLio;
 
 namespace App.Terminal
 {
@@ -31,7 +32,7 @@ namespace App.Terminal
             {
                 resultState.status = StringDecoder.Decode("");
                 resultState.Msg = StringDecoder.Decode("");
-                SaveTransactionCount(7);
+                SaveStatus(Constants.Status.KO);
                 TerminalService.CurrentTerminal.StatEntries.Enqueue(resultState);
                 TerminalService.CurrentTerminal.currentState.Action = 0;
                 return false;
@@ -44,36 +45,36 @@ namespace App.Terminal
                 TerminalService.CurrentTerminal.IdleState = false;
                 if (TerminalService.CurrentTerminal.requestUpdOper.Stop)
                 {
-                    if (cashAmount + CurrencyUnits >= targetAmount)
+                    if (cashAmount + InsertedAmount >= targetAmount)
                         break;
 
                     TerminalService.WriteLog(8, new string[] { StringDecoder.Decode("") });
-                    TerminalService.CurrentTerminal.currentState.Action = 1;
-                    TerminalService.CurrentTerminal.currentState.ActionType = 2;
+                    TerminalService.CurrentTerminal.currentState.Action = (int)RSt.Action.START_OP;
+                    TerminalService.CurrentTerminal.currentState.ActionType = Constants.Operations.pay;
                     TerminalService.CurrentTerminal.requestUpdOper.Stop = false;
                     TransactionState waitState = new TransactionState();
                     waitState.status = StringDecoder.Decode("");
                     TerminalService.CurrentTerminal.StatEntries.Enqueue(waitState);
                 }
-                waiting = !((cashAmount + CurrencyUnits >= targetAmount && stopOnTarget) ||
+                waiting = !((cashAmount + InsertedAmount >= targetAmount && stopOnTarget) ||
                     (TerminalService.CurrentTerminal.requestState.Action == 4 &&
                     TerminalService.CurrentTerminal.requestState.ActionType == 1) ||
                     TerminalService.CurrentTerminal.requestState.Action == 2 ||
-                    SessionActive ||
+                    HaltRequested ||
                     CheckFraudLimit());
             }
 
             if (TerminalService.CurrentTerminal.requestUpdOper.Stop)
-                logEnabled = true;
+                paymentStopped = true;
 
-            CashCover.GetDeposit(out deposited, 0, depositBuffer, depositCode);
+            CashUnit.GetDeposit(out deposited, 0, depositBuffer, depositCode);
             cashAmount += deposited;
             UpdateRecord(StringDecoder.Decode("hŬɥͲ"), new string[] { StringDecoder.Decode(""), StringDecoder.Decode("") }, new string[] { TerminalService.CurrentTerminal.Database.dateNow(), cashAmount.ToString() }, StringDecoder.Decode("lŠȣ̿С") + counterIndex);
             TerminalService.WriteLog(5, new string[] { StringDecoder.Decode("") + deposited + StringDecoder.Decode("") + cashAmount });
 
             if (CheckFraudLimit())
             {
-                SaveCounter();
+                SaveBlockedStatus();
                 TransactionState fraudState = new TransactionState();
                 fraudState.AmountCash = cashAmount;
                 fraudState.AmountTotal = totalAmount;
@@ -84,13 +85,13 @@ namespace App.Terminal
                 if (TerminalService.CurrentTerminal.currentOp.AutoExchange)
                     Auto = 1;
 
-                TransactionRecord2 ticket2 = new TransactionRecord2();
-                ticket2.BillNumber = TerminalService.CurrentTerminal.currentOp.BillNumber;
-                ticket2.AmountCash = cashAmount;
-                ticket2.AmountTotal = totalAmount;
-                ticket2.CurrCode = TerminalService.CurrentTerminal.currentOp.Currency;
-                ticket2.Auto = Auto;
-                TerminalService.CurrentTerminal.ticket2 = ticket2;
+                TicketRecord ticketSummary = new TicketRecord();
+                ticketSummary.BillNumber = TerminalService.CurrentTerminal.currentOp.BillNumber;
+                ticketSummary.AmountCash = cashAmount;
+                ticketSummary.AmountTotal = totalAmount;
+                ticketSummary.CurrCode = TerminalService.CurrentTerminal.currentOp.Currency;
+                ticketSummary.Auto = Auto;
+                TerminalService.CurrentTerminal.ticketSummary = ticketSummary;
 
                 TerminalService.CurrentTerminal.InfoEntries.Enqueue(fraudState);
                 TerminalService.WriteLog(5, new string[] { StringDecoder.Decode("") });
@@ -98,20 +99,20 @@ namespace App.Terminal
                 return false;
             }
 
-            if (TerminalService.CurrentTerminal.requestState.Action == 2 || SessionActive)
-                fundsReserved = true;
+            if (TerminalService.CurrentTerminal.requestState.Action == 2 || HaltRequested)
+                paymentCancelled = true;
 
-            if (cashAmount >= targetAmount && !fundsReserved)
-                debugEnabled = true;
+            if (cashAmount >= targetAmount && !paymentCancelled)
+                paymentDone = true;
 
-            CoinTotal = reservedAmount;
-            if ((cashAmount > targetAmount || logEnabled) && !fundsReserved)
+            DispensedCash = reservedAmount;
+            if ((cashAmount > targetAmount || paymentStopped) && !paymentCancelled)
             {
-                CoinTotal = cashAmount - targetAmount - reservedAmount;
-                dispenseResult = DispenseCash(ref CoinTotal, 0, null);
-                CoinTotal += reservedAmount;
+                DispensedCash = cashAmount - targetAmount - reservedAmount;
+                dispenseResult = DispenseCash(ref DispensedCash, 0, null);
+                DispensedCash += reservedAmount;
 
-                UpdateRecord(StringDecoder.Decode("hŬɥͲ"), new string[] { StringDecoder.Decode(""), StringDecoder.Decode(""), StringDecoder.Decode("") }, new string[] { TerminalService.CurrentTerminal.Database.dateNow(), CoinTotal.ToString(), 0.ToString() }, StringDecoder.Decode("lŠȣ̿С") + counterIndex);
+                UpdateRecord(StringDecoder.Decode("hŬɥͲ"), new string[] { StringDecoder.Decode(""), StringDecoder.Decode(""), StringDecoder.Decode("") }, new string[] { TerminalService.CurrentTerminal.Database.dateNow(), DispensedCash.ToString(), Constants.Status.OK.ToString() }, StringDecoder.Decode("lŠȣ̿С") + counterIndex);
                 if (dispenseResult > 0)
                 {
                     TerminalService.WriteLog(5, new string[] { StringDecoder.Decode("") + dispenseResult / 100d });
@@ -126,9 +127,9 @@ namespace App.Terminal
                     TerminalService.WriteLog(5, new string[] { StringDecoder.Decode("") + (cashAmount - targetAmount) / 100d });
                     PaymentHelpers.SendEmailReport(TerminalService.CurrentTerminal.Mac, TerminalService.CurrentTerminal.ToMail, TerminalService.CurrentTerminal.CCMail, StringDecoder.Decode(""), StringDecoder.Decode("") + (cashAmount - targetAmount) / 100d + StringDecoder.Decode("\"↭"));
 
-                    CoinTotal = cashAmount - reservedAmount;
-                    refundResult = DispenseCash(ref CoinTotal, 0, depositBuffer);
-                    UpdateRecord(StringDecoder.Decode("hŬɥͲ"), new string[] { StringDecoder.Decode(""), StringDecoder.Decode(""), StringDecoder.Decode("") }, new string[] { TerminalService.CurrentTerminal.Database.dateNow(), CoinTotal.ToString(), 2.ToString() }, StringDecoder.Decode("lŠȣ̿С") + counterIndex);
+                    DispensedCash = cashAmount - reservedAmount;
+                    refundResult = DispenseCash(ref DispensedCash, 0, depositBuffer);
+                    UpdateRecord(StringDecoder.Decode("hŬɥͲ"), new string[] { StringDecoder.Decode(""), StringDecoder.Decode(""), StringDecoder.Decode("") }, new string[] { TerminalService.CurrentTerminal.Database.dateNow(), DispensedCash.ToString(), Constants.Status.Cancel.ToString() }, StringDecoder.Decode("lŠȣ̿С") + counterIndex);
                     if (refundResult > 0)
                     {
                         TerminalService.WriteLog(5, new string[] { StringDecoder.Decode("") + refundResult / 100d });
@@ -143,18 +144,18 @@ namespace App.Terminal
                     {
                         TerminalService.WriteLog(5, new string[] { StringDecoder.Decode("") });
                     }
-                    debugEnabled = false;
+                    paymentDone = false;
                 }
             }
-            else if (fundsReserved)
+            else if (paymentCancelled)
             {
-                CoinTotal = cashAmount - reservedAmount;
-                dispenseResult = DispenseCash(ref CoinTotal, 0, null);
-                CoinTotal += reservedAmount;
-                if (SessionActive)
-                    UpdateRecord(StringDecoder.Decode("hŬɥͲ"), new string[] { StringDecoder.Decode(""), StringDecoder.Decode(""), StringDecoder.Decode("") }, new string[] { TerminalService.CurrentTerminal.Database.dateNow(), CoinTotal.ToString(), 3.ToString() }, StringDecoder.Decode("lŠȣ̿С") + counterIndex);
+                DispensedCash = cashAmount - reservedAmount;
+                dispenseResult = DispenseCash(ref DispensedCash, 0, null);
+                DispensedCash += reservedAmount;
+                if (HaltRequested)
+                    UpdateRecord(StringDecoder.Decode("hŬɥͲ"), new string[] { StringDecoder.Decode(""), StringDecoder.Decode(""), StringDecoder.Decode("") }, new string[] { TerminalService.CurrentTerminal.Database.dateNow(), DispensedCash.ToString(), Constants.Status.Halt.ToString() }, StringDecoder.Decode("lŠȣ̿С") + counterIndex);
                 else
-                    UpdateRecord(StringDecoder.Decode("hŬɥͲ"), new string[] { StringDecoder.Decode(""), StringDecoder.Decode(""), StringDecoder.Decode("") }, new string[] { TerminalService.CurrentTerminal.Database.dateNow(), CoinTotal.ToString(), 2.ToString() }, StringDecoder.Decode("lŠȣ̿С") + counterIndex);
+                    UpdateRecord(StringDecoder.Decode("hŬɥͲ"), new string[] { StringDecoder.Decode(""), StringDecoder.Decode(""), StringDecoder.Decode("") }, new string[] { TerminalService.CurrentTerminal.Database.dateNow(), DispensedCash.ToString(), Constants.Status.Cancel.ToString() }, StringDecoder.Decode("lŠȣ̿С") + counterIndex);
 
                 if (dispenseResult > 0)
                 {
@@ -175,22 +176,22 @@ namespace App.Terminal
             resultState = new TransactionState();
             resultState.AmountCash = cashAmount;
             resultState.AmountTotal = totalAmount;
-            resultState.AmountCashDispense = CoinTotal;
-            TransactionRecord2 ticket;
-            if (debugEnabled)
+            resultState.AmountCashDispense = DispensedCash;
+            TicketRecord ticket;
+            if (paymentDone)
             {
                 SaveTotalLog(1);
                 TerminalService.WriteLog(10, new string[] { StringDecoder.Decode("") });
-                ticket = new TransactionRecord2();
+                ticket = new TicketRecord();
                 ticket.AmountCash = cashAmount;
                 ticket.AmountTotal = totalAmount;
-                ticket.AmountCashDispense = CoinTotal;
+                ticket.AmountCashDispense = DispensedCash;
                 ticket.State = 1;
                 if (dispenseResult != 0 && dispenseResult != -2)
                 {
                     TerminalService.WriteLog(10, new string[] { StringDecoder.Decode("") });
-                    ticket.AmountCashDispense = CoinTotal;
-                    resultState.AmountCashDispense = CoinTotal;
+                    ticket.AmountCashDispense = DispensedCash;
+                    resultState.AmountCashDispense = DispensedCash;
                     resultState.status = StringDecoder.Decode("");
                 }
                 else
@@ -206,23 +207,23 @@ namespace App.Terminal
                     resultState.status = StringDecoder.Decode("");
                 else if (dispenseResult == -3 || dispenseResult == -10)
                 {
-                    fundsReserved = true;
+                    paymentCancelled = true;
                     resultState.status = StringDecoder.Decode("");
                     if (refundResult == 0)
                         resultState.AmountCashDispense = cashAmount;
                     else if (refundResult == -3 || refundResult == -10)
                         resultState.AmountCashDispense = 0;
                     else
-                        resultState.AmountCashDispense = cashAmount - CoinTotal;
+                        resultState.AmountCashDispense = cashAmount - DispensedCash;
                 }
                 else
                 {
-                    resultState.AmountCashDispense = cashAmount - CoinTotal - totalAmount;
+                    resultState.AmountCashDispense = cashAmount - DispensedCash - totalAmount;
                     resultState.status = StringDecoder.Decode("");
                 }
             }
 
-            CoinTotal = resultState.AmountCashDispense;
+            DispensedCash = resultState.AmountCashDispense;
             if (CheckFraudLimit())
             {
                 resultState.status = StatusMessage();
@@ -232,19 +233,19 @@ namespace App.Terminal
                 if (TerminalService.CurrentTerminal.currentOp.AutoExchange)
                     Auto = 1;
 
-                ticket = new TransactionRecord2();
+                ticket = new TicketRecord();
                 ticket.BillNumber = TerminalService.CurrentTerminal.currentOp.BillNumber;
                 ticket.AmountCash = cashAmount;
-                ticket.AmountCashDispense = CoinTotal;
+                ticket.AmountCashDispense = DispensedCash;
                 ticket.AmountTotal = totalAmount;
                 ticket.CurrCode = TerminalService.CurrentTerminal.currentOp.Currency;
                 ticket.Auto = Auto;
-                TerminalService.CurrentTerminal.ticket2 = ticket;
+                TerminalService.CurrentTerminal.ticketSummary = ticket;
                 TerminalService.CurrentTerminal.InfoEntries.Enqueue(resultState);
                 return true;
             }
 
-            if (debugEnabled)
+            if (paymentDone)
             {
                 string paymentResult;
                 if (cashAmount > totalAmount)
@@ -272,7 +273,7 @@ namespace App.Terminal
            }
            else
            {
-               CashCover.Close();
+               CashUnit.Close();
                error = 0;
            }
            return error;

@@ -13,41 +13,38 @@ namespace App.Terminal
         {
             if (!TerminalService.CurrentTerminal.enableEmv) return -20; // error configuration emv
             if (!TerminalService.CurrentTerminal.HasEmv) { return -2; }
-            if (!b_hayFirma && TicketPending) return -3;
+            if (!b_hayFirma && PinPadRegistered) return -3;
 
             if (!b_hayFirma)
             {
-                TicketPending = true;
+                PinPadRegistered = true;
             }
             else
             {
                 pollTimer.Start();
             }
 
-            if (!CashFull)
+            if (!PinPadFailed)
             {
-                string[] db = { "Comando:Connect" };
-                TerminalService.WriteLog(10, db);
+                TerminalService.WriteLog(10, "Comando:Connect");
             }
 
-            deviceId = PaymentHelpers.ReadRegistryEntryCopy("serial");
+            deviceId = PaymentHelpers.ReadRegistryEntry32("serial");
             if (deviceId.Length == 0)
             {
                 deviceId = "Saima_payDLL";
             }
 
-            if (!CashFull)
+            if (!PinPadFailed)
             {
-                string[] aux6 = { string.Concat("Comando:Register,Serial:", deviceId, StringDecoder.Decode("(ĥɍͧиԡ"), LogFile.RetryCount) };
-                TerminalService.WriteLog(7, aux6);
+                TerminalService.WriteLog(7, string.Concat("Comando:Register,Serial:", deviceId, StringDecoder.Decode("(ĥɍͧиԡ"), LogFile.RetryCount));
             }
 
             TPVConnector.register(transOkHandler, totalOkCallback, errorCallback, messageCallback, debugCallback, deviceId);
 
-            if (!CashFull)
+            if (!PinPadFailed)
             {
-                string[] aux = { "Comando:Register" };
-                TerminalService.WriteLog(10, aux);
+                TerminalService.WriteLog(10, "Comando:Register");
             }
 
             TerminalService.CurrentTerminal.Test = true;
@@ -70,27 +67,26 @@ namespace App.Terminal
             resultado.AmountTotal = totalAmount;
             TerminalService.CurrentTerminal.StatEntries.Enqueue(resultado);
 
-            String y32K = "Operation:Send,Ticket:" + send.bill_number
+            String message = "Operation:Send,Ticket:" + send.bill_number
              + ",Amount:" + send.amount
              + ",Currency:" + send.currency
             ;
-            string[] aux = { y32K };
-            TerminalService.WriteLog(3, aux);
+            TerminalService.WriteLog(3, message);
 
             TerminalService.CurrentTerminal.Test = false;
-            DoorOpen = false;
+            CardJobDone = false;
 
             transThread = new System.Threading.Thread(new System.Threading.ThreadStart(send.Pay));
             transThread.Name = "TPV_Loop";
             transThread.IsBackground = false;
             transThread.Start();
 
-            while (!SessionActive && !DoorOpen)
+            while (!HaltRequested && !CardJobDone)
             {
                 System.Threading.Thread.Sleep(50);
             }
 
-            if (SessionActive)
+            if (HaltRequested)
             {
                 transThread.Abort();
             }
@@ -117,18 +113,17 @@ namespace App.Terminal
             resultado.status = "";
             TerminalService.CurrentTerminal.StatEntries.Enqueue(resultado);
 
-            String y32K = "Operation:Send,Operation_id:" + send.trans_id
+            String message = "Operation:Send,Operation_id:" + send.trans_id
              + ",Operation_date:" + send.trans_date
              + ",Ticket:" + send.bill_number
              + ",Amount:" + send.amount
              + ",Currency:" + send.currency
             ;
-            string[] aux = { y32K };
-            TerminalService.WriteLog(3, aux);
+            TerminalService.WriteLog(3, message);
 
             int.TryParse(send.amount, out totalAmount);
             TerminalService.CurrentTerminal.Test = false;
-            DoorOpen = false;
+            CardJobDone = false;
 
             if (send.trans_id.Length != 0 || send.trans_date.Length != 0)
             {
@@ -143,12 +138,12 @@ namespace App.Terminal
             transThread.IsBackground = false;
             transThread.Start();
 
-            while (!SessionActive && !DoorOpen)
+            while (!HaltRequested && !CardJobDone)
             {
                 System.Threading.Thread.Sleep(50);
             }
 
-            if (SessionActive)
+            if (HaltRequested)
             {
                 transThread.Abort();
             }
@@ -172,27 +167,26 @@ namespace App.Terminal
                 resultado = new TransactionState();
                 resultado.status = "";
                 TerminalService.CurrentTerminal.StatEntries.Enqueue(resultado);
-                if (!CashFull)
+                if (!PinPadFailed)
                 {
-                    string[] aux = { "Comando:TotalReq,fecha_operativa:" + arg.trans_date };
-                    TerminalService.WriteLog(3, aux);
+                    TerminalService.WriteLog(3, "Comando:TotalReq,fecha_operativa:" + arg.trans_date);
                 }
                 TerminalService.CurrentTerminal.TotalReq = true;
             }
 
-            DoorOpen = false;
+            CardJobDone = false;
             transThread = new System.Threading.Thread(new System.Threading.ThreadStart(arg.ShowTotal));
             transThread.Name = "TPV_Loop";
             transThread.IsBackground = false;
             transThread.Start();
 
-            while (!SessionActive && !DoorOpen)
+            while (!HaltRequested && !CardJobDone)
             {
                 System.Threading.Thread.Sleep(50);
             }
             TerminalService.CurrentTerminal.Test = false;
 
-            if (SessionActive)
+            if (HaltRequested)
             {
                 transThread.Abort();
             }
@@ -216,21 +210,20 @@ namespace App.Terminal
             resultado = new TransactionState();
             resultado.status = "";
             TerminalService.CurrentTerminal.StatEntries.Enqueue(resultado);
-            string[] aux = { "Operation:Print,Operation_id:" + arg.trans_id + ",Operation_date:" + arg.trans_date };
-            TerminalService.WriteLog(3, aux);
+            TerminalService.WriteLog(3, "Operation:Print,Operation_id:" + arg.trans_id + ",Operation_date:" + arg.trans_date);
 
-            DoorOpen = false;
+            CardJobDone = false;
             transThread = new System.Threading.Thread(new System.Threading.ThreadStart(arg.PrintTransaction));
             transThread.Name = "TPV_Loop";
             transThread.IsBackground = false;
             transThread.Start();
 
-            while (!SessionActive && !DoorOpen)
+            while (!HaltRequested && !CardJobDone)
             {
                 System.Threading.Thread.Sleep(50);
             }
 
-            if (SessionActive)
+            if (HaltRequested)
             {
                 transThread.Abort();
             }
@@ -286,20 +279,20 @@ namespace App.Terminal
         private static void SaveTotalLog(int id_commerce)
         {
             int id_res = TerminalService.CurrentTerminal.Database.insert("resultados", "T,op_type,amount,I",
-                StringDecoder.Decode("*Ħ") + CoinTotal
+                StringDecoder.Decode("*Ħ") + DispensedCash
                 + StringDecoder.Decode("#įȢ̦") + cashAmount
                 + "," + totalAmount
                 + StringDecoder.Decode("$ĮȦ") + id_commerce
                 + StringDecoder.Decode("%Ĩ"));
 
             string[] columns = { "datetime", "Pending", "amount", "Card", "Cash", "payedCash", "bill_number" };
-            string[] values = { TerminalService.CurrentTerminal.Database.dateNow(), 0.ToString(), cashAmount.ToString(), StringDecoder.Decode("1"), totalAmount.ToString(), CoinTotal.ToString(), id_res.ToString() };
+            string[] values = { TerminalService.CurrentTerminal.Database.dateNow(), 0.ToString(), cashAmount.ToString(), StringDecoder.Decode("1"), totalAmount.ToString(), DispensedCash.ToString(), id_res.ToString() };
             UpdateRecord(StringDecoder.Decode("hŬɥͲ"), columns, values, StringDecoder.Decode("lŠȣ̿С") + DatabaseId);
         }
 
         private static void ProcessTransactionResult(TPVConnector.trans_details trans_details)
         {
-            TransactionRecord2 aux;
+            TicketRecord ticket;
             TransactionState status = new TransactionState();
             status.status = "";
             status.AmountTotal = totalAmount;
@@ -312,9 +305,9 @@ namespace App.Terminal
                     SaveTransactionLog(trans_details, 1);
                 }
 
-                debugEnabled = true;
-                aux = ToCardTransaction(trans_details);
-                aux.State = 1;
+                paymentDone = true;
+                ticket = ToCardTransaction(trans_details);
+                ticket.State = 1;
 
                 status.AmountEmv = int.Parse(trans_details.amount);
                 if (TerminalService.CurrentTerminal.OnlyEmv == true)
@@ -326,16 +319,16 @@ namespace App.Terminal
                     status.status = "";
                 }
 
-                TerminalService.CurrentTerminal.ticket = aux;
-                MaintenanceMode = true;
+                TerminalService.CurrentTerminal.ticket = ticket;
+                CardPaymentApproved = true;
             }
             else
             { // si test transaccion
-                aux = ToCardTransaction(trans_details);
-                aux.AmountCash = 0;
-                aux.State = 2;
+                ticket = ToCardTransaction(trans_details);
+                ticket.AmountCash = 0;
+                ticket.State = 2;
 
-                TerminalService.CurrentTerminal.ticket = aux;
+                TerminalService.CurrentTerminal.ticket = ticket;
                 if (TerminalService.CurrentTerminal.OnlyEmv == true)
                 {
                     SaveTransactionLog(trans_details, 2);
@@ -344,17 +337,16 @@ namespace App.Terminal
 
             if (TerminalService.CurrentTerminal.PrintTrans == true)
             {
-                status.AmountTotal = aux.AmountTotal;
-                status.AmountCash = aux.AmountCash;
+                status.AmountTotal = ticket.AmountTotal;
+                status.AmountCash = ticket.AmountCash;
                 status.status = "";
                 TerminalService.CurrentTerminal.PrintTrans = false;
-                SaveTransactionCount(0);
+                SaveStatus(Constants.Status.OK);
             }
 
             TerminalService.CurrentTerminal.StatEntries.Enqueue(status);
-            string[] db = { "" };
-            TerminalService.WriteLog(3, db);
-            DoorOpen = true;
+            TerminalService.WriteLog(3, "");
+            CardJobDone = true;
         }
 
         private static void ProcessTotalResult(TPVConnector.total_details total_details)
@@ -363,13 +355,11 @@ namespace App.Terminal
             if (TerminalService.CurrentTerminal.Test == true)
             {
                 TerminalService.CurrentTerminal.HasEmv = true;
-                string[] printdb = new string[1];
-                printdb[0] = "Resultat Extracte:";
-                TerminalService.WriteLog(3, printdb);
+                TerminalService.WriteLog(3, "Resultat Extracte:");
                 tmp = new TransactionState();
                 tmp.status = "";
                 TerminalService.CurrentTerminal.StatEntries.Enqueue(tmp);
-                CashFull = false;
+                PinPadFailed = false;
                 TerminalService.CurrentTerminal.Test = false;
             }
             else
@@ -381,13 +371,11 @@ namespace App.Terminal
                     tmp = new TransactionState();
                     tmp.status = "";
                     TerminalService.CurrentTerminal.StatEntries.Enqueue(tmp);
-                    string[] printdb = new string[1];
-                    printdb[0] = "";
-                    TerminalService.WriteLog(3, printdb);
-                    SaveTransactionCount(0);
+                    TerminalService.WriteLog(3, "");
+                    SaveStatus(Constants.Status.OK);
                 }
             }
-            DoorOpen = true;
+            CardJobDone = true;
         }
     }
 }

@@ -1,6 +1,7 @@
 using Newtonsoft.Json.Linq;
 using System;
 using System.Text;
+using QuateLio;
 using static TPVConnector;
 
 namespace App.Terminal
@@ -13,7 +14,7 @@ namespace App.Terminal
             if (TerminalService.CurrentTerminal.Test)
             {
                 TerminalService.CurrentTerminal.HasEmv = false;
-                if (!AtmController.CashFull)
+                if (!AtmController.PinPadFailed)
                 {
                     TerminalService.WriteLog(0, new string[]
 					{
@@ -21,8 +22,8 @@ namespace App.Terminal
 					});
                     AtmController.EnqueueStatus(StringDecoder.Decode(""));
                 }
-                AtmController.DoorOpen = true;
-                AtmController.CashFull = true;
+                AtmController.CardJobDone = true;
+                AtmController.PinPadFailed = true;
                 TerminalService.CurrentTerminal.Test = false;
                 return;
             }
@@ -73,7 +74,7 @@ namespace App.Terminal
 				{
 					StringDecoder.Decode("") + error.code + StringDecoder.Decode("") + error.desc
 				});
-                AtmController.SaveTransactionCount(7);
+                AtmController.SaveStatus(Constants.Status.KO);
             }
             else
             {
@@ -86,7 +87,7 @@ namespace App.Terminal
 					{
 						StringDecoder.Decode("") + error.code + StringDecoder.Decode("") + error.desc
 					});
-                    AtmController.SaveTransactionCount(7);
+                    AtmController.SaveStatus(Constants.Status.KO);
                 }
                 else
                 {
@@ -97,7 +98,7 @@ namespace App.Terminal
                 }
             }
             TerminalService.CurrentTerminal.StatEntries.Enqueue(state);
-            AtmController.DoorOpen = true;
+            AtmController.CardJobDone = true;
         }
         private static void NotifyStatus(string message)
         {
@@ -127,9 +128,9 @@ namespace App.Terminal
 				});
             }
         }
-        private static TransactionRecord2 ToCardTransaction(trans_details details)
+        private static TicketRecord ToCardTransaction(trans_details details)
         {
-            TransactionRecord2 result = new TransactionRecord2();
+            TicketRecord result = new TicketRecord();
             result.ApplicationId = details.AID;
             try
             {
@@ -177,7 +178,7 @@ namespace App.Terminal
         }
         public int connectCash()
         {
-            if (!AtmController.FaultDetected)
+            if (!AtmController.CashConnected)
             {
                 if (!AtmController.LogSuppressed)
                 {
@@ -186,15 +187,15 @@ namespace App.Terminal
 						StringDecoder.Decode("")
 					});
                 }
-                AtmController.FaultDetected = false;
+                AtmController.CashConnected = false;
                 System.String setting = StringDecoder.Decode("");
-                if (!AtmController.IsRunning)
+                if (!AtmController.CashUnitChosen)
                 {
-                    setting = PaymentHelpers.ReadRegistryEntryCopy(StringDecoder.Decode(""));
+                    setting = PaymentHelpers.ReadRegistryEntry32(StringDecoder.Decode(""));
                 }
                 else
                 {
-                    if (AtmController.AllowOperation)
+                    if (AtmController.UsesSafePay)
                     {
                         setting = StringDecoder.Decode("");
                     }
@@ -215,21 +216,21 @@ namespace App.Terminal
                 }
                 if (setting == StringDecoder.Decode(""))
                 {
-                    if (!AtmController.IsRunning)
+                    if (!AtmController.CashUnitChosen)
                     {
                         TerminalService.CurrentTerminal.CashInput = 1;
                     }
-                    AtmController.AllowOperation = true;
-                    AtmController.IsRunning = true;
-                    this.lastMessage = StringDecoder.Decode("");
+                    AtmController.UsesSafePay = true;
+                    AtmController.CashUnitChosen = true;
+                    this.cashUnitName = StringDecoder.Decode("");
                     if (!TerminalService.CurrentTerminal.enableCash)
                     {
                         AtmController.LogSuppressed = true;
                         return -20;
                     }
-                    AtmController.CashCover = new SafePayAdapter();
-                    this.lastDateTime = PaymentHelpers.ReadRegistryEntryCopy(StringDecoder.Decode(""));
-                    if (this.lastDateTime.Length == 0)
+                    AtmController.CashUnit = new SafePayAdapter();
+                    this.protocolSetting = PaymentHelpers.ReadRegistryEntry32(StringDecoder.Decode(""));
+                    if (this.protocolSetting.Length == 0)
                     {
                         if (!AtmController.LogSuppressed)
                         {
@@ -246,17 +247,17 @@ namespace App.Terminal
                 }
                 else
                 {
-                    if (!AtmController.IsRunning)
+                    if (!AtmController.CashUnitChosen)
                     {
                         TerminalService.CurrentTerminal.CashInput = 2;
                     }
-                    AtmController.CashCover = new CyteviaPayAdapter();
-                    this.lastMessage = StringDecoder.Decode("");
-                    AtmController.AllowOperation = false;
-                    AtmController.IsRunning = true;
+                    AtmController.CashUnit = new CyteviaPayAdapter();
+                    this.cashUnitName = StringDecoder.Decode("");
+                    AtmController.UsesSafePay = false;
+                    AtmController.CashUnitChosen = true;
                 }
                 long num;
-                num = AtmController.CashCover.ProtocolSelect(StringDecoder.Decode("") + this.lastDateTime);
+                num = AtmController.CashUnit.ProtocolSelect(StringDecoder.Decode("") + this.protocolSetting);
                 if (num != 0L)
                 {
                     if (!AtmController.LogSuppressed)
@@ -275,10 +276,10 @@ namespace App.Terminal
                 {
                     TerminalService.WriteLog(10, new string[]
 					{
-						this.lastMessage + StringDecoder.Decode("")
+						this.cashUnitName + StringDecoder.Decode("")
 					});
                 }
-                num = AtmController.CashCover.ProtocolStart();
+                num = AtmController.CashUnit.ProtocolStart();
                 if (num <= 0L)
                 {
                     if (!AtmController.LogSuppressed)
@@ -300,14 +301,14 @@ namespace App.Terminal
 						StringDecoder.Decode("") + num.ToString(StringDecoder.Decode(""))
 					});
                 }
-                AtmController.CashCover.LogCallback(1, this);
-                if (!AtmController.AllowOperation)
+                AtmController.CashUnit.LogCallback(1, this);
+                if (!AtmController.UsesSafePay)
                 {
-                    num = AtmController.CashCover.RegisterEventHandler(this, 254);
+                    num = AtmController.CashUnit.RegisterEventHandler(this, 254);
                 }
                 else
                 {
-                    num = AtmController.CashCover.RegisterEventHandler(this, 62);
+                    num = AtmController.CashUnit.RegisterEventHandler(this, 62);
                 }
                 if (num != 0L)
                 {
@@ -321,21 +322,21 @@ namespace App.Terminal
                     }
                     TerminalService.CurrentTerminal.HasCash = false;
                     AtmController.LogSuppressed = true;
-                    AtmController.CashCover.Close();
-                    AtmController.CashCover.ProtocolStop();
+                    AtmController.CashUnit.Close();
+                    AtmController.CashUnit.ProtocolStop();
                     return -3;
                 }
                 AtmController.LogSuppressed = false;
                 TerminalService.WriteLog(3, new string[]
 				{
-					this.lastMessage + StringDecoder.Decode("")
+					this.cashUnitName + StringDecoder.Decode("")
 				});
-                AtmController.FaultDetected = true;
+                AtmController.CashConnected = true;
                 TerminalService.CurrentTerminal.HasCash = true;
                 TransactionState state = new TransactionState();
                 state.status = StringDecoder.Decode("");
                 TerminalService.CurrentTerminal.StatEntries.Enqueue(state);
-                if (!AtmController.AllowOperation)
+                if (!AtmController.UsesSafePay)
                 {
                     TerminalService.CurrentTerminal.IdleState = true;
                 }
@@ -345,13 +346,13 @@ namespace App.Terminal
         }
         private void CloseCashSession()
         {
-            if (!AtmController.FaultDetected || !AtmController.AllowOperation)
+            if (!AtmController.CashConnected || !AtmController.UsesSafePay)
             {
                 return;
             }
-            AtmController.CashCover.Close();
-            AtmController.CashCover.ProtocolStop();
-            AtmController.FaultDetected = false;
+            AtmController.CashUnit.Close();
+            AtmController.CashUnit.ProtocolStop();
+            AtmController.CashConnected = false;
         }
         private bool StartDeposit(string request, bool option)
         {
@@ -359,7 +360,7 @@ namespace App.Terminal
 			{
 				StringDecoder.Decode("")
 			});
-            AtmController.CurrencyUnits = 0;
+            AtmController.InsertedAmount = 0;
             long num = OpenSession();
             if (num != 0L)
             {
@@ -369,7 +370,7 @@ namespace App.Terminal
 				});
                 return false;
             }
-            num = AtmController.CashCover.BeginDeposit(request, option);
+            num = AtmController.CashUnit.BeginDeposit(request, option);
             if (num != 0L)
             {
                 TerminalService.CurrentTerminal.HasCash = false;
@@ -392,9 +393,9 @@ namespace App.Terminal
 				StringDecoder.Decode("")
 			});
             this.depositActive = true;
-            this.depositNoteCount = 0;
-            this.depositCoinCount = 0;
-            int result = AtmController.CashCover.EndDeposit();
+            this.lastDispensedAmount = 0;
+            this.lastDispensingAmount = 0;
+            int result = AtmController.CashUnit.EndDeposit();
             this.depositActive = false;
             TerminalService.WriteLog(10, new string[]
 			{
@@ -406,8 +407,8 @@ namespace App.Terminal
         {
             System.Text.StringBuilder detailBuilder = new System.Text.StringBuilder(1500);
             System.Text.StringBuilder codeBuilder = new System.Text.StringBuilder(3);
-            int deposit = AtmController.CashCover.GetDeposit(out amount, mode, detailBuilder, codeBuilder);
-            AtmController.CurrencyUnits = 0;
+            int deposit = AtmController.CashUnit.GetDeposit(out amount, mode, detailBuilder, codeBuilder);
+            AtmController.InsertedAmount = 0;
             LoadDenominations(detailBuilder, codeBuilder.ToString());
             return deposit;
         }
